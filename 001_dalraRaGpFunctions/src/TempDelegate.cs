@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using GPPCAClasses;
+
+namespace dalraRa.GpFunctions
+{
+    /// <summary>
+    /// listToFill is filled in place by the callee.
+    /// </summary>
+    internal delegate void TempDelegate(double mainVal, List<FieldInfo> listToFill);
+}
