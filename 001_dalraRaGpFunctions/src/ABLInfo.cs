@@ -130,7 +130,7 @@ using System.Runtime.InteropServices;
                 {
                     // Releases the COM cursor at once instead of waiting for finalization.
                     if (cursor != null)
-                        Marshal.ReleaseComObject(cursor);
+                        if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
                 }
             }
         }

@@ -291,7 +291,7 @@ namespace dalraRa.GpFunctions
             // Releases the layer here, including one passed in by the caller, so the caller must
             // not use it afterwards.
             if (polygonalLayer != null)
-                Marshal.ReleaseComObject(polygonalLayer);
+                if (Marshal.IsComObject(polygonalLayer)) Marshal.ReleaseComObject(polygonalLayer);
             polygonalLayer = null;
         }
 

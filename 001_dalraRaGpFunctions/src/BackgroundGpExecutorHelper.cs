@@ -55,7 +55,7 @@ namespace dalraRa.GpFunctions
 				else
 				{
 					// error! -> execute in parent process
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(m_backgroundGP);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(m_backgroundGP)) System.Runtime.InteropServices.Marshal.ReleaseComObject(m_backgroundGP);
 					m_backgroundGP = null;
 				}
 			}
@@ -195,7 +195,7 @@ namespace dalraRa.GpFunctions
 				}
 				catch { }
 
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(m_backgroundGP);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(m_backgroundGP)) System.Runtime.InteropServices.Marshal.ReleaseComObject(m_backgroundGP);
 				m_backgroundGP = null;
 			}
 

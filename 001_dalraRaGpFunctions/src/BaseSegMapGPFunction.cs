@@ -537,29 +537,29 @@ namespace dalraRa.GpFunctions
 
 								// Each feature is released inside the loop so that COM references
 								// do not pile up over large tables.
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(feature);
+								if (System.Runtime.InteropServices.Marshal.IsComObject(feature)) System.Runtime.InteropServices.Marshal.ReleaseComObject(feature);
 							}
 
 							// These objects are released and set to null here so that the finally
 							// block does not release them a second time.
 							if (reportQuery != null)
 							{
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(reportQuery);
+								if (System.Runtime.InteropServices.Marshal.IsComObject(reportQuery)) System.Runtime.InteropServices.Marshal.ReleaseComObject(reportQuery);
 								reportQuery = null;
 							}
 							if (reportRowBuff != null)
 							{
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(reportRowBuff);
+								if (System.Runtime.InteropServices.Marshal.IsComObject(reportRowBuff)) System.Runtime.InteropServices.Marshal.ReleaseComObject(reportRowBuff);
 								reportRowBuff = null;
 							}
 							if (reportCursor != null)
 							{
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(reportCursor);
+								if (System.Runtime.InteropServices.Marshal.IsComObject(reportCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(reportCursor);
 								reportCursor = null;
 							}
 							if (reportITable != null)
 							{
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(reportITable);
+								if (System.Runtime.InteropServices.Marshal.IsComObject(reportITable)) System.Runtime.InteropServices.Marshal.ReleaseComObject(reportITable);
 								reportITable = null;
 							}
 
@@ -594,47 +594,47 @@ namespace dalraRa.GpFunctions
 
 				if (outInsFC != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(outInsFC);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(outInsFC)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outInsFC);
 					outInsFC = null;
 				}
 				if (outFeatBuff != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(outFeatBuff);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(outFeatBuff)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outFeatBuff);
 					outFeatBuff = null;
 				}
 				if (outResultFC != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(outResultFC);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(outResultFC)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outResultFC);
 					outResultFC = null;
 				}
 				if (outUpdFC != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(outUpdFC);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(outUpdFC)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outUpdFC);
 					outUpdFC = null;
 				}
 				if (outResultFL != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(outResultFL);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(outResultFL)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outResultFL);
 					outResultFL = null;
 				}
 				if (reportITable != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(reportITable);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(reportITable)) System.Runtime.InteropServices.Marshal.ReleaseComObject(reportITable);
 					reportITable = null;
 				}
 				if (reportCursor != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(reportCursor);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(reportCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(reportCursor);
 					reportCursor = null;
 				}
 				if (reportRowBuff != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(reportRowBuff);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(reportRowBuff)) System.Runtime.InteropServices.Marshal.ReleaseComObject(reportRowBuff);
 					reportRowBuff = null;
 				}
 				if (reportQuery != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(reportQuery);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(reportQuery)) System.Runtime.InteropServices.Marshal.ReleaseComObject(reportQuery);
 					reportQuery = null;
 				}
 

@@ -338,7 +338,7 @@ namespace dalraRa.GpFunctions
 				if (trackCancel != null)
 				{
 					ProgressorUtilities.HideProgressor(trackCancel);
-					Marshal.ReleaseComObject(trackCancel);
+					if (Marshal.IsComObject(trackCancel)) Marshal.ReleaseComObject(trackCancel);
 				}
 			}
 		}

@@ -550,11 +550,11 @@ namespace dalraRa.GpFunctions
                 outFCInsertCursor.InsertFeature( outFeature );
             }
 
-            Marshal.ReleaseComObject( outFCInsertCursor );
-            Marshal.ReleaseComObject( cursor );
+            if (Marshal.IsComObject(outFCInsertCursor)) Marshal.ReleaseComObject(outFCInsertCursor);
+            if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
             // m_inTable is released here, so nothing after this point in the method may touch it.
             // CleanUpFunction only sets the reference to null.
-            Marshal.ReleaseComObject( m_inTable );
+            if (Marshal.IsComObject(m_inTable)) Marshal.ReleaseComObject(m_inTable);
          
             ProgressorUtilities.SetMessage( m_trackCancel,
                 RMW.GetStr( "IDS_GPCREATINGNEWLAYER", this ) );
@@ -779,7 +779,7 @@ namespace dalraRa.GpFunctions
             {
                 if (inTable != null)
                 {
-                    Marshal.ReleaseComObject(inTable);
+                    if (Marshal.IsComObject(inTable)) Marshal.ReleaseComObject(inTable);
                 }
             }
         }

@@ -385,7 +385,7 @@ namespace dalraRa.GpFunctions
                     (analysisFL.FeatureClass as IDataset).Delete();
                     if (analysisFL.FeatureClass != null)
                     {
-                        Marshal.ReleaseComObject(analysisFL.FeatureClass);
+                        if (Marshal.IsComObject(analysisFL.FeatureClass)) Marshal.ReleaseComObject(analysisFL.FeatureClass);
                     }
                     try
                     {
@@ -412,7 +412,7 @@ namespace dalraRa.GpFunctions
             {
                 if (geoUnitsTableCursor != null)
                 {
-                    Marshal.ReleaseComObject(geoUnitsTableCursor);
+                    if (Marshal.IsComObject(geoUnitsTableCursor)) Marshal.ReleaseComObject(geoUnitsTableCursor);
                 }
                 // The double collect with a wait for finalizers in between lets finalized COM
                 // wrappers be released on the second pass.
@@ -582,8 +582,8 @@ namespace dalraRa.GpFunctions
             {
                 var m_outFeatureBuffer = outFeatureClass.CreateFeatureBuffer();
                 var m_outFeatureCursor = outFeatureClass.Insert(false);
-                using (new AutoCleanup(() => Marshal.ReleaseComObject(m_outFeatureBuffer)))
-                using (new AutoCleanup(() => Marshal.ReleaseComObject(m_outFeatureCursor)))
+                using (new AutoCleanup(() => { if (Marshal.IsComObject(m_outFeatureBuffer)) Marshal.ReleaseComObject(m_outFeatureBuffer); }))
+                using (new AutoCleanup(() => { if (Marshal.IsComObject(m_outFeatureCursor)) Marshal.ReleaseComObject(m_outFeatureCursor); }))
                 {
                     var totalProcessedPolys = 0;
 

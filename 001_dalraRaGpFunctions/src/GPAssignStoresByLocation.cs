@@ -375,8 +375,8 @@ namespace dalraRa.GpFunctions
 
           // Only the insert cursor and the buffer are released here. The search cursor is left for
           // the forced collection that follows.
-          Marshal.ReleaseComObject(inCur);
-          Marshal.ReleaseComObject(outBuffer);
+          if (Marshal.IsComObject(inCur)) Marshal.ReleaseComObject(inCur);
+          if (Marshal.IsComObject(outBuffer)) Marshal.ReleaseComObject(outBuffer);
         }
         catch (Exception e)
         {
@@ -439,7 +439,7 @@ namespace dalraRa.GpFunctions
       // the index set in InitFunction.
       m_storeIndex = storeDispFC.Fields.FindField(m_storeName);
       IField oldField = storeDispFC.Fields.get_Field(m_storeIndex);
-      Marshal.ReleaseComObject(storeDispFC);
+      if (Marshal.IsComObject(storeDispFC)) Marshal.ReleaseComObject(storeDispFC);
       // The link field is a clone of the store ID field, so the IDs keep their type. It is made
       // nullable and editable, and its physical name is uppercased while its alias keeps the
       // original case.
@@ -449,7 +449,7 @@ namespace dalraRa.GpFunctions
       newField.IsNullable_2 = true;
       newField.Name_2 = custLinkName.ToUpper();
       newField.AliasName_2 = custLinkName;
-      Marshal.ReleaseComObject(oldField);
+      if (Marshal.IsComObject(oldField)) Marshal.ReleaseComObject(oldField);
 
       try
       {

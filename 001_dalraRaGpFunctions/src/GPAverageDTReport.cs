@@ -333,7 +333,7 @@ namespace dalraRa.GpFunctions
 
                 // The builder is released explicitly and then nulled so the finally block does not
                 // release it a second time.
-                Marshal.ReleaseComObject(averageDTReport);
+                if (Marshal.IsComObject(averageDTReport)) Marshal.ReleaseComObject(averageDTReport);
                 averageDTReport = null;
 
                 // A full collection with pending finalizers lets any remaining COM wrappers let go
@@ -353,7 +353,7 @@ namespace dalraRa.GpFunctions
             {
                 // Defensive cleanup in case of exceptions thrown prior to any need for it
                 if (averageDTReport != null) 
-                    Marshal.ReleaseComObject(averageDTReport); 
+                    if (Marshal.IsComObject(averageDTReport)) Marshal.ReleaseComObject(averageDTReport); 
             } 
         }
     }

@@ -596,7 +596,7 @@ namespace dalraRa.GpFunctions
                 {
                     // FinalReleaseComObject drops every runtime reference to the engine, so the
                     // object must not be used after this.
-                    Marshal.FinalReleaseComObject(engine);
+                    if (Marshal.IsComObject(engine)) Marshal.FinalReleaseComObject(engine);
                 }
             }
         }

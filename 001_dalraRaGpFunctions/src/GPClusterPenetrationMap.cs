@@ -371,7 +371,7 @@ namespace dalraRa.GpFunctions
 
 				// create the function instance
 				if (m_func != null)
-					Marshal.ReleaseComObject(m_func);
+					if (Marshal.IsComObject(m_func)) Marshal.ReleaseComObject(m_func);
 				// An instance kept from a previous run is released first so each run starts with a
 				// new business object.
 				m_func = new BABusinessObjectsLib.SegmentationPenetrationMapClass();

@@ -249,7 +249,7 @@ namespace dalraRa.GpFunctions {
 				// Only the last row fetched can be non-null here, which happens when the loop
 				// exits through an exception.
 				if (row != null)
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(row);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(row)) System.Runtime.InteropServices.Marshal.ReleaseComObject(row);
 				if (m_dataTable != null)
                 {
                     // The workspace is read before the dataset is deleted, because it cannot be

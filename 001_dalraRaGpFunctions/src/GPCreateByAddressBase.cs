@@ -371,8 +371,8 @@ namespace dalraRa.GpFunctions
 
             // The insert cursor and buffer are released before the locator is attached and the
             // layer is saved, which work on the same feature class.
-            Marshal.ReleaseComObject(cursor);
-            Marshal.ReleaseComObject(buffer);
+            if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
+            if (Marshal.IsComObject(buffer)) Marshal.ReleaseComObject(buffer);
 
             ProgressorUtilities.TrackCancel(m_trackCancel);
 

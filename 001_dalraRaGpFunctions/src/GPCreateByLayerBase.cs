@@ -358,7 +358,7 @@ namespace dalraRa.GpFunctions
                 IFields outputFields;
 
                 IFeatureClass outputFeatureClass = dalraRa.Common.DBUtilities.CreateFeatureClass(outWS as IFeatureWorkspace, m_FCName, outFlds, out outputFields);
-                Marshal.ReleaseComObject(outWS);
+                if (Marshal.IsComObject(outWS)) Marshal.ReleaseComObject(outWS);
                 newFC = outputFeatureClass;
 
                 // get the index of the descriptionFld if it exists
@@ -438,9 +438,9 @@ namespace dalraRa.GpFunctions
 
                     outputCursor.InsertFeature(outputFeatureBuffer);
                 }
-                Marshal.ReleaseComObject(currentCursor);
-                Marshal.ReleaseComObject(outputFeatureBuffer);
-                Marshal.ReleaseComObject(outputCursor);
+                if (Marshal.IsComObject(currentCursor)) Marshal.ReleaseComObject(currentCursor);
+                if (Marshal.IsComObject(outputFeatureBuffer)) Marshal.ReleaseComObject(outputFeatureBuffer);
+                if (Marshal.IsComObject(outputCursor)) Marshal.ReleaseComObject(outputCursor);
 
                 newLayer = new FeatureLayerClass();
                 newLayer.FeatureClass = newFC;
@@ -504,7 +504,7 @@ namespace dalraRa.GpFunctions
 
                         featureCursor.UpdateFeature(feature);
                     }
-                    Marshal.ReleaseComObject(featureCursor);
+                    if (Marshal.IsComObject(featureCursor)) Marshal.ReleaseComObject(featureCursor);
                 }
                 else
                 {
@@ -549,7 +549,7 @@ namespace dalraRa.GpFunctions
                             featureCursor.UpdateFeature(feature);
                         }
 
-                        Marshal.ReleaseComObject(featureCursor);
+                        if (Marshal.IsComObject(featureCursor)) Marshal.ReleaseComObject(featureCursor);
                     }
                 }
             }

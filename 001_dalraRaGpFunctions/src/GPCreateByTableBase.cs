@@ -99,7 +99,7 @@ namespace dalraRa.GpFunctions
                 {
                     // GetTypeFromProgID returns null when the ProgID is not registered, and
                     // CreateInstance would then throw.
-                    Type typeSegmentationProfileCreator = Type.GetTypeFromProgID("dalraRa.BA9Segmentation.GPCreateSegProfileByTableGeocoding");
+                    Type typeSegmentationProfileCreator = ComTypeFinder.FromProgID("dalraRa.BA9Segmentation.GPCreateSegProfileByTableGeocoding");
                     m_segmentationProfileCreator = Activator.CreateInstance(typeSegmentationProfileCreator) as ISegmentationProfileCreator;
                 }
                 return m_segmentationProfileCreator;
@@ -666,7 +666,7 @@ namespace dalraRa.GpFunctions
                 // The field checker may shorten or change the ARC_ names for the target workspace;
                 // shortFields keeps them in the same order as the locator address fields.
                 pFieldChecker.Validate(otherFields, out outEnumFieldError, out shortFields);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(pFieldChecker);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(pFieldChecker)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(pFieldChecker);
 
                 for (int i = 0; i < locFields.FieldCount; i++)
                 {

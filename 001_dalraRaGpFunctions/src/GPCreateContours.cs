@@ -361,7 +361,7 @@ namespace dalraRa.GpFunctions
 				return;
 			}
 
-			Marshal.ReleaseComObject(outFC);
+			if (Marshal.IsComObject(outFC)) Marshal.ReleaseComObject(outFC);
 		}
 
 
@@ -377,7 +377,7 @@ namespace dalraRa.GpFunctions
 			m_CreateDonutContours = false;
 			if (m_outputFeatureCursor != null)
 			{
-				Marshal.ReleaseComObject(m_outputFeatureCursor);
+				if (Marshal.IsComObject(m_outputFeatureCursor)) Marshal.ReleaseComObject(m_outputFeatureCursor);
 				m_outputFeatureCursor = null;
 			}
 			m_outputBuffer = null;

@@ -536,7 +536,7 @@ namespace dalraRa.GpFunctions
                 // until finalization, even when the run throws or is cancelled.
                 if (searchRes != null)
                 {
-                    Marshal.ReleaseComObject(searchRes);
+                    if (Marshal.IsComObject(searchRes)) Marshal.ReleaseComObject(searchRes);
                     searchRes = null;
                 }
 

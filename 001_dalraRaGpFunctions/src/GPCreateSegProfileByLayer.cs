@@ -402,7 +402,7 @@ namespace dalraRa.GpFunctions
                 }
                 // The cursor is released only when a feature was found. The early-return paths
                 // leave it to the GC.
-                Marshal.ReleaseComObject(custCursor);
+                if (Marshal.IsComObject(custCursor)) Marshal.ReleaseComObject(custCursor);
 
                 IFeatureCursor segmLayerCursor = m_segLayerFeatureClass.Search(qf, true);
                 IFeature segmLayerFeature = segmLayerCursor.NextFeature();
@@ -411,7 +411,7 @@ namespace dalraRa.GpFunctions
                     MessageManager.AddMessage(esriGPMessageType.esriGPMessageTypeError, ErrorConstants.IDc_ERROR_NO_SEGMENTATION_FEATURES, messages);
                     return false;
                 }
-                Marshal.ReleaseComObject(segmLayerCursor);
+                if (Marshal.IsComObject(segmLayerCursor)) Marshal.ReleaseComObject(segmLayerCursor);
 
             }
             catch (Exception x)

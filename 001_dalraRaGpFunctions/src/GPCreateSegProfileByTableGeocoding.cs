@@ -578,7 +578,7 @@ namespace dalraRa.GpFunctions
 					MessageManager.AddMessage(esriGPMessageType.esriGPMessageTypeError, 80186, messages);
 					return false;
 				}
-				Marshal.ReleaseComObject(pCursor); pCursor = null;
+				if (Marshal.IsComObject(pCursor)) Marshal.ReleaseComObject(pCursor); pCursor = null;
 
 				BACommonInterfacesLib.IDSTask bgSegTask = dalraRa.Common.DatasetUtilities.CurrentDataset.Tasks.FindTaskByID("Segmentation");
 				if (bgSegTask == null)
@@ -896,7 +896,7 @@ namespace dalraRa.GpFunctions
 					}
 					pFeat = pFeatCur.NextFeature();
 				}
-				Marshal.ReleaseComObject(pFeatCur);
+				if (Marshal.IsComObject(pFeatCur)) Marshal.ReleaseComObject(pFeatCur);
                 // Flushes the last partial batch of fewer than 500 customers.
                 m_counter.ProcessCustomers();
 			}
@@ -1302,7 +1302,7 @@ namespace dalraRa.GpFunctions
 					object domCodeObj = row.get_Value(m_DomCodeFieldIndex);
 					val = SegProfileUtilities.GetIntFromEsriNumeric(domCodeObj, m_DomCodeFieldType);
 				}
-				Marshal.ReleaseComObject(cursor); cursor = null;
+				if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor); cursor = null;
 				table = null;
 				cursor = null;
 				row = null;
@@ -1444,7 +1444,7 @@ namespace dalraRa.GpFunctions
 					}
 				}
 				row = null;
-				Marshal.ReleaseComObject(tableCursor); tableCursor = null;
+				if (Marshal.IsComObject(tableCursor)) Marshal.ReleaseComObject(tableCursor); tableCursor = null;
 			}
 
 			private static string CreateSqlQuery(string IDFieldName, IEnumerable<string> searchIDs)

@@ -419,7 +419,7 @@ namespace dalraRa.GpFunctions
                 ProgressorUtilities.CompleteProgressor(m_trackCancel);
 			    // The cursor is released here and its field is set to null, so CleanUpFunction
 			    // does not release it a second time.
-			    Marshal.ReleaseComObject(m_tableCursor);
+			    if (Marshal.IsComObject(m_tableCursor)) Marshal.ReleaseComObject(m_tableCursor);
                 m_tableCursor = null;
 
 				GC.Collect();
@@ -432,13 +432,13 @@ namespace dalraRa.GpFunctions
 
             if (m_DatasetAttributeTable != null)
             {
-                Marshal.ReleaseComObject(m_DatasetAttributeTable);
+                if (Marshal.IsComObject(m_DatasetAttributeTable)) Marshal.ReleaseComObject(m_DatasetAttributeTable);
                 m_DatasetAttributeTable = null;
             }
             // This covers runs where ExecuteFunction never reached its finally block.
             if (m_tableCursor != null)
             {
-                Marshal.ReleaseComObject(m_tableCursor);
+                if (Marshal.IsComObject(m_tableCursor)) Marshal.ReleaseComObject(m_tableCursor);
                 m_tableCursor = null;
             }
             m_profileMetadata = null;

@@ -1063,7 +1063,7 @@ namespace dalraRa.GpFunctions
 					m_outFeatureCursor.InsertFeature(m_outFeatureBuffer);
 					// The shape was already copied into the buffer by the insert, so the COM
 					// geometry is released now. This keeps memory down across many units.
-					Marshal.ReleaseComObject(subGeographyFeatureShape);
+					if (Marshal.IsComObject(subGeographyFeatureShape)) Marshal.ReleaseComObject(subGeographyFeatureShape);
 					counter++;
 					// Every 51 inserts the buffered rows are flushed and a collection is forced,
 					// which limits the number of COM objects and pending rows. A final flush
@@ -1310,13 +1310,13 @@ namespace dalraRa.GpFunctions
 
 			if (m_inBoundaryFeatureCursor != null)
 			{
-				Marshal.ReleaseComObject(m_inBoundaryFeatureCursor);
+				if (Marshal.IsComObject(m_inBoundaryFeatureCursor)) Marshal.ReleaseComObject(m_inBoundaryFeatureCursor);
 				m_inBoundaryFeatureCursor = null;
 			}
 
 			if (m_outFeatureCursor != null)
 			{
-				Marshal.ReleaseComObject(m_outFeatureCursor);
+				if (Marshal.IsComObject(m_outFeatureCursor)) Marshal.ReleaseComObject(m_outFeatureCursor);
 				m_outFeatureCursor = null;
 			}
 

@@ -259,9 +259,9 @@ namespace dalraRa.GpFunctions
                                 templateMetadata.ReportVariables[names[rowIndex] + tables[index] + columns[2]].Text = string.Format(perFormat, summaryInfo.Percent);
                             }
 
-                            Marshal.ReleaseComObject(iTable);
-                            Marshal.ReleaseComObject(table);
-                            Marshal.ReleaseComObject(rowBuffer);
+                            if (Marshal.IsComObject(iTable)) Marshal.ReleaseComObject(iTable);
+                            if (Marshal.IsComObject(table)) Marshal.ReleaseComObject(table);
+                            if (Marshal.IsComObject(rowBuffer)) Marshal.ReleaseComObject(rowBuffer);
                         }
                         ((IIteration)enumerator.Current).DoStep();
                     }
@@ -861,7 +861,7 @@ namespace dalraRa.GpFunctions
                 nextFeature = featureCursor.NextFeature();
             }
 
-            Marshal.ReleaseComObject(featureCursor);
+            if (Marshal.IsComObject(featureCursor)) Marshal.ReleaseComObject(featureCursor);
             return count;
         }
 
@@ -902,7 +902,7 @@ namespace dalraRa.GpFunctions
         protected override void CleanUpFunction()
         {
             base.CleanUpFunction();
-            Marshal.ReleaseComObject(m_custFC);
+            if (Marshal.IsComObject(m_custFC)) Marshal.ReleaseComObject(m_custFC);
         }
 
         private class GeoInfo

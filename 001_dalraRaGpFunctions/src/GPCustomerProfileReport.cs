@@ -384,7 +384,7 @@ namespace dalraRa.GpFunctions
 				inCursor.InsertRow(rowBuffer);
 
 				inCursor.Flush();
-				Marshal.ReleaseComObject(inCursor);
+				if (Marshal.IsComObject(inCursor)) Marshal.ReleaseComObject(inCursor);
 
 				CreateReportImages(reportTable);
 
@@ -408,7 +408,7 @@ namespace dalraRa.GpFunctions
 			{
 				// The business object is released even when execution fails, so this instance
 				// cannot run a second time without InitFunction.
-				Marshal.ReleaseComObject(m_baboFunction);
+				if (Marshal.IsComObject(m_baboFunction)) Marshal.ReleaseComObject(m_baboFunction);
 			}
 		}
 
@@ -796,7 +796,7 @@ namespace dalraRa.GpFunctions
 			// 80004.
 			string tmpFolder = csproject.TemporaryFolder.CreateTemporarySubFolder();
 
-			Type typ = Type.GetTypeFromProgID("dalraRa.BA9Segmentation.GPCreateSegProfileByLayer");
+			Type typ = ComTypeFinder.FromProgID("dalraRa.BA9Segmentation.GPCreateSegProfileByLayer");
 			IGPFunction pFunction = Activator.CreateInstance(typ) as IGPFunction;
 
 			BaseGPFunction baseFunction = pFunction as BaseGPFunction;

@@ -708,7 +708,7 @@ namespace dalraRa.GpFunctions
                     cnt++;
                 }
                 // The COM cursor is released at once, since this runs once per area.
-                Marshal.ReleaseComObject(selRowsCursor);
+                if (Marshal.IsComObject(selRowsCursor)) Marshal.ReleaseComObject(selRowsCursor);
                 tmpRow = null;
                 selRowsCursor = null;
             }

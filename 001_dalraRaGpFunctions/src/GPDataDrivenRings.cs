@@ -174,7 +174,7 @@ namespace dalraRa.GpFunctions
           // Only the first feature is needed to prove the query is not empty. The cursor is
           // released at once.
           IFeature firstFeature = cur.NextFeature();
-          Marshal.ReleaseComObject(cur);
+          if (Marshal.IsComObject(cur)) Marshal.ReleaseComObject(cur);
           cur = null;
 
           // A query that yields no store stops the tool before any output is created.
@@ -315,7 +315,7 @@ namespace dalraRa.GpFunctions
         finally
         {
           if (curWGS84 != null)
-            Marshal.ReleaseComObject(curWGS84);
+            if (Marshal.IsComObject(curWGS84)) Marshal.ReleaseComObject(curWGS84);
         }
 
         // Both branches index IDList and radiusList together. Only stores with a positive radius
@@ -356,7 +356,7 @@ namespace dalraRa.GpFunctions
       }
       finally
       {
-        if (solverParams != null) Marshal.ReleaseComObject(solverParams);
+        if (solverParams != null) if (Marshal.IsComObject(solverParams)) Marshal.ReleaseComObject(solverParams);
         solverParams = null;
       }
 
@@ -573,7 +573,7 @@ namespace dalraRa.GpFunctions
 				ProgressorUtilities.TrackCancel(m_trackCancel);
 				ProgressorUtilities.DoStep(m_trackCancel);
 			}
-			Marshal.ReleaseComObject(curWGS84);
+			if (Marshal.IsComObject(curWGS84)) Marshal.ReleaseComObject(curWGS84);
 
 			INonOverlappedWGS84CirclesBulder circlesBulder = new WGS84CirclesBuilder() as INonOverlappedWGS84CirclesBulder;
 			circlesBulder.Init(multiPoint, (int)m_inDistanceUnit);
@@ -597,7 +597,7 @@ namespace dalraRa.GpFunctions
 				++index;
 			}			
 
-			Marshal.ReleaseComObject(curWGS84);
+			if (Marshal.IsComObject(curWGS84)) Marshal.ReleaseComObject(curWGS84);
 		}
 
 		protected override void BuildSingleNonOverlappingRing(IPointCollection ptCollection, IFeature feature,
@@ -669,7 +669,7 @@ namespace dalraRa.GpFunctions
 				ProgressorUtilities.DoStep(m_trackCancel);
 			}
 
-			Marshal.ReleaseComObject(featCursor);
+			if (Marshal.IsComObject(featCursor)) Marshal.ReleaseComObject(featCursor);
 		}
 
 		protected override void BuildSingleOverlappingRing(IFeature feature, IPoint centralPoint, double radius, int circleIndex)

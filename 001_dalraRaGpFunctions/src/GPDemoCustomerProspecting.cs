@@ -422,7 +422,7 @@ namespace dalraRa.GpFunctions{
 			// cursor is not released on this path.
 			if (numFeatures == 0) //empty?
 				throw new BAGPUserInfoException(80094 /* Result set is empty */);
-			Marshal.ReleaseComObject(m_outputCursor);
+			if (Marshal.IsComObject(m_outputCursor)) Marshal.ReleaseComObject(m_outputCursor);
 			m_outputCursor=null;
 
 			//set the renderer for output layer

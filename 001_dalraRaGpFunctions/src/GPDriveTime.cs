@@ -1107,10 +1107,10 @@ namespace dalraRa.GpFunctions
 				// to shut down, odd ESRIGDB not releasing its own locks
 				//
 				if( m_DTBuilder != null )
-				   Marshal.ReleaseComObject( m_DTBuilder );
+				   if (Marshal.IsComObject(m_DTBuilder)) Marshal.ReleaseComObject(m_DTBuilder);
 				
 				if (null != m_outFeatureLayer)
-					Marshal.ReleaseComObject(m_outFeatureLayer);
+					if (Marshal.IsComObject(m_outFeatureLayer)) Marshal.ReleaseComObject(m_outFeatureLayer);
 				
 				if (null != m_backgroundGpExecutor)
 					m_backgroundGpExecutor.Dispose();

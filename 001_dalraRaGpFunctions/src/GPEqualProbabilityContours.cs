@@ -316,7 +316,7 @@ namespace dalraRa.GpFunctions
                 // Only the first feature is read, to reject an empty selection early before any
                 // output is created.
                 IFeature f = pStoresCursor.NextFeature();
-                Marshal.ReleaseComObject(pStoresCursor);
+                if (Marshal.IsComObject(pStoresCursor)) Marshal.ReleaseComObject(pStoresCursor);
                 if (f == null)
                 {
                     throw new BAGPUserInfoException(80021); // No store has been selected.
@@ -595,8 +595,8 @@ namespace dalraRa.GpFunctions
 
                 IGeoFeatureLayer gfLayer = (IGeoFeatureLayer)outFeatureLayer;
                 gfLayer.DisplayField = "AREA_ID";
-                Marshal.ReleaseComObject(storesFC1);
-                Marshal.ReleaseComObject(pInsertCursor);
+                if (Marshal.IsComObject(storesFC1)) Marshal.ReleaseComObject(storesFC1);
+                if (Marshal.IsComObject(pInsertCursor)) Marshal.ReleaseComObject(pInsertCursor);
 
                 m_metaValues.StoreIDField = m_storeIDFld;
                 m_metaValues.RingDescField = "AREA_DESC";

@@ -238,8 +238,8 @@ namespace dalraRa.GpFunctions
 
                 // The insert cursor and buffer are released straight away so the COM objects do
                 // not keep the new class locked for the symbolize, save and index steps.
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(featureCursor);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(featureBuffer);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(featureCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(featureCursor);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(featureBuffer)) System.Runtime.InteropServices.Marshal.ReleaseComObject(featureBuffer);
             }
 
             ProgressorUtilities.DoStep(m_TrackCancel);

@@ -812,7 +812,7 @@ namespace dalraRa.GpFunctions
 					m_outFeatureBuffer.Shape = geo;
 					// The buffer keeps its own copy of the shape after assignment, so the local
 					// geometry can be released here.
-					Marshal.ReleaseComObject(geo);
+					if (Marshal.IsComObject(geo)) Marshal.ReleaseComObject(geo);
 					for ( int j = 0; j < m_selectedFields.Count; j++ )
 					{
 						FSFields tmpElement = m_selectedFields.GetByIndex( j ) as FSFields;
@@ -908,8 +908,8 @@ namespace dalraRa.GpFunctions
 
 			ProgressorUtilities.CompleteProgressor( initCancel );
 
-			Marshal.ReleaseComObject( m_outFeatureCursor );
-			Marshal.ReleaseComObject( m_outFeatureBuffer );
+			if (Marshal.IsComObject(m_outFeatureCursor)) Marshal.ReleaseComObject(m_outFeatureCursor);
+			if (Marshal.IsComObject(m_outFeatureBuffer)) Marshal.ReleaseComObject(m_outFeatureBuffer);
 			GC.Collect();
 		}	//	ExecuteFunction
 
@@ -1275,12 +1275,12 @@ namespace dalraRa.GpFunctions
                     PopulateDemographicValuesForChunk(chunk, ref sampleMatrix, ref masterVector, ref curIndexInSampleMatrix, trackCancel);
                     foreach (ChunkItem ci in chunk)
                     {
-                        Marshal.ReleaseComObject(ci.Geometry);
+                        if (Marshal.IsComObject(ci.Geometry)) Marshal.ReleaseComObject(ci.Geometry);
                     }
                     chunk.Clear();
                 }
             }
-			Marshal.ReleaseComObject( featureCursorInput );
+			if (Marshal.IsComObject(featureCursorInput)) Marshal.ReleaseComObject(featureCursorInput);
 		    featureCursorInput = null;
 
             // Handles the leftover chunk, which may be empty if the count was an exact multiple of
@@ -1289,7 +1289,7 @@ namespace dalraRa.GpFunctions
             PopulateDemographicValuesForChunk(chunk, ref sampleMatrix, ref masterVector, ref curIndexInSampleMatrix, trackCancel);
             foreach (ChunkItem ci in chunk)
             {
-                Marshal.ReleaseComObject(ci.Geometry);
+                if (Marshal.IsComObject(ci.Geometry)) Marshal.ReleaseComObject(ci.Geometry);
             }
 		}		
 	
@@ -1885,7 +1885,7 @@ namespace dalraRa.GpFunctions
 
 			if ( rac != null )
 			{
-				Marshal.ReleaseComObject( rac );
+				if (Marshal.IsComObject(rac)) Marshal.ReleaseComObject(rac);
 				rac = null;
 			}
 		}	//	CleanUpFunctions

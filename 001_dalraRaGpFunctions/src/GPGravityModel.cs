@@ -441,7 +441,7 @@ namespace dalraRa.GpFunctions
 			{
 				// The insert cursor is released explicitly so the output feature class is not left
 				// locked.
-				Marshal.ReleaseComObject(m_pAnalysisFCursor);
+				if (Marshal.IsComObject(m_pAnalysisFCursor)) Marshal.ReleaseComObject(m_pAnalysisFCursor);
 				m_pAnalysisFCursor = null;
 			}
 			m_pFB = null;
@@ -607,7 +607,7 @@ namespace dalraRa.GpFunctions
 			// default units, not the radius units chosen by the user.
 			m_outputDistanceUnits = WizardUtilities.GetDefaultUnits();
 
-			Marshal.ReleaseComObject(pSCursor);
+			if (Marshal.IsComObject(pSCursor)) Marshal.ReleaseComObject(pSCursor);
 		}
 
 		bool ProcessingStep(ref double totalPredictedSales)

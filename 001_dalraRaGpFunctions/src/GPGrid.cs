@@ -571,7 +571,7 @@ namespace dalraRa.GpFunctions
 				throw new BAGPException(80007);
 
 			if (outFeatureLayer != null) 
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(outFeatureLayer);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(outFeatureLayer)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outFeatureLayer);
 			// The metadata reference is cleared because the layer's COM object was just released.
 			m_metaValues.FeatureLayer								= null;
 		}

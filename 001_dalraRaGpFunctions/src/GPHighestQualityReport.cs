@@ -640,7 +640,7 @@ namespace dalraRa.GpFunctions
 
             // Releasing the cursor finishes the insert, so this must happen before CreateReport
             // reads the table.
-            Marshal.ReleaseComObject(outputCursor);
+            if (Marshal.IsComObject(outputCursor)) Marshal.ReleaseComObject(outputCursor);
 
             /* 
              * Create report file
@@ -818,7 +818,7 @@ namespace dalraRa.GpFunctions
                 outputRow.set_Value(outputFieldLyrNames, layerNames);
                 outputRow.set_Value(outputFieldSelInfo, selInfo);
                 outputCursor.InsertRow(outputRow);
-                Marshal.ReleaseComObject(outputCursor);
+                if (Marshal.IsComObject(outputCursor)) Marshal.ReleaseComObject(outputCursor);
             }
             else
             {

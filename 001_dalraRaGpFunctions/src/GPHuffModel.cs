@@ -864,7 +864,7 @@ namespace dalraRa.GpFunctions
 				storeFeature = storeCursor.NextFeature();
 			}
 
-			Marshal.ReleaseComObject(storeCursor);
+			if (Marshal.IsComObject(storeCursor)) Marshal.ReleaseComObject(storeCursor);
 			// -1 marks an area where the potential site's term could not be computed. That -1 is
 			// also returned and added to the reported total.
 			double prob = -1;
@@ -924,7 +924,7 @@ namespace dalraRa.GpFunctions
 					{
 						distance = Convert.ToDouble(distRow.get_Value(m_distFldIdxInDTTable));
 					}
-					Marshal.ReleaseComObject(distCursor);
+					if (Marshal.IsComObject(distCursor)) Marshal.ReleaseComObject(distCursor);
 				}
 				catch (Exception ex)
 				{

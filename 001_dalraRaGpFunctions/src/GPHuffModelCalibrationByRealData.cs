@@ -573,7 +573,7 @@ namespace dalraRa.GpFunctions
 
 							IFeatureCursor storeFeatureCursor = m_storeFC.Search(qFilterCompetStore, false);
 							IFeature userStoreFeature = storeFeatureCursor.NextFeature();
-							Marshal.ReleaseComObject(storeFeatureCursor);
+							if (Marshal.IsComObject(storeFeatureCursor)) Marshal.ReleaseComObject(storeFeatureCursor);
 							if (userStoreFeature == null)
 							{
 								featureCust = customerFeatureCursor.NextFeature();
@@ -623,7 +623,7 @@ namespace dalraRa.GpFunctions
 						}
 					} //inner while feature
 					
-					Marshal.ReleaseComObject(customerFeatureCursor);
+					if (Marshal.IsComObject(customerFeatureCursor)) Marshal.ReleaseComObject(customerFeatureCursor);
 
 					if (customerCount > 0)
 					{
@@ -709,7 +709,7 @@ namespace dalraRa.GpFunctions
                     }
                 }
 
-                Marshal.ReleaseComObject(cursorToInsert);
+                if (Marshal.IsComObject(cursorToInsert)) Marshal.ReleaseComObject(cursorToInsert);
 				bgFCursor.Release();
 
 				m_patronizeTable = new double[storeOIDs.Count][];

@@ -971,13 +971,13 @@ namespace dalraRa.GpFunctions
                 // Cancellation is rethrown unchanged, and other errors are wrapped with message
                 // 80004.
                 if (m_baboFunction != null)
-                    Marshal.ReleaseComObject(m_baboFunction);
+                    if (Marshal.IsComObject(m_baboFunction)) Marshal.ReleaseComObject(m_baboFunction);
                 throw;
             }
             catch (Exception e)
             {
                 if (m_baboFunction != null)
-                    Marshal.ReleaseComObject(m_baboFunction);
+                    if (Marshal.IsComObject(m_baboFunction)) Marshal.ReleaseComObject(m_baboFunction);
                 throw new BAGPException(
                     80004, e, DisplayName);
             }

@@ -331,10 +331,10 @@ namespace dalraRa.GpFunctions
         valuesCursor.Flush();
 
         // Release comobjects
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(valuesCursor);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(valuesCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(valuesCursor);
         // Cursor and table are released explicitly so the COM objects do not hold the table until
         // finalization.
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(valuesTable);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(valuesTable)) System.Runtime.InteropServices.Marshal.ReleaseComObject(valuesTable);
 
         // Create string array for formats
         IStringArray reportFormats = new StrArrayClass();

@@ -1275,7 +1275,7 @@ namespace dalraRa.GpFunctions
                         }
                     }
 
-                    Marshal.ReleaseComObject(m_featureCursor);
+                    if (Marshal.IsComObject(m_featureCursor)) Marshal.ReleaseComObject(m_featureCursor);
                     m_featureCursor = null;
 
                     Common.ProgressorUtilities.SetMessage(m_trackCancel, Common.RMW.GetStr("IDS_FINISHING", this));
@@ -1294,9 +1294,9 @@ namespace dalraRa.GpFunctions
                     if (m_createReport)
                     {
                         noImageCursor.Flush();
-                        Marshal.ReleaseComObject(noImageCursor);
+                        if (Marshal.IsComObject(noImageCursor)) Marshal.ReleaseComObject(noImageCursor);
                         noImageCursor = null;
-                        Marshal.ReleaseComObject(tableNoImage);
+                        if (Marshal.IsComObject(tableNoImage)) Marshal.ReleaseComObject(tableNoImage);
                         tableNoImage = null;
                         ESRI.ArcGIS.esriSystem.IStringArray reportFormats = new ESRI.ArcGIS.esriSystem.StrArray();
                         foreach (string format in ReportFormats)
@@ -1316,13 +1316,13 @@ namespace dalraRa.GpFunctions
                     {
                         if (noImageCursor != null)
                         {
-                            Marshal.ReleaseComObject(noImageCursor);
+                            if (Marshal.IsComObject(noImageCursor)) Marshal.ReleaseComObject(noImageCursor);
                             noImageCursor = null;
                         }
 
                         if (tableNoImage != null)
                         {
-                            Marshal.ReleaseComObject(tableNoImage);
+                            if (Marshal.IsComObject(tableNoImage)) Marshal.ReleaseComObject(tableNoImage);
                             tableNoImage = null;
                         }
                     }
@@ -1359,7 +1359,7 @@ namespace dalraRa.GpFunctions
 
                 if (m_featureCursor != null)
                 {
-                    Marshal.ReleaseComObject(m_featureCursor);
+                    if (Marshal.IsComObject(m_featureCursor)) Marshal.ReleaseComObject(m_featureCursor);
                     m_featureCursor = null;
                 }
             }

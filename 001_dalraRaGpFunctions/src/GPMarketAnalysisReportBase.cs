@@ -522,7 +522,7 @@ namespace dalraRa.GpFunctions
 					m_stateAbbrToStateName.Add(tmpStateABBR, tmpStateName);
 					custFeature=custCursor.NextFeature();
 				}
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(custCursor);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(custCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(custCursor);
 			}
 
 			Hashtable clusterIdToIndex = new Hashtable();
@@ -622,9 +622,9 @@ namespace dalraRa.GpFunctions
 						}
 						finally
 						{
-							if(custCursor!=null) System.Runtime.InteropServices.Marshal.ReleaseComObject(custCursor);
-							if(spFilter!=null) System.Runtime.InteropServices.Marshal.ReleaseComObject(spFilter);
-							if(geometry != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(geometry);
+							if(custCursor!=null) if (System.Runtime.InteropServices.Marshal.IsComObject(custCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(custCursor);
+							if(spFilter!=null) if (System.Runtime.InteropServices.Marshal.IsComObject(spFilter)) System.Runtime.InteropServices.Marshal.ReleaseComObject(spFilter);
+							if(geometry != null) if (System.Runtime.InteropServices.Marshal.IsComObject(geometry)) System.Runtime.InteropServices.Marshal.ReleaseComObject(geometry);
 						}
 					}
 
@@ -679,7 +679,7 @@ namespace dalraRa.GpFunctions
 								}
 								finally
 								{
-									if(custCursor!=null) System.Runtime.InteropServices.Marshal.ReleaseComObject(custCursor);
+									if(custCursor!=null) if (System.Runtime.InteropServices.Marshal.IsComObject(custCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(custCursor);
 								}
 							}
 							row.State = tmpState;
@@ -808,7 +808,7 @@ namespace dalraRa.GpFunctions
 			{
 				// The search cursor is released even when the loop fails. Errors inside the loop
 				// are swallowed, so the report is built from the rows collected so far.
-				if(cursor != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+				if(cursor != null) if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
 			}
 
 			int rowId = 0;
@@ -835,7 +835,7 @@ namespace dalraRa.GpFunctions
 			if(m_insertOutputFCursor != null)
 			{
 				m_insertOutputFCursor.Flush();
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(m_insertOutputFCursor);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(m_insertOutputFCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(m_insertOutputFCursor);
 			}
 			if(m_createThematicMap)
 			{
@@ -1405,7 +1405,7 @@ namespace dalraRa.GpFunctions
 				finally
 				{
 					if(_cur != null)
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(_cur);
+						if (System.Runtime.InteropServices.Marshal.IsComObject(_cur)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_cur);
 				}
 			}
 			catch
@@ -1474,7 +1474,7 @@ namespace dalraRa.GpFunctions
 			finally
 			{
 				if(cursor != null)
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
 			}
 		}
 

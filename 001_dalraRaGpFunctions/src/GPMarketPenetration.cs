@@ -732,7 +732,7 @@ namespace dalraRa.GpFunctions
 			finally
 			{
 				//clean up the func
-				Marshal.ReleaseComObject(m_func);
+				if (Marshal.IsComObject(m_func)) Marshal.ReleaseComObject(m_func);
 			}
 		}
 

@@ -919,7 +919,7 @@ public class GPMarketRanking : BaseReportsGPFunction
             throw new BAGPException(80007);
           }
 
-          System.Runtime.InteropServices.Marshal.ReleaseComObject(fio);
+          if (System.Runtime.InteropServices.Marshal.IsComObject(fio)) System.Runtime.InteropServices.Marshal.ReleaseComObject(fio);
         }
 
         iter.Current.Finish();
@@ -1078,9 +1078,9 @@ public class GPMarketRanking : BaseReportsGPFunction
           }
 
           cursor.Flush();
-          System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+          if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
           cursor = null;
-          System.Runtime.InteropServices.Marshal.ReleaseComObject(outTab);
+          if (System.Runtime.InteropServices.Marshal.IsComObject(outTab)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outTab);
           outTab = null;
 
           // Create Report

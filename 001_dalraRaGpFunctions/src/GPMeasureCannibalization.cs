@@ -574,7 +574,7 @@ namespace dalraRa.GpFunctions
                 imageInfo.SuppressCondition = condition;
                 m_ReportMetadata.Images.Add(imageInfo);
             }
-            Marshal.ReleaseComObject(cursor);
+            if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
 
             // The view is restored to the extent it had before the images were drawn.
             if (m_ShowMap && m_CreateReport)

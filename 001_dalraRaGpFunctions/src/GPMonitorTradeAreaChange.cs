@@ -701,26 +701,26 @@ namespace dalraRa.GpFunctions
           finally
           {
           if (cursorTwo != null)
-            Marshal.ReleaseComObject(cursorTwo);
+            if (Marshal.IsComObject(cursorTwo)) Marshal.ReleaseComObject(cursorTwo);
           }
         }
       }
       finally
       {
         if (cursorOne != null)
-          Marshal.ReleaseComObject(cursorOne);
+          if (Marshal.IsComObject(cursorOne)) Marshal.ReleaseComObject(cursorOne);
 
         if (m_OutputCursor != null)
         {
           m_OutputCursor.Flush();
-          Marshal.ReleaseComObject(m_OutputCursor);
+          if (Marshal.IsComObject(m_OutputCursor)) Marshal.ReleaseComObject(m_OutputCursor);
           m_OutputCursor = null;
         }
 
         if (m_reportOutputCursor != null)
         {
           m_reportOutputCursor.Flush();
-          Marshal.ReleaseComObject(m_reportOutputCursor);
+          if (Marshal.IsComObject(m_reportOutputCursor)) Marshal.ReleaseComObject(m_reportOutputCursor);
           m_reportOutputCursor = null;
         }
 
@@ -989,7 +989,7 @@ namespace dalraRa.GpFunctions
           point = storeFeature.ShapeCopy as IPoint;
         else
           point = (feature.ShapeCopy as IArea).Centroid;
-        Marshal.ReleaseComObject(cursor);
+        if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
       }
       else
       {
@@ -1058,14 +1058,14 @@ namespace dalraRa.GpFunctions
 			if (m_OutputCursor != null)
 			{
 				m_OutputCursor.Flush();
-				Marshal.ReleaseComObject(m_OutputCursor);
+				if (Marshal.IsComObject(m_OutputCursor)) Marshal.ReleaseComObject(m_OutputCursor);
 				m_OutputCursor = null;
 			}
 			
 			if (m_reportOutputCursor != null)
 			{
 				m_reportOutputCursor.Flush();
-				Marshal.ReleaseComObject(m_reportOutputCursor);
+				if (Marshal.IsComObject(m_reportOutputCursor)) Marshal.ReleaseComObject(m_reportOutputCursor);
 				m_reportOutputCursor = null;
 			}
 

@@ -371,7 +371,7 @@ namespace dalraRa.GpFunctions
 
             public void Dispose()
             {
-                Marshal.ReleaseComObject(Cursor);
+                if (Marshal.IsComObject(Cursor)) Marshal.ReleaseComObject(Cursor);
             }
         }
         #endregion
@@ -751,7 +751,7 @@ namespace dalraRa.GpFunctions
                 // Releases the COM function on failure so it is not held until CleanUpFunction
                 // runs.
                 if (m_func != null)
-                { Marshal.ReleaseComObject(m_func); m_func = null; }
+                { if (Marshal.IsComObject(m_func)) Marshal.ReleaseComObject(m_func); m_func = null; }
 
                 // Rethrowing with "throw ex" resets the stack trace to this line.
                 throw ex;
@@ -786,7 +786,7 @@ namespace dalraRa.GpFunctions
             // The execute path may already have released and nulled m_func, so this null check
             // stops a second release.
             if (m_func != null)
-            { Marshal.ReleaseComObject(m_func); m_func = null; }
+            { if (Marshal.IsComObject(m_func)) Marshal.ReleaseComObject(m_func); m_func = null; }
 
             m_outputWS = null;
 

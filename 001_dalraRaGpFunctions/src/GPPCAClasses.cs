@@ -520,7 +520,7 @@ namespace dalraRa.GpFunctions
             {
                 if (__FieldListManager == null)
                 {
-                    Type factoryType = System.Type.GetTypeFromCLSID(new System.Guid("0D82591D-579C-4be4-806A-05314F94DE8F"));
+                    Type factoryType = ComTypeFinder.FromCLSID(new System.Guid("0D82591D-579C-4be4-806A-05314F94DE8F"));
                     BAInterfaces.IFieldListManagerFactory factory = System.Activator.CreateInstance(factoryType) as BAInterfaces.IFieldListManagerFactory;
                     if (factory != null)
                     {
@@ -833,7 +833,7 @@ namespace dalraRa.GpFunctions
 
             int fieldIndex = 0;
             ReportEditorConnection connection = (ReportEditorConnection)Activator.CreateInstance(
-                Type.GetTypeFromCLSID(new Guid("4611A350-3EA8-4B99-ADBF-6D5BBB93FCB2")));
+                ComTypeFinder.FromCLSID(new Guid("4611A350-3EA8-4B99-ADBF-6D5BBB93FCB2")));
             if (primaryFields.Count != 0)
             {
                 foreach (Section section in template.Sections)
@@ -1135,7 +1135,7 @@ namespace dalraRa.GpFunctions
                 eigenValues = (double[])eVal;
                 coMatrix = (double[,])coMat;
 
-                System.Runtime.InteropServices.Marshal.ReleaseComObject( FS );
+                if (System.Runtime.InteropServices.Marshal.IsComObject(FS)) System.Runtime.InteropServices.Marshal.ReleaseComObject(FS);
             }
 
         /// <summary>

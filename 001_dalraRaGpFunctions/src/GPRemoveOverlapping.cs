@@ -523,7 +523,7 @@ namespace dalraRa.GpFunctions
         #endregion
 
         // release cursor
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(taCursor);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(taCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(taCursor);
       }
       catch (BAException) { throw; }
       catch (Exception ex)
@@ -631,7 +631,7 @@ namespace dalraRa.GpFunctions
           ProgressorUtilities.TrackCancel(m_partialTC);
         }
 
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(taCursor);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(taCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(taCursor);
 
         #region Build Metadata information
         MetadataValues mdValsTADataSet = new MetadataValues(m_taFeatureClass);

@@ -493,13 +493,13 @@ namespace dalraRa.GpFunctions
                 // Insert cursor and buffer are released only when a new feature class was created.
                 if (createNewFC)
                 {
-                    Marshal.ReleaseComObject(outFeatureCursor);
-                    Marshal.ReleaseComObject(outFeatureBuffer);
+                    if (Marshal.IsComObject(outFeatureCursor)) Marshal.ReleaseComObject(outFeatureCursor);
+                    if (Marshal.IsComObject(outFeatureBuffer)) Marshal.ReleaseComObject(outFeatureBuffer);
                 }
 
                 if (!createNewFC && !assignToOneStore)
                 {
-                    Marshal.ReleaseComObject(cursor);
+                    if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
 
                     cursor = m_IN_FeatureClass.Update(new QueryFilterClass(), false);
 
@@ -514,7 +514,7 @@ namespace dalraRa.GpFunctions
                         }
                     }
                 }
-                Marshal.ReleaseComObject(cursor);
+                if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
 
                 GPFunctionUtilities.CreateSymbols(outputFL as IGeoFeatureLayer, linkField, storesIDs);
                 

@@ -506,7 +506,7 @@ namespace dalraRa.GpFunctions
 			// The builder is a COM object; it is fully released here and the fields reset so the
 			// tool instance can run again.
 			if (m_baboFunction != null)
-				Marshal.FinalReleaseComObject(m_baboFunction);
+				if (Marshal.IsComObject(m_baboFunction)) Marshal.FinalReleaseComObject(m_baboFunction);
 			m_baboFunction = null;
 			m_ustFL = null;
 			m_custLinkField = "";

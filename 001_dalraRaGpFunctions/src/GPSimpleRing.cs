@@ -401,7 +401,7 @@ namespace dalraRa.GpFunctions
 				((ISymbolizationParameters)m_baboFunction).StyleGallery = styleGallery;
 				// The gallery is released right after being handed over, so the business object
 				// must keep its own reference.
-				Marshal.ReleaseComObject(styleGallery);
+				if (Marshal.IsComObject(styleGallery)) Marshal.ReleaseComObject(styleGallery);
 			}
 			catch (CancelException)
 			{
@@ -483,7 +483,7 @@ namespace dalraRa.GpFunctions
 					throw new BAGPException(80007);
 			}
 			// release the output feature class
-			Marshal.ReleaseComObject(m_outFeatureLayer);
+			if (Marshal.IsComObject(m_outFeatureLayer)) Marshal.ReleaseComObject(m_outFeatureLayer);
 			m_outFeatureLayer = null;
 		}
 
@@ -509,7 +509,7 @@ namespace dalraRa.GpFunctions
 			// left to the finalizer.
 			if (m_inFeatureCursor != null)
 			{
-				Marshal.ReleaseComObject(m_inFeatureCursor);
+				if (Marshal.IsComObject(m_inFeatureCursor)) Marshal.ReleaseComObject(m_inFeatureCursor);
 			}
 			m_inFeatureCursor = null;
 			m_outFeatureBuffer = null;
@@ -604,7 +604,7 @@ namespace dalraRa.GpFunctions
 				ProgressorUtilities.TrackCancel(m_trackCancel);
 				ProgressorUtilities.DoStep(m_trackCancel);
 			}
-			Marshal.ReleaseComObject(inputcur);
+			if (Marshal.IsComObject(inputcur)) Marshal.ReleaseComObject(inputcur);
 
 			// A second cursor is opened because the first one was used up collecting the points;
 			// both use the same filter, so feature order and the index k match the points in the
@@ -630,7 +630,7 @@ namespace dalraRa.GpFunctions
 				ProgressorUtilities.TrackCancel(m_trackCancel);
 				ProgressorUtilities.DoStep(m_trackCancel);
 			}
-			Marshal.ReleaseComObject(inputcur);
+			if (Marshal.IsComObject(inputcur)) Marshal.ReleaseComObject(inputcur);
 
 		}
 
@@ -679,7 +679,7 @@ namespace dalraRa.GpFunctions
 				ProgressorUtilities.TrackCancel(m_trackCancel);
 				ProgressorUtilities.DoStep(m_trackCancel);
 			}
-			Marshal.ReleaseComObject(inputcur);
+			if (Marshal.IsComObject(inputcur)) Marshal.ReleaseComObject(inputcur);
 		}
 
 		protected virtual void BuildSingleOverlappingRing(

@@ -182,13 +182,13 @@ namespace dalraRa.GpFunctions
 
             if (m_demoCalcMethod != null)
             {
-                Marshal.ReleaseComObject(m_demoCalcMethod);
+                if (Marshal.IsComObject(m_demoCalcMethod)) Marshal.ReleaseComObject(m_demoCalcMethod);
                 m_demoCalcMethod = null;
             }
 
             if (m_demoCalcDatasource != null)
             {
-                Marshal.ReleaseComObject(m_demoCalcDatasource);
+                if (Marshal.IsComObject(m_demoCalcDatasource)) Marshal.ReleaseComObject(m_demoCalcDatasource);
                 m_demoCalcDatasource = null;
             }
         }
@@ -238,7 +238,7 @@ namespace dalraRa.GpFunctions
 
             // The cursor is released only once the enumeration runs to the end; a consumer that
             // stops early never reaches this line.
-            Marshal.ReleaseComObject(cursor);
+            if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
         }
 
         protected BABusinessObjectsLib.IBADemoCalcSummary GetDemoCalcResult(IFeature featureFromOverlayLayer)
@@ -272,7 +272,7 @@ namespace dalraRa.GpFunctions
                 summary = RunDemographyCalculator(m_methodSelector, m_demoCalcMethod, m_demoCalcProps, queryGeom);
                 // The shape copy is released right after the calculation so COM geometries do not
                 // pile up over many features.
-                Marshal.ReleaseComObject(queryGeom);
+                if (Marshal.IsComObject(queryGeom)) Marshal.ReleaseComObject(queryGeom);
             }
             
             return summary;

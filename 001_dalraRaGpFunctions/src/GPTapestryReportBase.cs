@@ -389,7 +389,7 @@ namespace dalraRa.GpFunctions
                     if (cursor != null)
                     {
                         cursor.Flush();
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
                     }
                 }
             }

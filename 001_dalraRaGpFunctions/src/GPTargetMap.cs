@@ -100,7 +100,7 @@ namespace dalraRa.GpFunctions
             outFeatCursor.InsertFeature(outFeatBuff);
             // The input feature's COM object is released here, so the caller must not use it after
             // this call.
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(feature);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(feature)) System.Runtime.InteropServices.Marshal.ReleaseComObject(feature);
             feature = null;
         }
 

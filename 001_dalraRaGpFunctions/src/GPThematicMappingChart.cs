@@ -389,7 +389,7 @@ namespace dalraRa.GpFunctions
                 double results = GetStatisticsResultsInFeatures(statisticsCursor,
                                                                      GetNewFieldName(fields, fixedFields,
                                                                                              m_FieldsNames[i]));
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(statisticsCursor);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(statisticsCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(statisticsCursor);
                 (actions.Current as BACommon.Utilities.ProgressHelper.IIteration).DoStep();
                 // The progress step is finished before the last yield, because the caller may stop
                 // enumerating after the final value.

@@ -156,7 +156,7 @@ namespace dalraRa.GpFunctions
                 IFeatureCursor storeCursor = m_paramsSupport.GetSearchFeatureCursor(
                     m_curExtentSpatialFilter, m_paramsSupport.UnpackGPValue(IN_STORE_LAYER), m_storeIDFld);
                 IFeature storeFeature = storeCursor.NextFeature();
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(storeCursor);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(storeCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(storeCursor);
 
                 // Check if any store is available
                 if (storeFeature == null)
@@ -368,8 +368,8 @@ namespace dalraRa.GpFunctions
                         }
                     }
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(sieCursor);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(outCursor);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(sieCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(sieCursor);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(outCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outCursor);
                 }
 
                 // Save layer file
@@ -394,7 +394,7 @@ namespace dalraRa.GpFunctions
             }
             catch (Exception)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(tpGenerator);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(tpGenerator)) System.Runtime.InteropServices.Marshal.ReleaseComObject(tpGenerator);
                 throw;
             }
             finally

@@ -272,7 +272,7 @@ namespace dalraRa.GpFunctions
 				IFeatureCursor featureCursor = m_paramsSupport.GetSearchFeatureCursor(m_spatialFilter,
 					m_paramsSupport.UnpackGPValue(IN_FEATURE_LAYER), m_inIDFldOfPoint);
 				IFeature feature = featureCursor.NextFeature();
-				Marshal.ReleaseComObject(featureCursor);
+				if (Marshal.IsComObject(featureCursor)) Marshal.ReleaseComObject(featureCursor);
 
 				if(feature == null)
 					throw new BAGPUserInfoException(80021);
@@ -318,7 +318,7 @@ namespace dalraRa.GpFunctions
 		{
 			if(m_pTR != null)
 			{
-				Marshal.ReleaseComObject(m_pTR);
+				if (Marshal.IsComObject(m_pTR)) Marshal.ReleaseComObject(m_pTR);
 				m_pTR = null;
 			}
 

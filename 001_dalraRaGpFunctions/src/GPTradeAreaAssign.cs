@@ -230,8 +230,8 @@ namespace dalraRa.GpFunctions
                     }
                     // Releasing the COM cursor and buffer frees the locks they hold on the new
                     // feature class before its schema is changed below.
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(insertCursor);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(insertBuffer);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(insertCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(insertCursor);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(insertBuffer)) System.Runtime.InteropServices.Marshal.ReleaseComObject(insertBuffer);
                 } //if creating a new feature class
             }
             catch (Exception e)

@@ -618,9 +618,9 @@ namespace dalraRa.GpFunctions
 
                     // The insert cursor and buffer are released before the report is built, and
                     // set to null so CleanUpFunction does not release them a second time.
-                    Marshal.ReleaseComObject(m_OutputCursor);
+                    if (Marshal.IsComObject(m_OutputCursor)) Marshal.ReleaseComObject(m_OutputCursor);
                     m_OutputCursor = null;
-                    Marshal.ReleaseComObject(m_OutputBuffer);
+                    if (Marshal.IsComObject(m_OutputBuffer)) Marshal.ReleaseComObject(m_OutputBuffer);
                     m_OutputBuffer = null;
 
                     m_reportMeta.Report.Title = m_ReportTitle;
@@ -645,13 +645,13 @@ namespace dalraRa.GpFunctions
                 {
                     if (storeCursor != null)
                     {
-                        Marshal.ReleaseComObject(storeCursor);
+                        if (Marshal.IsComObject(storeCursor)) Marshal.ReleaseComObject(storeCursor);
                         storeCursor = null;
                     }
 
                     if (customerCursor != null)
                     {
-                        Marshal.ReleaseComObject(customerCursor);
+                        if (Marshal.IsComObject(customerCursor)) Marshal.ReleaseComObject(customerCursor);
                         customerCursor = null;
                     }
                 }
@@ -680,19 +680,19 @@ namespace dalraRa.GpFunctions
 
             if (m_OutputCursor != null)
             {
-                Marshal.ReleaseComObject(m_OutputCursor);
+                if (Marshal.IsComObject(m_OutputCursor)) Marshal.ReleaseComObject(m_OutputCursor);
                 m_OutputCursor = null;
             }
 
             if (m_OutputBuffer != null)
             {
-                Marshal.ReleaseComObject(m_OutputBuffer);
+                if (Marshal.IsComObject(m_OutputBuffer)) Marshal.ReleaseComObject(m_OutputBuffer);
                 m_OutputBuffer = null;
             }
 
             if (m_Map != null)
             {
-                Marshal.ReleaseComObject(m_Map);
+                if (Marshal.IsComObject(m_Map)) Marshal.ReleaseComObject(m_Map);
                 m_Map = null;
             }
         }

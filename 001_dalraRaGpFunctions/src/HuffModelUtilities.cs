@@ -262,13 +262,13 @@ namespace dalraRa.GpFunctions
                  {
                      if (rowBuffer != null)
                      {
-                         System.Runtime.InteropServices.Marshal.ReleaseComObject(rowBuffer);
+                         if (System.Runtime.InteropServices.Marshal.IsComObject(rowBuffer)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rowBuffer);
                          rowBuffer = null;
                      }
 
                      if (cursor != null)
                      {
-                         System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+                         if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
                          cursor = null;
                      }
                  }
@@ -319,13 +319,13 @@ namespace dalraRa.GpFunctions
              {
                  if (rowBuffer != null)
                  {
-                     System.Runtime.InteropServices.Marshal.ReleaseComObject(rowBuffer);
+                     if (System.Runtime.InteropServices.Marshal.IsComObject(rowBuffer)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rowBuffer);
                      rowBuffer = null;
                  }
 
                  if (cursor != null)
                  {
-                     System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+                     if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
                      cursor = null;
                  }
              }

@@ -174,7 +174,7 @@ namespace dalraRa.GpFunctions
 
 						// The cursor is released before ShapeCopy; an empty class leaves feature
 						// null, which the catch turns into null.
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+						if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
 						cursor = null;
 
 						return feature.ShapeCopy as IPoint;

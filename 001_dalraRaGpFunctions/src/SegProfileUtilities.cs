@@ -126,7 +126,7 @@ namespace dalraRa.GpFunctions
             {
                 operationResult=true;
             }
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(tmpCursor);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(tmpCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(tmpCursor);
             return operationResult;
         }
         //string to int

@@ -267,7 +267,7 @@ namespace dalraRa.GpFunctions
 				storeFeature = storeCursor.NextFeature();
 				// The cursor is released right after the first match; only that one feature is
 				// used even if the ID is duplicated.
-				Marshal.ReleaseComObject(storeCursor);
+				if (Marshal.IsComObject(storeCursor)) Marshal.ReleaseComObject(storeCursor);
 				if (storeFeature != null)
 				{
 					IPoint storePnt = storeFeature.ShapeCopy as IPoint;
@@ -312,7 +312,7 @@ namespace dalraRa.GpFunctions
 
 						IFeatureCursor custCursor = custFC.Search(custFilter, false);
 						custFeature = custCursor.NextFeature();
-						Marshal.ReleaseComObject(custCursor);
+						if (Marshal.IsComObject(custCursor)) Marshal.ReleaseComObject(custCursor);
 						if (custFeature != null)
 						{
 							IPoint custPnt = HuffModelUtilities.GetCentroid(custFeature.Shape);
@@ -351,7 +351,7 @@ namespace dalraRa.GpFunctions
 				}
 			}
 			// The insert cursor is released only on normal completion.
-			Marshal.ReleaseComObject(yetAnotherTTableCursor);
+			if (Marshal.IsComObject(yetAnotherTTableCursor)) Marshal.ReleaseComObject(yetAnotherTTableCursor);
 		}
 
 		#endregion

@@ -376,7 +376,7 @@ namespace dalraRa.GpFunctions
                             // is released, or they could be lost.
                             cursor.Flush();
 
-                            Marshal.ReleaseComObject(cursor);
+                            if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
                         }
 
                         // Get table
@@ -446,7 +446,7 @@ namespace dalraRa.GpFunctions
 				{
 					cursor.Flush();
 
-					Marshal.ReleaseComObject(cursor);
+					if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
 				}
 			}
 

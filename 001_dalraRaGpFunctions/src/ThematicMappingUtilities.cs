@@ -58,7 +58,7 @@ namespace dalraRa.GpFunctions
                 }
             }
 
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
 
             //// set color for each symbol
             ArrayList colors = GetColorCollectionByCRName(application, colorScheme, 
@@ -545,11 +545,11 @@ namespace dalraRa.GpFunctions
                 ProgressorUtilities.DoStepWithCheckCancel(trackCancel);
             }
             ////release cursor
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(symbolizedCursor);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(symbolizedCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(symbolizedCursor);
 
             ////save data
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(featureCursor);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(featureBuffer);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(featureCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(featureCursor);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(featureBuffer)) System.Runtime.InteropServices.Marshal.ReleaseComObject(featureBuffer);
 
             return resultFeatureLayer as IDataset;
         }
@@ -837,7 +837,7 @@ namespace dalraRa.GpFunctions
             }
             if (pEnumStyleGalleryItem != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pEnumStyleGalleryItem);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(pEnumStyleGalleryItem)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pEnumStyleGalleryItem);
             }
 
             return arrayList;
@@ -862,11 +862,11 @@ namespace dalraRa.GpFunctions
                 while ((pStyleGalItem = pEnumStyleGalleryItem.Next()) != null)
                 {
                     colorRampNames.Add(pStyleGalItem.Name);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pStyleGalItem);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(pStyleGalItem)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pStyleGalItem);
                 }
                 if (pEnumStyleGalleryItem != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pEnumStyleGalleryItem);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(pEnumStyleGalleryItem)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pEnumStyleGalleryItem);
                 }
             }
             return colorRampNames;
@@ -1007,11 +1007,11 @@ namespace dalraRa.GpFunctions
                     colorRamp = pColorRamp;
                     break;
                 }
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pStyleGalItem);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(pStyleGalItem)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pStyleGalItem);
             }
             if (pEnumStyleGalleryItem != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pEnumStyleGalleryItem);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(pEnumStyleGalleryItem)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pEnumStyleGalleryItem);
             }
 
             return colorRamp;

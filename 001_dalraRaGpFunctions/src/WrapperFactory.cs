@@ -208,7 +208,7 @@ namespace dalraRa.GpFunctions
                 // Releasing the insert cursor frees the COM object at once instead of waiting for
                 // garbage collection.
                 if (cursor != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
             }
         }
 
@@ -367,7 +367,7 @@ namespace dalraRa.GpFunctions
             finally
             {
                 if (cursor != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
             }
         }
 

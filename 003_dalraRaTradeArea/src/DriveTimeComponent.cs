@@ -217,7 +217,7 @@ namespace dalraRa.TradeArea
                 if (defer) //Defer execution of function
                 {
                     //DeferTask
-                    System.Type oType = System.Type.GetTypeFromProgID("dalraRa.TradeArea.DriveTimeComponent");
+                    System.Type oType = ComTypeFinder.FromProgID("dalraRa.TradeArea.DriveTimeComponent");
                     IBADeferredTaskItem deferredItem = DeferTask(Utilities.GetActiveProject(m_application), deferredTaskName,
                         itemName, TaskTypes.TradeArea, oType.GUID.ToString(), func, Params, false);
 

@@ -115,7 +115,7 @@ namespace dalraRa.GpFunctions.Reports
             IReportEditorConnectionFactory reportEditorFactory =
                 (IReportEditorConnectionFactory)
                 Activator.CreateInstance(
-                    Type.GetTypeFromCLSID(
+                    ComTypeFinder.FromCLSID(
                         new Guid("60B909C1-618E-4C6F-A06A-532E11FC11D9")));
 
             var connection = reportEditorFactory.CreateConnection(ReportEditorConnection.ReportEditorMode.Admin);

@@ -124,7 +124,7 @@ namespace dalraRa.FunctionFactory
              new GPFuncInfo("dalraRa.TradeArea.GPPublishDataCollection"),
 
              // GP functions from the Business Analyst base component
-             new GPFuncInfo(Type.GetTypeFromCLSID(new Guid("45E61DD3-9F0C-491D-96A6-968DCF2514F0"))),
+             new GPFuncInfo(ComTypeFinder.FromCLSID(new Guid("45E61DD3-9F0C-491D-96A6-968DCF2514F0"))),
         };
         #endregion
 
@@ -133,7 +133,7 @@ namespace dalraRa.FunctionFactory
             private IGPFunction m_GPFInstance;
             public GPFuncInfo(string progID)
             {
-                Type = Type.GetTypeFromProgID(progID);
+                Type = ComTypeFinder.FromProgID(progID);
             }
             public GPFuncInfo(Type type)
             {
