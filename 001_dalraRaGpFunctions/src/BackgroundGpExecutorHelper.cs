@@ -7,7 +7,7 @@ using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geoprocessing;
 using dalraRa.Common;
-using dalraRa.Common.BaseGPFunction;
+using static dalraRa.Common.BaseGPFunction;
 
 namespace dalraRa.GpFunctions
 {

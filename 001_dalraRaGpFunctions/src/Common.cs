@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geoprocessing;
-using dalraRa.Common.BaseGPFunction;
+using static dalraRa.Common.BaseGPFunction;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Carto;
 

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using BACommonInterfacesLib;
 using dalraRa.BACommon.Utilities;
 using dalraRa.Common;
-using dalraRa.Common.BaseGPFunction;
+using static dalraRa.Common.BaseGPFunction;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;

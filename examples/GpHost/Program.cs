@@ -1,1 +1,105 @@
-class Program{static void Main(){}}
+using System;
+using System.Globalization;
+using dalraRa.FunctionFactory;
+using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geoprocessing;
+
+namespace GpHost
+{
+    /// <summary>
+    /// Does the GIS host's part for the tools: with no arguments lists what the factory offers;
+    /// "GpHost ToolName value value ..." runs one tool with one value per parameter ('#' keeps the
+    /// default), prints its messages and the environment settings it made, and exits non-zero when
+    /// the tool reports an error.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+            IGPFunctionFactory factory = FunctionFactoryClass.Instance;
+            if (args.Length == 0)
+            {
+                var names = factory.GetFunctionNames();
+                names.Reset();
+                for (var n = names.Next(); n != null; n = names.Next())
+                    Console.WriteLine(n.Name + "\t" + n.DisplayName + "\t" + n.Category);
+                return 0;
+            }
+            try
+            {
+                return Run(factory, args);
+            }
+            finally
+            {
+                DataStore.SaveAll();
+            }
+        }
+
+        private static int Run(IGPFunctionFactory factory, string[] args)
+        {
+            IGPFunction tool;
+            try { tool = factory.GetFunction(args[0]); }
+            catch (Exception e) { tool = null; Console.Error.WriteLine(e.Message); }
+            if (tool == null)
+            {
+                Console.Error.WriteLine("No tool named " + args[0]);
+                return 2;
+            }
+            if (!tool.IsLicensed())
+            {
+                Console.Error.WriteLine(tool.Name + " is not licensed.");
+                return 3;
+            }
+
+            IArray parameters = tool.ParameterInfo;
+            for (int i = 0; i < parameters.Count && i + 1 < args.Length; i++)
+            {
+                var param = (IGPParameterEdit)parameters.get_Element(i);
+                if (args[i + 1] == "#") continue;
+                try { param.Value = param.DataType.CreateValue(args[i + 1]); }
+                catch (ArgumentException e)
+                {
+                    Console.Error.WriteLine("ERROR " + param.Name + ": " + e.Message);
+                    return 1;
+                }
+            }
+
+            IGPEnvironmentManager envMgr = new GPEnvironmentManagerClass();
+            var validation = tool.Validate(parameters, true, envMgr);
+            bool bad = false;
+            for (int i = 0; i < validation.Count; i++)
+            {
+                var msg = validation.GetMessage(i);
+                var param = (IGPParameterEdit)parameters.get_Element(i);
+                param.HasBeenValidated = true;
+                if (msg.IsError())
+                {
+                    Console.Error.WriteLine("ERROR " + param.Name + ": " + msg.Description);
+                    bad = true;
+                }
+                else if (msg.IsWarning())
+                    Console.WriteLine("WARNING " + param.Name + ": " + msg.Description);
+            }
+            if (bad) return 1;
+
+            IGPMessages messages = new GPMessagesClass();
+            tool.Execute(parameters, new TrackCancelClass(), envMgr, messages);
+            for (int i = 0; i < messages.Count; i++)
+            {
+                var msg = messages.GetMessage(i);
+                if (msg.IsError() || msg.IsAbort()) Console.Error.WriteLine("ERROR " + msg.ErrorCode + ": " + msg.Description);
+                else if (msg.IsWarning()) Console.WriteLine("WARNING " + msg.Description);
+                else Console.WriteLine(msg.Description);
+            }
+            var environments = envMgr.GetEnvironments();
+            for (int i = 0; i < environments.Count; i++)
+            {
+                var env = (IGPEnvironment)environments.get_Element(i);
+                Console.WriteLine("ENV " + env.Name + " = " + (env.Value == null ? "" : env.Value.GetAsText()));
+            }
+            return messages.MaxSeverity == esriGPMessageSeverity.esriGPMessageSeverityError ? 1 : 0;
+        }
+    }
+}

@@ -1,6 +1,6 @@
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geoprocessing;
-using dalraRa.Common.BaseGPFunction;
+using static dalraRa.Common.BaseGPFunction;
 using dalraRa.ReportTemplates;
 using System;
 
@@ -52,7 +52,7 @@ namespace dalraRa.GpFunctions.FusionReports
         /// </summary>
         public void ValidateGPParameter(GPParametersSupport paramsSupport, bool update)
         {
-            if (parameter.Visibility == ParameterVisibility.Hide)
+            if (parameter.Visibility == ParameterVisibility.Hidden)
                 return;
 
             var name = parameter.Name;

@@ -1,0 +1,9 @@
+namespace BACommonInterfacesLib
+{
+    /// <summary>A data set of the product: demographic and geography data with its settings.</summary>
+    public interface IDSDataset
+    {
+        string ID { get; }
+        string Caption { get; }
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geoprocessing;
+
+namespace dalraRa.Common
+{
+    public static class GPFunctionUtilities
+    {
+        /// <summary>
+        /// Splits an output feature class path into its workspace (a folder of shapefiles or a
+        /// geodatabase), the feature class name and the path of its layer file: beside a shapefile,
+        /// or in a folder named after a geodatabase feature class beside its geodatabase.
+        /// </summary>
+        public static void ParseOutputDEFeatureClass(IGPValue value, IGPEnvironmentManager envMgr,
+            ref DBUtilities.WorkspaceType wsType, ref string workspacePath, ref string fcName, ref string layerPath)
+        {
+            var path = (value == null ? "" : value.GetAsText()).Replace('\\', '/');
+            if (path.Length == 0) return;
+            if (!Path.IsPathRooted(path)) path = Path.Combine(OutputWorkspace(envMgr), path);
+            workspacePath = Path.GetDirectoryName(path);
+            bool gdb = workspacePath.EndsWith(".gdb", StringComparison.OrdinalIgnoreCase);
+            wsType = gdb ? DBUtilities.WorkspaceType.FileGDB : DBUtilities.WorkspaceType.Shapefile;
+            fcName = gdb ? Path.GetFileName(path) : Path.GetFileNameWithoutExtension(path);
+            layerPath = gdb
+                ? Path.Combine(Path.GetDirectoryName(workspacePath), fcName, fcName + ".lyr")
+                : Path.ChangeExtension(path, ".lyr");
+        }
+
+        /// <summary>The folder outputs go to: the "workspace" environment, else the current folder.</summary>
+        public static string OutputWorkspace(IGPEnvironmentManager envMgr)
+        {
+            if (envMgr != null)
+            {
+                try
+                {
+                    var env = envMgr.FindEnvironment("workspace");
+                    if (env.Value != null && !env.Value.IsEmpty()) return env.Value.GetAsText().Replace('\\', '/');
+                }
+                catch (System.Runtime.InteropServices.COMException) { }
+            }
+            return Directory.GetCurrentDirectory();
+        }
+
+        public static void AddError(IGPMessages messages, int code, Exception ex)
+        {
+            if (messages == null) return;
+            var text = MessageManager.GetMessage(code);
+            messages.AddError(code, ex == null || ex.Message == text ? text : text + " " + ex.Message);
+        }
+
+        /// <summary>True when the messages hold an error.</summary>
+        public static bool CheckMessages(IGPMessages messages)
+        {
+            return messages != null && messages.MaxSeverity == esriGPMessageSeverity.esriGPMessageSeverityError;
+        }
+    }
+}

@@ -1,0 +1,182 @@
+// Stand-in for the desktop GIS host's geoprocessing utilities: values to data and back, by catalog path.
+using System;
+using System.IO;
+using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geodatabase;
+
+namespace ESRI.ArcGIS.Geoprocessing
+{
+    public interface IGPUtilities
+    {
+        IGPValue UnpackGPValue(object paramOrValue);
+        void PackGPValue(IGPValue value, IGPParameter param);
+        IFeatureLayer DecodeFeatureLayer(IGPValue value);
+        void DecodeFeatureLayer(IGPValue value, out IFeatureClass featureClass, out IQueryFilter queryFilter);
+        IFeatureClass DecodeFeatureClass(IGPValue value);
+        ITable DecodeDETable(IGPValue value);
+        ILayer DecodeLayer(IGPValue value);
+        void DecodeTableView(IGPValue value, out ITable table, out IQueryFilter queryFilter);
+        IFeatureClass OpenFeatureClassFromString(string catalogPath);
+        ITable OpenTableFromString(string catalogPath);
+        IDataElement MakeDataElement(string catalogPath, IWorkspace workspace, IName name);
+        IGPValue MakeGPValueFromObject(object obj);
+        ILayer FindMapLayer(string name);
+        bool ValidateExists(IGPValue value, bool checkDerived);
+        bool IsDerived(IGPValue value);
+        bool Exists(IGPValue value);
+        void Delete(IGPValue value);
+        void ReleaseInternals();
+        IGPMessages InternalValidate(IArray paramValues, bool updateValues, IGPEnvironmentManager envMgr);
+    }
+
+    public interface IGPUtilities2 : IGPUtilities { }
+    public interface IGPUtilities3 : IGPUtilities2 { }
+
+    public class GPUtilitiesClass : IGPUtilities3
+    {
+        public IGPValue UnpackGPValue(object paramOrValue)
+        {
+            if (paramOrValue is IGPParameter p) return p.Value;
+            if (paramOrValue is IGPParameterEdit pe) return pe.Value;
+            return paramOrValue as IGPValue;
+        }
+
+        public void PackGPValue(IGPValue value, IGPParameter param) { ((IGPParameterEdit)param).Value = value; }
+
+        private static string PathOf(IGPValue value) { return value == null ? "" : value.GetAsText().Trim(); }
+
+        /// <summary>The layer a value names: a layer object, a .lyr file or a feature class path.</summary>
+        public ILayer DecodeLayer(IGPValue value)
+        {
+            if (value is GPFeatureLayerClass gl && gl.Layer != null) return gl.Layer;
+            var path = PathOf(value);
+            if (path.EndsWith(".lyr", StringComparison.OrdinalIgnoreCase))
+            {
+                if (!File.Exists(path.Replace('\\', '/'))) throw new System.Runtime.InteropServices.COMException("Layer file not found: " + path);
+                var lf = new LayerFileClass();
+                lf.Open(path);
+                return lf.Layer;
+            }
+            var fc = DataStore.OpenPath(path);
+            if (fc == null || fc.ShapeFieldName == null) throw new System.Runtime.InteropServices.COMException("Cannot open feature class: " + path);
+            var layer = new FeatureLayerClass { FeatureClass = fc };
+            if (value is GPFeatureLayerClass g2 && !string.IsNullOrEmpty(g2.WhereClause)) layer.DefinitionExpression = g2.WhereClause;
+            return layer;
+        }
+
+        public IFeatureLayer DecodeFeatureLayer(IGPValue value) { return DecodeLayer(value) as IFeatureLayer; }
+
+        public void DecodeFeatureLayer(IGPValue value, out IFeatureClass featureClass, out IQueryFilter queryFilter)
+        {
+            var layer = DecodeFeatureLayer(value);
+            featureClass = layer.FeatureClass;
+            var def = ((IFeatureLayerDefinition)layer).DefinitionExpression;
+            queryFilter = string.IsNullOrEmpty(def) ? null : new QueryFilterClass { WhereClause = def };
+        }
+
+        public IFeatureClass DecodeFeatureClass(IGPValue value)
+        {
+            var path = PathOf(value);
+            if (path.EndsWith(".lyr", StringComparison.OrdinalIgnoreCase) || value is GPFeatureLayerClass) return DecodeFeatureLayer(value).FeatureClass;
+            return OpenFeatureClassFromString(path);
+        }
+
+        public ITable DecodeDETable(IGPValue value)
+        {
+            var path = PathOf(value);
+            if (value is GPFeatureLayerClass gl && gl.Layer is IFeatureLayer l) return (ITable)l.FeatureClass;
+            if (path.EndsWith(".lyr", StringComparison.OrdinalIgnoreCase)) return (ITable)DecodeFeatureLayer(value).FeatureClass;
+            return OpenTableFromString(path);
+        }
+
+        public void DecodeTableView(IGPValue value, out ITable table, out IQueryFilter queryFilter)
+        {
+            table = DecodeDETable(value);
+            var where = value is GPTableViewClass tv ? tv.WhereClause : null;
+            queryFilter = string.IsNullOrEmpty(where) ? null : new QueryFilterClass { WhereClause = where };
+        }
+
+        public IFeatureClass OpenFeatureClassFromString(string catalogPath)
+        {
+            var t = DataStore.OpenPath(catalogPath);
+            if (t == null || t.ShapeFieldName == null) throw new System.Runtime.InteropServices.COMException("Cannot open feature class: " + catalogPath);
+            return t;
+        }
+
+        public ITable OpenTableFromString(string catalogPath)
+        {
+            var t = DataStore.OpenPath(catalogPath);
+            if (t == null) throw new System.Runtime.InteropServices.COMException("Cannot open table: " + catalogPath);
+            return t;
+        }
+
+        public IDataElement MakeDataElement(string catalogPath, IWorkspace workspace, IName name)
+        {
+            var t = DataStore.OpenPath(catalogPath);
+            IDataElement de = t != null && t.ShapeFieldName == null ? new DETableClass() : new DEFeatureClassClass();
+            de.CatalogPath = catalogPath;
+            return de;
+        }
+
+        public IGPValue MakeGPValueFromObject(object obj)
+        {
+            if (obj is ILayer layer) return new GPFeatureLayerClass { Layer = layer, CatalogPath = layer is FeatureLayerClass fl && fl.FeatureClass is GdbTable t ? t.Path : layer.Name };
+            if (obj is GdbTable table) return table.ShapeFieldName == null ? (IGPValue)new DETableClass { CatalogPath = table.Path } : new DEFeatureClassClass { CatalogPath = table.Path };
+            return obj as IGPValue;
+        }
+
+        /// <summary>There is no map: no layer is found by name.</summary>
+        public ILayer FindMapLayer(string name) { return null; }
+
+        public bool ValidateExists(IGPValue value, bool checkDerived) { return Exists(value); }
+        public bool IsDerived(IGPValue value) { return false; }
+
+        public bool Exists(IGPValue value)
+        {
+            if (value is GPFeatureLayerClass gl && gl.Layer != null) return true;
+            var path = PathOf(value);
+            if (path == "") return false;
+            var unix = path.Replace('\\', '/');
+            return File.Exists(unix) || Directory.Exists(unix) || DataStore.OpenPath(path) != null;
+        }
+
+        public void Delete(IGPValue value)
+        {
+            var t = DataStore.OpenPath(PathOf(value));
+            if (t != null) t.Delete();
+        }
+
+        public void ReleaseInternals() { }
+
+        /// <summary>
+        /// The host's own checks, one message per parameter: a required value is there, each value
+        /// fits its data type and domain, and input data exists.
+        /// </summary>
+        public IGPMessages InternalValidate(IArray paramValues, bool updateValues, IGPEnvironmentManager envMgr)
+        {
+            var messages = new GPMessagesClass();
+            for (int i = 0; i < paramValues.Count; i++)
+                messages.Add(Check((IGPParameter)paramValues.get_Element(i)));
+            return messages;
+        }
+
+        private IGPMessage Check(IGPParameter p)
+        {
+            var ok = new GPMessageClass();
+            if (!p.Enabled || p.ParameterType == esriGPParameterType.esriGPParameterTypeDerived) return ok;
+            var value = p.Value;
+            if (value == null || value.IsEmpty())
+            {
+                if (p.ParameterType == esriGPParameterType.esriGPParameterTypeRequired)
+                    return new GPMessageClass { Type = esriGPMessageType.esriGPMessageTypeError, ErrorCode = 735, Description = "Value is required" };
+                return ok;
+            }
+            var typeMsg = p.DataType == null ? null : p.DataType.ValidateValue(value, p.Domain is IGPFieldDomain ? null : p.Domain);
+            if (typeMsg != null && typeMsg.IsError()) return typeMsg;
+            if (p.Direction == esriGPParameterDirection.esriGPParameterDirectionInput && (value is IDataElement || value is IGPLayer) && !Exists(value))
+                return new GPMessageClass { Type = esriGPMessageType.esriGPMessageTypeError, ErrorCode = 732, Description = "Dataset " + value.GetAsText() + " does not exist or is not supported" };
+            return ok;
+        }
+    }
+}
