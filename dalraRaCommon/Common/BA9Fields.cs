@@ -6,7 +6,7 @@ using ESRI.ArcGIS.Geodatabase;
 namespace dalraRa.Common
 {
     /// <summary>A field the user defines for a new layer.</summary>
-    public class BA9Field
+    public partial class BA9Field
     {
         public string FieldName { get; set; }
         public string FieldAlias { get; set; }
@@ -21,7 +21,7 @@ namespace dalraRa.Common
     /// "name,type,precision,scale,alias" with the type one of SmallInteger, Integer, Single, Double,
     /// String, Date; the last parts may be left out.
     /// </summary>
-    public class BA9Fields
+    public partial class BA9Fields
     {
         public ArrayList Fields { get; private set; } = new ArrayList();
 

@@ -3,7 +3,7 @@ using System;
 namespace dalraRa.Common
 {
     /// <summary>An error of the product with a text for the user.</summary>
-    public class BAException : Exception
+    public partial class BAException : Exception
     {
         public BAException() { }
         public BAException(string message) : base(message) { }
@@ -11,7 +11,7 @@ namespace dalraRa.Common
     }
 
     /// <summary>An error of a geoprocessing tool, with the code of its message.</summary>
-    public class BAGPException : BAException
+    public partial class BAGPException : BAException
     {
         public int ErrorCode { get; private set; }
 

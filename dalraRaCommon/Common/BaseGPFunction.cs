@@ -153,7 +153,7 @@ namespace dalraRa.Common
         /// GetOutputFields, made valid for the workspace; m_fieldMap then maps the asked names to the
         /// names the fields got.
         /// </summary>
-        protected IFeatureClass CreateOutputFeatureClass()
+        protected virtual IFeatureClass CreateOutputFeatureClass()
         {
             var fields = GetOutputFields();
             var workspace = CreateWorkspace(m_workspacePath, m_wsType);

@@ -9,7 +9,7 @@ namespace dalraRa.Common
     /// where COM registration (Type.GetTypeFromProgID/GetTypeFromCLSID) is not available.
     /// Gives null when no loaded class fits, as an unregistered ProgID does.
     /// </summary>
-    public static class ComTypeFinder
+    public static partial class ComTypeFinder
     {
         public static Type FromProgID(string progID)
         {

@@ -11,7 +11,7 @@ using ESRI.ArcGIS.Geometry;
 namespace dalraRa.Common
 {
     /// <summary>Workspaces, feature classes, fields and layer files of the product's outputs.</summary>
-    public static class DBUtilities
+    public static partial class DBUtilities
     {
         public enum WorkspaceType
         {

@@ -7,7 +7,7 @@ using ESRI.ArcGIS.Geodatabase;
 namespace dalraRa.Common
 {
     /// <summary>A feature cursor to enumerate and release.</summary>
-    public sealed class FeatureCursorWrapper : IEnumerable<IFeature>, IDisposable
+    public sealed partial class FeatureCursorWrapper : IEnumerable<IFeature>, IDisposable
     {
         private IFeatureCursor m_cursor;
 

@@ -8,7 +8,7 @@ namespace dalraRa.Common
     /// Maps the field names a tool asked for to the names they got in its output (a workspace may
     /// shorten or change them).
     /// </summary>
-    public class FieldMapUtils
+    public partial class FieldMapUtils
     {
         private readonly Dictionary<string, string> m_map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private IFeatureClass m_featureClass;

@@ -5,7 +5,7 @@ using ESRI.ArcGIS.Geoprocessing;
 
 namespace dalraRa.Common
 {
-    public static class GPFunctionUtilities
+    public static partial class GPFunctionUtilities
     {
         /// <summary>
         /// Splits an output feature class path into its workspace (a folder of shapefiles or a

@@ -16,7 +16,7 @@ namespace dalraRa.Common
         /// A tool's parameters by name: building them, reading and setting their values, and the
         /// validation message of each (ParamMessages holds one message per parameter, in order).
         /// </summary>
-        public class GPParametersSupport
+        public partial class GPParametersSupport
         {
             private readonly BaseGPFunction m_owner;
             private IArray m_params = new ArrayClass();

@@ -3,7 +3,7 @@ using System.IO;
 namespace dalraRa.Common
 {
     /// <summary>Product-wide settings.</summary>
-    public static class GlobalProperties
+    public static partial class GlobalProperties
     {
         /// <summary>The folder the product is installed in: the "InstallDir" property, else the folder of its assemblies.</summary>
         public static string InstallDir

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace dalraRa.Common
 {
     /// <summary>The product's trace log: written to the trace listeners when its level is on.</summary>
-    public static class Logger
+    public static partial class Logger
     {
         private static readonly TraceSwitch s_switch = new TraceSwitch("dalraRa", "dalraRa trace level", "Warning");
 

@@ -9,7 +9,7 @@ namespace dalraRa.Common
     /// What the product records about a layer it made (its ID, name and link fields, ...), kept in
     /// the feature class metadata under "Esri/BusinessAnalyst/".
     /// </summary>
-    public class MetadataValues
+    public partial class MetadataValues
     {
         private const string Prefix = "Esri/BusinessAnalyst/";
 

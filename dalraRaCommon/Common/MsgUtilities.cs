@@ -6,7 +6,7 @@ namespace dalraRa.Common
     /// Messages meant for the user. With no desktop application to show a dialog, they go to the
     /// console (errors to the error stream), so a tool run by a host never waits on a dialog.
     /// </summary>
-    public static class MsgUtilities
+    public static partial class MsgUtilities
     {
         public static void ShowErrorDlg(Exception ex)
         {

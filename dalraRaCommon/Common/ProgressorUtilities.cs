@@ -3,7 +3,7 @@ using ESRI.ArcGIS.esriSystem;
 namespace dalraRa.Common
 {
     /// <summary>Drives the progressor of a run's cancel tracker, when it has one.</summary>
-    public static class ProgressorUtilities
+    public static partial class ProgressorUtilities
     {
         private static IStepProgressor Step(ITrackCancel trackCancel)
         {

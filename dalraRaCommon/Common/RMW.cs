@@ -10,7 +10,7 @@ namespace dalraRa.Common
     /// The product's string resources: an id is looked up in the "Strings" resource of the owner's
     /// assembly; where there is no entry the id itself is the text.
     /// </summary>
-    public static class RMW
+    public static partial class RMW
     {
         private static readonly Dictionary<Assembly, ResourceManager> s_managers = new Dictionary<Assembly, ResourceManager>();
 

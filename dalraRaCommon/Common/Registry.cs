@@ -17,7 +17,7 @@ namespace dalraRa.Common
     /// HKCU\Software\dalraRa\BusinessAnalyst\Properties and the properties of each data set under
     /// HKCU\Software\dalraRa\BusinessAnalyst\Datasets\&lt;ID&gt;.
     /// </summary>
-    public static class BARegistryUtilities
+    public static partial class BARegistryUtilities
     {
         public const string ProductKey = @"Software\dalraRa\BusinessAnalyst";
         private const string PropertiesKey = ProductKey + @"\Properties";
@@ -54,7 +54,7 @@ namespace dalraRa.Common
     }
 
     /// <summary>The data set the product works with: the one the "Default Dataset ID" property names.</summary>
-    public static class DatasetUtilities
+    public static partial class DatasetUtilities
     {
         private class Dataset : IDSDataset
         {

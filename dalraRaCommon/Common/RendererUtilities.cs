@@ -5,7 +5,7 @@ using ESRI.ArcGIS.Geodatabase;
 namespace dalraRa.Common
 {
     /// <summary>The renderers of the product's layers.</summary>
-    public static class RendererUtilities
+    public static partial class RendererUtilities
     {
         /// <summary>Stores drawn with one store marker.</summary>
         public static IFeatureRenderer CreateSymbolsStoreSetup()

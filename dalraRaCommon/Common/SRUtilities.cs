@@ -4,7 +4,7 @@ using ESRI.ArcGIS.Geometry;
 namespace dalraRa.Common
 {
     /// <summary>Spatial references of the product: its data and results are in WGS 1984.</summary>
-    public static class SRUtilities
+    public static partial class SRUtilities
     {
         public static ISpatialReference CreateDefaultSR()
         {

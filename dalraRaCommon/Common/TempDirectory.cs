@@ -4,7 +4,7 @@ using System.IO;
 namespace dalraRa.Common
 {
     /// <summary>A new folder under the system's temporary folder, deleted on Dispose unless kept.</summary>
-    public sealed class TempDirectory : IDisposable
+    public sealed partial class TempDirectory : IDisposable
     {
         private readonly bool m_keep;
 

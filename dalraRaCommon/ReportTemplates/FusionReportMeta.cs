@@ -15,7 +15,7 @@ namespace dalraRa.ReportTemplates
     }
 
     /// <summary>A parameter of a report template: its value and how the tool shows it.</summary>
-    public abstract class Parameter
+    public abstract partial class Parameter
     {
         public string Name { get; set; }
         public string Alias { get; set; }
@@ -26,21 +26,21 @@ namespace dalraRa.ReportTemplates
         protected abstract object ValueObject { get; set; }
     }
 
-    public class Parameter<T> : Parameter
+    public partial class Parameter<T> : Parameter
     {
         public new T Value { get; set; }
         public override Type Type { get { return typeof(T); } }
         protected override object ValueObject { get { return Value; } set { Value = (T)value; } }
     }
 
-    public interface IEnumParameter { }
+    public partial interface IEnumParameter { }
 
-    public class EnumParameter<T> : Parameter<T>, IEnumParameter where T : struct { }
+    public partial class EnumParameter<T> : Parameter<T>, IEnumParameter where T : struct { }
 
-    public class BoolParameter : Parameter<bool> { }
-    public class UseSelectedParameter : Parameter<bool> { }
-    public class StringsParameter : Parameter<string[]> { }
-    public class LayerParameter : Parameter<string> { }
+    public partial class BoolParameter : Parameter<bool> { }
+    public partial class UseSelectedParameter : Parameter<bool> { }
+    public partial class StringsParameter : Parameter<string[]> { }
+    public partial class LayerParameter : Parameter<string> { }
 
     [Flags]
     public enum FieldTypes
@@ -50,7 +50,7 @@ namespace dalraRa.ReportTemplates
     }
 
     /// <summary>Fields of the layer named by LayerParameter; Count is how many may be chosen.</summary>
-    public class FieldsParameter : Parameter<string[]>
+    public partial class FieldsParameter : Parameter<string[]>
     {
         public FieldTypes Types { get; set; }
         public int Count { get; set; } = 1;
@@ -65,14 +65,14 @@ namespace dalraRa.ReportTemplates
         [Description("Store with name")] StoreName,
     }
 
-    public class LocatorStoresFilter
+    public partial class LocatorStoresFilter
     {
         public LocatorStoresFilterType Type { get; set; }
         public string Value { get; set; }
     }
 
     /// <summary>As text "Type" or "Type:Value".</summary>
-    public class LocatorStoresFilterParameter : Parameter<LocatorStoresFilter>
+    public partial class LocatorStoresFilterParameter : Parameter<LocatorStoresFilter>
     {
         public static string ValueToString(LocatorStoresFilter value)
         {
@@ -104,7 +104,7 @@ namespace dalraRa.ReportTemplates
         Kilometers,
     }
 
-    public class LocatorPointsFilter
+    public partial class LocatorPointsFilter
     {
         public LocatorPointsFilterType Type { get; set; }
         public Units Units { get; set; }
@@ -112,7 +112,7 @@ namespace dalraRa.ReportTemplates
     }
 
     /// <summary>As text "All", "NumberOfPoints:n" or "Distance:value:units".</summary>
-    public class LocatorPointsFilterParameter : Parameter<LocatorPointsFilter>
+    public partial class LocatorPointsFilterParameter : Parameter<LocatorPointsFilter>
     {
         public static string ValueToString(LocatorPointsFilter value)
         {
@@ -136,7 +136,7 @@ namespace dalraRa.ReportTemplates
     }
 
     /// <summary>Values of template parameters as text.</summary>
-    public static class Converter
+    public static partial class Converter
     {
         public static string ToString(object value, Type type)
         {
@@ -147,7 +147,7 @@ namespace dalraRa.ReportTemplates
     }
 
     /// <summary>The display text of an enum value: its [Description], or null when it has none.</summary>
-    public static class EnumString
+    public static partial class EnumString
     {
         public static string GetString(object enumValue)
         {
@@ -162,7 +162,7 @@ namespace dalraRa.ReportTemplates
     /// &lt;FusionReport Type="Fusion" Title="..." Subtitle="..."&gt; with one &lt;Parameter&gt; element
     /// for each parameter (Kind, Name, Alias, Value, Visibility, Optional).
     /// </summary>
-    public class FusionReportMetaHeader
+    public partial class FusionReportMetaHeader
     {
         public const string TemplateFileName = "template.xml";
 
@@ -187,7 +187,7 @@ namespace dalraRa.ReportTemplates
         }
     }
 
-    public class FusionReportMeta
+    public partial class FusionReportMeta
     {
         public string Title { get; set; }
         public string Subtitle { get; set; }

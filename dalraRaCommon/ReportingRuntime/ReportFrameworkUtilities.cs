@@ -3,7 +3,7 @@ using System.IO;
 
 namespace dalraRa.ReportingRuntime
 {
-    public static class ReportFrameworkUtilities
+    public static partial class ReportFrameworkUtilities
     {
         /// <summary>The default folder for reports of that name, under the user's documents.</summary>
         public static string GetDefaultReportPathWithReportName(string reportName)

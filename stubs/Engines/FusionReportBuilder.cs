@@ -8,7 +8,7 @@ using ESRI.ArcGIS.Geometry;
 
 namespace dalraRa.ReportingRuntime
 {
-    public class FusionReportBuilder
+    public partial class FusionReportBuilder
     {
         private readonly FusionReportMeta m_meta;
 

@@ -11,7 +11,7 @@ using ESRI.ArcGIS.Geometry;
 
 namespace ESRI.ArcGIS.Carto
 {
-    public interface ILayer
+    public partial interface ILayer
     {
         string Name { get; set; }
         bool Visible { get; set; }
@@ -22,14 +22,14 @@ namespace ESRI.ArcGIS.Carto
         double MaximumScale { get; set; }
     }
 
-    public interface ILayer2 : ILayer { }
+    public partial interface ILayer2 : ILayer { }
 
-    public interface ILayerGeneralProperties
+    public partial interface ILayerGeneralProperties
     {
         string LayerDescription { get; set; }
     }
 
-    public interface IFeatureLayer : ILayer
+    public partial interface IFeatureLayer : ILayer
     {
         IFeatureClass FeatureClass { get; set; }
         string DataSourceType { get; set; }
@@ -38,27 +38,27 @@ namespace ESRI.ArcGIS.Carto
         IFeatureCursor Search(IQueryFilter queryFilter, bool recycling);
     }
 
-    public interface IFeatureLayer2 : IFeatureLayer
+    public partial interface IFeatureLayer2 : IFeatureLayer
     {
         esriGeometryType ShapeType { get; }
     }
 
-    public interface IFeatureRenderer { }
+    public partial interface IFeatureRenderer { }
 
-    public interface IGeoFeatureLayer : IFeatureLayer2
+    public partial interface IGeoFeatureLayer : IFeatureLayer2
     {
         IFeatureRenderer Renderer { get; set; }
         IFeatureClass DisplayFeatureClass { get; }
         bool DisplayAnnotation { get; set; }
     }
 
-    public interface IFeatureLayerDefinition
+    public partial interface IFeatureLayerDefinition
     {
         string DefinitionExpression { get; set; }
         ISelectionSet DefinitionSelectionSet { get; }
     }
 
-    public interface IFeatureLayerDefinition2 : IFeatureLayerDefinition { }
+    public partial interface IFeatureLayerDefinition2 : IFeatureLayerDefinition { }
 
     public enum esriSelectionResultEnum
     {
@@ -69,7 +69,7 @@ namespace ESRI.ArcGIS.Carto
         esriSelectionResultXOR = 4,
     }
 
-    public interface IFeatureSelection
+    public partial interface IFeatureSelection
     {
         ISelectionSet SelectionSet { get; set; }
         void Clear();
@@ -78,14 +78,14 @@ namespace ESRI.ArcGIS.Carto
         void SelectionChanged();
     }
 
-    public interface IDisplayTable
+    public partial interface IDisplayTable
     {
         ITable DisplayTable { get; }
         ICursor SearchDisplayTable(IQueryFilter pQueryFilter, bool recycling);
     }
 
     /// <summary>A feature class shown as a layer: a name, a definition query, a selection and a renderer.</summary>
-    public class FeatureLayerClass : IGeoFeatureLayer, ILayer2, IFeatureLayerDefinition2, IFeatureSelection, IDataset, IGeoDataset,
+    public partial class FeatureLayerClass : IGeoFeatureLayer, ILayer2, IFeatureLayerDefinition2, IFeatureSelection, IDataset, IGeoDataset,
         IDisplayTable, ILayerGeneralProperties
     {
         private IFeatureClass m_fc;
@@ -179,7 +179,7 @@ namespace ESRI.ArcGIS.Carto
         public IEnvelope Extent { get { return m_fc == null ? new EnvelopeClass() : ((IGeoDataset)m_fc).Extent; } }
     }
 
-    public interface ILayerFile
+    public partial interface ILayerFile
     {
         ILayer Layer { get; }
         string Filename { get; }
@@ -196,7 +196,7 @@ namespace ESRI.ArcGIS.Carto
     /// A .lyr file: "name=", "source=" (the catalog path of the feature class), "definition=", "selection="
     /// (row ids) and "renderer=" lines.
     /// </summary>
-    public class LayerFileClass : ILayerFile
+    public partial class LayerFileClass : ILayerFile
     {
         private ILayer m_layer;
         public ILayer Layer { get { return m_layer; } }
@@ -247,21 +247,21 @@ namespace ESRI.ArcGIS.Carto
         public bool get_IsLayerFile(string path) { return File.Exists(path) && path.EndsWith(".lyr", StringComparison.OrdinalIgnoreCase); }
     }
 
-    public interface ISimpleRenderer : IFeatureRenderer
+    public partial interface ISimpleRenderer : IFeatureRenderer
     {
         ISymbol Symbol { get; set; }
         string Label { get; set; }
         string Description { get; set; }
     }
 
-    public class SimpleRendererClass : ISimpleRenderer
+    public partial class SimpleRendererClass : ISimpleRenderer
     {
         public ISymbol Symbol { get; set; }
         public string Label { get; set; }
         public string Description { get; set; }
     }
 
-    public interface IUniqueValueRenderer : IFeatureRenderer
+    public partial interface IUniqueValueRenderer : IFeatureRenderer
     {
         int FieldCount { get; set; }
         string get_Field(int index);
@@ -281,7 +281,7 @@ namespace ESRI.ArcGIS.Carto
     }
 
     /// <summary>A symbol for each distinct value of a field.</summary>
-    public class UniqueValueRendererClass : IUniqueValueRenderer
+    public partial class UniqueValueRendererClass : IUniqueValueRenderer
     {
         private readonly List<string> m_fields = new List<string>();
         private readonly List<string> m_values = new List<string>();
@@ -312,7 +312,7 @@ namespace ESRI.ArcGIS.Carto
     }
 
     /// <summary>Keeps a renderer's kind and field in a layer file.</summary>
-    internal static class Renderers
+    internal static partial class Renderers
     {
         public static string ToText(IFeatureRenderer r)
         {
@@ -339,11 +339,11 @@ namespace ESRI.ArcGIS.Carto
 
 namespace ESRI.ArcGIS.Display
 {
-    public interface ISymbol { }
-    public interface IColor { int RGB { get; set; } bool NullColor { get; set; } int Transparency { get; set; } }
-    public interface IRgbColor : IColor { int Red { get; set; } int Green { get; set; } int Blue { get; set; } }
+    public partial interface ISymbol { }
+    public partial interface IColor { int RGB { get; set; } bool NullColor { get; set; } int Transparency { get; set; } }
+    public partial interface IRgbColor : IColor { int Red { get; set; } int Green { get; set; } int Blue { get; set; } }
 
-    public class RgbColorClass : IRgbColor
+    public partial class RgbColorClass : IRgbColor
     {
         public int Red { get; set; }
         public int Green { get; set; }
@@ -353,12 +353,12 @@ namespace ESRI.ArcGIS.Display
         public int Transparency { get; set; } = 255;
     }
 
-    public interface IMarkerSymbol : ISymbol { double Size { get; set; } IColor Color { get; set; } double Angle { get; set; } }
-    public interface IPictureMarkerSymbol : IMarkerSymbol { void CreateMarkerSymbolFromFile(esriIPictureType type, string filename); IColor BitmapTransparencyColor { get; set; } }
+    public partial interface IMarkerSymbol : ISymbol { double Size { get; set; } IColor Color { get; set; } double Angle { get; set; } }
+    public partial interface IPictureMarkerSymbol : IMarkerSymbol { void CreateMarkerSymbolFromFile(esriIPictureType type, string filename); IColor BitmapTransparencyColor { get; set; } }
     public enum esriIPictureType { esriIPictureEMF = 0, esriIPictureBitmap = 1, esriIPictureGIF = 2, esriIPictureJPG = 3, esriIPicturePNG = 4 }
 
     /// <summary>A marker drawn from a picture file; the file must exist.</summary>
-    public class PictureMarkerSymbol : IPictureMarkerSymbol
+    public partial class PictureMarkerSymbol : IPictureMarkerSymbol
     {
         public string FileName { get; private set; }
         public double Size { get; set; } = 8;
@@ -372,12 +372,12 @@ namespace ESRI.ArcGIS.Display
         }
     }
 
-    public class PictureMarkerSymbolClass : PictureMarkerSymbol { }
+    public partial class PictureMarkerSymbolClass : PictureMarkerSymbol { }
 
     public enum esriSimpleMarkerStyle { esriSMSCircle = 0, esriSMSSquare = 1, esriSMSCross = 2, esriSMSX = 3, esriSMSDiamond = 4 }
-    public interface ISimpleMarkerSymbol : IMarkerSymbol { esriSimpleMarkerStyle Style { get; set; } bool Outline { get; set; } IColor OutlineColor { get; set; } double OutlineSize { get; set; } }
+    public partial interface ISimpleMarkerSymbol : IMarkerSymbol { esriSimpleMarkerStyle Style { get; set; } bool Outline { get; set; } IColor OutlineColor { get; set; } double OutlineSize { get; set; } }
 
-    public class SimpleMarkerSymbolClass : ISimpleMarkerSymbol
+    public partial class SimpleMarkerSymbolClass : ISimpleMarkerSymbol
     {
         public double Size { get; set; } = 8;
         public IColor Color { get; set; }

@@ -18,7 +18,7 @@ using NetTopologySuite.IO.Esri.Shapefiles.Writers;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    public static class DataStore
+    public static partial class DataStore
     {
         public const string InMemoryPrefix = "in_memory/";
         private static readonly Dictionary<string, GdbTable> s_tables = new Dictionary<string, GdbTable>(StringComparer.OrdinalIgnoreCase);

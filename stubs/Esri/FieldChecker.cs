@@ -16,19 +16,19 @@ namespace ESRI.ArcGIS.Geodatabase
         esriInvalidFieldNameLength = 4,
     }
 
-    public interface IFieldError
+    public partial interface IFieldError
     {
         int FieldIndex { get; }
         esriFieldNameErrorType FieldError { get; }
     }
 
-    public interface IEnumFieldError
+    public partial interface IEnumFieldError
     {
         IFieldError Next();
         void Reset();
     }
 
-    public interface IFieldChecker
+    public partial interface IFieldChecker
     {
         IWorkspace ValidateWorkspace { get; set; }
         IWorkspace InputWorkspace { get; set; }
@@ -37,7 +37,7 @@ namespace ESRI.ArcGIS.Geodatabase
         void ValidateField(int index, IFields fields, out IEnumFieldError error, out IFields fixedFields);
     }
 
-    internal class FieldErrors : IEnumFieldError, IFieldError
+    internal partial class FieldErrors : IEnumFieldError, IFieldError
     {
         private readonly List<KeyValuePair<int, esriFieldNameErrorType>> m_errors;
         private int m_pos = -1;
@@ -52,7 +52,7 @@ namespace ESRI.ArcGIS.Geodatabase
     /// Field names: letters, digits and '_' only, not starting with a digit, unique, and at most 10
     /// characters in a folder (shapefile) workspace or 64 in a geodatabase.
     /// </summary>
-    public class FieldCheckerClass : IFieldChecker
+    public partial class FieldCheckerClass : IFieldChecker
     {
         public IWorkspace ValidateWorkspace { get; set; }
         public IWorkspace InputWorkspace { get; set; }

@@ -10,7 +10,7 @@ using ESRI.ArcGIS.Geometry;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    public interface IDataElement
+    public partial interface IDataElement
     {
         string CatalogPath { get; set; }
         string Name { get; set; }
@@ -20,25 +20,25 @@ namespace ESRI.ArcGIS.Geodatabase
         IArray Children { get; set; }
     }
 
-    public interface IDEDataset : IDataElement
+    public partial interface IDEDataset : IDataElement
     {
         esriDatasetType DatasetType { get; }
     }
 
-    public interface IDEGeoDataset : IDEDataset
+    public partial interface IDEGeoDataset : IDEDataset
     {
         IEnvelope Extent { get; set; }
         ISpatialReference SpatialReference { get; set; }
     }
 
-    public interface IDETable : IDEDataset
+    public partial interface IDETable : IDEDataset
     {
         IFields Fields { get; set; }
         string OIDFieldName { get; set; }
         bool HasOID { get; set; }
     }
 
-    public interface IDEFeatureClass : IDETable, IDEGeoDataset
+    public partial interface IDEFeatureClass : IDETable, IDEGeoDataset
     {
         esriGeometryType ShapeType { get; set; }
         string ShapeFieldName { get; set; }
@@ -46,7 +46,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>Data named by its catalog path; its text is that path.</summary>
-    public abstract class DataElementBase : GPValueBase, IDataElement
+    public abstract partial class DataElementBase : GPValueBase, IDataElement
     {
         private string m_path = "";
         public string CatalogPath
@@ -71,7 +71,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public override IGPMessage SetAsText(string text) { CatalogPath = text; return new GPMessageClass(); }
     }
 
-    public class DETableClass : DataElementBase, IDETable
+    public partial class DETableClass : DataElementBase, IDETable
     {
         public override string Type { get { return "Table"; } }
         public override IGPDataType DataType { get { return new DETableTypeClass(); } }
@@ -81,7 +81,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public bool HasOID { get; set; }
     }
 
-    public class DEFeatureClassClass : DETableClass, IDEFeatureClass
+    public partial class DEFeatureClassClass : DETableClass, IDEFeatureClass
     {
         public override string Type { get { return "FeatureClass"; } }
         public override IGPDataType DataType { get { return new DEFeatureClassTypeClass(); } }
@@ -93,21 +93,21 @@ namespace ESRI.ArcGIS.Geodatabase
         public esriFeatureType FeatureType { get; set; } = esriFeatureType.esriFTSimple;
     }
 
-    public class DETableTypeClass : GPDataTypeBase<DETableClass> { public override string Name { get { return "DETable"; } } }
-    public class DEFeatureClassTypeClass : GPDataTypeBase<DEFeatureClassClass> { public override string Name { get { return "DEFeatureClass"; } } }
+    public partial class DETableTypeClass : GPDataTypeBase<DETableClass> { public override string Name { get { return "DETable"; } } }
+    public partial class DEFeatureClassTypeClass : GPDataTypeBase<DEFeatureClassClass> { public override string Name { get { return "DEFeatureClass"; } } }
 
-    public class DEShapeFileClass : DEFeatureClassClass { }
-    public class DEShapeFileTypeClass : GPDataTypeBase<DEShapeFileClass> { public override string Name { get { return "DEShapefile"; } } }
+    public partial class DEShapeFileClass : DEFeatureClassClass { }
+    public partial class DEShapeFileTypeClass : GPDataTypeBase<DEShapeFileClass> { public override string Name { get { return "DEShapefile"; } } }
 
-    public class GPTableViewClass : DETableClass
+    public partial class GPTableViewClass : DETableClass
     {
         public override IGPDataType DataType { get { return new GPTableViewTypeClass(); } }
         public string WhereClause { get; set; }
     }
-    public class GPTableViewTypeClass : GPDataTypeBase<GPTableViewClass> { public override string Name { get { return "GPTableView"; } } }
+    public partial class GPTableViewTypeClass : GPDataTypeBase<GPTableViewClass> { public override string Name { get { return "GPTableView"; } } }
 
-    public interface IGPPoint { double X { get; set; } double Y { get; set; } void SetCoords(double x, double y); }
-    public class GPPointClass : GPValueBase, IGPPoint
+    public partial interface IGPPoint { double X { get; set; } double Y { get; set; } void SetCoords(double x, double y); }
+    public partial class GPPointClass : GPValueBase, IGPPoint
     {
         public double X { get; set; }
         public double Y { get; set; }
@@ -124,7 +124,7 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public interface IGPPolygon
+    public partial interface IGPPolygon
     {
         int PointCount { get; }
         IGPPoint GetPoint(int index);
@@ -133,7 +133,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>A polygon as a list of vertices; as text "x y;x y;...".</summary>
-    public class GPPolygonClass : GPValueBase, IGPPolygon
+    public partial class GPPolygonClass : GPValueBase, IGPPolygon
     {
         private List<IGPPoint> m_points = new List<IGPPoint>();
         public int PointCount { get { return m_points.Count; } }
@@ -154,36 +154,36 @@ namespace ESRI.ArcGIS.Geodatabase
 
 namespace ESRI.ArcGIS.DataSourcesFile
 {
-    public class DEFolderClass : DataElementBase
+    public partial class DEFolderClass : DataElementBase
     {
         public override string Type { get { return "Folder"; } }
         public override IGPDataType DataType { get { return new DEFolderTypeClass(); } }
     }
 
-    public class DEFileClass : DataElementBase
+    public partial class DEFileClass : DataElementBase
     {
         public override string Type { get { return "File"; } }
         public override IGPDataType DataType { get { return new DEFileTypeClass(); } }
     }
 
-    public class DEFolderTypeClass : GPDataTypeBase<DEFolderClass> { public override string Name { get { return "DEFolder"; } } }
-    public class DEFileTypeClass : GPDataTypeBase<DEFileClass> { public override string Name { get { return "DEFile"; } } }
-    public class DELayerClass : DEFileClass { }
-    public class DELayerTypeClass : GPDataTypeBase<DELayerClass> { public override string Name { get { return "DELayer"; } } }
+    public partial class DEFolderTypeClass : GPDataTypeBase<DEFolderClass> { public override string Name { get { return "DEFolder"; } } }
+    public partial class DEFileTypeClass : GPDataTypeBase<DEFileClass> { public override string Name { get { return "DEFile"; } } }
+    public partial class DELayerClass : DEFileClass { }
+    public partial class DELayerTypeClass : GPDataTypeBase<DELayerClass> { public override string Name { get { return "DELayer"; } } }
 }
 
 namespace ESRI.ArcGIS.Carto
 {
-    public interface IGPLayer
+    public partial interface IGPLayer
     {
         IDataElement DataElement { get; set; }
         string WhereClause { get; set; }
     }
 
-    public interface IGPFeatureLayer : IGPLayer { }
+    public partial interface IGPFeatureLayer : IGPLayer { }
 
     /// <summary>A feature layer as a tool value: a feature class path or a .lyr file, or a layer object made in code.</summary>
-    public class GPFeatureLayerClass : DataElementBase, IGPFeatureLayer
+    public partial class GPFeatureLayerClass : DataElementBase, IGPFeatureLayer
     {
         public ILayer Layer { get; set; }
         public override string Type { get { return "Layer"; } }
@@ -193,8 +193,8 @@ namespace ESRI.ArcGIS.Carto
         public override bool IsEmpty() { return Layer == null && base.IsEmpty(); }
     }
 
-    public class GPFeatureLayerTypeClass : GPDataTypeBase<GPFeatureLayerClass> { public override string Name { get { return "GPFeatureLayer"; } } }
+    public partial class GPFeatureLayerTypeClass : GPDataTypeBase<GPFeatureLayerClass> { public override string Name { get { return "GPFeatureLayer"; } } }
 
-    public class GPLayerClass : GPFeatureLayerClass { }
-    public class GPLayerTypeClass : GPDataTypeBase<GPLayerClass> { public override string Name { get { return "GPLayer"; } } }
+    public partial class GPLayerClass : GPFeatureLayerClass { }
+    public partial class GPLayerTypeClass : GPDataTypeBase<GPLayerClass> { public override string Name { get { return "GPLayer"; } } }
 }

@@ -26,7 +26,7 @@ namespace ESRI.ArcGIS.Geodatabase
         esriGPMessageSeverityError = 2,
     }
 
-    public interface IGPMessage
+    public partial interface IGPMessage
     {
         esriGPMessageType Type { get; set; }
         int ErrorCode { get; set; }
@@ -37,7 +37,7 @@ namespace ESRI.ArcGIS.Geodatabase
         bool IsAbort();
     }
 
-    public class GPMessageClass : IGPMessage, IClone
+    public partial class GPMessageClass : IGPMessage, IClone
     {
         public esriGPMessageType Type { get; set; }
         public int ErrorCode { get; set; }
@@ -50,7 +50,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public override string ToString() { return Description; }
     }
 
-    public interface IGPMessages
+    public partial interface IGPMessages
     {
         int Count { get; }
         esriGPMessageSeverity MaxSeverity { get; }
@@ -72,7 +72,7 @@ namespace ESRI.ArcGIS.Geodatabase
     /// A list of messages. When it stands for a tool's parameters (one message per parameter),
     /// an empty message means the parameter is fine.
     /// </summary>
-    public class GPMessagesClass : IGPMessages, IClone
+    public partial class GPMessagesClass : IGPMessages, IClone
     {
         private readonly List<IGPMessage> m_messages = new List<IGPMessage>();
 

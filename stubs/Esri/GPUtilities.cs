@@ -7,7 +7,7 @@ using ESRI.ArcGIS.Geodatabase;
 
 namespace ESRI.ArcGIS.Geoprocessing
 {
-    public interface IGPUtilities
+    public partial interface IGPUtilities
     {
         IGPValue UnpackGPValue(object paramOrValue);
         void PackGPValue(IGPValue value, IGPParameter param);
@@ -30,10 +30,10 @@ namespace ESRI.ArcGIS.Geoprocessing
         IGPMessages InternalValidate(IArray paramValues, bool updateValues, IGPEnvironmentManager envMgr);
     }
 
-    public interface IGPUtilities2 : IGPUtilities { }
-    public interface IGPUtilities3 : IGPUtilities2 { }
+    public partial interface IGPUtilities2 : IGPUtilities { }
+    public partial interface IGPUtilities3 : IGPUtilities2 { }
 
-    public class GPUtilitiesClass : IGPUtilities3
+    public partial class GPUtilitiesClass : IGPUtilities3
     {
         public IGPValue UnpackGPValue(object paramOrValue)
         {

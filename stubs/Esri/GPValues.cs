@@ -7,7 +7,7 @@ using ESRI.ArcGIS.esriSystem;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    public interface IGPValue
+    public partial interface IGPValue
     {
         IGPDataType DataType { get; }
         bool IsEmpty();
@@ -16,7 +16,7 @@ namespace ESRI.ArcGIS.Geodatabase
         IGPMessage SetAsText(string text);
     }
 
-    public interface IGPDataType
+    public partial interface IGPDataType
     {
         string Name { get; }
         string DisplayName { get; }
@@ -25,19 +25,19 @@ namespace ESRI.ArcGIS.Geodatabase
         IGPMessage ValidateValue(IGPValue value, IGPDomain domain);
     }
 
-    public interface IGPDomain
+    public partial interface IGPDomain
     {
         IGPMessage MemberOf(IGPValue value);
     }
 
-    internal static class GPMsg
+    internal static partial class GPMsg
     {
         public static IGPMessage Ok() { return new GPMessageClass(); }
         public static IGPMessage Error(string text) { return new GPMessageClass { Type = esriGPMessageType.esriGPMessageTypeError, Description = text }; }
     }
 
     /// <summary>A data type whose value is made from text by SetAsText.</summary>
-    public abstract class GPDataTypeBase<TValue> : IGPDataType where TValue : IGPValue, new()
+    public abstract partial class GPDataTypeBase<TValue> : IGPDataType where TValue : IGPValue, new()
     {
         public virtual string Name { get { return GetType().Name.Replace("Class", ""); } }
         public virtual string DisplayName { get { return Name; } }
@@ -65,7 +65,7 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public abstract class GPValueBase : IGPValue, IClone
+    public abstract partial class GPValueBase : IGPValue, IClone
     {
         public abstract IGPDataType DataType { get; }
         public abstract bool IsEmpty();
@@ -80,8 +80,8 @@ namespace ESRI.ArcGIS.Geodatabase
         public override string ToString() { return GetAsText(); }
     }
 
-    public interface IGPString { string Value { get; set; } }
-    public class GPStringClass : GPValueBase, IGPString
+    public partial interface IGPString { string Value { get; set; } }
+    public partial class GPStringClass : GPValueBase, IGPString
     {
         public string Value { get; set; } = "";
         public override IGPDataType DataType { get { return new GPStringTypeClass(); } }
@@ -90,10 +90,10 @@ namespace ESRI.ArcGIS.Geodatabase
         public override string GetAsText() { return Value ?? ""; }
         public override IGPMessage SetAsText(string text) { Value = text ?? ""; return GPMsg.Ok(); }
     }
-    public class GPStringTypeClass : GPDataTypeBase<GPStringClass> { public override string Name { get { return "GPString"; } } }
+    public partial class GPStringTypeClass : GPDataTypeBase<GPStringClass> { public override string Name { get { return "GPString"; } } }
 
-    public interface IGPBoolean { bool Value { get; set; } }
-    public class GPBooleanClass : GPValueBase, IGPBoolean
+    public partial interface IGPBoolean { bool Value { get; set; } }
+    public partial class GPBooleanClass : GPValueBase, IGPBoolean
     {
         private bool m_empty = true;
         private bool m_value;
@@ -111,10 +111,10 @@ namespace ESRI.ArcGIS.Geodatabase
             return GPMsg.Error("Not a boolean: " + text);
         }
     }
-    public class GPBooleanTypeClass : GPDataTypeBase<GPBooleanClass> { public override string Name { get { return "GPBoolean"; } } }
+    public partial class GPBooleanTypeClass : GPDataTypeBase<GPBooleanClass> { public override string Name { get { return "GPBoolean"; } } }
 
-    public interface IGPLong { int Value { get; set; } }
-    public class GPLongClass : GPValueBase, IGPLong
+    public partial interface IGPLong { int Value { get; set; } }
+    public partial class GPLongClass : GPValueBase, IGPLong
     {
         private bool m_empty = true;
         private int m_value;
@@ -133,10 +133,10 @@ namespace ESRI.ArcGIS.Geodatabase
             return GPMsg.Ok();
         }
     }
-    public class GPLongTypeClass : GPDataTypeBase<GPLongClass> { public override string Name { get { return "GPLong"; } } }
+    public partial class GPLongTypeClass : GPDataTypeBase<GPLongClass> { public override string Name { get { return "GPLong"; } } }
 
-    public interface IGPDouble { double Value { get; set; } }
-    public class GPDoubleClass : GPValueBase, IGPDouble
+    public partial interface IGPDouble { double Value { get; set; } }
+    public partial class GPDoubleClass : GPValueBase, IGPDouble
     {
         private bool m_empty = true;
         private double m_value;
@@ -155,10 +155,10 @@ namespace ESRI.ArcGIS.Geodatabase
             return GPMsg.Ok();
         }
     }
-    public class GPDoubleTypeClass : GPDataTypeBase<GPDoubleClass> { public override string Name { get { return "GPDouble"; } } }
+    public partial class GPDoubleTypeClass : GPDataTypeBase<GPDoubleClass> { public override string Name { get { return "GPDouble"; } } }
 
-    public interface IGPMultiValueType { IGPDataType MemberDataType { get; set; } }
-    public interface IGPMultiValue
+    public partial interface IGPMultiValueType { IGPDataType MemberDataType { get; set; } }
+    public partial interface IGPMultiValue
     {
         IGPDataType MemberDataType { get; set; }
         int Count { get; }
@@ -171,7 +171,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>Several values of one member type; as text they are separated by ';'.</summary>
-    public class GPMultiValueClass : GPValueBase, IGPMultiValue
+    public partial class GPMultiValueClass : GPValueBase, IGPMultiValue
     {
         private List<IGPValue> m_values = new List<IGPValue>();
         public IGPDataType MemberDataType { get; set; } = new GPStringTypeClass();
@@ -222,7 +222,7 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public class GPMultiValueTypeClass : IGPDataType, IGPMultiValueType
+    public partial class GPMultiValueTypeClass : IGPDataType, IGPMultiValueType
     {
         public IGPDataType MemberDataType { get; set; } = new GPStringTypeClass();
         public string Name { get { return "GPMultiValue"; } }
@@ -248,7 +248,7 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public interface IGPCodedValueDomain : IGPDomain
+    public partial interface IGPCodedValueDomain : IGPDomain
     {
         int CodeCount { get; }
         void AddCode(IGPValue value, string name);
@@ -263,7 +263,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>A list of allowed values, each with a name.</summary>
-    public class GPCodedValueDomain : IGPCodedValueDomain, IClone
+    public partial class GPCodedValueDomain : IGPCodedValueDomain, IClone
     {
         private readonly List<KeyValuePair<IGPValue, string>> m_codes = new List<KeyValuePair<IGPValue, string>>();
         public int CodeCount { get { return m_codes.Count; } }
@@ -299,15 +299,15 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public class GPCodedValueDomainClass : GPCodedValueDomain { }
+    public partial class GPCodedValueDomainClass : GPCodedValueDomain { }
 
-    public interface IGPRangeDomain : IGPDomain
+    public partial interface IGPRangeDomain : IGPDomain
     {
         IGPValue LowValue { get; set; }
         IGPValue HighValue { get; set; }
     }
 
-    public class GPRangeDomainClass : IGPRangeDomain
+    public partial class GPRangeDomainClass : IGPRangeDomain
     {
         public IGPValue LowValue { get; set; }
         public IGPValue HighValue { get; set; }
@@ -326,7 +326,7 @@ namespace ESRI.ArcGIS.Geodatabase
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    public interface IGPFieldDomain : IGPDomain
+    public partial interface IGPFieldDomain : IGPDomain
     {
         int FieldTypeCount { get; }
         esriFieldType get_FieldType(int index);
@@ -334,7 +334,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>The field types a field parameter accepts; a field of another type is refused.</summary>
-    public class GPFieldDomainClass : IGPFieldDomain
+    public partial class GPFieldDomainClass : IGPFieldDomain
     {
         private readonly System.Collections.Generic.List<esriFieldType> m_types = new System.Collections.Generic.List<esriFieldType>();
         public int FieldTypeCount { get { return m_types.Count; } }

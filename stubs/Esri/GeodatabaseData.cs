@@ -10,7 +10,7 @@ using ESRI.ArcGIS.Geometry;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    public interface IRowBuffer
+    public partial interface IRowBuffer
     {
         IFields Fields { get; }
         object get_Value(int index);
@@ -18,7 +18,7 @@ namespace ESRI.ArcGIS.Geodatabase
         Indexed<int, object> Value { get; }
     }
 
-    public interface IRow : IRowBuffer
+    public partial interface IRow : IRowBuffer
     {
         int OID { get; }
         bool HasOID { get; }
@@ -27,17 +27,17 @@ namespace ESRI.ArcGIS.Geodatabase
         void Delete();
     }
 
-    public interface IObject : IRow
+    public partial interface IObject : IRow
     {
         IObjectClass Class { get; }
     }
 
-    public interface IFeatureBuffer : IRowBuffer
+    public partial interface IFeatureBuffer : IRowBuffer
     {
         IGeometry Shape { get; set; }
     }
 
-    public interface IFeature : IObject
+    public partial interface IFeature : IObject
     {
         IGeometry Shape { get; set; }
         IGeometry ShapeCopy { get; }
@@ -46,14 +46,14 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>Stored values of one row.</summary>
-    internal class RowData
+    internal partial class RowData
     {
         public int OID;
         public object[] Values;
     }
 
     /// <summary>A row or feature: a copy of the stored values that Store() writes back.</summary>
-    public class GdbRow : IFeature, IFeatureBuffer
+    public partial class GdbRow : IFeature, IFeatureBuffer
     {
         internal readonly GdbTable Owner;
         internal int m_oid = -1;
@@ -136,7 +136,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public void Delete() { Owner.DeleteRow(m_oid); }
     }
 
-    public interface ICursor
+    public partial interface ICursor
     {
         IFields Fields { get; }
         int FindField(string name);
@@ -147,7 +147,7 @@ namespace ESRI.ArcGIS.Geodatabase
         void Flush();
     }
 
-    public interface IFeatureCursor
+    public partial interface IFeatureCursor
     {
         IFields Fields { get; }
         int FindField(string name);
@@ -159,7 +159,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>A search, update or insert cursor over a snapshot of the rows that fit a filter.</summary>
-    public class GdbCursor : ICursor, IFeatureCursor, IDisposable
+    public partial class GdbCursor : ICursor, IFeatureCursor, IDisposable
     {
         private readonly GdbTable m_table;
         private readonly List<RowData> m_rows;
@@ -208,7 +208,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public void Dispose() { }
     }
 
-    public interface ISelectionSet
+    public partial interface ISelectionSet
     {
         int Count { get; }
         IEnumIDs IDs { get; }
@@ -221,20 +221,20 @@ namespace ESRI.ArcGIS.Geodatabase
         void Combine(ISelectionSet otherSet, esriSetOperation setOp, out ISelectionSet resultSet);
     }
 
-    public interface ISelectionSet2 : ISelectionSet { }
+    public partial interface ISelectionSet2 : ISelectionSet { }
 
     public enum esriSelectionType { esriSelectionTypeIDSet = 1, esriSelectionTypeSnapshot = 2, esriSelectionTypeHybrid = 3 }
     public enum esriSelectionOption { esriSelectionOptionNormal = 1, esriSelectionOptionOnlyOne = 2, esriSelectionOptionEmpty = 3 }
     public enum esriSetOperation { esriSetUnion = 1, esriSetIntersection = 2, esriSetDifference = 3, esriSetSymDifference = 4 }
 
-    public interface IEnumIDs
+    public partial interface IEnumIDs
     {
         int Next();
         void Reset();
     }
 
     /// <summary>A set of row ids of one table.</summary>
-    public class GdbSelectionSet : ISelectionSet2, IEnumIDs
+    public partial class GdbSelectionSet : ISelectionSet2, IEnumIDs
     {
         private readonly GdbTable m_table;
         internal readonly List<int> Ids;
@@ -288,7 +288,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>Evaluates SQL where clauses and order-by clauses through System.Data expressions.</summary>
-    internal static class WhereClause
+    internal static partial class WhereClause
     {
         public static Func<RowData, bool> Compile(GdbTable table, string where)
         {

@@ -68,7 +68,7 @@ namespace ESRI.ArcGIS.Geodatabase
         esriRemoteDatabaseWorkspace = 2,
     }
 
-    public interface IField
+    public partial interface IField
     {
         string Name { get; }
         string AliasName { get; }
@@ -87,7 +87,7 @@ namespace ESRI.ArcGIS.Geodatabase
         bool CheckValue(object value);
     }
 
-    public interface IFieldEdit : IField
+    public partial interface IFieldEdit : IField
     {
         new string Name { get; set; }
         new string AliasName { get; set; }
@@ -117,15 +117,15 @@ namespace ESRI.ArcGIS.Geodatabase
         IDomain Domain_2 { get; set; }
     }
 
-    public interface IFieldEdit2 : IFieldEdit { }
+    public partial interface IFieldEdit2 : IFieldEdit { }
 
-    public interface IDomain
+    public partial interface IDomain
     {
         string Name { get; set; }
     }
 
     /// <summary>One column of a table; as a tool value its text is its name.</summary>
-    public class FieldClass : IFieldEdit2, IGPValue, IClone
+    public partial class FieldClass : IFieldEdit2, IGPValue, IClone
     {
         private string m_alias;
         public string Name { get; set; }
@@ -187,9 +187,9 @@ namespace ESRI.ArcGIS.Geodatabase
         public override string ToString() { return Name; }
     }
 
-    public class FieldTypeClass : GPDataTypeBase<FieldClass> { public override string Name { get { return "Field"; } } }
+    public partial class FieldTypeClass : GPDataTypeBase<FieldClass> { public override string Name { get { return "Field"; } } }
 
-    public interface IFields
+    public partial interface IFields
     {
         int FieldCount { get; }
         IField get_Field(int index);
@@ -198,7 +198,7 @@ namespace ESRI.ArcGIS.Geodatabase
         int FindFieldByAliasName(string name);
     }
 
-    public interface IFieldsEdit : IFields
+    public partial interface IFieldsEdit : IFields
     {
         void AddField(IField field);
         void DeleteField(IField field);
@@ -207,7 +207,7 @@ namespace ESRI.ArcGIS.Geodatabase
         int FieldCount_2 { set; }
     }
 
-    public class FieldsClass : IFieldsEdit, IClone
+    public partial class FieldsClass : IFieldsEdit, IClone
     {
         internal List<IField> List = new List<IField>();
         public int FieldCount { get { return List.Count; } }
@@ -237,7 +237,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public IClone Clone() { return new FieldsClass { List = List.Select(f => (IField)((IClone)f).Clone()).ToList() }; }
     }
 
-    public interface IGeometryDef
+    public partial interface IGeometryDef
     {
         esriGeometryType GeometryType { get; }
         ISpatialReference SpatialReference { get; }
@@ -248,7 +248,7 @@ namespace ESRI.ArcGIS.Geodatabase
         double get_GridSize(int index);
     }
 
-    public interface IGeometryDefEdit : IGeometryDef
+    public partial interface IGeometryDefEdit : IGeometryDef
     {
         new esriGeometryType GeometryType { get; set; }
         new ISpatialReference SpatialReference { get; set; }
@@ -265,7 +265,7 @@ namespace ESRI.ArcGIS.Geodatabase
         void set_GridSize(int index, double size);
     }
 
-    public class GeometryDefClass : IGeometryDefEdit, IClone
+    public partial class GeometryDefClass : IGeometryDefEdit, IClone
     {
         public esriGeometryType GeometryType { get; set; }
         public ISpatialReference SpatialReference { get; set; }
@@ -285,7 +285,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>Turns a value into what a field of that type holds.</summary>
-    public static class FieldValues
+    public static partial class FieldValues
     {
         public static object Coerce(IField field, object value)
         {
@@ -328,7 +328,7 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public interface IQueryFilter
+    public partial interface IQueryFilter
     {
         string WhereClause { get; set; }
         string SubFields { get; set; }
@@ -337,14 +337,14 @@ namespace ESRI.ArcGIS.Geodatabase
         void set_OutputSpatialReference(string fieldName, ISpatialReference sr);
     }
 
-    public interface IQueryFilter2 : IQueryFilter { }
+    public partial interface IQueryFilter2 : IQueryFilter { }
 
-    public interface IQueryFilterDefinition
+    public partial interface IQueryFilterDefinition
     {
         string PostfixClause { get; set; }
     }
 
-    public interface ISpatialFilter : IQueryFilter
+    public partial interface ISpatialFilter : IQueryFilter
     {
         IGeometry Geometry { get; set; }
         esriSpatialRelEnum SpatialRel { get; set; }
@@ -353,7 +353,7 @@ namespace ESRI.ArcGIS.Geodatabase
         esriSearchOrder SearchOrder { get; set; }
     }
 
-    public class QueryFilterClass : IQueryFilter2, IQueryFilterDefinition, IClone
+    public partial class QueryFilterClass : IQueryFilter2, IQueryFilterDefinition, IClone
     {
         internal Dictionary<string, ISpatialReference> OutputSR = new Dictionary<string, ISpatialReference>(StringComparer.OrdinalIgnoreCase);
         public string WhereClause { get; set; } = "";
@@ -374,7 +374,7 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public class SpatialFilterClass : QueryFilterClass, ISpatialFilter
+    public partial class SpatialFilterClass : QueryFilterClass, ISpatialFilter
     {
         public IGeometry Geometry { get; set; }
         public esriSpatialRelEnum SpatialRel { get; set; } = esriSpatialRelEnum.esriSpatialRelIntersects;

@@ -7,7 +7,7 @@ using ESRI.ArcGIS.Geometry;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    public interface IClass
+    public partial interface IClass
     {
         IFields Fields { get; }
         int FindField(string name);
@@ -20,30 +20,30 @@ namespace ESRI.ArcGIS.Geodatabase
         void AddIndex(IIndex index);
     }
 
-    public interface IIndex { string Name { get; } IFields Fields { get; } }
-    public interface IIndexes { int IndexCount { get; } IIndex get_Index(int i); }
-    public interface IIndexEdit { string Name { get; set; } IFields Fields { get; set; } }
+    public partial interface IIndex { string Name { get; } IFields Fields { get; } }
+    public partial interface IIndexes { int IndexCount { get; } IIndex get_Index(int i); }
+    public partial interface IIndexEdit { string Name { get; set; } IFields Fields { get; set; } }
 
-    public class IndexClass : IIndex, IIndexEdit
+    public partial class IndexClass : IIndex, IIndexEdit
     {
         public string Name { get; set; }
         public IFields Fields { get; set; }
     }
 
-    internal class IndexList : IIndexes
+    internal partial class IndexList : IIndexes
     {
         internal readonly List<IIndex> Items = new List<IIndex>();
         public int IndexCount { get { return Items.Count; } }
         public IIndex get_Index(int i) { return Items[i]; }
     }
 
-    public interface IObjectClass : IClass
+    public partial interface IObjectClass : IClass
     {
         string AliasName { get; }
         int ObjectClassID { get; }
     }
 
-    public interface ITable : IClass
+    public partial interface ITable : IClass
     {
         IRow CreateRow();
         IRow GetRow(int oid);
@@ -58,7 +58,7 @@ namespace ESRI.ArcGIS.Geodatabase
         ISelectionSet Select(IQueryFilter queryFilter, esriSelectionType selType, esriSelectionOption selOption, IWorkspace selectionContainer);
     }
 
-    public interface IFeatureClass : IObjectClass
+    public partial interface IFeatureClass : IObjectClass
     {
         esriGeometryType ShapeType { get; }
         string ShapeFieldName { get; }
@@ -78,9 +78,9 @@ namespace ESRI.ArcGIS.Geodatabase
         ISelectionSet Select(IQueryFilter queryFilter, esriSelectionType selType, esriSelectionOption selOption, IWorkspace selectionContainer);
     }
 
-    public interface IFeatureDataset : IDataset { }
+    public partial interface IFeatureDataset : IDataset { }
 
-    public interface IDataset
+    public partial interface IDataset
     {
         string Name { get; }
         string BrowseName { get; set; }
@@ -97,25 +97,25 @@ namespace ESRI.ArcGIS.Geodatabase
         void Rename(string name);
     }
 
-    public interface IGeoDataset
+    public partial interface IGeoDataset
     {
         ISpatialReference SpatialReference { get; }
         IEnvelope Extent { get; }
     }
 
-    public interface IGeoDatasetSchemaEdit
+    public partial interface IGeoDatasetSchemaEdit
     {
         bool CanAlterSpatialReference { get; }
         void AlterSpatialReference(ISpatialReference spatialReference);
     }
 
     public enum esriSchemaLock { esriSharedSchemaLock = 1, esriExclusiveSchemaLock = 2 }
-    public interface ISchemaLock { void ChangeSchemaLock(esriSchemaLock schemaLock); }
+    public partial interface ISchemaLock { void ChangeSchemaLock(esriSchemaLock schemaLock); }
 
     /// <summary>
     /// A table or feature class: its fields and rows in memory, kept on disk by DataStore.
     /// </summary>
-    public class GdbTable : ITable, IFeatureClass, IDataset, IGeoDataset, IGeoDatasetSchemaEdit, ISchemaLock, IMetadata
+    public partial class GdbTable : ITable, IFeatureClass, IDataset, IGeoDataset, IGeoDatasetSchemaEdit, ISchemaLock, IMetadata
     {
         /// <summary>The dataset's metadata: named values kept in a "name.meta" file beside it.</summary>
         public IPropertySet Metadata
@@ -410,7 +410,7 @@ namespace ESRI.ArcGIS.Geodatabase
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    public interface IMetadata
+    public partial interface IMetadata
     {
         IPropertySet Metadata { get; set; }
     }

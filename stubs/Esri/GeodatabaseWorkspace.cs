@@ -7,7 +7,7 @@ using ESRI.ArcGIS.esriSystem;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    public interface IWorkspace
+    public partial interface IWorkspace
     {
         string PathName { get; }
         esriWorkspaceType Type { get; }
@@ -20,12 +20,12 @@ namespace ESRI.ArcGIS.Geodatabase
         void ExecuteSQL(string sqlStmt);
     }
 
-    public interface IWorkspace2 : IWorkspace
+    public partial interface IWorkspace2 : IWorkspace
     {
         bool get_NameExists(esriDatasetType type, string name);
     }
 
-    public interface IFeatureWorkspace
+    public partial interface IFeatureWorkspace
     {
         IFeatureClass OpenFeatureClass(string name);
         ITable OpenTable(string name);
@@ -34,7 +34,7 @@ namespace ESRI.ArcGIS.Geodatabase
         ITable CreateTable(string name, IFields fields, UID clsid, UID extclsid, string configKeyword);
     }
 
-    public interface IWorkspaceEdit
+    public partial interface IWorkspaceEdit
     {
         void StartEditing(bool withUndoRedo);
         void StopEditing(bool saveEdits);
@@ -44,19 +44,19 @@ namespace ESRI.ArcGIS.Geodatabase
         bool IsBeingEdited();
     }
 
-    public interface IEnumDataset
+    public partial interface IEnumDataset
     {
         IDataset Next();
         void Reset();
     }
 
-    public interface IEnumDatasetName
+    public partial interface IEnumDatasetName
     {
         IDatasetName Next();
         void Reset();
     }
 
-    internal class EnumList<T> : IEnumDataset, IEnumDatasetName where T : class
+    internal partial class EnumList<T> : IEnumDataset, IEnumDatasetName where T : class
     {
         private readonly List<T> m_items;
         private int m_pos;
@@ -68,7 +68,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>A folder of shapefiles and dbf/csv tables, a *.gdb folder, or an in-memory workspace.</summary>
-    public class GdbWorkspace : IWorkspace2, IFeatureWorkspace, IWorkspaceEdit, IDataset
+    public partial class GdbWorkspace : IWorkspace2, IFeatureWorkspace, IWorkspaceEdit, IDataset
     {
         internal GdbWorkspace(string path, esriWorkspaceType type, IWorkspaceFactory factory)
         {
@@ -193,7 +193,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public void Rename(string name) { throw new NotSupportedException(); }
     }
 
-    public interface IWorkspaceName : IName
+    public partial interface IWorkspaceName : IName
     {
         string PathName { get; set; }
         string WorkspaceFactoryProgID { get; set; }
@@ -204,7 +204,7 @@ namespace ESRI.ArcGIS.Geodatabase
         string Category { get; }
     }
 
-    public class WorkspaceNameClass : IWorkspaceName
+    public partial class WorkspaceNameClass : IWorkspaceName
     {
         public string PathName { get; set; }
         public string WorkspaceFactoryProgID { get; set; }
@@ -217,7 +217,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public object Open() { return DataStore.OpenWorkspace(PathName); }
     }
 
-    public interface IDatasetName : IName
+    public partial interface IDatasetName : IName
     {
         string Name { get; set; }
         IWorkspaceName WorkspaceName { get; set; }
@@ -225,10 +225,10 @@ namespace ESRI.ArcGIS.Geodatabase
         string Category { get; }
     }
 
-    public interface IFeatureClassName { }
-    public interface ITableName { }
+    public partial interface IFeatureClassName { }
+    public partial interface ITableName { }
 
-    public abstract class DatasetNameBase : IDatasetName
+    public abstract partial class DatasetNameBase : IDatasetName
     {
         public string Name { get; set; }
         public IWorkspaceName WorkspaceName { get; set; }
@@ -242,24 +242,24 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public class FeatureClassNameClass : DatasetNameBase, IFeatureClassName
+    public partial class FeatureClassNameClass : DatasetNameBase, IFeatureClassName
     {
         public override esriDatasetType Type { get { return esriDatasetType.esriDTFeatureClass; } }
     }
 
-    public class TableNameClass : DatasetNameBase, ITableName
+    public partial class TableNameClass : DatasetNameBase, ITableName
     {
         public override esriDatasetType Type { get { return esriDatasetType.esriDTTable; } }
     }
 
-    public interface IFileNames
+    public partial interface IFileNames
     {
         void Add(string name);
         string Next();
         void Reset();
     }
 
-    public class FileNamesClass : IFileNames
+    public partial class FileNamesClass : IFileNames
     {
         private readonly List<string> m_names = new List<string>();
         private int m_pos;
@@ -268,7 +268,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public void Reset() { m_pos = 0; }
     }
 
-    public interface IWorkspaceFactory
+    public partial interface IWorkspaceFactory
     {
         IWorkspace OpenFromFile(string fileName, int hWnd);
         IWorkspace Open(IPropertySet connectionProperties, int hWnd);
@@ -281,13 +281,13 @@ namespace ESRI.ArcGIS.Geodatabase
         string get_WorkspaceDescription(bool plural);
     }
 
-    public interface IWorkspaceFactory2 : IWorkspaceFactory
+    public partial interface IWorkspaceFactory2 : IWorkspaceFactory
     {
         IWorkspace OpenFromString(string connectStr, int hWnd);
     }
 
     /// <summary>Opens and creates workspaces of one kind.</summary>
-    public abstract class WorkspaceFactoryBase : IWorkspaceFactory2
+    public abstract partial class WorkspaceFactoryBase : IWorkspaceFactory2
     {
         public abstract esriWorkspaceType WorkspaceType { get; }
         protected abstract string Extension { get; }

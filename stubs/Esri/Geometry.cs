@@ -56,7 +56,7 @@ namespace ESRI.ArcGIS.Geometry
         esriExtendTangents = 3,
     }
 
-    public interface IGeometry
+    public partial interface IGeometry
     {
         esriGeometryType GeometryType { get; }
         esriGeometryDimension Dimension { get; }
@@ -69,10 +69,10 @@ namespace ESRI.ArcGIS.Geometry
         void SnapToSpatialReference();
     }
 
-    public interface IZAware { bool ZAware { get; set; } }
-    public interface IMAware { bool MAware { get; set; } }
+    public partial interface IZAware { bool ZAware { get; set; } }
+    public partial interface IMAware { bool MAware { get; set; } }
 
-    public interface IPoint : IGeometry
+    public partial interface IPoint : IGeometry
     {
         double X { get; set; }
         double Y { get; set; }
@@ -84,7 +84,7 @@ namespace ESRI.ArcGIS.Geometry
         int Compare(IPoint otherPoint);
     }
 
-    public interface IEnvelope : IGeometry
+    public partial interface IEnvelope : IGeometry
     {
         double XMin { get; set; }
         double YMin { get; set; }
@@ -105,7 +105,7 @@ namespace ESRI.ArcGIS.Geometry
         void Offset(double x, double y);
     }
 
-    public interface IArea
+    public partial interface IArea
     {
         double Area { get; }
         IPoint Centroid { get; }
@@ -114,7 +114,7 @@ namespace ESRI.ArcGIS.Geometry
         void QueryLabelPoint(IPoint pLabelPoint);
     }
 
-    public interface ICurve : IGeometry
+    public partial interface ICurve : IGeometry
     {
         double Length { get; }
         IPoint FromPoint { get; set; }
@@ -124,32 +124,32 @@ namespace ESRI.ArcGIS.Geometry
         void ReverseOrientation();
     }
 
-    public interface IPolycurve : ICurve
+    public partial interface IPolycurve : ICurve
     {
         void Densify(double maxSegmentLength, double maxDeviation);
         void Generalize(double maxAllowableOffset);
         void Smooth(double maxAllowableOffset);
     }
 
-    public interface IPolygon : IPolycurve
+    public partial interface IPolygon : IPolycurve
     {
         int ExteriorRingCount { get; }
         void Close();
         void SimplifyPreserveFromTo();
     }
 
-    public interface IPolygon4 : IPolygon { }
+    public partial interface IPolygon4 : IPolygon { }
 
-    public interface IPolyline : IPolycurve
+    public partial interface IPolyline : IPolycurve
     {
         void SimplifyNetwork();
     }
 
-    public interface IMultipoint : IGeometry { }
-    public interface IRing : ICurve { bool IsExterior { get; } void Close(); }
-    public interface IPath : ICurve { }
+    public partial interface IMultipoint : IGeometry { }
+    public partial interface IRing : ICurve { bool IsExterior { get; } void Close(); }
+    public partial interface IPath : ICurve { }
 
-    public interface IPointCollection
+    public partial interface IPointCollection
     {
         int PointCount { get; }
         IPoint get_Point(int index);
@@ -163,9 +163,9 @@ namespace ESRI.ArcGIS.Geometry
         void ReplacePoints(int index, int comeCount, int goCount, ref IPoint newPoints);
     }
 
-    public interface IPointCollection4 : IPointCollection { }
+    public partial interface IPointCollection4 : IPointCollection { }
 
-    public interface IGeometryCollection
+    public partial interface IGeometryCollection
     {
         int GeometryCount { get; }
         IGeometry get_Geometry(int index);
@@ -177,16 +177,16 @@ namespace ESRI.ArcGIS.Geometry
         void GeometriesChanged();
     }
 
-    public interface IEnumGeometry
+    public partial interface IEnumGeometry
     {
         int Count { get; }
         void Reset();
         IGeometry Next();
     }
 
-    public interface IGeometryBridge { }
+    public partial interface IGeometryBridge { }
 
-    public interface ITopologicalOperator
+    public partial interface ITopologicalOperator
     {
         IGeometry Buffer(double distance);
         IGeometry Union(IGeometry other);
@@ -203,10 +203,10 @@ namespace ESRI.ArcGIS.Geometry
         void Cut(IPolyline cutter, out IGeometry leftGeom, out IGeometry rightGeom);
     }
 
-    public interface ITopologicalOperator2 : ITopologicalOperator { bool IsKnownSimple_2 { set; } }
-    public interface ITopologicalOperator3 : ITopologicalOperator2 { }
+    public partial interface ITopologicalOperator2 : ITopologicalOperator { bool IsKnownSimple_2 { set; } }
+    public partial interface ITopologicalOperator3 : ITopologicalOperator2 { }
 
-    public interface IRelationalOperator
+    public partial interface IRelationalOperator
     {
         bool Contains(IGeometry other);
         bool Within(IGeometry other);
@@ -218,7 +218,7 @@ namespace ESRI.ArcGIS.Geometry
         bool Relation(IGeometry other, string relationDescription);
     }
 
-    public interface IProximityOperator
+    public partial interface IProximityOperator
     {
         double ReturnDistance(IGeometry other);
         IPoint ReturnNearestPoint(IPoint p, esriSegmentExtension extension);
@@ -226,7 +226,7 @@ namespace ESRI.ArcGIS.Geometry
     }
 
     /// <summary>Common work of every geometry: conversion to NetTopologySuite and the operators.</summary>
-    public abstract class GeometryBase : IGeometry, IClone, ITopologicalOperator3, IRelationalOperator, IProximityOperator, IZAware, IMAware
+    public abstract partial class GeometryBase : IGeometry, IClone, ITopologicalOperator3, IRelationalOperator, IProximityOperator, IZAware, IMAware
     {
         internal static readonly Nts.GeometryFactory Factory = new Nts.GeometryFactory();
 
@@ -455,7 +455,7 @@ namespace ESRI.ArcGIS.Geometry
         }
     }
 
-    public class PointClass : GeometryBase, IPoint
+    public partial class PointClass : GeometryBase, IPoint
     {
         private bool m_empty = true;
         private double m_x, m_y;
@@ -483,7 +483,7 @@ namespace ESRI.ArcGIS.Geometry
         public override string ToString() { return IsEmpty ? "POINT EMPTY" : "POINT (" + m_x + " " + m_y + ")"; }
     }
 
-    public class EnvelopeClass : GeometryBase, IEnvelope
+    public partial class EnvelopeClass : GeometryBase, IEnvelope
     {
         private bool m_empty = true;
         private double m_xmin, m_ymin, m_xmax, m_ymax;
@@ -568,7 +568,7 @@ namespace ESRI.ArcGIS.Geometry
     }
 
     /// <summary>A geometry made of parts, each a list of vertices.</summary>
-    public abstract class PartsGeometry : GeometryBase, IPointCollection4, IGeometryCollection
+    public abstract partial class PartsGeometry : GeometryBase, IPointCollection4, IGeometryCollection
     {
         internal List<List<IPoint>> Parts = new List<List<IPoint>>();
 
@@ -740,7 +740,7 @@ namespace ESRI.ArcGIS.Geometry
         public void Smooth(double maxAllowableOffset) { }
     }
 
-    public class PolylineClass : PartsGeometry, IPolyline
+    public partial class PolylineClass : PartsGeometry, IPolyline
     {
         public override esriGeometryType GeometryType { get { return esriGeometryType.esriGeometryPolyline; } }
         public override esriGeometryDimension Dimension { get { return esriGeometryDimension.esriGeometry1Dimension; } }
@@ -755,18 +755,18 @@ namespace ESRI.ArcGIS.Geometry
         }
     }
 
-    public class PathClass : PolylineClass, IPath
+    public partial class PathClass : PolylineClass, IPath
     {
         public override esriGeometryType GeometryType { get { return esriGeometryType.esriGeometryPath; } }
     }
 
-    public class LineClass : PathClass
+    public partial class LineClass : PathClass
     {
         public override esriGeometryType GeometryType { get { return esriGeometryType.esriGeometryLine; } }
         public void PutCoords(IPoint from, IPoint to) { Parts = new List<List<IPoint>> { new List<IPoint> { from, to } }; }
     }
 
-    public class PolygonClass : PartsGeometry, IPolygon4, IArea
+    public partial class PolygonClass : PartsGeometry, IPolygon4, IArea
     {
         public override esriGeometryType GeometryType { get { return esriGeometryType.esriGeometryPolygon; } }
         public override esriGeometryDimension Dimension { get { return esriGeometryDimension.esriGeometry2Dimension; } }
@@ -834,13 +834,13 @@ namespace ESRI.ArcGIS.Geometry
         public void QueryLabelPoint(IPoint pLabelPoint) { var c = LabelPoint; pLabelPoint.PutCoords(c.X, c.Y); pLabelPoint.SpatialReference = SpatialReference; }
     }
 
-    public class RingClass : PolygonClass, IRing
+    public partial class RingClass : PolygonClass, IRing
     {
         public override esriGeometryType GeometryType { get { return esriGeometryType.esriGeometryRing; } }
         public bool IsExterior { get { return Parts.Count > 0 && !NetTopologySuite.Algorithm.Orientation.IsCCW(Coords(Parts[0]).Concat(new[] { Coords(Parts[0])[0] }).ToArray()); } }
     }
 
-    public class MultipointClass : PartsGeometry, IMultipoint
+    public partial class MultipointClass : PartsGeometry, IMultipoint
     {
         public override esriGeometryType GeometryType { get { return esriGeometryType.esriGeometryMultipoint; } }
         public override esriGeometryDimension Dimension { get { return esriGeometryDimension.esriGeometry0Dimension; } }
@@ -850,7 +850,7 @@ namespace ESRI.ArcGIS.Geometry
     }
 
     /// <summary>A list of geometries of any kind.</summary>
-    public class GeometryBagClass : IGeometryCollection, IEnumGeometry, IGeometry
+    public partial class GeometryBagClass : IGeometryCollection, IEnumGeometry, IGeometry
     {
         private readonly List<IGeometry> m_items = new List<IGeometry>();
         private int m_pos;

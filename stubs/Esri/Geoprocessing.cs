@@ -20,7 +20,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         esriGPParameterTypeDerived = 2,
     }
 
-    public interface IGPParameter
+    public partial interface IGPParameter
     {
         string Name { get; }
         string DisplayName { get; }
@@ -37,7 +37,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         UID ControlCLSID { get; }
     }
 
-    public interface IGPParameterEdit
+    public partial interface IGPParameterEdit
     {
         string Name { get; set; }
         string DisplayName { get; set; }
@@ -55,18 +55,18 @@ namespace ESRI.ArcGIS.Geoprocessing
         void AddDependency(string name);
     }
 
-    public interface IGPParameter3 : IGPParameter
+    public partial interface IGPParameter3 : IGPParameter
     {
         int DisplayOrder { get; }
     }
 
-    public interface IGPParameterEdit3 : IGPParameterEdit
+    public partial interface IGPParameterEdit3 : IGPParameterEdit
     {
         int DisplayOrder { get; set; }
     }
 
     /// <summary>One tool parameter and its value.</summary>
-    public class GPParameterClass : IGPParameter3, IGPParameterEdit3, IClone
+    public partial class GPParameterClass : IGPParameter3, IGPParameterEdit3, IClone
     {
         public string Name { get; set; }
         public string DisplayName { get; set; }
@@ -99,7 +99,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         public override string ToString() { return Name + "=" + (Value == null ? "" : Value.GetAsText()); }
     }
 
-    public interface IGPEnvironment
+    public partial interface IGPEnvironment
     {
         string Name { get; set; }
         string DisplayName { get; set; }
@@ -108,7 +108,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         IGPDataType DataType { get; set; }
     }
 
-    public class GPEnvironmentClass : IGPEnvironment
+    public partial class GPEnvironmentClass : IGPEnvironment
     {
         public string Name { get; set; }
         public string DisplayName { get; set; }
@@ -117,13 +117,13 @@ namespace ESRI.ArcGIS.Geoprocessing
         public IGPDataType DataType { get; set; }
     }
 
-    public interface IEnumGPEnvironment
+    public partial interface IEnumGPEnvironment
     {
         void Reset();
         IGPEnvironment Next();
     }
 
-    public interface IGPEnvironmentManager
+    public partial interface IGPEnvironmentManager
     {
         IGPEnvironmentManager Parent { get; set; }
         IGPEnvironment FindEnvironment(string name);
@@ -133,7 +133,7 @@ namespace ESRI.ArcGIS.Geoprocessing
     }
 
     /// <summary>The settings a tool runs under; a child manager has its parent's as a fallback.</summary>
-    public class GPEnvironmentManagerClass : IGPEnvironmentManager
+    public partial class GPEnvironmentManagerClass : IGPEnvironmentManager
     {
         private readonly List<IGPEnvironment> m_envs = new List<IGPEnvironment>();
         public IGPEnvironmentManager Parent { get; set; }
@@ -163,7 +163,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         public void RemoveAll() { m_envs.Clear(); }
     }
 
-    public interface IGPName : IName
+    public partial interface IGPName : IName
     {
         string Name { get; set; }
         string DisplayName { get; set; }
@@ -172,14 +172,14 @@ namespace ESRI.ArcGIS.Geoprocessing
         IGPFunctionFactory Factory { get; set; }
     }
 
-    public interface IGPFunctionName
+    public partial interface IGPFunctionName
     {
         esriLicenseExtensionCode RequiredExtension { get; set; }
         int HelpContext { get; set; }
         string MetadataFile { get; set; }
     }
 
-    public class GPFunctionNameClass : IGPName, IGPFunctionName
+    public partial class GPFunctionNameClass : IGPName, IGPFunctionName
     {
         public string Name { get; set; }
         public string DisplayName { get; set; }
@@ -193,20 +193,20 @@ namespace ESRI.ArcGIS.Geoprocessing
         public object Open() { return Factory == null ? null : Factory.GetFunction(Name); }
     }
 
-    public interface IEnumGPName
+    public partial interface IEnumGPName
     {
         void Reset();
         IGPName Next();
     }
 
-    public class EnumGPNameClass : ArrayClass, IEnumGPName
+    public partial class EnumGPNameClass : ArrayClass, IEnumGPName
     {
         private int m_pos;
         public void Reset() { m_pos = 0; }
         public IGPName Next() { return m_pos < Count ? (IGPName)get_Element(m_pos++) : null; }
     }
 
-    public interface IGPFunction
+    public partial interface IGPFunction
     {
         string Name { get; }
         string DisplayName { get; }
@@ -222,13 +222,13 @@ namespace ESRI.ArcGIS.Geoprocessing
         string MetadataFile { get; }
     }
 
-    public interface IGPFunction2 : IGPFunction
+    public partial interface IGPFunction2 : IGPFunction
     {
         void UpdateParameters(IArray paramvalues, IGPEnvironmentManager pEnvMgr);
         void UpdateMessages(IArray paramvalues, IGPEnvironmentManager pEnvMgr, IGPMessages Messages);
     }
 
-    public interface IGPFunctionFactory
+    public partial interface IGPFunctionFactory
     {
         string Name { get; }
         string Alias { get; }
@@ -239,7 +239,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         IGPName GetFunctionName(string name);
     }
 
-    public interface IGPSystemToolboxLocation
+    public partial interface IGPSystemToolboxLocation
     {
         string PathName { get; set; }
     }

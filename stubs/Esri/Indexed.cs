@@ -4,7 +4,7 @@ using System;
 namespace ESRI.ArcGIS.esriSystem
 {
     /// <summary>An indexed COM property seen from C#: x.Name[i] reads, x.Name[i] = v writes.</summary>
-    public sealed class Indexed<TKey, TValue>
+    public sealed partial class Indexed<TKey, TValue>
     {
         private readonly Func<TKey, TValue> m_get;
         private readonly Action<TKey, TValue> m_set;

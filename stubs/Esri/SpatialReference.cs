@@ -28,7 +28,7 @@ namespace ESRI.ArcGIS.Geometry
         esriSRUnit_SurveyMile = 9035,
     }
 
-    public interface ISpatialReference : IClone
+    public partial interface ISpatialReference : IClone
     {
         string Name { get; }
         string Alias { get; }
@@ -41,31 +41,31 @@ namespace ESRI.ArcGIS.Geometry
         void Changed();
     }
 
-    public interface IGeographicCoordinateSystem : ISpatialReference { }
+    public partial interface IGeographicCoordinateSystem : ISpatialReference { }
 
-    public interface ILinearUnit
+    public partial interface ILinearUnit
     {
         string Name { get; }
         double MetersPerUnit { get; }
         int FactoryCode { get; }
     }
 
-    public class LinearUnitClass : ILinearUnit
+    public partial class LinearUnitClass : ILinearUnit
     {
         public string Name { get; set; } = "Meter";
         public double MetersPerUnit { get; set; } = 1;
         public int FactoryCode { get; set; } = 9001;
     }
 
-    public interface IProjectedCoordinateSystem : ISpatialReference
+    public partial interface IProjectedCoordinateSystem : ISpatialReference
     {
         ILinearUnit CoordinateUnit { get; }
         IGeographicCoordinateSystem GeographicCoordinateSystem { get; }
     }
 
-    public interface IUnknownCoordinateSystem : ISpatialReference { }
+    public partial interface IUnknownCoordinateSystem : ISpatialReference { }
 
-    public interface ISpatialReferenceResolution
+    public partial interface ISpatialReferenceResolution
     {
         double get_XYResolution(bool bStandardUnits);
         void set_XYResolution(bool bStandardUnits, double res);
@@ -73,19 +73,19 @@ namespace ESRI.ArcGIS.Geometry
         void SetDefaultXYResolution();
     }
 
-    public interface ISpatialReferenceTolerance
+    public partial interface ISpatialReferenceTolerance
     {
         double XYTolerance { get; set; }
         void SetDefaultXYTolerance();
     }
 
-    public interface IESRISpatialReferenceGEN
+    public partial interface IESRISpatialReferenceGEN
     {
         void ExportToESRISpatialReference(out string str, out int cBytes);
     }
 
     /// <summary>A coordinate system known by its WKT (and factory code where it has one).</summary>
-    public class SpatialReferenceBase : ISpatialReference, IGeographicCoordinateSystem, IProjectedCoordinateSystem,
+    public partial class SpatialReferenceBase : ISpatialReference, IGeographicCoordinateSystem, IProjectedCoordinateSystem,
         IUnknownCoordinateSystem, ISpatialReferenceResolution, ISpatialReferenceTolerance, IESRISpatialReferenceGEN
     {
         internal CoordinateSystem CS;
@@ -170,11 +170,11 @@ namespace ESRI.ArcGIS.Geometry
         }
     }
 
-    public class GeographicCoordinateSystemClass : SpatialReferenceBase { }
-    public class ProjectedCoordinateSystemClass : SpatialReferenceBase { }
-    public class UnknownCoordinateSystemClass : SpatialReferenceBase { }
+    public partial class GeographicCoordinateSystemClass : SpatialReferenceBase { }
+    public partial class ProjectedCoordinateSystemClass : SpatialReferenceBase { }
+    public partial class UnknownCoordinateSystemClass : SpatialReferenceBase { }
 
-    public interface ISpatialReferenceFactory
+    public partial interface ISpatialReferenceFactory
     {
         IGeographicCoordinateSystem CreateGeographicCoordinateSystem(int gcsType);
         IProjectedCoordinateSystem CreateProjectedCoordinateSystem(int pcsType);
@@ -183,9 +183,9 @@ namespace ESRI.ArcGIS.Geometry
         ILinearUnit CreateUnit(int unitType);
     }
 
-    public interface ISpatialReferenceFactory3 : ISpatialReferenceFactory { }
+    public partial interface ISpatialReferenceFactory3 : ISpatialReferenceFactory { }
 
-    public class SpatialReferenceEnvironmentClass : ISpatialReferenceFactory3
+    public partial class SpatialReferenceEnvironmentClass : ISpatialReferenceFactory3
     {
         public IGeographicCoordinateSystem CreateGeographicCoordinateSystem(int gcsType)
         {

@@ -4,32 +4,32 @@ using ESRI.ArcGIS.Geodatabase;
 
 namespace ESRI.ArcGIS.DataSourcesFile
 {
-    public class ShapefileWorkspaceFactoryClass : WorkspaceFactoryBase
+    public partial class ShapefileWorkspaceFactoryClass : WorkspaceFactoryBase
     {
         public override esriWorkspaceType WorkspaceType { get { return esriWorkspaceType.esriFileSystemWorkspace; } }
         protected override string Extension { get { return ""; } }
     }
 
-    public class ShapefileWorkspaceFactory : ShapefileWorkspaceFactoryClass { }
+    public partial class ShapefileWorkspaceFactory : ShapefileWorkspaceFactoryClass { }
 }
 
 namespace ESRI.ArcGIS.DataSourcesOleDB
 {
-    public class TextFileWorkspaceFactoryClass : ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass { }
+    public partial class TextFileWorkspaceFactoryClass : ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass { }
 }
 
 namespace ESRI.ArcGIS.DataSourcesGDB
 {
-    public class FileGDBWorkspaceFactoryClass : WorkspaceFactoryBase
+    public partial class FileGDBWorkspaceFactoryClass : WorkspaceFactoryBase
     {
         public override esriWorkspaceType WorkspaceType { get { return esriWorkspaceType.esriLocalDatabaseWorkspace; } }
         protected override string Extension { get { return ".gdb"; } }
     }
 
-    public class FileGDBWorkspaceFactory : FileGDBWorkspaceFactoryClass { }
+    public partial class FileGDBWorkspaceFactory : FileGDBWorkspaceFactoryClass { }
 
     /// <summary>Workspaces that live only while the process runs.</summary>
-    public class InMemoryWorkspaceFactoryClass : WorkspaceFactoryBase
+    public partial class InMemoryWorkspaceFactoryClass : WorkspaceFactoryBase
     {
         public override esriWorkspaceType WorkspaceType { get { return esriWorkspaceType.esriLocalDatabaseWorkspace; } }
         protected override string Extension { get { return ""; } }
@@ -40,7 +40,7 @@ namespace ESRI.ArcGIS.DataSourcesGDB
         public override bool IsWorkspace(string fileName) { return DataStore.IsInMemory(fileName); }
     }
 
-    public class ScratchWorkspaceFactoryClass : InMemoryWorkspaceFactoryClass
+    public partial class ScratchWorkspaceFactoryClass : InMemoryWorkspaceFactoryClass
     {
         public IWorkspace DefaultScratchWorkspace { get { return OpenFromFile(DataStore.InMemoryPrefix + "scratch", 0); } }
     }

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace ESRI.ArcGIS.esriSystem
 {
-    public interface IArray
+    public partial interface IArray
     {
         int Count { get; }
         object get_Element(int index);
@@ -17,7 +17,7 @@ namespace ESRI.ArcGIS.esriSystem
         void RemoveAll();
     }
 
-    public class ArrayClass : IArray, IEnumerable
+    public partial class ArrayClass : IArray, IEnumerable
     {
         protected readonly List<object> m_items = new List<object>();
         public int Count { get { return m_items.Count; } }
@@ -30,37 +30,37 @@ namespace ESRI.ArcGIS.esriSystem
         public IEnumerator GetEnumerator() { return m_items.GetEnumerator(); }
     }
 
-    public interface IClone
+    public partial interface IClone
     {
         IClone Clone();
     }
 
-    public interface UID
+    public partial interface UID
     {
         object Value { get; set; }
         int SubType { get; set; }
     }
 
-    public class UIDClass : UID
+    public partial class UIDClass : UID
     {
         public object Value { get; set; }
         public int SubType { get; set; }
     }
 
-    public interface IName
+    public partial interface IName
     {
         string NameString { get; set; }
         object Open();
     }
 
-    public interface IProgressor
+    public partial interface IProgressor
     {
         string Message { get; set; }
         void Show();
         void Hide();
     }
 
-    public interface IStepProgressor : IProgressor
+    public partial interface IStepProgressor : IProgressor
     {
         int MinRange { get; set; }
         int MaxRange { get; set; }
@@ -71,7 +71,7 @@ namespace ESRI.ArcGIS.esriSystem
     }
 
     /// <summary>Progress of a run: keeps the position and the last message.</summary>
-    public class StepProgressorClass : IStepProgressor
+    public partial class StepProgressorClass : IStepProgressor
     {
         public string Message { get; set; }
         public int MinRange { get; set; }
@@ -84,7 +84,7 @@ namespace ESRI.ArcGIS.esriSystem
         public int OffsetPosition(int offset) { int old = Position; Position += offset; return old; }
     }
 
-    public interface ITrackCancel
+    public partial interface ITrackCancel
     {
         IProgressor Progressor { get; set; }
         bool CancelOnClick { get; set; }
@@ -95,7 +95,7 @@ namespace ESRI.ArcGIS.esriSystem
         bool ProcessMessages { get; set; }
     }
 
-    public class TrackCancelClass : ITrackCancel
+    public partial class TrackCancelClass : ITrackCancel
     {
         private bool m_cancelled;
         public IProgressor Progressor { get; set; } = new StepProgressorClass();
@@ -107,7 +107,7 @@ namespace ESRI.ArcGIS.esriSystem
         public void Reset() { m_cancelled = false; }
     }
 
-    public interface IPropertySet
+    public partial interface IPropertySet
     {
         int Count { get; }
         void SetProperty(string name, object value);
@@ -119,7 +119,7 @@ namespace ESRI.ArcGIS.esriSystem
     }
 
     /// <summary>Named values, names compared without case.</summary>
-    public class PropertySetClass : IPropertySet, IClone
+    public partial class PropertySetClass : IPropertySet, IClone
     {
         private readonly List<KeyValuePair<string, object>> m_items = new List<KeyValuePair<string, object>>();
 
