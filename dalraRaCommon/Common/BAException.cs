@@ -26,3 +26,15 @@ namespace dalraRa.Common
         }
     }
 }
+
+namespace dalraRa.Common
+{
+    public partial class BAGPException
+    {
+        /// <summary>An error whose message text takes the arguments.</summary>
+        public BAGPException(int errorCode, Exception inner, params object[] args) : base(MessageManager.FormatMessage(errorCode, args), inner)
+        {
+            ErrorCode = errorCode;
+        }
+    }
+}

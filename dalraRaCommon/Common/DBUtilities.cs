@@ -19,6 +19,8 @@ namespace dalraRa.Common
             Shapefile,
             FileGDB,
             SDE,
+            PersonalGDB,
+            esriFileGDB = FileGDB,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>

@@ -99,12 +99,6 @@ namespace ESRI.ArcGIS.Geodatabase
     public partial class DEShapeFileClass : DEFeatureClassClass { }
     public partial class DEShapeFileTypeClass : GPDataTypeBase<DEShapeFileClass> { public override string Name { get { return "DEShapefile"; } } }
 
-    public partial class GPTableViewClass : DETableClass
-    {
-        public override IGPDataType DataType { get { return new GPTableViewTypeClass(); } }
-        public string WhereClause { get; set; }
-    }
-    public partial class GPTableViewTypeClass : GPDataTypeBase<GPTableViewClass> { public override string Name { get { return "GPTableView"; } } }
 
     public partial interface IGPPoint { double X { get; set; } double Y { get; set; } void SetCoords(double x, double y); }
     public partial class GPPointClass : GPValueBase, IGPPoint
@@ -152,6 +146,16 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 }
 
+namespace ESRI.ArcGIS.Geoprocessing
+{
+    public partial class GPTableViewClass : DETableClass
+    {
+        public override IGPDataType DataType { get { return new GPTableViewTypeClass(); } }
+        public string WhereClause { get; set; }
+    }
+    public partial class GPTableViewTypeClass : GPDataTypeBase<GPTableViewClass> { public override string Name { get { return "GPTableView"; } } }
+}
+
 namespace ESRI.ArcGIS.DataSourcesFile
 {
     public partial class DEFolderClass : DataElementBase
@@ -172,13 +176,18 @@ namespace ESRI.ArcGIS.DataSourcesFile
     public partial class DELayerTypeClass : GPDataTypeBase<DELayerClass> { public override string Name { get { return "DELayer"; } } }
 }
 
-namespace ESRI.ArcGIS.Carto
+namespace ESRI.ArcGIS.DataSourcesFile
 {
     public partial interface IGPLayer
     {
         IDataElement DataElement { get; set; }
         string WhereClause { get; set; }
     }
+}
+
+namespace ESRI.ArcGIS.Carto
+{
+    using ESRI.ArcGIS.DataSourcesFile;
 
     public partial interface IGPFeatureLayer : IGPLayer { }
 

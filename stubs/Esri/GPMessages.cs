@@ -46,6 +46,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public bool IsWarning() { return Type == esriGPMessageType.esriGPMessageTypeWarning; }
         public bool IsInformational() { return Type == esriGPMessageType.esriGPMessageTypeInformative; }
         public bool IsAbort() { return Type == esriGPMessageType.esriGPMessageTypeAbort; }
+        public bool IsEqual(IClone other) { return other is IGPMessage m && m.Type == Type && m.ErrorCode == ErrorCode && m.Description == Description; }
         public IClone Clone() { return new GPMessageClass { Type = Type, ErrorCode = ErrorCode, Description = Description }; }
         public override string ToString() { return Description; }
     }
@@ -115,6 +116,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public void Remove(int index) { m_messages.RemoveAt(index); }
         public void Clear() { m_messages.Clear(); }
 
+        public bool IsEqual(IClone other) { return ReferenceEquals(this, other); }
         public IClone Clone()
         {
             var copy = new GPMessagesClass();

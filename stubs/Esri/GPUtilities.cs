@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.DataSourcesFile;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 
@@ -14,7 +15,8 @@ namespace ESRI.ArcGIS.Geoprocessing
         IFeatureLayer DecodeFeatureLayer(IGPValue value);
         void DecodeFeatureLayer(IGPValue value, out IFeatureClass featureClass, out IQueryFilter queryFilter);
         IFeatureClass DecodeFeatureClass(IGPValue value);
-        ITable DecodeDETable(IGPValue value);
+        IDETable DecodeDETable(IGPValue value);
+        ITable DecodeTable(IGPValue value);
         ILayer DecodeLayer(IGPValue value);
         void DecodeTableView(IGPValue value, out ITable table, out IQueryFilter queryFilter);
         IFeatureClass OpenFeatureClassFromString(string catalogPath);
@@ -82,7 +84,24 @@ namespace ESRI.ArcGIS.Geoprocessing
             return OpenFeatureClassFromString(path);
         }
 
-        public ITable DecodeDETable(IGPValue value)
+        /// <summary>The data element describing the table a value names (its path, fields and shape).</summary>
+        public IDETable DecodeDETable(IGPValue value)
+        {
+            var table = DecodeTable(value);
+            var t = (GdbTable)table;
+            IDETable de = t.ShapeFieldName == null ? new DETableClass() : new DEFeatureClassClass
+            {
+                ShapeType = t.ShapeType, ShapeFieldName = t.ShapeFieldName, SpatialReference = t.SpatialReference, Extent = t.Extent,
+            };
+            de.CatalogPath = t.Path;
+            de.Fields = (IFields)((IClone)t.Fields).Clone();
+            de.OIDFieldName = t.OIDFieldName;
+            de.HasOID = t.HasOID;
+            return de;
+        }
+
+        /// <summary>The table a value names: a layer's feature class, or the table at its path.</summary>
+        public ITable DecodeTable(IGPValue value)
         {
             var path = PathOf(value);
             if (value is GPFeatureLayerClass gl && gl.Layer is IFeatureLayer l) return (ITable)l.FeatureClass;
@@ -92,7 +111,7 @@ namespace ESRI.ArcGIS.Geoprocessing
 
         public void DecodeTableView(IGPValue value, out ITable table, out IQueryFilter queryFilter)
         {
-            table = DecodeDETable(value);
+            table = DecodeTable(value);
             var where = value is GPTableViewClass tv ? tv.WhereClause : null;
             queryFilter = string.IsNullOrEmpty(where) ? null : new QueryFilterClass { WhereClause = where };
         }

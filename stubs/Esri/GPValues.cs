@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geodatabase;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
@@ -65,6 +66,20 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
+    public partial interface IGPCodedValueDomain : IGPDomain
+    {
+        int CodeCount { get; }
+        void AddCode(IGPValue value, string name);
+        void AddStringCode(string value, string name);
+        IGPValue get_Value(int index);
+        Indexed<int, IGPValue> Value { get; }
+        string get_Name(int index);
+        IGPValue FindValue(string name);
+        string FindName(string value);
+        void DeleteCode(string name);
+        void Empty();
+    }
+
     public abstract partial class GPValueBase : IGPValue, IClone
     {
         public abstract IGPDataType DataType { get; }
@@ -72,6 +87,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public abstract void Empty();
         public abstract string GetAsText();
         public abstract IGPMessage SetAsText(string text);
+        public virtual bool IsEqual(IClone other) { return other is IGPValue v && v.GetAsText() == GetAsText(); }
         public virtual IClone Clone()
         {
             var copy = (GPValueBase)MemberwiseClone();
@@ -79,7 +95,10 @@ namespace ESRI.ArcGIS.Geodatabase
         }
         public override string ToString() { return GetAsText(); }
     }
+}
 
+namespace ESRI.ArcGIS.Geoprocessing
+{
     public partial interface IGPString { string Value { get; set; } }
     public partial class GPStringClass : GPValueBase, IGPString
     {
@@ -98,14 +117,16 @@ namespace ESRI.ArcGIS.Geodatabase
         private bool m_empty = true;
         private bool m_value;
         public bool Value { get { return m_value; } set { m_value = value; m_empty = false; } }
-        public override IGPDataType DataType { get { return new GPBooleanTypeClass(); } }
+        public override IGPDataType DataType { get { return new GPBooleanTypeClass { TrueKeyword = TrueKeyword, FalseKeyword = FalseKeyword }; } }
         public override bool IsEmpty() { return m_empty; }
         public override void Empty() { m_empty = true; m_value = false; }
-        public override string GetAsText() { return m_empty ? "" : (m_value ? "true" : "false"); }
+        public override string GetAsText() { return m_empty ? "" : (m_value ? TrueKeyword ?? "true" : FalseKeyword ?? "false"); }
         public override IGPMessage SetAsText(string text)
         {
             var t = (text ?? "").Trim().ToLowerInvariant();
             if (t == "") { Empty(); return GPMsg.Ok(); }
+            if (TrueKeyword != null && t == TrueKeyword.ToLowerInvariant()) { Value = true; return GPMsg.Ok(); }
+            if (FalseKeyword != null && t == FalseKeyword.ToLowerInvariant()) { Value = false; return GPMsg.Ok(); }
             if (t == "true" || t == "1" || t == "yes") { Value = true; return GPMsg.Ok(); }
             if (t == "false" || t == "0" || t == "no") { Value = false; return GPMsg.Ok(); }
             return GPMsg.Error("Not a boolean: " + text);
@@ -248,19 +269,6 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public partial interface IGPCodedValueDomain : IGPDomain
-    {
-        int CodeCount { get; }
-        void AddCode(IGPValue value, string name);
-        void AddStringCode(string value, string name);
-        IGPValue get_Value(int index);
-        Indexed<int, IGPValue> Value { get; }
-        string get_Name(int index);
-        IGPValue FindValue(string name);
-        string FindName(string value);
-        void DeleteCode(string name);
-        void Empty();
-    }
 
     /// <summary>A list of allowed values, each with a name.</summary>
     public partial class GPCodedValueDomain : IGPCodedValueDomain, IClone
@@ -291,6 +299,7 @@ namespace ESRI.ArcGIS.Geodatabase
                 return GPMsg.Ok();
             return GPMsg.Error("Value is not a member of " + string.Join(" | ", m_codes.Select(c => c.Key.GetAsText())) + ".");
         }
+        public bool IsEqual(IClone other) { return ReferenceEquals(this, other); }
         public IClone Clone()
         {
             var copy = new GPCodedValueDomainClass();
@@ -324,7 +333,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 }
 
-namespace ESRI.ArcGIS.Geodatabase
+namespace ESRI.ArcGIS.Geoprocessing
 {
     public partial interface IGPFieldDomain : IGPDomain
     {
@@ -343,7 +352,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public IGPMessage MemberOf(IGPValue value)
         {
             var f = value as IField;
-            if (f == null || m_types.Count == 0 || m_types.Contains(f.Type)) return GPMsg.Ok();
+            if (f == null || m_types.Count == 0 || m_types.Contains(f.Type) || m_keyFields.Contains(f.Name)) return GPMsg.Ok();
             return GPMsg.Error("Field " + f.Name + " is not of an accepted type.");
         }
     }

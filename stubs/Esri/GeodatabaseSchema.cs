@@ -183,6 +183,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public string GetAsText() { return Name ?? ""; }
         public IGPMessage SetAsText(string text) { Name = text; return new GPMessageClass(); }
 
+        public bool IsEqual(IClone other) { return other is IField f && f.Name == Name && f.Type == Type && f.Length == Length; }
         public IClone Clone() { return (FieldClass)MemberwiseClone(); }
         public override string ToString() { return Name; }
     }
@@ -234,6 +235,7 @@ namespace ESRI.ArcGIS.Geodatabase
             List[index] = field;
         }
         public int FieldCount_2 { set { while (List.Count < value) List.Add(null); } }
+        public bool IsEqual(IClone other) { return other is IFields f && f.FieldCount == FieldCount && Enumerable.Range(0, FieldCount).All(i => ((IClone)List[i]).IsEqual((IClone)f.get_Field(i))); }
         public IClone Clone() { return new FieldsClass { List = List.Select(f => (IField)((IClone)f).Clone()).ToList() }; }
     }
 
@@ -281,6 +283,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public int AvgNumPoints_2 { get { return AvgNumPoints; } set { AvgNumPoints = value; } }
         public double get_GridSize(int index) { return 0; }
         public void set_GridSize(int index, double size) { }
+        public bool IsEqual(IClone other) { return other is IGeometryDef d && d.GeometryType == GeometryType; }
         public IClone Clone() { return (GeometryDefClass)MemberwiseClone(); }
     }
 
@@ -366,6 +369,7 @@ namespace ESRI.ArcGIS.Geodatabase
         }
         public ISpatialReference get_OutputSpatialReference(string fieldName) { ISpatialReference sr; return OutputSR.TryGetValue(fieldName ?? "", out sr) ? sr : null; }
         public void set_OutputSpatialReference(string fieldName, ISpatialReference sr) { OutputSR[fieldName ?? ""] = sr; }
+        public bool IsEqual(IClone other) { return other is IQueryFilter f && f.WhereClause == WhereClause && f.SubFields == SubFields; }
         public virtual IClone Clone()
         {
             var copy = (QueryFilterClass)MemberwiseClone();

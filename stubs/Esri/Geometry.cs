@@ -244,6 +244,7 @@ namespace ESRI.ArcGIS.Geometry
         /// <summary>Moves every vertex through f (used for projection).</summary>
         protected abstract void TransformCoords(Func<double, double, double[]> f);
 
+        public virtual bool IsEqual(IClone other) { return other is GeometryBase g && g.IsEmpty == IsEmpty && (IsEmpty || ToNts().EqualsExact(g.ToNts())); }
         public abstract IClone Clone();
 
         public IEnvelope Envelope

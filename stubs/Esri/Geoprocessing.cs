@@ -89,6 +89,7 @@ namespace ESRI.ArcGIS.Geoprocessing
             Dependencies.Add(name);
         }
 
+        public bool IsEqual(IClone other) { return other is IGPParameter p && p.Name == Name && (p.Value == null ? Value == null : Value != null && p.Value.GetAsText() == Value.GetAsText()); }
         public IClone Clone()
         {
             var copy = (GPParameterClass)MemberwiseClone();

@@ -139,6 +139,7 @@ namespace ESRI.ArcGIS.Geometry
             cBytes = str.Length;
         }
 
+        public bool IsEqual(IClone other) { return other is ISpatialReference sr && Same(this, sr); }
         public IClone Clone() { return new SpatialReferenceBase { CS = CS, FactoryCode = FactoryCode, m_xyTolerance = m_xyTolerance }; }
 
         /// <summary>True when both stand for the same coordinate system.</summary>

@@ -169,6 +169,7 @@ namespace ESRI.ArcGIS.esriSystem
             return true;
         }
 
+        public bool IsEqual(IClone other) { return other is IPropertySet p && IsEqual(p); }
         public IClone Clone()
         {
             var copy = new PropertySetClass();

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using dalraRa.ReportTemplates;
 using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geoprocessing;
 
 namespace dalraRa.GpFunctions.FusionReports
 {
