@@ -67,7 +67,7 @@ namespace GpHost
             }
 
             IGPEnvironmentManager envMgr = new GPEnvironmentManagerClass();
-            var validation = tool.Validate(parameters, true, envMgr);
+            var validation = tool.Validate(parameters, false, envMgr);
             bool bad = false;
             for (int i = 0; i < validation.Count; i++)
             {

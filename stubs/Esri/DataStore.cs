@@ -250,7 +250,7 @@ namespace ESRI.ArcGIS.Geodatabase
                     foreach (var r in t.Rows)
                     {
                         var g = r.Values[t.ShapeIndex] as GeometryBase;
-                        writer.Geometry = g == null || g.IsEmpty ? null : Fit(g.ToNts(), options.ShapeType);
+                        writer.Geometry = g == null || g.IsEmpty ? Empty(options.ShapeType) : Fit(g.ToNts(), options.ShapeType);
                         for (int k = 0; k < attrFields.Count; k++) writer.Fields[k].Value = DbfValue(r.Values[attrFields[k]]);
                         writer.Write();
                     }
@@ -277,6 +277,16 @@ namespace ESRI.ArcGIS.Geodatabase
             if (type == ShapeType.MultiPoint && g is NetTopologySuite.Geometries.Point p)
                 return f.CreateMultiPoint(new[] { p });
             return g;
+        }
+
+        /// <summary>An empty shape of the type (a row with no shape).</summary>
+        private static NetTopologySuite.Geometries.Geometry Empty(ShapeType type)
+        {
+            var f = GeometryBase.Factory;
+            if (type.IsPoint()) return f.CreatePoint();
+            if (type.IsMultiPoint()) return f.CreateMultiPoint();
+            if (type.IsPolyLine()) return f.CreateMultiLineString();
+            return f.CreateMultiPolygon();
         }
 
         private static object DbfValue(object v)

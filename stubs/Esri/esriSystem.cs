@@ -146,7 +146,7 @@ namespace ESRI.ArcGIS.esriSystem
 
         public void GetAllProperties(out object names, out object values)
         {
-            names = m_items.Select(p => (object)p.Key).ToArray();
+            names = m_items.Select(p => p.Key).ToArray();
             values = m_items.Select(p => p.Value).ToArray();
         }
 
