@@ -291,7 +291,7 @@ namespace dalraRa.GpFunctions
 			
 				if (newFeatureClass == null)
 				{
-					base.MessageManager.AddMessage(esriGPMessageType.esriGPMessageTypeError, 80012, messages);
+					MessageManager.AddMessage(esriGPMessageType.esriGPMessageTypeError, 80012, messages);
 				}
 			
 				m_outFeatureLayer = CreateOutputFeatureLayer(newFeatureClass);

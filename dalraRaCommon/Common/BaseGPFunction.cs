@@ -139,6 +139,7 @@ namespace dalraRa.Common
 
         protected virtual void CleanUpFunction()
         {
+            RunCleanupHandlers();
             m_metaValues = new MetadataValues();
             m_renderer = null;
         }

@@ -19,6 +19,7 @@ namespace dalraRa.Common
             Shapefile,
             FileGDB,
             SDE,
+            FILE_GEODATABASE_WT = FileGDB,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>

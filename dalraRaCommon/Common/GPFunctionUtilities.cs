@@ -46,7 +46,9 @@ namespace dalraRa.Common
         {
             if (messages == null) return;
             var text = MessageManager.GetMessage(code);
-            messages.AddError(code, ex == null || ex.Message == text ? text : text + " " + ex.Message);
+            if (ex is BAGPException) text = ex.Message + (ex.InnerException == null || ex.Message.Contains(ex.InnerException.Message) ? "" : " " + ex.InnerException.Message);
+            else if (ex != null && ex.Message != text) text += " " + ex.Message;
+            messages.AddError(code, text);
         }
 
         /// <summary>True when the messages hold an error.</summary>

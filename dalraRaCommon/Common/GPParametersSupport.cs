@@ -353,14 +353,14 @@ namespace dalraRa.Common
             }
 
             /// <summary>Gives the output data element the schema of the input table, when one is given.</summary>
-            public void PopulateOutputDataElement(ITable inputTable, string outputParamName)
+            public void PopulateOutputDataElement(IDETable inputTable, string outputParamName)
             {
                 var de = UnpackGPValue(outputParamName) as IDETable;
                 if (de == null || inputTable == null) return;
                 de.Fields = (IFields)((IClone)inputTable.Fields).Clone();
                 de.OIDFieldName = inputTable.OIDFieldName;
                 de.HasOID = inputTable.HasOID;
-                if (de is IDEFeatureClass defc && inputTable is IFeatureClass fc)
+                if (de is IDEFeatureClass defc && inputTable is IDEFeatureClass fc)
                 {
                     defc.ShapeType = fc.ShapeType;
                     defc.ShapeFieldName = fc.ShapeFieldName;

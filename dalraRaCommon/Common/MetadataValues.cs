@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
@@ -35,7 +36,7 @@ namespace dalraRa.Common
         public string LinkField { get; set; }
         public string LongDescriptionFieldName { get; set; }
 
-        private static readonly string[] s_names = { "LayerName", "IDField", "NameField", "LinkField", "LongDescriptionFieldName" };
+        private static readonly string[] s_names = typeof(MetadataValues).GetProperties().Where(p => p.PropertyType == typeof(string)).Select(p => p.Name).ToArray();
 
         private IFeatureClass Target { get { return FeatureClass ?? (FeatureLayer == null ? null : FeatureLayer.FeatureClass); } }
 

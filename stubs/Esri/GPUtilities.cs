@@ -14,7 +14,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         IFeatureLayer DecodeFeatureLayer(IGPValue value);
         void DecodeFeatureLayer(IGPValue value, out IFeatureClass featureClass, out IQueryFilter queryFilter);
         IFeatureClass DecodeFeatureClass(IGPValue value);
-        ITable DecodeDETable(IGPValue value);
+        IDETable DecodeDETable(IGPValue value);
         ILayer DecodeLayer(IGPValue value);
         void DecodeTableView(IGPValue value, out ITable table, out IQueryFilter queryFilter);
         IFeatureClass OpenFeatureClassFromString(string catalogPath);
@@ -82,7 +82,23 @@ namespace ESRI.ArcGIS.Geoprocessing
             return OpenFeatureClassFromString(path);
         }
 
-        public ITable DecodeDETable(IGPValue value)
+        /// <summary>The data element describing the table a value names (its path, fields and shape).</summary>
+        public IDETable DecodeDETable(IGPValue value)
+        {
+            var path = PathOf(value);
+            var t = TableOf(value);
+            var fc = t as IFeatureClass;
+            DETableClass de = fc != null && fc.ShapeFieldName != null
+                ? new DEFeatureClassClass { ShapeType = fc.ShapeType, ShapeFieldName = fc.ShapeFieldName, SpatialReference = ((IGeoDataset)fc).SpatialReference, Extent = ((IGeoDataset)fc).Extent }
+                : new DETableClass();
+            de.CatalogPath = t is GdbTable g ? g.Path : path;
+            de.Fields = t.Fields;
+            de.OIDFieldName = t.OIDFieldName;
+            de.HasOID = t.HasOID;
+            return de;
+        }
+
+        private ITable TableOf(IGPValue value)
         {
             var path = PathOf(value);
             if (value is GPFeatureLayerClass gl && gl.Layer is IFeatureLayer l) return (ITable)l.FeatureClass;
@@ -92,7 +108,7 @@ namespace ESRI.ArcGIS.Geoprocessing
 
         public void DecodeTableView(IGPValue value, out ITable table, out IQueryFilter queryFilter)
         {
-            table = DecodeDETable(value);
+            table = TableOf(value);
             var where = value is GPTableViewClass tv ? tv.WhereClause : null;
             queryFilter = string.IsNullOrEmpty(where) ? null : new QueryFilterClass { WhereClause = where };
         }
