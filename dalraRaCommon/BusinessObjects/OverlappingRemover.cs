@@ -56,7 +56,7 @@ namespace BABusinessObjectsLib
                         : overlap.Intersection(Closer(centers[j], centers[i], overlap.EnvelopeInternal));
                     if (!lost.IsEmpty) area = area.Difference(lost);
                 }
-                result[i] = area;
+                result[i] = Clean(area);
                 ProgressorUtilities.DoStep(TrackCancel);
             }
 
@@ -65,6 +65,15 @@ namespace BABusinessObjectsLib
             for (int i = 0; i < n; i++)
                 output.AddGeometry(frame.PolygonFromLocal(result[i], shapes[i].SpatialReference ?? sr));
             return output;
+        }
+
+        /// <summary>The polygons of the geometry, valid and without slivers left by the cuts.</summary>
+        private static Nts.Geometry Clean(Nts.Geometry g)
+        {
+            g = NetTopologySuite.Geometries.Utilities.GeometryFixer.Fix(g);
+            double min = g.Area * 1e-9;
+            var parts = Enumerable.Range(0, g.NumGeometries).Select(g.GetGeometryN).OfType<Nts.Polygon>().Where(p => p.Area > min).ToArray();
+            return parts.Length == 1 ? (Nts.Geometry)parts[0] : LocalFrame.Factory.CreateMultiPolygon(parts);
         }
 
         /// <summary>The half-plane of the places nearer to a than to b, as a polygon covering the envelope.</summary>

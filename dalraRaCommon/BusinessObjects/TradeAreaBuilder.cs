@@ -61,8 +61,10 @@ namespace BABusinessObjectsLib
             return n.IsEmpty ? null : n.Coordinate;
         }
 
+        /// <summary>The polygon back in the target reference, its vertices first snapped to millimetres so that none lies on a neighbouring edge.</summary>
         public IPolygon PolygonFromLocal(Nts.Geometry g, ISpatialReference target)
         {
+            g = NetTopologySuite.Precision.GeometryPrecisionReducer.Reduce(g, new Nts.PrecisionModel(1000));
             var r = GeometryBase.FromNts(g, m_local, esriGeometryType.esriGeometryPolygon);
             r.Project(target ?? SRUtilities.CreateWGS84SR());
             return (IPolygon)r;

@@ -53,16 +53,31 @@ namespace dalraRa.Common
             if (value != null && m_ipGPUtilities.Exists(value)) m_ipGPUtilities.Delete(value);
         }
 
-        /// <summary>The output feature class of an input one (the fields are the tool's, see GetOutputFields).</summary>
+        /// <summary>
+        /// The output feature class of an input one: the tool's fields (GetOutputFields) and, when the
+        /// input's attributes are attached, the input's other fields.
+        /// </summary>
         protected virtual IFeatureClass CreateOutputFeatureClass(IFeatureClass inFeatureClass)
         {
-            return CreateOutputFeatureClass();
+            var fields = (IFieldsEdit)GetOutputFields();
+            if (m_attachStoreAttributes && inFeatureClass != null)
+            {
+                for (int i = 0; i < inFeatureClass.Fields.FieldCount; i++)
+                {
+                    var f = inFeatureClass.Fields.get_Field(i);
+                    if (f.Type != esriFieldType.esriFieldTypeOID && f.Type != esriFieldType.esriFieldTypeGeometry && fields.FindField(f.Name) < 0)
+                        fields.AddField((IField)((ESRI.ArcGIS.esriSystem.IClone)f).Clone());
+                }
+            }
+            var workspace = CreateWorkspace(m_workspacePath, m_wsType);
+            DBUtilities.DeleteDataset(workspace, m_FCName);
+            IFields fixedFields;
+            var fc = DBUtilities.CreateFeatureClass((IFeatureWorkspace)workspace, m_FCName, fields, out fixedFields);
+            m_fieldMap.Parse(fc, fields, fixedFields);
+            return fc;
         }
 
-        /// <summary>
-        /// Copies the values of the input feature into the output fields of the same (mapped) name, but
-        /// not into the trade area fields the tool writes itself.
-        /// </summary>
+        /// <summary>Copies the values of the input feature into the output fields of the same (mapped) name.</summary>
         protected void TransferFeatureAttributes(IFeature feature, IRowBuffer buffer)
         {
             var fields = feature.Fields;
@@ -70,7 +85,7 @@ namespace dalraRa.Common
             {
                 var field = fields.get_Field(i);
                 if (field.Type == esriFieldType.esriFieldTypeOID || field.Type == esriFieldType.esriFieldTypeGeometry
-                    || field.Type == esriFieldType.esriFieldTypeBlob || TAFieldsGenerator.IsTradeAreaField(field.Name))
+                    || field.Type == esriFieldType.esriFieldTypeBlob)
                     continue;
                 int target = m_fieldMap.OrigName2FixedIndex(field.Name);
                 if (target >= 0) buffer.set_Value(target, feature.get_Value(i));

@@ -107,7 +107,19 @@ namespace ESRI.ArcGIS.Carto
         public IFeatureClass FeatureClass { get { return m_fc; } set { m_fc = value; m_selection = null; } }
         public string DataSourceType { get; set; }
         public bool Selectable { get; set; } = true;
-        public string DisplayField { get; set; }
+        private string m_displayField;
+        /// <summary>The field that names features: when not set, the first text field with NAME in its name, else the first text field.</summary>
+        public string DisplayField
+        {
+            get
+            {
+                if (!string.IsNullOrEmpty(m_displayField) || m_fc == null) return m_displayField;
+                var text = Enumerable.Range(0, m_fc.Fields.FieldCount).Select(m_fc.Fields.get_Field).Where(f => f.Type == esriFieldType.esriFieldTypeString).ToList();
+                var named = text.FirstOrDefault(f => f.Name.IndexOf("NAME", StringComparison.OrdinalIgnoreCase) >= 0) ?? text.FirstOrDefault();
+                return named == null ? m_fc.OIDFieldName : named.Name;
+            }
+            set { m_displayField = value; }
+        }
         public esriGeometryType ShapeType { get { return m_fc == null ? esriGeometryType.esriGeometryNull : m_fc.ShapeType; } }
         public IFeatureRenderer Renderer { get; set; }
         public IFeatureClass DisplayFeatureClass { get { return m_fc; } }

@@ -46,11 +46,12 @@ namespace ESRI.ArcGIS.Geoprocessing
 
         private static string PathOf(IGPValue value) { return value == null ? "" : value.GetAsText().Trim(); }
 
-        /// <summary>The layer a value names: a layer object, a .lyr file or a feature class path.</summary>
+        /// <summary>The layer a value names: a layer object, a .lyr file or a feature class path; null for no value.</summary>
         public ILayer DecodeLayer(IGPValue value)
         {
             if (value is GPFeatureLayerClass gl && gl.Layer != null) return gl.Layer;
             var path = PathOf(value);
+            if (path == "") return null;
             if (path.EndsWith(".lyr", StringComparison.OrdinalIgnoreCase))
             {
                 if (!File.Exists(path.Replace('\\', '/'))) throw new System.Runtime.InteropServices.COMException("Layer file not found: " + path);
