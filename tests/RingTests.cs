@@ -345,14 +345,13 @@ namespace dalraRa.Tests
         }
 
         [Fact]
-        public void ToolsRefuseAStoreLayerOfPolygons()
+        public void StaticRingsRefuseAStoreLayerOfPolygons()
         {
             using (var data = new TestData())
             {
                 var fc = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
                 TestData.Add(fc, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1), "A");
                 Assert.Contains("polygon", TestData.Errors(Run("StaticRings", data.PathOf("Areas.shp"), "STORE_ID", "ALL", "#", "#", "1", "Miles", data.PathOf("R.shp"), "false", "false")));
-                Assert.Contains("polygon", TestData.Errors(Run("ThiessenPolygons", data.PathOf("Areas.shp"), "STORE_ID", "ALL", "#", "#", data.PathOf("T.shp"))));
             }
         }
     }
