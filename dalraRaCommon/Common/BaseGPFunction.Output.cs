@@ -13,14 +13,6 @@ namespace dalraRa.Common
         /// <summary>True when a wizard runs the tool (it then talks to the user itself).</summary>
         public bool InvokedFromWizard { get; set; }
 
-        /// <summary>Deletes the output data when it is there already, so the tool can write it anew.</summary>
-        protected void DeleteOutput(IDataElement output)
-        {
-            if (output == null || string.IsNullOrEmpty(output.CatalogPath)) return;
-            var value = output as IGPValue;
-            if (value != null && m_ipGPUtilities.Exists(value)) m_ipGPUtilities.Delete(value);
-        }
-
         /// <summary>Keeps an object until the run's clean-up, which releases it.</summary>
         protected void ManageLifetime(object o)
         {

@@ -140,6 +140,7 @@ namespace dalraRa.Common
         protected virtual void CleanUpFunction()
         {
             ReleaseManaged();
+            RunCleanupHandlers();
             m_metaValues = new MetadataValues();
             m_renderer = null;
         }

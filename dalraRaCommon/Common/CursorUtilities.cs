@@ -51,17 +51,4 @@ namespace dalraRa.Common
             if (System.IO.Directory.Exists(path)) System.IO.Directory.Delete(path, true);
         }
     }
-
-    /// <summary>The user cancelled the run.</summary>
-    public partial class CancelException : BAException
-    {
-        public CancelException() : base("Cancelled") { }
-    }
-
-    /// <summary>A tool error that tells the user what to change in the input.</summary>
-    public partial class BAGPUserInfoException : BAGPException
-    {
-        public BAGPUserInfoException(int errorCode) : base(errorCode) { }
-        public BAGPUserInfoException(int errorCode, Exception inner) : base(errorCode, inner) { }
-    }
 }

@@ -73,15 +73,6 @@ namespace dalraRa.Common
         }
     }
 
-    public static partial class ProgressorUtilities
-    {
-        /// <summary>Stops the run (CancelException) when the user asked to cancel it.</summary>
-        public static void TrackCancel(ESRI.ArcGIS.esriSystem.ITrackCancel trackCancel)
-        {
-            if (trackCancel != null && !trackCancel.Continue()) throw new CancelException();
-        }
-    }
-
     /// <summary>What the desktop application offers the tools; there is none when no desktop hosts them.</summary>
     public partial interface IDesktopUtilities
     {

@@ -21,6 +21,7 @@ namespace dalraRa.Common
             SDE,
             PersonalGDB,
             esriFileGDB = FileGDB,
+            FILE_GEODATABASE_WT = FileGDB,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>
