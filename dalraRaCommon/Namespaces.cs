@@ -1,0 +1,16 @@
+// Libraries of the product that files import but use nothing of yet; each namespace is declared here
+// so that those using directives stand.
+namespace BACommon
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace BackGroundGPLib
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.BackGroundGP
+{
+    internal static class NamespaceOfTheProduct { }
+}
