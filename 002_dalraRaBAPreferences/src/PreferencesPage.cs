@@ -270,6 +270,7 @@ namespace dalraRa.BAPreferences
         private RadioButton vbScriptRB;
         private CheckBox displayCreditsCheckBox;
         private CheckBox preferOnlineDataCheckBox;
+        private LinkLabel fieldsVisibilityLinkLabel;
         private System.ComponentModel.IContainer components = null;
 
 		#region Init
@@ -442,6 +443,7 @@ namespace dalraRa.BAPreferences
             this.tabData = new System.Windows.Forms.TabPage();
             this.alternativeAliasesCombobox = new System.Windows.Forms.ComboBox();
             this.useAlternativeAliasesCheckbox = new System.Windows.Forms.CheckBox();
+            this.fieldsVisibilityLinkLabel = new System.Windows.Forms.LinkLabel();
             this.groupBox14 = new System.Windows.Forms.GroupBox();
             this.numOfItemsToAnalyzeCombo = new System.Windows.Forms.ComboBox();
             this.label11 = new System.Windows.Forms.Label();
@@ -1118,6 +1120,7 @@ namespace dalraRa.BAPreferences
             // 
             this.tabData.Controls.Add(this.alternativeAliasesCombobox);
             this.tabData.Controls.Add(this.useAlternativeAliasesCheckbox);
+            this.tabData.Controls.Add(this.fieldsVisibilityLinkLabel);
             this.tabData.Controls.Add(this.groupBox14);
             this.tabData.Controls.Add(this.groupBox10);
             this.tabData.Controls.Add(this.groupBox1);
@@ -1137,6 +1140,12 @@ namespace dalraRa.BAPreferences
             this.useAlternativeAliasesCheckbox.Name = "useAlternativeAliasesCheckbox";
             this.useAlternativeAliasesCheckbox.UseVisualStyleBackColor = true;
             this.useAlternativeAliasesCheckbox.CheckedChanged += new System.EventHandler(this.useAlternativeAliasesCheckbox_CheckedChanged);
+            // 
+            // fieldsVisibilityLinkLabel
+            // 
+            resources.ApplyResources(this.fieldsVisibilityLinkLabel, "fieldsVisibilityLinkLabel");
+            this.fieldsVisibilityLinkLabel.Name = "fieldsVisibilityLinkLabel";
+            this.fieldsVisibilityLinkLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.fieldsVisibilityLinkLabel_LinkClicked);
             // 
             // groupBox14
             // 
@@ -1161,6 +1170,7 @@ namespace dalraRa.BAPreferences
             resources.GetString("numOfItemsToAnalyzeCombo.Items6")});
             resources.ApplyResources(this.numOfItemsToAnalyzeCombo, "numOfItemsToAnalyzeCombo");
             this.numOfItemsToAnalyzeCombo.Name = "numOfItemsToAnalyzeCombo";
+            this.numOfItemsToAnalyzeCombo.TextChanged += new System.EventHandler(this.numOfItemsToAnalyzeCombo_TextChanged);
             // 
             // label11
             // 

@@ -56,7 +56,7 @@ namespace dalraRa.Common
     /// <summary>The data set the product works with: the one the "Default Dataset ID" property names.</summary>
     public static partial class DatasetUtilities
     {
-        private class Dataset : IDSDataset
+        private partial class Dataset : IDSDataset
         {
             public string ID { get; set; }
             public string Caption { get; set; }

@@ -33,23 +33,6 @@ namespace ESRI.ArcGIS.Geometry
         esriGeometry3Dimension = 6,
     }
 
-    public enum esriUnits
-    {
-        esriUnknownUnits = 0,
-        esriInches = 1,
-        esriPoints = 2,
-        esriFeet = 3,
-        esriYards = 4,
-        esriMiles = 5,
-        esriNauticalMiles = 6,
-        esriMillimeters = 7,
-        esriCentimeters = 8,
-        esriMeters = 9,
-        esriKilometers = 10,
-        esriDecimalDegrees = 11,
-        esriDecimeters = 12,
-    }
-
     public enum esriSegmentExtension
     {
         esriNoExtension = 0,

@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace dalraRa.Common
+{
+    /// <summary>
+    /// The user's sign-in to the online portal. This installation has no portal to sign in to, so the user is never
+    /// signed in and the online features say so.
+    /// </summary>
+    public static partial class AGOUtilities
+    {
+        public static bool SignedIn { get { return false; } }
+        public static bool SignedInWithOrganizationalLevel2Account { get { return SignedIn; } }
+        public static bool PortalConsumeCredits { get { return SignedIn; } }
+    }
+}
+
+namespace dalraRa.Common.GEClient
+{
+    public static partial class ArcGISOnline
+    {
+        /// <summary>The sign-in an online request runs with; Exception tells why none can be made.</summary>
+        public partial class ArcGISOnlineInfo
+        {
+            public ArcGISOnlineInfo()
+            {
+                if (!AGOUtilities.SignedIn)
+                    Exception = new BAUserInfoException(RMW.GetStr("IDS_AGO_STATUS_NOT_SIGNED_IN", typeof(ArcGISOnline)));
+            }
+
+            public Exception Exception { get; set; }
+        }
+
+        /// <summary>The proxy the online requests go through (global properties ProxyURL, ProxyLogin, ProxyPassword).</summary>
+        public static void LoadProxySettings(out string url, out string login, out string password)
+        {
+            url = BARegistryUtilities.GetGlobalProperty("ProxyURL") as string ?? "";
+            login = BARegistryUtilities.GetGlobalProperty("ProxyLogin") as string ?? "";
+            password = BARegistryUtilities.GetGlobalProperty("ProxyPassword") as string ?? "";
+        }
+
+        public static void SaveProxySettings(string url, string login, string password)
+        {
+            BARegistryUtilities.SetGlobalProperty("ProxyURL", url ?? "");
+            BARegistryUtilities.SetGlobalProperty("ProxyLogin", login ?? "");
+            BARegistryUtilities.SetGlobalProperty("ProxyPassword", password ?? "");
+        }
+    }
+
+    public partial class GEHierarchy
+    {
+        public string id { get; set; }
+        public string Caption { get; set; }
+        public override string ToString() { return Caption; }
+    }
+
+    /// <summary>A country the online data covers, with its data sets and hierarchies.</summary>
+    public partial class CountryInfo
+    {
+        public string id { get; set; }
+        public string name { get; set; }
+        public string defaultDatasetID { get; set; }
+        public string[] datasets { get; set; } = new string[0];
+        public GEHierarchy[] Hierarchies { get; set; } = new GEHierarchy[0];
+    }
+
+    public static partial class Geoenrichment
+    {
+        /// <summary>Stands for all countries.</summary>
+        public static readonly CountryInfo Global = new CountryInfo { id = "GLOBAL", name = "Global" };
+
+        /// <summary>Countries are offered by hierarchy rather than by data set.</summary>
+        public static bool UseHierarchies { get { return true; } }
+
+        /// <summary>The country the global property names; Global when none is named.</summary>
+        public static CountryInfo DefaultCountryInfo
+        {
+            get
+            {
+                var id = GlobalProperties.DefaultGeoenrichmentCountry;
+                return string.IsNullOrEmpty(id) ? Global : new CountryInfo { id = id, name = id };
+            }
+        }
+
+        /// <summary>The countries of the online service; it needs a sign-in, which the run's info carries.</summary>
+        public static CountryInfo[] GetCountriesEx(ArcGISOnline.ArcGISOnlineInfo info)
+        {
+            if (info.Exception != null) throw info.Exception;
+            throw new BAUserInfoException(RMW.GetStr("IDS_AGO_STATUS_NOT_SIGNED_IN", typeof(Geoenrichment)));
+        }
+
+        public static IEnumerable<GEHierarchy> GetCountryHierarchies(CountryInfo country)
+        {
+            return country.Hierarchies ?? new GEHierarchy[0];
+        }
+
+        public static string[] GetCountryDatasets(CountryInfo country)
+        {
+            return country.datasets ?? new string[0];
+        }
+
+        /// <summary>The hierarchy of the country's default data set, else its first.</summary>
+        public static GEHierarchy GetCountryDefaultHierarchy(CountryInfo country)
+        {
+            var all = GetCountryHierarchies(country).ToList();
+            return all.FirstOrDefault(h => h.id == country.defaultDatasetID) ?? all.FirstOrDefault();
+        }
+    }
+}
