@@ -43,6 +43,26 @@ namespace dalraRa.BAPreferences
             m_table.RowDeleted += (s, e) => Edited();
         }
 
+        /// <summary>
+        /// The grid's table styles. The framework lets styles without a mapping name stand side by side (they map
+        /// no table); Mono refuses a second one, so those are left out here and the others go to the grid.
+        /// </summary>
+        public new TableStyleList TableStyles { get { return new TableStyleList(this); } }
+
+        public partial class TableStyleList
+        {
+            private readonly CascadingToleranceGrid m_grid;
+            public TableStyleList(CascadingToleranceGrid grid) { m_grid = grid; }
+
+            public void AddRange(DataGridTableStyle[] styles)
+            {
+                foreach (var style in styles.Where(s => !string.IsNullOrEmpty(s.MappingName)))
+                    m_grid.BaseTableStyles.Add(style);
+            }
+        }
+
+        private GridTableStylesCollection BaseTableStyles { get { return base.TableStyles; } }
+
         public string DemoCalcSettingProp { get { return "DemoCalcSettings"; } }
         public string CascadingToleranceProp { get { return "CascadingTolerance"; } }
         public string SquaredMeasureUnitsPropName { get { return "Units"; } }
@@ -85,7 +105,7 @@ namespace dalraRa.BAPreferences
             m_units = units;
             m_settings = settings;
             m_hierarchy = hierarchy;
-            if (!TableStyles.Contains(m_style)) TableStyles.Add(m_style);
+            if (!base.TableStyles.Contains(m_style)) base.TableStyles.Add(m_style);
             DataSource = m_table;
         }
 

@@ -30,6 +30,9 @@ namespace dalraRa.Common
             {
                 using (var k = Registry.CurrentUser.OpenSubKey(DatasetsKey))
                     m_ids = k == null ? new List<string>() : k.GetSubKeyNames().OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+                // Mono keeps key names in lower case: the current data set keeps the spelling its ID is stored in.
+                var current = CurrentDatasetID;
+                m_ids = m_ids.Select(id => string.Equals(id, current, StringComparison.OrdinalIgnoreCase) ? current : id).ToList();
             }
 
             public IDSDatasets Datasets { get { return this; } }
