@@ -25,7 +25,7 @@ namespace dalraRa.BAPreferences
 
         private readonly DataTable m_table = new DataTable("CascadingTolerance");
         private readonly DataGridTableStyle m_style = new DataGridTableStyle { MappingName = "CascadingTolerance", RowHeadersVisible = false };
-        private readonly DataGridTextBoxColumn m_thresholdColumn = new DataGridTextBoxColumn { MappingName = "Threshold", HeaderText = "Threshold", Width = 120 };
+        private readonly DataGridTextBoxColumn m_thresholdColumn = new DataGridTextBoxColumn { MappingName = "Threshold", HeaderText = "Threshold", Width = 200 };
         private DemoCalcMethodSearchMode m_searchMode;
         private esriUnits m_units = esriUnits.esriMiles;
         private DemoCalcSettings m_settings;
@@ -37,7 +37,7 @@ namespace dalraRa.BAPreferences
             m_table.Columns.Add("ID", typeof(string));
             m_table.Columns.Add("Level", typeof(string)).ReadOnly = true;
             m_table.Columns.Add("Threshold", typeof(double));
-            m_style.GridColumnStyles.Add(new DataGridTextBoxColumn { MappingName = "Level", HeaderText = "Level", ReadOnly = true, Width = 160 });
+            m_style.GridColumnStyles.Add(new DataGridTextBoxColumn { MappingName = "Level", HeaderText = "Level", ReadOnly = true, Width = 170 });
             m_style.GridColumnStyles.Add(m_thresholdColumn);
             m_table.RowChanged += (s, e) => Edited();
             m_table.RowDeleted += (s, e) => Edited();
