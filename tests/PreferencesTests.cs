@@ -238,12 +238,12 @@ namespace dalraRa.Tests
         }
 
         [Fact]
-        public void AWrongRecordCountOrAMissingDataFileGetsItsMessage()
+        public void AMissingDataFolderOrAWrongRecordCountGetsItsMessage()
         {
             using (var data = new PreferencesData())
             using (var host = new Form())
             {
-                File.Delete(data.Bds);
+                BARegistryUtilities.SetDatasetProperty("PrefsTest", "DemographyDataDir1", Path.Combine(Path.GetDirectoryName(data.Bds), "missing"));
                 var page = data.OpenPage(host);
                 var errors = Field<ErrorProvider>(page, "errorProvider1");
                 var records = Field<ComboBox>(page, "numOfItemsToAnalyzeCombo");

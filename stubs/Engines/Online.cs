@@ -1,3 +1,5 @@
+// Stand-in for the online portal and its geoenrichment service: this installation has no portal to sign in to,
+// so the user is never signed in and every online request says so. The proxy settings are kept as global properties.
 using System;
 using System.Collections.Generic;
 using System.Linq;
