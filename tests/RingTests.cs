@@ -51,7 +51,7 @@ namespace dalraRa.Tests
             File.WriteAllLines(Path.Combine(dir, "variables.csv"), new[] { "NAME,ALIAS,TYPE", "TOTPOP,Total Population,SUM", "MEDINC,Median Income,AVG" });
             return new RegistryScope()
                 .Set(@"Properties", "Default Dataset ID", "RINGTEST")
-                .Set(@"Datasets\RINGTEST", "DataDir", dir)
+                .Set(@"Datasets\RINGTEST", "DemographyDataDir1", dir)
                 .Set(@"Datasets\RINGTEST", "FusionTemplatesDir", dir);
         }
 

@@ -88,11 +88,6 @@ namespace BAInterfaces
         PointsSelectionMethodEnum PointsSelectionMethod { get; set; }
     }
 
-    /// <summary>Named properties (the product's global properties).</summary>
-    public partial interface IBA9PropertySet
-    {
-        object GetProperty(string name);
-    }
 }
 
 namespace BABusinessObjectsLib

@@ -102,7 +102,6 @@ namespace BACommonInterfacesLib
     /// <summary>A solver of service areas (drive time areas) over a network.</summary>
     public partial interface IServiceAreaSolver { }
     public partial interface IServiceAreaSolver3 : IServiceAreaSolver { bool SupportBreaks { get; } }
-    public partial interface IServiceAreaSolverInfo { string SolverID { get; } }
     public partial interface IBAServiceAreaSolver2 { INetworkDataset Network { get; set; } }
 }
 

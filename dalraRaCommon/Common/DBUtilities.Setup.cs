@@ -102,13 +102,4 @@ namespace dalraRa.Common
         }
     }
 
-    public static partial class DatasetUtilities
-    {
-        /// <summary>True when the current data set has the segmentation task (its "Tasks" property lists it).</summary>
-        public static bool SegmentationTaskExists()
-        {
-            var tasks = BARegistryUtilities.GetDatasetProperty("Tasks") as string;
-            return tasks != null && tasks.Split(',').Any(t => t.Trim() == "Segmentation");
-        }
-    }
 }

@@ -9,11 +9,11 @@ namespace dalraRa.Common
     /// Finds locators by the path of their locator file; the default one is the "DefaultLocator"
     /// global property.
     /// </summary>
-    public partial class BALocatorManager : IBALocatorManager
+    public partial class BALocatorManager : dalraRa.BAInterfaces.IBALocatorManager
     {
         private static readonly BALocatorManager s_instance = new BALocatorManager();
 
-        public static IBALocatorManager Instance { get { return s_instance; } }
+        public static dalraRa.BAInterfaces.IBALocatorManager Instance { get { return s_instance; } }
 
         /// <summary>The locator at that path, or null when there is none.</summary>
         public ILocator GetLocatorFromString(string locator)
@@ -35,7 +35,7 @@ namespace dalraRa.Common
 
     public static partial class LocatorUtilities
     {
-        public static IBALocatorManager GetBALocatorManager()
+        public static dalraRa.BAInterfaces.IBALocatorManager GetBALocatorManager()
         {
             return BALocatorManager.Instance;
         }

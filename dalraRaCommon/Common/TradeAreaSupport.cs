@@ -6,35 +6,12 @@ using ESRI.ArcGIS.Geometry;
 
 namespace dalraRa.Common
 {
-    /// <summary>The product's global properties (the registry's Properties key).</summary>
-    public static partial class BAPropertiesUtilities
-    {
-        private class GlobalPropertySet : IBA9PropertySet
-        {
-            public object GetProperty(string name) { return BARegistryUtilities.GetGlobalProperty(name); }
-        }
-
-        public static IBA9PropertySet GetBAGlobalProperties()
-        {
-            return new GlobalPropertySet();
-        }
-    }
-
     public static partial class WizardUtilities
     {
         /// <summary>Store attributes go with the trade areas unless the global property "AttachStoreAttributesToTradeAreas" is "false".</summary>
         public static bool AttachStoreAttributes()
         {
             return (BARegistryUtilities.GetGlobalProperty("AttachStoreAttributesToTradeAreas") as string) != "false";
-        }
-    }
-
-    public static partial class GlobalProperties
-    {
-        /// <summary>Outputs go to the project repository (the "ServerRepository" global property is "true").</summary>
-        public static bool ServerRepository
-        {
-            get { return (BARegistryUtilities.GetGlobalProperty("ServerRepository") as string) == "true"; }
         }
     }
 
@@ -66,25 +43,6 @@ namespace dalraRa.Common
             var g = (IGeometry)pc;
             g.SpatialReference = envelope.SpatialReference;
             return g;
-        }
-    }
-
-    /// <summary>The online account of the user (no one is signed in here).</summary>
-    public static partial class AGOUtilities
-    {
-        public static bool SignedInWithOrganizationalLevel2Account { get { return false; } }
-    }
-
-    /// <summary>The network dataset of the streets used for drive times.</summary>
-    public partial class NWDataset
-    {
-        private static readonly NWDataset s_instance = new NWDataset();
-        public static NWDataset Instance() { return s_instance; }
-
-        /// <summary>Throws: no street network is installed with the data, so drive times cannot be made.</summary>
-        public INetworkDataset NetworkDataset
-        {
-            get { throw new BAException(RMW.GetStr("IDS_NO_NETWORK_DATASET", typeof(NWDataset))); }
         }
     }
 

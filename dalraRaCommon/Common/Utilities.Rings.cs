@@ -62,14 +62,10 @@ namespace dalraRa.Common
             return IsFeatureClassBDS(featureClass) ? new BDSReaderClass(featureClass) : null;
         }
 
+        /// <summary>A polygon layer of the data folder, or a layer with a .bds file beside it.</summary>
         public static bool IsFeatureClassBDS(IFeatureClass featureClass)
         {
-            return featureClass != null && BDSData.Holds(featureClass);
-        }
-
-        public static bool IsLayerBDS(IFeatureLayer layer)
-        {
-            return layer != null && IsFeatureClassBDS(layer.FeatureClass);
+            return featureClass != null && (BDSData.Holds(featureClass) || new BDSReaderClass(featureClass).FileName != null);
         }
 
         /// <summary>Whether drive times follow the streets hierarchy (the "UseStreetsHierarchy" global property).</summary>

@@ -41,13 +41,6 @@ namespace BDSLib
         int FindSummarization(string name);
     }
 
-    /// <summary>The geography levels of the data, finest first.</summary>
-    public partial interface IBDSHierarchy
-    {
-        int LevelCount { get; }
-        IFeatureClass GetLevel(int index);
-    }
-
     public partial interface IBDSReader
     {
         IBDSSummarizations Summarizations { get; }
@@ -79,14 +72,35 @@ namespace BDSLib
         }
     }
 
-    public partial class BDSHierarchyClass : IBDSHierarchy
+    /// <summary>The geography levels of the data folder, finest first: its polygon layers.</summary>
+    public partial class BDSHierarchyClass : IBDSHierarchy, IBDSIndexingParameters, IBDSHierarchyFile
     {
+        private class Level : IBDSHierarchyLevel
+        {
+            public string ID { get; set; }
+            public string Caption { get; set; }
+            public double DefaultTolerance { get { return 0; } }
+        }
+
         internal readonly List<IFeatureClass> Levels = new List<IFeatureClass>();
+        public string Name { get { return FileName == null ? "" : Path.GetFileName(FileName); } }
+        public string FileName { get; internal set; }
+        public esriBAThresholdMeasureType MeasureType { get { return esriBAThresholdMeasureType.esriBAThresholdArea; } }
+        public int TimeToBuild { get { return 0; } }
         public int LevelCount { get { return Levels.Count; } }
         public IFeatureClass GetLevel(int index) { return Levels[index]; }
+
+        public IBDSHierarchyLevel get_Level(int index)
+        {
+            var ds = (IDataset)Levels[index];
+            return new Level { ID = ds.Name, Caption = ((IObjectClass)Levels[index]).AliasName };
+        }
     }
 
-    /// <summary>The reader of one business data layer: the variables its feature class holds.</summary>
+    /// <summary>
+    /// The reader of one business data layer: the variables its feature class holds, and the hierarchy of
+    /// its .bds file (beside the layer) or else that of the data folder.
+    /// </summary>
     public partial class BDSReaderClass : IBDSReader2
     {
         private readonly BDSSummarizationsClass m_sums = new BDSSummarizationsClass();
@@ -96,16 +110,20 @@ namespace BDSLib
             FeatureClass = featureClass;
             foreach (var v in BDSData.Variables)
                 if (featureClass.FindField(v.FieldName) >= 0) m_sums.Items.Add(v);
+            var ds = featureClass as IDataset;
+            var file = ds == null || ds.Workspace == null ? null : Path.Combine(ds.Workspace.PathName, ds.Name + ".bds");
+            FileName = file != null && File.Exists(file) ? file : null;
         }
 
         public IFeatureClass FeatureClass { get; private set; }
         public IBDSSummarizations Summarizations { get { return m_sums; } }
-        public IBDSHierarchy Hierarchy { get { return BDSData.Hierarchy; } }
+        public IBDSHierarchy Hierarchy { get { return FileName != null ? FileHierarchyOf() : FeatureClass != null ? BDSData.Hierarchy : null; } }
     }
 
     /// <summary>
-    /// The data folder: the "DataDir" property of the current data set (the data set named by the
-    /// global property "Default Dataset ID").
+    /// The data folder: the first of the current data set's data folders (its "DemographyDataDir1",
+    /// "DemographyDataDir2", ... properties; the data set is named by the global property "Default Dataset ID")
+    /// that holds a variables.csv.
     /// </summary>
     public static partial class BDSData
     {
@@ -122,8 +140,12 @@ namespace BDSLib
                     if (string.IsNullOrEmpty(id)) return null;
                     using (var ds = Registry.CurrentUser.OpenSubKey(ProductKey + @"\Datasets\" + id))
                     {
-                        var dir = ds == null ? null : ds.GetValue("DataDir") as string;
-                        return string.IsNullOrEmpty(dir) || !File.Exists(Path.Combine(dir, VariablesFile)) ? null : dir;
+                        for (int i = 1; ds != null && i < 20; i++)
+                        {
+                            var dir = ds.GetValue("DemographyDataDir" + i) as string;
+                            if (!string.IsNullOrEmpty(dir) && File.Exists(Path.Combine(dir, VariablesFile))) return dir;
+                        }
+                        return null;
                     }
                 }
             }
@@ -157,6 +179,7 @@ namespace BDSLib
                 var h = new BDSHierarchyClass();
                 var folder = Folder;
                 if (folder == null) return h;
+                h.FileName = folder;
                 var ws = (IFeatureWorkspace)new ShapefileWorkspaceFactoryClass().OpenFromFile(folder, 0);
                 var levels = Directory.GetFiles(folder, "*.shp").OrderBy(f => f, StringComparer.Ordinal)
                     .Select(f => ws.OpenFeatureClass(Path.GetFileNameWithoutExtension(f)))

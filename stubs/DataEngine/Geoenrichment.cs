@@ -39,53 +39,6 @@ namespace dalraRa.Common
 
 namespace dalraRa.Common.GEClient
 {
-    public partial class CountryInfo
-    {
-        public string ID { get; set; }
-    }
-
-    public partial class ServiceLimit
-    {
-        public int ESRIUnits { get; set; }
-        public object value { get; set; }
-    }
-
-    public partial class ServiceLimits
-    {
-        private readonly List<KeyValuePair<string, ServiceLimit>> m_limits = new List<KeyValuePair<string, ServiceLimit>>();
-        public ServiceLimit FindServiceLimit(string name)
-        {
-            return m_limits.Where(l => l.Key == name).Select(l => l.Value).FirstOrDefault();
-        }
-    }
-
-    /// <summary>Variables by name; an unknown name throws.</summary>
-    public partial class VariableCollection
-    {
-        private readonly Dictionary<string, Variable> m_items;
-        internal VariableCollection(IEnumerable<Variable> items)
-        {
-            m_items = items.ToDictionary(v => v.Name, StringComparer.OrdinalIgnoreCase);
-        }
-        public Variable this[string name] { get { return m_items[name]; } }
-    }
-
-    public static partial class Geoenrichment
-    {
-        public static CountryInfo DefaultCountryInfo { get { return new CountryInfo { ID = "DEFAULT" }; } }
-        public static ServiceLimits ServiceLimits { get { return new ServiceLimits(); } }
-        public static bool IsGlobal(CountryInfo country) { return false; }
-
-        public static IEnumerable<Variable> GetSummarizations(CountryInfo country)
-        {
-            return BDSData.Variables.Select(v => new Variable { Name = v.Name, Alias = v.Alias }).ToList();
-        }
-
-        public static IEnumerable<Variable> GetAllCountrySummarizations(CountryInfo country) { return GetSummarizations(country); }
-
-        public static VariableCollection GetDefaultSummarizations() { return new VariableCollection(GetSummarizations(DefaultCountryInfo)); }
-    }
-
     /// <summary>The values of one area by variable name.</summary>
     public partial class OnlineDemocalcSummary
     {
@@ -127,7 +80,7 @@ namespace dalraRa.Common.GEClient
         private static IFeatureClass FinestLevel()
         {
             var hierarchy = BDSData.Hierarchy;
-            if (hierarchy.LevelCount == 0) throw new InvalidOperationException("No demographic data: the current data set's DataDir names no data folder.");
+            if (hierarchy.LevelCount == 0) throw new InvalidOperationException("No demographic data: no data folder of the current data set holds variables.csv.");
             return hierarchy.GetLevel(0);
         }
 
