@@ -47,13 +47,13 @@ namespace BABusinessObjectsLib
 
             IFieldsEdit fields = new FieldsClass();
             DBUtilities.AddGeometryField(fields, sr, esriGeometryType.esriGeometryPolygon);
-            fields.AddField(Field("AREA_ID", esriFieldType.esriFieldTypeInteger, 0));
-            fields.AddField(Field("ROW_ID", esriFieldType.esriFieldTypeInteger, 0));
-            fields.AddField(Field("COLUMN_ID", esriFieldType.esriFieldTypeInteger, 0));
-            fields.AddField(Field("A_COLUMNID", esriFieldType.esriFieldTypeString, (int)BDSSystemNamesLimits.MAX_FIELD_NAME_LENGTH));
-            fields.AddField(Field("A_AREA_ID", esriFieldType.esriFieldTypeString, 20));
-            foreach (var n in names) fields.AddField(Field(n, esriFieldType.esriFieldTypeDouble, 0));
-            fields.AddField(Field("TA_DESC", esriFieldType.esriFieldTypeString, 255));
+            fields.AddField(TAFieldsGenerator.Field("AREA_ID", esriFieldType.esriFieldTypeInteger, 0));
+            fields.AddField(TAFieldsGenerator.Field("ROW_ID", esriFieldType.esriFieldTypeInteger, 0));
+            fields.AddField(TAFieldsGenerator.Field("COLUMN_ID", esriFieldType.esriFieldTypeInteger, 0));
+            fields.AddField(TAFieldsGenerator.Field("A_COLUMNID", esriFieldType.esriFieldTypeString, (int)BDSSystemNamesLimits.MAX_FIELD_NAME_LENGTH));
+            fields.AddField(TAFieldsGenerator.Field("A_AREA_ID", esriFieldType.esriFieldTypeString, 20));
+            foreach (var n in names) fields.AddField(TAFieldsGenerator.Field(n, esriFieldType.esriFieldTypeDouble, 0));
+            fields.AddField(TAFieldsGenerator.Field("TA_DESC", esriFieldType.esriFieldTypeString, 255));
             DBUtilities.DeleteDataset(AnalysisWS, AnalysisFCName);
             IFields fixedFields;
             var fc = DBUtilities.CreateFeatureClass((IFeatureWorkspace)AnalysisWS, AnalysisFCName, fields, out fixedFields);
@@ -148,16 +148,6 @@ namespace BABusinessObjectsLib
             string s = "";
             for (int n = column; n > 0; n = (n - 1) / 26) s = (char)('A' + (n - 1) % 26) + s;
             return s;
-        }
-
-        private static IField Field(string name, esriFieldType type, int length)
-        {
-            IFieldEdit f = new FieldClass();
-            f.Name = name;
-            f.AliasName = name;
-            f.Type = type;
-            if (length > 0) f.Length = length;
-            return f;
         }
     }
 }

@@ -75,7 +75,8 @@ namespace dalraRa.Common
             return fields;
         }
 
-        private static IField Field(string name, esriFieldType type, int length)
+        /// <summary>A new field of that name (also its alias), type and, when above 0, length.</summary>
+        internal static IField Field(string name, esriFieldType type, int length)
         {
             IFieldEdit f = new FieldClass();
             f.Name = name;
