@@ -69,12 +69,7 @@ namespace dalraRa.Common
                         fields.AddField((IField)((ESRI.ArcGIS.esriSystem.IClone)f).Clone());
                 }
             }
-            var workspace = CreateWorkspace(m_workspacePath, m_wsType);
-            DBUtilities.DeleteDataset(workspace, m_FCName);
-            IFields fixedFields;
-            var fc = DBUtilities.CreateFeatureClass((IFeatureWorkspace)workspace, m_FCName, fields, out fixedFields);
-            m_fieldMap.Parse(fc, fields, fixedFields);
-            return fc;
+            return CreateOutputFeatureClass((IFields)fields);
         }
 
         /// <summary>Copies the values of the input feature into the output fields of the same (mapped) name.</summary>

@@ -157,7 +157,12 @@ namespace dalraRa.Common
         /// </summary>
         protected virtual IFeatureClass CreateOutputFeatureClass()
         {
-            var fields = GetOutputFields();
+            return CreateOutputFeatureClass(GetOutputFields());
+        }
+
+        /// <summary>Creates the output feature class with the given fields, as CreateOutputFeatureClass() does.</summary>
+        protected IFeatureClass CreateOutputFeatureClass(IFields fields)
+        {
             var workspace = CreateWorkspace(m_workspacePath, m_wsType);
             DBUtilities.DeleteDataset(workspace, m_FCName);
             IFields fixedFields;
