@@ -340,6 +340,11 @@ namespace dalraRa.GpFunctions
             m_baEnumIDs = di.baEnumIDs;
             m_demoCalcProps = di.demoCalcProps;
         }
+
+        public static dalraRa.ReportingRuntime.DataSourceInfo PrepareDataSource(IFeatureClass inputFC, IFeatureClass overlayFC, List<string> summarizations, ITrackCancel trackCancel)
+        {
+            return dalraRa.ReportingRuntime.DataSourceInfo.Prepare(inputFC, overlayFC, summarizations, trackCancel);
+        }
         #endregion
 
         private BABusinessObjectsLib.IBADemoCalcSummary RunDemographyCalculator(

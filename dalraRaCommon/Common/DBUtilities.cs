@@ -20,6 +20,7 @@ namespace dalraRa.Common
             FileGDB,
             SDE,
             PersonalGDB,
+            SQL_SERVER,
             esriFileGDB = FileGDB,
             FILE_GEODATABASE_WT = FileGDB,
         }

@@ -1,0 +1,35 @@
+// Stand-in for the product's demographic data engine: what a summarization of a business data layer tells of its
+// calculation (its base type and the decimal places of its values).
+namespace BDSLib
+{
+    /// <summary>A summarization as the data engine hands it out.</summary>
+    public partial interface BDSSummarization { }
+
+    public partial interface IBDSSummarization : BDSSummarization
+    {
+        /// <summary>The variable the summarization is based on; empty when it needs none.</summary>
+        string BaseType { get; }
+    }
+
+    public partial interface IBDSSummarizationDefaults
+    {
+        int DefaultDecimalPlaces { get; }
+    }
+
+    public partial class BDSSummarizationClass : IBDSSummarizationDefaults
+    {
+        public string BaseType { get { return ""; } }
+
+        /// <summary>Sums are counts (no decimals), averages keep two.</summary>
+        public int DefaultDecimalPlaces { get { return SummaryType == "AVG" ? 2 : 0; } }
+    }
+}
+
+namespace dalraRa.Common
+{
+    public partial class Variable
+    {
+        /// <summary>The decimal places of the variable's values.</summary>
+        public int Decimals { get; set; }
+    }
+}
