@@ -14,3 +14,13 @@ namespace dalraRa.BackGroundGP
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.Common.RetailOutput
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.Layers
+{
+    internal static class NamespaceOfTheProduct { }
+}

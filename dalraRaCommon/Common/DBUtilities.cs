@@ -22,6 +22,8 @@ namespace dalraRa.Common
             PersonalGDB,
             esriFileGDB = FileGDB,
             FILE_GEODATABASE_WT = FileGDB,
+            SDE_WS = SDE,
+            PGDB_WS = PersonalGDB,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>

@@ -90,7 +90,11 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public partial class Fields : FieldsClass { }
     public partial class Field : FieldClass { }
-    public partial class QueryFilter : QueryFilterClass { }
+    /// <summary>The query filter's coclass name: <c>new QueryFilter()</c> makes a <see cref="QueryFilterClass"/>.</summary>
+    [System.Runtime.InteropServices.ComImport, System.Runtime.InteropServices.Guid("2B1D8B8F-6C1A-4E0B-9C55-6E2A1A0B9F10"),
+     System.Runtime.InteropServices.CoClass(typeof(QueryFilterClass))]
+    public partial interface QueryFilter : IQueryFilter2, IQueryFilterDefinition { }
+    public partial class QueryFilterClass : QueryFilter { }
 
 
     /// <summary>A network of streets (no network dataset is held by this host).</summary>

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using dalraRa.Common;
+using dalraRa.FunctionFactory;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using ESRI.ArcGIS.Geoprocessing;
+using Xunit;
+
+namespace dalraRa.Tests
+{
+    /// <summary>The customer assignment tools on small stores, trade areas and customers made for each test.</summary>
+    public class AssignTests
+    {
+        private static IFeatureClass Stores(TestData data)
+        {
+            var fc = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                ("STORE_ID", esriFieldType.esriFieldTypeString));
+            TestData.Add(fc, TestData.Point(-118.25, 34.05), "S1");
+            TestData.Add(fc, TestData.Point(-118.20, 34.07), "S2");
+            TestData.Add(fc, TestData.Point(-118.35, 34.10), "S3");
+            return fc;
+        }
+
+        /// <summary>Customers C1 .. C4 with the store they shop at in SHOP.</summary>
+        private static IFeatureClass Customers(TestData data)
+        {
+            var fc = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                ("CUST", esriFieldType.esriFieldTypeString), ("SHOP", esriFieldType.esriFieldTypeString));
+            TestData.Add(fc, TestData.Point(-118.26, 34.05), "C1", "S1");
+            TestData.Add(fc, TestData.Point(-118.22, 34.068), "C2", "S1");
+            TestData.Add(fc, TestData.Point(-118.60, 34.30), "C3", "S2");
+            TestData.Add(fc, TestData.Point(-118.2265, 34.06), "C4", "S2");
+            return fc;
+        }
+
+        private static IGPMessages Run(string tool, params string[] values)
+        {
+            var function = FunctionFactoryClass.Instance.GetFunction(tool);
+            return TestData.Execute(function, TestData.Values(function, values));
+        }
+
+        /// <summary>The value of the field for each customer, by its CUST.</summary>
+        private static Dictionary<string, object> Links(string path, string field)
+        {
+            IFeatureClass fc = DataStore.OpenPath(path);
+            var result = new Dictionary<string, object>();
+            var cursor = fc.Search(null, false);
+            for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())
+                result[(string)f.get_Value(fc.FindField("CUST"))] = f.get_Value(fc.FindField(field));
+            return result;
+        }
+
+        [Fact]
+        public void ByLocationWritesTheNearestStoreIntoANewFeatureClass()
+        {
+            using (var data = new TestData())
+            {
+                Stores(data);
+                Customers(data);
+                var messages = Run("AssignCustomersByLocation", data.PathOf("Stores.shp"), "STORE_ID", data.PathOf("Customers.shp"),
+                    "false", "CREATE_NEW", "NEAREST", "true", data.PathOf("Out.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var links = Links(data.PathOf("Out.shp"), "NEAREST");
+                Assert.Equal(new object[] { "S1", "S2", "S3", "S1" }, new[] { "C1", "C2", "C3", "C4" }.Select(c => links[c]));
+                Assert.Equal("NEAREST", new MetadataValues(DataStore.OpenPath(data.PathOf("Out.shp"))).LinkField);
+                Assert.False(Links(data.PathOf("Customers.shp"), "SHOP").ContainsKey("NEAREST"));
+            }
+        }
+
+        [Fact]
+        public void ByLocationInPlaceReplacesAFieldOfTheLinkName()
+        {
+            using (var data = new TestData())
+            {
+                Stores(data);
+                Customers(data);
+                var messages = Run("AssignCustomersByLocation", data.PathOf("Stores.shp"), "STORE_ID", data.PathOf("Customers.shp"),
+                    "false", "CREATE_NEW", "SHOP", "false", "#");
+
+                Assert.Equal("", TestData.Errors(messages));
+                var links = Links(data.PathOf("Customers.shp"), "SHOP");
+                Assert.Equal(new object[] { "S1", "S2", "S3", "S1" }, new[] { "C1", "C2", "C3", "C4" }.Select(c => links[c]));
+            }
+        }
+
+        [Fact]
+        public void ByTradeAreaTakesTheHoldingAreaOfTheNearestCentroidAndLeavesOthersEmpty()
+        {
+            using (var data = new TestData())
+            {
+                var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                    ("STORE_ID", esriFieldType.esriFieldTypeString));
+                var sr = TestData.SR(4326);
+                TestData.Add(areas, TestData.Polygon(sr, -118.28, 34.03, -118.28, 34.07, -118.22, 34.07, -118.22, 34.03, -118.28, 34.03), "S1");
+                TestData.Add(areas, TestData.Polygon(sr, -118.23, 34.05, -118.23, 34.09, -118.17, 34.09, -118.17, 34.05, -118.23, 34.05), "S2");
+                Customers(data);
+                var messages = Run("AssignCustomersByTA", data.PathOf("Areas.shp"), "STORE_ID", data.PathOf("Customers.shp"),
+                    "false", "CREATE_NEW", "TA_ID", "true", data.PathOf("Out.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var links = Links(data.PathOf("Out.shp"), "TA_ID");
+                Assert.Equal("S1", links["C1"]);
+                Assert.Equal("S2", links["C2"]);   // in both areas, nearer the centroid of S2's
+                Assert.Equal("S1", links["C4"]);   // in both areas, nearer the centroid of S1's
+                Assert.True(links["C3"] == null || links["C3"] is DBNull || (string)links["C3"] == "");
+            }
+        }
+
+        [Fact]
+        public void ByIDDrawsTheCustomersByTheirLinkField()
+        {
+            using (var data = new TestData())
+            {
+                Customers(data);
+                var messages = Run("AssignCustomersByID", data.PathOf("Customers.shp"), "SHOP", "true", data.PathOf("Out.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var layerFile = new ESRI.ArcGIS.Carto.LayerFileClass();
+                layerFile.Open(data.PathOf("Out.lyr"));
+                var renderer = (ESRI.ArcGIS.Carto.IUniqueValueRenderer)((ESRI.ArcGIS.Carto.IGeoFeatureLayer)layerFile.Layer).Renderer;
+                Assert.Equal("SHOP", renderer.get_Field(0));
+                Assert.Equal(2, renderer.ValueCount);
+                Assert.Equal("SHOP", new MetadataValues(DataStore.OpenPath(data.PathOf("Out.shp"))).LinkField);
+                Assert.Equal(4, Links(data.PathOf("Out.shp"), "SHOP").Count);
+            }
+        }
+
+        [Fact]
+        public void WrongInputsGiveTheToolsMessages()
+        {
+            using (var data = new TestData())
+            {
+                Stores(data);
+                Customers(data);
+                var missing = Run("AssignCustomersByID", data.PathOf("Customers.shp"), "NOPE", "true", data.PathOf("Out.shp"));
+                Assert.Contains("NOPE", TestData.Errors(missing));
+
+                var areasArePoints = Run("AssignCustomersByTA", data.PathOf("Stores.shp"), "STORE_ID", data.PathOf("Customers.shp"),
+                    "false", "CREATE_NEW", "TA_ID", "true", data.PathOf("Out.shp"));
+                Assert.Contains("polygon", TestData.Errors(areasArePoints));
+            }
+        }
+    }
+}
