@@ -1,0 +1,194 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using BAInterfaces;
+using ESRI.ArcGIS.Geodatabase;
+
+namespace dalraRa.Common
+{
+    /// <summary>
+    /// A report template: a folder holding "metadata.xml",
+    /// &lt;ReportTemplate Name="" Title="" FileName=""&gt; with its tables
+    /// (&lt;Table ProgName="" Name="" Header="true|false"&gt;&lt;Field ProgName="" Name="" Type="String|Integer|Double" Length=""/&gt;...),
+    /// report variables (&lt;Variable Name="" Text=""/&gt;) and text objects (&lt;TextObject Name="" Text=""/&gt;).
+    /// A template folder missing from the user's templates folder is read from the templates that
+    /// ship beside the program ("Report Templates" beside this assembly).
+    /// </summary>
+    public partial class ReportTemplateMetadata : IReportTemplateMetadata
+    {
+        public const string MetadataFileName = "metadata.xml";
+
+        public string FolderPath { get; private set; }
+        public string TemplateName { get; private set; }
+        public string Title { get; set; }
+        public TemplateInfoData TemplateInfo { get; } = new TemplateInfoData();
+        public List<ReportTableInfo> DataTableInfos { get; } = new List<ReportTableInfo>();
+        public List<ReportTableInfo> HeaderTableInfos { get; } = new List<ReportTableInfo>();
+        public NamedCollection<ReportVariableInfo> ReportVariables { get; } = new NamedCollection<ReportVariableInfo>();
+        public NamedCollection<TextObjectInfo> TextObjects { get; } = new NamedCollection<TextObjectInfo>();
+
+        /// <summary>The folder of the templates shipped with the program.</summary>
+        public static string ShippedTemplatesFolder
+        {
+            get { return Path.Combine(Path.GetDirectoryName(typeof(ReportTemplateMetadata).Assembly.Location), "Report Templates"); }
+        }
+
+        /// <summary>The template of that folder; throws when there is none.</summary>
+        public static ReportTemplateMetadata Deserialize(string folderPath)
+        {
+            string file = Path.Combine(folderPath, MetadataFileName);
+            if (!File.Exists(file))
+            {
+                string shipped = Path.Combine(ShippedTemplatesFolder, Path.GetFileName(folderPath.TrimEnd('/', '\\')));
+                if (File.Exists(Path.Combine(shipped, MetadataFileName)))
+                    folderPath = shipped;
+                file = Path.Combine(folderPath, MetadataFileName);
+            }
+            if (!File.Exists(file))
+                throw new FileNotFoundException("No report template in " + folderPath, file);
+            XElement root = XDocument.Load(file).Root;
+            var meta = new ReportTemplateMetadata
+            {
+                FolderPath = folderPath,
+                TemplateName = (string)root.Attribute("Name") ?? Path.GetFileName(folderPath),
+                Title = (string)root.Attribute("Title") ?? "",
+            };
+            meta.TemplateInfo.FileName = (string)root.Attribute("FileName") ?? "report.rpt";
+            foreach (XElement t in root.Elements("Table"))
+            {
+                var table = new ReportTableInfo { ProgName = (string)t.Attribute("ProgName"), Name = (string)t.Attribute("Name") ?? (string)t.Attribute("ProgName") };
+                table.IsHeader = string.Equals((string)t.Attribute("Header"), "true", StringComparison.OrdinalIgnoreCase);
+                foreach (XElement f in t.Elements("Field"))
+                    table.Fields.Add(new ReportFieldInfo
+                    {
+                        ProgName = (string)f.Attribute("ProgName"),
+                        Name = (string)f.Attribute("Name") ?? (string)f.Attribute("ProgName"),
+                        Type = (string)f.Attribute("Type") ?? "String",
+                        Length = (int?)f.Attribute("Length") ?? 254,
+                        Table = table,
+                    });
+                (table.IsHeader ? meta.HeaderTableInfos : meta.DataTableInfos).Add(table);
+            }
+            foreach (XElement v in root.Elements("Variable"))
+                meta.ReportVariables.Add(new ReportVariableInfo { Name = (string)v.Attribute("Name"), Text = (string)v.Attribute("Text") ?? "" });
+            foreach (XElement v in root.Elements("TextObject"))
+                meta.TextObjects.Add(new TextObjectInfo { Name = (string)v.Attribute("Name"), Text = (string)v.Attribute("Text") ?? "" });
+            return meta;
+        }
+
+        public ReportTableInfo GetDataTableByProgName(string progName)
+        {
+            return DataTableInfos.FirstOrDefault(t => string.Equals(t.ProgName, progName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public ReportTableInfo GetHeaderTableByProgName(string progName)
+        {
+            return HeaderTableInfos.FirstOrDefault(t => string.Equals(t.ProgName, progName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public IEnumerable<ReportTableInfo> AllTables { get { return HeaderTableInfos.Concat(DataTableInfos); } }
+
+        /// <summary>Writes the tables' pending rows and lets them go.</summary>
+        public void CloseTables()
+        {
+            foreach (var table in AllTables)
+                table.ITable = null;
+        }
+
+        public partial class TemplateInfoData
+        {
+            public string FileName { get; set; }
+        }
+
+        public partial class ReportFieldInfo : IReportFieldInfo
+        {
+            public string ProgName { get; set; }
+            public string Name { get; set; }
+            public string Type { get; set; }
+            public int Length { get; set; }
+            internal ReportTableInfo Table { get; set; }
+            /// <summary>The index of the field in the table of the report folder; -1 before it is made.</summary>
+            public int FieldIndex { get { return Table == null || Table.ITable == null ? -1 : Table.ITable.FindField(Name); } }
+        }
+
+        public partial class ReportTableInfo : IReportTableInfo
+        {
+            public string ProgName { get; set; }
+            public string Name { get; set; }
+            public bool IsHeader { get; set; }
+            public List<ReportFieldInfo> Fields { get; } = new List<ReportFieldInfo>();
+            public ITable ITable { get; set; }
+
+            public ReportFieldInfo GetFieldByProgName(string progName)
+            {
+                return Fields.FirstOrDefault(f => string.Equals(f.ProgName, progName, StringComparison.OrdinalIgnoreCase));
+            }
+
+            IReportFieldInfo IReportTableInfo.GetFieldByProgName(string progName) { return GetFieldByProgName(progName); }
+
+            /// <summary>The fields of the table, for making it.</summary>
+            public IFields CreateFields()
+            {
+                IFieldsEdit fields = new FieldsClass();
+                IFieldEdit oid = new FieldClass();
+                oid.Name_2 = "OBJECTID";
+                oid.Type_2 = esriFieldType.esriFieldTypeOID;
+                fields.AddField(oid);
+                foreach (var f in Fields)
+                {
+                    IFieldEdit field = new FieldClass();
+                    field.Name_2 = f.Name;
+                    switch (f.Type.ToLowerInvariant())
+                    {
+                        case "integer": field.Type_2 = esriFieldType.esriFieldTypeInteger; break;
+                        case "double": field.Type_2 = esriFieldType.esriFieldTypeDouble; break;
+                        default: field.Type_2 = esriFieldType.esriFieldTypeString; field.Length_2 = f.Length; break;
+                    }
+                    fields.AddField(field);
+                }
+                return fields;
+            }
+        }
+
+        public partial class ReportVariableInfo : IReportVariableInfo
+        {
+            public string Name { get; set; }
+            public string Text { get; set; }
+        }
+
+        public partial class TextObjectInfo : ITextObjectInfo
+        {
+            public string Name { get; set; }
+            public string Text { get; set; }
+        }
+
+        /// <summary>Items found by name, ignoring case; null for a name not held.</summary>
+        public partial class NamedCollection<T> : IEnumerable<T> where T : class
+        {
+            private readonly List<T> m_items = new List<T>();
+            private static string NameOf(T item) { return item is ReportVariableInfo v ? v.Name : ((TextObjectInfo)(object)item).Name; }
+
+            public int Count { get { return m_items.Count; } }
+            public void Add(T item) { m_items.Add(item); }
+            public T GetByName(string name) { return m_items.FirstOrDefault(i => string.Equals(NameOf(i), name, StringComparison.OrdinalIgnoreCase)); }
+            public bool Contains(string name) { return GetByName(name) != null; }
+            public T this[string name] { get { return GetByName(name); } }
+            public IEnumerator<T> GetEnumerator() { return m_items.GetEnumerator(); }
+            IEnumerator IEnumerable.GetEnumerator() { return m_items.GetEnumerator(); }
+        }
+    }
+
+    /// <summary>A report made from a template in its own folder: the report file and its tables.</summary>
+    public partial class ReportMetadata : IReportMetadata
+    {
+        public string FolderPath { get; set; }
+        public string Report { get; set; }
+        public string Title { get; set; }
+        public string SubTitle { get; set; }
+        public IList Tables { get; } = new ArrayList();
+    }
+}
