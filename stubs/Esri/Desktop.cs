@@ -219,7 +219,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public static INetworkDataset Open(string path)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
-            var nd = new NetworkDatasetClass();
+            var nd = new NetworkDatasetClass { Path = path };
             foreach (var line in File.ReadAllLines(path).Where(l => l.Contains(",")))
             {
                 var parts = line.Split(',');
