@@ -245,18 +245,3 @@ namespace dalraRa.ReportingRuntime
         }
     }
 }
-
-namespace dalraRa.Common
-{
-    public abstract partial class BaseGPFunction
-    {
-        public partial class GPParametersSupport
-        {
-            /// <summary>Adds a parameter whose choices depend on two other parameters.</summary>
-            public void AddParameter(IGPParameterEdit param, string dependency1, string dependency2)
-            {
-                AddParameter(param, new[] { dependency1, dependency2 });
-            }
-        }
-    }
-}
