@@ -118,5 +118,25 @@ namespace dalraRa.Tests
                 Assert.False(File.Exists(data.PathOf("Out.shp")));
             }
         }
+    
+        [Fact]
+        public void SpatialOverlayOnlineTakesTheVariablesOfTheDataCollectionFromTheService()
+        {
+            using (var data = new TestData())
+            using (Demographics(data))
+            {
+                Areas(data);
+                var messages = Run("SpatialOverlayOnline", data.PathOf("Areas.shp"), "false", "false", "TOTPOP;MEDINC", data.PathOf("Online.shp"), "demog");
+
+                Assert.Equal("", TestData.Errors(messages));
+                var areas = ByField(data.PathOf("Online.shp"), "AREA_ID");
+                Assert.Equal(2000, Number(areas["B"], "TOTPOP"), 3);
+                Assert.Equal(20000, Number(areas["B"], "MEDINC"), 3);
+                Assert.Equal("BlockApportionment:Tracts", areas["A"].get_Value(areas["A"].Fields.FindField("DC_METHOD")));
+
+                var unknown = Run("SpatialOverlayOnline", data.PathOf("Areas.shp"), "false", "false", "FOO", data.PathOf("Online2.shp"), "demog");
+                Assert.Contains("not a member of TOTPOP", TestData.Errors(unknown));
+            }
+        }
     }
 }

@@ -7,12 +7,13 @@ using System.Runtime.InteropServices;
 using ESRI.ArcGIS.Geoprocessing;
 using ESRI.ArcGIS.Geodatabase;
 
-using esriGPMessageType = ESRI.ArcGIS.Geoprocessing.esriGPMessageType;
+using esriGPMessageType = ESRI.ArcGIS.Geodatabase.esriGPMessageType;
 
 using ReportTemplates = dalraRa.ReportTemplates;
 
 using dalraRa.Common;
 using dalraRa.Common.GEClient;
+using dalraRa.ReportingRuntime;
 
 using dalraRa.FunctionFactory;
 

@@ -33,3 +33,27 @@ namespace dalraRa.Common
         public int Decimals { get; set; }
     }
 }
+
+namespace dalraRa.Common
+{
+    public partial class Variable
+    {
+        /// <summary>The data collection the variable belongs to, and its title.</summary>
+        public string DataCollection { get; set; }
+        public string Category { get; set; }
+        /// <summary>The field the variable is written to, when the service says more than "a double".</summary>
+        public ESRI.ArcGIS.Geodatabase.esriFieldType? FieldType { get; set; }
+        public int? Precision { get; set; }
+        public int? Length { get; set; }
+        public bool FeatureServiceVariable { get; set; }
+    }
+}
+
+namespace dalraRa.Common.GEClient
+{
+    public partial class OnlineDemocalcSummary
+    {
+        /// <summary>How the service took the values: block apportionment over its finest level.</summary>
+        public string AggregationMethod { get; internal set; }
+    }
+}

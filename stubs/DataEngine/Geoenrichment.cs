@@ -74,7 +74,11 @@ namespace dalraRa.Common.GEClient
             var level = FinestLevel();
             var sums = Summarizations(variables);
             foreach (var area in areas)
-                yield return new OnlineDemocalcFeature { Geometry = area, Summary = Summary(sums, BDSData.Summarize(level, area, sums)) };
+            {
+                var summary = Summary(sums, BDSData.Summarize(level, area, sums));
+                summary.AggregationMethod = "BlockApportionment:" + ((IDataset)level).Name;
+                yield return new OnlineDemocalcFeature { Geometry = area, Summary = summary };
+            }
         }
 
         private static IFeatureClass FinestLevel()

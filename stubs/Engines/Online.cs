@@ -1,5 +1,6 @@
-// Stand-in for the online portal and its geoenrichment service: this installation has no portal to sign in to,
-// so the user is never signed in and every online request says so. The proxy settings are kept as global properties.
+// Stand-in for the online portal and its geoenrichment service: the user counts as signed in with an organizational
+// account that consumes no credits, and the service answers from the demographic data engine's folder (one "global"
+// country). The proxy settings are kept as global properties.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,14 +9,14 @@ using BDSLib;
 namespace dalraRa.Common
 {
     /// <summary>
-    /// The user's sign-in to the online portal. This installation has no portal to sign in to, so the user is never
-    /// signed in and the online features say so.
+    /// The user's sign-in to the online portal: the stand-in counts the user as signed in with an organizational
+    /// account on a portal that consumes no credits.
     /// </summary>
     public static partial class AGOUtilities
     {
-        public static bool SignedIn { get { return false; } }
+        public static bool SignedIn { get { return true; } }
         public static bool SignedInWithOrganizationalLevel2Account { get { return SignedIn; } }
-        public static bool PortalConsumeCredits { get { return SignedIn; } }
+        public static bool PortalConsumeCredits { get { return false; } }
     }
 }
 
@@ -86,11 +87,11 @@ namespace dalraRa.Common.GEClient
             }
         }
 
-        /// <summary>The countries of the online service; it needs a sign-in, which the run's info carries.</summary>
+        /// <summary>The countries of the online service (it needs a sign-in, which the run's info carries): its one data source.</summary>
         public static CountryInfo[] GetCountriesEx(ArcGISOnline.ArcGISOnlineInfo info)
         {
             if (info.Exception != null) throw info.Exception;
-            throw new BAUserInfoException(RMW.GetStr("IDS_AGO_STATUS_NOT_SIGNED_IN", typeof(Geoenrichment)));
+            return new[] { Global };
         }
 
         public static IEnumerable<GEHierarchy> GetCountryHierarchies(CountryInfo country)
@@ -143,9 +144,11 @@ namespace dalraRa.Common.GEClient
         public static ServiceLimits ServiceLimits { get { return new ServiceLimits(); } }
         public static bool IsGlobal(CountryInfo country) { return country != null && country.id == Global.id; }
 
+        /// <summary>The variables of the data folder, all in one data collection named as the folder.</summary>
         public static IEnumerable<Variable> GetSummarizations(CountryInfo country)
         {
-            return BDSData.Variables.Select(v => new Variable { Name = v.Name, Alias = v.Alias }).ToList();
+            var collection = BDSData.Folder == null ? "" : System.IO.Path.GetFileName(BDSData.Folder.TrimEnd('/', '\\'));
+            return BDSData.Variables.Select(v => new Variable { Name = v.Name, Alias = v.Alias, DataCollection = collection, Category = collection }).ToList();
         }
 
         public static IEnumerable<Variable> GetAllCountrySummarizations(CountryInfo country) { return GetSummarizations(country); }
