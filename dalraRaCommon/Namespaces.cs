@@ -14,3 +14,28 @@ namespace dalraRa.BackGroundGP
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.Native.Common
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.Prefs
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.RMILib
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.CDtask
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace TerritoryDesign
+{
+    internal static class NamespaceOfTheProduct { }
+}

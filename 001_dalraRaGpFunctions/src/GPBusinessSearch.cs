@@ -611,9 +611,7 @@ namespace dalraRa.GpFunctions
                                              IGPDomain domain = null, object defaultValue = null)
         {
             m_paramsSupport.AddParameter(gpParamEdit);
-            // Note the inversion: parameters passed Optional.No become optional in the
-            // geoprocessing framework, while Optional.Yes keeps the type the factory created.
-            if (isOptional == Optional.No) gpParamEdit.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+            if (isOptional == Optional.Yes) gpParamEdit.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
             if (domain != null) gpParamEdit.Domain = domain;
             if (defaultValue != null)
             {

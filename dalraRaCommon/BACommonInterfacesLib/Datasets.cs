@@ -21,6 +21,8 @@ namespace BACommonInterfacesLib
     {
         /// <summary>The task with the ID, null when the data set has none.</summary>
         IDSTask FindTaskByID(string id);
+        /// <summary>The task of the type, null when the data set has none.</summary>
+        IDSTask FindTaskByType(string type);
     }
 
     /// <summary>What a data set offers for one kind of analysis, with its settings.</summary>

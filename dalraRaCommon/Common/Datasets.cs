@@ -60,6 +60,17 @@ namespace dalraRa.Common
                 using (var k = Registry.CurrentUser.OpenSubKey(m_key + "\\" + id))
                     return k == null ? null : new Task(id, m_key + "\\" + id);
             }
+
+            /// <summary>The first task whose "@Type" value is the type, null when none is.</summary>
+            public IDSTask FindTaskByType(string type)
+            {
+                using (var k = Registry.CurrentUser.OpenSubKey(m_key))
+                {
+                    var id = k == null ? null : k.GetSubKeyNames().FirstOrDefault(n =>
+                        string.Equals(BARegistryUtilities.GetValue(RegistryRoots.CurrentUser, m_key + "\\" + n, "@Type") as string, type, StringComparison.Ordinal));
+                    return id == null ? null : new Task(id, m_key + "\\" + id);
+                }
+            }
         }
 
         private class Task : IDSTask, IDSArrayProperties

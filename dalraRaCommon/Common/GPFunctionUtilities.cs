@@ -10,13 +10,14 @@ namespace dalraRa.Common
         /// <summary>
         /// Splits an output feature class path into its workspace (a folder of shapefiles or a
         /// geodatabase), the feature class name and the path of its layer file: beside a shapefile,
-        /// or in a folder named after a geodatabase feature class beside its geodatabase.
+        /// or in a folder named after a geodatabase feature class beside its geodatabase. False when
+        /// there is no path.
         /// </summary>
-        public static void ParseOutputDEFeatureClass(IGPValue value, IGPEnvironmentManager envMgr,
+        public static bool ParseOutputDEFeatureClass(IGPValue value, IGPEnvironmentManager envMgr,
             ref DBUtilities.WorkspaceType wsType, ref string workspacePath, ref string fcName, ref string layerPath)
         {
             var path = (value == null ? "" : value.GetAsText()).Replace('\\', '/');
-            if (path.Length == 0) return;
+            if (path.Length == 0) return false;
             if (!Path.IsPathRooted(path)) path = Path.Combine(OutputWorkspace(envMgr), path);
             workspacePath = Path.GetDirectoryName(path);
             bool gdb = workspacePath.EndsWith(".gdb", StringComparison.OrdinalIgnoreCase);
@@ -25,6 +26,7 @@ namespace dalraRa.Common
             layerPath = gdb
                 ? Path.Combine(Path.GetDirectoryName(workspacePath), fcName, fcName + ".lyr")
                 : Path.ChangeExtension(path, ".lyr");
+            return true;
         }
 
         /// <summary>The folder outputs go to: the "workspace" environment, else the current folder.</summary>

@@ -234,6 +234,12 @@ namespace dalraRa.Common
                 return v == null || v.IsEmpty() ? null : m_gpUtilities.DecodeFeatureClass(v);
             }
 
+            /// <summary>The layer a value names (a layer file or a feature class); null when it has no value.</summary>
+            public IFeatureLayer DecodeFeatureLayer(IGPValue value)
+            {
+                return value == null || value.IsEmpty() ? null : m_gpUtilities.DecodeFeatureLayer(value);
+            }
+
             public void DecodeFeatureLayer(string name, out IFeatureLayer layer, out IFeatureClass featureClass)
             {
                 var v = UnpackGPValue(name);
