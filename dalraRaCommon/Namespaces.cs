@@ -20,6 +20,11 @@ namespace dalraRa.Native.Common
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace dalraRa.Common.RetailOutput
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace dalraRa.Common.Prefs
 {
     internal static class NamespaceOfTheProduct { }
@@ -36,6 +41,11 @@ namespace dalraRa.Common.CDtask
 }
 
 namespace TerritoryDesign
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.Layers
 {
     internal static class NamespaceOfTheProduct { }
 }
