@@ -14,3 +14,8 @@ namespace dalraRa.BackGroundGP
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace BAEssentials
+{
+    internal static class NamespaceOfTheProduct { }
+}

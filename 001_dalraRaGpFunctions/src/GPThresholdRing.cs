@@ -167,7 +167,7 @@ namespace dalraRa.GpFunctions
 					);
 
 					IGPParameterEdit multiVal = m_paramsSupport.CreateInputMultiValueParam(BARRIER_FEATURE_CLASSES,
-							RMW.GetStr("IDS_DRIVETIME_BARRIERS", (typeof(GPThresholdRing))), new GPFeatureLayerTypeClass() as IGPDataType);
+							RMW.GetStr("IDS_DRIVETIME_BARRIERS", (typeof(GPDriveTime))), new GPFeatureLayerTypeClass() as IGPDataType);
 					multiVal.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
 					m_paramsSupport.AddParameter(multiVal);
 

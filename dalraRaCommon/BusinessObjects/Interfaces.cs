@@ -60,7 +60,7 @@ namespace BACommonInterfacesLib
 
     public partial interface INetworkBarriersManager
     {
-        IArray NetworkBarriers { get; set; }
+        IFeatureClass[] NetworkBarriers { get; set; }
     }
 
     /// <summary>The layers of a data set by name.</summary>
@@ -133,8 +133,6 @@ namespace BABusinessObjectsLib
         double SnapTolerance { get; set; }
         int SnapToleranceUnits { get; set; }
     }
-
-    public partial interface IDriveTimeRoadsSettings { }
 
     public partial interface IDemoCalcSettings
     {

@@ -42,41 +42,10 @@ namespace BABusinessObjectsLib
         }
     }
 
-    public partial interface IDriveTimeParameters3
-    {
-        IFeatureLayer StoreLayer { get; set; }
-        string StoreIDField { get; set; }
-        int DistanceUnit { get; set; }
-        bool UseNetworkHierarchy { get; set; }
-        IServiceAreaSolver ExternalServiceAreaSolver { get; set; }
-        INetworkDataset Network { get; set; }
-        double[] Radii { get; set; }
-        void SetBreak(object storeID, double radius);
-    }
-
     public partial interface IDriveTimeBuilder
     {
         void BuildFirst(ITrackCancel trackCancel);
         void BuildNext(ITrackCancel trackCancel);
-    }
-
-    /// <summary>
-    /// Drive time areas over the street network. No street network is installed here (the network
-    /// dataset cannot be opened), so the areas are not built.
-    /// </summary>
-    public partial class DriveTimeBuilderClass : TradeAreaBuilder, IDriveTimeParameters3, IDriveTimeBuilder
-    {
-        public IFeatureLayer StoreLayer { get; set; }
-        public string StoreIDField { get; set; }
-        public int DistanceUnit { get; set; }
-        public bool UseNetworkHierarchy { get; set; }
-        public IServiceAreaSolver ExternalServiceAreaSolver { get; set; }
-        public INetworkDataset Network { get; set; }
-        public double[] Radii { get; set; }
-        public void SetBreak(object storeID, double radius) { }
-        public void BuildFirst(ITrackCancel trackCancel) { Start(trackCancel); }
-        public void BuildNext(ITrackCancel trackCancel) { Start(trackCancel); }
-        protected override void Build() { var network = NWDataset.Instance().NetworkDataset; }
     }
 
     /// <summary>Threshold rings grown along the street network; no street network is installed here.</summary>
@@ -92,7 +61,7 @@ namespace BABusinessObjectsLib
         public double MaxSnapTolerance { get; set; }
         public double SnapTolerance { get; set; }
         public int SnapToleranceUnits { get; set; }
-        public IArray NetworkBarriers { get; set; }
+        public IFeatureClass[] NetworkBarriers { get; set; }
         protected override void Build() { var network = NWDataset.Instance().NetworkDataset; }
     }
 }
@@ -107,14 +76,15 @@ namespace BACommonInterfacesLib
 
 namespace dalraRa.Common
 {
-    /// <summary>The service area solvers installed with the product (none without a street network).</summary>
-    public static partial class BAServiceAreaSolversFactory
+    /// <summary>The service area solvers installed with the product.</summary>
+    public partial class BAServiceAreaSolversFactory
     {
         public const string DefaultSolverID = "Network Analyst";
 
+        /// <summary>The solver of the ID; null when there is none.</summary>
         public static BACommonInterfacesLib.IServiceAreaSolver GetSolver(string solverID)
         {
-            return null;
+            return Solvers.FirstOrDefault(s => s.SolverID == solverID) as BACommonInterfacesLib.IServiceAreaSolver;
         }
     }
 }

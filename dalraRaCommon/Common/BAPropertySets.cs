@@ -76,7 +76,7 @@ namespace dalraRa.Common
             { "ShowStreetHierarchyWarning", "True" },
         };
 
-        public static IBA9PropertySet GetBAGlobalProperties()
+        public static dalraRa.BAInterfaces.IBA9PropertySet GetBAGlobalProperties()
         {
             return new RegistryPropertySet(BARegistryUtilities.ProductKey + @"\Properties", s_installedGlobals);
         }

@@ -40,6 +40,7 @@ namespace dalraRa.Common
         /// <summary>Opens a workspace at the path, creating the folder or geodatabase when it is missing.</summary>
         public static IWorkspace CreateWorkspace(string workspacePath, WorkspaceType wsType)
         {
+            if (string.IsNullOrEmpty(workspacePath)) return null;
             var path = workspacePath.Replace('\\', '/').TrimEnd('/');
             IWorkspaceFactory factory = wsType == WorkspaceType.FileGDB ? (IWorkspaceFactory)new FileGDBWorkspaceFactoryClass() : new ShapefileWorkspaceFactoryClass();
             if (!Directory.Exists(path))

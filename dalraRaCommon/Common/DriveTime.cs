@@ -122,14 +122,23 @@ namespace dalraRa.Common
         public string Alias { get; set; }
         public string SolverID { get; set; }
         public bool UseStreetHierarchy { get; set; }
+        public bool SupportsTraversedStreets { get { return BAServiceAreaSolversFactory.GetSolver(SolverID)?.SupportTraversedStreets ?? false; } }
     }
 
     /// <summary>The drive-time solvers of the product and the algorithms they offer.</summary>
-    public static partial class BAServiceAreaSolversFactory
+    public partial class BAServiceAreaSolversFactory
     {
-        private class SolverInfo : IServiceAreaSolverInfo, IServiceAreaSolver
+        /// <summary>The host's network analysis (its service area solver): donuts, breaks of each store and areas without overlap.</summary>
+        private class SolverInfo : IServiceAreaSolverInfo, IServiceAreaSolver, IServiceAreaSolver2, IServiceAreaSolver3
         {
             public string SolverID { get; set; }
+            public bool SupportTraversedStreets { get { return false; } }
+            public bool SupportAdditionalTraversedAttributes { get { return false; } }
+            public bool SupportDetailedBorders { get { return false; } }
+            public bool SupportNonOverlappedAreas { get { return true; } }
+            public bool SupportDonuts { get { return true; } }
+            public bool SupportBreaks { get { return true; } }
+            public bool IsSupportedDatasetType(esriNetworkDatasetType type) { return true; }
         }
 
         public const string NetworkSolverID = "Network Analyst";
@@ -140,6 +149,12 @@ namespace dalraRa.Common
         }
 
         public static string DefaultAlgorithm { get { return "NetworkAnalyst"; } }
+
+        /// <summary>Drive times can be built when the data set names a street network that opens.</summary>
+        public static bool CanBuildDriveTime()
+        {
+            return NWDataset.Instance().NetworkDataset != null && Solvers.Any();
+        }
 
         /// <summary>The algorithms; the one that follows the street hierarchy only when the network has one.</summary>
         public static IEnumerable<ServiceAreaAlgorithm> GetAllAlgorithms(bool hierarchyAvailable, bool onlineOnly)

@@ -197,12 +197,12 @@ namespace dalraRa.Common
                 return list;
             }
 
-            public IArray GetFeatureClassArrayFromMultiValue(string name)
+            public IFeatureClass[] GetFeatureClassArrayFromMultiValue(string name)
             {
                 var mv = UnpackGPValue(name) as IGPMultiValue;
                 if (mv == null || mv.Count == 0) return null;
-                IArray result = new ArrayClass();
-                for (int i = 0; i < mv.Count; i++) result.Add(m_gpUtilities.DecodeFeatureClass(mv.get_Value(i)));
+                var result = new IFeatureClass[mv.Count];
+                for (int i = 0; i < mv.Count; i++) result[i] = m_gpUtilities.DecodeFeatureClass(mv.get_Value(i));
                 return result;
             }
 

@@ -7,7 +7,7 @@ namespace dalraRa.Common
     /// The product's numbered tool messages. The text of a code is the string resource named by the
     /// code; a message with arguments formats that text with them.
     /// </summary>
-    public static partial class MessageManager
+    public partial class MessageManager
     {
         public static string GetMessage(int code)
         {

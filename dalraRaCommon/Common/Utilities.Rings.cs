@@ -117,7 +117,7 @@ namespace dalraRa.Common
         }
 
         /// <summary>The roads settings of drive times (which roads a drive may use) come with the street network.</summary>
-        public static void PassDriveTimeRoadsSettings(BABusinessObjectsLib.IDriveTimeRoadsSettings settings)
+        public static void PassDriveTimeRoadsSettings(BACommonInterfacesLib.IDriveTimeRoadsSettings settings)
         {
         }
     }

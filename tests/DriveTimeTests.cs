@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using dalraRa.Common;
+using dalraRa.FunctionFactory;
+using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using ESRI.ArcGIS.Geoprocessing;
+using Xunit;
+
+namespace dalraRa.Tests
+{
+    /// <summary>Drive time trade areas on a street network file (60 km/h) and stores made for each test.</summary>
+    public class DriveTimeTests
+    {
+        private static void Stores(TestData data)
+        {
+            var fc = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                ("STORE_ID", esriFieldType.esriFieldTypeString), ("NAME", esriFieldType.esriFieldTypeString), ("MINUTES", esriFieldType.esriFieldTypeDouble));
+            TestData.Add(fc, TestData.Point(-118.25, 34.05), "S1", "Downtown", 2.0);
+            TestData.Add(fc, TestData.Point(-118.20, 34.07), "S2", "East", 4.0);
+            TestData.Add(fc, TestData.Point(-117.60, 34.40), "S3", "Far", 3.0);
+            DataStore.SaveAll();
+        }
+
+        /// <summary>The data set names the network (when given) of the speed (none when null).</summary>
+        private static RegistryScope Network(TestData data, string speed, bool named = true)
+        {
+            var nd = data.PathOf("Streets.nd");
+            File.WriteAllLines(nd, new[] { "Minutes,Cost", "Meters,Cost" }.Concat(speed == null ? new string[0] : new[] { "speed=" + speed }));
+            return new RegistryScope()
+                .Set(@"Properties", "Default Dataset ID", "DTTEST")
+                .Set(@"Datasets\DTTEST", "StreetsNetwork", named ? nd : data.PathOf("none.nd"));
+        }
+
+        private static IGPMessages Run(params string[] values)
+        {
+            var function = FunctionFactoryClass.Instance.GetFunction("DriveTime");
+            return TestData.Execute(function, TestData.Values(function, values));
+        }
+
+        private static List<IFeature> Features(string path)
+        {
+            IFeatureClass fc = DataStore.OpenPath(path);
+            var list = new List<IFeature>();
+            var cursor = fc.Search(null, false);
+            for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature()) list.Add(f);
+            return list;
+        }
+
+        private static object Value(IFeature f, string field) { return f.get_Value(f.Fields.FindField(field)); }
+
+        private static IFeature Of(List<IFeature> features, string id) { return features.Single(f => (string)Value(f, "AREA_ID") == id); }
+
+        private static double Area(IGeometry g)
+        {
+            var c = (IGeometry)((IClone)g).Clone();
+            var center = ((IArea)c).Centroid;
+            center.Project(TestData.SR(4326));
+            c.Project(SpatialReferenceBase.CreateLocalProjection(center.X, center.Y));
+            return ((IArea)c).Area;
+        }
+
+        private static void Near(double expected, double actual)
+        {
+            Assert.InRange(actual, expected * 0.995, expected * 1.005);
+        }
+
+        [Fact]
+        public void DriveTimeAreasReachAsFarAsTheNetworkSpeedGoes()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60"))
+            {
+                Stores(data);
+                var messages = Run(data.PathOf("Stores.shp"), "STORE_ID", "ALL", "5;10", "Minutes", data.PathOf("DT.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var areas = Features(data.PathOf("DT.shp"));
+                Assert.Equal(6, areas.Count);
+                var s1 = Of(areas, "S1_1");
+                Assert.Equal("0 - 5 Minutes", Value(s1, "AREA_DESC"));
+                Assert.Equal(5.0, Convert.ToDouble(Value(s1, "RING_DEFN")));
+                Assert.Equal("Downtown", Value(s1, "NAME"));
+                Near(Math.PI * 5000 * 5000, Area(s1.Shape));
+                Near(Math.PI * 10000 * 10000, Area(Of(areas, "S3_2").Shape));
+                Assert.True(File.Exists(data.PathOf("DT.lyr")));
+            }
+        }
+
+        [Fact]
+        public void DonutDriveDistancesWithoutOverlapAndStoreSizes()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60"))
+            {
+                Stores(data);
+                var messages = Run(data.PathOf("Stores.shp"), "STORE_ID", "ALL", "2;5", "Kilometers", data.PathOf("DD.shp"), "true", "false", "true");
+
+                Assert.Equal("", TestData.Errors(messages));
+                var areas = Features(data.PathOf("DD.shp"));
+                Assert.Equal("2 - 5 Kilometers", Value(Of(areas, "S1_2"), "AREA_DESC"));
+                Near(Math.PI * (25e6 - 4e6), Area(Of(areas, "S3_2").Shape));
+                Assert.True(Area(Of(areas, "S1_2").Shape) < Math.PI * 21e6 * 0.95);
+                var overlap = ((ITopologicalOperator)Of(areas, "S1_2").Shape).Intersect(Of(areas, "S2_2").Shape, esriGeometryDimension.esriGeometry2Dimension);
+                Assert.True(overlap.IsEmpty || Area(overlap) < 1);
+
+                // The data-driven rings' "Minutes" take each store's size through the same solver.
+                var rings = FunctionFactoryClass.Instance.GetFunction("DataDrivenRings");
+                var values = new[] { data.PathOf("Stores.shp"), "STORE_ID", "ALL", "MINUTES", "1", "Minutes", data.PathOf("DDR.shp"), "false" };
+                Assert.Equal("", TestData.Errors(TestData.Execute(rings, TestData.Values(rings, values))));
+                Near(Math.PI * 4000 * 4000, Area(Features(data.PathOf("DDR.shp")).Single(f => (string)Value(f, "STORE_ID") == "S2").Shape));
+            }
+        }
+
+        [Fact]
+        public void DriveTimesNeedANetworkWithASpeed()
+        {
+            using (var data = new TestData())
+            {
+                Stores(data);
+                using (Network(data, null))
+                {
+                    var messages = Run(data.PathOf("Stores.shp"), "STORE_ID", "ALL", "5", "Minutes", data.PathOf("A.shp"));
+                    Assert.Contains("speed", TestData.Errors(messages));
+                    // A drive distance needs no speed.
+                    messages = Run(data.PathOf("Stores.shp"), "STORE_ID", "ALL", "3", "Miles", data.PathOf("B.shp"));
+                    Assert.Equal("", TestData.Errors(messages));
+                }
+                using (Network(data, "60", false))
+                {
+                    var messages = Run(data.PathOf("Stores.shp"), "STORE_ID", "ALL", "5", "Minutes", data.PathOf("C.shp"));
+                    Assert.Contains(MessageManager.GetMessage(80259), TestData.Errors(messages));
+                    Assert.False(File.Exists(data.PathOf("C.shp")));
+                }
+            }
+        }
+    }
+}
