@@ -19,3 +19,13 @@ namespace BAEssentials
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.Common.RetailOutput
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.Layers
+{
+    internal static class NamespaceOfTheProduct { }
+}
