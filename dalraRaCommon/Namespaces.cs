@@ -15,32 +15,12 @@ namespace dalraRa.BackGroundGP
     internal static class NamespaceOfTheProduct { }
 }
 
-namespace dalraRa.Native.Common
+namespace BAEssentials
 {
     internal static class NamespaceOfTheProduct { }
 }
 
 namespace dalraRa.Common.RetailOutput
-{
-    internal static class NamespaceOfTheProduct { }
-}
-
-namespace dalraRa.Common.Prefs
-{
-    internal static class NamespaceOfTheProduct { }
-}
-
-namespace dalraRa.Common.RMILib
-{
-    internal static class NamespaceOfTheProduct { }
-}
-
-namespace dalraRa.Common.CDtask
-{
-    internal static class NamespaceOfTheProduct { }
-}
-
-namespace TerritoryDesign
 {
     internal static class NamespaceOfTheProduct { }
 }
