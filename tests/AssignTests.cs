@@ -128,6 +128,80 @@ namespace dalraRa.Tests
             }
         }
 
+        /// <summary>Customers whose spending is split by store (SPEND_S1, SPEND_S2), with the SOLAP metadata saying so.</summary>
+        private static IFeatureClass SplitCustomers(TestData data, bool withMetadata = true)
+        {
+            var fc = data.CreateFeatureClass("Split", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                ("CUST", esriFieldType.esriFieldTypeString), ("SPEND_S1", esriFieldType.esriFieldTypeDouble), ("SPEND_S2", esriFieldType.esriFieldTypeDouble));
+            TestData.Add(fc, TestData.Point(-118.26, 34.05), "C1", 40.0, 5.0);
+            TestData.Add(fc, TestData.Point(-118.21, 34.07), "C2", 10.0, 25.0);
+            TestData.Add(fc, TestData.Point(-118.30, 34.09), "C3", 0.0, 0.0);
+            if (withMetadata)
+            {
+                var md = (IMetadata)fc;
+                var p = md.Metadata;
+                p.SetProperty("Esri/BusinessAnalyst/SOLAP", "<solap><dimension name=\"Stores\"><level name=\"Chain\" depth=\"0\"/><level name=\"Store\" depth=\"1\"/>"
+                    + "<member name=\"ALL\" alias=\"CHAIN\" depth=\"0\"/><member name=\"S1\" alias=\"Store 1\" depth=\"1\"/><member name=\"S2\" alias=\"Store 2\" depth=\"1\"/></dimension>"
+                    + "<field name=\"SPEND\" alias=\"Spend\" dimension=\"Stores\"/></solap>");
+                md.Metadata = p;
+            }
+            DataStore.SaveAll();
+            return fc;
+        }
+
+        [Fact]
+        public void BySOLAPAssignsTheStoreOfTheHighestScoreAndTheFirstMemberWhenNoneScores()
+        {
+            using (var data = new TestData())
+            {
+                SplitCustomers(data);
+                var messages = Run("AssignCustomersBySOLAP", data.PathOf("Split.shp"), "Stores", "Store", "CREATE_NEW", "MAIN",
+                    "Try = SPEND * 2 - 10", "true", "true", data.PathOf("Out.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var links = Links(data.PathOf("Out.shp"), "MAIN");
+                Assert.Equal(new object[] { "Store 1", "Store 2", "CHAIN" }, new[] { "C1", "C2", "C3" }.Select(c => links[c]));
+            }
+        }
+
+        [Fact]
+        public void BySOLAPToSeveralStoresGivesOneCustomerRowForEachScoringStoreBestFirst()
+        {
+            using (var data = new TestData())
+            {
+                SplitCustomers(data);
+                var messages = Run("AssignCustomersBySOLAP", data.PathOf("Split.shp"), "Stores", "Store", "CREATE_NEW", "MAIN",
+                    "x = SPEND - 6\nTry = x", "false", "true", data.PathOf("Out.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                IFeatureClass fc = DataStore.OpenPath(data.PathOf("Out.shp"));
+                var rows = new List<string>();
+                var cursor = fc.Search(null, false);
+                for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())
+                    rows.Add(f.get_Value(fc.FindField("CUST")) + ":" + f.get_Value(fc.FindField("MAIN")));
+                Assert.Equal(new[] { "C1:Store 1", "C2:Store 2", "C2:Store 1", "C3:CHAIN" }, rows);
+            }
+        }
+
+        [Fact]
+        public void BySOLAPRefusesCustomersWithoutSOLAPMetadataAndLevelsWithoutStores()
+        {
+            using (var data = new TestData())
+            {
+                SplitCustomers(data, withMetadata: false);
+                var messages = Run("AssignCustomersBySOLAP", data.PathOf("Split.shp"), "Stores", "Store", "CREATE_NEW", "MAIN",
+                    "Try = SPEND", "true", "true", data.PathOf("Out.shp"));
+                Assert.Contains("80048", TestData.Errors(messages));
+            }
+            using (var data = new TestData())
+            {
+                SplitCustomers(data);
+                var messages = Run("AssignCustomersBySOLAP", data.PathOf("Split.shp"), "Stores", "Region", "CREATE_NEW", "MAIN",
+                    "Try = SPEND", "true", "true", data.PathOf("Out.shp"));
+                Assert.Contains("80172", TestData.Errors(messages));
+            }
+        }
+
         [Fact]
         public void WrongInputsGiveTheToolsMessages()
         {

@@ -27,6 +27,22 @@ namespace dalraRa.Common
                 TestGeometryType(name, new[] { type }, ref badParameters);
             }
 
+            /// <summary>A value chosen twice in the multivalue parameter makes it bad.</summary>
+            public void TestDuplicatesInMultiValueParam(string name, ref bool badParameters)
+            {
+                var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var v in GetMultiValuesList(name))
+                {
+                    var text = Convert.ToString(v);
+                    if (!seen.Add(text))
+                    {
+                        SetBadParameterText(name, 0, string.Format(RMW.GetStr("IDS_GP_DUPLICATE_VALUE", typeof(GPParametersSupport)), text));
+                        badParameters = true;
+                        return;
+                    }
+                }
+            }
+
             /// <summary>The features of the layer parameter that pass the filter and the layer's definition query.</summary>
             public IFeatureCursor GetSearchFeatureCursor(IQueryFilter filter, string layerName, bool recycling)
             {
