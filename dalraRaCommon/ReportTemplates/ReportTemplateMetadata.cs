@@ -34,7 +34,7 @@ namespace dalraRa.Common
         /// <summary>The folder of the templates shipped with the program.</summary>
         public static string ShippedTemplatesFolder
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(ReportTemplateMetadata).Assembly.Location), "Report Templates"); }
+            get { return Path.Combine(Path.GetDirectoryName(new Uri(typeof(ReportTemplateMetadata).Assembly.CodeBase).LocalPath), "Report Templates"); }
         }
 
         /// <summary>The template of that folder; throws when there is none.</summary>

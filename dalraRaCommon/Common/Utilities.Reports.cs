@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using BACommonInterfacesLib;
+using dalraRa.Common.DataAccess;
+using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.DataSourcesGDB;
+using ESRI.ArcGIS.Display;
+using ESRI.ArcGIS.Geodatabase;
+
+namespace BACommonInterfacesLib
+{
+    /// <summary>The projects of the output repository.</summary>
+    public partial interface IBARepository
+    {
+        IBAProject GetProject(string name);
+    }
+
+    public partial interface IBAProject
+    {
+        string Path { get; }
+        IBATemporaryFolder TemporaryFolder { get; }
+        IBAReportsFolder ReportsFolder { get; }
+    }
+
+    public partial interface IBATemporaryFolder
+    {
+        string Path { get; }
+        /// <summary>Makes a new empty folder for temporary data and gives its path.</summary>
+        string CreateTemporarySubFolder();
+    }
+
+    public partial interface IBAReportsFolder
+    {
+        string Path { get; }
+    }
+
+    public enum esriBAWorkspaceFactoryTypes
+    {
+        esriBAWorkspaceFactoryTypeShapefile,
+        esriBAWorkspaceFactoryTypeFileGdb,
+    }
+
+    public partial interface IBAWorkspaceFactoryProvider
+    {
+        IWorkspaceFactory GetWorkspaceFactory(esriBAWorkspaceFactoryTypes type);
+    }
+
+    /// <summary>The workspace factory of each kind of workspace.</summary>
+    public partial class BAWorkspaceFactoryProviderClass : IBAWorkspaceFactoryProvider
+    {
+        public IWorkspaceFactory GetWorkspaceFactory(esriBAWorkspaceFactoryTypes type)
+        {
+            return type == esriBAWorkspaceFactoryTypes.esriBAWorkspaceFactoryTypeFileGdb
+                ? (IWorkspaceFactory)new FileGDBWorkspaceFactoryClass()
+                : new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass();
+        }
+    }
+}
+
+namespace dalraRa.Common.DataAccess
+{
+    /// <summary>A project of the repository, with its "Temp" and "Reports" folders.</summary>
+    public partial class Project : IBAProject, IBATemporaryFolder, IBAReportsFolder
+    {
+        public IBATemporaryFolder TemporaryFolder { get { return this; } }
+        public IBAReportsFolder ReportsFolder { get { return this; } }
+        string IBATemporaryFolder.Path { get { return System.IO.Path.Combine(Path, "Temp"); } }
+        string IBAReportsFolder.Path { get { return System.IO.Path.Combine(Path, "Reports"); } }
+
+        string IBATemporaryFolder.CreateTemporarySubFolder()
+        {
+            string folder = System.IO.Path.Combine(((IBATemporaryFolder)this).Path, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+    }
+
+    /// <summary>The repository's projects by name (the active one for an empty name).</summary>
+    public partial class ProjectRepository : IBARepository
+    {
+        public IBAProject GetProject(string name)
+        {
+            return string.IsNullOrEmpty(name) ? Repository2.ActiveProject : new Project(Path.Combine(Repository2.RepositoryDir, name));
+        }
+    }
+}
+
+namespace dalraRa.Common
+{
+    public static partial class Utilities
+    {
+        /// <summary>The desktop application hosting the tool; null when none does (a GP host).</summary>
+        public static object GetApplicationObject() { return null; }
+
+        public static IBAProject GetActiveProject() { return Repository2.ActiveProject; }
+
+        public static IBARepository GetRepository() { return new ProjectRepository(); }
+
+        /// <summary>The project's name for the application object the tools hold.</summary>
+        public static string GetProjectProperty(object app) { return GetProjectProperty(app as ESRI.ArcGIS.Framework.IApplication); }
+    }
+
+    public static partial class RendererUtilities
+    {
+        /// <summary>Areas drawn by the value of the field (the display draws them with one fill).</summary>
+        public static IFeatureRenderer CreateSymbolsMarketPenetration(IFeatureClass featureClass, string field, string format)
+        {
+            return new SimpleRendererClass { Symbol = (ISymbol)new SimpleFillSymbolClass(), Label = field };
+        }
+    }
+}

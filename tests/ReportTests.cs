@@ -1,0 +1,76 @@
+using System.IO;
+using System.Linq;
+using dalraRa.FunctionFactory;
+using ESRI.ArcGIS.Geoprocessing;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using Xunit;
+
+namespace dalraRa.Tests
+{
+    /// <summary>The summary and site report tools on small boundaries and points made for each test.</summary>
+    public class ReportTests
+    {
+        /// <summary>Two square areas A and B side by side, and points: three in A (SPEND 10, 20, 30, kinds x, x, y), one in B, one outside both.</summary>
+        private static void AreasAndPoints(TestData data)
+        {
+            var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                ("AREA_ID", esriFieldType.esriFieldTypeString), ("AREA_NAME", esriFieldType.esriFieldTypeString));
+            TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A", "Area A");
+            TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "B", "Area B");
+            var points = data.CreateFeatureClass("Points", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                ("SPEND", esriFieldType.esriFieldTypeDouble), ("KIND", esriFieldType.esriFieldTypeString));
+            TestData.Add(points, TestData.Point(0.2, 0.2), 10.0, "x");
+            TestData.Add(points, TestData.Point(0.5, 0.5), 20.0, "x");
+            TestData.Add(points, TestData.Point(0.7, 0.3), 30.0, "y");
+            TestData.Add(points, TestData.Point(1.5, 0.5), 5.0, "x");
+            TestData.Add(points, TestData.Point(3.0, 3.0), 99.0, "x");
+            DataStore.SaveAll();
+        }
+
+        private static IGPMessages SummarizePoints(TestData data, string groupBy, string formats = "TXT")
+        {
+            var tool = FunctionFactoryClass.Instance.GetFunction("SummarizePoints");
+            return TestData.Execute(tool, TestData.Values(tool, data.PathOf("Points.shp"), "false", data.PathOf("Areas.shp"), "false",
+                "AREA_ID", "AREA_NAME", "SPEND", "true", "Points", data.PathOf("reports"), "true", data.PathOf("Summary.shp"), groupBy, formats));
+        }
+
+        [Fact]
+        public void SummarizePointsCountsAndSumsThePointsOfEachArea()
+        {
+            using (var data = new TestData())
+            {
+                AreasAndPoints(data);
+                Assert.Equal("", TestData.Errors(SummarizePoints(data, "#")));
+                var fc = DataStore.OpenPath(data.PathOf("Summary.shp"));
+                var rows = Rows(fc, "AREA_ID", "POINTCOUNT", "SPEND");
+                Assert.Equal(new[] { "A 3 60", "B 1 5" }, rows);
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("reports"), "Points", "report.txt")).Select(l => l.TrimEnd('\t')).ToArray();
+                Assert.Contains("A\tArea A\t3\t60", report);
+                Assert.Contains("Area ID\tArea Name\tSPEND", report);
+            }
+        }
+
+        [Fact]
+        public void SummarizePointsGroupsByTheGroupField()
+        {
+            using (var data = new TestData())
+            {
+                AreasAndPoints(data);
+                Assert.Equal("", TestData.Errors(SummarizePoints(data, "KIND", "HTML")));
+                var fc = DataStore.OpenPath(data.PathOf("Summary.shp"));
+                Assert.Equal(new[] { "A x 2 30", "A y 1 30", "B x 1 5" }, Rows(fc, "AREA_ID", "KIND", "POINTCOUNT", "SPEND"));
+                Assert.Contains("<td>A</td><td>Area A</td><td>y</td><td>1</td><td>30</td>", File.ReadAllText(Path.Combine(data.PathOf("reports"), "Points", "report.html")));
+            }
+        }
+
+        internal static string[] Rows(IFeatureClass fc, params string[] fields)
+        {
+            var result = new System.Collections.Generic.List<string>();
+            var cursor = fc.Search(null, false);
+            for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())
+                result.Add(string.Join(" ", fields.Select(n => System.Convert.ToString(f.get_Value(fc.FindField(n)), System.Globalization.CultureInfo.InvariantCulture))));
+            return result.OrderBy(r => r).ToArray();
+        }
+    }
+}
