@@ -89,9 +89,6 @@ namespace dalraRa.Common
 {
     public static partial class Utilities
     {
-        /// <summary>The desktop application hosting the tool; null when none does (a GP host).</summary>
-        public static object GetApplicationObject() { return null; }
-
         public static IBAProject GetActiveProject() { return Repository2.ActiveProject; }
 
         public static IBARepository GetRepository() { return new ProjectRepository(); }
