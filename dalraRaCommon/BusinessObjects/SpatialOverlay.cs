@@ -185,7 +185,7 @@ namespace dalraRa.Common
         public const int IDS_GP_INVALID_INPUT_LAYER_METHOD = 80013;
     }
 
-    public static partial class MessageManager
+    public partial class MessageManager
     {
         public static void AddMessage2Args(esriGPMessageType type, int code, object arg1, object arg2, IGPMessages messages)
         {
