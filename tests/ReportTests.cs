@@ -64,6 +64,21 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void ExportReportsWritesTheReportInTheChosenFormat()
+        {
+            using (var data = new TestData())
+            {
+                AreasAndPoints(data);
+                Assert.Equal("", TestData.Errors(SummarizePoints(data, "#", "HTML")));
+                var tool = FunctionFactoryClass.Instance.GetFunction("ExportReports");
+                var parameters = TestData.Values(tool, Path.Combine(data.PathOf("reports"), "Points", "report.rpt"), "TXT", data.PathOf("export"));
+                Assert.Equal("", TestData.Errors(tool.Validate(parameters, true, new GPEnvironmentManagerClass())));
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                Assert.Contains("B\tArea B\t1\t5", File.ReadAllLines(Path.Combine(data.PathOf("export"), "report.txt")).Select(l => l.TrimEnd('\t')));
+            }
+        }
+
         internal static string[] Rows(IFeatureClass fc, params string[] fields)
         {
             var result = new System.Collections.Generic.List<string>();

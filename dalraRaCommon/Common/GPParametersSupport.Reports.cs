@@ -1,3 +1,4 @@
+using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geoprocessing;
 
@@ -22,6 +23,26 @@ namespace dalraRa.Common
                 SetValueAsText(name, defaultValue);
                 SetGoodParameter(name);
                 return true;
+            }
+
+            public IGPParameterEdit CreateInputParam(string name, string displayName, IGPDataType dataType)
+            {
+                return CreateInputParam(name, displayName, dataType, "");
+            }
+
+            public IGPParameterEdit CreateInputStringParam(string name, string displayName)
+            {
+                return CreateInputStringParam(name, displayName, "");
+            }
+
+            /// <summary>A bad or empty value of a parameter with a list of values takes the first value of the list.</summary>
+            public void CreateParamValueFromDomainIfParamIsBad(string name)
+            {
+                var p = Name2Parameter(name) as IGPParameterEdit;
+                var domain = p == null ? null : p.Domain as IGPCodedValueDomain;
+                if (domain == null || domain.CodeCount == 0 || !(IsParameterBad(name) || IsParameterEmpty(name))) return;
+                SetValueAsText(name, domain.get_Value(0).GetAsText());
+                SetGoodParameter(name);
             }
         }
     }

@@ -92,12 +92,48 @@ namespace dalraRa.Common
         /// <summary>The desktop application hosting the tool; null when none does (a GP host).</summary>
         public static object GetApplicationObject() { return null; }
 
+        /// <summary>The window of the hosting application; 0 when none hosts the tool.</summary>
+        public static int GetApplicationHWHD() { return 0; }
+
         public static IBAProject GetActiveProject() { return Repository2.ActiveProject; }
 
         public static IBARepository GetRepository() { return new ProjectRepository(); }
 
         /// <summary>The project's name for the application object the tools hold.</summary>
         public static string GetProjectProperty(object app) { return GetProjectProperty(app as ESRI.ArcGIS.Framework.IApplication); }
+    }
+
+    public static partial class IOUtilities
+    {
+        /// <summary>A path in the folder, after the name, that no file or folder takes yet: name, name_1, name_2, ...</summary>
+        public static string GetFreeFilename(string folder, string name)
+        {
+            string path = Path.Combine(folder, name);
+            for (int i = 1; File.Exists(path) || Directory.Exists(path); i++)
+                path = Path.Combine(folder, name + "_" + i);
+            return path;
+        }
+
+        /// <summary>True for a rooted path of valid characters.</summary>
+        public static bool IsValidPath(string path)
+        {
+            if (string.IsNullOrEmpty(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0) return false;
+            try { return Path.IsPathRooted(path) && Path.GetFullPath(path) != null; }
+            catch (Exception) { return false; }
+        }
+    }
+
+    /// <summary>Message numbers of the report tools' checks.</summary>
+    public enum BAErrorID
+    {
+        cFileNotfound = 80301,
+        cParamNotValidPath = 80302,
+    }
+
+    /// <summary>Help topics of the tools.</summary>
+    public enum HelpContextID
+    {
+        ExportReports = 15040016,
     }
 
     public static partial class RendererUtilities

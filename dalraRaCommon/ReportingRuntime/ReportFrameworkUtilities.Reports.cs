@@ -133,13 +133,20 @@ namespace dalraRa.ReportingRuntime
             }
         }
 
-        /// <summary>Writes a report file in the format of that number to the output path (its extension added).</summary>
+        /// <summary>Writes a report file in the format of that number to the output path (its extension added), or into that folder after the report file's name.</summary>
         public static void ExportReport(string reportFile, string outputPath, int formatNum, IntPtr hWnd)
         {
             var format = s_formats.First(f => f.num == formatNum);
+            if (Directory.Exists(outputPath))
+                outputPath = Path.Combine(outputPath, Path.GetFileNameWithoutExtension(reportFile));
             if (!outputPath.EndsWith(format.Extension, StringComparison.OrdinalIgnoreCase))
                 outputPath += format.Extension;
             CreateRenderer().Render(reportFile, outputPath, format.DisplayName);
+        }
+
+        public static void ExportReport(string reportFile, string outputPath, int formatNum, IntPtr hWnd, object options, object exportOptions, object formatOptions, bool showDialog)
+        {
+            ExportReport(reportFile, outputPath, formatNum, hWnd);
         }
 
         private static IReportRenderer CreateRenderer()
