@@ -89,9 +89,6 @@ namespace dalraRa.Common
 {
     public static partial class Utilities
     {
-        /// <summary>The desktop application hosting the tool; null when none does (a GP host).</summary>
-        public static object GetApplicationObject() { return null; }
-
         /// <summary>The window of the hosting application; 0 when none hosts the tool.</summary>
         public static int GetApplicationHWHD() { return 0; }
 
