@@ -14,3 +14,8 @@ namespace dalraRa.BackGroundGP
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace BAAlgorithms
+{
+    internal static class NamespaceOfTheProduct { }
+}

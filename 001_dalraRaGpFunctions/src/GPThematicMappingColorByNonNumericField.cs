@@ -258,7 +258,7 @@ namespace dalraRa.GpFunctions
                 // attribute column.
                 layerFields.AddField(fields.get_Field(fields.FindField(m_FieldName)));
 
-                IFeatureClass layer = null;
+                IFeatureLayer layer = null;
                 IFields resultFields = null;
                 object theApp = Common.Utilities.GetApplicationObject();
 
@@ -267,16 +267,16 @@ namespace dalraRa.GpFunctions
                 if (m_UseOnlySelectedFeatures)
                 {
                     layer = ThematicMappingUtilities.CreateSelectedFeaturesDataset(
-                        theApp, m_FeatureLayer as IDataset, layerFields, out resultFields);
+                        theApp, m_FeatureLayer as IDataset, layerFields, out resultFields) as IFeatureLayer;
                 }
                 else
                 {
                     layer = ThematicMappingUtilities.CreateAllFeaturesDataset(
-                        theApp, m_FeatureLayer as IDataset, layerFields, out resultFields);
+                        theApp, m_FeatureLayer as IDataset, layerFields, out resultFields) as IFeatureLayer;
                 }
 
                 //Create new unique renderer 
-                IUniqueValueRenderer rendr = ThematicMappingUtilities.CreatePointColorUniqueValueRenderer(
+                IUniqueValueRenderer rendr = (IUniqueValueRenderer)ThematicMappingUtilities.CreatePointColorUniqueValueRenderer(
                     theApp, layer,
                     (m_FeatureLayer as ITableFields).get_FieldInfo(fields.FindField(m_FieldName)).Alias,
                     m_FieldName, m_ColorScheme,

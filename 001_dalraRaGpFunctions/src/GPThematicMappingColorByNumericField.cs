@@ -334,7 +334,7 @@ namespace dalraRa.GpFunctions
                 layerFields.AddField(fields.get_Field(fields.FindField(m_NormalizationFieldName)));
             }
 
-            IFeatureClass layer = null;
+            IFeatureLayer layer = null;
             IFields resultFields = null;
 
 
@@ -369,12 +369,12 @@ namespace dalraRa.GpFunctions
             if (m_UseOnlySelectedFeatures)
             {
                 layer = ThematicMappingUtilities.CreateSelectedFeaturesDataset(
-                    theApp, m_FeatureLayer as IDataset, layerFields, m_trackCancel, out resultFields);
+                    theApp, m_FeatureLayer as IDataset, layerFields, m_trackCancel, out resultFields) as IFeatureLayer;
             }
             else
             {
                 layer = ThematicMappingUtilities.CreateAllFeaturesDataset(
-                    theApp, m_FeatureLayer as IDataset, layerFields, m_trackCancel, out resultFields);
+                    theApp, m_FeatureLayer as IDataset, layerFields, m_trackCancel, out resultFields) as IFeatureLayer;
             }
 
             //Create new renderer 

@@ -789,7 +789,7 @@ namespace dalraRa.GpFunctions
             }
             else
             {
-                Type typeObject = Type.GetTypeFromProgID("esriDisplay.ServerStyleGallery");
+                Type typeObject = ComTypeFinder.FromProgID("esriDisplay.ServerStyleGallery");
                 pStyleGallery = Activator.CreateInstance(typeObject) as IStyleGallery;
                 IStyleGalleryStorage styleGalleryStorage = pStyleGallery as IStyleGalleryStorage;
                 if (styleGalleryStorage.FileCount == 0)

@@ -21,6 +21,7 @@ namespace dalraRa.Common
             SDE,
             PersonalGDB,
             esriFileGDB = FileGDB,
+            FGDB = FileGDB,
             FILE_GEODATABASE_WT = FileGDB,
         }
 
@@ -41,6 +42,7 @@ namespace dalraRa.Common
         public static IWorkspace CreateWorkspace(string workspacePath, WorkspaceType wsType)
         {
             var path = workspacePath.Replace('\\', '/').TrimEnd('/');
+            if (wsType == WorkspaceType.FileGDB && !path.EndsWith(".gdb", StringComparison.OrdinalIgnoreCase)) path += ".gdb";
             IWorkspaceFactory factory = wsType == WorkspaceType.FileGDB ? (IWorkspaceFactory)new FileGDBWorkspaceFactoryClass() : new ShapefileWorkspaceFactoryClass();
             if (!Directory.Exists(path))
             {

@@ -1,6 +1,8 @@
 using System;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using dalraRa.FunctionFactory;
+using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geoprocessing;
@@ -66,6 +68,16 @@ namespace GpHost
                 }
             }
 
+            // The host's map: a layer given to a layer parameter is put in it, as the map's layers are offered.
+            GPUtilitiesClass.Map = new MapClass();
+            for (int i = 0; i < parameters.Count; i++)
+                if (((IGPParameter)parameters.get_Element(i)).Value is GPFeatureLayerClass value && value.Layer == null)
+                {
+                    try { value.Layer = new GPUtilitiesClass().DecodeLayer(value); }
+                    catch (COMException) { continue; }
+                    if (value.Layer != null) GPUtilitiesClass.Map.AddLayer(value.Layer);
+                }
+
             IGPEnvironmentManager envMgr = new GPEnvironmentManagerClass();
             var validation = tool.Validate(parameters, false, envMgr);
             bool bad = false;
@@ -93,6 +105,9 @@ namespace GpHost
                 else if (msg.IsWarning()) Console.WriteLine("WARNING " + msg.Description);
                 else Console.WriteLine(msg.Description);
             }
+            for (int i = 0; i < parameters.Count; i++)
+                if (((IGPParameter)parameters.get_Element(i)).Value is GPFeatureLayerClass value && value.Layer is IGeoFeatureLayer layer)
+                    Console.WriteLine("RENDERER " + ((IGPParameter)parameters.get_Element(i)).Name + " = " + RendererText.Describe(layer.Renderer));
             var environments = envMgr.GetEnvironments();
             for (int i = 0; i < environments.Count; i++)
             {

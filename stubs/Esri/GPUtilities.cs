@@ -146,8 +146,16 @@ namespace ESRI.ArcGIS.Geoprocessing
             return obj as IGPValue;
         }
 
-        /// <summary>There is no map: no layer is found by name.</summary>
-        public ILayer FindMapLayer(string name) { return null; }
+        /// <summary>The map of the host running the tools; null when it has none.</summary>
+        public static IMap Map { get; set; }
+
+        /// <summary>The layer of that name in the host's map; null when there is no map or no such layer.</summary>
+        public ILayer FindMapLayer(string name)
+        {
+            for (int i = 0; Map != null && i < Map.LayerCount; i++)
+                if (Map.get_Layer(i).Name == name) return Map.get_Layer(i);
+            return null;
+        }
 
         public bool ValidateExists(IGPValue value, bool checkDerived) { return Exists(value); }
         public bool IsDerived(IGPValue value) { return false; }
@@ -177,8 +185,34 @@ namespace ESRI.ArcGIS.Geoprocessing
         {
             var messages = new GPMessagesClass();
             for (int i = 0; i < paramValues.Count; i++)
-                messages.Add(Check((IGPParameter)paramValues.get_Element(i)));
+            {
+                var p = (IGPParameter)paramValues.get_Element(i);
+                var m = Check(p);
+                messages.Add(m.IsError() ? m : CheckField(p, paramValues) ?? m);
+            }
             return messages;
+        }
+
+        /// <summary>A field parameter names a field of the table it depends on, of a type its domain accepts.</summary>
+        private IGPMessage CheckField(IGPParameter p, IArray paramValues)
+        {
+            if (!(p.Value is IField) || p.Dependencies == null || p.Dependencies.Count == 0) return null;
+            var name = p.Value.GetAsText();
+            if (name.Length == 0 || name.StartsWith("<")) return null;
+            ITable table = null;
+            for (int i = 0; i < paramValues.Count; i++)
+            {
+                var dep = (IGPParameter)paramValues.get_Element(i);
+                if (dep.Name != p.Dependencies.get_Element(0) as string || dep.Value == null || dep.Value.IsEmpty()) continue;
+                try { table = DecodeTable(dep.Value); }
+                catch (System.Runtime.InteropServices.COMException) { }
+            }
+            if (table == null) return null;
+            int index = table.FindField(name);
+            if (index < 0) return new GPMessageClass { Type = esriGPMessageType.esriGPMessageTypeError, ErrorCode = 728, Description = "Field " + name + " does not exist within table" };
+            var domain = p.Domain as IGPFieldDomain;
+            var member = domain == null ? null : domain.MemberOf((IGPValue)table.Fields.get_Field(index));
+            return member != null && member.IsError() ? member : null;
         }
 
         private IGPMessage Check(IGPParameter p)

@@ -60,7 +60,7 @@ namespace ESRI.ArcGIS.Geodatabase
             var cursor = Table.Search(null, false);
             for (var row = cursor.NextRow(); row != null; row = cursor.NextRow())
             {
-                var v = row.get_Value(index);
+                var v = Normalized(row, row.get_Value(index));
                 if (v is DBNull) continue;
                 var d = Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture);
                 counts[d] = counts.TryGetValue(d, out int n) ? n + 1 : 1;

@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using BAInterfaces;
+using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using ESRI.ArcGIS.Geoprocessing;
+
+namespace dalraRa.Common
+{
+    public partial interface IDesktopUtilities
+    {
+        object GetMxDocumentProperty(object mxDocument, string propertyName);
+    }
+
+    public static partial class Utilities
+    {
+        /// <summary>The desktop application running the tools: none when no desktop application hosts them.</summary>
+        public static object GetApplicationObject() { return null; }
+
+        public static object GetMxDocumentObject(object application) { return GetMxDocumentObject(); }
+
+        public static object GetBAExtension(object application) { return GetBAExtension(application as ESRI.ArcGIS.Framework.IApplication); }
+
+        /// <summary>The active project of the repository.</summary>
+        public static IBAProject GetActiveProject() { return DataAccess.Repository2.ActiveProject; }
+
+        public static IBAProject GetActiveProject(object application) { return GetActiveProject(); }
+
+        /// <summary>A filter of the features inside the map's analysis extent (all when none is set).</summary>
+        public static IQueryFilter CreateSAGeometryFilter(IFeatureClass featureClass)
+        {
+            return CreateSAGeometryFilter(featureClass, (IGPEnvironmentManager)null);
+        }
+
+        /// <summary>The same, reading only the given fields and the shape.</summary>
+        public static IQueryFilter CreateSAGeometryFilter(IFeatureClass featureClass, string[] subFields)
+        {
+            var filter = CreateSAGeometryFilter(featureClass);
+            filter.SubFields = featureClass.ShapeFieldName + "," + string.Join(",", subFields);
+            return filter;
+        }
+    }
+
+    public partial class BAExtension
+    {
+        public IGeometry AnalysisExtent { get { return Utilities.GetCurrentAnalysisExtent(); } }
+    }
+
+    public static partial class ProgressorUtilities
+    {
+        public static void SetProgressorLabel(ITrackCancel trackCancel, string label) { SetMessage(trackCancel, label); }
+
+        /// <summary>One step; throws CancelException when the user cancelled the run.</summary>
+        public static void DoStepWithCheckCancel(ITrackCancel trackCancel)
+        {
+            DoStep(trackCancel);
+            TrackCancel(trackCancel);
+        }
+    }
+
+    public static partial class RendererUtilities
+    {
+        /// <summary>The host's renderer property pages a layer opens with.</summary>
+        public static readonly UID s_graduatedColorPropertyPageClassUID = new UIDClass { Value = "esriCartoUI.GraduatedColorPropertyPage" };
+        public static readonly UID s_graduatedSymbolPropertyPageClassUID = new UIDClass { Value = "esriCartoUI.GraduatedSymbolPropertyPage" };
+        public static readonly UID s_uniqueValuePropertyPageClassUID = new UIDClass { Value = "esriCartoUI.UniqueValuePropertyPage" };
+        public static readonly UID s_multiDotDensityPropertyPageClassUID = new UIDClass { Value = "esriCartoUI.MultiDotDensityPropertyPage" };
+    }
+
+    public static partial class GPFunctionUtilities
+    {
+        /// <summary>The parameter's value becomes the layer.</summary>
+        public static void SetFeatureLayer(IFeatureLayer layer, IGPParameter parameter)
+        {
+            ((IGPParameterEdit)parameter).Value = new GPUtilitiesClass().MakeGPValueFromObject(layer);
+        }
+    }
+
+    public abstract partial class BaseGPFunction
+    {
+        public partial class GPParametersSupport
+        {
+            public void SetBoolValue(string name, bool value) { SetValueAsText(name, value ? "true" : "false"); }
+            public void SetFieldValue(string name, string fieldName) { SetValueAsText(name, fieldName); }
+        }
+    }
+}
+
+namespace dalraRa.Common.DataAccess
+{
+    /// <summary>A project's temporary data: its "Temp" folder.</summary>
+    public partial class Project : IBAProject, IBATemporaryFolder
+    {
+        public IBATemporaryFolder TemporaryFolder { get { return this; } }
+
+        public string CreateTemporarySubFolder()
+        {
+            var dir = System.IO.Path.Combine(Path, "Temp", Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
