@@ -19,3 +19,13 @@ namespace BAAlgorithms
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.Common.RetailOutput
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.Layers
+{
+    internal static class NamespaceOfTheProduct { }
+}

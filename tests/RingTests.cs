@@ -337,7 +337,7 @@ namespace dalraRa.Tests
                 var km = Features(data.PathOf("Km.shp"));
                 Near(4e6, Area(km[0].Shape));
                 Near(4e6 / Area(b2.Shape) * 1000, Convert.ToDouble(Value(km[0], "TOTPOP")));
-                Assert.Contains("80013", TestData.Errors(Run("Grids", "#", "#", "-118.30 34.00 -118.22 34.04", "2", "Kilometers", data.PathOf("Stores.shp"), "TOTPOP", "TOTPOP", data.PathOf("No.shp"), "false")));
+                Assert.Contains("not a business data layer", TestData.Errors(Run("Grids", "#", "#", "-118.30 34.00 -118.22 34.04", "2", "Kilometers", data.PathOf("Stores.shp"), "TOTPOP", "TOTPOP", data.PathOf("No.shp"), "false")));
             }
         }
 
