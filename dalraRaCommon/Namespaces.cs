@@ -20,6 +20,11 @@ namespace BAAlgorithms
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace BAEssentials
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace dalraRa.Common.RetailOutput
 {
     internal static class NamespaceOfTheProduct { }

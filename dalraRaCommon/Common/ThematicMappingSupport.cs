@@ -82,7 +82,6 @@ namespace dalraRa.Common
     {
         public partial class GPParametersSupport
         {
-            public void SetBoolValue(string name, bool value) { SetValueAsText(name, value ? "true" : "false"); }
             public void SetFieldValue(string name, string fieldName) { SetValueAsText(name, fieldName); }
         }
     }
