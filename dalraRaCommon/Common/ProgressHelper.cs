@@ -1,76 +1,101 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using dalraRa.Common;
 using ESRI.ArcGIS.esriSystem;
 
-namespace BACommon.Utilities.ProgressHelper
+namespace dalraRa.BACommon.Utilities.ProgressHelper
 {
-    /// <summary>One part of a run's progress: started, then finished.</summary>
-    public partial interface IAction
+    /// <summary>A step of a tool's run shown on the progressor: its message while it runs.</summary>
+    public interface IAction
     {
+        string Message { get; }
         void Start();
         void Finish();
     }
 
-    /// <summary>A part made of steps.</summary>
-    public partial interface IIteration : IAction
+    /// <summary>A step made of a number of equal steps.</summary>
+    public interface IIteration : IAction
     {
         void DoStep();
     }
 
     /// <summary>
-    /// The progress of a run made of parts, each with its label, number of steps and weight: the
-    /// progressor goes over the whole run, each part taking its weight's share.
+    /// Splits the progressor (0 .. 100) among the steps of a run by their weights; the steps are started and
+    /// finished in the order they were added.
     /// </summary>
-    public partial class ProgressHandler
+    public class ProgressHandler
     {
         private readonly ITrackCancel m_trackCancel;
-        private readonly List<Iteration> m_actions = new List<Iteration>();
+        private readonly List<Step> m_actions = new List<Step>();
+        private double m_totalWeight;
 
-        public ProgressHandler(ITrackCancel trackCancel) { m_trackCancel = trackCancel; }
-
-        public IEnumerable<IAction> Actions { get { return m_actions; } }
-
-        public void AddIteration(string label, int steps, int weight)
+        public ProgressHandler(ITrackCancel trackCancel)
         {
-            m_actions.Add(new Iteration(this, label, steps, weight));
+            m_trackCancel = trackCancel;
         }
 
-        /// <summary>Sets the progressor's range: 100 positions for each unit of weight.</summary>
+        public IEnumerable<IAction> Actions { get { return m_actions.Cast<IAction>(); } }
+
+        public void AddSingleAction(string message, double weight)
+        {
+            m_actions.Add(new Step(this, message, 1, weight));
+        }
+
+        public void AddIteration(string message, int count, double weight)
+        {
+            m_actions.Add(new Step(this, message, count, weight));
+        }
+
+        /// <summary>Gives each step its share of the progressor.</summary>
         public void FinishInitialize()
         {
-            int total = 0;
-            foreach (var a in m_actions) { a.Offset = total; total += a.Weight * 100; }
-            dalraRa.Common.ProgressorUtilities.SetRange(m_trackCancel, 0, total, 1);
+            m_totalWeight = m_actions.Sum(a => Math.Max(0, a.Weight));
+            double start = 0;
+            foreach (var a in m_actions)
+            {
+                a.From = start;
+                start += m_totalWeight > 0 ? 100 * Math.Max(0, a.Weight) / m_totalWeight : 0;
+                a.To = start;
+            }
+            ProgressorUtilities.SetRange(m_trackCancel, 0, 100);
         }
 
-        private class Iteration : IIteration
+        private void Show(string message, double position)
+        {
+            if (message != null) ProgressorUtilities.SetMessage(m_trackCancel, message);
+            ProgressorUtilities.SetPosition(m_trackCancel, (int)Math.Round(position));
+            ProgressorUtilities.TrackCancel(m_trackCancel);
+        }
+
+        private sealed class Step : IIteration
         {
             private readonly ProgressHandler m_owner;
-            private readonly string m_label;
-            private readonly int m_steps;
+            private readonly int m_count;
             private int m_done;
-            public int Weight { get; private set; }
-            public int Offset { get; set; }
 
-            public Iteration(ProgressHandler owner, string label, int steps, int weight)
+            public Step(ProgressHandler owner, string message, int count, double weight)
             {
-                m_owner = owner; m_label = label; m_steps = steps; Weight = weight;
+                m_owner = owner;
+                Message = message;
+                m_count = Math.Max(1, count);
+                Weight = weight;
             }
 
-            public void Start()
-            {
-                m_done = 0;
-                dalraRa.Common.ProgressorUtilities.SetMessage(m_owner.m_trackCancel, m_label);
-                dalraRa.Common.ProgressorUtilities.SetPosition(m_owner.m_trackCancel, Offset);
-            }
+            public string Message { get; private set; }
+            public double Weight { get; private set; }
+            public double From { get; set; }
+            public double To { get; set; }
+
+            public void Start() { m_done = 0; m_owner.Show(Message, From); }
 
             public void DoStep()
             {
-                m_done++;
-                int share = m_steps <= 0 ? Weight * 100 : Weight * 100 * System.Math.Min(m_done, m_steps) / m_steps;
-                dalraRa.Common.ProgressorUtilities.SetPosition(m_owner.m_trackCancel, Offset + share);
+                m_done = Math.Min(m_count, m_done + 1);
+                m_owner.Show(null, From + (To - From) * m_done / m_count);
             }
 
-            public void Finish() { dalraRa.Common.ProgressorUtilities.SetPosition(m_owner.m_trackCancel, Offset + Weight * 100); }
+            public void Finish() { m_owner.Show(null, To); }
         }
     }
 }

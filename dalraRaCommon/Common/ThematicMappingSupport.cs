@@ -16,15 +16,9 @@ namespace dalraRa.Common
 
     public static partial class Utilities
     {
-        /// <summary>The desktop application running the tools: none when no desktop application hosts them.</summary>
-        public static object GetApplicationObject() { return null; }
-
         public static object GetMxDocumentObject(object application) { return GetMxDocumentObject(); }
 
         public static object GetBAExtension(object application) { return GetBAExtension(application as ESRI.ArcGIS.Framework.IApplication); }
-
-        /// <summary>The active project of the repository.</summary>
-        public static IBAProject GetActiveProject() { return DataAccess.Repository2.ActiveProject; }
 
         public static IBAProject GetActiveProject(object application) { return GetActiveProject(); }
 
@@ -83,22 +77,6 @@ namespace dalraRa.Common
         public partial class GPParametersSupport
         {
             public void SetFieldValue(string name, string fieldName) { SetValueAsText(name, fieldName); }
-        }
-    }
-}
-
-namespace dalraRa.Common.DataAccess
-{
-    /// <summary>A project's temporary data: its "Temp" folder.</summary>
-    public partial class Project : IBAProject, IBATemporaryFolder
-    {
-        public IBATemporaryFolder TemporaryFolder { get { return this; } }
-
-        public string CreateTemporarySubFolder()
-        {
-            var dir = System.IO.Path.Combine(Path, "Temp", Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(dir);
-            return dir;
         }
     }
 }
