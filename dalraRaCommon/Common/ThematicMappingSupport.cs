@@ -37,11 +37,6 @@ namespace dalraRa.Common
         }
     }
 
-    public partial class BAExtension
-    {
-        public IGeometry AnalysisExtent { get { return Utilities.GetCurrentAnalysisExtent(); } }
-    }
-
     public static partial class ProgressorUtilities
     {
         public static void SetProgressorLabel(ITrackCancel trackCancel, string label) { SetMessage(trackCancel, label); }
