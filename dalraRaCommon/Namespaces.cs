@@ -15,6 +15,11 @@ namespace dalraRa.BackGroundGP
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace BAAlgorithms
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace BAEssentials
 {
     internal static class NamespaceOfTheProduct { }

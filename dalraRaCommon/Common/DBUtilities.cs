@@ -22,6 +22,7 @@ namespace dalraRa.Common
             PersonalGDB,
             SQL_SERVER,
             esriFileGDB = FileGDB,
+            FGDB = FileGDB,
             FILE_GEODATABASE_WT = FileGDB,
             SDE_WS = SDE,
             PGDB_WS = PersonalGDB,
@@ -45,6 +46,7 @@ namespace dalraRa.Common
         {
             if (string.IsNullOrEmpty(workspacePath)) return null;
             var path = workspacePath.Replace('\\', '/').TrimEnd('/');
+            if (wsType == WorkspaceType.FileGDB && !path.EndsWith(".gdb", StringComparison.OrdinalIgnoreCase)) path += ".gdb";
             IWorkspaceFactory factory = wsType == WorkspaceType.FileGDB ? (IWorkspaceFactory)new FileGDBWorkspaceFactoryClass() : new ShapefileWorkspaceFactoryClass();
             if (!Directory.Exists(path))
             {
