@@ -8,16 +8,29 @@ using BDSLib;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
+using BACommonInterfacesLib;
 using esriBA.BAInterfaces.PublicInterfaces;
 
-namespace esriBA.BAInterfaces.PublicInterfaces
+namespace BACommonInterfacesLib
 {
+    /// <summary>How distances are measured: a straight line, or along streets by time or by distance; each has several names.</summary>
     public enum esriDistanceCalcType
     {
         esriDCTRadiusMiles = 0,
         esriDCTDriveTimeMinutes = 1,
         esriDCTDriveDistanceKillometers = 2,
+        esriStraightLine = esriDCTRadiusMiles,
+        esriStraightLineDistance = esriDCTRadiusMiles,
+        esriDistanceCalcAirDistance = esriDCTRadiusMiles,
+        distcalcSameSR = esriDCTRadiusMiles,
+        DC_STRAIGHT_LINE = esriDCTRadiusMiles,
+        esriTravelTime = esriDCTDriveTimeMinutes,
+        esriNetwork = esriDCTDriveDistanceKillometers,
     }
+}
+
+namespace esriBA.BAInterfaces.PublicInterfaces
+{
 
     public enum esriBADriveTimeExtendedUnits
     {

@@ -1,0 +1,394 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using BACommonInterfacesLib;
+using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.Display;
+using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using ESRI.ArcGIS.Geoprocessing;
+using ESRI.ArcGIS.DataSourcesFile;
+
+namespace dalraRa.BABackgroundGP
+{
+    internal static class NamespaceOfTheModelingTools { }
+}
+
+namespace BAEssentials
+{
+    internal static class NamespaceOfTheModelingTools { }
+}
+
+namespace dalraRa.Common
+{
+    /// <summary>
+    /// The variables of a Huff model: the distance and the attraction variables, each with its exponent,
+    /// and the errors of a calibration. Kept as an XML file (.hmd).
+    /// </summary>
+    public partial class HuffModelVariables
+    {
+        public class DistanceVariable
+        {
+            public string Name = "Distance";
+            public double Exponent;
+        }
+
+        public class AttractionVariable
+        {
+            public string Name;
+            public double Exponent;
+            public double PotentialSiteValue;
+            /// <summary>The index of the variable's field in the stores layer.</summary>
+            public int IndexInFL = -1;
+        }
+
+        public class AttractionsCollection : List<AttractionVariable> { }
+
+        public DistanceVariable Distance = new DistanceVariable();
+        public AttractionsCollection Attractions = new AttractionsCollection();
+        public double RMSError;
+        public double RMSErrorLinear;
+
+        /// <summary>Finds the field of each attraction variable in the stores; throws when one is missing.</summary>
+        public void UpdateIndices(IFeatureClass stores, IGPFieldInfo fieldInfo)
+        {
+            foreach (var a in Attractions)
+            {
+                a.IndexInFL = stores.FindField(a.Name);
+                if (a.IndexInFL < 0)
+                    throw new BAException(string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(BaseGPFunction.GPParametersSupport)), a.Name));
+            }
+        }
+
+        public void Serialize(string fileName)
+        {
+            var inv = CultureInfo.InvariantCulture;
+            new XElement("HuffModelVariables",
+                new XAttribute("RMSError", RMSError.ToString("R", inv)),
+                new XAttribute("RMSErrorLinear", RMSErrorLinear.ToString("R", inv)),
+                new XElement("Distance", new XAttribute("Name", Distance.Name ?? ""), new XAttribute("Exponent", Distance.Exponent.ToString("R", inv))),
+                Attractions.Select(a => new XElement("Attraction", new XAttribute("Name", a.Name ?? ""),
+                    new XAttribute("Exponent", a.Exponent.ToString("R", inv)),
+                    new XAttribute("PotentialSiteValue", a.PotentialSiteValue.ToString("R", inv))))).Save(fileName);
+        }
+
+        public static HuffModelVariables Deserialize(string fileName)
+        {
+            var inv = CultureInfo.InvariantCulture;
+            var root = XElement.Load(fileName);
+            Func<XElement, string, double> num = (e, n) => e.Attribute(n) == null ? 0 : double.Parse(e.Attribute(n).Value, inv);
+            var v = new HuffModelVariables { RMSError = num(root, "RMSError"), RMSErrorLinear = num(root, "RMSErrorLinear") };
+            var d = root.Element("Distance");
+            if (d != null) v.Distance = new DistanceVariable { Name = (string)d.Attribute("Name"), Exponent = num(d, "Exponent") };
+            foreach (var a in root.Elements("Attraction"))
+                v.Attractions.Add(new AttractionVariable { Name = (string)a.Attribute("Name"), Exponent = num(a, "Exponent"), PotentialSiteValue = num(a, "PotentialSiteValue") });
+            return v;
+        }
+    }
+
+    /// <summary>
+    /// A calibrated Huff model kept in a folder: HuffModelParameters.xml names its variables file and the
+    /// distance method, and the customer-store distances used lie in the table DriveTimes.dbf beside it.
+    /// </summary>
+    public partial class HuffModelParametersMetadata
+    {
+        public const string MetadataFileName = "HuffModelParameters.xml";
+        public const string DriveTimeTableName = "DriveTimes";
+
+        public HuffModelParametersMetadata(string folderPath)
+        {
+            FolderPath = folderPath;
+        }
+
+        public string FolderPath { get; set; }
+        public string HuffModelVariablesFileName { get; set; }
+        public esriDistanceCalcType TypeOfTravelTime { get; set; }
+
+        public void Serialize(string folderPath)
+        {
+            new XElement("HuffModelParameters",
+                new XElement("HuffModelVariablesFileName", HuffModelVariablesFileName ?? ""),
+                new XElement("TypeOfTravelTime", TypeOfTravelTime.ToString())).Save(Path.Combine(folderPath, MetadataFileName));
+        }
+
+        /// <summary>The model kept in the folder; throws when the folder holds none.</summary>
+        public static HuffModelParametersMetadata Deserialize(string folderPath)
+        {
+            var root = XElement.Load(Path.Combine(folderPath, MetadataFileName));
+            return new HuffModelParametersMetadata(folderPath)
+            {
+                HuffModelVariablesFileName = (string)root.Element("HuffModelVariablesFileName"),
+                TypeOfTravelTime = (esriDistanceCalcType)Enum.Parse(typeof(esriDistanceCalcType), (string)root.Element("TypeOfTravelTime") ?? "esriStraightLine"),
+            };
+        }
+
+        /// <summary>A new, empty table of distances (CustID, StoreID, Dist) in the folder.</summary>
+        public ITable CreateDriveTimeTable()
+        {
+            var ws = (IFeatureWorkspace)DBUtilities.OpenWorkspace(FolderPath, DBUtilities.WorkspaceType.Shapefile);
+            try { ((IDataset)ws.OpenTable(DriveTimeTableName)).Delete(); }
+            catch (Exception) { }
+            IFieldsEdit fields = new FieldsClass();
+            fields.AddField(new FieldClass { Name_2 = "OID", Type_2 = esriFieldType.esriFieldTypeOID });
+            fields.AddField(new FieldClass { Name_2 = "CustID", Type_2 = esriFieldType.esriFieldTypeString, Length_2 = 50 });
+            fields.AddField(new FieldClass { Name_2 = "StoreID", Type_2 = esriFieldType.esriFieldTypeString, Length_2 = 50 });
+            fields.AddField(new FieldClass { Name_2 = "Dist", Type_2 = esriFieldType.esriFieldTypeDouble });
+            return ws.CreateTable(DriveTimeTableName, fields, null, null, "");
+        }
+
+        /// <summary>The table of distances of the model, or null when it has none.</summary>
+        public ITable OpenDriveTimeTable()
+        {
+            try { return ((IFeatureWorkspace)DBUtilities.OpenWorkspace(FolderPath, DBUtilities.WorkspaceType.Shapefile)).OpenTable(DriveTimeTableName); }
+            catch (Exception) { return null; }
+        }
+    }
+
+    /// <summary>
+    /// A field parameter that depends on a layer parameter: its choices are the fields of that layer
+    /// (a business data layer's summarizations are fields of it here), and its value must be one of them.
+    /// </summary>
+    public partial class GPFieldParamHelper
+    {
+        private BaseGPFunction.GPParametersSupport m_params;
+        private readonly string m_layerParam;
+        private readonly string m_fieldParam;
+
+        public GPFieldParamHelper(IArray paramvalues, BaseGPFunction.GPParametersSupport paramsSupport, string layerParam, string fieldParam)
+        {
+            m_params = paramsSupport;
+            m_layerParam = layerParam;
+            m_fieldParam = fieldParam;
+        }
+
+        public void UpdateDomainIfNeeded(IArray paramvalues, bool updateValues, object state = null)
+        {
+        }
+
+        /// <summary>True when the field names a field of the layer of the accepted types (or the layer is not given yet).</summary>
+        public bool ValidateFieldParamValue()
+        {
+            if (m_params.IsParameterBad(m_layerParam) || m_params.IsParameterEmpty(m_layerParam)) return true;
+            bool bad = false;
+            m_params.TestFieldParameter(m_fieldParam, ref bad);
+            return !bad;
+        }
+    }
+
+    public static partial class RendererUtilities
+    {
+        /// <summary>The areas of a Huff model drawn by the field (probability or sales), darker for more.</summary>
+        public static void CreateSymbolsGravityModel(IGeoFeatureLayer layer, int fieldIndex)
+        {
+            var field = fieldIndex < 0 ? "" : layer.FeatureClass.Fields.get_Field(fieldIndex).Name;
+            layer.Renderer = new SimpleRendererClass { Symbol = Fill(3, false), Label = field, Description = field };
+        }
+
+        /// <summary>Areas dissolved by attribute range: a fill for each range (its Radius).</summary>
+        public static void CreateSymbolsContours(IGeoFeatureLayer layer, bool donut)
+        {
+            layer.Renderer = UniqueFills(layer, "Radius", !donut, "");
+        }
+    }
+
+    public static partial class Utilities
+    {
+        /// <summary>The name of the layer's ID field: its object ID field.</summary>
+        public static string GetIDFieldName(IFeatureLayer layer)
+        {
+            return layer == null || layer.FeatureClass == null ? null : layer.FeatureClass.OIDFieldName;
+        }
+
+        /// <summary>
+        /// The distance on the ground between two points whose coordinates are in the units given (of
+        /// the spatial reference given), in the output units: great-circle distance on the WGS 1984 sphere.
+        /// </summary>
+        public static double ComputeGeoDistance(IPoint p1, IPoint p2, ISpatialReference sr, esriUnits inUnits, esriUnits outUnits)
+        {
+            var a = (IPoint)((IClone)p1).Clone();
+            var b = (IPoint)((IClone)p2).Clone();
+            if (a.SpatialReference == null) a.SpatialReference = sr;
+            if (b.SpatialReference == null) b.SpatialReference = sr;
+            var wgs = SRUtilities.CreateWGS84SR();
+            a.Project(wgs);
+            b.Project(wgs);
+            double la1 = a.Y * Math.PI / 180, la2 = b.Y * Math.PI / 180, dla = la2 - la1, dlo = (b.X - a.X) * Math.PI / 180;
+            double h = Math.Sin(dla / 2) * Math.Sin(dla / 2) + Math.Cos(la1) * Math.Cos(la2) * Math.Sin(dlo / 2) * Math.Sin(dlo / 2);
+            double meters = 2 * 6371008.8 * Math.Asin(Math.Min(1, Math.Sqrt(h)));
+            return new UnitConverterClass().ConvertUnits(meters, esriUnits.esriMeters, outUnits);
+        }
+
+        /// <summary>Distances along streets need the host's network analysis, which is not installed.</summary>
+        public static void CheckNetworkAnalystExtension()
+        {
+            if (NWDataset.Instance().NetworkDataset == null)
+                throw new BAGPUserInfoException(80029);
+        }
+
+        /// <summary>No outside distance solver is installed.</summary>
+        public static IExternalODMatrixSolver GetExternalODMatrixSolver()
+        {
+            return null;
+        }
+    }
+
+    public static partial class GeomUtilities
+    {
+        public static IPointCollection MakePointCollection(IEnumerable<IPoint> points, ISpatialReference sr)
+        {
+            IPointCollection coll = new MultipointClass();
+            ((IGeometry)coll).SpatialReference = sr;
+            object missing = Type.Missing;
+            foreach (var p in points)
+            {
+                var c = (IPoint)((IClone)p).Clone();
+                SRUtilities.ProjectGeom(c, sr);
+                coll.AddPoint(c, ref missing, ref missing);
+            }
+            return coll;
+        }
+    }
+
+    public abstract partial class BaseGPFunction
+    {
+        /// <summary>The parameters of the modeling tools: the potential store, the Huff model's variables and distances.</summary>
+        public partial class GPParametersSupport
+        {
+            public const string WAY_TO_DEFINE_STORE_LOCATION = "WayToDefineStoreLocation";
+            public const string POTENTIAL_STORE_LAYER = "PotentialStoreLayer";
+            public const string POTENTIAL_STORE_OID = "PotentialStoreOID";
+            public const string WAY_TO_DEFINE_PARAMS = "WayToDefineParams";
+            public const string PATH_TO_CALIBRATED_RESULT = "PathToCalibratedResult";
+            public const string ATTRACTION_VARIABLES = "AttractionVariables";
+
+            /// <summary>
+            /// The potential store: from a layer (FROM_LAYER: the layer and the object ID of its feature,
+            /// -1 for the first) or by coordinates (BY_COORDINATES: longitude and latitude, WGS 1984).
+            /// </summary>
+            public void CreateInputPotentialStoreLocationParams(out IGPParameterEdit storeLayer, out IGPParameterEdit latitude,
+                out IGPParameterEdit longitude, out IGPParameterEdit wayToDefine, out IGPParameterEdit oid)
+            {
+                IGPCodedValueDomain way = new GPCodedValueDomainClass();
+                way.AddStringCode("FROM_LAYER", "FROM_LAYER");
+                way.AddStringCode("BY_COORDINATES", "BY_COORDINATES");
+                wayToDefine = CreateInputStringParam(WAY_TO_DEFINE_STORE_LOCATION, RMW.GetStr("IDS_GP_P_WAY_TO_DEFINE_STORE", typeof(GPParametersSupport)), (IGPDomain)way, "FROM_LAYER");
+                storeLayer = CreateInputFLParam(POTENTIAL_STORE_LAYER, RMW.GetStr("IDS_GP_P_POTENTIAL_STORE_LAYER", typeof(GPParametersSupport)));
+                storeLayer.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+                oid = CreateInputParam(POTENTIAL_STORE_OID, RMW.GetStr("IDS_GP_P_POTENTIAL_STORE_OID", typeof(GPParametersSupport)), new GPLongTypeClass(), "-1");
+                oid.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+                longitude = CreateInputParam("Longitude", RMW.GetStr("IDS_GP_P_LONGITUDE", typeof(GPParametersSupport)), new GPDoubleTypeClass(), "");
+                longitude.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+                latitude = CreateInputParam("Latitude", RMW.GetStr("IDS_GP_P_LATITUDE", typeof(GPParametersSupport)), new GPDoubleTypeClass(), "");
+                latitude.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+            }
+
+            /// <summary>The potential store must be a point feature of the layer, or coordinates on the globe.</summary>
+            public void TestPotentialStoreLocationParams(bool pointsOnly, ref bool badParameters)
+            {
+                bool fromLayer = GetStringValue(WAY_TO_DEFINE_STORE_LOCATION) == "FROM_LAYER";
+                EnableParameter(POTENTIAL_STORE_LAYER, fromLayer);
+                EnableParameter(POTENTIAL_STORE_OID, fromLayer);
+                EnableParameter("Longitude", !fromLayer);
+                EnableParameter("Latitude", !fromLayer);
+                if (fromLayer)
+                {
+                    if (IsParameterEmpty(POTENTIAL_STORE_LAYER)) { ParameterEmpty(POTENTIAL_STORE_LAYER); badParameters = true; return; }
+                    bool bad = false;
+                    TestGeometryType(POTENTIAL_STORE_LAYER, pointsOnly ? new[] { esriGeometryType.esriGeometryPoint }
+                        : new[] { esriGeometryType.esriGeometryPoint, esriGeometryType.esriGeometryPolygon }, ref bad);
+                    if (bad) { badParameters = true; return; }
+                    int oid = GetLongValue(POTENTIAL_STORE_OID);
+                    if (oid == -1) return;
+                    try { DecodeFeatureClass(POTENTIAL_STORE_LAYER).GetFeature(oid); }
+                    catch (Exception) { BadDomainMember(POTENTIAL_STORE_OID); badParameters = true; }
+                    return;
+                }
+                foreach (var c in new[] { new { Name = "Longitude", Max = 180.0 }, new { Name = "Latitude", Max = 90.0 } })
+                {
+                    if (IsParameterEmpty(c.Name)) { ParameterEmpty(c.Name); badParameters = true; continue; }
+                    if (Math.Abs(GetDoubleValue(c.Name)) > c.Max) { BadDomainMember(c.Name); badParameters = true; }
+                }
+            }
+
+            /// <summary>The Huff model's variables: entered (MANUALLY) or those of a calibrated model (USE_CALIBRATED_RESULT, its folder).</summary>
+            public void CreateInputHPParametersSelectorWayParams(out IGPParameterEdit wayToDefine, out IGPParameterEdit pathToResult)
+            {
+                IGPCodedValueDomain way = new GPCodedValueDomainClass();
+                way.AddStringCode("MANUALLY", "MANUALLY");
+                way.AddStringCode("USE_CALIBRATED_RESULT", "USE_CALIBRATED_RESULT");
+                wayToDefine = CreateInputStringParam(WAY_TO_DEFINE_PARAMS, RMW.GetStr("IDS_GP_P_WAY_TO_DEFINE_PARAMS", typeof(GPParametersSupport)), (IGPDomain)way, "MANUALLY");
+                pathToResult = CreateInputParam(PATH_TO_CALIBRATED_RESULT, RMW.GetStr("IDS_GP_P_CALIBRATED_RESULT", typeof(GPParametersSupport)), new DEFolderTypeClass(), "");
+                pathToResult.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+            }
+
+            /// <summary>A calibrated model must be a folder holding one.</summary>
+            public void TestHMParameteresSelectorWay(ref bool badParameters)
+            {
+                bool calibrated = GetStringValue(WAY_TO_DEFINE_PARAMS) == "USE_CALIBRATED_RESULT";
+                EnableParameter(PATH_TO_CALIBRATED_RESULT, calibrated);
+                if (!calibrated) return;
+                var path = GetGPValueAsText(PATH_TO_CALIBRATED_RESULT);
+                if (path.Length == 0) { ParameterEmpty(PATH_TO_CALIBRATED_RESULT); badParameters = true; return; }
+                if (!File.Exists(Path.Combine(path, HuffModelParametersMetadata.MetadataFileName)))
+                {
+                    SetBadParameterText(PATH_TO_CALIBRATED_RESULT, 0, string.Format(RMW.GetStr("IDS_GP_FILE_NOT_FOUND", typeof(GPParametersSupport)),
+                        Path.Combine(path, HuffModelParametersMetadata.MetadataFileName)));
+                    badParameters = true;
+                }
+            }
+
+            /// <summary>The way distances are measured: STRAIGHT_LINE_DISTANCE, or along streets (DRIVE_TIME, DRIVE_DISTANCE).</summary>
+            public IGPParameterEdit CreateInputTravelTimeOptionsParam(string name, string displayName, bool optional)
+            {
+                IGPCodedValueDomain domain = new GPCodedValueDomainClass();
+                domain.AddStringCode("STRAIGHT_LINE_DISTANCE", "STRAIGHT_LINE_DISTANCE");
+                domain.AddStringCode("DRIVE_TIME", "DRIVE_TIME");
+                domain.AddStringCode("DRIVE_DISTANCE", "DRIVE_DISTANCE");
+                var p = CreateInputStringParam(name, displayName, (IGPDomain)domain, "STRAIGHT_LINE_DISTANCE");
+                if (optional) p.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+                return p;
+            }
+
+            public esriDistanceCalcType GetTravelTimeType(string name)
+            {
+                switch (GetStringValue(name))
+                {
+                    case "DRIVE_TIME": return esriDistanceCalcType.esriTravelTime;
+                    case "DRIVE_DISTANCE": return esriDistanceCalcType.esriNetwork;
+                    default: return esriDistanceCalcType.esriStraightLine;
+                }
+            }
+
+            /// <summary>Each attraction variable must be a numeric field of the stores.</summary>
+            public void TestHMPredictorVariables(IDETable stores, bool updateValues, ref bool badParameters)
+            {
+                var p = Name2Parameter(ATTRACTION_VARIABLES);
+                if (p == null || !p.Enabled || stores == null) return;
+                var table = UnpackGPValue(ATTRACTION_VARIABLES) as IGPValueTable;
+                for (int i = 0; table != null && i < table.RecordCount; i++)
+                {
+                    var name = table.GetValue(i, 0).GetAsText();
+                    int idx = stores.Fields.FindField(name);
+                    var numeric = new[] { esriFieldType.esriFieldTypeSmallInteger, esriFieldType.esriFieldTypeInteger, esriFieldType.esriFieldTypeSingle, esriFieldType.esriFieldTypeDouble };
+                    if (idx < 0 || !numeric.Contains(stores.Fields.get_Field(idx).Type))
+                    {
+                        SetBadParameterText(ATTRACTION_VARIABLES, 0, string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(GPParametersSupport)), name));
+                        badParameters = true;
+                        return;
+                    }
+                }
+            }
+
+            public IFeatureClass DecodeFeatureClass(string name, out IGPFieldInfo fieldInfo)
+            {
+                fieldInfo = null;
+                return DecodeFeatureClass(name);
+            }
+        }
+    }
+}
