@@ -24,6 +24,15 @@ namespace BAEssentials
     internal static class NamespaceOfTheModelingTools { }
 }
 
+namespace dalraRa.BAInterfaces
+{
+    /// <summary>The product's extension under the name files in the dalraRa namespaces reach.</summary>
+    public partial interface IBAExtension : global::BAInterfaces.IBAExtension
+    {
+        IGeometry AnalysisExtent { get; }
+    }
+}
+
 namespace dalraRa.Common
 {
     /// <summary>
@@ -198,10 +207,23 @@ namespace dalraRa.Common
 
     public static partial class Utilities
     {
-        /// <summary>The name of the layer's ID field: its object ID field.</summary>
+        public static IField CloneField(IField field)
+        {
+            return (IField)((IClone)field).Clone();
+        }
+
+        /// <summary>The number of a unit of measure, as the scripts take it.</summary>
+        public static int GetMeasureUnitsId(esriUnits units)
+        {
+            return (int)units;
+        }
+
+        /// <summary>The name of the layer's ID field: the one its metadata names, else its object ID field.</summary>
         public static string GetIDFieldName(IFeatureLayer layer)
         {
-            return layer == null || layer.FeatureClass == null ? null : layer.FeatureClass.OIDFieldName;
+            if (layer == null || layer.FeatureClass == null) return null;
+            var id = new MetadataValues(layer).IDField;
+            return !string.IsNullOrEmpty(id) && layer.FeatureClass.FindField(id) >= 0 ? id : layer.FeatureClass.OIDFieldName;
         }
 
         /// <summary>
@@ -235,6 +257,73 @@ namespace dalraRa.Common
         {
             return null;
         }
+    }
+
+    public static partial class GPFunctionUtilities
+    {
+        /// <summary>The message when an earlier report cannot be replaced.</summary>
+        public const string MSG_ERROR_REPLACE_REPORT = "The report folder cannot be replaced: it is in use.";
+    }
+
+    public static partial class BAPropertiesUtilities
+    {
+        /// <summary>How far a point may lie from the streets to be put on them ("SnapTolerance", "MaxSnapTolerance" and "SnapToleranceUnits" global properties).</summary>
+        public static void GetSnapToleranceProperties(out double snapTolerance, out double maxSnapTolerance, out esriUnits units)
+        {
+            Func<string, double, double> read = (n, d) =>
+            {
+                double v;
+                return double.TryParse(BARegistryUtilities.GetGlobalProperty(n) as string, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : d;
+            };
+            snapTolerance = read("SnapTolerance", 500);
+            maxSnapTolerance = read("MaxSnapTolerance", 5000);
+            units = (esriUnits)(int)read("SnapToleranceUnits", (int)esriUnits.esriMeters);
+        }
+    }
+
+    public static partial class ProgressorUtilities
+    {
+        /// <summary>Throws CancelException when the user cancelled the run.</summary>
+        public static void CheckCancel(ITrackCancel trackCancel)
+        {
+            TrackCancel(trackCancel);
+        }
+    }
+
+    public static partial class DBUtilities
+    {
+        /// <summary>Whether both are the same data (by workspace path and name).</summary>
+        public static bool IsSameDataset(IDataset a, IDataset b)
+        {
+            if (a == null || b == null) return false;
+            if (ReferenceEquals(a, b)) return true;
+            return string.Equals(Path.GetFullPath(a.Workspace.PathName), Path.GetFullPath(b.Workspace.PathName), StringComparison.OrdinalIgnoreCase)
+                && string.Equals(a.Name, b.Name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The feature layer a tool value names.</summary>
+        public static IFeatureLayer GetFeatureLayer(IGPValue value)
+        {
+            return new GPUtilitiesClass().DecodeFeatureLayer(value);
+        }
+    }
+
+    /// <summary>A layer named by a URI: the path of its data.</summary>
+    public partial class LayerReference
+    {
+        public string Uri { get; set; }
+
+        public IFeatureLayer FeatureLayer
+        {
+            get { return new FeatureLayerClass { FeatureClass = new GPUtilitiesClass().OpenFeatureClassFromString(Uri) }; }
+            set { Uri = value == null ? null : DBUtilities.GetDatasetFilePath((IDataset)value.FeatureClass); }
+        }
+    }
+
+    public partial class BAExtension : dalraRa.BAInterfaces.IBAExtension
+    {
+        /// <summary>The analysis extent of the current map, null when none is set.</summary>
+        public IGeometry AnalysisExtent { get { return Utilities.GetCurrentAnalysisExtent(); } }
     }
 
     public static partial class GeomUtilities
@@ -382,6 +471,23 @@ namespace dalraRa.Common
                         return;
                     }
                 }
+            }
+
+            /// <summary>Adds the parameter under the category.</summary>
+            public void AddParameter(string category, IGPParameterEdit param)
+            {
+                param.Category = category;
+                AddParameter(param);
+            }
+
+            public IGPParameterEdit CreateInputFieldParam(string name, string displayName, string dependsOn)
+            {
+                return CreateInputFieldParam(name, displayName, dependsOn, (IGPFieldDomain)null);
+            }
+
+            public IGPParameterEdit CreateInputFieldParamWithoutOID(string name, string displayName, string dependsOn)
+            {
+                return CreateInputFieldParamWithoutOID(name, displayName, dependsOn, null);
             }
 
             public IFeatureClass DecodeFeatureClass(string name, out IGPFieldInfo fieldInfo)
