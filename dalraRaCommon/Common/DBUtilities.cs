@@ -20,8 +20,11 @@ namespace dalraRa.Common
             FileGDB,
             SDE,
             PersonalGDB,
+            SQL_SERVER,
             esriFileGDB = FileGDB,
             FILE_GEODATABASE_WT = FileGDB,
+            SDE_WS = SDE,
+            PGDB_WS = PersonalGDB,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>
