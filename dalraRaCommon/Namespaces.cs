@@ -15,6 +15,11 @@ namespace dalraRa.BackGroundGP
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace BAEssentials
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace dalraRa.Common.RetailOutput
 {
     internal static class NamespaceOfTheProduct { }
