@@ -7,22 +7,10 @@ using ESRI.ArcGIS.Geometry;
 
 namespace BACommonInterfacesLib
 {
-    /// <summary>Distances from an origin to many destinations (an origin-destination matrix row).</summary>
     public partial interface IExternalODMatrixSolver
     {
+        /// <summary>The method and the unit (a measure unit) of the distances.</summary>
         void Init(esriDistanceCalcType calcType, esriUnits units);
-        /// <summary>A double[] with one distance for each destination; -1 where one cannot be reached.</summary>
-        object CalculateDistances(IPoint origin, IPointCollection destinations);
-    }
-
-    /// <summary>A solver that takes all origins at once.</summary>
-    public partial interface IExternalODMatrixSolver2 : IExternalODMatrixSolver
-    {
-        bool MultipleOriginsSupported { get; }
-        void SetOrigins(IPointCollection origins);
-        void SetDestinations(IPointCollection destinations);
-        void Solve();
-        object GetDistancesForOrigin(int index);
     }
 }
 
@@ -58,6 +46,11 @@ namespace BABusinessObjectsLib
         {
             m_calcType = calcType;
             m_units = units;
+        }
+
+        public void Init(esriDistanceCalcType calcType, int units)
+        {
+            Init(calcType, (esriUnits)units);
         }
 
         public object CalculateDistances(IPoint origin, IPointCollection destinations)

@@ -14,11 +14,6 @@ using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.Geoprocessing;
 using ESRI.ArcGIS.DataSourcesFile;
 
-namespace dalraRa.BABackgroundGP
-{
-    internal static class NamespaceOfTheModelingTools { }
-}
-
 namespace BAEssentials
 {
     internal static class NamespaceOfTheModelingTools { }
@@ -252,42 +247,12 @@ namespace dalraRa.Common
                 throw new BAGPUserInfoException(80029);
         }
 
-        /// <summary>No outside distance solver is installed.</summary>
-        public static IExternalODMatrixSolver GetExternalODMatrixSolver()
-        {
-            return null;
-        }
     }
 
     public static partial class GPFunctionUtilities
     {
         /// <summary>The message when an earlier report cannot be replaced.</summary>
         public const string MSG_ERROR_REPLACE_REPORT = "The report folder cannot be replaced: it is in use.";
-    }
-
-    public static partial class BAPropertiesUtilities
-    {
-        /// <summary>How far a point may lie from the streets to be put on them ("SnapTolerance", "MaxSnapTolerance" and "SnapToleranceUnits" global properties).</summary>
-        public static void GetSnapToleranceProperties(out double snapTolerance, out double maxSnapTolerance, out esriUnits units)
-        {
-            Func<string, double, double> read = (n, d) =>
-            {
-                double v;
-                return double.TryParse(BARegistryUtilities.GetGlobalProperty(n) as string, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : d;
-            };
-            snapTolerance = read("SnapTolerance", 500);
-            maxSnapTolerance = read("MaxSnapTolerance", 5000);
-            units = (esriUnits)(int)read("SnapToleranceUnits", (int)esriUnits.esriMeters);
-        }
-    }
-
-    public static partial class ProgressorUtilities
-    {
-        /// <summary>Throws CancelException when the user cancelled the run.</summary>
-        public static void CheckCancel(ITrackCancel trackCancel)
-        {
-            TrackCancel(trackCancel);
-        }
     }
 
     public static partial class DBUtilities
