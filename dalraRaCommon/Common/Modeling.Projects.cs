@@ -1,15 +1,14 @@
 using System.IO;
 using System.Linq;
-using dalraRa.BAInterfaces;
+using BACommonInterfacesLib;
 using ESRI.ArcGIS.esriSystem;
 
-namespace dalraRa.BAInterfaces
+namespace BACommonInterfacesLib
 {
-    /// <summary>A project of the product's repository: its folders of model parameters and of reports.</summary>
+    /// <summary>A project of the product's repository: its folder of model parameters.</summary>
     public partial interface IBAProject
     {
         IBAFolder ModelsParametersFolder { get; }
-        IBAReportsFolder ReportsFolder { get; }
     }
 
     /// <summary>A folder of a project, holding items by name.</summary>
@@ -18,22 +17,16 @@ namespace dalraRa.BAInterfaces
         string Path { get; }
         IArray GetItemsNames(string filter);
     }
-
-    public partial interface IBAReportsFolder
-    {
-        string Path { get; }
-    }
 }
 
 namespace dalraRa.Common.DataAccess
 {
-    public partial class Project : IBAProject
+    public partial class Project
     {
+        /// <summary>The project's "Models Parameters" folder (calibrated Huff models); made when first asked for.</summary>
         public IBAFolder ModelsParametersFolder { get { return new ProjectFolder(System.IO.Path.Combine(Path, "Models Parameters")); } }
-        public IBAReportsFolder ReportsFolder { get { return new ProjectFolder(System.IO.Path.Combine(Path, "Reports")); } }
 
-        /// <summary>A folder of the project; made when first asked for.</summary>
-        private sealed class ProjectFolder : IBAFolder, IBAReportsFolder
+        private sealed class ProjectFolder : IBAFolder
         {
             public ProjectFolder(string path) { Directory.CreateDirectory(path); Path = path; }
             public string Path { get; private set; }
@@ -53,7 +46,6 @@ namespace dalraRa.Common
 {
     public static partial class Utilities
     {
-        public static IBAProject GetActiveProject() { return DataAccess.Repository2.ActiveProject; }
         public static IBAProject GetActiveProject(object application) { return GetActiveProject(); }
     }
 }
