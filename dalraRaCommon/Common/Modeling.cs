@@ -285,12 +285,6 @@ namespace dalraRa.Common
         }
     }
 
-    public partial class BAExtension : dalraRa.BAInterfaces.IBAExtension
-    {
-        /// <summary>The analysis extent of the current map, null when none is set.</summary>
-        public IGeometry AnalysisExtent { get { return Utilities.GetCurrentAnalysisExtent(); } }
-    }
-
     public static partial class GeomUtilities
     {
         public static IPointCollection MakePointCollection(IEnumerable<IPoint> points, ISpatialReference sr)
