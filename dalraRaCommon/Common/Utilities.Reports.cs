@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using BACommonInterfacesLib;
+using BAInterfaces;
 using dalraRa.Common.DataAccess;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.DataSourcesGDB;
@@ -14,7 +15,10 @@ namespace BACommonInterfacesLib
     {
         IBAProject GetProject(string name);
     }
+}
 
+namespace BAInterfaces
+{
     public partial interface IBAProject
     {
         string Path { get; }
@@ -33,7 +37,10 @@ namespace BACommonInterfacesLib
     {
         string Path { get; }
     }
+}
 
+namespace BACommonInterfacesLib
+{
     public enum esriBAWorkspaceFactoryTypes
     {
         esriBAWorkspaceFactoryTypeShapefile,
