@@ -1,14 +1,14 @@
 using System.IO;
 using System.Linq;
-using BACommonInterfacesLib;
 using ESRI.ArcGIS.esriSystem;
 
-namespace BACommonInterfacesLib
+namespace dalraRa.BAInterfaces
 {
-    /// <summary>A project of the product's repository: its folder of model parameters.</summary>
+    /// <summary>A project of the product's repository under the name files in the dalraRa namespaces reach: its folders of model parameters and of reports.</summary>
     public partial interface IBAProject
     {
         IBAFolder ModelsParametersFolder { get; }
+        IBAReportsFolder ReportsFolder { get; }
     }
 
     /// <summary>A folder of a project, holding items by name.</summary>
@@ -17,6 +17,22 @@ namespace BACommonInterfacesLib
         string Path { get; }
         IArray GetItemsNames(string filter);
     }
+
+    public partial interface IBAReportsFolder
+    {
+        string Path { get; }
+    }
+}
+
+namespace BAInterfaces
+{
+    public partial interface IBAProject : dalraRa.BAInterfaces.IBAProject
+    {
+    }
+
+    public partial interface IBAReportsFolder : dalraRa.BAInterfaces.IBAReportsFolder
+    {
+    }
 }
 
 namespace dalraRa.Common.DataAccess
@@ -24,9 +40,12 @@ namespace dalraRa.Common.DataAccess
     public partial class Project
     {
         /// <summary>The project's "Models Parameters" folder (calibrated Huff models); made when first asked for.</summary>
-        public IBAFolder ModelsParametersFolder { get { return new ProjectFolder(System.IO.Path.Combine(Path, "Models Parameters")); } }
+        public dalraRa.BAInterfaces.IBAFolder ModelsParametersFolder { get { return new ProjectFolder(System.IO.Path.Combine(Path, "Models Parameters")); } }
 
-        private sealed class ProjectFolder : IBAFolder
+        dalraRa.BAInterfaces.IBAReportsFolder dalraRa.BAInterfaces.IBAProject.ReportsFolder { get { return ReportsFolder; } }
+        string dalraRa.BAInterfaces.IBAReportsFolder.Path { get { return ((global::BAInterfaces.IBAReportsFolder)this).Path; } }
+
+        private sealed class ProjectFolder : dalraRa.BAInterfaces.IBAFolder
         {
             public ProjectFolder(string path) { Directory.CreateDirectory(path); Path = path; }
             public string Path { get; private set; }
@@ -39,13 +58,5 @@ namespace dalraRa.Common.DataAccess
                 return names;
             }
         }
-    }
-}
-
-namespace dalraRa.Common
-{
-    public static partial class Utilities
-    {
-        public static IBAProject GetActiveProject(object application) { return GetActiveProject(); }
     }
 }
