@@ -137,5 +137,45 @@ namespace dalraRa.Tests
                 }
             }
         }
+
+        [Fact]
+        public void WizardComponentRunsTheDriveTimeToolIntoTheProject()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                Stores(data);
+                var application = new ESRI.ArcGIS.Framework.AppRefClass();
+                var component = new dalraRa.TradeArea.DriveTimeComponent();
+                component.Init(application, new PropertySetClass());
+                Assert.True(component.Enabled);
+                Assert.Equal(new[] { typeof(dalraRa.CommonPages.StoreLayerPage), typeof(dalraRa.TradeArea.DriveTimeRadiusPage), typeof(dalraRa.TradeArea.TANamePage) },
+                    component.Pages.Select(p => p.PageType));
+
+                IPropertySet result = new PropertySetClass();
+                result.SetProperty("StoresLayer", new ESRI.ArcGIS.Carto.FeatureLayerClass { FeatureClass = DataStore.OpenPath(data.PathOf("Stores.shp")) });
+                result.SetProperty("StoresIDField", "STORE_ID");
+                result.SetProperty("StoresWay", "SINGLE");
+                result.SetProperty("StoresIDValue", "S2");
+                result.SetProperty("RingsDefinition", new dalraRa.Controls.GPControls.DriveTimeInfo { RingSize = "2;4", SelectedUnit = "Minutes" });
+                result.SetProperty("ItemName", "Wizard");
+                result.SetProperty("DONUT", true);
+                result.SetProperty("REMOVE_OVERLAP", false);
+                result.SetProperty("DriveTimeBorderShape", false);
+                result.SetProperty("CreateTraversed", false);
+                result.SetProperty("JoinAttribute", false);
+                result.SetProperty("Solver_ID", BAServiceAreaSolversFactory.DefaultAlgorithm);
+                result.SetProperty("TravelMode", "");
+                component.ExecuteInForeground(result, new PropertySetClass());
+
+                var areas = Features(Path.Combine(data.PathOf("projects"), "Default", "Default.gdb", "Wizard"));
+                Assert.Equal(new[] { "S2_1", "S2_2" }, areas.Select(f => (string)Value(f, "AREA_ID")).OrderBy(x => x));
+                Near(Math.PI * (16e6 - 4e6), Area(Of(areas, "S2_2").Shape));
+                Assert.Equal(1, ((ESRI.ArcGIS.ArcMapUI.IMxDocument)application.Document).FocusMap.LayerCount);
+            }
+            using (var data = new TestData())
+            using (Network(data, "60", false))
+                Assert.False(new dalraRa.TradeArea.DriveTimeComponent().Enabled);
+        }
     }
 }
