@@ -142,12 +142,6 @@ namespace dalraRa.Common
     {
         public partial class GPParametersSupport
         {
-            /// <summary>Takes the parameters of a tool as they are.</summary>
-            public void AddRangeParameters(IArray parameters)
-            {
-                for (int i = 0; i < parameters.Count; i++) AddParameter((IGPParameterEdit)parameters.get_Element(i));
-            }
-
             public void SetFeatureLayer(string name, IFeatureLayer layer)
             {
                 var p = (IGPParameterEdit)Name2Parameter(name);
