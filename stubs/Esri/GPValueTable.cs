@@ -125,7 +125,8 @@ namespace ESRI.ArcGIS.Geoprocessing
                     var rows = d as GPCompositeDomainClass;
                     if (rows != null) d = r < rows.DomainCount ? rows.Domain(r) : null;
                     var text = vt.GetValue(r, c).GetAsText();
-                    if (d == null || text.Length == 0) continue;
+                    // A field typed as text has only its name: like a field parameter, its type is the tool's to check.
+                    if (d == null || d is IGPFieldDomain || text.Length == 0) continue;
                     var m = d.MemberOf(vt.GetValue(r, c));
                     if (m.IsError()) return m;
                 }
