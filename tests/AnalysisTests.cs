@@ -138,5 +138,79 @@ namespace dalraRa.Tests
                 Assert.Contains("not a member of TOTPOP", TestData.Errors(unknown));
             }
         }
+
+        /// <summary>Stores S1 at (0, 0) and S2 at (1, 0); customers 1 and 2 of S1 (0.01 and 0.1 degrees north), 3 of S2, 4 of an unknown store.</summary>
+        private static void StoresAndCustomers(TestData data)
+        {
+            var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString), ("NAME", esriFieldType.esriFieldTypeString));
+            TestData.Add(stores, TestData.Point(0, 0), "S1", "First");
+            TestData.Add(stores, TestData.Point(1, 0), "S2", "Second");
+            var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("CUST_ID", esriFieldType.esriFieldTypeInteger), ("STORE_ID", esriFieldType.esriFieldTypeString));
+            TestData.Add(customers, TestData.Point(0, 0.01), 1, "S1");
+            TestData.Add(customers, TestData.Point(0, 0.1), 2, "S1");
+            TestData.Add(customers, TestData.Point(1, 0.01), 3, "S2");
+            DataStore.SaveAll();
+        }
+
+        private static string[] DesireLineValues(TestData data, string output, bool addBack = false, string cutoff = "#")
+        {
+            return new[] { data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", cutoff == "#" ? "false" : "true",
+                "STRAIGHT_LINE_DISTANCE", "Kilometers", data.PathOf(output), addBack ? "true" : "false", "CREATE_NEW", "#", "#", cutoff, "Kilometers", addBack ? "DIST" : "#", "NAME" };
+        }
+
+        [Fact]
+        public void DesireLinesLeadFromEachCustomersStoreWithTheDistance()
+        {
+            using (var data = new TestData())
+            {
+                StoresAndCustomers(data);
+                var messages = Run("DesireLines", DesireLineValues(data, "Lines.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var lines = ByField(data.PathOf("Lines.shp"), "CUST_ID");
+                Assert.Equal(3, lines.Count);
+                Assert.Equal(11.12, Number(lines["2"], "SLDISTANCE"), 2);
+                Assert.Equal("Second", lines["3"].get_Value(lines["3"].Fields.FindField("STORE_NAME")));
+                var line = (IPointCollection)lines["3"].Shape;
+                Assert.Equal(1.0, line.get_Point(0).X, 6);
+                Assert.Equal(0.01, line.get_Point(1).Y, 6);
+            }
+        }
+
+        [Fact]
+        public void DesireLinesLeaveOutOutlyingCustomersAndWriteTheDistanceBack()
+        {
+            using (var data = new TestData())
+            {
+                StoresAndCustomers(data);
+                var messages = Run("DesireLines", DesireLineValues(data, "Lines.shp", true, "5"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                Assert.False(ByField(data.PathOf("Lines.shp"), "CUST_ID").ContainsKey("2"));
+                var customers = ByField(data.PathOf("Customers.shp"), "CUST_ID");
+                Assert.Equal(1.11, Number(customers["1"], "DIST"), 2);
+            }
+        }
+
+        [Fact]
+        public void DesireLinesTellOfCustomersWithoutTheirStore()
+        {
+            using (var data = new TestData())
+            {
+                StoresAndCustomers(data);
+                TestData.Add(DataStore.OpenPath(data.PathOf("Customers.shp")), TestData.Point(0.5, 0.5), 4, "S9");
+                DataStore.SaveAll();
+                var some = Run("DesireLines", DesireLineValues(data, "Lines.shp"));
+                Assert.Contains("linked to no store", TestData.Errors(some));
+                Assert.Equal(3, ByField(data.PathOf("Lines.shp"), "CUST_ID").Count);
+
+                var values = DesireLineValues(data, "None.shp");
+                values[0] = data.PathOf("Customers.shp");
+                values[1] = "CUST_ID";
+                values[17] = "#";
+                var none = Run("DesireLines", values);
+                Assert.Contains("No customer is linked", TestData.Errors(none));
+            }
+        }
     }
 }

@@ -26,6 +26,11 @@ namespace BACommonInterfacesLib
         DC_STRAIGHT_LINE = esriDCTRadiusMiles,
         esriTravelTime = esriDCTDriveTimeMinutes,
         esriNetwork = esriDCTDriveDistanceKillometers,
+        esriDriveTime = esriDCTDriveTimeMinutes,
+        esriDriveDistance = esriDCTDriveDistanceKillometers,
+        esriDistanceCalcStraightline = esriDCTRadiusMiles,
+        esriDistanceCalcDriveTime = esriDCTDriveTimeMinutes,
+        esriDistanceCalcDriveDistance = esriDCTDriveDistanceKillometers,
     }
 }
 

@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.Display;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geoprocessing;
+
+namespace dalraRa.Common
+{
+    /// <summary>The product's global properties read as values of a type.</summary>
+    public static partial class BAGlobalProperties
+    {
+        /// <summary>True when the global property holds "true".</summary>
+        public static bool GetBooleanValue(string name)
+        {
+            bool value;
+            return bool.TryParse(BARegistryUtilities.GetGlobalProperty(name) as string, out value) && value;
+        }
+    }
+
+    public static partial class Utilities
+    {
+        /// <summary>Adds a field to the feature class of the layer or feature class value.</summary>
+        public static void AddFieldToFeatureClass(IGPValue value, string name, esriFieldType type, int precision, int scale)
+        {
+            var fc = new GPUtilitiesClass().DecodeFeatureLayer(value).FeatureClass;
+            fc.AddField(new FieldClass { Name = name, AliasName = name, Type = type, Precision = precision, Scale = scale, IsNullable = true });
+        }
+    }
+
+    public static partial class RendererUtilities
+    {
+        /// <summary>Desire lines drawn by the store they lead to: one line symbol for each value of the field.</summary>
+        public static IFeatureRenderer CreateSymbolDesireLines(IFeatureLayer layer, string field)
+        {
+            var renderer = new UniqueValueRendererClass();
+            renderer.set_Field(0, field);
+            renderer.UseDefaultSymbol = true;
+            renderer.DefaultSymbol = (ISymbol)new SimpleLineSymbolClass { Width = 1 };
+            var fc = layer.FeatureClass;
+            int index = fc == null ? -1 : fc.FindField(field);
+            if (index >= 0)
+            {
+                var cursor = fc.Search(null, false);
+                var values = new System.Collections.Generic.HashSet<string>();
+                for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())
+                {
+                    var v = Convert.ToString(f.get_Value(index));
+                    if (values.Add(v))
+                        renderer.AddValue(v, field, (ISymbol)new SimpleLineSymbolClass { Width = 1, Color = new RgbColorClass { RGB = v.GetHashCode() & 0xFFFFFF } });
+                }
+            }
+            var geoLayer = layer as IGeoFeatureLayer;
+            if (geoLayer != null) geoLayer.Renderer = (IFeatureRenderer)renderer;
+            return (IFeatureRenderer)renderer;
+        }
+    }
+
+    public abstract partial class BaseGPFunction
+    {
+        public partial class GPParametersSupport
+        {
+            /// <summary>
+            /// The units the distances of a calculation method can have: "Minutes" for drive times, the linear units
+            /// otherwise; a value of the other kind becomes bad.
+            /// </summary>
+            public void CreateDriveTimeDomain(string methodParamName, string unitsParamName)
+            {
+                bool time = GetStringValue(methodParamName) == "DRIVE_TIME";
+                IGPCodedValueDomain domain = new GPCodedValueDomainClass();
+                if (time) domain.AddStringCode("Minutes", "Minutes");
+                else foreach (var u in s_units) domain.AddStringCode(u.Key, u.Key);
+                SetDomain(unitsParamName, (IGPDomain)domain);
+                var value = UnpackGPValue(unitsParamName);
+                if (value != null && !value.IsEmpty() && domain.MemberOf(value).IsError()) BadDomainMember(unitsParamName);
+            }
+        }
+    }
+}
