@@ -421,9 +421,11 @@ namespace dalraRa.Common
 
             private static string Kind(esriGeometryType t) { return t.ToString().Replace("esriGeometry", "").ToLowerInvariant(); }
 
+            /// <summary>The data must be given; with geometry types, a layer of one of them (with none, any table).</summary>
             public void TestInputDataElementParameter(esriGeometryType[] types, string name, ref bool badParameters, bool checkDerived)
             {
-                TestGeometryType(name, types, ref badParameters);
+                if (types == null) TestRequiredParameter(name, ref badParameters);
+                else TestGeometryType(name, types, ref badParameters);
             }
 
             public void TestOutputDataElementParameter(string name, ref bool badParameters)

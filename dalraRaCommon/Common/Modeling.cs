@@ -202,6 +202,24 @@ namespace dalraRa.Common
 
     public static partial class Utilities
     {
+        /// <summary>Limits the filter to the analysis extent set in the environment, when one is set.</summary>
+        public static void ApplySAGeometryFilter(ISpatialFilter filter, IFeatureClass featureClass, IGPEnvironmentManager envMgr)
+        {
+            var extent = GetAnalysisExtent(envMgr);
+            if (extent == null) return;
+            filter.Geometry = extent;
+            filter.GeometryField = featureClass.ShapeFieldName;
+            filter.SpatialRel = esriSpatialRelEnum.esriSpatialRelIntersects;
+        }
+
+        /// <summary>A filter of the features inside the analysis extent, reading the given fields.</summary>
+        public static IQueryFilter CreateSAGeometryFilter(IFeatureClass featureClass, string[] subFields, IGPEnvironmentManager envMgr)
+        {
+            var filter = CreateSAGeometryFilter(featureClass, envMgr);
+            filter.SubFields = string.Join(",", subFields);
+            return filter;
+        }
+
         public static IField CloneField(IField field)
         {
             return (IField)((IClone)field).Clone();
@@ -283,6 +301,38 @@ namespace dalraRa.Common
             get { return new FeatureLayerClass { FeatureClass = new GPUtilitiesClass().OpenFeatureClassFromString(Uri) }; }
             set { Uri = value == null ? null : DBUtilities.GetDatasetFilePath((IDataset)value.FeatureClass); }
         }
+    }
+
+    public static partial class IOUtilities
+    {
+        /// <summary>Makes the folder with every folder above it that is missing.</summary>
+        public static void CreateFoldersChain(string path)
+        {
+            Directory.CreateDirectory(path);
+        }
+    }
+
+    public static partial class Logger
+    {
+        public static void Trace(string message, System.Diagnostics.TraceLevel level)
+        {
+            Trace(message, "dalraRa", level);
+        }
+    }
+
+    public static partial class MsgUtilities
+    {
+        /// <summary>An error for the user: to the error stream, as no window shows it.</summary>
+        public static void ShowErrorMessage(IntPtr owner, string message)
+        {
+            Logger.Trace(message, "dalraRa", System.Diagnostics.TraceLevel.Error);
+            Console.Error.WriteLine(message);
+        }
+    }
+
+    public partial class BAUserInfoException
+    {
+        public BAUserInfoException(string message, Exception inner) : base(message, inner) { }
     }
 
     public static partial class GeomUtilities
@@ -447,6 +497,33 @@ namespace dalraRa.Common
             public IGPParameterEdit CreateInputFieldParamWithoutOID(string name, string displayName, string dependsOn)
             {
                 return CreateInputFieldParamWithoutOID(name, displayName, dependsOn, null);
+            }
+
+            /// <summary>A field named by a value (one of a multiple value parameter) must be a field of the table, of the parameter's types.</summary>
+            public void TestFieldGPValue(IGPValue value, string name, ref bool badParameters, IDETable table, bool tableHasError)
+            {
+                if (tableHasError || table == null || value == null || value.IsEmpty()) return;
+                var text = value.GetAsText();
+                int i = table.Fields.FindField(text);
+                if (i < 0)
+                {
+                    SetBadParameterText(name, 0, string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(GPParametersSupport)), text));
+                    badParameters = true;
+                    return;
+                }
+                var p = Name2Parameter(name);
+                var domain = p == null ? null : p.Domain as IGPFieldDomain;
+                if (domain != null && domain.MemberOf((IGPValue)table.Fields.get_Field(i)).IsError())
+                {
+                    BadDomainMember(name);
+                    badParameters = true;
+                }
+            }
+
+            /// <summary>An empty report file takes the default; true when it had to.</summary>
+            public bool TestReportFileNameParam(string name, string defaultValue)
+            {
+                return TestDirectoryParam(name, defaultValue, true);
             }
 
             public IFeatureClass DecodeFeatureClass(string name, out IGPFieldInfo fieldInfo)

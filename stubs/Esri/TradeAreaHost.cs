@@ -140,7 +140,7 @@ namespace ESRI.ArcGIS.Display
 namespace ESRI.ArcGIS.Geoprocessing
 {
     public partial class GPDoubleType : GPDoubleTypeClass { }
-    public partial class GPFieldDomain : GPFieldDomainClass { }
+    // GPFieldDomain: see Modeling.Host.cs (the coclass name, as an interface the class is made by).
 }
 
 namespace ESRI.ArcGIS.Geoprocessor
