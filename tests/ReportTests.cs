@@ -45,7 +45,7 @@ namespace dalraRa.Tests
                 var fc = DataStore.OpenPath(data.PathOf("Summary.shp"));
                 var rows = Rows(fc, "AREA_ID", "POINTCOUNT", "SPEND");
                 Assert.Equal(new[] { "A 3 60", "B 1 5" }, rows);
-                var report = File.ReadAllLines(Path.Combine(data.PathOf("reports"), "Points", "report.txt")).Select(l => l.TrimEnd('\t')).ToArray();
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("reports"), "report.txt")).Select(l => l.TrimEnd('\t')).ToArray();
                 Assert.Contains("A\tArea A\t3\t60", report);
                 Assert.Contains("Area ID\tArea Name\tSPEND", report);
             }
@@ -60,7 +60,7 @@ namespace dalraRa.Tests
                 Assert.Equal("", TestData.Errors(SummarizePoints(data, "KIND", "HTML")));
                 var fc = DataStore.OpenPath(data.PathOf("Summary.shp"));
                 Assert.Equal(new[] { "A x 2 30", "A y 1 30", "B x 1 5" }, Rows(fc, "AREA_ID", "KIND", "POINTCOUNT", "SPEND"));
-                Assert.Contains("<td>A</td><td>Area A</td><td>y</td><td>1</td><td>30</td>", File.ReadAllText(Path.Combine(data.PathOf("reports"), "Points", "report.html")));
+                Assert.Contains("<td>A</td><td>Area A</td><td>y</td><td>1</td><td>30</td>", File.ReadAllText(Path.Combine(data.PathOf("reports"), "report.html")));
             }
         }
 
@@ -72,10 +72,42 @@ namespace dalraRa.Tests
                 AreasAndPoints(data);
                 Assert.Equal("", TestData.Errors(SummarizePoints(data, "#", "HTML")));
                 var tool = FunctionFactoryClass.Instance.GetFunction("ExportReports");
-                var parameters = TestData.Values(tool, Path.Combine(data.PathOf("reports"), "Points", "report.rpt"), "TXT", data.PathOf("export"));
+                var parameters = TestData.Values(tool, Path.Combine(data.PathOf("reports"), "report.rpt"), "TXT", data.PathOf("export"));
                 Assert.Equal("", TestData.Errors(tool.Validate(parameters, true, new GPEnvironmentManagerClass())));
                 Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
                 Assert.Contains("B\tArea B\t1\t5", File.ReadAllLines(Path.Combine(data.PathOf("export"), "report.txt")).Select(l => l.TrimEnd('\t')));
+            }
+        }
+
+        /// <summary>A store S1 at the origin and its customers: north (weight 2), north-east (3), east (4), and one of another store.</summary>
+        private static void StoreAndCustomers(TestData data)
+        {
+            var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
+            TestData.Add(stores, TestData.Point(0, 0), "S1");
+            var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                ("STORE_ID", esriFieldType.esriFieldTypeString), ("W", esriFieldType.esriFieldTypeDouble));
+            TestData.Add(customers, TestData.Point(0, 0.01), "S1", 2.0);
+            TestData.Add(customers, TestData.Point(0.01, 0.01), "S1", 3.0);
+            TestData.Add(customers, TestData.Point(0.01, 0), "S1", 4.0);
+            TestData.Add(customers, TestData.Point(-0.01, 0), "S2", 9.0);
+            DataStore.SaveAll();
+        }
+
+        [Fact]
+        public void WindRoseCountsAndWeighsCustomersBySectorClockwiseFromNorth()
+        {
+            using (var data = new TestData())
+            {
+                StoreAndCustomers(data);
+                System.Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
+                Directory.CreateDirectory(data.PathOf("out"));
+                var tool = FunctionFactoryClass.Instance.GetFunction("WindRoseReport");
+                var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", "false", "W", "4",
+                    "WR", "Wind", data.PathOf("out"), "#", "#", "#", "#", "TXT");
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("out"), "WR", "WindRose.txt"));
+                Assert.Equal(new[] { "S1\t1\t2\t5", "S1\t2\t1\t4", "S1\t3\t0\t0", "S1\t4\t0\t0" }, report.Where(l => l.StartsWith("S1")).ToArray());
+                Assert.True(File.Exists(Path.Combine(data.PathOf("out"), "WR", "WindRose1.jpg")));
             }
         }
 

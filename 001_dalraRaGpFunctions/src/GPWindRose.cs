@@ -7,6 +7,7 @@ using System.Xml;
 using dalraRa.Common;
 using dalraRa.FunctionFactory;
 using dalraRa.ReportingRuntime;
+using BAInterfaces;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.DataSourcesFile;
 using ESRI.ArcGIS.Geodatabase;

@@ -40,14 +40,35 @@ namespace BAInterfaces
         string Title { get; }
     }
 
-    /// <summary>A report made from a template: its folder, report file and tables.</summary>
+    /// <summary>The report of a report folder: its title and the name of its report file (.rpt).</summary>
+    public partial interface IReportInfo
+    {
+        string Title { get; set; }
+        string FileName { get; set; }
+        string TemplateName { get; set; }
+    }
+
+    /// <summary>An image of a report: its file in the report folder, and when the report hides it.</summary>
+    public partial interface IImageInfo
+    {
+        string FileName { get; set; }
+        string SuppressCondition { get; set; }
+    }
+
+    public partial interface IImageInfos
+    {
+        IImageInfo CreateItem();
+        void Add(IImageInfo image);
+        int Count { get; }
+    }
+
+    /// <summary>A report made from a template: its folder, report, tables and images.</summary>
     public partial interface IReportMetadata
     {
         string FolderPath { get; }
-        /// <summary>The report file (.rpt).</summary>
-        string Report { get; }
-        string Title { get; set; }
+        IReportInfo Report { get; }
         string SubTitle { get; set; }
         IList Tables { get; }
+        IImageInfos Images { get; }
     }
 }

@@ -67,17 +67,48 @@ namespace dalraRa.Common
                     {
                         ProgName = (string)f.Attribute("ProgName"),
                         Name = (string)f.Attribute("Name") ?? (string)f.Attribute("ProgName"),
-                        Type = (string)f.Attribute("Type") ?? "String",
+                        Type = FieldType((string)f.Attribute("Type")),
+                        Alias = (string)f.Attribute("Alias"),
                         Length = (int?)f.Attribute("Length") ?? 254,
                         Table = table,
                     });
                 (table.IsHeader ? meta.HeaderTableInfos : meta.DataTableInfos).Add(table);
+            }
+            XElement map = root.Element("Map");
+            if (map != null)
+            {
+                meta.MapInfo.Insert = string.Equals((string)map.Attribute("Insert"), "true", StringComparison.OrdinalIgnoreCase);
+                meta.MapInfo.Group.FieldName = (string)map.Attribute("GroupField");
             }
             foreach (XElement v in root.Elements("Variable"))
                 meta.ReportVariables.Add(new ReportVariableInfo { Name = (string)v.Attribute("Name"), Text = (string)v.Attribute("Text") ?? "" });
             foreach (XElement v in root.Elements("TextObject"))
                 meta.TextObjects.Add(new TextObjectInfo { Name = (string)v.Attribute("Name"), Text = (string)v.Attribute("Text") ?? "" });
             return meta;
+        }
+
+        private static esriFieldType FieldType(string type)
+        {
+            switch ((type ?? "").ToLowerInvariant())
+            {
+                case "integer": return esriFieldType.esriFieldTypeInteger;
+                case "double": return esriFieldType.esriFieldTypeDouble;
+                default: return esriFieldType.esriFieldTypeString;
+            }
+        }
+
+        /// <summary>The map of the report: whether one is inserted, and the field that groups the report's rows.</summary>
+        public MapInfoData MapInfo { get; } = new MapInfoData();
+
+        public partial class MapInfoData
+        {
+            public bool Insert { get; set; }
+            public GroupData Group { get; } = new GroupData();
+        }
+
+        public partial class GroupData
+        {
+            public string FieldName { get; set; }
         }
 
         public ReportTableInfo GetDataTableByProgName(string progName)
@@ -108,7 +139,8 @@ namespace dalraRa.Common
         {
             public string ProgName { get; set; }
             public string Name { get; set; }
-            public string Type { get; set; }
+            public esriFieldType Type { get; set; }
+            public string Alias { get; set; }
             public int Length { get; set; }
             internal ReportTableInfo Table { get; set; }
             /// <summary>The index of the field in the table of the report folder; -1 before it is made.</summary>
@@ -122,6 +154,14 @@ namespace dalraRa.Common
             public bool IsHeader { get; set; }
             public List<ReportFieldInfo> Fields { get; } = new List<ReportFieldInfo>();
             public ITable ITable { get; set; }
+            /// <summary>The file of the table in the report folder.</summary>
+            public string FileName { get { return ITable == null ? null : Path.Combine(((IDataset)ITable).Workspace.PathName, ((IDataset)ITable).Name + ".dbf"); } }
+
+            /// <summary>Whether the path is in a personal geodatabase (.mdb).</summary>
+            public static bool IsMDBPath(string path)
+            {
+                return !string.IsNullOrEmpty(path) && path.IndexOf(".mdb", StringComparison.OrdinalIgnoreCase) >= 0;
+            }
 
             public ReportFieldInfo GetFieldByProgName(string progName)
             {
@@ -134,20 +174,20 @@ namespace dalraRa.Common
             public IFields CreateFields()
             {
                 IFieldsEdit fields = new FieldsClass();
-                IFieldEdit oid = new FieldClass();
-                oid.Name_2 = "OBJECTID";
-                oid.Type_2 = esriFieldType.esriFieldTypeOID;
-                fields.AddField(oid);
+                if (!Fields.Any(f => f.Type == esriFieldType.esriFieldTypeOID))
+                {
+                    IFieldEdit oid = new FieldClass();
+                    oid.Name_2 = "OBJECTID";
+                    oid.Type_2 = esriFieldType.esriFieldTypeOID;
+                    fields.AddField(oid);
+                }
                 foreach (var f in Fields)
                 {
                     IFieldEdit field = new FieldClass();
                     field.Name_2 = f.Name;
-                    switch (f.Type.ToLowerInvariant())
-                    {
-                        case "integer": field.Type_2 = esriFieldType.esriFieldTypeInteger; break;
-                        case "double": field.Type_2 = esriFieldType.esriFieldTypeDouble; break;
-                        default: field.Type_2 = esriFieldType.esriFieldTypeString; field.Length_2 = f.Length; break;
-                    }
+                    field.Type_2 = f.Type;
+                    if (!string.IsNullOrEmpty(f.Alias)) field.AliasName_2 = f.Alias;
+                    if (f.Type == esriFieldType.esriFieldTypeString) field.Length_2 = f.Length;
                     fields.AddField(field);
                 }
                 return fields;
@@ -182,13 +222,36 @@ namespace dalraRa.Common
         }
     }
 
-    /// <summary>A report made from a template in its own folder: the report file and its tables.</summary>
+    /// <summary>A report made from a template in its own folder: the report (title, file name), its tables and images.</summary>
     public partial class ReportMetadata : IReportMetadata
     {
         public string FolderPath { get; set; }
-        public string Report { get; set; }
-        public string Title { get; set; }
+        public ReportInfo Report { get; } = new ReportInfo();
+        IReportInfo IReportMetadata.Report { get { return Report; } }
         public string SubTitle { get; set; }
         public IList Tables { get; } = new ArrayList();
+        public ImageInfoCollection Images { get; } = new ImageInfoCollection();
+        IImageInfos IReportMetadata.Images { get { return Images; } }
+
+        /// <summary>The path of the report file.</summary>
+        public string ReportPath { get { return Path.Combine(FolderPath, Report.FileName); } }
+
+        public partial class ReportInfo : IReportInfo
+        {
+            public string Title { get; set; }
+            public string FileName { get; set; }
+            public string TemplateName { get; set; }
+        }
+
+        public partial class ImageInfo : IImageInfo
+        {
+            public string FileName { get; set; }
+            public string SuppressCondition { get; set; }
+        }
+
+        public partial class ImageInfoCollection : List<IImageInfo>, IImageInfos
+        {
+            public IImageInfo CreateItem() { return new ImageInfo(); }
+        }
     }
 }

@@ -74,30 +74,22 @@ namespace dalraRa.ReportingRuntime
         }
 
         /// <summary>
-        /// Makes the folder of a new report in outputDir (named after the title, made unique) with the
-        /// template's tables, empty, bound to the template's table infos. The items made are the folder.
+        /// Makes the report folder (outputDir) with the template's tables, empty (replacing tables of
+        /// the same names), bound to the template's table infos. The items made are the folder.
         /// </summary>
         public static IReportMetadata CreateReportFolder(ReportTemplateMetadata templateMeta, string outputDir, string reportFileName, string title, out List<object> outputItems)
         {
-            if (string.IsNullOrEmpty(outputDir))
-                outputDir = GetReportFolderPath();
-            string name = string.IsNullOrEmpty(title) ? templateMeta.TemplateName : title;
-            foreach (char c in Path.GetInvalidFileNameChars())
-                name = name.Replace(c, '_');
-            string folder = Path.Combine(outputDir, name);
-            for (int i = 1; Directory.Exists(folder); i++)
-                folder = Path.Combine(outputDir, name + "_" + i);
+            string folder = string.IsNullOrEmpty(outputDir) ? GetReportFolderPath() : outputDir;
             Directory.CreateDirectory(folder);
 
-            var report = new ReportMetadata
-            {
-                FolderPath = folder,
-                Report = Path.Combine(folder, string.IsNullOrEmpty(reportFileName) ? "report.rpt" : reportFileName),
-                Title = string.IsNullOrEmpty(title) ? templateMeta.Title : title,
-            };
+            var report = new ReportMetadata { FolderPath = folder };
+            report.Report.FileName = string.IsNullOrEmpty(reportFileName) ? "report.rpt" : Path.GetFileName(reportFileName);
+            report.Report.Title = string.IsNullOrEmpty(title) ? templateMeta.Title : title;
+            report.Report.TemplateName = templateMeta.TemplateName;
             var workspace = (IFeatureWorkspace)new ShapefileWorkspaceFactoryClass().OpenFromFile(folder, 0);
             foreach (var table in templateMeta.AllTables)
             {
+                DBUtilities.DeleteDataset((IWorkspace)workspace, table.Name);
                 table.ITable = workspace.CreateTable(table.Name, table.CreateFields(), null, null, "");
                 report.Tables.Add(table);
             }
@@ -109,8 +101,9 @@ namespace dalraRa.ReportingRuntime
         public static void CreateReport(IReportMetadata reportMeta, IReportTemplateMetadata templateMeta, out List<object> outputItems, IEnumerable reportFormats)
         {
             var template = (ReportTemplateMetadata)templateMeta;
+            string reportFile = Path.Combine(reportMeta.FolderPath, reportMeta.Report.FileName);
             var root = new XElement("Report",
-                new XAttribute("Title", reportMeta.Title ?? ""),
+                new XAttribute("Title", reportMeta.Report.Title ?? ""),
                 new XAttribute("Subtitle", reportMeta.SubTitle ?? ""),
                 new XAttribute("Template", template.TemplateName ?? ""));
             foreach (var v in template.ReportVariables)
@@ -119,16 +112,18 @@ namespace dalraRa.ReportingRuntime
                 root.Add(new XElement("Variable", new XAttribute("Name", t.Name), new XAttribute("Text", t.Text ?? "")));
             foreach (var table in template.AllTables)
                 root.Add(TableElement(table));
-            root.Save(reportMeta.Report);
+            foreach (var image in (IEnumerable<IImageInfo>)reportMeta.Images)
+                root.Add(new XElement("Image", new XAttribute("FileName", image.FileName ?? ""), new XAttribute("SuppressCondition", image.SuppressCondition ?? "")));
+            root.Save(reportFile);
 
-            outputItems = new List<object> { reportMeta.Report };
+            outputItems = new List<object> { reportFile };
             foreach (string formatName in reportFormats ?? new string[0])
             {
                 var format = FormatByName(formatName);
                 if (format == null)
                     throw new ArgumentException("Report format not supported: " + formatName);
-                string output = Path.ChangeExtension(reportMeta.Report, format.Extension);
-                CreateRenderer().Render(reportMeta.Report, output, format.DisplayName);
+                string output = Path.ChangeExtension(reportFile, format.Extension);
+                CreateRenderer().Render(reportFile, output, format.DisplayName);
                 outputItems.Add(output);
             }
         }
@@ -157,11 +152,11 @@ namespace dalraRa.ReportingRuntime
         private static XElement TableElement(ReportTemplateMetadata.ReportTableInfo table)
         {
             var element = new XElement("Table", new XAttribute("Name", table.Name), new XAttribute("ProgName", table.ProgName ?? ""), new XAttribute("Header", table.IsHeader));
-            foreach (var f in table.Fields)
-                element.Add(new XElement("Column", new XAttribute("Name", f.Name), new XAttribute("ProgName", f.ProgName ?? "")));
+            foreach (var f in table.Fields.Where(f => f.Type != esriFieldType.esriFieldTypeOID))
+                element.Add(new XElement("Column", new XAttribute("Name", string.IsNullOrEmpty(f.Alias) ? f.Name : f.Alias), new XAttribute("ProgName", f.ProgName ?? "")));
             if (table.ITable == null)
                 return element;
-            int[] indexes = table.Fields.Select(f => table.ITable.FindField(f.Name)).ToArray();
+            int[] indexes = table.Fields.Where(f => f.Type != esriFieldType.esriFieldTypeOID).Select(f => table.ITable.FindField(f.Name)).ToArray();
             ICursor cursor = table.ITable.Search(null, false);
             for (IRow row = cursor.NextRow(); row != null; row = cursor.NextRow())
                 element.Add(new XElement("Row", indexes.Select(i => new XElement("Value", i < 0 ? "" : Convert.ToString(row.get_Value(i), CultureInfo.InvariantCulture)))));

@@ -37,6 +37,8 @@ namespace dalraRa.ReportingRuntime
             if (!string.IsNullOrEmpty((string)report.Attribute("Subtitle"))) sb.AppendLine((string)report.Attribute("Subtitle"));
             foreach (var v in report.Elements("Variable").Where(v => !string.IsNullOrEmpty((string)v.Attribute("Text"))))
                 sb.AppendLine((string)v.Attribute("Name") + ": " + (string)v.Attribute("Text"));
+            foreach (var image in report.Elements("Image"))
+                sb.AppendLine("Image: " + (string)image.Attribute("FileName"));
             foreach (var table in report.Elements("Table"))
             {
                 sb.AppendLine().AppendLine("[" + (string)table.Attribute("Name") + "]");
@@ -54,6 +56,8 @@ namespace dalraRa.ReportingRuntime
             if (!string.IsNullOrEmpty((string)report.Attribute("Subtitle"))) sb.Append("<h2>" + e((string)report.Attribute("Subtitle")) + "</h2>\n");
             foreach (var v in report.Elements("Variable").Where(v => !string.IsNullOrEmpty((string)v.Attribute("Text"))))
                 sb.Append("<p>" + e((string)v.Attribute("Name")) + ": " + e((string)v.Attribute("Text")) + "</p>\n");
+            foreach (var image in report.Elements("Image"))
+                sb.Append("<p><img src=\"" + e((string)image.Attribute("FileName")) + "\" alt=\"" + e((string)image.Attribute("SuppressCondition")) + "\"/></p>\n");
             foreach (var table in report.Elements("Table"))
             {
                 sb.Append("<table border=\"1\" id=\"" + e((string)table.Attribute("Name")) + "\">\n<tr>" + string.Concat(Columns(table).Select(c => "<th>" + e(c) + "</th>")) + "</tr>\n");
