@@ -30,11 +30,6 @@ namespace dalraRa.Common
                 return CreateInputParam(name, displayName, dataType, "");
             }
 
-            public IGPParameterEdit CreateInputFieldParamWithoutOID(string name, string displayName, string dependsOn)
-            {
-                return CreateInputFieldParamWithoutOID(name, displayName, dependsOn, null);
-            }
-
             /// <summary>An input parameter whose values must lie in the range.</summary>
             public IGPParameterEdit CreateInputParam(string name, string displayName, IGPDataType dataType, IRangeDomain domain)
             {
