@@ -14,3 +14,13 @@ namespace dalraRa.BackGroundGP
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.DS
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.Classes
+{
+    internal static class NamespaceOfTheProduct { }
+}

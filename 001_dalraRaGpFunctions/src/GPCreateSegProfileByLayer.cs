@@ -732,29 +732,4 @@ namespace dalraRa.GpFunctions
 
         #endregion
     }
-
-    internal struct Id2DomCode : IComparable<Id2DomCode>
-    {
-        public String IdFieldValue;
-        public String nDomCode;
-
-        public int CompareTo(Id2DomCode other)
-        {
-            // The comparison ignores case, so IDs differing only in letter case sort as equal.
-            return String.Compare(this.IdFieldValue, other.IdFieldValue, true);
-        }
-    }
-
-    internal struct CustomerInfo : IComparable<CustomerInfo>
-    {
-        public String IdFieldValue;
-        public double fVolumeInfo;
-        public int GeocodedFeatureOID;
-
-        public int CompareTo(CustomerInfo other)
-        {
-            // The comparison ignores case, so IDs differing only in letter case sort as equal.
-            return String.Compare(this.IdFieldValue, other.IdFieldValue, true);
-        }
-    }
 }

@@ -271,7 +271,7 @@ namespace dalraRa.GpFunctions
 						}
 						else
 						{
-							IGPFeatureLayer ipFeatureLayer = ipGPVal as IGPFeatureLayer;
+							ESRI.ArcGIS.Carto.IGPFeatureLayer ipFeatureLayer = ipGPVal as ESRI.ArcGIS.Carto.IGPFeatureLayer;
 							if (ipFeatureLayer != null)
 							{
 								IDEFeatureClass ipFC = ipFeatureLayer.DEFeatureClass;

@@ -82,10 +82,10 @@ namespace dalraRa.Common
         }
 
         /// <summary>The current data set's properties; null when no data set is chosen.</summary>
-        public static IBA9PropertySet GetCurrentDatasetProperties()
+        public static esriBA.Common.Interfaces.IBA9PropertySet GetCurrentDatasetProperties()
         {
             var id = DatasetUtilities.CurrentDatasetID;
-            return id == null ? null : GetDatasetProperties(id);
+            return id == null ? null : (esriBA.Common.Interfaces.IBA9PropertySet)GetDatasetProperties(id);
         }
 
         public static IBA9PropertySet GetDatasetProperties(string datasetID)

@@ -17,7 +17,7 @@ namespace dalraRa.Common
         /// <summary>The geometry types the tool's input layer may hold.</summary>
         protected esriGeometryType[] ValidInputParameterType = { esriGeometryType.esriGeometryPoint };
 
-        private readonly List<object> m_outputItems = new List<object>();
+        protected readonly List<object> m_outputItems = new List<object>();
         private readonly List<Action> m_cleanupHandlers = new List<Action>();
 
         /// <summary>The outputs the run made (business objects and layers), for the host to show.</summary>

@@ -22,6 +22,7 @@ namespace dalraRa.Common
             PersonalGDB,
             esriFileGDB = FileGDB,
             FILE_GEODATABASE_WT = FileGDB,
+            shp = Shapefile,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>

@@ -50,7 +50,7 @@ namespace dalraRa.Common
             }
         }
 
-        private class Tasks : IDSTasks
+        private partial class Tasks : IDSTasks
         {
             private readonly string m_key;
             public Tasks(string key) { m_key = key; }
@@ -58,11 +58,11 @@ namespace dalraRa.Common
             public IDSTask FindTaskByID(string id)
             {
                 using (var k = Registry.CurrentUser.OpenSubKey(m_key + "\\" + id))
-                    return k == null ? null : new Task(id, m_key + "\\" + id);
+                    return k == null ? DataEngineTask(id) : new Task(id, m_key + "\\" + id);
             }
         }
 
-        private class Task : IDSTask, IDSArrayProperties
+        private partial class Task : IDSTask, IDSArrayProperties
         {
             private readonly string m_key;
             public Task(string id, string key) { ID = id; m_key = key; }
@@ -104,7 +104,7 @@ namespace dalraRa.Common
             }
         }
 
-        private class ArrayProperty : IDSArrayProperty
+        private partial class ArrayProperty : IDSArrayProperty
         {
             private readonly string m_key;
             private readonly string[] m_items;
@@ -119,7 +119,7 @@ namespace dalraRa.Common
             public IDSComplexProperty GetProperty(int index) { return new ComplexProperty(m_items[index], m_key + "\\" + m_items[index]); }
         }
 
-        private class ComplexProperty : IDSComplexProperty
+        private partial class ComplexProperty : IDSComplexProperty
         {
             private readonly string m_key;
             public ComplexProperty(string name, string key) { Name = name; m_key = key; }
@@ -130,7 +130,7 @@ namespace dalraRa.Common
         }
 
         /// <summary>Finds a data set's layer by its ID: the file of that name in the data set's data folders.</summary>
-        private class DataQuery : IDataQuery
+        private partial class DataQuery : IDataQuery
         {
             /// <summary>A layer of the current data set's demographic data folder, by name.</summary>
             public IFeatureClass get_FeatureClass(string name, string datasetID)

@@ -11,6 +11,7 @@ namespace ESRI.ArcGIS.Geoprocessing
     {
         esriGPFieldInfoNoSplit = 0,
         esriGPFieldInfoRatioSplit = 1,
+        esriGPFieldInfoSplitDefault = esriGPFieldInfoNoSplit,
     }
 
     public partial interface IGPFieldInfo

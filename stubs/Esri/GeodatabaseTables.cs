@@ -313,10 +313,10 @@ namespace ESRI.ArcGIS.Geodatabase
                 case esriSpatialRelEnum.esriSpatialRelTouches: return g => prepared.Touches(((GeometryBase)g).ToNts());
                 case esriSpatialRelEnum.esriSpatialRelOverlaps: return g => prepared.Overlaps(((GeometryBase)g).ToNts());
                 case esriSpatialRelEnum.esriSpatialRelCrosses: return g => prepared.Crosses(((GeometryBase)g).ToNts());
-                // the feature lies within the query geometry: the query geometry contains it
-                case esriSpatialRelEnum.esriSpatialRelWithin: return g => prepared.Covers(((GeometryBase)g).ToNts());
-                // the feature contains the query geometry
-                case esriSpatialRelEnum.esriSpatialRelContains: return g => prepared.CoveredBy(((GeometryBase)g).ToNts());
+                // the query geometry lies within the feature
+                case esriSpatialRelEnum.esriSpatialRelWithin: return g => prepared.CoveredBy(((GeometryBase)g).ToNts());
+                // the query geometry contains the feature
+                case esriSpatialRelEnum.esriSpatialRelContains: return g => prepared.Covers(((GeometryBase)g).ToNts());
                 case esriSpatialRelEnum.esriSpatialRelRelation:
                     return g => ((GeometryBase)g).ToNts().Relate(q, (sf.SpatialRelDescription ?? "").Trim('R', 'E', 'L', 'A', 'T', '(', ')', '\'', ' '));
                 default: return g => prepared.Intersects(((GeometryBase)g).ToNts());

@@ -1,0 +1,149 @@
+using System.IO;
+using System.Linq;
+using dalraRa.Common;
+using dalraRa.FunctionFactory;
+using dalraRa.GpFunctions;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using Xunit;
+
+namespace dalraRa.Tests
+{
+    /// <summary>
+    /// Segmentation profiles and target groups on a data folder of four tracts (segments 1, 2, 3, 1) and the
+    /// segment list 1 Urban Chic, 2 Rustic Outposts, 3 Metro Renters.
+    /// </summary>
+    public class SegmentationTests
+    {
+        private static RegistryScope Setup(TestData d)
+        {
+            var demog = Directory.CreateDirectory(d.PathOf("demog")).FullName;
+            File.WriteAllText(Path.Combine(demog, "variables.csv"), "NAME,ALIAS,TYPE\nTOTPOP,Total Population,SUM\n");
+            File.WriteAllText(Path.Combine(demog, "segments.csv"), "CODE,NAME\n1,Urban Chic\n2,Rustic Outposts\n3,Metro Renters\n");
+            var ws = (IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(demog, 0);
+            IFieldsEdit fields = new FieldsClass();
+            fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = TestData.SR(4326) } });
+            fields.AddField(new FieldClass { Name = "ID", Type = esriFieldType.esriFieldTypeString, Length = 8 });
+            foreach (var name in new[] { "SEGCODE", "SEG1", "SEG2", "SEG3" })
+                fields.AddField(new FieldClass { Name = name, Type = esriFieldType.esriFieldTypeInteger });
+            var tracts = ws.CreateFeatureClass("Tracts", fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
+            var sr = TestData.SR(4326);
+            TestData.Add(tracts, TestData.Polygon(sr, 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "T1", 1, 100, 50, 10);
+            TestData.Add(tracts, TestData.Polygon(sr, 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "T2", 2, 20, 200, 30);
+            TestData.Add(tracts, TestData.Polygon(sr, 0, 1, 0, 2, 1, 2, 1, 1, 0, 1), "T3", 3, 10, 20, 300);
+            TestData.Add(tracts, TestData.Polygon(sr, 1, 1, 1, 2, 2, 2, 2, 1, 1, 1), "T4", 1, 150, 40, 10);
+            return new RegistryScope()
+                .Set("Properties", "Default Dataset ID", "SEGTEST")
+                .Set("Properties", "RepositoryDir", d.PathOf("repo"))
+                .Set(@"Datasets\SEGTEST", "DemographyDataDir1", demog);
+        }
+
+        private static ProfileDataClass.ClusterDataClass[] Clusters(string profileFolder)
+        {
+            return ProfileDataClass.DeserializeProfile(profileFolder).Clusters.Cast<ProfileDataClass.ClusterDataClass>().ToArray();
+        }
+
+        [Fact]
+        public void ProfileFromCodedTableCountsRowsAndSharesVolumePerSegment()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                File.WriteAllText(d.PathOf("coded.csv"), "ID,SEGCODE,SPEND\n1,01,100\n2,1,50\n3,2,200\n4,3,30\n5,1,20\n6,9,5\n");
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateSegProfileFromSegmentationCodedTable");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("coded.csv"), "SEGCODE", d.PathOf("P"), "SPEND")));
+                Assert.Equal("", errors);
+                var c = Clusters(d.PathOf("P"));
+                Assert.Equal(new long[] { 3, 1, 1 }, c.Select(x => x.Count));
+                Assert.Equal(new[] { 170.0, 200, 30 }, c.Select(x => x.VolumeInfo));
+                Assert.Equal(new[] { 42.5, 50, 7.5 }, c.Select(x => x.Weight));
+                Assert.Equal("demog", SegProfileMetadataClass.Deserialize(d.PathOf("P")).SegmentationSystem);
+            }
+        }
+
+        [Fact]
+        public void ProfileFromCodedTableWithNoKnownSegmentIsRefused()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                File.WriteAllText(d.PathOf("coded.csv"), "ID,SEGCODE\n1,7\n2,9\n");
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateSegProfileFromSegmentationCodedTable");
+                var messages = TestData.Execute(tool, TestData.Values(tool, d.PathOf("coded.csv"), "SEGCODE", d.PathOf("P")));
+                Assert.NotEqual("", TestData.Errors(messages));
+                Assert.False(File.Exists(Path.Combine(d.PathOf("P"), "profile.xml")));
+            }
+        }
+
+        [Fact]
+        public void ProfileByLayerCountsCustomersInsideEachUnitUnderItsSegment()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                var customers = d.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("SPEND", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(customers, TestData.Point(0.5, 0.5), 100.0);
+                TestData.Add(customers, TestData.Point(0.4, 0.6), 50.0);
+                TestData.Add(customers, TestData.Point(1.5, 0.5), 200.0);
+                TestData.Add(customers, TestData.Point(0.5, 1.5), 30.0);
+                TestData.Add(customers, TestData.Point(1.5, 1.5), 20.0);
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateSegProfileByLayer");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("Customers.shp"), "Households", "Tracts", d.PathOf("P"), "SPEND")));
+                Assert.Equal("", errors);
+                var c = Clusters(d.PathOf("P"));
+                Assert.Equal(new long[] { 3, 1, 1 }, c.Select(x => x.Count));
+                Assert.Equal(new[] { 42.5, 50, 7.5 }, c.Select(x => x.Weight));
+            }
+        }
+
+        [Fact]
+        public void ProfileImportedFromTableTakesCountsAndVolumesAsGiven()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                File.WriteAllText(d.PathOf("import.csv"), "CODE,CUSTOMERS,VOLUME\n1,30,1000\n2,10,3000\n3,0,0\n");
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateProfileByImportFromTable");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("import.csv"), "CODE", "CUSTOMERS", d.PathOf("P"), "VOLUME")));
+                Assert.Equal("", errors);
+                var c = Clusters(d.PathOf("P"));
+                Assert.Equal(new long[] { 30, 10, 0 }, c.Select(x => x.Count));
+                Assert.Equal(new[] { 0.25, 0.75, 0 }, c.Select(x => x.Weight));
+            }
+        }
+
+        [Fact]
+        public void TargetGroupKeepsTargetsWithSegmentsAndNamesThem()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                var list = "<TargetGroupDataClass><Targets><TargetInfo><Name>Core</Name><Clusters><ClusterInfo><ClusterCode>3</ClusterCode></ClusterInfo></Clusters></TargetInfo>" +
+                    "<TargetInfo><Name>Empty</Name><Clusters /></TargetInfo></Targets></TargetGroupDataClass>";
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateTargetGroupFromList");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, list, "TG", "#")));
+                Assert.Equal("", errors);
+                var meta = TGSegmSystemTagChecker.GetMeta(Path.Combine(d.PathOf("repo"), "Default", "Segmentation", "Target groups", "TG"));
+                var target = (TargetGroupDataClass.TargetInfo)meta.TargetGroupData.Targets.Cast<object>().Single();
+                Assert.Equal("Core", target.Name);
+                Assert.Equal("Metro Renters", ((TargetGroupDataClass.ClusterInfo)target.Clusters[0]).ClusterName);
+                Assert.Null(TGSegmSystemTagChecker.GetError(meta));
+
+                meta.SegmentationSystem = "another";
+                Assert.NotNull(TGSegmSystemTagChecker.GetError(meta));
+            }
+        }
+
+        [Fact]
+        public void TargetGroupOfNoSegmentsIsRefused()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateTargetGroupFromList");
+                var messages = tool.Validate(TestData.Values(tool, "<TargetGroupDataClass><Targets><TargetInfo><Name>E</Name></TargetInfo></Targets></TargetGroupDataClass>", "TG", "#"), false, new ESRI.ArcGIS.Geoprocessing.GPEnvironmentManagerClass());
+                Assert.Contains(Enumerable.Range(0, messages.Count).Select(i => messages.GetMessage(i)), m => m.IsError() && m.ErrorCode == 80236);
+            }
+        }
+    }
+}
