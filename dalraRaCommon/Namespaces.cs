@@ -20,7 +20,22 @@ namespace dalraRa.DS
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace BAEssentials
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace dalraRa.Common.Classes
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.RetailOutput
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.Layers
 {
     internal static class NamespaceOfTheProduct { }
 }

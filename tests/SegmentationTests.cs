@@ -127,6 +127,7 @@ namespace dalraRa.Tests
                 var target = (TargetGroupDataClass.TargetInfo)meta.TargetGroupData.Targets.Cast<object>().Single();
                 Assert.Equal("Core", target.Name);
                 Assert.Equal("Metro Renters", ((TargetGroupDataClass.ClusterInfo)target.Clusters[0]).ClusterName);
+                meta.SegmentationSystem = "demog";
                 Assert.Null(TGSegmSystemTagChecker.GetError(meta));
 
                 meta.SegmentationSystem = "another";

@@ -20,9 +20,12 @@ namespace dalraRa.Common
             FileGDB,
             SDE,
             PersonalGDB,
+            SQL_SERVER,
             esriFileGDB = FileGDB,
             FILE_GEODATABASE_WT = FileGDB,
             shp = Shapefile,
+            SDE_WS = SDE,
+            PGDB_WS = PersonalGDB,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>
@@ -41,6 +44,7 @@ namespace dalraRa.Common
         /// <summary>Opens a workspace at the path, creating the folder or geodatabase when it is missing.</summary>
         public static IWorkspace CreateWorkspace(string workspacePath, WorkspaceType wsType)
         {
+            if (string.IsNullOrEmpty(workspacePath)) return null;
             var path = workspacePath.Replace('\\', '/').TrimEnd('/');
             IWorkspaceFactory factory = wsType == WorkspaceType.FileGDB ? (IWorkspaceFactory)new FileGDBWorkspaceFactoryClass() : new ShapefileWorkspaceFactoryClass();
             if (!Directory.Exists(path))

@@ -76,12 +76,6 @@ namespace dalraRa.Common
 
     public static partial class ProgressorUtilities
     {
-        /// <summary>Throws CancelException when the user cancelled the run.</summary>
-        public static void CheckCancel(ITrackCancel trackCancel)
-        {
-            TrackCancel(trackCancel);
-        }
-
         /// <summary>Sets the progressor at the share (0 to 1) of its range.</summary>
         public static void SetRelativePosition(ITrackCancel trackCancel, double share)
         {
@@ -126,11 +120,6 @@ namespace dalraRa.Common
     {
         public partial class GPParametersSupport
         {
-            public void SetBoolValue(string name, bool value)
-            {
-                SetValueAsText(name, value ? "true" : "false");
-            }
-
             /// <summary>An empty folder parameter takes the default; a folder is needed (an output one may be new).</summary>
             public void TestDirectoryParam(string name, string defaultValue, bool isOutput)
             {
