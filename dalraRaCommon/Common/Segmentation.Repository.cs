@@ -32,51 +32,46 @@ namespace dalraRa.BAInterfaces
         object Metadata { get; set; }
     }
 
-    public partial interface IBATemporaryFolder
+    /// <summary>A project under the name files in the dalraRa namespaces reach.</summary>
+    public partial interface IBAProject : BACommonInterfacesLib.IBAProject
     {
-        /// <summary>Makes a new folder for temporary data and gives its path.</summary>
-        string CreateTemporarySubFolder();
     }
 
-    /// <summary>A project of the output repository and its folders of items.</summary>
+    public partial interface IBARepository : BACommonInterfacesLib.IBARepository
+    {
+        new IBAProject GetProject(string name);
+    }
+}
+
+namespace BACommonInterfacesLib
+{
+    /// <summary>The folders of a project's segmentation items.</summary>
     public partial interface IBAProject
     {
         string Name { get; }
-        string Path { get; }
         object SegmentationProfilesFolder { get; }
         object TargetGroupsFolder { get; }
         object SegmentationAnalysesFolder { get; }
-        IBAFolder CustomersFolder { get; }
-        IBATemporaryFolder TemporaryFolder { get; }
-    }
-
-    public partial interface IBARepository
-    {
-        IBAProject GetProject(string name);
+        dalraRa.BAInterfaces.IBAFolder CustomersFolder { get; }
     }
 }
 
 namespace BAInterfaces
 {
-    /// <summary>The project under the name files importing this namespace use.</summary>
-    public partial interface IBAProject : dalraRa.BAInterfaces.IBAProject
-    {
-    }
-
     public partial interface IBAFolder : dalraRa.BAInterfaces.IBAFolder
     {
     }
 
     public partial interface IBAExtension
     {
-        IBAProject ActiveProject { get; }
+        BACommonInterfacesLib.IBAProject ActiveProject { get; }
     }
 }
 
 namespace esriBA.Common.Interfaces
 {
     /// <summary>The project under the name the older files use.</summary>
-    public partial interface IBAProject : global::BAInterfaces.IBAProject
+    public partial interface IBAProject : dalraRa.BAInterfaces.IBAProject
     {
     }
 
@@ -90,6 +85,24 @@ namespace esriBA.Common.Interfaces
     }
 }
 
+namespace dalraRa.Common.DataAccess
+{
+    /// <summary>The folders of the segmentation items of a project.</summary>
+    public partial class Project : esriBA.Common.Interfaces.IBAProject
+    {
+        public object SegmentationProfilesFolder { get { return Utilities.ProjectFolder(Path, "Segmentation", "Profiles"); } }
+        public object TargetGroupsFolder { get { return Utilities.ProjectFolder(Path, "Segmentation", "Target groups"); } }
+        public object SegmentationAnalysesFolder { get { return Utilities.ProjectFolder(Path, "Segmentation", "Analyses"); } }
+        public dalraRa.BAInterfaces.IBAFolder CustomersFolder { get { return Utilities.ProjectFolder(Path, "Customers"); } }
+    }
+
+    public partial class ProjectRepository : esriBA.Common.Interfaces.IBARepository
+    {
+        esriBA.Common.Interfaces.IBAProject esriBA.Common.Interfaces.IBARepository.GetProject(string name) { return (Project)GetProject(name); }
+        dalraRa.BAInterfaces.IBAProject dalraRa.BAInterfaces.IBARepository.GetProject(string name) { return (Project)GetProject(name); }
+    }
+}
+
 namespace dalraRa.Common
 {
     public partial class RegistryPropertySet : esriBA.Common.Interfaces.IBA9PropertySet
@@ -98,7 +111,7 @@ namespace dalraRa.Common
 
     public partial class BAExtension
     {
-        public global::BAInterfaces.IBAProject ActiveProject { get { return Utilities.GetActiveProject(); } }
+        public BACommonInterfacesLib.IBAProject ActiveProject { get { return Utilities.GetActiveProject(); } }
     }
 
     public partial interface IDesktopUtilities
@@ -116,48 +129,18 @@ namespace dalraRa.Common
     {
         public static string RepositoryFolderPath { get { return Repository2.RepositoryDir; } }
 
-        public static object GetApplicationObject() { return null; }
-
         public static object GetMxDocumentObject(object application) { return null; }
 
         public static string GetProjectProperty() { return Repository2.ActiveProject.Name; }
 
-        public static string GetProjectProperty(object application) { return GetProjectProperty(); }
-
-        public static esriBA.Common.Interfaces.IBAProject GetActiveProject() { return new RepositoryProject(Repository2.ActiveProject.Path); }
-
         public static esriBA.Common.Interfaces.IBAProject GetActiveProject(object application) { return GetActiveProject(); }
 
-        public static esriBA.Common.Interfaces.IBARepository GetRepository() { return new ProjectRepository(); }
+        public static global::BAInterfaces.IBAFolder ProjectFolder(params string[] path) { return new RepositoryFolder(Path.Combine(path)); }
 
         /// <summary>The target groups that come with the data set: the "Target groups" folder of its data folder.</summary>
         public static string GetPredefinedTargetGroupsFolderName()
         {
             return Path.Combine(BDSLib.BDSData.Folder ?? "", "Target groups");
-        }
-
-        private class ProjectRepository : esriBA.Common.Interfaces.IBARepository
-        {
-            public esriBA.Common.Interfaces.IBAProject GetProject(string name) { return new RepositoryProject(Path.Combine(Repository2.RepositoryDir, name)); }
-            dalraRa.BAInterfaces.IBAProject dalraRa.BAInterfaces.IBARepository.GetProject(string name) { return GetProject(name); }
-        }
-
-        private class RepositoryProject : esriBA.Common.Interfaces.IBAProject, dalraRa.BAInterfaces.IBATemporaryFolder
-        {
-            public RepositoryProject(string path) { Path = path; }
-
-            public string Name { get { return System.IO.Path.GetFileName(Path); } }
-            public string Path { get; private set; }
-            public object SegmentationProfilesFolder { get { return new RepositoryFolder(System.IO.Path.Combine(Path, "Segmentation", "Profiles")); } }
-            public object TargetGroupsFolder { get { return new RepositoryFolder(System.IO.Path.Combine(Path, "Segmentation", "Target groups")); } }
-            public object SegmentationAnalysesFolder { get { return new RepositoryFolder(System.IO.Path.Combine(Path, "Segmentation", "Analyses")); } }
-            public dalraRa.BAInterfaces.IBAFolder CustomersFolder { get { return new RepositoryFolder(System.IO.Path.Combine(Path, "Customers")); } }
-            public dalraRa.BAInterfaces.IBATemporaryFolder TemporaryFolder { get { return this; } }
-
-            public string CreateTemporarySubFolder()
-            {
-                return Directory.CreateDirectory(System.IO.Path.Combine(Path, "Temp", System.Guid.NewGuid().ToString("N"))).FullName;
-            }
         }
 
         private class RepositoryFolder : global::BAInterfaces.IBAFolder

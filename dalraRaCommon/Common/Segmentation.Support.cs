@@ -120,14 +120,6 @@ namespace dalraRa.Common
     {
         public partial class GPParametersSupport
         {
-            /// <summary>An empty folder parameter takes the default; a folder is needed (an output one may be new).</summary>
-            public void TestDirectoryParam(string name, string defaultValue, bool isOutput)
-            {
-                if (IsParameterEmpty(name) && !string.IsNullOrEmpty(defaultValue)) SetValueAsText(name, defaultValue);
-                var path = GetGPValueAsText(name);
-                if (string.IsNullOrEmpty(path) || (!isOutput && !Directory.Exists(path))) SetBadParameter(name, 80292);
-                else SetGoodParameter(name);
-            }
         }
     }
 }

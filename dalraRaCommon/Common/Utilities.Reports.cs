@@ -92,9 +92,9 @@ namespace dalraRa.Common
         /// <summary>The desktop application hosting the tool; null when none does (a GP host).</summary>
         public static object GetApplicationObject() { return null; }
 
-        public static IBAProject GetActiveProject() { return Repository2.ActiveProject; }
+        public static esriBA.Common.Interfaces.IBAProject GetActiveProject() { return Repository2.ActiveProject; }
 
-        public static IBARepository GetRepository() { return new ProjectRepository(); }
+        public static esriBA.Common.Interfaces.IBARepository GetRepository() { return new ProjectRepository(); }
 
         /// <summary>The project's name for the application object the tools hold.</summary>
         public static string GetProjectProperty(object app) { return GetProjectProperty(app as ESRI.ArcGIS.Framework.IApplication); }
