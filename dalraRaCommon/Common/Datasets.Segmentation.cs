@@ -13,11 +13,6 @@ namespace BACommonInterfacesLib
         IDSComplexProperties ComplexProperties { get; }
     }
 
-    public partial interface IDSTasks
-    {
-        IDSTask FindTaskByType(string type);
-    }
-
     public partial interface IDSComplexProperty
     {
         IDSComplexProperties ComplexProperties { get; }
@@ -60,8 +55,6 @@ namespace dalraRa.Common
 
         private partial class Tasks
         {
-            public IDSTask FindTaskByType(string type) { return FindTaskByID(type); }
-
             private static IDSTask DataEngineTask(string id)
             {
                 var segments = id == "Segmentation" ? BDSData.Segments : null;

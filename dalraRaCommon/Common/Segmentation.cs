@@ -325,14 +325,6 @@ namespace dalraRa.Common
 
     public static partial class IOUtilities
     {
-        /// <summary>A path in the folder named after the base name that is not taken yet ("Profile", "Profile 1", ...).</summary>
-        public static string GetFreeFilename(string folder, string baseName)
-        {
-            string path = Path.Combine(folder, baseName);
-            for (int i = 1; File.Exists(path) || Directory.Exists(path); i++) path = Path.Combine(folder, baseName + " " + i);
-            return path;
-        }
-
         /// <summary>A folder in the parent named after the base name that does not exist or is empty.</summary>
         public static string GetFreeEmptyFolder(string parent, string baseName)
         {
