@@ -20,6 +20,11 @@ namespace dalraRa.DS
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace BAAlgorithms
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace BAEssentials
 {
     internal static class NamespaceOfTheProduct { }

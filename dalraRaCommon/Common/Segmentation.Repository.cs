@@ -33,7 +33,7 @@ namespace dalraRa.BAInterfaces
     }
 
     /// <summary>A project under the name files in the dalraRa namespaces reach.</summary>
-    public partial interface IBAProject : BACommonInterfacesLib.IBAProject
+    public partial interface IBAProject : global::BAInterfaces.IBAProject
     {
     }
 
@@ -43,7 +43,7 @@ namespace dalraRa.BAInterfaces
     }
 }
 
-namespace BACommonInterfacesLib
+namespace BAInterfaces
 {
     /// <summary>The folders of a project's segmentation items.</summary>
     public partial interface IBAProject
@@ -54,17 +54,14 @@ namespace BACommonInterfacesLib
         object SegmentationAnalysesFolder { get; }
         dalraRa.BAInterfaces.IBAFolder CustomersFolder { get; }
     }
-}
 
-namespace BAInterfaces
-{
     public partial interface IBAFolder : dalraRa.BAInterfaces.IBAFolder
     {
     }
 
     public partial interface IBAExtension
     {
-        BACommonInterfacesLib.IBAProject ActiveProject { get; }
+        global::BAInterfaces.IBAProject ActiveProject { get; }
     }
 }
 
@@ -111,13 +108,12 @@ namespace dalraRa.Common
 
     public partial class BAExtension
     {
-        public BACommonInterfacesLib.IBAProject ActiveProject { get { return Utilities.GetActiveProject(); } }
+        public global::BAInterfaces.IBAProject ActiveProject { get { return Utilities.GetActiveProject(); } }
     }
 
     public partial interface IDesktopUtilities
     {
         void RemoveItemFromCache(object folder, string itemPath);
-        object GetMxDocumentProperty(object document, string name);
     }
 
     /// <summary>
@@ -129,11 +125,7 @@ namespace dalraRa.Common
     {
         public static string RepositoryFolderPath { get { return Repository2.RepositoryDir; } }
 
-        public static object GetMxDocumentObject(object application) { return null; }
-
         public static string GetProjectProperty() { return Repository2.ActiveProject.Name; }
-
-        public static esriBA.Common.Interfaces.IBAProject GetActiveProject(object application) { return GetActiveProject(); }
 
         public static global::BAInterfaces.IBAFolder ProjectFolder(params string[] path) { return new RepositoryFolder(Path.Combine(path)); }
 
