@@ -8,8 +8,6 @@ namespace dalraRa.BAInterfaces
     /// <summary>A folder of a project; each item in it is a folder of files.</summary>
     public partial interface IBAFolder
     {
-        string Path { get; }
-        IArray GetItemsNames(string filter);
         void DeleteItem(string name, string documentPath);
         /// <summary>The item, null when the folder has none of that name.</summary>
         IBAFolderItem GetItem(string name, string documentPath);
@@ -32,9 +30,14 @@ namespace dalraRa.BAInterfaces
         object Metadata { get; set; }
     }
 
-    /// <summary>A project under the name files in the dalraRa namespaces reach.</summary>
-    public partial interface IBAProject : global::BAInterfaces.IBAProject
+    /// <summary>The folders of a project's segmentation items.</summary>
+    public partial interface IBAProject
     {
+        string Name { get; }
+        object SegmentationProfilesFolder { get; }
+        object TargetGroupsFolder { get; }
+        object SegmentationAnalysesFolder { get; }
+        IBAFolder CustomersFolder { get; }
     }
 
     public partial interface IBARepository : BACommonInterfacesLib.IBARepository
@@ -45,16 +48,6 @@ namespace dalraRa.BAInterfaces
 
 namespace BAInterfaces
 {
-    /// <summary>The folders of a project's segmentation items.</summary>
-    public partial interface IBAProject
-    {
-        string Name { get; }
-        object SegmentationProfilesFolder { get; }
-        object TargetGroupsFolder { get; }
-        object SegmentationAnalysesFolder { get; }
-        dalraRa.BAInterfaces.IBAFolder CustomersFolder { get; }
-    }
-
     public partial interface IBAFolder : dalraRa.BAInterfaces.IBAFolder
     {
     }
@@ -68,7 +61,7 @@ namespace BAInterfaces
 namespace esriBA.Common.Interfaces
 {
     /// <summary>The project under the name the older files use.</summary>
-    public partial interface IBAProject : dalraRa.BAInterfaces.IBAProject
+    public partial interface IBAProject : global::BAInterfaces.IBAProject
     {
     }
 
@@ -91,6 +84,16 @@ namespace dalraRa.Common.DataAccess
         public object TargetGroupsFolder { get { return Utilities.ProjectFolder(Path, "Segmentation", "Target groups"); } }
         public object SegmentationAnalysesFolder { get { return Utilities.ProjectFolder(Path, "Segmentation", "Analyses"); } }
         public dalraRa.BAInterfaces.IBAFolder CustomersFolder { get { return Utilities.ProjectFolder(Path, "Customers"); } }
+    }
+
+    public partial class Project
+    {
+        private sealed partial class ProjectFolder
+        {
+            public void DeleteItem(string name, string documentPath) { Utilities.ProjectFolder(Path).DeleteItem(name, documentPath); }
+            public dalraRa.BAInterfaces.IBAFolderItem GetItem(string name, string documentPath) { return Utilities.ProjectFolder(Path).GetItem(name, documentPath); }
+            public dalraRa.BAInterfaces.IBAFolderItem CreateItem(string name, string documentPath) { return Utilities.ProjectFolder(Path).CreateItem(name, documentPath); }
+        }
     }
 
     public partial class ProjectRepository : esriBA.Common.Interfaces.IBARepository
