@@ -99,9 +99,9 @@ namespace dalraRa.Common
         /// <summary>The window of the hosting application; 0 when none hosts the tool.</summary>
         public static int GetApplicationHWHD() { return 0; }
 
-        public static IBAProject GetActiveProject() { return Repository2.ActiveProject; }
+        public static esriBA.Common.Interfaces.IBAProject GetActiveProject() { return Repository2.ActiveProject; }
 
-        public static IBARepository GetRepository() { return new ProjectRepository(); }
+        public static esriBA.Common.Interfaces.IBARepository GetRepository() { return new ProjectRepository(); }
 
         /// <summary>The project's name for the application object the tools hold.</summary>
         public static string GetProjectProperty(object app) { return GetProjectProperty(app as ESRI.ArcGIS.Framework.IApplication); }
