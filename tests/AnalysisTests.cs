@@ -212,5 +212,27 @@ namespace dalraRa.Tests
                 Assert.Contains("No customer is linked", TestData.Errors(none));
             }
         }
+
+        [Fact]
+        public void DemoCustomerProspectingWritesTheUnitsInTheBoundaryThatMeetTheQuery()
+        {
+            using (var data = new TestData())
+            using (Demographics(data))
+            {
+                var boundary = data.CreateFeatureClass("Boundary", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("NAME", esriFieldType.esriFieldTypeString));
+                TestData.Add(boundary, Square(0.02, 0.02, 0.16), "B");
+                DataStore.SaveAll();
+                File.WriteAllText(data.PathOf("Query.dmq"), "<CPDMQFile type=\"Standard\"><Targets><Target floor=\"2000\" ceiling=\"\" fieldname=\"TOTPOP\"/></Targets></CPDMQFile>");
+
+                var messages = Run("DemoCustomerProspecting", data.PathOf("Boundary.shp"), data.PathOf("demog/Tracts.shp"), data.PathOf("Out.shp"), "USE_DMQ_FILE", data.PathOf("Query.dmq"));
+                Assert.Equal("", TestData.Errors(messages));
+                var units = ByField(data.PathOf("Out.shp"), "AREA_ID");
+                Assert.Single(units);
+                Assert.Equal(3000, Number(units["1"], "TOTPOP"));
+
+                var none = Run("DemoCustomerProspecting", data.PathOf("Boundary.shp"), data.PathOf("demog/Tracts.shp"), data.PathOf("None.shp"), "EDIT_QUERY_IN_PLACE", "#", "TOTPOP > 5000");
+                Assert.Contains("No geography unit", TestData.Errors(none));
+            }
+        }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using dalraRa.BAInterfaces;
-using dalraRa.BAAlgorithms;
 using dalraRa.Common;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.esriSystem;

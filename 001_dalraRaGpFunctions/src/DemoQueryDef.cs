@@ -11,7 +11,6 @@ using ESRI.ArcGIS.Geodatabase;
 
 using dalraRa.BAInterfaces;
 using dalraRa.Common;
-using dalraRa.BABDS;
 
 namespace dalraRa.GpFunctions
 {

@@ -14,7 +14,8 @@ namespace dalraRa.Common
     {
         svrNone,
         Points,
-        AllShapes
+        AllShapes,
+        ShapeValueCopy
     }
 
     /// <summary>
@@ -32,16 +33,18 @@ namespace dalraRa.Common
             m_filters.Add(new KeyValuePair<string, Func<double, bool>>(fieldName, test));
         }
 
-        /// <summary>Whether the feature passes every test; a null value passes none.</summary>
+        /// <summary>Whether the feature passes every test (with OpOr: one of them); a null value passes none.</summary>
         public bool Passes(IFeature feature)
         {
             foreach (var f in m_filters)
             {
                 int idx = feature.Fields.FindField(f.Key);
                 object v = idx < 0 ? null : feature.get_Value(idx);
-                if (v == null || v is DBNull || !f.Value(Convert.ToDouble(v))) return false;
+                bool passes = v != null && !(v is DBNull) && f.Value(Convert.ToDouble(v));
+                if (BoolOperator == SQLBooleanOperator.OpOr && passes) return true;
+                if (BoolOperator != SQLBooleanOperator.OpOr && !passes) return false;
             }
-            return true;
+            return BoolOperator != SQLBooleanOperator.OpOr || m_filters.Count == 0;
         }
     }
 
