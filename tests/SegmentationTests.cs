@@ -35,7 +35,8 @@ namespace dalraRa.Tests
             return new RegistryScope()
                 .Set("Properties", "Default Dataset ID", "SEGTEST")
                 .Set("Properties", "RepositoryDir", d.PathOf("repo"))
-                .Set(@"Datasets\SEGTEST", "DemographyDataDir1", demog);
+                .Set(@"Datasets\SEGTEST", "DemographyDataDir1", demog)
+                .Set(@"Datasets\SEGTEST", "SegmentationDataLayer", "Tracts");
         }
 
         private static ProfileDataClass.ClusterDataClass[] Clusters(string profileFolder)
@@ -93,6 +94,27 @@ namespace dalraRa.Tests
                 var c = Clusters(d.PathOf("P"));
                 Assert.Equal(new long[] { 3, 1, 1 }, c.Select(x => x.Count));
                 Assert.Equal(new[] { 42.5, 50, 7.5 }, c.Select(x => x.Weight));
+            }
+        }
+
+        [Fact]
+        public void ProfileByGeocodingCountsEachMatchedAddressInItsUnit()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                File.WriteAllText(d.PathOf("reference.csv"), "Address,X,Y\n1 A St,0.5,0.5\n2 B St,1.5,0.5\n3 C St,0.5,1.5\n");
+                File.WriteAllText(d.PathOf("Streets.loc"), "reference=reference.csv\nfields=Address\nx=X\ny=Y\n");
+                File.WriteAllText(d.PathOf("addresses.csv"), "ID,STREET,SPEND\n1,1 A St,120\n2,2 B St,50\n3,3 C St,80\n4,9 Z St,10\n");
+                using (new RegistryScope().Set("Properties", "DefaultLocator", d.PathOf("Streets.loc")))
+                {
+                    var tool = FunctionFactoryClass.Instance.GetFunction("CreateSegProfileByTableGeocoding");
+                    var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("addresses.csv"), "Address STREET", "Households", d.PathOf("P"), "SPEND", "#", "false")));
+                    Assert.Equal("", errors);
+                }
+                var c = Clusters(d.PathOf("P"));
+                Assert.Equal(new long[] { 1, 1, 1 }, c.Select(x => x.Count));
+                Assert.Equal(new[] { 48.0, 20, 32 }, c.Select(x => x.Weight));
             }
         }
 

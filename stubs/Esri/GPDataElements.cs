@@ -76,7 +76,18 @@ namespace ESRI.ArcGIS.Geodatabase
         public override string Type { get { return "Table"; } }
         public override IGPDataType DataType { get { return new DETableTypeClass(); } }
         public esriDatasetType DatasetType { get { return esriDatasetType.esriDTTable; } }
-        public IFields Fields { get; set; }
+        private IFields m_fields;
+        /// <summary>The fields set, else those of the table on disk (none when it cannot be opened).</summary>
+        public IFields Fields
+        {
+            get
+            {
+                if (m_fields == null && !string.IsNullOrEmpty(CatalogPath))
+                    try { m_fields = new ESRI.ArcGIS.Geoprocessing.GPUtilitiesClass().DecodeTable(this).Fields; } catch { }
+                return m_fields;
+            }
+            set { m_fields = value; }
+        }
         public string OIDFieldName { get; set; }
         public bool HasOID { get; set; }
     }
