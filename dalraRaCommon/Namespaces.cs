@@ -29,3 +29,13 @@ namespace dalraRa.Common.Layers
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.GpFunctions.properties
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace esriBA.Controls
+{
+    internal static class NamespaceOfTheProduct { }
+}

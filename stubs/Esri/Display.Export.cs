@@ -1,0 +1,115 @@
+// Stand-in for the GIS host's screen display, graphics and map export: the GP host shows no map, so a map's view has no screen display.
+using System;
+using System.Collections.Generic;
+using ESRI.ArcGIS.Display;
+using ESRI.ArcGIS.Geometry;
+
+namespace ESRI.ArcGIS.esriSystem
+{
+    public struct tagRECT
+    {
+        public int left;
+        public int top;
+        public int right;
+        public int bottom;
+    }
+
+    public struct tagPOINT
+    {
+        public int x;
+        public int y;
+    }
+}
+
+namespace ESRI.ArcGIS.Display
+{
+    public enum esriViewDrawPhase { esriViewNone = 0, esriViewBackground = 1, esriViewGeography = 2, esriViewGeoSelection = 4, esriViewGraphics = 8 }
+
+    public partial interface IScreenDisplay
+    {
+        short AddCache();
+        void RemoveCache(short cacheID);
+        int get_CacheMemDC(short cacheID);
+        void StartDrawing(int hDC, short cacheID);
+        void SetSymbol(ISymbol symbol);
+        void DrawPolygon(IGeometry polygon);
+        void FinishDrawing();
+        void Invalidate(IEnvelope rect, bool erase, short cacheID);
+    }
+}
+
+namespace ESRI.ArcGIS.Carto
+{
+    public partial interface IActiveView
+    {
+        IScreenDisplay ScreenDisplay { get; }
+        IEnvelope Extent { get; set; }
+        IMap FocusMap { get; }
+        short get_ScreenCacheID(esriViewDrawPhase phase, object data);
+    }
+
+    public partial interface IMap
+    {
+        ISpatialReference SpatialReference { get; set; }
+        void DeleteLayer(ILayer layer);
+    }
+
+    public partial interface IElement
+    {
+        IGeometry Geometry { get; set; }
+    }
+
+    public partial interface IFillShapeElement
+    {
+        IFillSymbol Symbol { get; set; }
+    }
+
+    public partial class PolygonElementClass : IElement, IFillShapeElement
+    {
+        public IGeometry Geometry { get; set; }
+        public IFillSymbol Symbol { get; set; }
+    }
+
+    public partial interface IGraphicsContainer
+    {
+        void AddElement(IElement element, int zorder);
+        void DeleteElement(IElement element);
+        void Reset();
+        IElement Next();
+    }
+
+    /// <summary>A map's view holds no screen display here (nothing is drawn); its graphics are kept in a list.</summary>
+    public partial class MapClass : IGraphicsContainer
+    {
+        private readonly List<IElement> m_elements = new List<IElement>();
+        private int m_nextElement;
+        private IEnvelope m_extent;
+
+        public IScreenDisplay ScreenDisplay { get { return null; } }
+        public IEnvelope Extent { get { return m_extent ?? new EnvelopeClass(); } set { m_extent = value; } }
+        public IMap FocusMap { get { return this; } }
+        public short get_ScreenCacheID(esriViewDrawPhase phase, object data) { return 0; }
+        public ISpatialReference SpatialReference { get; set; }
+        public void DeleteLayer(ILayer layer) { m_layers.Remove(layer); }
+
+        public void AddElement(IElement element, int zorder) { m_elements.Add(element); }
+        public void DeleteElement(IElement element) { m_elements.Remove(element); }
+        public void Reset() { m_nextElement = 0; }
+        public IElement Next() { return m_nextElement < m_elements.Count ? m_elements[m_nextElement++] : null; }
+    }
+}
+
+namespace ESRI.ArcGIS.Output
+{
+    public partial interface IExport
+    {
+        double Resolution { get; set; }
+        IEnvelope PixelBounds { get; set; }
+    }
+
+    public partial class ExportJPEGClass : IExport
+    {
+        public double Resolution { get; set; }
+        public IEnvelope PixelBounds { get; set; }
+    }
+}
