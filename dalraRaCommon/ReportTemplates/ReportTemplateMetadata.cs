@@ -63,11 +63,11 @@ namespace dalraRa.Common
                 var table = new ReportTableInfo { ProgName = (string)t.Attribute("ProgName"), Name = (string)t.Attribute("Name") ?? (string)t.Attribute("ProgName") };
                 table.IsHeader = string.Equals((string)t.Attribute("Header"), "true", StringComparison.OrdinalIgnoreCase);
                 foreach (XElement f in t.Elements("Field"))
-                    table.Fields.Add(new ReportFieldInfo
+                    table.Fields.Add(new ReportTableInfo.FieldInfo
                     {
                         ProgName = (string)f.Attribute("ProgName"),
                         Name = (string)f.Attribute("Name") ?? (string)f.Attribute("ProgName"),
-                        Type = (string)f.Attribute("Type") ?? "String",
+                        TypeName = (string)f.Attribute("Type") ?? "String",
                         Length = (int?)f.Attribute("Length") ?? 254,
                         Table = table,
                     });
@@ -120,7 +120,7 @@ namespace dalraRa.Common
             public string ProgName { get; set; }
             public string Name { get; set; }
             public bool IsHeader { get; set; }
-            public List<ReportFieldInfo> Fields { get; } = new List<ReportFieldInfo>();
+            public FieldList Fields { get; } = new FieldList();
             public ITable ITable { get; set; }
 
             public ReportFieldInfo GetFieldByProgName(string progName)
@@ -186,8 +186,8 @@ namespace dalraRa.Common
     public partial class ReportMetadata : IReportMetadata
     {
         public string FolderPath { get; set; }
-        public string Report { get; set; }
-        public string Title { get; set; }
+        public ReportFileInfo Report { get; set; } = new ReportFileInfo();
+        public string Title { get { return Report.Title; } set { Report.Title = value; } }
         public string SubTitle { get; set; }
         public IList Tables { get; } = new ArrayList();
     }

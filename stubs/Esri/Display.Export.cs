@@ -1,4 +1,4 @@
-// Stand-in for the GIS host's screen display, graphics and map export: the GP host shows no map, so a map's view has no screen display.
+// Stand-in for the GIS host's screen display, graphics, map export, SQL syntax and 2D transforms: the GP host shows no map, so a map's view has no screen display.
 using System;
 using System.Collections.Generic;
 using ESRI.ArcGIS.Display;
@@ -111,5 +111,53 @@ namespace ESRI.ArcGIS.Output
     {
         public double Resolution { get; set; }
         public IEnvelope PixelBounds { get; set; }
+    }
+}
+
+namespace ESRI.ArcGIS.Geodatabase
+{
+    public enum esriSQLSpecialCharacters
+    {
+        esriSQL_WildcardManyMatch = 1,
+        esriSQL_WildcardSingleMatch = 2,
+        esriSQL_DelimitedIdentifierPrefix = 3,
+        esriSQL_DelimitedIdentifierSuffix = 4,
+    }
+
+    public partial interface ISQLSyntax
+    {
+        string GetSpecialCharacter(esriSQLSpecialCharacters sqlSC);
+    }
+
+    /// <summary>The workspace's SQL: names quoted with double quotes, % and _ as wildcards.</summary>
+    public partial class GdbWorkspace : ISQLSyntax
+    {
+        public string GetSpecialCharacter(esriSQLSpecialCharacters sqlSC)
+        {
+            switch (sqlSC)
+            {
+                case esriSQLSpecialCharacters.esriSQL_WildcardManyMatch: return "%";
+                case esriSQLSpecialCharacters.esriSQL_WildcardSingleMatch: return "_";
+                default: return "\"";
+            }
+        }
+    }
+}
+
+namespace ESRI.ArcGIS.Geometry
+{
+    public partial interface ITransform2D
+    {
+        void Rotate(IPoint origin, double rotationAngle);
+    }
+
+    public abstract partial class GeometryBase : ITransform2D
+    {
+        /// <summary>Turns the geometry about the origin by the angle (radians, counterclockwise).</summary>
+        public void Rotate(IPoint origin, double rotationAngle)
+        {
+            double cos = Math.Cos(rotationAngle), sin = Math.Sin(rotationAngle), ox = origin.X, oy = origin.Y;
+            TransformCoords((x, y) => new[] { ox + (x - ox) * cos - (y - oy) * sin, oy + (x - ox) * sin + (y - oy) * cos });
+        }
     }
 }

@@ -88,6 +88,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         /// <summary>The data element describing the table a value names (its path, fields and shape).</summary>
         public IDETable DecodeDETable(IGPValue value)
         {
+            if (value == null || value.IsEmpty()) return null;
             var table = DecodeTable(value);
             var t = (GdbTable)table;
             IDETable de = t.ShapeFieldName == null ? new DETableClass() : new DEFeatureClassClass

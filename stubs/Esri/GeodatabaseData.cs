@@ -108,7 +108,7 @@ namespace ESRI.ArcGIS.Geodatabase
             set
             {
                 int i = Owner.ShapeIndex;
-                if (i < 0) throw new InvalidOperationException("The table has no shape field.");
+                if (i < 0) return; // a row of a table (no shape field) is no feature buffer in the host: it takes no shape
                 if (value == null) { m_values[i] = DBNull.Value; return; }
                 var g = (IGeometry)((IClone)value).Clone();
                 if (g is IEnvelope env && Owner.ShapeType == esriGeometryType.esriGeometryPolygon)

@@ -688,13 +688,13 @@ namespace ESRI.ArcGIS.Geometry
         public IPoint FromPoint
         {
             get { return PointCount == 0 ? new PointClass() : get_Point(0); }
-            set { if (PointCount == 0) AddPoint(value); else UpdatePoint(0, value); }
+            set { if (PointCount == 0) { AddPoint(value); AddPoint((IPoint)((IClone)value).Clone()); } else UpdatePoint(0, value); }
         }
 
         public IPoint ToPoint
         {
             get { return PointCount == 0 ? new PointClass() : get_Point(PointCount - 1); }
-            set { if (PointCount == 0) AddPoint(value); else UpdatePoint(PointCount - 1, value); }
+            set { if (PointCount == 0) { AddPoint((IPoint)((IClone)value).Clone()); AddPoint(value); } else UpdatePoint(PointCount - 1, value); }
         }
 
         public virtual bool IsClosed { get { return Parts.All(p => p.Count > 2 && p[0].X == p[p.Count - 1].X && p[0].Y == p[p.Count - 1].Y); } }

@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using dalraRa.Common;
+using dalraRa.FunctionFactory;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using ESRI.ArcGIS.Geoprocessing;
+using Xunit;
+
+namespace dalraRa.Tests
+{
+    /// <summary>The overlap of trade areas (cannibalization) and the change of trade areas, on squares made for each test.</summary>
+    public class TradeAreaReportTests
+    {
+        /// <summary>A layer of square trade areas (ID, NAME), each given by its centre and side in degrees.</summary>
+        private static void Squares(TestData data, string name, params (string id, double x, double y, double side)[] squares)
+        {
+            var fc = data.CreateFeatureClass(name, esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                ("ID", esriFieldType.esriFieldTypeString), ("NAME", esriFieldType.esriFieldTypeString));
+            foreach (var s in squares)
+            {
+                double h = s.side / 2;
+                TestData.Add(fc, TestData.Polygon(TestData.SR(4326), s.x - h, s.y - h, s.x - h, s.y + h, s.x + h, s.y + h, s.x + h, s.y - h, s.x - h, s.y - h), s.id, "Store " + s.id);
+            }
+            DataStore.SaveAll();
+        }
+
+        private static IGPMessages Run(string tool, params string[] values)
+        {
+            var function = FunctionFactoryClass.Instance.GetFunction(tool);
+            return TestData.Execute(function, TestData.Values(function, values));
+        }
+
+        private static List<Dictionary<string, object>> Rows(ITable table)
+        {
+            var rows = new List<Dictionary<string, object>>();
+            var cursor = table.Search(null, false);
+            for (var r = cursor.NextRow(); r != null; r = cursor.NextRow())
+            {
+                var row = new Dictionary<string, object>();
+                for (int i = 0; i < r.Fields.FieldCount; i++) row[r.Fields.get_Field(i).Name] = r.get_Value(i);
+                rows.Add(row);
+            }
+            return rows;
+        }
+
+        private static void Near(double expected, object actual)
+        {
+            Assert.InRange(Convert.ToDouble(actual), expected - 0.01, expected + 0.01);
+        }
+
+        [Fact]
+        public void CannibalizationGivesTheOverlapOfEachTwoOverlappingAreasWithItsSharesAndReport()
+        {
+            using (var data = new TestData())
+            {
+                // A and B overlap on a quarter of A (B is four times A); C overlaps neither
+                Squares(data, "Areas", ("A", -118.00, 34.00, 0.02), ("B", -117.98, 34.02, 0.04), ("C", -117.50, 34.50, 0.02));
+                var messages = Run("MeasureCannibalization", data.PathOf("Areas.shp"), "ID", "NAME", "false", data.PathOf("Overlap.shp"),
+                    "Cannib", "Overlap of A and B", data.PathOf("report"), "TXT");
+
+                Assert.Equal("", TestData.Errors(messages));
+                var rows = Rows((ITable)DataStore.OpenPath(data.PathOf("Overlap.shp")));
+                var row = Assert.Single(rows);
+                Assert.Equal("A", row["ID1"]);
+                Assert.Equal("B", row["ID2"]);
+                Near(25, row["A1"]);            // area A / area B
+                Near(0.25 / 4.75 * 100, row["A2"]);  // overlap / union
+                Near(25, row["A3"]);            // overlap / A
+                Near(6.25, row["A4"]);          // overlap / B
+                var report = File.ReadAllText(data.PathOf(Path.Combine("report", "Cannib.txt")));
+                Assert.Contains("A vs. B", report);
+                Assert.Contains("Overlap of A and B", report);
+            }
+        }
+
+        [Fact]
+        public void CannibalizationRefusesRepeatedIDsAndAreasThatDoNotOverlap()
+        {
+            using (var data = new TestData())
+            {
+                Squares(data, "Twice", ("A", -118.00, 34.00, 0.02), ("A", -117.99, 34.00, 0.02));
+                Assert.Contains("80150", TestData.Errors(Run("MeasureCannibalization", data.PathOf("Twice.shp"), "ID", "NAME", "false", data.PathOf("O1.shp"))));
+
+                Squares(data, "Apart", ("A", -118.00, 34.00, 0.02), ("B", -117.00, 34.00, 0.02));
+                Assert.Contains("80147", TestData.Errors(Run("MeasureCannibalization", data.PathOf("Apart.shp"), "ID", "NAME", "false", data.PathOf("O2.shp"))));
+            }
+        }
+
+        /// <summary>The data set the report of the change needs (any folder).</summary>
+        private static RegistryScope DataSet(TestData data)
+        {
+            return new RegistryScope()
+                .Set(@"Properties", "Default Dataset ID", "TACHANGE")
+                .Set(@"Datasets\TACHANGE", "DemographyDataDir1", data.Folder);
+        }
+
+        [Fact]
+        public void TradeAreaChangeComparesEachAreaWithTheAreaOfItsIDInTheSecondPeriod()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                Squares(data, "Before", ("A", -118.00, 34.00, 0.02), ("B", -117.00, 34.00, 0.02));
+                Squares(data, "After", ("A", -118.00, 34.00, 0.03), ("B", -116.90, 34.00, 0.02));
+                var messages = Run("MonitorTradeAreaChange", data.PathOf("Before.shp"), "ID", "NAME", data.PathOf("After.shp"), "ID", "NAME",
+                    "Change", "Change of areas", data.PathOf("report"), data.PathOf("Change.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var row = Assert.Single(Rows((ITable)DataStore.OpenPath(data.PathOf("Change.shp"))));   // B moved away: no overlap
+                Near(44.44, row["A1"]);
+                Near(44.44, row["A2"]);
+                Near(100, row["A3"]);
+                Near(44.44, row["A4"]);
+                Near(0.2, row["U"]);            // the rays from the centre: 2 against 3 in each direction
+                Assert.StartsWith("A (", (string)row["ID1"]);
+                Assert.Contains("Change of areas", File.ReadAllText(data.PathOf(Path.Combine("report", "Report.rpt"))));
+            }
+        }
+
+        [Fact]
+        public void TradeAreaChangeRefusesAnEmptySecondLayer()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                Squares(data, "Before", ("A", -118.00, 34.00, 0.02));
+                Squares(data, "After");
+                var messages = Run("MonitorTradeAreaChange", data.PathOf("Before.shp"), "ID", "NAME", data.PathOf("After.shp"), "ID", "NAME",
+                    "Change", "Change", data.PathOf("report"), data.PathOf("Change.shp"));
+                Assert.Contains("80152", TestData.Errors(messages));
+            }
+        }
+    }
+}
