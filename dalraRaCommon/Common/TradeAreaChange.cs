@@ -27,15 +27,6 @@ namespace dalraRa.Common
 
     public static partial class IOUtilities
     {
-        /// <summary>A path in the folder named after the name (name, name_1, name_2, ...) that nothing holds yet.</summary>
-        public static string GetFreeFilename(string folder, string name)
-        {
-            string path = Path.Combine(folder ?? "", name);
-            for (int i = 1; File.Exists(path) || Directory.Exists(path); i++)
-                path = Path.Combine(folder ?? "", name + "_" + i);
-            return path;
-        }
-
         public static void CreateFoldersChain(string path)
         {
             Directory.CreateDirectory(path);
@@ -49,22 +40,10 @@ namespace dalraRa.Common
 
     public static partial class Utilities
     {
-        /// <summary>The active view of the desktop's map document: none without a desktop application.</summary>
-        public static IActiveView GetDocumentActiveView()
-        {
-            return GetDocumentActiveView(GetMxDocumentObject());
-        }
-
         public static IActiveView GetDocumentActiveView(object mxDocument)
         {
             var doc = mxDocument as ESRI.ArcGIS.ArcMapUI.IMxDocument;
             return doc == null ? null : doc.ActiveView;
-        }
-
-        public static IMap GetDocumentFocusMap()
-        {
-            var doc = GetMxDocumentObject() as ESRI.ArcGIS.ArcMapUI.IMxDocument;
-            return doc == null ? null : doc.FocusMap;
         }
 
         /// <summary>The map of the default map document: none is installed.</summary>

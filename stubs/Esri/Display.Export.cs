@@ -1,4 +1,4 @@
-// Stand-in for the GIS host's screen display, graphics, map export, SQL syntax and 2D transforms: the GP host shows no map, so a map's view has no screen display.
+// Stand-in for the GIS host's screen display, graphics, map export, SQL syntax and 2D transforms: the GP host draws no map.
 using System;
 using System.Collections.Generic;
 using ESRI.ArcGIS.Display;
@@ -42,7 +42,6 @@ namespace ESRI.ArcGIS.Carto
 {
     public partial interface IActiveView
     {
-        IScreenDisplay ScreenDisplay { get; }
         IEnvelope Extent { get; set; }
         IMap FocusMap { get; }
         short get_ScreenCacheID(esriViewDrawPhase phase, object data);
@@ -78,14 +77,22 @@ namespace ESRI.ArcGIS.Carto
         IElement Next();
     }
 
-    /// <summary>A map's view holds no screen display here (nothing is drawn); its graphics are kept in a list.</summary>
+    /// <summary>A map's view draws nothing here: its screen display takes no drawing, its graphics are kept in a list.</summary>
     public partial class MapClass : IGraphicsContainer
     {
+        public short AddCache() { return 0; }
+        public void RemoveCache(short cacheID) { }
+        public int get_CacheMemDC(short cacheID) { return 0; }
+        public void StartDrawing(int hDC, short cacheID) { }
+        public void SetSymbol(ISymbol symbol) { }
+        public void DrawPolygon(IGeometry polygon) { }
+        public void FinishDrawing() { }
+        public void Invalidate(IEnvelope rect, bool erase, short cacheID) { }
+
         private readonly List<IElement> m_elements = new List<IElement>();
         private int m_nextElement;
         private IEnvelope m_extent;
 
-        public IScreenDisplay ScreenDisplay { get { return null; } }
         public IEnvelope Extent { get { return m_extent ?? new EnvelopeClass(); } set { m_extent = value; } }
         public IMap FocusMap { get { return this; } }
         public short get_ScreenCacheID(esriViewDrawPhase phase, object data) { return 0; }
@@ -116,19 +123,6 @@ namespace ESRI.ArcGIS.Output
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    public enum esriSQLSpecialCharacters
-    {
-        esriSQL_WildcardManyMatch = 1,
-        esriSQL_WildcardSingleMatch = 2,
-        esriSQL_DelimitedIdentifierPrefix = 3,
-        esriSQL_DelimitedIdentifierSuffix = 4,
-    }
-
-    public partial interface ISQLSyntax
-    {
-        string GetSpecialCharacter(esriSQLSpecialCharacters sqlSC);
-    }
-
     /// <summary>The workspace's SQL: names quoted with double quotes, % and _ as wildcards.</summary>
     public partial class GdbWorkspace : ISQLSyntax
     {
