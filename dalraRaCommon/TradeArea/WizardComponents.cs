@@ -148,11 +148,6 @@ namespace dalraRa.Common
                 if (p != null) p.Value = m_gpUtilities.MakeGPValueFromObject(layer);
             }
 
-            public void SetFieldValue(string name, string fieldName)
-            {
-                SetValueAsText(name, fieldName);
-            }
-
             /// <summary>The stores the tool works on: ALL, SELECTED, or one store (the ID value) as SINGLE.</summary>
             public void SetSitesFilterValue(string way, string idValue)
             {
