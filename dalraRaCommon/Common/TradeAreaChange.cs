@@ -27,11 +27,6 @@ namespace dalraRa.Common
 
     public static partial class IOUtilities
     {
-        public static void CreateFoldersChain(string path)
-        {
-            Directory.CreateDirectory(path);
-        }
-
         public static string GetFileName(string path)
         {
             return Path.GetFileName((path ?? "").TrimEnd('/', '\\'));

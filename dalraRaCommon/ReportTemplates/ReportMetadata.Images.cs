@@ -1,9 +1,6 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Xml.Linq;
 using dalraRa.Common;
 using ESRI.ArcGIS.DataSourcesFile;
 using ESRI.ArcGIS.esriSystem;
@@ -20,19 +17,7 @@ namespace dalraRa.BAInterfaces
 
     public partial interface IReportVariableInfo : global::BAInterfaces.IReportVariableInfo { }
 
-    /// <summary>A picture of a report, shown unless its condition holds.</summary>
-    public partial interface IImageInfo
-    {
-        string FileName { get; set; }
-        string SuppressCondition { get; set; }
-    }
-
-    public partial interface IImageInfos : IEnumerable
-    {
-        int Count { get; }
-        IImageInfo CreateItem();
-        void Add(IImageInfo image);
-    }
+    public partial interface IImageInfo : global::BAInterfaces.IImageInfo { }
 
     public partial interface IReportTables
     {
@@ -40,12 +25,22 @@ namespace dalraRa.BAInterfaces
         object get_item(int index);
     }
 
-    /// <summary>A report under the name the files in the dalraRa namespaces reach: its report file, tables and pictures.</summary>
+    /// <summary>A report under the name the files in the dalraRa namespaces reach: its report, tables and images.</summary>
     public partial interface IReportMetadata
     {
-        ReportFileInfo Report { get; }
+        global::BAInterfaces.IReportInfo Report { get; }
         IReportTables Tables { get; }
-        IImageInfos Images { get; }
+        ImageInfos Images { get; }
+    }
+
+    /// <summary>The images of a report as the files in the dalraRa namespaces reach them.</summary>
+    public partial class ImageInfos
+    {
+        private readonly global::BAInterfaces.IImageInfos m_images;
+        public ImageInfos(global::BAInterfaces.IImageInfos images) { m_images = images; }
+        public int Count { get { return m_images.Count; } }
+        public IImageInfo CreateItem() { return (IImageInfo)m_images.CreateItem(); }
+        public void Add(IImageInfo image) { m_images.Add(image); }
     }
 }
 
@@ -56,60 +51,14 @@ namespace BAInterfaces
 
 namespace dalraRa.Common
 {
-    /// <summary>The report file of a report: its file name (in the report's folder, or a full path), title and template.</summary>
-    public partial class ReportFileInfo
-    {
-        public string FileName { get; set; }
-        public string Title { get; set; }
-        public string TemplateName { get; set; }
-
-        public static implicit operator ReportFileInfo(string fileName)
-        {
-            return new ReportFileInfo { FileName = fileName };
-        }
-    }
-
     public partial class ReportTemplateMetadata : dalraRa.BAInterfaces.IReportTemplateMetadata
     {
-        /// <summary>
-        /// The map of the report: &lt;Map Name="" Width="" Height="" GroupField=""/&gt; in "metadata.xml" (width and
-        /// height in twips); the report's pictures are made at that size, one for each value of the group field.
-        /// </summary>
         public partial class MapInfoData
         {
             public string Name { get; set; } = "Map";
+            /// <summary>The size of the map in the report, in twips.</summary>
             public int Width { get; set; } = 1232 * 15;
             public int Height { get; set; } = 871 * 15;
-            public bool Insert { get; set; } = true;
-            public GroupInfo Group { get; } = new GroupInfo();
-
-            public partial class GroupInfo
-            {
-                public string FieldName { get; set; } = "";
-            }
-        }
-
-        private MapInfoData m_mapInfo;
-
-        public MapInfoData MapInfo
-        {
-            get
-            {
-                if (m_mapInfo == null)
-                {
-                    m_mapInfo = new MapInfoData();
-                    string file = FolderPath == null ? null : Path.Combine(FolderPath, MetadataFileName);
-                    XElement map = file != null && File.Exists(file) ? XDocument.Load(file).Root.Element("Map") : null;
-                    if (map != null)
-                    {
-                        m_mapInfo.Name = (string)map.Attribute("Name") ?? m_mapInfo.Name;
-                        m_mapInfo.Width = (int?)map.Attribute("Width") ?? m_mapInfo.Width;
-                        m_mapInfo.Height = (int?)map.Attribute("Height") ?? m_mapInfo.Height;
-                        m_mapInfo.Group.FieldName = (string)map.Attribute("GroupField") ?? "";
-                    }
-                }
-                return m_mapInfo;
-            }
         }
 
         global::BAInterfaces.IReportTableInfo dalraRa.BAInterfaces.IReportTemplateMetadata.GetDataTableByProgName(string progName)
@@ -125,6 +74,7 @@ namespace dalraRa.Common
             outputItems = new List<object>();
             foreach (var table in AllTables)
             {
+                DBUtilities.DeleteDataset((IWorkspace)workspace, table.Name);
                 table.ITable = workspace.CreateTable(table.Name, table.CreateFields(), null, null, "");
                 outputItems.Add(table.ITable);
             }
@@ -140,37 +90,10 @@ namespace dalraRa.Common
 
         public partial class ReportTableInfo
         {
-            /// <summary>A field of the table as the tools set it up: its type as a field type and its scale.</summary>
+            /// <summary>A field of the table as the tools set it up, with its scale.</summary>
             public partial class FieldInfo : ReportFieldInfo
             {
                 public int Scale { get; set; }
-
-                /// <summary>The type as the template writes it (String, Integer or Double).</summary>
-                public string TypeName { get { return base.Type; } set { base.Type = value; } }
-
-                public new esriFieldType Type
-                {
-                    get
-                    {
-                        switch ((base.Type ?? "").ToLowerInvariant())
-                        {
-                            case "integer": return esriFieldType.esriFieldTypeInteger;
-                            case "double": return esriFieldType.esriFieldTypeDouble;
-                            default: return esriFieldType.esriFieldTypeString;
-                        }
-                    }
-                    set
-                    {
-                        switch (value)
-                        {
-                            case esriFieldType.esriFieldTypeSmallInteger:
-                            case esriFieldType.esriFieldTypeInteger: base.Type = "Integer"; break;
-                            case esriFieldType.esriFieldTypeSingle:
-                            case esriFieldType.esriFieldTypeDouble: base.Type = "Double"; break;
-                            default: base.Type = "String"; break;
-                        }
-                    }
-                }
             }
         }
 
@@ -185,38 +108,20 @@ namespace dalraRa.Common
         public ReportMetadata(ReportTemplateMetadata templateMeta, string folder)
         {
             FolderPath = folder;
-            Report = templateMeta.TemplateInfo.FileName;
+            Report.FileName = templateMeta.TemplateInfo.FileName;
+            Report.Title = templateMeta.Title;
             Report.TemplateName = templateMeta.TemplateName;
-            Title = templateMeta.Title;
             foreach (var table in templateMeta.AllTables)
                 Tables.Add(table);
         }
 
-        public ImageInfoCollection Images { get; } = new ImageInfoCollection();
-
-        string global::BAInterfaces.IReportMetadata.Report
-        {
-            get { return Report == null || Report.FileName == null ? null : Path.Combine(FolderPath ?? "", Report.FileName); }
-        }
+        global::BAInterfaces.IReportInfo dalraRa.BAInterfaces.IReportMetadata.Report { get { return Report; } }
 
         dalraRa.BAInterfaces.IReportTables dalraRa.BAInterfaces.IReportMetadata.Tables { get { return new TableList(Tables); } }
 
-        dalraRa.BAInterfaces.IImageInfos dalraRa.BAInterfaces.IReportMetadata.Images { get { return Images; } }
+        dalraRa.BAInterfaces.ImageInfos dalraRa.BAInterfaces.IReportMetadata.Images { get { return new dalraRa.BAInterfaces.ImageInfos(Images); } }
 
-        public partial class ImageInfo : dalraRa.BAInterfaces.IImageInfo
-        {
-            public string FileName { get; set; }
-            public string SuppressCondition { get; set; }
-        }
-
-        public partial class ImageInfoCollection : dalraRa.BAInterfaces.IImageInfos
-        {
-            private readonly List<dalraRa.BAInterfaces.IImageInfo> m_items = new List<dalraRa.BAInterfaces.IImageInfo>();
-            public int Count { get { return m_items.Count; } }
-            public dalraRa.BAInterfaces.IImageInfo CreateItem() { return new ImageInfo(); }
-            public void Add(dalraRa.BAInterfaces.IImageInfo image) { m_items.Add(image); }
-            public IEnumerator GetEnumerator() { return m_items.GetEnumerator(); }
-        }
+        public partial class ImageInfo : dalraRa.BAInterfaces.IImageInfo { }
 
         private sealed class TableList : dalraRa.BAInterfaces.IReportTables
         {

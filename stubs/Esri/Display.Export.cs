@@ -49,7 +49,6 @@ namespace ESRI.ArcGIS.Carto
 
     public partial interface IMap
     {
-        ISpatialReference SpatialReference { get; set; }
         void DeleteLayer(ILayer layer);
     }
 
@@ -96,7 +95,6 @@ namespace ESRI.ArcGIS.Carto
         public IEnvelope Extent { get { return m_extent ?? new EnvelopeClass(); } set { m_extent = value; } }
         public IMap FocusMap { get { return this; } }
         public short get_ScreenCacheID(esriViewDrawPhase phase, object data) { return 0; }
-        public ISpatialReference SpatialReference { get; set; }
         public void DeleteLayer(ILayer layer) { m_layers.Remove(layer); }
 
         public void AddElement(IElement element, int zorder) { m_elements.Add(element); }
