@@ -59,14 +59,6 @@ namespace dalraRa.Common
         public LayerTypes LayerType { get; set; }
     }
 
-    public static partial class DBUtilities
-    {
-        public static void DeleteDataset(IDataset dataset)
-        {
-            if (dataset != null) dataset.Delete();
-        }
-    }
-
     public static partial class GPFunctionUtilities
     {
         /// <summary>Parses the output as the form with ref values does (envMgr: the environment manager).</summary>
