@@ -63,7 +63,7 @@ namespace dalraRa.Common
                 var table = new ReportTableInfo { ProgName = (string)t.Attribute("ProgName"), Name = (string)t.Attribute("Name") ?? (string)t.Attribute("ProgName") };
                 table.IsHeader = string.Equals((string)t.Attribute("Header"), "true", StringComparison.OrdinalIgnoreCase);
                 foreach (XElement f in t.Elements("Field"))
-                    table.Fields.Add(new ReportFieldInfo
+                    table.Fields.Add(new ReportTableInfo.FieldInfo
                     {
                         ProgName = (string)f.Attribute("ProgName"),
                         Name = (string)f.Attribute("Name") ?? (string)f.Attribute("ProgName"),
@@ -152,7 +152,7 @@ namespace dalraRa.Common
             public string ProgName { get; set; }
             public string Name { get; set; }
             public bool IsHeader { get; set; }
-            public List<ReportFieldInfo> Fields { get; } = new List<ReportFieldInfo>();
+            public FieldList Fields { get; } = new FieldList();
             public ITable ITable { get; set; }
             /// <summary>The file of the table in the report folder.</summary>
             public string FileName { get { return ITable == null ? null : Path.Combine(((IDataset)ITable).Workspace.PathName, ((IDataset)ITable).Name + ".dbf"); } }
