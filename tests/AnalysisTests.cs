@@ -234,5 +234,34 @@ namespace dalraRa.Tests
                 Assert.Contains("No geography unit", TestData.Errors(none));
             }
         }
+
+        [Fact]
+        public void MeanStoreCenterIsTheWeightedMeanOfEachStoresCustomersOrOfEachCluster()
+        {
+            using (var data = new TestData())
+            {
+                var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString), ("SPEND", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(customers, TestData.Point(0, 0), "S1", 1.0);
+                TestData.Add(customers, TestData.Point(1, 0), "S1", 3.0);
+                TestData.Add(customers, TestData.Point(10, 10), "S2", 2.0);
+                TestData.Add(customers, TestData.Point(10, 11), "S2", 2.0);
+                DataStore.SaveAll();
+
+                var messages = Run("MeanStoreCenter", data.PathOf("Customers.shp"), "STORE_ID", "SPEND", "false", data.PathOf("Centers.shp"));
+                Assert.Equal("", TestData.Errors(messages));
+                var centers = ByField(data.PathOf("Centers.shp"), "CENTROID");
+                Assert.Equal(0.75, ((IPoint)centers["S1"].Shape).X, 6);
+                Assert.Equal(10.5, ((IPoint)centers["S2"].Shape).Y, 6);
+                Assert.Equal(4, Number(centers["S2"], "WEIGHT"));
+
+                var clusters = Run("MeanStoreCenter", data.PathOf("Customers.shp"), "<none>", "<none>", "false", data.PathOf("Clusters.shp"), "#", "#", "#", "#", "#", "#", "#", "true", "2");
+                Assert.Equal("", TestData.Errors(clusters));
+                var found = ByField(data.PathOf("Clusters.shp"), "CENTROID").Values.Select(f => ((IPoint)f.Shape).X).OrderBy(x => x).ToArray();
+                Assert.Equal(new[] { 0.5, 10.0 }, found);
+
+                var both = Run("MeanStoreCenter", data.PathOf("Customers.shp"), "STORE_ID", "<none>", "false", data.PathOf("No.shp"), "#", "#", "#", "#", "#", "#", "#", "true", "2");
+                Assert.NotEqual("", TestData.Errors(both));
+            }
+        }
     }
 }

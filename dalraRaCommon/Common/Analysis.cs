@@ -77,3 +77,51 @@ namespace dalraRa.Common
         }
     }
 }
+
+namespace dalraRa.Common
+{
+    public static partial class GlobalProperties
+    {
+        /// <summary>The style reports are made in (the global property "DefaultReportStyle").</summary>
+        public static string DefaultReportStyle { get { return BARegistryUtilities.GetGlobalProperty("DefaultReportStyle") as string ?? ""; } }
+    }
+
+    public static partial class RendererUtilities
+    {
+        /// <summary>Points drawn with one marker symbol, labelled with the symbol's name.</summary>
+        public static IFeatureRenderer CreateSimplePointRenderer(string symbolName)
+        {
+            return (IFeatureRenderer)new SimpleRendererClass { Symbol = (ISymbol)new SimpleMarkerSymbolClass { Size = 8 }, Label = symbolName };
+        }
+    }
+
+    public abstract partial class BaseGPFunction
+    {
+        public partial class GPParametersSupport
+        {
+            /// <summary>Sets a drive time measure unit parameter: "Minutes" for no linear unit, else the unit's name.</summary>
+            public void SetDriveTimeMeasureUnitValue(string name, ESRI.ArcGIS.esriSystem.esriUnits units)
+            {
+                SetValueAsText(name, units == ESRI.ArcGIS.esriSystem.esriUnits.esriUnknownUnits ? "Minutes" : units.ToString().Replace("esri", ""));
+            }
+        }
+    }
+}
+
+namespace dalraRa.ReportingRuntime
+{
+    public static partial class ReportFrameworkUtilities
+    {
+        /// <summary>Writes the report in the default formats.</summary>
+        public static void CreateReport(dalraRa.BAInterfaces.IReportMetadata reportMeta, global::BAInterfaces.IReportTemplateMetadata templateMeta, out System.Collections.Generic.List<object> outputItems)
+        {
+            CreateReport(reportMeta, templateMeta, out outputItems, null);
+        }
+
+        /// <summary>Writes the report in the formats given; the style is the report engine's concern.</summary>
+        public static void CreateReport(dalraRa.BAInterfaces.IReportMetadata reportMeta, global::BAInterfaces.IReportTemplateMetadata templateMeta, bool overwrite, out System.Collections.Generic.List<object> outputItems, string style, System.Collections.IEnumerable reportFormats)
+        {
+            CreateReport(reportMeta, templateMeta, out outputItems, reportFormats);
+        }
+    }
+}
