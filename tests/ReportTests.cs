@@ -111,6 +111,27 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void MarketRankingRanksTheAreasByThePrimaryFieldAndKeepsTheTopOnes()
+        {
+            using (var data = new TestData())
+            {
+                var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                    ("NAME", esriFieldType.esriFieldTypeString), ("POP", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A", 10.0);
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "B", 30.0);
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 2, 0, 2, 1, 3, 1, 3, 0, 2, 0), "C", 20.0);
+                DataStore.SaveAll();
+                var tool = FunctionFactoryClass.Instance.GetFunction("MarketRankingReport");
+                var parameters = TestData.Values(tool, data.PathOf("Areas.shp"), "false", "NAME", "POP", "false", "#", "#", "#", "#", "2", "#",
+                    "true", "Ranking", data.PathOf("report"), "true", data.PathOf("Rank.shp"), "TXT");
+                Assert.Equal("", TestData.Errors(tool.Validate(parameters, true, new GPEnvironmentManagerClass())));
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("report"), "report.txt")).Where(l => l.Length > 0 && char.IsDigit(l[0])).Select(l => string.Join(" ", l.Split('\t').Take(5).Where(v => v != ""))).ToArray();
+                Assert.Equal(new[] { "1 B 30", "2 C 20" }, report);
+            }
+        }
+
         internal static string[] Rows(IFeatureClass fc, params string[] fields)
         {
             var result = new System.Collections.Generic.List<string>();

@@ -362,9 +362,9 @@ namespace dalraRa.GpFunctions
                         filter.AddField(Name3Field);
 
                     filter.AddField(PrimaryField.Name);
-                    foreach (FieldInfoWithCheckedFlag f in AdditionalFields.List)
+                    foreach (FieldInfoWithCheckedFlag field in AdditionalFields.List)
                     {
-                        filter.AddField(f.Name);
+                        filter.AddField(field.Name);
                     }
                     if (usePrc)
                         filter.AddField(PrcField);

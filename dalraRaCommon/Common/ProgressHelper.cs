@@ -14,6 +14,12 @@ namespace dalraRa.BACommon.Utilities.ProgressHelper
         void Finish();
     }
 
+    /// <summary>A step whose progress is set as a fraction of it.</summary>
+    public interface ISingleAction : IAction
+    {
+        void SetProgress(double fraction);
+    }
+
     /// <summary>A step made of a number of equal steps.</summary>
     public interface IIteration : IAction
     {
@@ -68,7 +74,7 @@ namespace dalraRa.BACommon.Utilities.ProgressHelper
             ProgressorUtilities.TrackCancel(m_trackCancel);
         }
 
-        private sealed class Step : IIteration
+        private sealed class Step : IIteration, ISingleAction
         {
             private readonly ProgressHandler m_owner;
             private readonly int m_count;
@@ -96,6 +102,8 @@ namespace dalraRa.BACommon.Utilities.ProgressHelper
             }
 
             public void Finish() { m_owner.Show(null, To); }
+
+            public void SetProgress(double fraction) { m_owner.Show(null, From + (To - From) * Math.Max(0, Math.Min(1, fraction))); }
         }
     }
 }
