@@ -273,5 +273,78 @@ namespace dalraRa.Tests
                 Assert.Equal(-1.5, distance, 1);
             }
         }
+
+        /// <summary>Candidates K1 (west of the areas), K2 (east), K4 (far away), each of SIZE 1.</summary>
+        private static void Candidates(TestData data)
+        {
+            var fc = data.CreateFeatureClass("Candidates", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                ("CAND_ID", esriFieldType.esriFieldTypeString), ("SIZE", esriFieldType.esriFieldTypeDouble));
+            TestData.Add(fc, TestData.Point(-118.285, 34.025), "K1", 1.0);
+            TestData.Add(fc, TestData.Point(-118.255, 34.035), "K2", 1.0);
+            TestData.Add(fc, TestData.Point(-117.50, 34.50), "K4", 1.0);
+        }
+
+        private static IGPMessages LocationAllocation(TestData data, string problem, int count, string cutoff, string competitors)
+        {
+            return Run("LocationAllocation", problem, count.ToString(CultureInfo.InvariantCulture), cutoff, "50", "Meters", "false",
+                data.PathOf("Candidates.shp"), "false", "CAND_ID", "false", "false", data.PathOf("Areas.shp"), "false", "false", "2",
+                data.PathOf("Chosen.shp"), "SIZE", "#", "#", competitors == null ? "#" : data.PathOf(competitors), competitors == null ? "#" : "SQFT",
+                "AREA_ID", "SALES", data.PathOf("Spider.shp"), data.PathOf("Demands.shp"), data.PathOf("Areas2.shp"));
+        }
+
+        [Fact]
+        public void LocationAllocationChoosesTheCandidatesNearTheDemand()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                Candidates(data);
+                var messages = LocationAllocation(data, "MaximizeAttendance", 1, "3000", null);
+
+                Assert.Equal("", TestData.Errors(messages));
+                var chosen = ByArea(data.PathOf("Chosen.shp"), "FCLTY_ID");
+                Assert.Equal(new[] { "K2" }, chosen.Keys.ToArray());
+                var demands = ByArea(data.PathOf("Demands.shp"), "DEMAND_ID");
+                double total = 0;
+                int reached = 0;
+                for (int k = 0; k < 9; k++)
+                {
+                    double d = Dist(Center(k), -118.255, 34.035);
+                    double expected = d <= 3000 ? 1000.0 * (k + 1) * (1 - d / 3000) : 0;
+                    if (d <= 3000)
+                        Assert.InRange(Value(demands[AreaId(k)], "ALLOC_WT"), 1000.0 * (k + 1) * (1 - d * 1.005 / 3000), 1000.0 * (k + 1) * (1 - d * 0.995 / 3000));
+                    Assert.Equal(d <= 3000 ? "K2" : "", demands[AreaId(k)].get_Value(demands[AreaId(k)].Fields.FindField("FCLTY_ID")));
+                    total += expected;
+                    if (d <= 3000) reached++;
+                }
+                Assert.Equal(reached, (int)Value(chosen["K2"], "DEMANDCNT"));
+                Assert.InRange(Value(chosen["K2"], "DEMANDWT"), total * 0.97, total * 1.03);
+                Assert.Equal(reached, ByArea(data.PathOf("Spider.shp"), "DEMAND_ID").Count);
+                Assert.Equal(reached, ((IArea)ByArea(data.PathOf("Areas2.shp"), "FCLTY_ID")["K2"].Shape).Area / 0.0004, 6);
+                Assert.True(File.Exists(data.PathOf("Chosen.lyr")) && File.Exists(data.PathOf("Spider.lyr")));
+            }
+        }
+
+        [Fact]
+        public void LocationAllocationForMarketShareCountsTheCompetitors()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                Stores(data);
+                Candidates(data);
+                var messages = LocationAllocation(data, "MaximizeMarketShare", 1, "0", "Stores.shp");
+
+                Assert.Equal("", TestData.Errors(messages));
+                var demands = ByArea(data.PathOf("Demands.shp"), "DEMAND_ID");
+                for (int k = 0; k < 9; k++)
+                {
+                    double Pull(double x, double y, double w) => w / Dist(Center(k), x, y);
+                    double mine = Pull(-118.255, 34.035, 1);
+                    double expected = 1000.0 * (k + 1) * mine / (mine + s_stores.Sum(s => Pull(s.X, s.Y, s.Sqft)));
+                    Assert.InRange(Value(demands[AreaId(k)], "ALLOC_WT"), expected * 0.995, expected * 1.005);
+                }
+            }
+        }
     }
 }

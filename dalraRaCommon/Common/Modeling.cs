@@ -19,6 +19,16 @@ namespace BAEssentials
     internal static class NamespaceOfTheModelingTools { }
 }
 
+namespace BACommonLib
+{
+    internal static class NamespaceOfTheModelingTools { }
+}
+
+namespace BABackgroundGPLib
+{
+    internal static class NamespaceOfTheModelingTools { }
+}
+
 namespace dalraRa.BAInterfaces
 {
     /// <summary>The product's extension under the name files in the dalraRa namespaces reach.</summary>

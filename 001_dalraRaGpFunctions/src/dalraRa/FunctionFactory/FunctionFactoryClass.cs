@@ -83,6 +83,7 @@ namespace dalraRa.FunctionFactory
              new GPFuncInfo("dalraRa.Modeling.GPHuffModelCalibrationBySurvey"),
              new GPFuncInfo("dalraRa.Modeling.GPHuffModelCalibrationByRealData"),
              new GPFuncInfo("dalraRa.Modeling.GPHuffModel"),
+             new GPFuncInfo("dalraRa.Modeling.GPLocationAllocation"),
              new GPFuncInfo("dalraRa.BA9ThematicMapping.GPThematicMappingPolygonDotDensity"),
              new GPFuncInfo("dalraRa.BA9ThematicMapping.GPThematicMappingPointSize"),
              new GPFuncInfo("dalraRa.BA9ThematicMapping.GPThematicMappingLineThickness"),
