@@ -15,6 +15,11 @@ namespace dalraRa.BackGroundGP
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace dalraRa.DS
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace BAAlgorithms
 {
     internal static class NamespaceOfTheProduct { }
@@ -25,12 +30,27 @@ namespace BAEssentials
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace dalraRa.Common.Classes
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace dalraRa.Common.RetailOutput
 {
     internal static class NamespaceOfTheProduct { }
 }
 
 namespace dalraRa.Common.Layers
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.GpFunctions.properties
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace esriBA.Controls
 {
     internal static class NamespaceOfTheProduct { }
 }
