@@ -366,15 +366,6 @@ namespace dalraRa.Common
 
     public partial class MetadataValues
     {
-        public enum LayerTypes
-        {
-            None = 0,
-            Group_Polygon,
-            ToolOutput,
-        }
-
-        public LayerTypes LayerType { get; set; }
-
         /// <summary>Writes the values that are set into the metadata of the feature class.</summary>
         public void Serialize(IFeatureClass featureClass)
         {
@@ -388,34 +379,6 @@ namespace dalraRa.Common
         public static object GetGlobalProperty(string name)
         {
             return BARegistryUtilities.GetGlobalProperty(name);
-        }
-    }
-
-    public static partial class RendererUtilities
-    {
-        /// <summary>Desire lines drawn by the store they lead to: one line symbol for each value of the field.</summary>
-        public static IFeatureRenderer CreateSymbolDesireLines(IFeatureLayer layer, string field)
-        {
-            var renderer = new UniqueValueRendererClass();
-            renderer.set_Field(0, field);
-            renderer.UseDefaultSymbol = true;
-            renderer.DefaultSymbol = (ISymbol)new SimpleLineSymbolClass { Width = 1 };
-            var fc = layer.FeatureClass;
-            int index = fc == null ? -1 : fc.FindField(field);
-            if (index >= 0)
-            {
-                var cursor = fc.Search(null, false);
-                var values = new HashSet<string>();
-                for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())
-                {
-                    var v = Convert.ToString(f.get_Value(index));
-                    if (values.Add(v))
-                        renderer.AddValue(v, field, (ISymbol)new SimpleLineSymbolClass { Width = 1, Color = new RgbColorClass { RGB = v.GetHashCode() & 0xFFFFFF } });
-                }
-            }
-            var geoLayer = layer as IGeoFeatureLayer;
-            if (geoLayer != null) geoLayer.Renderer = (IFeatureRenderer)renderer;
-            return (IFeatureRenderer)renderer;
         }
     }
 }

@@ -54,6 +54,7 @@ namespace dalraRa.Common
         {
             None = 0,
             Group_Polygon,
+            ToolOutput,
         }
 
         public LayerTypes LayerType { get; set; }
