@@ -149,6 +149,31 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void HuffModelAdvancedByDriveTimeNeedsTheNetworkAndTakesItsTimes()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                Stores(data);
+                Func<string, IGPMessages> run = output => Run("HuffModelAdvanced", data.PathOf("Areas.shp"), "AREA_ID", "SALES", data.PathOf("Stores.shp"), "STORE_ID",
+                    "BY_COORDINATES", "MANUALLY", "DRIVE_TIME", "-2", "SQFT 12000 1", data.PathOf(output), "#", "#", "#", "-118.26", "34.01");
+                using (new RegistryScope().Set("Properties", "Default Dataset ID", "HUFFTEST").Set(@"Datasets\HUFFTEST", "StreetsNetwork", data.PathOf("none.nd")))
+                    Assert.Contains("80029", TestData.Errors(run("NoNetwork.shp")));
+
+                File.WriteAllText(data.PathOf("Streets.nd"), "Minutes,Cost\nspeed=30\n");
+                using (new RegistryScope().Set("Properties", "Default Dataset ID", "HUFFTEST").Set(@"Datasets\HUFFTEST", "StreetsNetwork", data.PathOf("Streets.nd")))
+                    Assert.Equal("", TestData.Errors(run("DT.shp")));
+                var rows = ByArea(data.PathOf("DT.shp"), "AREA_ID");
+                for (int k = 0; k < 9; k++)
+                {
+                    double site = 12000 * Math.Pow(Dist(Center(k), -118.26, 34.01), -2);
+                    double expected = site / (site + s_stores.Sum(s => s.Sqft * Math.Pow(Dist(Center(k), s.X, s.Y), -2)));
+                    Assert.InRange(Value(rows[AreaId(k)], "HM_PROB"), expected * 0.98, expected * 1.02);
+                }
+            }
+        }
+
         [Theory]
         [InlineData(false, 1, 4, 9)]
         [InlineData(true, 1, 3, 5)]

@@ -514,6 +514,7 @@ namespace dalraRa.GpFunctions
 			m_customerFC = null;
 			m_competitiveStoreFC = null;
 			m_precalculatedDistances = null;
+			distanceSolver = null;
 		}
 
 		/// <summary>

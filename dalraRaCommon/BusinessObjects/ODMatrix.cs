@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using ESRI.ArcGIS.Geoprocessing;
+using ESRI.ArcGIS.NetworkAnalyst;
 using BACommonInterfacesLib;
 using dalraRa.Common;
 using ESRI.ArcGIS.esriSystem;
@@ -28,7 +31,7 @@ namespace BABusinessObjectsLib
 
     /// <summary>
     /// The product's origin-destination solver. Straight-line distances are measured on the ground in the
-    /// units given; distances along streets need the network analysis of the host.
+    /// units given; distances along streets go through the host's network analysis.
     /// </summary>
     public partial class EmbededODMatrixSolverClass : IExternalODMatrixSolver, IEmbededODMatrixSolver, IDriveTimeRoadsSettings
     {
@@ -67,14 +70,34 @@ namespace BABusinessObjectsLib
             return result;
         }
 
-        /// <summary>Distances along streets: the host's network analysis is not installed, so this is refused.</summary>
-        partial void NetworkDistances(IPoint origin, IPointCollection destinations, ref double[] result);
-
+        /// <summary>
+        /// Costs along streets through the host's OD cost matrix solver on the network: minutes for a travel time,
+        /// the units given for a network distance; -1 where a destination is not reached. No network: refused.
+        /// </summary>
         private double[] CalculateNetworkDistances(IPoint origin, IPointCollection destinations)
         {
-            double[] result = null;
-            NetworkDistances(origin, destinations, ref result);
-            if (result == null) throw new BAGPUserInfoException(80029);
+            if (NetworkDataset == null) throw new BAGPUserInfoException(80029);
+            bool time = m_calcType == esriDistanceCalcType.esriTravelTime;
+            var solver = new NAODCostMatrixSolverClass { ImpedanceAttributeName = time ? "Minutes" : "Meters" };
+            var context = solver.CreateContext(NetworkDataset, "ODMatrix");
+            context.get_NAClass("Origins").CreateRow().Shape = origin;
+            var targets = context.get_NAClass("Destinations");
+            for (int i = 0; i < destinations.PointCount; i++)
+            {
+                var d = destinations.get_Point(i);
+                if (d.SpatialReference == null) d.SpatialReference = ((IGeometry)destinations).SpatialReference;
+                targets.CreateRow().Shape = d;
+            }
+            var result = Enumerable.Repeat(-1.0, destinations.PointCount).ToArray();
+            if (!solver.Solve(context, new GPMessagesClass(), null)) return result;
+            var lines = context.get_NAClass("ODLines");
+            var converter = new UnitConverterClass();
+            for (int k = 0; k < lines.RowCount; k++)
+            {
+                var row = lines.get_Row(k);
+                double cost = Convert.ToDouble(row.get_Value("Total_" + solver.ImpedanceAttributeName));
+                result[Convert.ToInt32(row.get_Value("DestinationID")) - 1] = time ? cost : converter.ConvertUnits(cost, esriUnits.esriMeters, m_units);
+            }
             return result;
         }
     }
