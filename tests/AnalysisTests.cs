@@ -263,5 +263,32 @@ namespace dalraRa.Tests
                 Assert.NotEqual("", TestData.Errors(both));
             }
         }
+
+        [Fact]
+        public void CustomerProfilingWeighsTheUnitsValuesByTheirCustomersIntoAQueryFile()
+        {
+            using (var data = new TestData())
+            using (Demographics(data))
+            {
+                var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("ID", esriFieldType.esriFieldTypeInteger));
+                TestData.Add(customers, TestData.Point(0.05, 0.05), 1);
+                foreach (var y in new[] { 0.02, 0.05, 0.08 }) TestData.Add(customers, TestData.Point(0.15, y), 2);
+                // Just beyond the corners of the data: they widen the customers' extent (the boundary is cut to it) and lie in no unit.
+                TestData.Add(customers, TestData.Point(-0.001, -0.001), 3);
+                TestData.Add(customers, TestData.Point(0.201, 0.101), 4);
+                var boundary = data.CreateFeatureClass("Boundary", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("NAME", esriFieldType.esriFieldTypeString));
+                TestData.Add(boundary, Square(-0.1, -0.1, 0.4), "B");
+                DataStore.SaveAll();
+
+                var messages = Run("CustomerProfiling", data.PathOf("Customers.shp"), "false", data.PathOf("Boundary.shp"), data.PathOf("demog/Tracts.shp"), "TOTPOP", "FLOOR_VALUE", "10", data.PathOf("Profile.dmq"));
+                Assert.Equal("", TestData.Errors(messages));
+                var target = System.Xml.Linq.XDocument.Load(data.PathOf("Profile.dmq")).Descendants("Target").Single();
+                Assert.Equal(2500, double.Parse((string)target.Attribute("average"), System.Globalization.CultureInfo.InvariantCulture), 6);
+                Assert.Equal(2250, double.Parse((string)target.Attribute("floor"), System.Globalization.CultureInfo.InvariantCulture), 6);
+
+                var unknown = Run("CustomerProfiling", data.PathOf("Customers.shp"), "false", data.PathOf("Boundary.shp"), data.PathOf("demog/Tracts.shp"), "FOO", "FLOOR_VALUE", "10", data.PathOf("No.dmq"));
+                Assert.Contains("FOO", TestData.Errors(unknown));
+            }
+        }
     }
 }

@@ -17,6 +17,7 @@ using ESRI.ArcGIS.DataSourcesGDB;
 using dalraRa.Common;
 using dalraRa.FunctionFactory;
 using dalraRa.BACommon.Utilities;
+using ProgressHelper = dalraRa.BACommon.Utilities.ProgressHelper;
 using dalraRa.ReportingRuntime;
 
 using System.Linq;
@@ -573,10 +574,10 @@ namespace dalraRa.GpFunctions
                 string filteredVariableName = dcVariableName.Trim('\'');
                 // The variable is calculated from the single area shape and the first result is
                 // read.
-                val = demoCalcMethod.CalculateGeoms
+                val = Convert.ToDouble(demoCalcMethod.CalculateGeoms
                              ( new IGeometry[] { glFeature.ShapeCopy },
                               false
-                             , false)[0].get_Value(filteredVariableName);
+                             , false)[0].get_Value(filteredVariableName));
             }
             else
             {

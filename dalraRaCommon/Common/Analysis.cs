@@ -80,6 +80,15 @@ namespace dalraRa.Common
 
 namespace dalraRa.Common
 {
+    public static partial class DataCollectionHelper
+    {
+        /// <summary>Whether the name (quoted or not) is a variable of the data set's data collection.</summary>
+        public static bool IsDataCollectionVariable(string name)
+        {
+            return GetVariablesDict().ContainsKey(name.Trim('\''));
+        }
+    }
+
     public static partial class GlobalProperties
     {
         /// <summary>The style reports are made in (the global property "DefaultReportStyle").</summary>
@@ -99,6 +108,11 @@ namespace dalraRa.Common
     {
         public partial class GPParametersSupport
         {
+            public void TestInputDataElementParameter(ESRI.ArcGIS.Geometry.esriGeometryType type, string name, ref bool badParameters, bool checkDerived)
+            {
+                TestInputDataElementParameter(new[] { type }, name, ref badParameters, checkDerived);
+            }
+
             /// <summary>Sets a drive time measure unit parameter: "Minutes" for no linear unit, else the unit's name.</summary>
             public void SetDriveTimeMeasureUnitValue(string name, ESRI.ArcGIS.esriSystem.esriUnits units)
             {
@@ -122,6 +136,55 @@ namespace dalraRa.ReportingRuntime
         public static void CreateReport(dalraRa.BAInterfaces.IReportMetadata reportMeta, global::BAInterfaces.IReportTemplateMetadata templateMeta, bool overwrite, out System.Collections.Generic.List<object> outputItems, string style, System.Collections.IEnumerable reportFormats)
         {
             CreateReport(reportMeta, templateMeta, out outputItems, reportFormats);
+        }
+    }
+}
+
+namespace dalraRa.BACommon.Utilities
+{
+    /// <summary>The count, sum, least, greatest, mean and standard deviation of values.</summary>
+    public partial class StatisticsResults
+    {
+        public int Count { get; internal set; }
+        public double Sum { get; internal set; }
+        public double Minimum { get; internal set; }
+        public double Maximum { get; internal set; }
+        public double Mean { get; internal set; }
+        /// <summary>The sample standard deviation (0 for fewer than two values).</summary>
+        public double StandardDeviation { get; internal set; }
+    }
+
+    /// <summary>Gathers values one at a time and gives their statistics.</summary>
+    public partial class StatisticsCalculator
+    {
+        private int m_count;
+        private double m_sum, m_sum2, m_min = double.MaxValue, m_max = double.MinValue;
+
+        public void Add(double value)
+        {
+            m_count++;
+            m_sum += value;
+            m_sum2 += value * value;
+            m_min = System.Math.Min(m_min, value);
+            m_max = System.Math.Max(m_max, value);
+        }
+
+        public StatisticsResults Result
+        {
+            get
+            {
+                double mean = m_count == 0 ? 0 : m_sum / m_count;
+                double variance = m_count < 2 ? 0 : (m_sum2 - m_count * mean * mean) / (m_count - 1);
+                return new StatisticsResults
+                {
+                    Count = m_count,
+                    Sum = m_sum,
+                    Minimum = m_count == 0 ? 0 : m_min,
+                    Maximum = m_count == 0 ? 0 : m_max,
+                    Mean = mean,
+                    StandardDeviation = System.Math.Sqrt(System.Math.Max(0, variance)),
+                };
+            }
         }
     }
 }

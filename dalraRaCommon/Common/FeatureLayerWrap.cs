@@ -15,7 +15,8 @@ namespace dalraRa.Common
         svrNone,
         Points,
         AllShapes,
-        ShapeValueCopy
+        ShapeValueCopy,
+        DoNotNeedShapeValue
     }
 
     /// <summary>

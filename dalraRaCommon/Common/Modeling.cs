@@ -180,15 +180,34 @@ namespace dalraRa.Common
             m_fieldParam = fieldParam;
         }
 
+        /// <summary>Names accepted besides the layer's fields (the state given: variable names).</summary>
+        private System.Collections.Generic.HashSet<string> m_extraNames = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         public void UpdateDomainIfNeeded(IArray paramvalues, bool updateValues, object state = null)
         {
+            var names = state as System.Collections.Generic.IEnumerable<string>;
+            if (names != null) m_extraNames = new System.Collections.Generic.HashSet<string>(names, StringComparer.OrdinalIgnoreCase);
         }
 
-        /// <summary>True when the field names a field of the layer of the accepted types (or the layer is not given yet).</summary>
+        /// <summary>
+        /// True when the field (each field of a multiple value) names a field of the layer of the accepted types or one
+        /// of the extra names (or the layer is not given yet).
+        /// </summary>
         public bool ValidateFieldParamValue()
         {
             if (m_params.IsParameterBad(m_layerParam) || m_params.IsParameterEmpty(m_layerParam)) return true;
             bool bad = false;
+            if (m_params.UnpackGPValue(m_fieldParam) is IGPMultiValue)
+            {
+                var fc = m_params.DecodeFeatureClass(m_layerParam);
+                foreach (string name in m_params.GetMultiValuesList(m_fieldParam))
+                    if (fc.FindField(name) < 0 && !m_extraNames.Contains(name.Trim('\'')))
+                    {
+                        m_params.SetBadParameterText(m_fieldParam, 0, string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(GPFieldParamHelper)), name));
+                        return false;
+                    }
+                return true;
+            }
             m_params.TestFieldParameter(m_fieldParam, ref bad);
             return !bad;
         }

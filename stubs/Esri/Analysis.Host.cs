@@ -41,3 +41,28 @@ namespace ESRI.ArcGIS.esriSystem
         }
     }
 }
+
+namespace ESRI.ArcGIS.Geometry
+{
+    /// <summary>A geometry made of segments; a polygon can be set to a rectangle.</summary>
+    public partial interface ISegmentCollection
+    {
+        void SetRectangle(IEnvelope envelope);
+    }
+
+    public partial class PolygonClass : ISegmentCollection
+    {
+        /// <summary>Makes the polygon the envelope's rectangle (one ring).</summary>
+        public void SetRectangle(IEnvelope e)
+        {
+            Parts.Clear();
+            Parts.Add(new System.Collections.Generic.List<IPoint>
+            {
+                new PointClass { X = e.XMin, Y = e.YMin }, new PointClass { X = e.XMin, Y = e.YMax },
+                new PointClass { X = e.XMax, Y = e.YMax }, new PointClass { X = e.XMax, Y = e.YMin },
+                new PointClass { X = e.XMin, Y = e.YMin },
+            });
+            if (SpatialReference == null) SpatialReference = e.SpatialReference;
+        }
+    }
+}
