@@ -132,6 +132,26 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void LocatorReportListsTheNearestBusinessesOfEachStoreWithDistanceAndDirection()
+        {
+            using (var data = new TestData())
+            {
+                StoreAndCustomers(data);
+                var tool = FunctionFactoryClass.Instance.GetFunction("LocatorReport");
+                var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "STORE_ID", data.PathOf("Customers.shp"), "PORTRAIT", "Weight=W",
+                    "DONT_ADD_DISTANCE", "#", "CREATE_REPORT", "CREATE_OUT_FEATURECLASS", "ALL", "#", "#", "LIMIT_TO_NEAREST_LOCATIONS", "#", "2",
+                    "STRAIGHT_LINE_DISTANCE", "#", "Nearest", data.PathOf("report"), data.PathOf("Loc.shp"), "#", "TXT");
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                // the two nearest of S1: north 0.01 degree (0.69 miles) and east (0.69 miles), then the other store's customer is not nearer
+                var rows = File.ReadAllLines(Path.Combine(data.PathOf("report"), "report.txt")).Where(l => l.StartsWith("S1\t")).Select(l => l.Split('\t')).ToArray();
+                Assert.Equal(2, rows.Length);
+                Assert.Equal(new[] { "N", "E" }, rows.Select(r => r[8]).OrderByDescending(d => d).ToArray());
+                Assert.All(rows, r => Assert.Equal("0.69", r[9]));
+                Assert.Equal(new[] { "S1 E", "S1 N" }, Rows(DataStore.OpenPath(data.PathOf("Loc.shp")), "STORE_ID_1", "DIRECTION"));
+            }
+        }
+
         internal static string[] Rows(IFeatureClass fc, params string[] fields)
         {
             var result = new System.Collections.Generic.List<string>();

@@ -128,6 +128,12 @@ namespace dalraRa.ReportingRuntime
             }
         }
 
+        /// <summary>Writes the report and its formats; the page orientation and style are the renderer's, which writes plain files.</summary>
+        public static void CreateReport(IReportMetadata reportMeta, IReportTemplateMetadata templateMeta, bool portrait, out List<object> outputItems, string style, IEnumerable reportFormats)
+        {
+            CreateReport(reportMeta, templateMeta, out outputItems, reportFormats);
+        }
+
         /// <summary>Writes a report file in the format of that number to the output path (its extension added), or into that folder after the report file's name.</summary>
         public static void ExportReport(string reportFile, string outputPath, int formatNum, IntPtr hWnd)
         {

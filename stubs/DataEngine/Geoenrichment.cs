@@ -29,6 +29,7 @@ namespace BACommonInterfacesLib
         esriDriveTime = esriDCTDriveTimeMinutes,
         esriDriveDistance = esriDCTDriveDistanceKillometers,
         esriDistanceCalcStraightline = esriDCTRadiusMiles,
+        esriDistanceCalcStraightLine = esriDCTRadiusMiles,
         esriDistanceCalcDriveTime = esriDCTDriveTimeMinutes,
         esriDistanceCalcDriveDistance = esriDCTDriveDistanceKillometers,
     }
