@@ -50,7 +50,22 @@ namespace dalraRa.GpFunctions.properties
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace dalraRa.ReportingCore
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace esriBA.Controls
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.BABusinessObjects
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Command
 {
     internal static class NamespaceOfTheProduct { }
 }

@@ -10,8 +10,8 @@ using Xunit;
 namespace dalraRa.Tests
 {
     /// <summary>
-    /// Segmentation profiles and target groups on a data folder of four tracts (segments 1, 2, 3, 1) and the
-    /// segment list 1 Urban Chic, 2 Rustic Outposts, 3 Metro Renters.
+    /// Segmentation profiles and target groups on a data folder of four tracts (segments 1, 2, 3, 1; households of
+    /// segments 1 to 4 each) and the segment list 1 Urban Chic, 2 Rustic Outposts, 3 Metro Renters, 4 Senior Styles.
     /// </summary>
     public class SegmentationTests
     {
@@ -19,19 +19,19 @@ namespace dalraRa.Tests
         {
             var demog = Directory.CreateDirectory(d.PathOf("demog")).FullName;
             File.WriteAllText(Path.Combine(demog, "variables.csv"), "NAME,ALIAS,TYPE\nTOTPOP,Total Population,SUM\n");
-            File.WriteAllText(Path.Combine(demog, "segments.csv"), "CODE,NAME\n1,Urban Chic\n2,Rustic Outposts\n3,Metro Renters\n");
+            File.WriteAllText(Path.Combine(demog, "segments.csv"), "CODE,NAME\n1,Urban Chic\n2,Rustic Outposts\n3,Metro Renters\n4,Senior Styles\n");
             var ws = (IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(demog, 0);
             IFieldsEdit fields = new FieldsClass();
             fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = TestData.SR(4326) } });
             fields.AddField(new FieldClass { Name = "ID", Type = esriFieldType.esriFieldTypeString, Length = 8 });
-            foreach (var name in new[] { "SEGCODE", "SEG1", "SEG2", "SEG3" })
+            foreach (var name in new[] { "SEGCODE", "SEG1", "SEG2", "SEG3", "SEG4" })
                 fields.AddField(new FieldClass { Name = name, Type = esriFieldType.esriFieldTypeInteger });
             var tracts = ws.CreateFeatureClass("Tracts", fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
             var sr = TestData.SR(4326);
-            TestData.Add(tracts, TestData.Polygon(sr, 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "T1", 1, 100, 50, 10);
-            TestData.Add(tracts, TestData.Polygon(sr, 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "T2", 2, 20, 200, 30);
-            TestData.Add(tracts, TestData.Polygon(sr, 0, 1, 0, 2, 1, 2, 1, 1, 0, 1), "T3", 3, 10, 20, 300);
-            TestData.Add(tracts, TestData.Polygon(sr, 1, 1, 1, 2, 2, 2, 2, 1, 1, 1), "T4", 1, 150, 40, 10);
+            TestData.Add(tracts, TestData.Polygon(sr, 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "T1", 1, 100, 50, 10, 5);
+            TestData.Add(tracts, TestData.Polygon(sr, 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "T2", 2, 20, 200, 30, 10);
+            TestData.Add(tracts, TestData.Polygon(sr, 0, 1, 0, 2, 1, 2, 1, 1, 0, 1), "T3", 3, 10, 20, 300, 0);
+            TestData.Add(tracts, TestData.Polygon(sr, 1, 1, 1, 2, 2, 2, 2, 1, 1, 1), "T4", 1, 150, 40, 10, 100);
             return new RegistryScope()
                 .Set("Properties", "Default Dataset ID", "SEGTEST")
                 .Set("Properties", "RepositoryDir", d.PathOf("repo"))
@@ -55,9 +55,9 @@ namespace dalraRa.Tests
                 var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("coded.csv"), "SEGCODE", d.PathOf("P"), "SPEND")));
                 Assert.Equal("", errors);
                 var c = Clusters(d.PathOf("P"));
-                Assert.Equal(new long[] { 3, 1, 1 }, c.Select(x => x.Count));
-                Assert.Equal(new[] { 170.0, 200, 30 }, c.Select(x => x.VolumeInfo));
-                Assert.Equal(new[] { 42.5, 50, 7.5 }, c.Select(x => x.Weight));
+                Assert.Equal(new long[] { 3, 1, 1, 0 }, c.Select(x => x.Count));
+                Assert.Equal(new[] { 170.0, 200, 30, 0 }, c.Select(x => x.VolumeInfo));
+                Assert.Equal(new[] { 42.5, 50, 7.5, 0 }, c.Select(x => x.Weight));
                 Assert.Equal("demog", SegProfileMetadataClass.Deserialize(d.PathOf("P")).SegmentationSystem);
             }
         }
@@ -92,8 +92,8 @@ namespace dalraRa.Tests
                 var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("Customers.shp"), "Households", "Tracts", d.PathOf("P"), "SPEND")));
                 Assert.Equal("", errors);
                 var c = Clusters(d.PathOf("P"));
-                Assert.Equal(new long[] { 3, 1, 1 }, c.Select(x => x.Count));
-                Assert.Equal(new[] { 42.5, 50, 7.5 }, c.Select(x => x.Weight));
+                Assert.Equal(new long[] { 3, 1, 1, 0 }, c.Select(x => x.Count));
+                Assert.Equal(new[] { 42.5, 50, 7.5, 0 }, c.Select(x => x.Weight));
             }
         }
 
@@ -113,8 +113,8 @@ namespace dalraRa.Tests
                     Assert.Equal("", errors);
                 }
                 var c = Clusters(d.PathOf("P"));
-                Assert.Equal(new long[] { 1, 1, 1 }, c.Select(x => x.Count));
-                Assert.Equal(new[] { 48.0, 20, 32 }, c.Select(x => x.Weight));
+                Assert.Equal(new long[] { 1, 1, 1, 0 }, c.Select(x => x.Count));
+                Assert.Equal(new[] { 48.0, 20, 32, 0 }, c.Select(x => x.Weight));
             }
         }
 
@@ -129,8 +129,74 @@ namespace dalraRa.Tests
                 var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("import.csv"), "CODE", "CUSTOMERS", d.PathOf("P"), "VOLUME")));
                 Assert.Equal("", errors);
                 var c = Clusters(d.PathOf("P"));
-                Assert.Equal(new long[] { 30, 10, 0 }, c.Select(x => x.Count));
-                Assert.Equal(new[] { 0.25, 0.75, 0 }, c.Select(x => x.Weight));
+                Assert.Equal(new long[] { 30, 10, 0, 0 }, c.Select(x => x.Count));
+                Assert.Equal(new[] { 0.25, 0.75, 0, 0 }, c.Select(x => x.Weight));
+            }
+        }
+
+        private static string[] Column(string folder, string field)
+        {
+            var fc = ((IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(folder, 0)).OpenFeatureClass("map");
+            int i = fc.FindField(field);
+            var values = new System.Collections.Generic.List<string>();
+            var cursor = fc.Search(null, false);
+            for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())
+                values.Add(System.Convert.ToString(f.get_Value(i), System.Globalization.CultureInfo.InvariantCulture));
+            return values.ToArray();
+        }
+
+        [Fact]
+        public void TargetMapMarksUnitsWhoseLeadingSegmentIsATarget()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("TargetMap");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, "Households", "Urban Chic;Metro Renters", "Tracts", d.PathOf("TM"), "DONT_CREATE_REPORT", "CREATE_OUT_FEATURECLASS")));
+                Assert.Equal("", errors);
+                Assert.Equal(new[] { "In", "Out", "In", "In" }, Column(d.PathOf(Path.Combine("TM", "TM")), "Result"));
+                Assert.True(File.Exists(Path.Combine(d.PathOf("TM"), "map.lyr")));
+            }
+        }
+
+        [Fact]
+        public void GamePlanMapGivesEachUnitTheQuadrantOfMostHouseholds()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("GamePlanMap");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, "Households", "Tracts", d.PathOf("GP"), "DONT_CREATE_REPORT", "CREATE_OUT_FEATURECLASS",
+                    "Urban Chic", "Metro Renters", "Rustic Outposts", "Senior Styles")));
+                Assert.Equal("", errors);
+                Assert.Equal(new[] { "Dominate", "Maintain", "Invest", "Dominate" }, Column(d.PathOf(Path.Combine("GP", "GP")), "QUAD"));
+            }
+        }
+
+        [Fact]
+        public void GamePlanMapRefusesASegmentInTwoQuadrants()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("GamePlanMap");
+                var messages = tool.Validate(TestData.Values(tool, "Households", "Tracts", d.PathOf("GP"), "DONT_CREATE_REPORT", "CREATE_OUT_FEATURECLASS",
+                    "Urban Chic", "Urban Chic", "Rustic Outposts", "Senior Styles"), false, new ESRI.ArcGIS.Geoprocessing.GPEnvironmentManagerClass());
+                Assert.Contains(Enumerable.Range(0, messages.Count).Select(i => messages.GetMessage(i)), m => m.IsError());
+            }
+        }
+
+        [Fact]
+        public void PenetrationMapGivesTheChosenSegmentsShareOfHouseholds()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("SegmentationPenetrationMap");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, "Households", "Urban Chic;Senior Styles", "Tracts", d.PathOf("PM"), "DONT_CREATE_REPORT", "CREATE_OUT_FEATURECLASS")));
+                Assert.Equal("", errors);
+                var penetration = Column(d.PathOf("PM"), "Penetration").Select(v => System.Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture), 2));
+                Assert.Equal(new[] { 63.64, 11.54, 3.03, 83.33 }, penetration);
             }
         }
 

@@ -325,7 +325,7 @@ namespace dalraRa.GpFunctions
 			// to the images below; only then is Insert set back to true.
 			if (bInsertMap)
 			{
-				ReportTemplateMetadata.ReportMapInfo mapInfo = ((ReportTemplateMetadata)templateMetadata).MapInfo;
+				ReportTemplateMetadata.MapInfoData mapInfo = ((ReportTemplateMetadata)templateMetadata).MapInfo;
 				IFeatureLayer imgLayer = null;
 				try
 				{

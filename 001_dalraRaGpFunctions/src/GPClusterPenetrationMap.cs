@@ -19,11 +19,6 @@ using dalraRa.ReportingRuntime;
 using dalraRa.FunctionFactory;
 using esriBA;
 
-using BAInterfaces = dalraRa.Common.BAInterfaces;
-using BACommonInterfaces = dalraRa.Common.BACommonInterfaces;
-using BAInterfacesLib = dalraRa.Common.BAInterfacesLib;
-using BACommonInterfacesLib = dalraRa.Common.BACommonInterfacesLib;
-using BABusinessObjectsLib = dalraRa.Common.BABusinessObjectsLib;
 
 
 namespace dalraRa.GpFunctions

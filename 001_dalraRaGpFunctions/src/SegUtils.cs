@@ -13,7 +13,7 @@ namespace dalraRa.GpFunctions
 	/// Static helpers over the current dataset's "Segmentation" task and the active project's
 	/// segmentation folders.
 	/// </summary>
-	public abstract class SegUtils
+	public abstract partial class SegUtils
 	{
 		#region necessary utilittis functions
 

@@ -27,6 +27,10 @@ namespace dalraRa.Common
             shp = Shapefile,
             SDE_WS = SDE,
             PGDB_WS = PersonalGDB,
+            Personal = PersonalGDB,
+            AccessWorkspace = PersonalGDB,
+            ShapefileWorkspace = Shapefile,
+            FileGDBWorkspace = FileGDB,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>

@@ -45,3 +45,32 @@ namespace BDSLib
         }
     }
 }
+
+namespace BDSLib
+{
+    public partial interface IBDSReader
+    {
+        /// <summary>The layer's main table.</summary>
+        object MainLayer { get; }
+    }
+
+    public partial interface IBDSTable
+    {
+        object DataSourceInfo { get; }
+    }
+
+    /// <summary>The fields that name a unit of the layer: its ID ("ID") and name ("NAME"), "" when it has none.</summary>
+    public partial interface IBDSDataSourceInfo
+    {
+        string IDFieldName { get; }
+        string NameFieldName { get; }
+    }
+
+    public partial class BDSReaderClass : IBDSTable, IBDSDataSourceInfo
+    {
+        public object MainLayer { get { return this; } }
+        public object DataSourceInfo { get { return this; } }
+        public string IDFieldName { get { return FeatureClass.FindField("ID") >= 0 ? "ID" : ""; } }
+        public string NameFieldName { get { return FeatureClass.FindField("NAME") >= 0 ? "NAME" : ""; } }
+    }
+}
