@@ -312,12 +312,6 @@ namespace dalraRa.Common
         }
     }
 
-    public static partial class GlobalProperties
-    {
-        /// <summary>The style reports are drawn in.</summary>
-        public static string DefaultReportStyle { get { return "Default"; } }
-    }
-
     public static partial class Logger
     {
         public static void TraceUnconditionally(string message) { Trace(message); }
@@ -334,15 +328,6 @@ namespace dalraRa.Common
             }
 
             public void AddParameter(IGPParameter param) { AddParameter((IGPParameterEdit)param); }
-        }
-    }
-
-    public static partial class RendererUtilities
-    {
-        /// <summary>Points drawn with one marker of the named style.</summary>
-        public static IFeatureRenderer CreateSimplePointRenderer(string symbolName)
-        {
-            return new SimpleRendererClass { Symbol = (ESRI.ArcGIS.Display.ISymbol)new ESRI.ArcGIS.Display.SimpleMarkerSymbolClass { Size = 6 }, Label = symbolName };
         }
     }
 }
