@@ -583,6 +583,7 @@ namespace dalraRa.GpFunctions
 				throw new BAGPException(80007);
 			}
 			// complete metadata
+			m_metadata.MapInfo.MainLayerFile = strLayerPath;
 			m_metadata.AnalysisType |= SegAnalysisMetadata.SegAnalysisTypeEnum.catMap;
 			try
 			{

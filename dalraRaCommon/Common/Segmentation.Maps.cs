@@ -203,9 +203,13 @@ namespace dalraRa.ReportingRuntime
 
     public static partial class ReportFrameworkUtilities
     {
-        /// <summary>The report of a segmentation map from its tables (filled) and images.</summary>
+        /// <summary>The report of a segmentation map from its tables (those the tool filled in the report folder) and images.</summary>
         public static void CreateSegmMapReport(ReportMetadata reportMeta, global::BAInterfaces.IReportTemplateMetadata templateMeta, out List<object> outputItems)
         {
+            var workspace = (ESRI.ArcGIS.Geodatabase.IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(reportMeta.FolderPath, 0);
+            foreach (var table in ((ReportTemplateMetadata)templateMeta).AllTables)
+                if (table.ITable == null && System.IO.File.Exists(System.IO.Path.Combine(reportMeta.FolderPath, table.Name + ".dbf")))
+                    table.ITable = workspace.OpenTable(table.Name);
             CreateReport((global::BAInterfaces.IReportMetadata)reportMeta, templateMeta, out outputItems, null);
         }
     }
