@@ -54,3 +54,8 @@ namespace esriBA.Controls
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.Routines
+{
+    internal static class NamespaceOfTheProduct { }
+}

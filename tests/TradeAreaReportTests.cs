@@ -133,5 +133,83 @@ namespace dalraRa.Tests
                 Assert.Contains("80152", TestData.Errors(messages));
             }
         }
+
+        /// <summary>Two square areas (ID, NAME, BASE 200 and 400) and five customers with their store (STORE) and spending (SPEND).</summary>
+        private static void Market(TestData data)
+        {
+            var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                ("ID", esriFieldType.esriFieldTypeString), ("NAME", esriFieldType.esriFieldTypeString), ("BASE", esriFieldType.esriFieldTypeDouble));
+            var sr = TestData.SR(4326);
+            TestData.Add(areas, TestData.Polygon(sr, -118.02, 33.98, -118.02, 34.02, -117.98, 34.02, -117.98, 33.98, -118.02, 33.98), "A", "Area A", 200.0);
+            TestData.Add(areas, TestData.Polygon(sr, -117.02, 33.98, -117.02, 34.02, -116.98, 34.02, -116.98, 33.98, -117.02, 33.98), "B", "Area B", 400.0);
+            var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                ("STORE", esriFieldType.esriFieldTypeString), ("SPEND", esriFieldType.esriFieldTypeDouble));
+            TestData.Add(customers, TestData.Point(-118.00, 34.00), "A", 10.0);
+            TestData.Add(customers, TestData.Point(-118.01, 34.01), "A", 30.0);
+            TestData.Add(customers, TestData.Point(-118.01, 33.99), "B", 50.0);   // in A, a customer of B
+            TestData.Add(customers, TestData.Point(-117.50, 34.00), "A", 60.0);   // outside both
+            TestData.Add(customers, TestData.Point(-117.00, 34.00), "B", 20.0);
+            DataStore.SaveAll();
+        }
+
+        private static string[] Penetration(TestData data, string output, string type, string storeField, string weight, string link, string baseField, string level, string variable)
+        {
+            return new[] { data.PathOf("Areas.shp"), "false", "ID", "NAME", data.PathOf("Customers.shp"), "false", type, data.PathOf(output),
+                storeField, weight, link, baseField, level, variable, "#", "#", "#", "false" };
+        }
+
+        [Fact]
+        public void MarketPenetrationCountsTheLinkedCustomersInEachAreaAgainstItsBase()
+        {
+            using (var data = new TestData())
+            {
+                Market(data);
+                var messages = Run("MarketPenetration", Penetration(data, "MP.shp", "In the layer attribute table", "ID", "SPEND", "STORE", "BASE", "#", "#"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var rows = Rows((ITable)DataStore.OpenPath(data.PathOf("MP.shp"))).ToDictionary(r => (string)r["AREA_ID"]);
+                Assert.Equal(2, Convert.ToInt32(rows["A"]["BA_CUST"]));      // the customer of B inside A is not counted
+                Assert.Equal(3, Convert.ToInt32(rows["A"]["BA_TCUST"]));
+                Near(40, rows["A"]["BA_CUSTW"]);
+                Near(40.0 / 100 * 100, rows["A"]["BA_PCUSTW"]);
+                Near(200, rows["A"]["BA_BASEVAL"]);
+                Near(40.0 / 200 * 100, rows["A"]["BA_MKT_P"]);              // the weight against the base, x 100
+                Near(20.0 / 400 * 100, rows["B"]["BA_MKT_P"]);
+                Assert.Equal("Area A", rows["A"]["AREA_DESC"]);
+            }
+        }
+
+        [Fact]
+        public void MarketPenetrationTakesTheBaseFromTheGeographyLevelByShareOfArea()
+        {
+            using (var data = new TestData())
+            {
+                Market(data);
+                // one level polygon of 1000 people: its left half covers area A
+                var level = data.CreateFeatureClass("Level", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("POP", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(level, TestData.Polygon(TestData.SR(4326), -118.02, 33.98, -118.02, 34.02, -117.94, 34.02, -117.94, 33.98, -118.02, 33.98), 1000.0);
+                DataStore.SaveAll();
+                var messages = Run("MarketPenetration", Penetration(data, "MP.shp", "Calculate using Geography Level", "#", "#", "#", "#", data.PathOf("Level.shp"), "POP"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var rows = Rows((ITable)DataStore.OpenPath(data.PathOf("MP.shp"))).ToDictionary(r => (string)r["AREA_ID"]);
+                Assert.InRange(Convert.ToDouble(rows["A"]["BA_BASEVAL"]), 495, 505);
+                Assert.Equal(3, Convert.ToInt32(rows["A"]["BA_CUST"]));      // no link: every customer inside
+                Near(3.0 / 5 * 100, rows["A"]["BA_PCUST"]);
+                Assert.InRange(Convert.ToDouble(rows["A"]["BA_MKT_P"]), 0.59, 0.61);
+                Near(0, rows["B"]["BA_BASEVAL"]);
+            }
+        }
+
+        [Fact]
+        public void MarketPenetrationWantsTheStoreIDOfTheAreasWhenCustomersAreLinked()
+        {
+            using (var data = new TestData())
+            {
+                Market(data);
+                var messages = Run("MarketPenetration", Penetration(data, "MP.shp", "In the layer attribute table", "#", "#", "STORE", "BASE", "#", "#"));
+                Assert.Contains("80090", TestData.Errors(messages));
+            }
+        }
     }
 }

@@ -69,6 +69,5 @@ namespace ESRI.ArcGIS.Geoprocessing
 
 namespace ESRI.ArcGIS.DataSourcesFile
 {
-    public partial class DEFolderType : DEFolderTypeClass { }
     public partial class DEFileType : DEFileTypeClass { }
 }
