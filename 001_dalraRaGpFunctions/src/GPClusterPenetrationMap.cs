@@ -19,11 +19,6 @@ using dalraRa.ReportingRuntime;
 using dalraRa.FunctionFactory;
 using esriBA;
 
-using BAInterfaces = dalraRa.Common.BAInterfaces;
-using BACommonInterfaces = dalraRa.Common.BACommonInterfaces;
-using BAInterfacesLib = dalraRa.Common.BAInterfacesLib;
-using BACommonInterfacesLib = dalraRa.Common.BACommonInterfacesLib;
-using BABusinessObjectsLib = dalraRa.Common.BABusinessObjectsLib;
 
 
 namespace dalraRa.GpFunctions
@@ -588,6 +583,7 @@ namespace dalraRa.GpFunctions
 				throw new BAGPException(80007);
 			}
 			// complete metadata
+			m_metadata.MapInfo.MainLayerFile = strLayerPath;
 			m_metadata.AnalysisType |= SegAnalysisMetadata.SegAnalysisTypeEnum.catMap;
 			try
 			{
