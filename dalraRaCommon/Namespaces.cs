@@ -34,3 +34,13 @@ namespace dalraRa.Common.Layers
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.Metadata
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.BAOClient
+{
+    internal static class NamespaceOfTheProduct { }
+}

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using BACommonInterfacesLib;
 using dalraRa.BACommon.Utilities;
+using ProgressHelper = dalraRa.BACommon.Utilities.ProgressHelper;
 using dalraRa.Common;
 using static dalraRa.Common.BaseGPFunction;
 using ESRI.ArcGIS.Carto;

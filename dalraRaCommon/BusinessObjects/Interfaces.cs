@@ -19,8 +19,8 @@ namespace BACommonInterfacesLib
     /// <summary>Where a business object writes its output feature class, and the layer of it once made.</summary>
     public partial interface IOutputParameters
     {
-        IWorkspace AnalysisWS { get; set; }
-        string AnalysisFCName { get; set; }
+        IWorkspace AnalysisWS { set; }
+        string AnalysisFCName { set; }
         IFeatureLayer AnalysisFL { get; }
     }
 

@@ -41,8 +41,19 @@ namespace dalraRa.Common
         public string ID { get { return Convert.ToString(Value, CultureInfo.InvariantCulture); } }
     }
 
-    public partial class MessageManager
+    /// <summary>The messages of a tool, as a tool hands them to its helpers.</summary>
+    public partial interface IGPMessageManager
     {
+        void AddMessage2Args(esriGPMessageType type, int code, object arg1, object arg2, IGPMessages messages);
+    }
+
+    public partial class MessageManager : IGPMessageManager
+    {
+        void IGPMessageManager.AddMessage2Args(esriGPMessageType type, int code, object arg1, object arg2, IGPMessages messages)
+        {
+            AddMessage2Args(type, code, arg1, arg2, messages);
+        }
+
         /// <summary>Adds the message of the code, as the tool's message manager (BaseGPFunction.MessageManager).</summary>
         public void AddMessage(esriGPMessageType type, int code, IGPMessages messages, bool ofTool = true)
         {
