@@ -79,7 +79,7 @@ namespace dalraRa.Tests
             using (var data = new TestData())
             {
                 Assert.Null(Run(data, 1, 2, "NAME 1"));
-                Assert.Contains("\"NAME\" is not numeric", Errors);
+                Assert.Contains("not one of the accepted values", Errors);
             }
         }
     }

@@ -8,30 +8,6 @@ namespace dalraRa.Common
     {
         public partial class GPParametersSupport
         {
-            /// <summary>A field named in a value table parameter must be a numeric field of the table; a bad one marks the parameter.</summary>
-            public void TestFieldGPValue(IGPValue field, string name, ref bool badParameters, IDETable table, bool tableHasError)
-            {
-                var text = field == null ? "" : field.GetAsText();
-                if (tableHasError || table == null || text.Length == 0) return;
-                int i = table.Fields.FindField(text);
-                if (i < 0)
-                {
-                    SetBadParameterText(name, 0, string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(GPParametersSupport)), text));
-                    badParameters = true;
-                    return;
-                }
-                switch (table.Fields.get_Field(i).Type)
-                {
-                    case esriFieldType.esriFieldTypeSmallInteger:
-                    case esriFieldType.esriFieldTypeInteger:
-                    case esriFieldType.esriFieldTypeSingle:
-                    case esriFieldType.esriFieldTypeDouble:
-                        return;
-                }
-                SetBadParameterText(name, 0, string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_NUMERIC", typeof(GPParametersSupport)), text));
-                badParameters = true;
-            }
-
             public void SetWarningParameter(string name, int messageCode, params object[] args)
             {
                 int i = Name2Index(name);

@@ -512,7 +512,7 @@ namespace dalraRa.Common
                     return;
                 }
                 var p = Name2Parameter(name);
-                var domain = p == null ? null : p.Domain as IGPFieldDomain;
+                var domain = p == null ? null : p.Domain as IGPFieldDomain ?? (IGPDomain)(p.Domain as IGPCompositeDomain);
                 if (domain != null && domain.MemberOf((IGPValue)table.Fields.get_Field(i)).IsError())
                 {
                     BadDomainMember(name);
