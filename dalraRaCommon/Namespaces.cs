@@ -50,7 +50,17 @@ namespace dalraRa.Metadata
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace dalraRa.GpFunctions.properties
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace dalraRa.BAOClient
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace esriBA.Controls
 {
     internal static class NamespaceOfTheProduct { }
 }
