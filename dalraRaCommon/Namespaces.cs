@@ -45,22 +45,32 @@ namespace dalraRa.Common.Layers
     internal static class NamespaceOfTheProduct { }
 }
 
-namespace dalraRa.Metadata
-{
-    internal static class NamespaceOfTheProduct { }
-}
-
 namespace dalraRa.GpFunctions.properties
 {
     internal static class NamespaceOfTheProduct { }
 }
 
-namespace dalraRa.BAOClient
+namespace dalraRa.ReportingCore
 {
     internal static class NamespaceOfTheProduct { }
 }
 
 namespace esriBA.Controls
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.BABusinessObjects
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Command
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Routines
 {
     internal static class NamespaceOfTheProduct { }
 }
