@@ -152,6 +152,28 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void ReportToolsRefuseWrongInputWithTheirOwnMessages()
+        {
+            using (var data = new TestData())
+            {
+                AreasAndPoints(data);
+                // neither a report nor a feature class asked for
+                var tool = FunctionFactoryClass.Instance.GetFunction("SummarizePoints");
+                var parameters = TestData.Values(tool, data.PathOf("Points.shp"), "false", data.PathOf("Areas.shp"), "false",
+                    "AREA_ID", "AREA_NAME", "SPEND", "false", "#", "#", "false");
+                Assert.Contains("80165", TestData.Errors(tool.Validate(parameters, true, new GPEnvironmentManagerClass())));
+                // polygons given as the points
+                parameters = TestData.Values(tool, data.PathOf("Areas.shp"), "false", data.PathOf("Areas.shp"), "false", "AREA_ID", "AREA_NAME");
+                Assert.NotEqual("", TestData.Errors(tool.Validate(parameters, true, new GPEnvironmentManagerClass())));
+                // a list of reports naming one that is missing
+                File.WriteAllLines(data.PathOf("list.txt"), new[] { data.PathOf("none.rpt") });
+                var export = FunctionFactoryClass.Instance.GetFunction("ExportReports");
+                parameters = TestData.Values(export, data.PathOf("list.txt"), "TXT", data.PathOf("export"));
+                Assert.Contains("File not found", TestData.Errors(export.Validate(parameters, true, new GPEnvironmentManagerClass())));
+            }
+        }
+
         internal static string[] Rows(IFeatureClass fc, params string[] fields)
         {
             var result = new System.Collections.Generic.List<string>();
