@@ -196,11 +196,32 @@ namespace dalraRa.Common
 
     public static partial class RendererUtilities
     {
-        /// <summary>The areas of a Huff model drawn by the field (probability or sales), darker for more.</summary>
+        /// <summary>The areas of a Huff model drawn by the field (probability or sales): five equal classes, darker for more.</summary>
         public static void CreateSymbolsGravityModel(IGeoFeatureLayer layer, int fieldIndex)
         {
-            var field = fieldIndex < 0 ? "" : layer.FeatureClass.Fields.get_Field(fieldIndex).Name;
-            layer.Renderer = new SimpleRendererClass { Symbol = Fill(3, false), Label = field, Description = field };
+            var fc = layer.FeatureClass;
+            var renderer = new ClassBreaksRendererClass { Field = fieldIndex < 0 ? "" : fc.Fields.get_Field(fieldIndex).Name };
+            double min = double.MaxValue, max = double.MinValue;
+            var cursor = fc.Search(null, false);
+            for (var f = cursor.NextFeature(); f != null && fieldIndex >= 0; f = cursor.NextFeature())
+            {
+                var v = f.get_Value(fieldIndex);
+                if (v == null || v is DBNull) continue;
+                min = Math.Min(min, Convert.ToDouble(v));
+                max = Math.Max(max, Convert.ToDouble(v));
+            }
+            if (min > max) { layer.Renderer = renderer; return; }
+            const int classes = 5;
+            renderer.BreakCount = classes;
+            renderer.MinimumBreak = min;
+            for (int i = 0; i < classes; i++)
+            {
+                double low = min + (max - min) * i / classes, high = min + (max - min) * (i + 1) / classes;
+                renderer.set_Break(i, high);
+                renderer.set_Symbol(i, Fill(classes - 1 - i, false));
+                renderer.set_Label(i, low.ToString("0.####", CultureInfo.InvariantCulture) + " - " + high.ToString("0.####", CultureInfo.InvariantCulture));
+            }
+            layer.Renderer = renderer;
         }
 
         /// <summary>Areas dissolved by attribute range: a fill for each range (its Radius).</summary>
