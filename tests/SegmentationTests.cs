@@ -63,6 +63,25 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void ProfileOfAnotherSegmentationSystemIsRefusedWhereAToolNamesIt()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                File.WriteAllText(d.PathOf("coded.csv"), "ID,SEGCODE\n1,2\n");
+                var tool = (BaseGPFunction)FunctionFactoryClass.Instance.GetFunction("CreateSegProfileFromSegmentationCodedTable");
+                var values = TestData.Values(tool, d.PathOf("coded.csv"), "SEGCODE", d.PathOf("P"));
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, values)));
+                Assert.True(ProfileSegmSystemTagChecker.ValidateGPValue("ProfileFolder", tool.ParamsSupport, false));
+
+                var meta = SegProfileMetadataClass.Deserialize(d.PathOf("P"));
+                meta.SegmentationSystem = "another";
+                meta.Serialize(d.PathOf("P"));
+                Assert.False(ProfileSegmSystemTagChecker.ValidateGPValue("ProfileFolder", tool.ParamsSupport, false));
+            }
+        }
+
+        [Fact]
         public void ProfileFromCodedTableWithNoKnownSegmentIsRefused()
         {
             using (var d = new TestData())
