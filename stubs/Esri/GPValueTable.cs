@@ -51,7 +51,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         public override IGPMessage SetAsText(string text)
         {
             m_rows.Clear();
-            foreach (var rowText in GPMultiValueClass.Split(text ?? ""))
+            foreach (var rowText in SplitRows(text ?? ""))
             {
                 var cells = SplitRow(rowText).ToList();
                 var row = new IGPValue[m_types.Count];
@@ -60,6 +60,19 @@ namespace ESRI.ArcGIS.Geoprocessing
                 m_rows.Add(row);
             }
             return GPMsg.Ok();
+        }
+
+        private static IEnumerable<string> SplitRows(string text)
+        {
+            var current = new StringBuilder();
+            bool quoted = false;
+            foreach (char c in text + ";")
+            {
+                if (c == '\'') quoted = !quoted;
+                if (c != ';' || quoted) { current.Append(c); continue; }
+                if (current.ToString().Trim().Length > 0) yield return current.ToString().Trim();
+                current.Clear();
+            }
         }
 
         private static IEnumerable<string> SplitRow(string row)
