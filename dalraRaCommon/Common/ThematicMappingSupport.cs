@@ -66,4 +66,12 @@ namespace dalraRa.Common
             ((IGPParameterEdit)parameter).Value = new GPUtilitiesClass().MakeGPValueFromObject(layer);
         }
     }
+
+    public abstract partial class BaseGPFunction
+    {
+        public partial class GPParametersSupport
+        {
+            public void SetFieldValue(string name, string fieldName) { SetValueAsText(name, fieldName); }
+        }
+    }
 }
