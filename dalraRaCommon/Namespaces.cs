@@ -15,12 +15,22 @@ namespace dalraRa.BackGroundGP
     internal static class NamespaceOfTheProduct { }
 }
 
+namespace dalraRa.DS
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
 namespace BAAlgorithms
 {
     internal static class NamespaceOfTheProduct { }
 }
 
 namespace BAEssentials
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Common.Classes
 {
     internal static class NamespaceOfTheProduct { }
 }

@@ -24,6 +24,7 @@ namespace dalraRa.Common
             esriFileGDB = FileGDB,
             FGDB = FileGDB,
             FILE_GEODATABASE_WT = FileGDB,
+            shp = Shapefile,
             SDE_WS = SDE,
             PGDB_WS = PersonalGDB,
         }
