@@ -44,3 +44,13 @@ namespace dalraRa.Common.Layers
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.GpFunctions.properties
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace esriBA.Controls
+{
+    internal static class NamespaceOfTheProduct { }
+}
