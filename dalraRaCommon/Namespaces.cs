@@ -69,3 +69,8 @@ namespace dalraRa.Command
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.Routines
+{
+    internal static class NamespaceOfTheProduct { }
+}
