@@ -180,15 +180,34 @@ namespace dalraRa.Common
             m_fieldParam = fieldParam;
         }
 
+        /// <summary>Names accepted besides the layer's fields (the state given: variable names).</summary>
+        private System.Collections.Generic.HashSet<string> m_extraNames = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         public void UpdateDomainIfNeeded(IArray paramvalues, bool updateValues, object state = null)
         {
+            var names = state as System.Collections.Generic.IEnumerable<string>;
+            if (names != null) m_extraNames = new System.Collections.Generic.HashSet<string>(names, StringComparer.OrdinalIgnoreCase);
         }
 
-        /// <summary>True when the field names a field of the layer of the accepted types (or the layer is not given yet).</summary>
+        /// <summary>
+        /// True when the field (each field of a multiple value) names a field of the layer of the accepted types or one
+        /// of the extra names (or the layer is not given yet).
+        /// </summary>
         public bool ValidateFieldParamValue()
         {
             if (m_params.IsParameterBad(m_layerParam) || m_params.IsParameterEmpty(m_layerParam)) return true;
             bool bad = false;
+            if (m_params.UnpackGPValue(m_fieldParam) is IGPMultiValue)
+            {
+                var fc = m_params.DecodeFeatureClass(m_layerParam);
+                foreach (string name in m_params.GetMultiValuesList(m_fieldParam))
+                    if (fc.FindField(name) < 0 && !m_extraNames.Contains(name.Trim('\'')))
+                    {
+                        m_params.SetBadParameterText(m_fieldParam, 0, string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(GPFieldParamHelper)), name));
+                        return false;
+                    }
+                return true;
+            }
             m_params.TestFieldParameter(m_fieldParam, ref bad);
             return !bad;
         }
@@ -196,11 +215,32 @@ namespace dalraRa.Common
 
     public static partial class RendererUtilities
     {
-        /// <summary>The areas of a Huff model drawn by the field (probability or sales), darker for more.</summary>
+        /// <summary>The areas of a Huff model drawn by the field (probability or sales): five equal classes, darker for more.</summary>
         public static void CreateSymbolsGravityModel(IGeoFeatureLayer layer, int fieldIndex)
         {
-            var field = fieldIndex < 0 ? "" : layer.FeatureClass.Fields.get_Field(fieldIndex).Name;
-            layer.Renderer = new SimpleRendererClass { Symbol = Fill(3, false), Label = field, Description = field };
+            var fc = layer.FeatureClass;
+            var renderer = new ClassBreaksRendererClass { Field = fieldIndex < 0 ? "" : fc.Fields.get_Field(fieldIndex).Name };
+            double min = double.MaxValue, max = double.MinValue;
+            var cursor = fc.Search(null, false);
+            for (var f = cursor.NextFeature(); f != null && fieldIndex >= 0; f = cursor.NextFeature())
+            {
+                var v = f.get_Value(fieldIndex);
+                if (v == null || v is DBNull) continue;
+                min = Math.Min(min, Convert.ToDouble(v));
+                max = Math.Max(max, Convert.ToDouble(v));
+            }
+            if (min > max) { layer.Renderer = renderer; return; }
+            const int classes = 5;
+            renderer.BreakCount = classes;
+            renderer.MinimumBreak = min;
+            for (int i = 0; i < classes; i++)
+            {
+                double low = min + (max - min) * i / classes, high = min + (max - min) * (i + 1) / classes;
+                renderer.set_Break(i, high);
+                renderer.set_Symbol(i, Fill(classes - 1 - i, false));
+                renderer.set_Label(i, low.ToString("0.####", CultureInfo.InvariantCulture) + " - " + high.ToString("0.####", CultureInfo.InvariantCulture));
+            }
+            layer.Renderer = renderer;
         }
 
         /// <summary>Areas dissolved by attribute range: a fill for each range (its Radius).</summary>
