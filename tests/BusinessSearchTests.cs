@@ -47,6 +47,8 @@ namespace dalraRa.Tests
 
             var area = data.CreateFeatureClass("area", esriGeometryType.esriGeometryPolygon, sr);
             TestData.Add(area, TestData.Polygon(sr, -117.2, 34.05, -117.2, 34.1, -117.15, 34.1, -117.15, 34.05));
+            TestData.Add(area, TestData.Polygon(sr, -117.4, 33.95, -117.4, 34.0, -117.3, 34.0, -117.3, 33.95));
+            File.WriteAllText(data.PathOf("riverside.lyr"), "name=area\nsource=" + data.PathOf("area.shp") + "\nselection=1\n");
             DataStore.SaveAll();
         }
 
@@ -68,7 +70,7 @@ namespace dalraRa.Tests
         }
 
         [Fact]
-        public void FindsTheCompaniesNamedInThePolygonsUpToTheLimit()
+        public void FindsTheCompaniesNamedInThePolygonsOrTheSelectedOnesUpToTheLimit()
         {
             using (var data = new TestData())
             {
@@ -80,6 +82,9 @@ namespace dalraRa.Tests
 
                 (errors, names) = Search(data, data.Folder, "false", "true", "1", Polygons, "false", data.PathOf("found.shp"), "Coffee", data.PathOf("area.shp"), "#", data.Folder);
                 Assert.Equal(new[] { "Citrus Coffee" }, names);
+
+                (errors, names) = Search(data, data.Folder, "false", "false", "10", Polygons, "true", data.PathOf("found.shp"), "Coffee", data.PathOf("riverside.lyr"), "#", data.Folder);
+                Assert.Equal(new[] { "Bean There" }, names);
             }
         }
 
