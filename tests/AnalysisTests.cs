@@ -259,6 +259,20 @@ namespace dalraRa.Tests
                 var found = ByField(data.PathOf("Clusters.shp"), "CENTROID").Values.Select(f => ((IPoint)f.Shape).X).OrderBy(x => x).ToArray();
                 Assert.Equal(new[] { 0.5, 10.0 }, found);
 
+                var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
+                TestData.Add(stores, TestData.Point(0.75, 1), "S1");
+                DataStore.SaveAll();
+                var mismatch = Run("MeanStoreCenter", data.PathOf("Customers.shp"), "STORE_ID", "SPEND", "false", data.PathOf("Centers3.shp"), "true", data.PathOf("Stores.shp"), "STORE_ID",
+                    "STRAIGHT_LINE_DISTANCE", "Kilometers", "Centers", data.PathOf("Report3/MSC.rpt"), "#", "#", "TXT");
+                Assert.Contains("not in the store layer: S2", TestData.Errors(mismatch));
+                TestData.Add(stores, TestData.Point(10, 10.5), "S2");
+                DataStore.SaveAll();
+                var report = Run("MeanStoreCenter", data.PathOf("Customers.shp"), "STORE_ID", "SPEND", "false", data.PathOf("Centers2.shp"), "true", data.PathOf("Stores.shp"), "STORE_ID",
+                    "STRAIGHT_LINE_DISTANCE", "Kilometers", "Centers", data.PathOf("Report/MSC.rpt"), "#", "#", "TXT");
+                Assert.Equal("", TestData.Errors(report));
+                var row = File.ReadAllLines(data.PathOf("Report/MSC.txt")).Single(l => l.StartsWith("S1"));
+                Assert.Equal(111.2, double.Parse(row.Split('\t')[1], System.Globalization.CultureInfo.InvariantCulture), 1);
+
                 var both = Run("MeanStoreCenter", data.PathOf("Customers.shp"), "STORE_ID", "<none>", "false", data.PathOf("No.shp"), "#", "#", "#", "#", "#", "#", "#", "true", "2");
                 Assert.NotEqual("", TestData.Errors(both));
             }
