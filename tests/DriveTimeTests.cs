@@ -116,6 +116,31 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void ThresholdDriveTimesReachTheThresholdThroughTheSameSolver()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60"))
+            {
+                var stores = data.CreateFeatureClass("One", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
+                TestData.Add(stores, TestData.Point(-118.25, 34.05), "S1");
+                var people = data.CreateFeatureClass("People", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("POP", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(people, TestData.Point(-118.25, 34.05 + 2000 / 111000.0), 1000.0);
+                TestData.Add(people, TestData.Point(-118.25, 34.05 - 4000 / 111000.0), 1000.0);
+                DataStore.SaveAll();
+                var tool = FunctionFactoryClass.Instance.GetFunction("ThresholdStaticRing");
+                var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("One.shp"), "STORE_ID", "ALL", data.PathOf("People.shp"), "POP", "Minutes", "1500",
+                    data.PathOf("TD.shp"), "false", "false", "#", "#", "Use Threshold Drive Times"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var area = Features(data.PathOf("TD.shp")).Single();
+                // Both people are reached first at about 4 km: 4 minutes at 60 km/h.
+                Assert.StartsWith("S1: POP 1500 within 4", (string)Value(area, "TA_DESC"));
+                Assert.EndsWith("Minutes", (string)Value(area, "TA_DESC"));
+                Assert.InRange(Area(area.Shape), Math.PI * 3990 * 3990, Math.PI * 4010 * 4010);
+            }
+        }
+
+        [Fact]
         public void DriveTimesNeedANetworkWithASpeed()
         {
             using (var data = new TestData())

@@ -142,3 +142,59 @@ namespace BABusinessObjectsLib
         }
     }
 }
+
+namespace BABusinessObjectsLib
+{
+    /// <summary>
+    /// Threshold drive times: for each threshold the smallest drive time (or drive distance) area around the store
+    /// holding it, found on the host's network analysis (its reach in metres per unit of cost) and drawn by its
+    /// service-area solver.
+    /// </summary>
+    public partial class IsochroneThresholdRingBuilderClass
+    {
+        protected override void Build()
+        {
+            var network = Network ?? NWDataset.Instance().NetworkDataset;
+            if (network == null) throw new BAGPUserInfoException(80259);
+            var stores = SelectStores(StoreLayer, StoreIDField);
+            if (stores.Count == 0) throw new BAGPUserInfoException(80021);
+            bool time = CalculationMethod == BACommonInterfacesLib.esriDistanceCalcType.esriDCTDriveTimeMinutes;
+            string impedance = time ? "Minutes" : "Kilometers";
+            double metresPerCost;
+            try { metresPerCost = NASolverBase.MetresPerUnitOfCost(network, impedance); }
+            catch (InvalidOperationException e) { throw new BAException(e.Message, e); }
+            var search = new ThresholdSearch(ThresholdFC, PopulationField, ExternalRingCalculator);
+            var thresholds = Radii.OrderBy(r => r).ToArray();
+            var sr = ((IGeoDataset)StoreLayer.FeatureClass).SpatialReference ?? SRUtilities.CreateWGS84SR();
+            var fc = CreateOutput(FieldsOf(StoreLayer, StoreIDField, true, sr).GenerateFields());
+            var cursor = fc.Insert(true);
+            var buffer = fc.CreateFeatureBuffer();
+            int idIndex = StoreLayer.FeatureClass.FindField(StoreIDField);
+            foreach (var store in stores)
+            {
+                CheckCancel();
+                var center = (IPoint)store.ShapeCopy;
+                if (center.SpatialReference == null) center.SpatialReference = sr;
+                string id = StoreID(store, idIndex);
+                var breaks = thresholds.Select(t => search.Radius(center, t, TrackCancel) / metresPerCost).ToArray();
+                var solver = new NAServiceAreaSolverClass { ImpedanceAttributeName = impedance, DefaultBreaks = breaks, SplitPolygonsAtBreaks = Donut };
+                var context = solver.CreateContext(network, AnalysisFCName);
+                var facility = context.get_NAClass("Facilities").CreateRow();
+                facility.Shape = center;
+                facility.set_Value("Name", id);
+                if (!solver.Solve(context, new GPMessagesClass(), TrackCancel)) throw new CancelException();
+                var areas = context.get_NAClass("SAPolygons");
+                for (int i = 0; i < areas.RowCount; i++)
+                {
+                    var shape = areas.get_Row(i).Shape;
+                    shape.Project(sr);
+                    string range = (Donut && i > 0 ? Number(thresholds[i - 1]) : "0") + " - " + Number(thresholds[i]);
+                    string description = string.Format(CultureInfo.InvariantCulture, "{0}: {1} {2} within {3} {4}", id, PopulationField, Number(thresholds[i]), Number(breaks[i]), impedance);
+                    Write(cursor, buffer, store, shape, id + "_" + (i + 1), i + 1, thresholds[i], range, description);
+                }
+                ProgressorUtilities.DoStep(TrackCancel);
+            }
+            cursor.Flush();
+        }
+    }
+}

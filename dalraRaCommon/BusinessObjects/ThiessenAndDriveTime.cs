@@ -62,7 +62,6 @@ namespace BABusinessObjectsLib
         public double SnapTolerance { get; set; }
         public int SnapToleranceUnits { get; set; }
         public IFeatureClass[] NetworkBarriers { get; set; }
-        protected override void Build() { var network = NWDataset.Instance().NetworkDataset; }
     }
 }
 
