@@ -85,7 +85,7 @@ namespace dalraRa.Common
         public static IDesktopUtilities DesktopUtilities { get { return null; } }
 
         /// <summary>The desktop's map document: none without a desktop application.</summary>
-        public static object GetMxDocumentObject() { return null; }
+        public static object GetMxDocumentObject() { var app = GetApplicationObject(); return app == null ? null : app.Document; }
 
         /// <summary>The features of a layer (as a dataset) that fit the filter, only the selected ones when asked.</summary>
         public static IFeatureCursor GetFeatureCursor(IDataset layer, bool selectedOnly, IQueryFilter filter)

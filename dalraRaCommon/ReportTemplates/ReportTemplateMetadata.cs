@@ -79,6 +79,9 @@ namespace dalraRa.Common
             {
                 meta.MapInfo.Insert = string.Equals((string)map.Attribute("Insert"), "true", StringComparison.OrdinalIgnoreCase);
                 meta.MapInfo.Group.FieldName = (string)map.Attribute("GroupField");
+                meta.MapInfo.Name = (string)map.Attribute("Name");
+                meta.MapInfo.Width = (int?)map.Attribute("Width") ?? 0;
+                meta.MapInfo.Height = (int?)map.Attribute("Height") ?? 0;
             }
             foreach (XElement v in root.Elements("Variable"))
                 meta.ReportVariables.Add(new ReportVariableInfo { Name = (string)v.Attribute("Name"), Text = (string)v.Attribute("Text") ?? "" });

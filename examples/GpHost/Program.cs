@@ -78,6 +78,19 @@ namespace GpHost
                     if (value.Layer != null) GPUtilitiesClass.Map.AddLayer(value.Layer);
                 }
 
+            // Values after the tool's parameters are shapefiles in the map of a desktop application hosting the tool.
+            if (args.Length > parameters.Count + 1)
+            {
+                var app = new ESRI.ArcGIS.Framework.AppRefClass();
+                for (int i = parameters.Count + 1; i < args.Length; i++)
+                {
+                    var workspace = (IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(args[i])), 0);
+                    var name = System.IO.Path.GetFileNameWithoutExtension(args[i]);
+                    ((ESRI.ArcGIS.ArcMapUI.IMxDocument)app.Document).FocusMap.AddLayer(new FeatureLayerClass { FeatureClass = workspace.OpenFeatureClass(name), Name = name });
+                }
+                dalraRa.Common.BAExtension.Instance.Application = app;
+            }
+
             IGPEnvironmentManager envMgr = new GPEnvironmentManagerClass();
             var validation = tool.Validate(parameters, false, envMgr);
             bool bad = false;
