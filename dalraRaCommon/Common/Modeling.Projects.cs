@@ -45,7 +45,7 @@ namespace dalraRa.Common.DataAccess
         dalraRa.BAInterfaces.IBAReportsFolder dalraRa.BAInterfaces.IBAProject.ReportsFolder { get { return ReportsFolder; } }
         string dalraRa.BAInterfaces.IBAReportsFolder.Path { get { return ((global::BAInterfaces.IBAReportsFolder)this).Path; } }
 
-        private sealed class ProjectFolder : dalraRa.BAInterfaces.IBAFolder
+        private sealed partial class ProjectFolder : dalraRa.BAInterfaces.IBAFolder
         {
             public ProjectFolder(string path) { Directory.CreateDirectory(path); Path = path; }
             public string Path { get; private set; }

@@ -20,7 +20,7 @@ namespace dalraRa.Common
 
         public static object GetBAExtension(object application) { return GetBAExtension(application as ESRI.ArcGIS.Framework.IApplication); }
 
-        public static IBAProject GetActiveProject(object application) { return GetActiveProject(); }
+        public static esriBA.Common.Interfaces.IBAProject GetActiveProject(object application) { return GetActiveProject(); }
 
         /// <summary>A filter of the features inside the map's analysis extent (all when none is set).</summary>
         public static IQueryFilter CreateSAGeometryFilter(IFeatureClass featureClass)
