@@ -63,7 +63,7 @@ namespace dalraRa.Common
                 var table = new ReportTableInfo { ProgName = (string)t.Attribute("ProgName"), Name = (string)t.Attribute("Name") ?? (string)t.Attribute("ProgName") };
                 table.IsHeader = string.Equals((string)t.Attribute("Header"), "true", StringComparison.OrdinalIgnoreCase);
                 foreach (XElement f in t.Elements("Field"))
-                    table.Fields.Add(new ReportFieldInfo
+                    table.Fields.Add(new ReportTableInfo.FieldInfo
                     {
                         ProgName = (string)f.Attribute("ProgName"),
                         Name = (string)f.Attribute("Name") ?? (string)f.Attribute("ProgName"),
@@ -79,9 +79,9 @@ namespace dalraRa.Common
             {
                 meta.MapInfo.Insert = string.Equals((string)map.Attribute("Insert"), "true", StringComparison.OrdinalIgnoreCase);
                 meta.MapInfo.Group.FieldName = (string)map.Attribute("GroupField");
-                meta.MapInfo.Name = (string)map.Attribute("Name");
-                meta.MapInfo.Width = (int?)map.Attribute("Width") ?? 0;
-                meta.MapInfo.Height = (int?)map.Attribute("Height") ?? 0;
+                meta.MapInfo.Name = (string)map.Attribute("Name") ?? meta.MapInfo.Name;
+                meta.MapInfo.Width = (int?)map.Attribute("Width") ?? meta.MapInfo.Width;
+                meta.MapInfo.Height = (int?)map.Attribute("Height") ?? meta.MapInfo.Height;
             }
             foreach (XElement v in root.Elements("Variable"))
                 meta.ReportVariables.Add(new ReportVariableInfo { Name = (string)v.Attribute("Name"), Text = (string)v.Attribute("Text") ?? "" });
@@ -155,7 +155,7 @@ namespace dalraRa.Common
             public string ProgName { get; set; }
             public string Name { get; set; }
             public bool IsHeader { get; set; }
-            public List<ReportFieldInfo> Fields { get; } = new List<ReportFieldInfo>();
+            public FieldList Fields { get; } = new FieldList();
             public ITable ITable { get; set; }
             /// <summary>The file of the table in the report folder.</summary>
             public string FileName { get { return ITable == null ? null : Path.Combine(((IDataset)ITable).Workspace.PathName, ((IDataset)ITable).Name + ".dbf"); } }

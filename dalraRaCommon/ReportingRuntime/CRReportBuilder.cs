@@ -11,35 +11,9 @@ using Builder = dalraRa.BAInterfaces;
 
 namespace dalraRa.Common
 {
-    /// <summary>The template as the report builder reads it.</summary>
-    public partial class ReportTemplateMetadata : Builder.IReportTemplateMetadata
+    public partial class ReportTemplateMetadata
     {
-        Builder.IMapInfo Builder.IReportTemplateMetadata.MapInfo { get { return MapInfo; } }
-        Builder.ITemplateInfo Builder.IReportTemplateMetadata.TemplateInfo { get { return TemplateInfo; } }
-        Builder.IReportTableInfo Builder.IReportTemplateMetadata.GetDataTableByProgName(string progName) { return GetDataTableByProgName(progName); }
-
-        /// <summary>The map frame's name and size (twips): &lt;Map Name="" Width="" Height=""/&gt;.</summary>
-        public partial class MapInfoData : Builder.IMapInfo
-        {
-            public string Name { get; set; }
-            public int Width { get; set; }
-            public int Height { get; set; }
-        }
-
-        public partial class TemplateInfoData : Builder.ITemplateInfo { }
         public partial class ReportTableInfo : Builder.IReportTableInfo { }
-    }
-
-    public partial class ReportMetadata : Builder.IReportMetadata
-    {
-        Builder.IImageInfos Builder.IReportMetadata.Images { get { return Images; } }
-
-        public partial class ImageInfo : Builder.IImageInfo { }
-
-        public partial class ImageInfoCollection : Builder.IImageInfos
-        {
-            Builder.IImageInfo Builder.IImageInfos.CreateItem() { return new ImageInfo(); }
-        }
     }
 }
 

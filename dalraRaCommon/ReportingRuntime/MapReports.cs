@@ -13,12 +13,6 @@ namespace dalraRa.Common
         {
             return ((IMxDocument)mxDocument).PageLayout;
         }
-
-        /// <summary>The active view of a map document.</summary>
-        public static IActiveView GetDocumentActiveView(object mxDocument)
-        {
-            return ((IMxDocument)mxDocument).ActiveView;
-        }
     }
 
     public static partial class Win32
@@ -35,14 +29,6 @@ namespace dalraRa.ReportingRuntime
 {
     public static partial class ReportFrameworkUtilities
     {
-        /// <summary>The size (twips) of the template's map frame of that name; width and height swap for the other orientation.</summary>
-        public static tagPOINT GetExportRect(BAInterfaces.IReportTemplateMetadata templateMeta, string mapName, bool landscape)
-        {
-            var map = templateMeta.MapInfo;
-            bool wide = map.Width >= map.Height;
-            return wide == landscape ? new tagPOINT { x = map.Width, y = map.Height } : new tagPOINT { x = map.Height, y = map.Width };
-        }
-
         /// <summary>
         /// Sets the resampling of the view's raster layers and gives what they had. The maps of the
         /// stand-in hold feature layers only, which do not resample: nothing is kept.

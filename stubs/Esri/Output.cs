@@ -14,14 +14,6 @@ using Nts = NetTopologySuite.Geometries;
 
 namespace ESRI.ArcGIS.esriSystem
 {
-    public struct tagRECT
-    {
-        public int left;
-        public int top;
-        public int right;
-        public int bottom;
-    }
-
     public partial interface IStringArray
     {
         int Count { get; }
@@ -38,21 +30,10 @@ namespace ESRI.ArcGIS.esriSystem
     }
 }
 
-namespace ESRI.ArcGIS.Display
-{
-    public struct tagPOINT
-    {
-        public int x;
-        public int y;
-    }
-}
-
 namespace ESRI.ArcGIS.Output
 {
     public partial interface IExport
     {
-        double Resolution { get; set; }
-        IEnvelope PixelBounds { get; set; }
         string ExportFileName { get; set; }
         int StartExporting();
         void FinishExporting();
@@ -125,18 +106,12 @@ namespace ESRI.ArcGIS.Carto
 
     public partial interface IActiveView
     {
-        IEnvelope Extent { get; set; }
         void Output(int hDC, int dpi, ref tagRECT pixelBounds, IEnvelope visibleBounds, ITrackCancel trackCancel);
     }
 
     /// <summary>The map's output: its visible feature layers drawn, bottom layer first, to fit the pixel bounds.</summary>
     public partial class MapClass
     {
-        private IEnvelope m_extent;
-
-        /// <summary>The extent shown: the one set, else every layer's.</summary>
-        public IEnvelope Extent { get { return m_extent ?? FullExtent; } set { m_extent = value; } }
-
         public void Output(int hDC, int dpi, ref tagRECT pixelBounds, IEnvelope visibleBounds, ITrackCancel trackCancel)
         {
             Bitmap bitmap = ESRI.ArcGIS.Output.ExportClassBase.Devices[hDC];
