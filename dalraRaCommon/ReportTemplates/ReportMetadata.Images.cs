@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using dalraRa.Common;
 using ESRI.ArcGIS.DataSourcesFile;
+using ESRI.ArcGIS.Display;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 
@@ -12,7 +13,8 @@ namespace dalraRa.BAInterfaces
     public partial interface IReportTemplateMetadata : global::BAInterfaces.IReportTemplateMetadata
     {
         ReportTemplateMetadata.MapInfoData MapInfo { get; }
-        global::BAInterfaces.IReportTableInfo GetDataTableByProgName(string progName);
+        ReportTemplateMetadata.TemplateInfoData TemplateInfo { get; }
+        IReportTableInfo GetDataTableByProgName(string progName);
     }
 
     public partial interface IReportVariableInfo : global::BAInterfaces.IReportVariableInfo { }
@@ -61,7 +63,7 @@ namespace dalraRa.Common
             public int Height { get; set; } = 871 * 15;
         }
 
-        global::BAInterfaces.IReportTableInfo dalraRa.BAInterfaces.IReportTemplateMetadata.GetDataTableByProgName(string progName)
+        dalraRa.BAInterfaces.IReportTableInfo dalraRa.BAInterfaces.IReportTemplateMetadata.GetDataTableByProgName(string progName)
         {
             return GetDataTableByProgName(progName);
         }

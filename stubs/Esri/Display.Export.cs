@@ -13,16 +13,16 @@ namespace ESRI.ArcGIS.esriSystem
         public int right;
         public int bottom;
     }
+}
 
+namespace ESRI.ArcGIS.Display
+{
     public struct tagPOINT
     {
         public int x;
         public int y;
     }
-}
 
-namespace ESRI.ArcGIS.Display
-{
     public enum esriViewDrawPhase { esriViewNone = 0, esriViewBackground = 1, esriViewGeography = 2, esriViewGeoSelection = 4, esriViewGraphics = 8 }
 
     public partial interface IScreenDisplay
@@ -92,7 +92,8 @@ namespace ESRI.ArcGIS.Carto
         private int m_nextElement;
         private IEnvelope m_extent;
 
-        public IEnvelope Extent { get { return m_extent ?? new EnvelopeClass(); } set { m_extent = value; } }
+        /// <summary>The extent shown: the one set, else every layer's.</summary>
+        public IEnvelope Extent { get { return m_extent ?? FullExtent; } set { m_extent = value; } }
         public IMap FocusMap { get { return this; } }
         public short get_ScreenCacheID(esriViewDrawPhase phase, object data) { return 0; }
         public void DeleteLayer(ILayer layer) { m_layers.Remove(layer); }
@@ -110,12 +111,6 @@ namespace ESRI.ArcGIS.Output
     {
         double Resolution { get; set; }
         IEnvelope PixelBounds { get; set; }
-    }
-
-    public partial class ExportJPEGClass : IExport
-    {
-        public double Resolution { get; set; }
-        public IEnvelope PixelBounds { get; set; }
     }
 }
 
