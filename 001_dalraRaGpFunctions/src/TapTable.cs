@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 using ESRI.ArcGIS.Geodatabase;
 using dalraRa.Common;
-using dalraRa.Common.ReportTemplateMetadata;
+using static dalraRa.Common.ReportTemplateMetadata;
 using ESRI.ArcGIS.Carto;
 using System.Windows.Forms;
 using ESRI.ArcGIS.Geometry;

@@ -14,7 +14,7 @@ namespace dalraRa.Common
     /// the prefix "FieldPrefix" of the count field of each segment) and the levels ("Levels": "LayerName",
     /// "CompatibleLayers" separated by ';'). A missing task gives no segments.
     /// </summary>
-    public class SegmentationTask
+    public partial class SegmentationTask
     {
         private readonly IDSTask m_task;
 

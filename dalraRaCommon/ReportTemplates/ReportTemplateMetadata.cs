@@ -133,6 +133,8 @@ namespace dalraRa.Common
         public partial class TemplateInfoData
         {
             public string FileName { get; set; }
+            /// <summary>The title the tool gives the template's report.</summary>
+            public object Title { get; set; }
         }
 
         public partial class ReportFieldInfo : IReportFieldInfo
