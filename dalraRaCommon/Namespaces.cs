@@ -74,3 +74,18 @@ namespace dalraRa.Routines
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.BAReportTemplates
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.BAInterfaces.BAInterfacesLib
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.Controls.ReportItems.ProfileReportItemData
+{
+    internal static class NamespaceOfTheProduct { }
+}

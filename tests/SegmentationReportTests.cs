@@ -1,4 +1,5 @@
 using dalraRa.Common;
+using dalraRa.FunctionFactory;
 using dalraRa.GpFunctions;
 using Xunit;
 
@@ -6,6 +7,14 @@ namespace Tests
 {
     public class SegmentationReportTests
     {
+        [Theory]
+        [InlineData("CustTapestryProfile")]
+        [InlineData("TapestryProfileVolume")]
+        public void SegmentationReports_AreRefusedWithoutTheHostsLicence(string tool)
+        {
+            Assert.False(FunctionFactoryClass.Instance.GetFunction(tool).IsLicensed());
+        }
+
         [Fact]
         public void TapTable_MergesRowsOfOneSegmentAndDerivesSharesFromTotals()
         {

@@ -18,7 +18,7 @@ using dalraRa.ReportingCore;
 using BAInterfaces = dalraRa.BAInterfaces;
 using BAInterfacesLib = dalraRa.BAInterfaces.BAInterfacesLib;
 
-using BACommonInterfacesLib = dalraRa.BACommonInterfaces.BACommonInterfacesLib;
+using BACommonInterfacesLib;
 
 namespace dalraRa.GpFunctions
 {

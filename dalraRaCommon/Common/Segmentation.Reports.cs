@@ -211,3 +211,65 @@ namespace dalraRa.ReportingRuntime
         }
     }
 }
+
+namespace dalraRa.Common
+{
+    using System.Linq;
+
+    public partial class TargetGroupDataClass
+    {
+        public string[] GetTargetNames()
+        {
+            return Targets.Cast<TargetInfo>().Select(t => t.Name).ToArray();
+        }
+
+        /// <summary>The codes of the segments of the named target; none for a name the group does not have.</summary>
+        public string[] GetTargetClusters(string targetName)
+        {
+            var target = Targets.Cast<TargetInfo>().FirstOrDefault(t => t.Name == targetName);
+            return target == null ? new string[0] : target.Clusters.Cast<ClusterInfo>().Select(c => c.ClusterCode).ToArray();
+        }
+    }
+
+    public partial class ReportTemplateMetadata
+    {
+        public partial class ReportVariableInfo
+        {
+            public string ProgName { get; set; }
+        }
+    }
+}
+
+namespace dalraRa.ReportingRuntime
+{
+    using System.Collections;
+    using BACommonInterfacesLib;
+    using dalraRa.Common;
+
+    public static partial class SSUtilities
+    {
+        /// <summary>The segmentation task of the current data set, which holds the segmentation study's settings.</summary>
+        public static IDSTask GetSegmentationStudyTask()
+        {
+            return SegmentationTask.CurrentDSTask;
+        }
+
+        /// <summary>
+        /// Gives each target profile the segments of the base profile, in its order: a segment the target lacks
+        /// comes in with no customers, one the base lacks is dropped.
+        /// </summary>
+        public static void NormalizeTargetsByBase(ProfileDataClass[] targets, ProfileDataClass baseProfile)
+        {
+            foreach (var target in targets)
+            {
+                var byId = new Hashtable();
+                foreach (ProfileDataClass.ClusterDataClass c in target.Clusters)
+                    byId[c.ID] = c;
+                var clusters = new ArrayList();
+                foreach (ProfileDataClass.ClusterDataClass b in baseProfile.Clusters)
+                    clusters.Add(byId[b.ID] ?? new ProfileDataClass.ClusterDataClass { ID = b.ID, Name = b.Name });
+                target.Clusters = clusters;
+            }
+        }
+    }
+}

@@ -215,7 +215,7 @@ namespace dalraRa.Common
     }
 
     /// <summary>A target group: named targets, each a list of chosen segments.</summary>
-    public class TargetGroupDataClass
+    public partial class TargetGroupDataClass
     {
         public class ClusterInfo
         {
