@@ -91,7 +91,7 @@ namespace dalraRa.Common
     {
         public static Dictionary<string, Variable> GetVariablesDict()
         {
-            return BDSData.Variables.ToDictionary(v => v.Name, v => new Variable { Name = v.Name, Alias = v.Alias }, StringComparer.OrdinalIgnoreCase);
+            return BDSData.Variables.ToDictionary(v => v.Name, v => new Variable { Name = v.Name, Alias = v.Alias, DataCollection = DemographicsCollection }, StringComparer.OrdinalIgnoreCase);
         }
     }
 
