@@ -77,9 +77,4 @@ namespace BACommonInterfacesLib
     {
     }
 
-    public enum esriBAScriptLanguage
-    {
-        escriptVBScript = 0,
-        escriptPython = 1,
-    }
 }

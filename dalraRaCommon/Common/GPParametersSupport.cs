@@ -29,7 +29,7 @@ namespace dalraRa.Common
                 m_owner = owner;
             }
 
-            public IArray Parameters { get { return m_params; } }
+            public IArray Parameters { get { return m_params; } set { m_params = value; } }
             public IGPMessages ParamMessages { get { return m_paramMessages; } }
 
             public IGPEnvironmentManager EnvManager

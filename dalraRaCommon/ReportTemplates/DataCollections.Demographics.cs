@@ -222,14 +222,3 @@ namespace BABusinessObjectsLib
         }
     }
 }
-
-namespace BDSLib
-{
-    /// <summary>A summarization as a data collection variable describes it.</summary>
-    public partial interface IBDSSummarization7 : IBDSSummarization4
-    {
-        string WeightField { get; }
-        string SummarizationScript { get; }
-        BACommonInterfacesLib.esriBAScriptLanguage ScriptLanguage { get; }
-    }
-}
