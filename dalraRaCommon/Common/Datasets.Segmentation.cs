@@ -98,7 +98,7 @@ namespace dalraRa.Common
             public IDSComplexProperties ComplexProperties { get { return new MemList(); } }
         }
 
-        private partial class ArrayProperty
+        private partial class ArrayProperty : IDSComplexProperties
         {
             public IDSComplexProperty GetPropertyByName(string name)
             {
@@ -109,7 +109,15 @@ namespace dalraRa.Common
 
         private partial class ComplexProperty
         {
-            public IDSComplexProperties ComplexProperties { get { return new MemList(); } }
+            /// <summary>The groups of the item: its subkeys.</summary>
+            public IDSComplexProperties ComplexProperties
+            {
+                get
+                {
+                    using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_key))
+                        return new ArrayProperty(m_key, k == null ? new string[0] : k.GetSubKeyNames());
+                }
+            }
             public IDSArrayProperties ArrayProperties { get { return new MemNode(Name).Arrays; } }
         }
 

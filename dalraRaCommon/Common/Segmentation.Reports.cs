@@ -162,7 +162,7 @@ namespace dalraRa.Common
         }
     }
 
-    public partial class BAExtension : global::BAInterfaces.IBAReportsAdds
+    public partial class BAExtension : dalraRa.BAInterfaces.IBAReportsAdds
     {
         private readonly List<string> m_generatedReports = new List<string>();
 
