@@ -1,0 +1,59 @@
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using dalraRa.Common;
+using dalraRa.FunctionFactory;
+using ESRI.ArcGIS.ArcMapUI;
+using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.Framework;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using Xunit;
+
+namespace dalraRa.Tests
+{
+    public class MapSeriesReportTests
+    {
+        [Fact]
+        public void MapSeriesReportDrawsOnePagePerFeatureOfTheIndexLayer()
+        {
+            using (var data = new TestData())
+            {
+                try
+                {
+                    // a square (A) and a wide rectangle (B) far from it, in the map of a new desktop application
+                    var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("AREA_ID", esriFieldType.esriFieldTypeString));
+                    TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A");
+                    TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 5, 0, 5, 1, 9, 1, 9, 0, 5, 0), "B");
+                    DataStore.SaveAll();
+                    var app = new AppRefClass();
+                    ((IMxDocument)app.Document).FocusMap.AddLayer(new FeatureLayerClass { FeatureClass = areas, Name = "Areas" });
+                    BAExtension.Instance.Application = app;
+
+                    var tool = FunctionFactoryClass.Instance.GetFunction("MapSeriesReport");
+                    var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("Areas.shp"), "ALL", "#", "#", "AREA_ID", "AREA_ID '#'",
+                        "true", "true", "Two areas", data.PathOf("series"), "false", "#", "#", "#", "false", "HTML"));
+
+                    Assert.Equal("", TestData.Errors(messages));
+                    var pages = Directory.GetFiles(data.PathOf("series"), "MapImage*.Tif").OrderBy(f => f).ToArray();
+                    Assert.Equal(2, pages.Length);
+                    string html = File.ReadAllText(data.PathOf("series/Report.html"));
+                    Assert.Contains("<td>A</td>", html);
+                    Assert.Contains("<td>B</td>", html);
+                    // each page is zoomed to its own feature: the feature fills the middle of its page, and the pages differ
+                    using (var a = new Bitmap(pages[0]))
+                    using (var b = new Bitmap(pages[1]))
+                    {
+                        Assert.NotEqual(Color.White.ToArgb(), a.GetPixel(a.Width / 2, a.Height / 2).ToArgb());
+                        Assert.NotEqual(Color.White.ToArgb(), b.GetPixel(b.Width / 2, b.Height / 2).ToArgb());
+                        Assert.NotEqual(File.ReadAllBytes(pages[0]), File.ReadAllBytes(pages[1]));
+                    }
+                }
+                finally
+                {
+                    BAExtension.Instance.Application = null;
+                }
+            }
+        }
+    }
+}
