@@ -24,6 +24,8 @@ namespace dalraRa.Tests
             TargetGroup(Path.Combine(demog, "Target groups", "urban"), ("City", new[] { "1", "3" }), ("Country", new[] { "2", "4" }));
             Profile(d.PathOf("Base"), 100, 200, 300, 400);
             Profile(d.PathOf("Customers"), 30, 10, 5, 5);
+            Profile(d.PathOf("Spend"), 30, 10, 5, 5);
+            Volumes(d.PathOf("Spend"), 300, 50, 50, 100);
             const string tgs = @"Datasets\TAPTEST\Tasks\Segmentation\Arrays\CustomerTapestryProfileReport\Predefined TGs\";
             return new RegistryScope()
                 .Set("Properties", "Default Dataset ID", "TAPTEST")
@@ -55,7 +57,35 @@ namespace dalraRa.Tests
             p.Serialize(Directory.CreateDirectory(folder).FullName);
         }
 
-        private static List<object[]> Rows(string folder, string table)
+        private static void Volumes(string folder, params double[] volumes)
+        {
+            var p = SegProfileMetadataClass.Deserialize(folder);
+            p.ProfileData.HasVolumetricData = true;
+            for (int i = 0; i < volumes.Length; i++) ((ProfileDataClass.ClusterDataClass)p.ProfileData.Clusters[i]).VolumeInfo = volumes[i];
+            p.Serialize(folder);
+        }
+
+        private static string Run(TestData d, string toolName, string target, params (string, string)[] more)
+        {
+            var tool = FunctionFactoryClass.Instance.GetFunction(toolName);
+            IArray parameters = tool.ParameterInfo;
+            var values = new Dictionary<string, string>
+            {
+                { "BaseProfile", d.PathOf("Base") }, { "TargetProfile", d.PathOf(target) },
+                { "SelectedBaseProfileResult", "All households" }, { "SelectedTargetProfileResult", target },
+                { "TitleParameterName", "Profile" }, { "OutputDirectoryParameterName", d.PathOf("out") },
+                { "ReportFormats", "TXT" },
+            };
+            foreach (var (name, value) in more) values[name] = value;
+            for (int i = 0; i < parameters.Count; i++)
+            {
+                var p = (IGPParameterEdit)parameters.get_Element(i);
+                if (values.TryGetValue(p.Name, out string text)) p.Value = p.DataType.CreateValue(text);
+            }
+            return TestData.Errors(TestData.Execute(tool, parameters));
+        }
+
+        private static List<object[]> Rows(string folder, string table, params string[] fields)
         {
             var t = ((IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(folder, 0)).OpenTable(table);
             var rows = new List<object[]>();
@@ -63,7 +93,7 @@ namespace dalraRa.Tests
             for (IRow row = cursor.NextRow(); row != null; row = cursor.NextRow())
             {
                 var values = new List<object>();
-                foreach (var name in new[] { "GROUP", "DESCR", "TARGET", "BASE", "TARGETP", "BASEP", "PEN", "TINDEX" })
+                foreach (var name in fields.Length > 0 ? fields : new[] { "GROUP", "DESCR", "TARGET", "BASE", "TARGETP", "BASEP", "PEN", "TINDEX" })
                     values.Add(row.get_Value(row.Fields.FindField(name)));
                 rows.Add(values.ToArray());
             }
@@ -76,21 +106,7 @@ namespace dalraRa.Tests
             using (var d = new TestData())
             using (Setup(d))
             {
-                var tool = FunctionFactoryClass.Instance.GetFunction("CustTapestryProfile");
-                IArray parameters = tool.ParameterInfo;
-                var values = new Dictionary<string, string>
-                {
-                    { "BaseProfile", d.PathOf("Base") }, { "TargetProfile", d.PathOf("Customers") },
-                    { "SelectedBaseProfileResult", "All households" }, { "SelectedTargetProfileResult", "Customers" },
-                    { "TitleParameterName", "Profile" }, { "OutputDirectoryParameterName", d.PathOf("out") },
-                    { "ReportFormats", "TXT" },
-                };
-                for (int i = 0; i < parameters.Count; i++)
-                {
-                    var p = (IGPParameterEdit)parameters.get_Element(i);
-                    if (values.TryGetValue(p.Name, out string text)) p.Value = p.DataType.CreateValue(text);
-                }
-                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                Assert.Equal("", Run(d, "CustTapestryProfile", "Customers"));
 
                 var segments = Rows(d.PathOf("out"), "data2");
                 Assert.Equal(4, segments.Count);
@@ -108,6 +124,26 @@ namespace dalraRa.Tests
                 Assert.Equal("Urban", city[0]);
                 Assert.Equal(175, System.Convert.ToDouble(city[7]), 3);
                 Assert.Equal(4, groups.Count);
+            }
+        }
+
+        [Fact]
+        public void TapestryProfileVolume_WritesAverageVolumeAndVolumeIndex()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                Assert.Equal("", Run(d, "TapestryProfileVolume", "Spend", ("VolumeType", "Spend")));
+
+                // 500 spent by 50 customers, 10 each: segment 4 spends 100 by 5 customers, 20 each, index 200
+                var fields = new[] { "DESCR", "VOLTYPE", "TOTVOL", "AVGVOL", "VOLIDX" };
+                var segments = Rows(d.PathOf("out"), "data2", fields);
+                Assert.Equal(new object[] { "4 Senior Styles", "Spend" }, new[] { segments[3][0], segments[3][1] });
+                Assert.Equal(new[] { 100.0, 20, 200 }, Numbers(segments[3]), new Near());
+                var groups = Rows(d.PathOf("out"), "data", fields);
+                groups.AddRange(Rows(d.PathOf("out"), "data1", fields));
+                // High (segments 1, 2): 350 by 40 customers
+                Assert.Equal(new[] { 350.0, 8.75, 87.5 }, Numbers(groups.Find(r => (string)r[0] == "High")), new Near());
             }
         }
 
