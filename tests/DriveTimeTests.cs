@@ -41,27 +41,7 @@ namespace dalraRa.Tests
             return TestData.Execute(function, TestData.Values(function, values));
         }
 
-        private static List<IFeature> Features(string path)
-        {
-            IFeatureClass fc = DataStore.OpenPath(path);
-            var list = new List<IFeature>();
-            var cursor = fc.Search(null, false);
-            for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature()) list.Add(f);
-            return list;
-        }
-
-        private static object Value(IFeature f, string field) { return f.get_Value(f.Fields.FindField(field)); }
-
-        private static IFeature Of(List<IFeature> features, string id) { return features.Single(f => (string)Value(f, "AREA_ID") == id); }
-
-        private static double Area(IGeometry g)
-        {
-            var c = (IGeometry)((IClone)g).Clone();
-            var center = ((IArea)c).Centroid;
-            center.Project(TestData.SR(4326));
-            c.Project(SpatialReferenceBase.CreateLocalProjection(center.X, center.Y));
-            return ((IArea)c).Area;
-        }
+        private static IFeature Of(List<IFeature> features, string id) { return features.Single(f => (string)TestData.Value(f, "AREA_ID") == id); }
 
         private static void Near(double expected, double actual)
         {
@@ -78,14 +58,14 @@ namespace dalraRa.Tests
                 var messages = Run(data.PathOf("Stores.shp"), "STORE_ID", "ALL", "5;10", "Minutes", data.PathOf("DT.shp"));
 
                 Assert.Equal("", TestData.Errors(messages));
-                var areas = Features(data.PathOf("DT.shp"));
+                var areas = TestData.Features(data.PathOf("DT.shp"));
                 Assert.Equal(6, areas.Count);
                 var s1 = Of(areas, "S1_1");
-                Assert.Equal("0 - 5 Minutes", Value(s1, "AREA_DESC"));
-                Assert.Equal(5.0, Convert.ToDouble(Value(s1, "RING_DEFN")));
-                Assert.Equal("Downtown", Value(s1, "NAME"));
-                Near(Math.PI * 5000 * 5000, Area(s1.Shape));
-                Near(Math.PI * 10000 * 10000, Area(Of(areas, "S3_2").Shape));
+                Assert.Equal("0 - 5 Minutes", TestData.Value(s1, "AREA_DESC"));
+                Assert.Equal(5.0, Convert.ToDouble(TestData.Value(s1, "RING_DEFN")));
+                Assert.Equal("Downtown", TestData.Value(s1, "NAME"));
+                Near(Math.PI * 5000 * 5000, TestData.Area(s1.Shape));
+                Near(Math.PI * 10000 * 10000, TestData.Area(Of(areas, "S3_2").Shape));
                 Assert.True(File.Exists(data.PathOf("DT.lyr")));
             }
         }
@@ -100,18 +80,18 @@ namespace dalraRa.Tests
                 var messages = Run(data.PathOf("Stores.shp"), "STORE_ID", "ALL", "2;5", "Kilometers", data.PathOf("DD.shp"), "true", "false", "true");
 
                 Assert.Equal("", TestData.Errors(messages));
-                var areas = Features(data.PathOf("DD.shp"));
-                Assert.Equal("2 - 5 Kilometers", Value(Of(areas, "S1_2"), "AREA_DESC"));
-                Near(Math.PI * (25e6 - 4e6), Area(Of(areas, "S3_2").Shape));
-                Assert.True(Area(Of(areas, "S1_2").Shape) < Math.PI * 21e6 * 0.95);
+                var areas = TestData.Features(data.PathOf("DD.shp"));
+                Assert.Equal("2 - 5 Kilometers", TestData.Value(Of(areas, "S1_2"), "AREA_DESC"));
+                Near(Math.PI * (25e6 - 4e6), TestData.Area(Of(areas, "S3_2").Shape));
+                Assert.True(TestData.Area(Of(areas, "S1_2").Shape) < Math.PI * 21e6 * 0.95);
                 var overlap = ((ITopologicalOperator)Of(areas, "S1_2").Shape).Intersect(Of(areas, "S2_2").Shape, esriGeometryDimension.esriGeometry2Dimension);
-                Assert.True(overlap.IsEmpty || Area(overlap) < 1);
+                Assert.True(overlap.IsEmpty || TestData.Area(overlap) < 1);
 
                 // The data-driven rings' "Minutes" take each store's size through the same solver.
                 var rings = FunctionFactoryClass.Instance.GetFunction("DataDrivenRings");
                 var values = new[] { data.PathOf("Stores.shp"), "STORE_ID", "ALL", "MINUTES", "1", "Minutes", data.PathOf("DDR.shp"), "false" };
                 Assert.Equal("", TestData.Errors(TestData.Execute(rings, TestData.Values(rings, values))));
-                Near(Math.PI * 4000 * 4000, Area(Features(data.PathOf("DDR.shp")).Single(f => (string)Value(f, "STORE_ID") == "S2").Shape));
+                Near(Math.PI * 4000 * 4000, TestData.Area(TestData.Features(data.PathOf("DDR.shp")).Single(f => (string)TestData.Value(f, "STORE_ID") == "S2").Shape));
             }
         }
 
@@ -132,11 +112,11 @@ namespace dalraRa.Tests
                     data.PathOf("TD.shp"), "false", "false", "#", "#", "Use Threshold Drive Times"));
 
                 Assert.Equal("", TestData.Errors(messages));
-                var area = Features(data.PathOf("TD.shp")).Single();
+                var area = TestData.Features(data.PathOf("TD.shp")).Single();
                 // Both people are reached first at about 4 km: 4 minutes at 60 km/h.
-                Assert.StartsWith("S1: POP 1500 within 4", (string)Value(area, "TA_DESC"));
-                Assert.EndsWith("Minutes", (string)Value(area, "TA_DESC"));
-                Assert.InRange(Area(area.Shape), Math.PI * 3990 * 3990, Math.PI * 4010 * 4010);
+                Assert.StartsWith("S1: POP 1500 within 4", (string)TestData.Value(area, "TA_DESC"));
+                Assert.EndsWith("Minutes", (string)TestData.Value(area, "TA_DESC"));
+                Assert.InRange(TestData.Area(area.Shape), Math.PI * 3990 * 3990, Math.PI * 4010 * 4010);
             }
         }
 
@@ -193,9 +173,9 @@ namespace dalraRa.Tests
                 result.SetProperty("TravelMode", "");
                 component.ExecuteInForeground(result, new PropertySetClass());
 
-                var areas = Features(Path.Combine(data.PathOf("projects"), "Default", "Default.gdb", "Wizard"));
-                Assert.Equal(new[] { "S2_1", "S2_2" }, areas.Select(f => (string)Value(f, "AREA_ID")).OrderBy(x => x));
-                Near(Math.PI * (16e6 - 4e6), Area(Of(areas, "S2_2").Shape));
+                var areas = TestData.Features(Path.Combine(data.PathOf("projects"), "Default", "Default.gdb", "Wizard"));
+                Assert.Equal(new[] { "S2_1", "S2_2" }, areas.Select(f => (string)TestData.Value(f, "AREA_ID")).OrderBy(x => x));
+                Near(Math.PI * (16e6 - 4e6), TestData.Area(Of(areas, "S2_2").Shape));
                 Assert.Equal(1, ((ESRI.ArcGIS.ArcMapUI.IMxDocument)application.Document).FocusMap.LayerCount);
             }
             using (var data = new TestData())

@@ -84,35 +84,14 @@ namespace dalraRa.Tests
             return TestData.Execute(function, TestData.Values(function, ordered));
         }
 
-        private static List<IFeature> Features(string path)
-        {
-            IFeatureClass fc = DataStore.OpenPath(path);
-            var list = new List<IFeature>();
-            var cursor = fc.Search(null, false);
-            for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature()) list.Add(f);
-            return list;
-        }
-
-        private static object Value(IFeature f, string field) { return f.get_Value(f.Fields.FindField(field)); }
-
         private static IFeature Of(List<IFeature> features, string storeID, int ring = 1)
         {
-            return features.Single(f => (string)Value(f, "STORE_ID") == storeID && (ring == 0 || Convert.ToInt32(Value(f, "RING")) == ring));
-        }
-
-        /// <summary>The area in square metres on the ground.</summary>
-        private static double Area(IGeometry g)
-        {
-            var c = (IGeometry)((IClone)g).Clone();
-            var center = ((IArea)c).Centroid;
-            center.Project(TestData.SR(4326));
-            c.Project(SpatialReferenceBase.CreateLocalProjection(center.X, center.Y));
-            return ((IArea)c).Area;
+            return features.Single(f => (string)TestData.Value(f, "STORE_ID") == storeID && (ring == 0 || Convert.ToInt32(TestData.Value(f, "RING")) == ring));
         }
 
         private static double Intersection(IGeometry a, IGeometry b)
         {
-            return Area(((ITopologicalOperator)a).Intersect(b, esriGeometryDimension.esriGeometry2Dimension));
+            return TestData.Area(((ITopologicalOperator)a).Intersect(b, esriGeometryDimension.esriGeometry2Dimension));
         }
 
         [Fact]
@@ -124,14 +103,14 @@ namespace dalraRa.Tests
                 var messages = Run("StaticRings", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", "1;3", "Miles", data.PathOf("Rings.shp"), "false", "false");
 
                 Assert.Equal("", TestData.Errors(messages));
-                var rings = Features(data.PathOf("Rings.shp"));
+                var rings = TestData.Features(data.PathOf("Rings.shp"));
                 Assert.Equal(6, rings.Count);
                 var inner = Of(rings, "S1", 1);
-                Assert.Equal(1.0, Convert.ToDouble(Value(inner, "RING_DEFN")));
-                Assert.Equal("S1_1", Value(inner, "AREA_ID"));
-                Assert.Equal("Downtown", Value(inner, "NAME"));
-                Near(Math.PI * Mile * Mile, Area(inner.Shape));
-                Near(Math.PI * 9 * Mile * Mile, Area(Of(rings, "S3", 2).Shape));
+                Assert.Equal(1.0, Convert.ToDouble(TestData.Value(inner, "RING_DEFN")));
+                Assert.Equal("S1_1", TestData.Value(inner, "AREA_ID"));
+                Assert.Equal("Downtown", TestData.Value(inner, "NAME"));
+                Near(Math.PI * Mile * Mile, TestData.Area(inner.Shape));
+                Near(Math.PI * 9 * Mile * Mile, TestData.Area(Of(rings, "S3", 2).Shape));
                 Assert.Equal("STORE_ID", new MetadataValues(DataStore.OpenPath(data.PathOf("Rings.shp"))).StoreIDField);
                 Assert.True(File.Exists(data.PathOf("Rings.lyr")));
             }
@@ -146,10 +125,10 @@ namespace dalraRa.Tests
                 var messages = Run("StaticRings", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", "2;5", "Kilometers", data.PathOf("Rings.shp"), "true", "true");
 
                 Assert.Equal("", TestData.Errors(messages));
-                var rings = Features(data.PathOf("Rings.shp"));
-                Assert.Equal("2 - 5 Kilometers", Value(Of(rings, "S1", 2), "AREA_DESC"));
-                Near(Math.PI * (25e6 - 4e6), Area(Of(rings, "S3", 2).Shape));
-                Assert.True(Area(Of(rings, "S1", 2).Shape) < Math.PI * 21e6 * 0.95);
+                var rings = TestData.Features(data.PathOf("Rings.shp"));
+                Assert.Equal("2 - 5 Kilometers", TestData.Value(Of(rings, "S1", 2), "AREA_DESC"));
+                Near(Math.PI * (25e6 - 4e6), TestData.Area(Of(rings, "S3", 2).Shape));
+                Assert.True(TestData.Area(Of(rings, "S1", 2).Shape) < Math.PI * 21e6 * 0.95);
                 Assert.True(Intersection(Of(rings, "S1", 2).Shape, Of(rings, "S2", 2).Shape) < 1);
             }
         }
@@ -161,7 +140,7 @@ namespace dalraRa.Tests
             {
                 Stores(data);
                 Assert.Equal("", TestData.Errors(Run("StaticRings", data.PathOf("Stores.shp"), "STORE_ID", "SINGLE", "ID", "S2", "1", "Miles", data.PathOf("One.shp"), "false", "false")));
-                Assert.Equal("S2", Value(Features(data.PathOf("One.shp")).Single(), "STORE_ID"));
+                Assert.Equal("S2", TestData.Value(TestData.Features(data.PathOf("One.shp")).Single(), "STORE_ID"));
 
                 Assert.Contains("S9", TestData.Errors(Run("StaticRings", data.PathOf("Stores.shp"), "STORE_ID", "SINGLE", "ID", "S9", "1", "Miles", data.PathOf("No.shp"), "false", "false")));
                 Assert.Contains("80267", TestData.Errors(Run("StaticRings", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", "0.001", "Miles", data.PathOf("No.shp"), "false", "false")));
@@ -180,8 +159,8 @@ namespace dalraRa.Tests
                 Assert.Equal("", TestData.Errors(Run("StaticRings", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", "1", "Miles", "#", "false", "false")));
                 Assert.Equal("", TestData.Errors(Run("StaticRings", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", "2", "Miles", "#", "false", "false")));
 
-                Assert.Equal(3, Features(data.PathOf("repo/P1/P1.gdb/StaticRings")).Count);
-                Assert.Equal(2.0, Convert.ToDouble(Value(Features(data.PathOf("repo/P1/P1.gdb/StaticRings_1"))[0], "RING_DEFN")));
+                Assert.Equal(3, TestData.Features(data.PathOf("repo/P1/P1.gdb/StaticRings")).Count);
+                Assert.Equal(2.0, Convert.ToDouble(TestData.Value(TestData.Features(data.PathOf("repo/P1/P1.gdb/StaticRings_1"))[0], "RING_DEFN")));
                 Assert.Contains("source=" + data.PathOf("repo/P1/P1.gdb/StaticRings_1"), File.ReadAllText(data.PathOf("repo/P1/Trade Areas/StaticRings_1.lyr")));
             }
         }
@@ -195,11 +174,11 @@ namespace dalraRa.Tests
                 var messages = Run("DataDrivenRings", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", "RADIUS", "2", "Kilometers", data.PathOf("DD.shp"), "false", "#");
 
                 Assert.Equal("", TestData.Errors(messages));
-                var rings = Features(data.PathOf("DD.shp"));
+                var rings = TestData.Features(data.PathOf("DD.shp"));
                 Assert.Equal(3, rings.Count);
-                Near(Math.PI * 1e6, Area(Of(rings, "S1").Shape));
-                Near(Math.PI * 0.25e6, Area(Of(rings, "S2").Shape));
-                Assert.Equal(1.5, Convert.ToDouble(Value(Of(rings, "S3"), "RING_DEFN")));
+                Near(Math.PI * 1e6, TestData.Area(Of(rings, "S1").Shape));
+                Near(Math.PI * 0.25e6, TestData.Area(Of(rings, "S2").Shape));
+                Assert.Equal(1.5, Convert.ToDouble(TestData.Value(Of(rings, "S3"), "RING_DEFN")));
             }
         }
 
@@ -215,11 +194,11 @@ namespace dalraRa.Tests
                 var messages = Run("ThresholdStaticRing", data.PathOf("Stores.shp"), "STORE_ID", "SINGLE", "ID", "S1", data.PathOf("Pop.shp"), "POP", "#", "Miles", "250;1000", data.PathOf("TR.shp"), "false", "#", "false");
 
                 Assert.Equal("", TestData.Errors(messages));
-                var rings = Features(data.PathOf("TR.shp"));
+                var rings = TestData.Features(data.PathOf("TR.shp"));
                 double step = 0.01 * Math.PI / 180 * 6378137 * Math.Cos(34.05 * Math.PI / 180);
-                Near(3 * step, Math.Sqrt(Area(Of(rings, "S1", 1).Shape) / Math.PI));
-                Near(10 * step, Math.Sqrt(Area(Of(rings, "S1", 2).Shape) / Math.PI));
-                Assert.Equal(1000.0, Convert.ToDouble(Value(Of(rings, "S1", 2), "RING_DEFN")));
+                Near(3 * step, Math.Sqrt(TestData.Area(Of(rings, "S1", 1).Shape) / Math.PI));
+                Near(10 * step, Math.Sqrt(TestData.Area(Of(rings, "S1", 2).Shape) / Math.PI));
+                Assert.Equal(1000.0, Convert.ToDouble(TestData.Value(Of(rings, "S1", 2), "RING_DEFN")));
 
                 Assert.Contains("80082", TestData.Errors(Run("ThresholdStaticRing", data.PathOf("Stores.shp"), "STORE_ID", "SINGLE", "ID", "S1", data.PathOf("Pop.shp"), "POP", "#", "Miles", "5000", data.PathOf("TR2.shp"), "false", "#", "false")));
             }
@@ -235,9 +214,9 @@ namespace dalraRa.Tests
                 Assert.Equal("", TestData.Errors(Run("ThresholdStaticRing", data.PathOf("Stores.shp"), "STORE_ID", "SINGLE", "ID", "S1", data.PathOf("demog/Tracts.shp"), "TOTPOP", "#", "Miles", "10000", data.PathOf("B.shp"), "false", "#", "false")));
                 Assert.Equal("", TestData.Errors(Run("ThresholdStaticRing", data.PathOf("Stores.shp"), "STORE_ID", "SINGLE", "ID", "S1", "#", "TOTPOP", "#", "Miles", "10000", data.PathOf("O.shp"), "false", "#", "true")));
 
-                double tract = Area(TestData.Polygon(TestData.SR(4326), -118.26, 34.04, -118.26, 34.06, -118.24, 34.06, -118.24, 34.04));
-                Near(10 * tract, Area(Features(data.PathOf("B.shp"))[0].Shape));
-                Near(10 * tract, Area(Features(data.PathOf("O.shp"))[0].Shape));
+                double tract = TestData.Area(TestData.Polygon(TestData.SR(4326), -118.26, 34.04, -118.26, 34.06, -118.24, 34.06, -118.24, 34.04));
+                Near(10 * tract, TestData.Area(TestData.Features(data.PathOf("B.shp"))[0].Shape));
+                Near(10 * tract, TestData.Area(TestData.Features(data.PathOf("O.shp"))[0].Shape));
                 var warning = Run("ThresholdStaticRing", data.PathOf("Stores.shp"), "STORE_ID", "SINGLE", "ID", "S1", data.PathOf("demog/Tracts.shp"), "NOVAR", "#", "Miles", "10000", data.PathOf("N.shp"), "false", "#", "false");
                 Assert.Contains("NOVAR", TestData.Errors(warning));
             }
@@ -253,9 +232,9 @@ namespace dalraRa.Tests
                 var messages = Run("ThresholdDataDrivenRing", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", data.PathOf("demog/Tracts.shp"), "TOTPOP", "THRESH", data.PathOf("TD.shp"), "false");
 
                 Assert.Equal("", TestData.Errors(messages));
-                var rings = Features(data.PathOf("TD.shp"));
-                Near(9.0 / 4, Area(Of(rings, "S2").Shape) / Area(Of(rings, "S1").Shape));
-                Assert.Equal("S1_1", Value(Of(rings, "S1"), "AREA_ID"));
+                var rings = TestData.Features(data.PathOf("TD.shp"));
+                Near(9.0 / 4, TestData.Area(Of(rings, "S2").Shape) / TestData.Area(Of(rings, "S1").Shape));
+                Assert.Equal("S1_1", TestData.Value(Of(rings, "S1"), "AREA_ID"));
                 Assert.Equal(3, rings.Count);
             }
         }
@@ -269,20 +248,20 @@ namespace dalraRa.Tests
                 Assert.Equal("", TestData.Errors(Run("StaticRings", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", "3", "Miles", data.PathOf("R.shp"), "false", "false")));
                 IFeatureClass ta = DataStore.OpenPath(data.PathOf("R.shp"));
                 var cursor = ta.Update(null, false);
-                for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature()) { f.set_Value(f.Fields.FindField("RADIUS"), (string)Value(f, "STORE_ID") == "S1" ? 9.0 : 1.0); cursor.UpdateFeature(f); }
+                for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature()) { f.set_Value(f.Fields.FindField("RADIUS"), (string)TestData.Value(f, "STORE_ID") == "S1" ? 9.0 : 1.0); cursor.UpdateFeature(f); }
 
                 Assert.Equal("", TestData.Errors(Run("RemoveTAOverlap", data.PathOf("R.shp"), "STORE_ID", "USE_CENTROID", "#", "#", "THIESSEN_POLYGONS", "#", "#", data.PathOf("T.shp"))));
                 Assert.Equal("", TestData.Errors(Run("RemoveTAOverlap", data.PathOf("R.shp"), "STORE_ID", "USE_STORE_LAYER", data.PathOf("Stores.shp"), "STORE_ID", "GRID", "USE_WEIGHT_FIELD", "RADIUS", data.PathOf("G.shp"))));
 
-                var full = Area(Of(Features(data.PathOf("R.shp")), "S1").Shape);
-                var thiessen = Features(data.PathOf("T.shp"));
-                var grid = Features(data.PathOf("G.shp"));
-                double lost = full - Area(Of(thiessen, "S1").Shape);
-                Near(lost, full - Area(Of(thiessen, "S2").Shape));
+                var full = TestData.Area(Of(TestData.Features(data.PathOf("R.shp")), "S1").Shape);
+                var thiessen = TestData.Features(data.PathOf("T.shp"));
+                var grid = TestData.Features(data.PathOf("G.shp"));
+                double lost = full - TestData.Area(Of(thiessen, "S1").Shape);
+                Near(lost, full - TestData.Area(Of(thiessen, "S2").Shape));
                 Assert.True(Intersection(Of(thiessen, "S1").Shape, Of(thiessen, "S2").Shape) < 1);
-                Near(full, Area(Of(thiessen, "S3").Shape));
-                Assert.True(Area(Of(grid, "S1").Shape) > Area(Of(thiessen, "S1").Shape) + lost / 2);
-                Assert.Equal("0 - 3 Miles", Value(Of(grid, "S2"), "AREA_DESC"));
+                Near(full, TestData.Area(Of(thiessen, "S3").Shape));
+                Assert.True(TestData.Area(Of(grid, "S1").Shape) > TestData.Area(Of(thiessen, "S1").Shape) + lost / 2);
+                Assert.Equal("0 - 3 Miles", TestData.Value(Of(grid, "S2"), "AREA_DESC"));
             }
         }
 
@@ -303,12 +282,12 @@ namespace dalraRa.Tests
                 args[12] = "SPEND"; args[13] = "50"; args[14] = data.PathOf("W.shp");
                 Assert.Equal("", TestData.Errors(Run("CustomerDerivedTA", args)));
 
-                var areas = Features(data.PathOf("C.shp"));
+                var areas = TestData.Features(data.PathOf("C.shp"));
                 Assert.Equal(2, areas.Count);
-                double diamond = Area(TestData.Polygon(TestData.SR(4326), -118.29, 34.05, -118.25, 34.09, -118.21, 34.05, -118.25, 34.01));
-                Near(diamond, Area(Of(areas, "S1", 2).Shape));
-                Near(diamond / 4, Area(Of(areas, "S1", 1).Shape));
-                Near(0.75 * diamond, Area(Features(data.PathOf("W.shp"))[0].Shape));
+                double diamond = TestData.Area(TestData.Polygon(TestData.SR(4326), -118.29, 34.05, -118.25, 34.09, -118.21, 34.05, -118.25, 34.01));
+                Near(diamond, TestData.Area(Of(areas, "S1", 2).Shape));
+                Near(diamond / 4, TestData.Area(Of(areas, "S1", 1).Shape));
+                Near(0.75 * diamond, TestData.Area(TestData.Features(data.PathOf("W.shp"))[0].Shape));
 
                 var others = data.CreateFeatureClass("Others", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
                 TestData.Add(others, TestData.Point(-118.25, 34.06), "ZZ");
@@ -328,15 +307,15 @@ namespace dalraRa.Tests
                 Assert.Equal("", TestData.Errors(messages));
                 Assert.Equal("", TestData.Errors(Run("Grids", "#", "#", "-118.30 34.00 -118.22 34.04", "2", "Kilometers", "#", "TOTPOP", "TOTPOP", data.PathOf("Km.shp"), "false")));
 
-                var cells = Features(data.PathOf("Grid.shp"));
+                var cells = TestData.Features(data.PathOf("Grid.shp"));
                 Assert.Equal(8, cells.Count);
-                var b2 = cells.Single(c => (string)Value(c, "A_AREA_ID") == "B2");
-                Near(1000.0, Convert.ToDouble(Value(b2, "TOTPOP")), 1e-6);
-                Near(51000.0, Convert.ToDouble(Value(b2, "MEDINC")), 1e-6);
-                Assert.Equal(2, Convert.ToInt32(Value(b2, "ROW_ID")));
-                var km = Features(data.PathOf("Km.shp"));
-                Near(4e6, Area(km[0].Shape));
-                Near(4e6 / Area(b2.Shape) * 1000, Convert.ToDouble(Value(km[0], "TOTPOP")));
+                var b2 = cells.Single(c => (string)TestData.Value(c, "A_AREA_ID") == "B2");
+                Near(1000.0, Convert.ToDouble(TestData.Value(b2, "TOTPOP")), 1e-6);
+                Near(51000.0, Convert.ToDouble(TestData.Value(b2, "MEDINC")), 1e-6);
+                Assert.Equal(2, Convert.ToInt32(TestData.Value(b2, "ROW_ID")));
+                var km = TestData.Features(data.PathOf("Km.shp"));
+                Near(4e6, TestData.Area(km[0].Shape));
+                Near(4e6 / TestData.Area(b2.Shape) * 1000, Convert.ToDouble(TestData.Value(km[0], "TOTPOP")));
                 Assert.Contains("not a business data layer", TestData.Errors(Run("Grids", "#", "#", "-118.30 34.00 -118.22 34.04", "2", "Kilometers", data.PathOf("Stores.shp"), "TOTPOP", "TOTPOP", data.PathOf("No.shp"), "false")));
             }
         }
@@ -350,14 +329,14 @@ namespace dalraRa.Tests
                 var messages = Run("ThiessenPolygons", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", data.PathOf("Th.shp"));
 
                 Assert.Equal("", TestData.Errors(messages));
-                var polygons = Features(data.PathOf("Th.shp"));
+                var polygons = TestData.Features(data.PathOf("Th.shp"));
                 Assert.Equal(3, polygons.Count);
-                var stores = Features(data.PathOf("Stores.shp"));
+                var stores = TestData.Features(data.PathOf("Stores.shp"));
                 foreach (var s in stores)
-                    Assert.True(((IProximityOperator)Of(polygons, (string)Value(s, "STORE_ID"), 0).Shape).ReturnDistance(s.Shape) < 1e-6);
+                    Assert.True(((IProximityOperator)Of(polygons, (string)TestData.Value(s, "STORE_ID"), 0).Shape).ReturnDistance(s.Shape) < 1e-6);
                 var extent = GeomUtilities.BuildPolygon(((IGeoDataset)DataStore.OpenPath(data.PathOf("Stores.shp"))).Extent);
-                Near(Area(extent), polygons.Sum(p => Area(p.Shape)));
-                Assert.Contains("Far", (string)Value(Of(polygons, "S3", 0), "AREA_DESC"));
+                Near(TestData.Area(extent), polygons.Sum(p => TestData.Area(p.Shape)));
+                Assert.Contains("Far", (string)TestData.Value(Of(polygons, "S3", 0), "AREA_DESC"));
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using ESRI.ArcGIS.DataSourcesFile;
 using ESRI.ArcGIS.esriSystem;
@@ -95,6 +96,28 @@ namespace dalraRa.Tests
             for (int i = 0; i < messages.Count; i++)
                 if (messages.GetMessage(i).IsError()) text += messages.GetMessage(i).Description + "\n";
             return text;
+        }
+
+        /// <summary>The features of the feature class at the path.</summary>
+        public static List<IFeature> Features(string path)
+        {
+            IFeatureClass fc = DataStore.OpenPath(path);
+            var list = new List<IFeature>();
+            var cursor = fc.Search(null, false);
+            for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature()) list.Add(f);
+            return list;
+        }
+
+        public static object Value(IFeature f, string field) { return f.get_Value(f.Fields.FindField(field)); }
+
+        /// <summary>The area in square metres on the ground.</summary>
+        public static double Area(IGeometry g)
+        {
+            var c = (IGeometry)((IClone)g).Clone();
+            var center = ((IArea)c).Centroid;
+            center.Project(SR(4326));
+            c.Project(SpatialReferenceBase.CreateLocalProjection(center.X, center.Y));
+            return ((IArea)c).Area;
         }
 
         public void Dispose()
