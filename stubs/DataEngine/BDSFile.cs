@@ -65,7 +65,7 @@ namespace BDSLib
             public double DefaultTolerance { get; set; }
         }
 
-        private class FileHierarchy : IBDSHierarchy, IBDSIndexingParameters, IBDSHierarchyFile
+        private partial class FileHierarchy : IBDSHierarchy, IBDSIndexingParameters, IBDSHierarchyFile
         {
             public string Name { get; set; }
             public string FileName { get; set; }
