@@ -85,7 +85,7 @@ namespace dalraRa.Tests
             return TestData.Errors(TestData.Execute(tool, parameters));
         }
 
-        private static List<object[]> Rows(string folder, string table, params string[] fields)
+        internal static List<object[]> Rows(string folder, string table, params string[] fields)
         {
             var t = ((IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(folder, 0)).OpenTable(table);
             var rows = new List<object[]>();
