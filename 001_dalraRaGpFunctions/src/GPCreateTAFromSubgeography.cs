@@ -1468,8 +1468,10 @@ namespace dalraRa.GpFunctions
 			m_idxOutPercField = m_fieldMap.OrigName2FixedIndex(PERC_FIELD_NAME);
 			// m_idxOutBoundIDField stays -1 when there is no boundary ID field, and
 			// ExecuteFunction checks for that before writing it.
+			// A string boundary ID field is copied under its own name (see GetOutputFields).
+			IField bndField = m_boundaryIDFieldIndex != -1 ? m_inBoundaryFeatureClass.Fields.get_Field(m_boundaryIDFieldIndex) : null;
 			if (m_boundaryIDFieldIndex != -1)
-				m_idxOutBoundIDField = m_fieldMap.OrigName2FixedIndex(BOUNDARY_ID_FIELD_NAME);
+				m_idxOutBoundIDField = m_fieldMap.OrigName2FixedIndex(bndField.Type == esriFieldType.esriFieldTypeString ? bndField.Name : BOUNDARY_ID_FIELD_NAME);
 			else
 				m_idxOutBoundIDField = -1;
 
