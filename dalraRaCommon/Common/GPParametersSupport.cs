@@ -93,7 +93,7 @@ namespace dalraRa.Common
                 return NewParam(name, displayName, dataType, esriGPParameterDirection.esriGPParameterDirectionInput, defaultText);
             }
 
-            public IGPParameterEdit CreateOutputParam(string name, string displayName, IGPDataType dataType, string defaultText)
+            public IGPParameterEdit CreateOutputParam(string name, string displayName, IGPDataType dataType, string defaultText = "")
             {
                 return NewParam(name, displayName, dataType, esriGPParameterDirection.esriGPParameterDirectionOutput, defaultText);
             }

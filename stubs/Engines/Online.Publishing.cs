@@ -119,17 +119,21 @@ namespace dalraRa.Common.Portal
         }
 
         /// <summary>
-        /// Publishes the first feature layer of a map document as a hosted feature service of that name: a new item
-        /// holding a copy of the layer's data. The item's ID is the result.
+        /// Publishes the first feature layer of a map document (all its layers, each under its name) as a hosted feature
+        /// service of that name: a new item holding a copy of the layers' data. The item's ID is the result.
         /// </summary>
-        public static string PublishFeatureService(string mapFile, string serviceName)
+        public static string PublishFeatureService(string mapFile, string serviceName, bool allLayers = false)
         {
-            var layer = ESRI.ArcGIS.Carto.MapDocumentClass.ReadLayers(mapFile).First();
+            var layers = ESRI.ArcGIS.Carto.MapDocumentClass.ReadLayers(mapFile);
+            if (layers.Length == 0) throw new InvalidOperationException("The map has no layers to publish");
+            if (!allLayers) layers = layers.Take(1).ToArray();
             var itemID = Guid.NewGuid().ToString("N");
             var folder = Directory.CreateDirectory(ItemFolder(itemID)).FullName;
-            foreach (var file in Directory.GetFiles(layer[1], layer[2] + ".*"))
-                File.Copy(file, Path.Combine(folder, serviceName + Path.GetExtension(file)));
+            foreach (var layer in layers)
+                foreach (var file in Directory.GetFiles(layer[1], layer[2] + ".*"))
+                    File.Copy(file, Path.Combine(folder, (allLayers ? layer[0] : serviceName) + Path.GetExtension(file)));
             WriteItem(itemID, new Dictionary<string, string> { { "title", serviceName }, { "type", "Feature Service" }, { "url", folder + "/FeatureServer" } });
+            AdministeringArcGISOnlineHostedServices.FeatureServices.WriteDefinition(itemID, layers.Select(l => allLayers ? l[0] : serviceName));
             return itemID;
         }
     }
@@ -173,7 +177,7 @@ namespace dalraRa.Common
                 return Task.Run(() =>
                 {
                     SetProperty(itemID, "groups", string.Join(",", share.GroupIds));
-                    return SetProperty(itemID, "access", share.ShareWithOrganization ? "org" : "private");
+                    return SetProperty(itemID, "access", share.IsPublic ? "public" : share.ShareWithOrganization ? "org" : "private");
                 });
             }
 
@@ -282,21 +286,21 @@ namespace ESRI.ArcGIS.Geoprocessor
 
         /// <summary>
         /// Runs a tool of the supporting toolbox (when it is added): "BAPublishMXDAsFeatureServiceDC" (map document,
-        /// server connection, service name) publishes the map's layer as a hosted feature service; its output is the
-        /// item ID.
+        /// server connection, service name) publishes the map's layer as a hosted feature service, and
+        /// "BAPublishMXDAsFeatureService" all the map's layers; its output is the item ID.
         /// </summary>
         public static object Execute(this Geoprocessor gp, string toolName, IVariantArray values, ITrackCancel trackCancel)
         {
             var messages = new GPMessagesClass();
             var result = new GeoProcessorResult { Messages = messages, Status = esriJobStatus.esriJobFailed };
-            if (gp.ListToolboxes(Utilities.BASupportingToolboxName).Next() == null || toolName != "BAPublishMXDAsFeatureServiceDC")
+            if (gp.ListToolboxes(Utilities.BASupportingToolboxName).Next() == null || toolName != "BAPublishMXDAsFeatureServiceDC" && toolName != "BAPublishMXDAsFeatureService")
             {
                 messages.AddError(1, "Tool not found: " + toolName);
                 return result;
             }
             try
             {
-                result.Output = new GPStringClass { Value = PortalUtilities.PublishFeatureService((string)values.get_Element(0), (string)values.get_Element(2)) };
+                result.Output = new GPStringClass { Value = PortalUtilities.PublishFeatureService((string)values.get_Element(0), (string)values.get_Element(2), toolName == "BAPublishMXDAsFeatureService") };
                 result.Status = esriJobStatus.esriJobSucceeded;
             }
             catch (Exception e)
