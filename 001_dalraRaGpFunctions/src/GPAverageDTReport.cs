@@ -29,9 +29,9 @@ namespace dalraRa.GpFunctions
         protected const string METADATA_FILE = "AverageDTreports_ba.xml";
         protected const string REPORT_FILENAME = "AverageDriveTimeReport";
 
-        protected static string DISPLAY_NAME = RMW.GetStr("IDS_AVERAGEDT", typeof(GPAverageDTReport));
+        protected static string DISPLAY_NAME = RMW.GetStr("IDS_AVERAGEDT", typeof(GPQuickReports));
  
-        protected static string DESCRIPTION = RMW.GetStr("IDS_GENERATES_AVERAGEDT", typeof(GPAverageDTReport));
+        protected static string DESCRIPTION = RMW.GetStr("IDS_GENERATES_AVERAGEDT", typeof(GPQuickReports));
 
         public const string IN_BOUNDARY_LAYER = "InputFeatureLayer";
         public const string IN_STOREID_FIELD = "StoreIDField";

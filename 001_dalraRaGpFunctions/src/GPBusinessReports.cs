@@ -340,7 +340,7 @@ namespace dalraRa.GpFunctions
                 // a new folder instead of writing into an old one.
                 string folderName = IOUtilities.GetFreeFilename(outReportsFolder, fullOutRptName);
 
-                string repTitle = templateMeta.TemplateInfo.Title;
+                string repTitle = (string)templateMeta.TemplateInfo.Title;
                 // A non-empty boundary name replaces the template title as the report title.
                 if (boundaryName != "") repTitle = boundaryName;
 

@@ -65,7 +65,7 @@ namespace BAInterfaces
     /// <summary>A report made from a template: its folder, report, tables and images.</summary>
     public partial interface IReportMetadata
     {
-        string FolderPath { get; }
+        string FolderPath { get; set; }
         IReportInfo Report { get; }
         string SubTitle { get; set; }
         IList Tables { get; }

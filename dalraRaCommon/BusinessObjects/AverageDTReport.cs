@@ -12,25 +12,6 @@ using Nts = NetTopologySuite.Geometries;
 
 namespace BAInterfaces
 {
-    /// <summary>A boundary layer a report runs over: its areas, their store ID and description fields.</summary>
-    public partial interface IBoundaryInfo
-    {
-        ILayer Layer { get; set; }
-        IFeatureClass FeatureClass { get; set; }
-        string StoreIDField { get; set; }
-        string AreaDescField { get; set; }
-        bool UseSelectedFeatures { get; set; }
-    }
-
-    public partial class BoundaryInfo : IBoundaryInfo
-    {
-        public ILayer Layer { get; set; }
-        public IFeatureClass FeatureClass { get; set; }
-        public string StoreIDField { get; set; }
-        public string AreaDescField { get; set; }
-        public bool UseSelectedFeatures { get; set; }
-    }
-
     public partial interface IAverageDTReportBuilder
     {
         IFeatureLayer TALayer { get; set; }
