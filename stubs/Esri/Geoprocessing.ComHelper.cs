@@ -1,4 +1,5 @@
-// Stand-in for the desktop GIS host's geoprocessing dispatch object: gives the host's environment manager to code run outside a tool dialog.
+// Stand-in for the desktop GIS host's geoprocessing dispatch object, through which code outside a tool run reaches
+// the environment settings (a fresh set here: no host holds any), and for the load-only mode of a feature class.
 namespace ESRI.ArcGIS.Geoprocessing
 {
     public partial interface IGPComHelper
@@ -8,6 +9,16 @@ namespace ESRI.ArcGIS.Geoprocessing
 
     public partial class GpDispatchClass : IGPComHelper
     {
-        public IGPEnvironmentManager EnvironmentManager { get; } = new GPEnvironmentManagerClass();
+        private readonly IGPEnvironmentManager m_environments = new GPEnvironmentManagerClass();
+        public IGPEnvironmentManager EnvironmentManager { get { return m_environments; } }
+    }
+}
+
+namespace ESRI.ArcGIS.Geodatabase
+{
+    /// <summary>Loading many features at once; the stand-in's feature classes write each feature as it comes and do not offer it.</summary>
+    public partial interface IFeatureClassLoad
+    {
+        bool LoadOnlyMode { get; set; }
     }
 }
