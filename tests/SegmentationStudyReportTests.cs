@@ -9,7 +9,7 @@ namespace dalraRa.Tests
     /// <summary>The segmentation study reports run behind their licence check (Execute called directly).</summary>
     public class SegmentationStudyReportTests
     {
-        /// <summary>Runs the tool with the values given by parameter name, a title, the output folder "out" and a text report.</summary>
+        /// <summary>Validates (as the host does) and runs the tool with the values given by parameter name, a title, the output folder "out" and a text report.</summary>
         private static string Run(TestData d, string toolName, params (string, string)[] values)
         {
             var tool = FunctionFactoryClass.Instance.GetFunction(toolName);
@@ -22,7 +22,53 @@ namespace dalraRa.Tests
                 foreach (var (name, text) in all)
                     if (p.Name == name) p.Value = p.DataType.CreateValue(text);
             }
+            tool.Validate(parameters, true, new ESRI.ArcGIS.Geoprocessing.GPEnvironmentManagerClass());
             return TestData.Errors(TestData.Execute(tool, parameters));
+        }
+
+        /// <summary>
+        /// A data set whose segments (1 to 4) come from the data engine's folder, with the target group "lifemode"
+        /// (High: 1, 2; Low: 3, 4), a base profile of 100, 200, 300, 400 and a target profile of 30, 10, 5, 5.
+        /// </summary>
+        private static RegistryScope Segments(TestData d)
+        {
+            var demog = Directory.CreateDirectory(d.PathOf("demog")).FullName;
+            File.WriteAllText(Path.Combine(demog, "variables.csv"), "NAME,ALIAS,TYPE\nTOTPOP,Total Population,SUM\n");
+            File.WriteAllText(Path.Combine(demog, "segments.csv"), "CODE,NAME\n1,Urban Chic\n2,Rustic Outposts\n3,Metro Renters\n4,Senior Styles\n");
+            TapestryProfileTests.Profile(d.PathOf("Base"), 100, 200, 300, 400);
+            TapestryProfileTests.Profile(d.PathOf("Customers"), 30, 10, 5, 5);
+            var scope = new RegistryScope()
+                .Set("Properties", "Default Dataset ID", "SEGSTUDY")
+                .Set("Properties", "RepositoryDir", d.PathOf("repo"))
+                .Set(@"Datasets\SEGSTUDY", "DemographyDataDir1", demog);
+            TapestryProfileTests.TargetGroup(Path.Combine(dalraRa.GpFunctions.SegTGsUtilities.GetTargetGroupsFolderPath(), "lifemode"), ("High", new[] { "1", "2" }), ("Low", new[] { "3", "4" }));
+            return scope;
+        }
+
+        private static string[] Descriptions(TestData d, string table)
+        {
+            return TapestryProfileTests.Rows(d.PathOf("out"), table, "DESCR").ConvertAll(r => (string)r[0]).ToArray();
+        }
+
+        [Fact]
+        public void CoreDevelopmentalSegments_SplitsTheSegmentsByThresholdsOrByTargets()
+        {
+            using (var d = new TestData())
+            using (Segments(d))
+            {
+                // target shares 60, 20, 10, 10 %; base shares 10, 20, 30, 40 %; indexes 600, 100, 33.3, 25
+                Assert.Equal("", Run(d, "CoreDevelopmentalSegments", ("BaseProfile", d.PathOf("Base")), ("TargetProfile", d.PathOf("Customers")),
+                    ("SegmentMethod", "Use Threshold Values"), ("IndexThreshold", "110"), ("PenetrationThreshold", "15"), ("TargetGroup", "lifemode")));
+                var core = TapestryProfileTests.Rows(d.PathOf("out"), "core_table");
+                Assert.Equal(new object[] { "Core", "1 Urban Chic", 30.0, 100.0, 60.0, 10.0, 30.0, 600.0 }, core[0]);
+                Assert.Single(core);
+                Assert.Equal(new[] { "2 Rustic Outposts" }, Descriptions(d, "dev_table"));
+
+                Assert.Equal("", Run(d, "CoreDevelopmentalSegments", ("BaseProfile", d.PathOf("Base")), ("TargetProfile", d.PathOf("Customers")),
+                    ("SegmentMethod", "Use Target Group"), ("TargetGroup", "lifemode"), ("CoreTarget", "Low"), ("DevelopmentalTarget", "High")));
+                Assert.Equal(new[] { "3 Metro Renters", "4 Senior Styles" }, Descriptions(d, "core_table"));
+                Assert.Equal(new[] { "1 Urban Chic", "2 Rustic Outposts" }, Descriptions(d, "dev_table"));
+            }
         }
 
         private static string MatchLevel(TestData d, string field, params string[] levels)

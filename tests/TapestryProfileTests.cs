@@ -36,7 +36,7 @@ namespace dalraRa.Tests
                 .Set(tgs + "urban", "ShortName", "Urban");
         }
 
-        private static void TargetGroup(string folder, params (string name, string[] codes)[] targets)
+        internal static void TargetGroup(string folder, params (string name, string[] codes)[] targets)
         {
             var tg = new TargetGroupMetadataClass("demog");
             foreach (var (name, codes) in targets)
@@ -48,7 +48,7 @@ namespace dalraRa.Tests
             tg.Serialize(Directory.CreateDirectory(folder).FullName);
         }
 
-        private static void Profile(string folder, params long[] counts)
+        internal static void Profile(string folder, params long[] counts)
         {
             var p = new SegProfileMetadataClass("demog");
             string[] names = { "Urban Chic", "Rustic Outposts", "Metro Renters", "Senior Styles" };

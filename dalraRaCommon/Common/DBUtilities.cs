@@ -29,6 +29,7 @@ namespace dalraRa.Common
             PGDB_WS = PersonalGDB,
             Personal = PersonalGDB,
             AccessWorkspace = PersonalGDB,
+            bwMDB = PersonalGDB,
             ShapefileWorkspace = Shapefile,
             FileGDBWorkspace = FileGDB,
         }

@@ -226,6 +226,7 @@ namespace dalraRa.Common
         public class TargetInfo
         {
             public string Name;
+            public string TargetName { get { return Name; } }
             [XmlArrayItem(typeof(ClusterInfo))]
             public ArrayList Clusters = new ArrayList();
         }
