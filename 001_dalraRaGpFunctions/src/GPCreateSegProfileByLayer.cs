@@ -671,7 +671,7 @@ namespace dalraRa.GpFunctions
 
                 for (int k = 0; k < cluster_codes.Count; k++)
                 {
-                    ClusterInfo info = task.GetClusterInfo(cluster_codes[k]);
+                    var info = task.GetClusterInfo(cluster_codes[k]);
 
                     ProfileDataClass.ClusterDataClass aCluster = new ProfileDataClass.ClusterDataClass();
                     aCluster.ID = info.ClusterID;

@@ -90,6 +90,8 @@ namespace dalraRa.FunctionFactory
              new GPFuncInfo("dalraRa.BA9ThematicMapping.GPThematicMappingChart"),
              new GPFuncInfo("dalraRa.Analysis.GPDemoCustomerProspecting"),
              new GPFuncInfo("dalraRa.Analysis.GPPCACustomerProspecting"),
+             new GPFuncInfo("dalraRa.Analysis.GPPCAClasses"),
+             new GPFuncInfo("dalraRa.Analysis.GPPCAComparisonReport"),
              new GPFuncInfo("dalraRa.Analysis.GPCustomerProfiling"),
              new GPFuncInfo("dalraRa.Analysis.GPHighestQualityReport"),
              new GPFuncInfo("dalraRa.BA9Segmentation.GPClusterPenetrationMap"),
