@@ -830,7 +830,7 @@ namespace dalraRa.GpFunctions
 						// Here the rank groups candidates that have the same TOTAL. A new rank
 						// starts each time the TOTAL changes from the previous row, so the number
 						// of distinct TOTAL values becomes the class count for symbology.
-						int criterionVal = rankedTotal.Length - (int)rankedTotal[position];
+						int criterionVal = (int)rankedTotal[position];
 						m_outFeatureBuffer.set_Value( totalFieldIdx, criterionVal );
 						
 						if ( numOfFieldsInTOTALcolumn != criterionVal )
@@ -1217,7 +1217,7 @@ namespace dalraRa.GpFunctions
                         var summary = chunk[j].Summary;
                         // A feature with no summary, for example when there is no calculation
                         // method, gets 0 for every demographic variable.
-                        double value = summary != null ? summary.get_Value(curField.Name) : 0;
+                        double value = summary != null ? Convert.ToDouble(summary.get_Value(curField.Name)) : 0;
                         if (m_masterID != oid || m_inputMasterSiteLayer != null)
                         {
                             sampleMatrix[i, curIndexInSampleMatrix] = value;
@@ -1464,7 +1464,7 @@ namespace dalraRa.GpFunctions
                 }
                 else
                 {
-                    masterVector[i] = summary.get_Value(curField.Name);
+                    masterVector[i] = Convert.ToDouble(summary.get_Value(curField.Name));
                 }
             }
 
