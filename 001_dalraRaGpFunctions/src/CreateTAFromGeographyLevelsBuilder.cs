@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using BACommonInterfacesLib;
 using dalraRa.BACommon.Utilities;
 using ProgressHelper = dalraRa.BACommon.Utilities.ProgressHelper;
+using FieldMapUtils = dalraRa.Common.FieldMapUtils;
 using dalraRa.Common;
 using static dalraRa.Common.BaseGPFunction;
 using ESRI.ArcGIS.Carto;

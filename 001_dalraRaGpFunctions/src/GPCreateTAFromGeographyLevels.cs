@@ -419,7 +419,7 @@ namespace dalraRa.GpFunctions
 							if(!string.IsNullOrEmpty(listOfIDs))
 								{
 									BACommonInterfacesLib.IDataQuery dataQuery = DatasetUtilities.GetBADataQuery();
-									string fileName = dataQuery.get_FeatureClass(glLevelID, DatasetUtilities.CurrentDatasetID);
+									var fileName = dataQuery.get_FeatureClass(glLevelID, DatasetUtilities.CurrentDatasetID);
 
                                     string l_Dir = dataQuery.get_FullPath(glLevelID, DatasetUtilities.CurrentDatasetID);
                                     string path = System.IO.Path.GetFullPath(l_Dir); // full path without trailing slashes

@@ -8,7 +8,7 @@ using ESRI.ArcGIS.DataSourcesGDB;
 using ESRI.ArcGIS.DataSourcesFile;
 using ESRI.ArcGIS.Geoprocessing;
 using System.Runtime.InteropServices;
-using dalraRa.GpFunctions.GPCreateTAFromSubgeography;
+using static dalraRa.GpFunctions.GPCreateTAFromSubgeography;
 using dalraRa.Common;
 using dalraRa.Common.GEClient;
 using dalraRa.Common.ApplicationEnvironments;
@@ -18,7 +18,7 @@ using BABusinessObjects;
 using BACommonInterfacesLib;
 using System.IO;
 using ESRI.ArcGIS.Geometry;
-using dalraRa.Common.MetadataValues;
+using static dalraRa.Common.MetadataValues;
 
 #endregion
 

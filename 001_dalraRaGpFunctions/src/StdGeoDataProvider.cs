@@ -8,6 +8,8 @@ using ESRI.ArcGIS.Geodatabase;
 using dalraRa.Common;
 using ESRI.ArcGIS.Carto;
 using BDSLib;
+using dalraRa.Common.GEClient;
+using GEClient = dalraRa.Common.GEClient;
 
 namespace dalraRa.GpFunctions
 {

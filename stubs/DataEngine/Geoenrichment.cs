@@ -61,8 +61,8 @@ namespace dalraRa.Common.GEClient
     /// <summary>The values of one area by variable name.</summary>
     public partial class OnlineDemocalcSummary
     {
-        internal readonly Dictionary<string, double> Values = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-        public double get_Value(string name) { return Values[name]; }
+        public readonly Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        public double get_Value(string name) { return Convert.ToDouble(Values[name]); }
     }
 
     public partial class OnlineDemocalcFeature

@@ -51,12 +51,12 @@ namespace BDSLib
     public partial interface IBDSReader
     {
         /// <summary>The layer's main table.</summary>
-        object MainLayer { get; }
+        IBDSTable MainLayer { get; }
     }
 
     public partial interface IBDSTable
     {
-        object DataSourceInfo { get; }
+        IBDSDataSourceInfo DataSourceInfo { get; }
     }
 
     /// <summary>The fields that name a unit of the layer: its ID ("ID") and name ("NAME"), "" when it has none.</summary>
@@ -68,8 +68,8 @@ namespace BDSLib
 
     public partial class BDSReaderClass : IBDSTable, IBDSDataSourceInfo
     {
-        public object MainLayer { get { return this; } }
-        public object DataSourceInfo { get { return this; } }
+        public IBDSTable MainLayer { get { return this; } }
+        public IBDSDataSourceInfo DataSourceInfo { get { return this; } }
         public string IDFieldName { get { return FeatureClass.FindField("ID") >= 0 ? "ID" : ""; } }
         public string NameFieldName { get { return FeatureClass.FindField("NAME") >= 0 ? "NAME" : ""; } }
     }

@@ -97,7 +97,7 @@ namespace dalraRa.Common.Portal
         }
 
         /// <summary>The data collection's title and fields as JSON.</summary>
-        public static string DCMetadataToSimpleJSON(dalraRa.ReportTemplates.FusionReportMeta dataCollection, Func<string, dalraRa.Common.GEClient.GEHierarchy> getCountryHierarchy)
+        public static string DCMetadataToSimpleJSON(dalraRa.ReportTemplates.FusionReportMeta dataCollection, string countryHierarchy)
         {
             var fields = dataCollection.Calculators.OfType<dalraRa.ReportTemplates.FeatureServiceMeta>().SelectMany(c => c.FieldGroups.SelectMany(g => g));
             return "{\"title\":\"" + Escape(dataCollection.Title) + "\",\"fields\":[" + string.Join(",", fields.Select(f => "\"" + Escape(f.Name) + "\"")) + "]}";
@@ -249,10 +249,10 @@ namespace dalraRa.Common.GEClient
 {
     public static partial class Geoenrichment
     {
-        /// <summary>The hierarchy of the country: its default one.</summary>
-        public static GEHierarchy GetCountryHierarchy(string countryID)
+        /// <summary>The ID of the hierarchy of the user's country: its default one (null when it has none).</summary>
+        public static string GetCountryHierarchy
         {
-            return GetCountryDefaultHierarchy(DefaultCountryInfo);
+            get { var h = GetCountryDefaultHierarchy(DefaultCountryInfo); return h == null ? null : h.id; }
         }
     }
 }

@@ -129,14 +129,12 @@ namespace dalraRa.Common.GEClient
     }
 
     /// <summary>Variables by name; an unknown name throws.</summary>
-    public partial class VariableCollection
+    public partial class VariableCollection : Dictionary<string, Variable>
     {
-        private readonly Dictionary<string, Variable> m_items;
-        internal VariableCollection(IEnumerable<Variable> items)
+        internal VariableCollection(IEnumerable<Variable> items) : base(StringComparer.OrdinalIgnoreCase)
         {
-            m_items = items.ToDictionary(v => v.Name, StringComparer.OrdinalIgnoreCase);
+            foreach (var v in items) Add(v.Name, v);
         }
-        public Variable this[string name] { get { return m_items[name]; } }
     }
 
     public static partial class Geoenrichment
