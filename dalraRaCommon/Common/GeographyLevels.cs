@@ -38,15 +38,6 @@ namespace dalraRa.Common
         }
     }
 
-    public partial class FeatureWrap
-    {
-        /// <summary>The layer the feature is read from.</summary>
-        public FeatureLayerWrap LayerWrap
-        {
-            get { return new FeatureLayerWrap(new FeatureLayerClass { FeatureClass = (IFeatureClass)Feature.Class }); }
-        }
-    }
-
     public partial class FeatureCursorWrap : IDisposable
     {
         /// <summary>A cursor stands before its first feature until it is read.</summary>

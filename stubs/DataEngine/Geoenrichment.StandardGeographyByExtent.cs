@@ -18,10 +18,7 @@ namespace dalraRa.Common.GEClient
         /// </summary>
         public static IEnumerable<OnlineDemocalcFeature> GetStandardGeographiesByExtent(IGeometry extent, string layerID, IEnumerable<Variable> variables)
         {
-            var hierarchy = BDSData.Hierarchy;
-            var level = Enumerable.Range(0, hierarchy.LevelCount).Where(i => string.Equals(hierarchy.get_Level(i).ID, layerID, StringComparison.OrdinalIgnoreCase))
-                .Select(i => hierarchy.GetLevel(i)).FirstOrDefault();
-            if (level == null) throw new InvalidOperationException("The standard geography service has no level '" + layerID + "'.");
+            var level = StandardGeographyLevel(layerID);
             var reader = new BDSReaderClass(level);
             int id = level.FindField(reader.IDFieldName), name = level.FindField(reader.NameFieldName);
             var vars = variables.Select(v => new KeyValuePair<string, int>(v.Name, level.FindField(v.Name))).ToList();
