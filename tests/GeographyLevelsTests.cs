@@ -1,0 +1,140 @@
+using System;
+using System.IO;
+using System.Linq;
+using dalraRa.FunctionFactory;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using Xunit;
+
+namespace dalraRa.Tests
+{
+    /// <summary>Trade areas made of standard geography units (picked by ID from a table), and the units of a level in an extent.</summary>
+    public class GeographyLevelsTests
+    {
+        /// <summary>A data folder with one level, "Zips": three squares of 0.1 degrees in a row (Z1 A, Z2 B, Z3 C).</summary>
+        private static RegistryScope DataSet(TestData data)
+        {
+            var dir = data.PathOf("demog");
+            Directory.CreateDirectory(dir);
+            File.WriteAllLines(Path.Combine(dir, "variables.csv"), new[] { "NAME,ALIAS,TYPE", "TOTPOP,Total Population,SUM" });
+            var ws = (IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(dir, 0);
+            IFieldsEdit fields = new FieldsClass();
+            fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = TestData.SR(4326) } });
+            fields.AddField(new FieldClass { Name = "ID", Type = esriFieldType.esriFieldTypeString, Length = 10 });
+            fields.AddField(new FieldClass { Name = "NAME", Type = esriFieldType.esriFieldTypeString, Length = 10 });
+            fields.AddField(new FieldClass { Name = "TOTPOP", Type = esriFieldType.esriFieldTypeDouble });
+            var zips = ws.CreateFeatureClass("Zips", fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
+            for (int i = 0; i < 3; i++)
+            {
+                double x = -118.3 + 0.1 * i;
+                TestData.Add(zips, TestData.Polygon(TestData.SR(4326), x, 34.0, x, 34.1, x + 0.1, 34.1, x + 0.1, 34.0), "Z" + (i + 1), "ABC".Substring(i, 1), 1000.0 * (i + 1));
+            }
+            DataStore.SaveAll();
+            File.WriteAllLines(data.PathOf("units.csv"), new[] { "STORE,UNIT,SALES", "S1,Z1,10", "S1,Z2,20", "S2,Z2,30", "S2,Z3,40", "S2,Z3,5" });
+            return new RegistryScope().Set("Properties", "Default Dataset ID", "GEOTEST").Set(@"Datasets\GEOTEST", "DemographyDataDir1", dir);
+        }
+
+        [Fact]
+        public void CreateTAFromGeographyLevelsMakesAnAreaOfEachUnitOfEachStore()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateTAFromGeographyLevels");
+                var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("demog/Zips.shp"), "ID", data.PathOf("units.csv"), "UNIT",
+                    "USE_FIRST_FEATURE", data.PathOf("TA.shp"), "true", "STORE", "false"));
+                Assert.Equal("", TestData.Errors(messages));
+                var areas = TestData.Features(data.PathOf("TA.shp"))
+                    .Select(f => TestData.Value(f, "STORE") + " " + TestData.Value(f, "UNIT") + " " + TestData.Value(f, "NAMES") + " " + TestData.Value(f, "SALES"))
+                    .OrderBy(s => s).ToArray();
+                // Z3 of S2 stands twice in the table: its first row is taken.
+                Assert.Equal(new[] { "S1 Z1 A 10", "S1 Z2 B 20", "S2 Z2 B 30", "S2 Z3 C 40" }, areas);
+            }
+        }
+
+        [Fact]
+        public void DissolvedUnitsMakeOneAreaAStoreWithTheSummedValues()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateTAFromGeographyLevels");
+                var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("demog/Zips.shp"), "ID", data.PathOf("units.csv"), "UNIT",
+                    "SUMMARIZE_FIELDS", data.PathOf("TAD.shp"), "true", "STORE", "true"));
+                Assert.Equal("", TestData.Errors(messages));
+                var areas = TestData.Features(data.PathOf("TAD.shp")).OrderBy(f => (string)TestData.Value(f, "STORE")).ToList();
+                Assert.Equal(new object[] { "S1", "S2" }, areas.Select(f => TestData.Value(f, "STORE")));
+                Assert.Equal(new[] { 30.0, 75.0 }, areas.Select(f => Convert.ToDouble(TestData.Value(f, "SALES"))));
+                // two units of 0.1 x 0.1 degrees each: one area of twice a unit's size
+                var unit = TestData.Area(TestData.Polygon(TestData.SR(4326), -118.3, 34.0, -118.3, 34.1, -118.2, 34.1, -118.2, 34.0));
+                Assert.Equal(2 * unit, TestData.Area(areas[0].Shape), 2 * unit * 0.01);
+            }
+        }
+
+        [Fact]
+        public void AnEmptyUnitsTableOrLevelStopsTheRunWithTheToolsError()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                File.WriteAllLines(data.PathOf("none.csv"), new[] { "STORE,UNIT,SALES" });
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateTAFromGeographyLevels");
+                var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("demog/Zips.shp"), "ID", data.PathOf("none.csv"), "UNIT",
+                    "USE_FIRST_FEATURE", data.PathOf("E1.shp"), "true", "STORE", "false"));
+                Assert.Contains("80127", TestData.Errors(messages));
+                Assert.False(File.Exists(data.PathOf("E1.shp")));
+
+                var empty = data.CreateFeatureClass("Empty", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("ID", esriFieldType.esriFieldTypeString));
+                DataStore.SaveAll();
+                tool = FunctionFactoryClass.Instance.GetFunction("CreateTAFromGeographyLevels");
+                messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("Empty.shp"), "ID", data.PathOf("units.csv"), "UNIT",
+                    "USE_FIRST_FEATURE", data.PathOf("E2.shp"), "true", "STORE", "false"));
+                Assert.Contains("80126", TestData.Errors(messages));
+            }
+        }
+
+        [Fact]
+        public void OnlineStandardGeographyLevelsGiveTheServicesUnitsAndRefuseAnUnknownLevel()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("GPCreateTAFromOnlineStandardGeographyLevels");
+                var messages = TestData.Execute(tool, TestData.Values(tool, "Zips", data.PathOf("units.csv"), "UNIT", "USE_FIRST_FEATURE",
+                    data.PathOf("OTA.shp"), "true", "STORE", "false"));
+                Assert.Equal("", TestData.Errors(messages));
+                var areas = TestData.Features(data.PathOf("OTA.shp")).OrderBy(f => TestData.Value(f, "STORE") + " " + TestData.Value(f, "UNIT")).ToList();
+                Assert.Equal(new object[] { "A", "B", "B", "C" }, areas.Select(f => TestData.Value(f, "NAMES")));
+                // the unit's shape as the service hands it (WGS 1984 rings): Z3 runs from -118.1 to -118.0
+                var env = areas[3].Shape.Envelope;
+                Assert.Equal(-118.1, env.XMin, 6);
+                Assert.Equal(-118.0, env.XMax, 6);
+
+                tool = FunctionFactoryClass.Instance.GetFunction("GPCreateTAFromOnlineStandardGeographyLevels");
+                // the host validates first: the levels of the service become the parameter's domain
+                var parameters = TestData.Values(tool, "Tracts", data.PathOf("units.csv"), "UNIT", "USE_FIRST_FEATURE", data.PathOf("OTA2.shp"), "true", "STORE", "false");
+                tool.Validate(parameters, false, new ESRI.ArcGIS.Geoprocessing.GPEnvironmentManagerClass());
+                messages = TestData.Execute(tool, parameters);
+                Assert.Contains("not a member of Zips", TestData.Errors(messages));
+                Assert.False(File.Exists(data.PathOf("OTA2.shp")));
+            }
+        }
+
+        [Fact]
+        public void GeographyLevelsByExtentWritesTheUnitsMeetingTheExtentWithTheirValues()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                var extent = data.CreateFeatureClass("Extent", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("NAME", esriFieldType.esriFieldTypeString));
+                TestData.Add(extent, TestData.Polygon(TestData.SR(4326), -118.25, 34.02, -118.25, 34.08, -118.15, 34.08, -118.15, 34.02), "x");
+                DataStore.SaveAll();
+                var tool = FunctionFactoryClass.Instance.GetFunction("GeographyLevelsByExtent");
+                var messages = TestData.Execute(tool, TestData.Values(tool, "Zips", "TOTPOP", data.PathOf("GL.shp"), "#", "#", "#", data.PathOf("Extent.shp")));
+                Assert.Equal("", TestData.Errors(messages));
+                var units = TestData.Features(data.PathOf("GL.shp")).Select(f => TestData.Value(f, "ID") + " " + TestData.Value(f, "NAME") + " " + Convert.ToDouble(TestData.Value(f, "TOTPOP"))).OrderBy(s => s);
+                Assert.Equal(new[] { "Z1 A 1000", "Z2 B 2000" }, units);
+            }
+        }
+    }
+}
