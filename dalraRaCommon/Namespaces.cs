@@ -89,3 +89,18 @@ namespace dalraRa.Controls.ReportItems.ProfileReportItemData
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.InformationEngine
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace BAChart
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.GUI.AFL
+{
+    internal static class NamespaceOfTheProduct { }
+}

@@ -12,7 +12,24 @@ namespace dalraRa.Tests
     /// <summary>Find similar on small sites made for each test.</summary>
     public class FindSimilarTests
     {
-        private static IPolygon Square(double x, double y, double side)
+        /// <summary>The demographic data: two squares of 0.1 degree side, TOTPOP 1000 and 3000; the data set names its folder.</summary>
+        internal static RegistryScope Tracts(TestData data)
+        {
+            var dir = data.PathOf("demog");
+            Directory.CreateDirectory(dir);
+            var ws = (IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(dir, 0);
+            IFieldsEdit fields = new FieldsClass();
+            fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = TestData.SR(4326) } });
+            fields.AddField(new FieldClass { Name = "TOTPOP", Type = esriFieldType.esriFieldTypeDouble });
+            var tracts = ws.CreateFeatureClass("Tracts", fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
+            TestData.Add(tracts, Square(0, 0, 0.1), 1000.0);
+            TestData.Add(tracts, Square(0.1, 0, 0.1), 3000.0);
+            DataStore.SaveAll();
+            File.WriteAllLines(Path.Combine(dir, "variables.csv"), new[] { "NAME,ALIAS,TYPE", "TOTPOP,Total Population,SUM" });
+            return new RegistryScope().Set("Properties", "Default Dataset ID", "FSTEST").Set(@"Datasets\FSTEST", "DemographyDataDir1", dir);
+        }
+
+        internal static IPolygon Square(double x, double y, double side)
         {
             return TestData.Polygon(TestData.SR(4326), x, y, x, y + side, x + side, y + side, x + side, y, x, y);
         }
@@ -70,25 +87,15 @@ namespace dalraRa.Tests
         {
             using (var data = new TestData())
             {
-                var dir = data.PathOf("demog");
-                Directory.CreateDirectory(dir);
-                var ws = (IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(dir, 0);
-                IFieldsEdit fields = new FieldsClass();
-                fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = TestData.SR(4326) } });
-                fields.AddField(new FieldClass { Name = "TOTPOP", Type = esriFieldType.esriFieldTypeDouble });
-                var tracts = ws.CreateFeatureClass("Tracts", fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
-                TestData.Add(tracts, Square(0, 0, 0.1), 1000.0);
-                TestData.Add(tracts, Square(0.1, 0, 0.1), 3000.0);
                 var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("NAME", esriFieldType.esriFieldTypeString));
                 TestData.Add(stores, TestData.Point(0.05, 0.05), "West");
                 TestData.Add(stores, TestData.Point(0.15, 0.05), "East");
                 TestData.Add(stores, TestData.Point(0.04, 0.06), "West2");
                 DataStore.SaveAll();
-                File.WriteAllLines(Path.Combine(dir, "variables.csv"), new[] { "NAME,ALIAS,TYPE", "TOTPOP,Total Population,SUM" });
-                using (new RegistryScope().Set("Properties", "Default Dataset ID", "FSTEST").Set(@"Datasets\FSTEST", "DemographyDataDir1", dir))
+                using (Tracts(data))
                 {
                     var tool = Tool();
-                    string tractsPath = Path.Combine(dir, "Tracts.shp");
+                    string tractsPath = data.PathOf("demog/Tracts.shp");
                     var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("Stores.shp"), "0: West", data.PathOf("Out.shp"), "1", "Miles",
                         tractsPath, "false", "#", tractsPath + " TOTPOP #", "0", "3"));
                     Assert.Equal("", TestData.Errors(messages));

@@ -18,6 +18,7 @@ using dalraRa.InformationEngine;
 using BDSLib;
 using BAChart;
 using dalraRa.BACommon.Utilities;
+using ProgressHelper = dalraRa.BACommon.Utilities.ProgressHelper;
 using dalraRa.GUI.AFL;
 
 namespace dalraRa.GpFunctions
