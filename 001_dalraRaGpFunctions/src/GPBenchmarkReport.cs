@@ -18,7 +18,6 @@ using Microsoft.Win32;
 using dalraRa.ReportingRuntime;
 using dalraRa.BDSCore;
 using dalraRa.BDSCore.IO;
-using dalraRa.Utilities;
 using BABusinessObjectsLib;
 using BDSLib;
 using BAInterfaces;
@@ -26,6 +25,8 @@ using BACommonInterfacesLib;
 using System.Windows.Forms;
 using dalraRa.Common.TradeAreaAnalyst;
 using GeoEnrichmentSummaries;
+using dalraRa.Common.GEClient;
+using GEClient = dalraRa.Common.GEClient;
 using ESRI.ArcGIS.Geoprocessing;
 // end ba references
 

@@ -345,7 +345,7 @@ namespace dalraRa.GpFunctions
 						styleParam.IsBold = true;
 					}
 
-					var curIdx = (int)(m_support.IsColumnsOrientation ? rowIdx : curRowIdx);
+					var curIdx = (int)(m_support.IsColumnsOrientation ? rowIdx : (int)curRowIdx);
 					// BenchIndex is counted from the first data field, and index 1 is the header,
 					// so the benchmark line sits at index BenchIndex + 2. A negative BenchIndex
 					// means no row or column gets highlighted.

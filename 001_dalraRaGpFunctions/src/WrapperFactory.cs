@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using dalraRa.Common;
-using dalraRa.Common.ReportTemplateMetadata;
+using static dalraRa.Common.ReportTemplateMetadata;
 using dalraRa.ReportingRuntime;
 using dalraRa.ReportTemplates;
 using ESRI.ArcGIS.esriSystem;

@@ -31,6 +31,7 @@ namespace dalraRa.Common
             AccessWorkspace = PersonalGDB,
             ShapefileWorkspace = Shapefile,
             FileGDBWorkspace = FileGDB,
+            File = Shapefile,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>

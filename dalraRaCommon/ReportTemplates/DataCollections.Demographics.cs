@@ -204,6 +204,7 @@ namespace BABusinessObjectsLib
     public enum esriBADemoCalcMethods
     {
         esriBADMGeographyExplorer,
+        esriBADemoCalcMethodStdGeoLevelBasedAreas,
     }
 
     /// <summary>A summary that more values can be added to.</summary>

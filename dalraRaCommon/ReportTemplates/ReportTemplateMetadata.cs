@@ -244,7 +244,7 @@ namespace dalraRa.Common
         public partial class ReportInfo : IReportInfo
         {
             public string Title { get; set; }
-            public string FileName { get; set; }
+            public string FileName { get; set; } = "";
             public string TemplateName { get; set; }
         }
 

@@ -8,6 +8,7 @@ namespace BDSLib
         esriCalculationValueTypeNumber = 0,
         esriCalculationValueTypeCurrency = 1,
         esriCalculationValueTypePercent = 2,
+        esriCalcValueTypeSum = esriCalculationValueTypeCurrency,
     }
 
     public partial interface IBDSSummarizationDefaults

@@ -115,7 +115,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         public string Name { get { return "GPValueTable"; } }
         public string DisplayName { get { return "Value Table"; } }
         public UID ControlCLSID { get; set; }
-        public void AddDataType(IGPDataType dataType, string name, int width, IGPDomain domain) { m_types.Add(dataType); }
+        public void AddDataType(IGPDataType dataType, string name, int width, IGPDomain domain) { m_types.Add(dataType); m_names.Add(name); }
 
         public IGPValue CreateValue(string text)
         {
