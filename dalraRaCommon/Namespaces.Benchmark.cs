@@ -15,11 +15,6 @@ namespace dalraRa.Reports
     internal static class NamespaceOfTheProduct { }
 }
 
-namespace dalraRa.Metadata
-{
-    internal static class NamespaceOfTheProduct { }
-}
-
 namespace dalraRa.BDSCore
 {
     internal static class NamespaceOfTheProduct { }
