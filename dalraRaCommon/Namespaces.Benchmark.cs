@@ -10,11 +10,6 @@ namespace dalraRa.Integration
     internal static class NamespaceOfTheProduct { }
 }
 
-namespace dalraRa.Reports
-{
-    internal static class NamespaceOfTheProduct { }
-}
-
 namespace dalraRa.BDSCore
 {
     internal static class NamespaceOfTheProduct { }
