@@ -1,14 +1,23 @@
-// Stand-in for the online enrichment service's variable lists: a list is also reached as a dictionary by name.
-using System;
+// Stand-in for the online portal and its geoenrichment service: the portal's name and the variables of a country with the fields asked for.
 using System.Collections.Generic;
 
 namespace dalraRa.Common.GEClient
 {
-    public partial class VariableCollection
+    public static partial class ArcGISOnline
     {
-        public static implicit operator Dictionary<string, Variable>(VariableCollection collection)
+        public partial class ArcGISOnlineInfo
         {
-            return new Dictionary<string, Variable>(collection.m_items, StringComparer.OrdinalIgnoreCase);
+            /// <summary>The portal signed in to: here the folder that stands in for it.</summary>
+            public string Portal { get { return dalraRa.Common.Portal.PortalUtilities.ContentFolder; } }
+        }
+    }
+
+    public static partial class Geoenrichment
+    {
+        /// <summary>The variables of the country; each carries all its fields here, whichever are asked for.</summary>
+        public static IEnumerable<Variable> GetAllCountrySummarizations(CountryInfo country, string[] fields, bool includeHidden, bool includeCategories)
+        {
+            return GetAllCountrySummarizations(country);
         }
     }
 }
