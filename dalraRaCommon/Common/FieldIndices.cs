@@ -9,3 +9,15 @@ namespace dalraRa.Common
         public FieldIndices() : base(StringComparer.OrdinalIgnoreCase) { }
     }
 }
+
+namespace dalraRa.Common
+{
+    /// <summary>The position of each field of a fields collection, by name.</summary>
+    public partial class FieldsIndexes : FieldIndices
+    {
+        public FieldsIndexes(ESRI.ArcGIS.Geodatabase.IFields fields)
+        {
+            for (int i = 0; i < fields.FieldCount; i++) this[fields.get_Field(i).Name] = i;
+        }
+    }
+}
