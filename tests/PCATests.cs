@@ -1,6 +1,13 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
+using dalraRa.Common;
 using dalraRa.FunctionFactory;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using Microsoft.Win32;
 using Xunit;
 
 namespace dalraRa.Tests
@@ -8,6 +15,121 @@ namespace dalraRa.Tests
     /// <summary>The principal-component clusters of a table's variables, and the comparison of two cluster files.</summary>
     public class PCATests
     {
+        private static readonly double[] Size = { 1000, 1500, 800, 2200, 1300, 1900, 600, 2500, 1700, 1100, 2000, 900 };
+        private static readonly double[] Wealth = { 50, 70, 90, 40, 75, 45, 55, 60, 85, 35, 65, 30 };
+        private static readonly double[] Noise = { 0.02, -0.03, 0.01, 0.04, -0.02, 0, 0.03, -0.01, -0.04, 0.02, 0.01, -0.02 };
+        private static readonly string[] SizeVariables = { "POP", "HH", "ADULTS", "FAMILIES", "HOUSING", "WORKERS", "CHILDREN" };
+        private static readonly double[] SizeShares = { 1, 0.38, 0.75, 0.26, 0.41, 0.48, 0.22 };
+        private static readonly string[] WealthVariables = { "MEDINC", "HOMEVAL", "RENT", "COLLEGE", "PROF", "CARS" };
+        private static readonly double[] WealthFactors = { 1000, 5200, 14, 0.5, 0.33, 0.02 };
+        private const string AllVariables = "POP;HH;ADULTS;FAMILIES;HOUSING;WORKERS;CHILDREN;MEDINC;HOMEVAL;RENT;COLLEGE;PROF;CARS;AGE";
+
+        /// <summary>
+        /// The data set's folder: 12 squares (4 x 3, 0.01 degrees) with seven variables following the
+        /// size of a unit, six its wealth and AGE neither; two trade areas of the west and east halves.
+        /// </summary>
+        private static RegistryScope DataSet(TestData data)
+        {
+            var sr = TestData.SR(4326);
+            var fields = new[] { ("ID", esriFieldType.esriFieldTypeString) }
+                .Concat(SizeVariables.Concat(WealthVariables).Concat(new[] { "AGE" }).Select(n => (n, esriFieldType.esriFieldTypeDouble))).ToArray();
+            var units = data.CreateFeatureClass("Units", esriGeometryType.esriGeometryPolygon, sr, fields);
+            for (int i = 0; i < 12; i++)
+            {
+                double x = -117.24 + 0.01 * (i % 4), y = 34.0 + 0.01 * (i / 4);
+                var values = new object[] { "U" + i }
+                    .Concat(SizeShares.Select((k, j) => (object)(Size[i] * k * (1 + Noise[(i + j) % 12]))))
+                    .Concat(WealthFactors.Select((k, j) => (object)(Wealth[i] * k * (1 + Noise[(i + 2 * j + 5) % 12]))))
+                    .Concat(new object[] { 30.0 + (i * 7) % 15 }).ToArray();
+                TestData.Add(units, TestData.Polygon(sr, x, y, x, y + 0.01, x + 0.01, y + 0.01, x + 0.01, y, x, y), values);
+            }
+            var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, sr, ("AREA_ID", esriFieldType.esriFieldTypeString), ("AREA_DESC", esriFieldType.esriFieldTypeString));
+            TestData.Add(areas, TestData.Polygon(sr, -117.24, 34, -117.24, 34.03, -117.22, 34.03, -117.22, 34, -117.24, 34), "T1", "West");
+            TestData.Add(areas, TestData.Polygon(sr, -117.22, 34, -117.22, 34.03, -117.20, 34.03, -117.20, 34, -117.22, 34), "T2", "East");
+            DataStore.SaveAll();
+            File.WriteAllText(data.PathOf("variables.csv"), "NAME,ALIAS,TYPE\n" + string.Concat(SizeVariables.Select(v => v + ",,SUM\n")) + string.Concat(WealthVariables.Select(v => v + ",,AVG\n")) + "AGE,,AVG\n");
+            return new RegistryScope().Set("Properties", "Default Dataset ID", "PCATEST").Set(@"Datasets\PCATEST", "DemographyDataDir1", data.Folder);
+        }
+
+        private static string Classes(TestData data, string fields, string eigenvectors, string listName)
+        {
+            var tool = FunctionFactoryClass.Instance.GetFunction("GPPCAClasses");
+            var parameters = TestData.Values(tool, data.PathOf("Areas.shp"), data.PathOf("Units.shp"), data.PathOf("Units.shp"), fields, eigenvectors, "0.85", "0.85",
+                "Demog", "Demographics", "TXT", data.PathOf("Demog"), "true", "Tpl", data.PathOf("Tpl"), "true", listName, "true", data.PathOf("units.vcd"),
+                "true", "Stat", "Groups", "TXT", data.PathOf("Stat"));
+            return TestData.Errors(TestData.Execute(tool, parameters));
+        }
+
+        private static void DeleteFieldList(string name)
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(FieldListManager.FieldListsKey + "\\" + name, false);
+        }
+
+        private static string[][] ClusterMembers(string vcd)
+        {
+            return XDocument.Load(vcd).Root.Elements("Cluster")
+                .Select(c => new[] { (string)c.Attribute("primaryFieldName") }.Concat(c.Elements("Variable").Select(v => (string)v.Attribute("fieldName"))).OrderBy(n => n).ToArray()).ToArray();
+        }
+
+        [Fact]
+        public void PCAClassesGroupsTheVariablesThatMoveTogetherAndReportsThem()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                string name = "PCA" + Guid.NewGuid().ToString("N");
+                try { Assert.Equal("", Classes(data, AllVariables, "10", name)); }
+                finally { DeleteFieldList(name); }
+                var clusters = ClusterMembers(data.PathOf("units.vcd"));
+                Assert.Equal(2, clusters.Length);
+                Assert.Equal(SizeVariables.OrderBy(n => n), clusters[0]);
+                Assert.Equal(WealthVariables.OrderBy(n => n), clusters[1]);
+                string stat = File.ReadAllText(data.PathOf("Stat/Stat.txt"));
+                Assert.Contains("GroupCount: 2", stat);
+                string[] demog = File.ReadAllLines(data.PathOf("Demog/report.txt"));
+                string[] header = demog.First(l => l.StartsWith("AREA_ID")).Split('\t');
+                string[] west = demog.First(l => l.StartsWith("T1\t")).Split('\t');
+                // the west half holds the units of columns 0 and 1: the sum of their values of the first cluster's field
+                string first = XDocument.Load(data.PathOf("units.vcd")).Root.Element("Cluster").Attribute("primaryFieldName").Value;
+                int j = Array.IndexOf(SizeVariables, first);
+                double expected = Enumerable.Range(0, 12).Where(i => i % 4 < 2).Sum(i => Size[i] * SizeShares[j] * (1 + Noise[(i + j) % 12]));
+                Assert.InRange(double.Parse(west[Array.IndexOf(header, first)], CultureInfo.InvariantCulture), expected * 0.999, expected * 1.001);
+            }
+        }
+
+        [Theory]
+        [InlineData(AllVariables + ";NOPE", "10", 2)]
+        [InlineData(AllVariables, "1", 1)]
+        public void PCAClassesMakesAClusterForEachOfTheStrongestComponentsAsked(string fields, string eigenvectors, int count)
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                string name = "PCA" + Guid.NewGuid().ToString("N");
+                try { Assert.Equal("", Classes(data, fields, eigenvectors, name)); }
+                finally { DeleteFieldList(name); }
+                Assert.Equal(count, ClusterMembers(data.PathOf("units.vcd")).Length);
+            }
+        }
+
+        [Fact]
+        public void PCAClassesRefusesTheNameOfAFieldListThatExists()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                string name = "PCA" + Guid.NewGuid().ToString("N");
+                try
+                {
+                    Assert.Equal("", Classes(data, AllVariables, "10", name));
+                    File.Delete(data.PathOf("units.vcd"));
+                    Assert.Contains("A field list named " + name + " exists already.", Classes(data, AllVariables, "10", name));
+                    Assert.False(File.Exists(data.PathOf("units.vcd")));
+                }
+                finally { DeleteFieldList(name); }
+            }
+        }
+
         private static string Vcd(TestData data, string name, string clusters)
         {
             string path = data.PathOf(name);

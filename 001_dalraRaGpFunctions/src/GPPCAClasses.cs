@@ -18,6 +18,7 @@ using BAInterfaces;
 using dalraRa.Common;
 using dalraRa.ReportingCoreBase;
 using dalraRa.ReportingRuntime;
+using dalraRa.Analyst.PCA;
 
 namespace dalraRa.GpFunctions
 {
@@ -382,7 +383,7 @@ namespace dalraRa.GpFunctions
             queryFilter.SubFields = string.Join(",",m_fieldsToProfile);
             // The row count uses an unfiltered query. The matrix width assumes the search below
             // returns exactly this many rows.
-            int rowsCount = ( m_inFC != null ? m_inFC.FeatureClass_ : m_inputTable ).RowCount( new QueryFilterClass() );
+            int rowsCount = ( m_inFC != null ? (ITable)m_inFC.FeatureClass_ : m_inputTable ).RowCount( new QueryFilterClass() );
             double[,] profileMatrix = new double[m_fieldsToProfile.Length, rowsCount];
 
             int[] fields = new int[m_fieldsToProfile.Length];
@@ -424,7 +425,7 @@ namespace dalraRa.GpFunctions
 
             WriteClusters2XML( m_pathOfClustersXMLFile, m_clusters, m_fieldsToProfile,
                                m_eigenValues,
-                               m_inFC != null ? m_inFC.FeatureClass_ : m_inputTable );
+                               m_inFC != null ? (ITable)m_inFC.FeatureClass_ : m_inputTable );
         }
 
         /// <summary>
@@ -456,7 +457,7 @@ namespace dalraRa.GpFunctions
                 outReportTitle = m_paramsSupport.GetStringValue( Consts.IN_STATISTICAL_REPORT_TITLE );
 
                 string reportFormats_TODO = m_paramsSupport.GetStringValue(Consts.IN_STATISTICAL_REPORT_FORMATS);
-                string[] reportFormats = reportFormats_TODO.Split(new char[] { ',' });
+                string[] reportFormats = reportFormats_TODO.Split(new char[] { ';' });
 
                 string reportFolder = m_paramsSupport.GetStringValue(Consts.IN_STATISTICAL_REPORT_FOLDER);
 
@@ -479,7 +480,7 @@ namespace dalraRa.GpFunctions
                 #region <Create demographic report>
                 string demographicReportName = m_paramsSupport.GetStringValue(Consts.IN_DEMOGRAPHIC_REPORT_NAME);
                 string demographicReportFormats_TODO = m_paramsSupport.GetStringValue(Consts.IN_DEMOGRAPHIC_REPORT_FORMATS);
-                string[] demographicReportFormats = demographicReportFormats_TODO.Split(new char[] { ',' });
+                string[] demographicReportFormats = demographicReportFormats_TODO.Split(new char[] { ';' });
                 string demographicReportFolder = m_paramsSupport.GetStringValue(Consts.IN_DEMOGRAPHIC_REPORT_FOLDER);
 
                 CreateDemographicReport(pOutFC.FeatureLayer_, pBDS.FeatureLayer_, demographicReportTemplateDir, demographicReportFolder, demographicReportName, demographicReportTitle, demographicReportFormats, trackCancel);
@@ -892,7 +893,7 @@ namespace dalraRa.GpFunctions
             }
             catch { }
 
-            BAInterfaces.IBoundaryInfo boundaryInfo = new BoundaryInfo();
+            IBoundaryInfo boundaryInfo = new BoundaryInfo();
             boundaryInfo.Layer = tradeAreaLayer;
             boundaryInfo.FeatureClass = tradeAreaLayer.FeatureClass;
             boundaryInfo.UseSelectedFeatures = false;
@@ -923,9 +924,9 @@ namespace dalraRa.GpFunctions
             boundaryInfo.RingIDField = "";
             boundaryInfo.StoreIDField = "";
             boundaryInfo.StoreNameField = "";
-            boundaryInfo.SummarizationOptions = default(BAInterfaces.esriBAReportSummarizationOptions);
+            boundaryInfo.SummarizationOptions = default(esriBAReportSummarizationOptions);
 
-            BAInterfaces.IBoundaryInfoCollection boundaryInfos = new BoundaryInfoCollection();
+            IBoundaryInfoCollection boundaryInfos = new BoundaryInfoCollection();
             boundaryInfos.Add(boundaryInfo);
             reportsBuilder.BoundaryInfos = boundaryInfos;
 
@@ -933,7 +934,7 @@ namespace dalraRa.GpFunctions
             reportTemplates.Add(reportTemplatePath);
             reportsBuilder.ReportTemplates = reportTemplates;
             reportsBuilder.ReportFormats = reportFormats;
-            reportsBuilder.OutputType = BAInterfaces.esriBAReportFrameworkOutputType.esriBAReportFrameworkOutputTypeFolder;
+            reportsBuilder.OutputType = esriBAReportFrameworkOutputType.esriBAReportFrameworkOutputTypeFolder;
             reportsBuilder.OutputFolder = reportFolder;
             reportsBuilder.TrackCancel = null;
             reportsBuilder.AnalysisExtent = (ESRI.ArcGIS.Geometry.IGeometry)tradeAreaLayer.AreaOfInterest;
@@ -1278,6 +1279,9 @@ namespace dalraRa.GpFunctions
             m_paramsSupport.TestDirectoryParam(Consts.OUTPUT_FOLDER,
                 ReportFrameworkUtilities.GetDefaultReportPathWithReportName(Consts.IN_STATISTICAL_REPORT_NAME), false);
 
+            m_validationHelper.SetEnableStateOfDependentParameters(Consts.IN_CREATE_FIELD_LIST);
+            m_validationHelper.SetErrorIfParameterIsEmpty(Consts.IN_FIELDS_LIST_NAME);
+
             IArray fieldListsList = FieldListManager.GetListsFields;
             string listName = m_paramsSupport.GetStringValue(Consts.IN_FIELDS_LIST_NAME);
             for( int listIdx = 0; listIdx < fieldListsList.Count; ++listIdx )
@@ -1291,9 +1295,6 @@ namespace dalraRa.GpFunctions
                     break;
                 }
             }
-
-            m_validationHelper.SetEnableStateOfDependentParameters(Consts.IN_CREATE_FIELD_LIST);
-            m_validationHelper.SetErrorIfParameterIsEmpty(Consts.IN_FIELDS_LIST_NAME);
 
             m_validationHelper.SetEnableStateOfDependentParameters(Consts.IN_SAVE_CLUSTERS_XML_FILE);
             m_validationHelper.SetErrorIfParameterIsEmpty(Consts.IN_PATH_OF_CLUSTERS_XML_FILE);

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GPPCAClasses;
+using static dalraRa.GpFunctions.GPPCAClasses;
 
 namespace dalraRa.GpFunctions
 {

@@ -32,6 +32,8 @@ namespace dalraRa.Common
             bwMDB = PersonalGDB,
             ShapefileWorkspace = Shapefile,
             FileGDBWorkspace = FileGDB,
+            PersonalDatabase = PersonalGDB,
+            GeoDatabase = FileGDB,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>

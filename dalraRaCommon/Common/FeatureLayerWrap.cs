@@ -16,7 +16,8 @@ namespace dalraRa.Common
         Points,
         AllShapes,
         ShapeValueCopy,
-        DoNotNeedShapeValue
+        DoNotNeedShapeValue,
+        Need = AllShapes
     }
 
     /// <summary>

@@ -94,8 +94,10 @@ namespace dalraRa.Common
         /// <summary>The kind of workspace analyses write to: shapefiles.</summary>
         public static WorkspaceType GetCurrentWorkspaceType() { return WorkspaceType.Shapefile; }
 
+        /// <summary>The layer of the layer file at the path; null when there is no such file.</summary>
         public static ILayer OpenLayerFile(string path, bool readOnly)
         {
+            if (!System.IO.File.Exists(path)) return null;
             var file = new LayerFileClass();
             file.Open(path);
             return file.Layer;

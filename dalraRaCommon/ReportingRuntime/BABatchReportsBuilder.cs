@@ -20,6 +20,8 @@ namespace dalraRa.ReportingRuntime
         ReportFrameworkOutputTypeMultiPage = 2,
         ReportFrameworkOutputTypeStitchedByBoundary = 3,
         esriBAOTSingleReport = ReportFrameworkOutputTypeMultiPage,
+        /// <summary>A report per template in its own folder, with its metadata; Build gives the folders.</summary>
+        esriBAReportFrameworkOutputTypeFolder = 4,
     }
 
     /// <summary>What of a boundary layer a report summarizes: each feature, the whole layer, or both.</summary>
@@ -141,7 +143,16 @@ namespace dalraRa.ReportingRuntime
                         ReportFrameworkUtilities.AddBlankMapImage(report);
                     ReportFrameworkUtilities.CreateReport(report, template, out items, ReportFormats);
                     template.CloseTables();
-                    reports.Add(Path.Combine(report.FolderPath, report.Report.FileName));
+                    if (OutputType == esriBAReportFrameworkOutputType.esriBAReportFrameworkOutputTypeFolder)
+                    {
+                        var meta = (ReportMetadata)report;
+                        meta.ExportedReports.AddRange(items.Skip(1).Select(i => new ReportMetadata.ExportedReport { FileName = Path.GetFileName((string)i) }));
+                        meta.Serialize(report.FolderPath);
+                        DataStore.SaveAll();
+                        reports.Add(report.FolderPath);
+                    }
+                    else
+                        reports.Add(Path.Combine(report.FolderPath, report.Report.FileName));
                 }
             }
             return reports;

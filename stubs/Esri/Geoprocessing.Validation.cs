@@ -1,4 +1,4 @@
-// Stand-in for the desktop GIS host's parameter dependencies as strings and the file and folder data element interfaces.
+// Stand-in for the desktop GIS host's parameter dependencies as strings, the file and folder data element interfaces and the table view type.
 using System.Collections.Generic;
 using ESRI.ArcGIS.esriSystem;
 
@@ -52,4 +52,9 @@ namespace ESRI.ArcGIS.DataSourcesFile
 
     public partial class DEFileClass : IDEFile { }
     public partial class DEFolderClass : IDEFolder { }
+}
+
+namespace ESRI.ArcGIS.Geoprocessing
+{
+    public partial class GPTableViewType : GPTableViewTypeClass { }
 }
