@@ -17,7 +17,8 @@ namespace dalraRa.Common
         AllShapes,
         ShapeValueCopy,
         DoNotNeedShapeValue,
-        Need = AllShapes
+        Need = AllShapes,
+        NoShape = DoNotNeedShapeValue
     }
 
     /// <summary>
