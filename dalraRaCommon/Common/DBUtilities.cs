@@ -34,6 +34,7 @@ namespace dalraRa.Common
             FileGDBWorkspace = FileGDB,
             PersonalDatabase = PersonalGDB,
             GeoDatabase = FileGDB,
+            File = Shapefile,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>
