@@ -110,6 +110,12 @@ namespace dalraRa.Tests
                 Assert.Equal(-118.1, env.XMin, 6);
                 Assert.Equal(-118.0, env.XMax, 6);
 
+                // without a store ID field each unit is one area, of the first row naming it
+                tool = FunctionFactoryClass.Instance.GetFunction("GPCreateTAFromOnlineStandardGeographyLevels");
+                messages = TestData.Execute(tool, TestData.Values(tool, "Zips", data.PathOf("units.csv"), "UNIT", "USE_FIRST_FEATURE", data.PathOf("OTA1.shp"), "true", "#", "false"));
+                Assert.Equal("", TestData.Errors(messages));
+                Assert.Equal(new[] { "S1 Z1", "S1 Z2", "S2 Z3" }, TestData.Features(data.PathOf("OTA1.shp")).Select(f => TestData.Value(f, "STORE") + " " + TestData.Value(f, "UNIT")).OrderBy(x => x));
+
                 tool = FunctionFactoryClass.Instance.GetFunction("GPCreateTAFromOnlineStandardGeographyLevels");
                 // the host validates first: the levels of the service become the parameter's domain
                 var parameters = TestData.Values(tool, "Tracts", data.PathOf("units.csv"), "UNIT", "USE_FIRST_FEATURE", data.PathOf("OTA2.shp"), "true", "STORE", "false");
