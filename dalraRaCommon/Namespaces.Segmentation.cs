@@ -3,3 +3,8 @@ namespace TransactionWrappers
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace BAShared
+{
+    internal static class NamespaceOfTheProduct { }
+}

@@ -35,6 +35,10 @@ namespace dalraRa.Tests
             var demog = Directory.CreateDirectory(d.PathOf("demog")).FullName;
             File.WriteAllText(Path.Combine(demog, "variables.csv"), "NAME,ALIAS,TYPE\nTOTPOP,Total Population,SUM\n");
             File.WriteAllText(Path.Combine(demog, "segments.csv"), "CODE,NAME\n1,Urban Chic\n2,Rustic Outposts\n3,Metro Renters\n4,Senior Styles\n");
+            File.WriteAllText(Path.Combine(demog, "mri.csv"), "GROUP,CODE,DESCRIPTION,SEGMENT,COUNT,INDEX\n"
+                + "Sports,101,Play golf,1,50,200\nSports,101,Play golf,2,40,100\nSports,101,Play golf,3,60,50\nSports,101,Play golf,4,20,25\n"
+                + "Sports,102,Go fishing,1,10,40\nSports,102,Go fishing,2,100,120\nSports,102,Go fishing,3,120,130\nSports,102,Go fishing,4,240,140\n"
+                + "Travel,201,Cruise,1,5,90\nMedia,301,Radio,1,5,110\n");
             TapestryProfileTests.Profile(d.PathOf("Base"), 100, 200, 300, 400);
             TapestryProfileTests.Profile(d.PathOf("Customers"), 30, 10, 5, 5);
             var scope = new RegistryScope()
@@ -68,6 +72,39 @@ namespace dalraRa.Tests
                     ("SegmentMethod", "Use Target Group"), ("TargetGroup", "lifemode"), ("CoreTarget", "Low"), ("DevelopmentalTarget", "High")));
                 Assert.Equal(new[] { "3 Metro Renters", "4 Senior Styles" }, Descriptions(d, "core_table"));
                 Assert.Equal(new[] { "1 Urban Chic", "2 Rustic Outposts" }, Descriptions(d, "dev_table"));
+            }
+        }
+
+        [Fact]
+        public void UnderstandingMarketReport_GivesExpectedTargetsAndIndexOfEachCharacteristic()
+        {
+            using (var d = new TestData())
+            using (Segments(d))
+            {
+                Assert.Equal("", Run(d, "UnderstandingMarketReport", ("BaseProfile", d.PathOf("Base")), ("TargetProfile", d.PathOf("Customers")),
+                    ("SSAdditionalGroup", "Sports"), ("SSSortSegments", "true"), ("SSSortField", "IDS_SEG_GP_SORT_FIELD2"), ("SSSortWay", "0")));
+                // sorted by index, ascending; golf: 15 + 2 + 1 + 0 of 50 targets expected (36 %), index 0.6 * 200 + 0.2 * 100 + 0.1 * 50 + 0.1 * 25
+                var rows = TapestryProfileTests.Rows(d.PathOf("out"), "Prods", "PRODCODE", "PRODDESCR", "EXPNUMBER", "INDX", "PERCNT");
+                Assert.Equal(new object[] { "102", "Go fishing", 13, 75.0, 26.0 }, rows[0]);
+                Assert.Equal(new object[] { "101", "Play golf", 18, 147.5, 36.0 }, rows[1]);
+            }
+        }
+
+        [Fact]
+        public void MRISegmentationReport_IndexesEachCharacteristicForCoreDevelopmentalAndAllSegments()
+        {
+            using (var d = new TestData())
+            using (Segments(d))
+            {
+                Assert.Equal("", Run(d, "MRISegmentationReport", ("BaseProfile", d.PathOf("Base")), ("TargetProfile", d.PathOf("Customers")),
+                    ("SegmentMethod", "Use Threshold Values"), ("IndexThreshold", "110"), ("PenetrationThreshold", "15"),
+                    ("SSAdditionalGroup", "Sports;Travel;Media"), ("CustomerAlias", "Shoppers")));
+                // core: segment 1; developmental: segment 2; all: the four weighted by their targets 30, 10, 5, 5
+                var rows = TapestryProfileTests.Rows(d.PathOf("out"), "Groups", "GROUP", "DESCR", "CORE", "DEV", "ALL");
+                Assert.Equal(new object[] { "Sports", "Play golf", 200.0, 100.0, 147.5 }, rows[0]);
+                Assert.Equal(new object[] { "Sports", "Go fishing", 40.0, 120.0, 75.0 }, rows[1]);
+                Assert.Equal(new[] { "Travel", "Media" }, new[] { rows[2][0], rows[3][0] });
+                Assert.Contains("CUSTOMER_ALIAS: Shoppers", File.ReadAllText(d.PathOf("out/Report.txt")));
             }
         }
 
