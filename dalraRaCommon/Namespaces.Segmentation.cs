@@ -3,8 +3,3 @@ namespace TransactionWrappers
 {
     internal static class NamespaceOfTheProduct { }
 }
-
-namespace BAShared
-{
-    internal static class NamespaceOfTheProduct { }
-}
