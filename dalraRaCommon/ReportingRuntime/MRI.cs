@@ -1,12 +1,9 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using dalraRa.Common;
-using ESRI.ArcGIS.Geodatabase;
-using ESRI.ArcGIS.Geoprocessing;
 
 namespace dalraRa.ReportingRuntime
 {
@@ -135,22 +132,6 @@ namespace dalraRa.Common
         public static void Trace(string message, object sender, System.Diagnostics.TraceLevel level)
         {
             Trace(message, sender == null ? "dalraRa" : sender.GetType().Name, level);
-        }
-    }
-
-    public abstract partial class BaseGPFunction
-    {
-        public partial class GPParametersSupport
-        {
-            /// <summary>Sets a multiple value parameter to the values (as text) of the member type.</summary>
-            public void SetMultiValue(string name, IGPDataType memberType, ArrayList values)
-            {
-                var p = Editable(name);
-                if (p == null) return;
-                var mv = new GPMultiValueClass { MemberDataType = memberType };
-                foreach (object v in values) mv.AddValue(memberType.CreateValue(Convert.ToString(v, CultureInfo.InvariantCulture)));
-                p.Value = mv;
-            }
         }
     }
 }
