@@ -444,7 +444,7 @@ namespace dalraRa.GpFunctions
 		//Utility method to create areaParamValues for Trade Area function
 		protected IArray CreateAreaParameters(IArray paramValues)
 		{
-			IArray areaParams = new ESRI.ArcGIS.esriSystem.Array();
+			IArray areaParams = new ESRI.ArcGIS.esriSystem.ArrayClass();
 
 			IArray ipParamsArr = m_areaFunction.ParameterInfo;
 			for (int i = 0; i < ipParamsArr.Count; i++)
@@ -518,7 +518,7 @@ namespace dalraRa.GpFunctions
 		//Utility method to create parameters for Market Penetration function
 		protected IArray CreatePenetrationParameters(IArray paramValues)
 		{
-			IArray marketPenetrationParams = new ESRI.ArcGIS.esriSystem.Array();
+			IArray marketPenetrationParams = new ESRI.ArcGIS.esriSystem.ArrayClass();
 
 			for (int i = 0; i < this.m_marketPenetrationParameters.Count; i++)
 			{

@@ -74,6 +74,8 @@ namespace dalraRa.FunctionFactory
              new GPFuncInfo("dalraRa.Reports.GPSummarizePoints"),
              new GPFuncInfo("dalraRa.Reports.GPShareRandomTemplate"),
              new GPFuncInfo("dalraRa.Reports.GPDistanceDecayReport"),
+             new GPFuncInfo("dalraRa.TradeArea.GPDistanceDecayByDT"),
+             new GPFuncInfo("dalraRa.TradeArea.GPDistanceDecayByRing"),
              new GPFuncInfo("dalraRa.Reports.GPCustomerGeographicSummary"),
              new GPFuncInfo("dalraRa.Reports.GPAverageDTReport"),
              new GPFuncInfo("dalraRa.Reports.GPMapLayoutReport"),
