@@ -5,11 +5,6 @@ namespace BACommonInterfaces
     internal static class NamespaceOfTheProduct { }
 }
 
-namespace BAChart
-{
-    internal static class NamespaceOfTheProduct { }
-}
-
 namespace dalraRa.BackgroundGP
 {
     internal static class NamespaceOfTheProduct { }

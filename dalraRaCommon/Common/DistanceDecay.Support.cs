@@ -23,12 +23,6 @@ namespace dalraRa.Common
         public const int GP_FUNC_INVOCATION = 80022;
     }
 
-    /// <summary>A failure of the Excel output, passed on as it is by the tools that run others.</summary>
-    public partial class ExcelException : Exception
-    {
-        public ExcelException(string message, Exception inner) : base(message, inner) { }
-    }
-
     public partial interface IDesktopUtilities : dalraRa.BAInterfaces.IBADesktopUtilities { }
 
     public abstract partial class BaseGPFunction
