@@ -32,6 +32,8 @@ namespace dalraRa.Common
             bwMDB = PersonalGDB,
             ShapefileWorkspace = Shapefile,
             FileGDBWorkspace = FileGDB,
+            PersonalDatabase = PersonalGDB,
+            GeoDatabase = FileGDB,
             File = Shapefile,
         }
 
