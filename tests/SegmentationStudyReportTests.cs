@@ -108,6 +108,25 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void GamePlanChart_DrawsTheProfilesIntoTheReport()
+        {
+            using (var d = new TestData())
+            using (Segments(d))
+            {
+                // the tool looks for its template among the data set's segmentation report templates
+                var templates = Directory.CreateDirectory(Path.Combine(d.PathOf("demog"), "Segmentation Report Templates", "GamePlanChart")).FullName;
+                File.Copy(Path.Combine(dalraRa.Common.ReportTemplateMetadata.ShippedTemplatesFolder, "GamePlanChart", "metadata.xml"), Path.Combine(templates, "metadata.xml"));
+                Assert.Equal("", Run(d, "GamePlanChart", ("BaseProfileParameterName", d.PathOf("Base")), ("TargetProfileParameterName", d.PathOf("Customers")),
+                    ("IndexThreshold", "110"), ("PenetrationThreshold", "15"), ("TargetGroup", "lifemode")));
+                // the chart data: the target normalized by the base, with the target group
+                var chart = File.ReadAllText(d.PathOf("out/chartMetadata.xml"));
+                Assert.Contains("<Name>High</Name>", chart);
+                Assert.True(new FileInfo(d.PathOf("out/image.jpg")).Length > 0);
+                Assert.Contains("Image: " + d.PathOf("out/image.jpg"), File.ReadAllText(d.PathOf("out/GamePlanChart.txt")));
+            }
+        }
+
         private static string MatchLevel(TestData d, string field, params string[] levels)
         {
             var fc = d.CreateFeatureClass("Geocoded", esriGeometryType.esriGeometryPoint, TestData.SR(4326), (field, esriFieldType.esriFieldTypeString));

@@ -511,7 +511,7 @@ namespace dalraRa.GpFunctions
 				foreach (string subFolder in dirs)
 				{
 					ReportTemplateMetadata templateMetadata = ReportTemplateMetadata.Deserialize(subFolder);
-					if ((templateMetadata!=null)&&(templateMetadata.TemplateInfo.Title == GPGamePlanChart.GetTemplateSourceFromDataset))
+					if ((templateMetadata!=null)&&(Equals(templateMetadata.TemplateInfo.Title, GPGamePlanChart.GetTemplateSourceFromDataset)))
 					{
 						m_GPCReportTemplateMetadata = templateMetadata;
 						break;

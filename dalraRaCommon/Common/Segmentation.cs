@@ -180,7 +180,7 @@ namespace dalraRa.Common
     }
 
     /// <summary>The counts of a profile: for each segment its customers, their volume and its share (weight).</summary>
-    public class ProfileDataClass
+    public partial class ProfileDataClass
     {
         public class ClusterDataClass
         {

@@ -58,6 +58,7 @@ namespace dalraRa.Common
                 Title = (string)root.Attribute("Title") ?? "",
             };
             meta.TemplateInfo.FileName = (string)root.Attribute("FileName") ?? "report.rpt";
+            meta.TemplateInfo.Title = meta.Title;
             foreach (XElement t in root.Elements("Table"))
             {
                 var table = new ReportTableInfo { ProgName = (string)t.Attribute("ProgName"), Name = (string)t.Attribute("Name") ?? (string)t.Attribute("ProgName") };
@@ -201,8 +202,6 @@ namespace dalraRa.Common
 
         public partial class ReportVariableInfo : IReportVariableInfo
         {
-            public string Name { get; set; }
-            public string Text { get; set; }
         }
 
         public partial class TextObjectInfo : ITextObjectInfo

@@ -114,6 +114,8 @@ namespace dalraRa.ReportingRuntime
                 root.Add(TableElement(table));
             foreach (var image in (IEnumerable<IImageInfo>)reportMeta.Images)
                 root.Add(new XElement("Image", new XAttribute("FileName", image.FileName ?? ""), new XAttribute("SuppressCondition", image.SuppressCondition ?? "")));
+            foreach (string file in template.StaticImageFiles)
+                root.Add(new XElement("Image", new XAttribute("FileName", file), new XAttribute("SuppressCondition", "")));
             root.Save(reportFile);
 
             outputItems = new List<object> { reportFile };

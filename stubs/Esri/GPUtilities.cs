@@ -26,6 +26,7 @@ namespace ESRI.ArcGIS.Geoprocessing
         ILayer FindMapLayer(string name);
         bool ValidateExists(IGPValue value, bool checkDerived);
         bool IsDerived(IGPValue value);
+        bool IsDerived(IGPParameter parameter);
         bool Exists(IGPValue value);
         void Delete(IGPValue value);
         void ReleaseInternals();
@@ -160,6 +161,7 @@ namespace ESRI.ArcGIS.Geoprocessing
 
         public bool ValidateExists(IGPValue value, bool checkDerived) { return Exists(value); }
         public bool IsDerived(IGPValue value) { return false; }
+        public bool IsDerived(IGPParameter parameter) { return parameter != null && parameter.ParameterType == esriGPParameterType.esriGPParameterTypeDerived; }
 
         public bool Exists(IGPValue value)
         {

@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-namespace ESRI.ArcGIS.Geodatabase
+using ESRI.ArcGIS.Geodatabase;
+
+namespace ESRI.ArcGIS.Geoprocessing
 {
     public interface IGPFileDomain : IGPDomain
     {

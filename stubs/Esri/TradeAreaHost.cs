@@ -100,7 +100,6 @@ namespace ESRI.ArcGIS.Geodatabase
     /// <summary>A network of streets (no network dataset is held by this host).</summary>
     public partial interface INetworkDataset { }
 
-    public partial interface IStream { }
     public partial interface IPersistStream
     {
         void GetClassID(out Guid classID);
