@@ -86,7 +86,7 @@ namespace dalraRa.Tests
                 Assert.Equal(WealthVariables.OrderBy(n => n), clusters[1]);
                 string stat = File.ReadAllText(data.PathOf("Stat/Stat.txt"));
                 Assert.Contains("GroupCount: 2", stat);
-                string[] demog = File.ReadAllLines(data.PathOf("Demog/report.txt"));
+                string[] demog = File.ReadAllLines(data.PathOf("Demog/Demog.txt"));
                 string[] header = demog.First(l => l.StartsWith("AREA_ID")).Split('\t');
                 string[] west = demog.First(l => l.StartsWith("T1\t")).Split('\t');
                 // the west half holds the units of columns 0 and 1: the sum of their values of the first cluster's field

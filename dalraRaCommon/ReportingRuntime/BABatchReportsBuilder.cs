@@ -20,7 +20,7 @@ namespace dalraRa.ReportingRuntime
         ReportFrameworkOutputTypeMultiPage = 2,
         ReportFrameworkOutputTypeStitchedByBoundary = 3,
         esriBAOTSingleReport = ReportFrameworkOutputTypeMultiPage,
-        /// <summary>A report per template in its own folder, with its metadata; Build gives the folders.</summary>
+        /// <summary>A report per template in its own folder, its files named after the folder, with its metadata; Build gives the folders.</summary>
         esriBAReportFrameworkOutputTypeFolder = 4,
     }
 
@@ -133,7 +133,8 @@ namespace dalraRa.ReportingRuntime
                     string name = string.Join(", ", group.Select(BoundaryName));
                     string folder = IOUtilities.GetFreeFilename(OutputFolder, Safe(template.TemplateName + " - " + name));
                     List<object> items;
-                    var report = ReportFrameworkUtilities.CreateReportFolder(template, folder, template.TemplateInfo.FileName, template.Title, out items);
+                    string fileName = OutputType == esriBAReportFrameworkOutputType.esriBAReportFrameworkOutputTypeFolder ? Path.GetFileName(folder) + ".rpt" : template.TemplateInfo.FileName;
+                    var report = ReportFrameworkUtilities.CreateReportFolder(template, folder, fileName, template.Title, out items);
                     report.SubTitle = name;
                     FillHeaders(template, report.Report.Title, name);
                     foreach (IBoundaryInfo boundary in group)
