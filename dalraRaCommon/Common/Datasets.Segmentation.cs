@@ -188,6 +188,8 @@ namespace dalraRa.Common
                 MemList list;
                 return TryGetValue(name, out list) ? list : null;
             }
+
+            public IDSArrayProperty GetProperty(int index) { return Values.ElementAt(index); }
         }
     }
 }

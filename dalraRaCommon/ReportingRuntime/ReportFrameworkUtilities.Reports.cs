@@ -63,9 +63,12 @@ namespace dalraRa.ReportingRuntime
             return Path.GetDirectoryName(GetDefaultReportPathWithReportName("Report"));
         }
 
+        /// <summary>The template's folder among the user's templates, else the one shipped with the program when there is one.</summary>
         public static string GetReportTemplateMetadataDir(string templateName)
         {
-            return Path.Combine(Utilities.GetReportTemplatesFolderPath(), templateName);
+            string user = Path.Combine(Utilities.GetReportTemplatesFolderPath(), templateName);
+            string shipped = Path.Combine(ReportTemplateMetadata.ShippedTemplatesFolder, templateName);
+            return !Directory.Exists(user) && Directory.Exists(shipped) ? shipped : user;
         }
 
         public static ReportTemplateMetadata FindReportTemplateMetadata(string templateName)
