@@ -96,7 +96,7 @@ namespace BABusinessObjectsLib
                 }
             double[] values;
             double[,] vectors;
-            Eigen(corr, out values, out vectors);
+            dalraRa.Analyst.PCA.DataDiagnostics.PrincipalComponents.Eigen(corr, out values, out vectors, null);
             int[] kept = Enumerable.Range(0, vars).OrderByDescending(k => values[k]).ToArray();
             int keep = Math.Max(1, kept.Count(k => values[k] >= criterion));
             var result = new double[count];
@@ -113,50 +113,6 @@ namespace BABusinessObjectsLib
                 result[c] = Math.Sqrt(d);
             }
             return result;
-        }
-
-        /// <summary>Eigenvalues and eigenvectors (columns) of a symmetric matrix by Jacobi rotations.</summary>
-        private static void Eigen(double[,] matrix, out double[] values, out double[,] vectors)
-        {
-            int n = matrix.GetLength(0);
-            var a = (double[,])matrix.Clone();
-            vectors = new double[n, n];
-            for (int i = 0; i < n; i++) vectors[i, i] = 1;
-            for (int sweep = 0; sweep < 100; sweep++)
-            {
-                double off = 0;
-                for (int p = 0; p < n; p++)
-                    for (int q = p + 1; q < n; q++) off += a[p, q] * a[p, q];
-                if (off < 1e-22) break;
-                for (int p = 0; p < n; p++)
-                    for (int q = p + 1; q < n; q++)
-                    {
-                        if (Math.Abs(a[p, q]) < 1e-300) continue;
-                        double theta = (a[q, q] - a[p, p]) / (2 * a[p, q]);
-                        double t = Math.Sign(theta == 0 ? 1 : theta) / (Math.Abs(theta) + Math.Sqrt(theta * theta + 1));
-                        double cos = 1 / Math.Sqrt(t * t + 1), sin = t * cos;
-                        for (int k = 0; k < n; k++)
-                        {
-                            double akp = a[k, p], akq = a[k, q];
-                            a[k, p] = cos * akp - sin * akq;
-                            a[k, q] = sin * akp + cos * akq;
-                        }
-                        for (int k = 0; k < n; k++)
-                        {
-                            double apk = a[p, k], aqk = a[q, k];
-                            a[p, k] = cos * apk - sin * aqk;
-                            a[q, k] = sin * apk + cos * aqk;
-                        }
-                        for (int k = 0; k < n; k++)
-                        {
-                            double vkp = vectors[k, p], vkq = vectors[k, q];
-                            vectors[k, p] = cos * vkp - sin * vkq;
-                            vectors[k, q] = sin * vkp + cos * vkq;
-                        }
-                    }
-            }
-            values = new double[n];
-            for (int i = 0; i < n; i++) values[i] = a[i, i];
         }
     }
 }
