@@ -150,7 +150,10 @@ namespace dalraRa.ReportingRuntime
                 default:
                     // Options of the desktop's report dialog (file names, map title, territory
                     // alignment, data optimizing, parallel server, updating reports): kept as given.
-                    param = m_paramsSupport.CreateInputStringParam(p.ToString(), p.ToString(), "");
+                    string name = p == BAReportsGPParams.IN_ALIGNMENT ? "AlignmentLayer" : p == BAReportsGPParams.IN_FILE_NAME_OPTIONS ? "ReportNameOptions"
+                        : p == BAReportsGPParams.IN_CUSTOM_MAP_TITLE ? "CustomMapTitle" : p == BAReportsGPParams.IN_DATA_OPTIMIZE ? "DataOptimize"
+                        : p == BAReportsGPParams.IN_PARALLEL ? "ParallelGPServer" : "UpdateReportsOnly";
+                    param = m_paramsSupport.CreateInputStringParam(name, RMW.GetStr("IDS_" + name.ToUpperInvariant(), this), "");
                     break;
             }
             param.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
@@ -173,8 +176,9 @@ namespace dalraRa.ReportingRuntime
         {
             base.Validate(paramvalues, updateValues, envMgr);
             bool bad = false;
-            m_paramsSupport.TestRequiredParameter(IN_BOUNDARY, ref bad);
-            if (!bad)
+            if (m_paramsSupport.Name2Parameter(IN_BOUNDARY).ParameterType == esriGPParameterType.esriGPParameterTypeRequired)
+                m_paramsSupport.TestRequiredParameter(IN_BOUNDARY, ref bad);
+            if (!bad && !m_paramsSupport.IsParameterEmpty(IN_BOUNDARY))
             {
                 IFeatureClass boundary = m_paramsSupport.DecodeFeatureClass(IN_BOUNDARY);
                 if (boundary == null || boundary.ShapeType != esriGeometryType.esriGeometryPolygon)
@@ -218,11 +222,13 @@ namespace dalraRa.ReportingRuntime
         {
             if (!base.InitFunction(messages))
                 return false;
-            IFeatureLayer layer;
-            IFeatureClass fc;
+            IFeatureLayer layer = null;
+            IFeatureClass fc = null;
             IQueryFilter filter;
             IGPFieldInfo fieldInfo;
-            m_paramsSupport.DecodeFeatureLayerWithMapping(m_paramsSupport.UnpackGPValue(IN_BOUNDARY), out layer, out fc, out filter, out fieldInfo);
+            bool noBoundary = m_paramsSupport.IsParameterEmpty(IN_BOUNDARY);
+            if (!noBoundary)
+                m_paramsSupport.DecodeFeatureLayerWithMapping(m_paramsSupport.UnpackGPValue(IN_BOUNDARY), out layer, out fc, out filter, out fieldInfo);
             var meta = new MetadataValues(fc);
             m_boundary = new BoundaryInfo
             {
@@ -237,8 +243,8 @@ namespace dalraRa.ReportingRuntime
                 SummarizationOptions = esriBAReportSummarizationOptions.ReportSummarizationOptionOnlyFeatures,
             };
             m_useAnalysisExtent = m_paramsSupport.GetBoolValue(IN_USE_AREA);
-            int count;
-            if (!ReportFrameworkUtilities.CheckBoundariesInExtent((IDataset)(object)layer ?? (IDataset)fc, m_boundary.UseSelectedFeatures, m_paramsSupport.EnvManager, m_useAnalysisExtent, out count))
+            int count = 1;
+            if (!noBoundary && !ReportFrameworkUtilities.CheckBoundariesInExtent((IDataset)(object)layer ?? (IDataset)fc, m_boundary.UseSelectedFeatures, m_paramsSupport.EnvManager, m_useAnalysisExtent, out count))
                 throw new BAGPUserInfoException(80163);
             m_boundary.NumOfRecords = count;
             m_outputType = m_paramsSupport.GetStringValue(IN_OUTPUT_TYPE) ?? "REPORT_PER_BOUNDARY";

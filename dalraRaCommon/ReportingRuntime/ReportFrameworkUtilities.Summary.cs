@@ -357,7 +357,7 @@ namespace dalraRa.ReportingRuntime
             {
                 var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 if (area.Key == null)
-                    row["AREA_ID"] = row["AREA_DESC"] = boundaryName;
+                    row["AREA_ID"] = row["AREA_DESC"] = string.IsNullOrEmpty(boundaryName) ? businessLayer.Name : boundaryName;
                 else
                 {
                     row["AREA_ID"] = FieldValue(area.Key, boundary.AreaIDField) ?? area.Key.OID;
