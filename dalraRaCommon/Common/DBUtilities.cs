@@ -32,6 +32,7 @@ namespace dalraRa.Common
             bwMDB = PersonalGDB,
             ShapefileWorkspace = Shapefile,
             FileGDBWorkspace = FileGDB,
+            File = Shapefile,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>
