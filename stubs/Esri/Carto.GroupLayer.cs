@@ -1,5 +1,6 @@
-// Stand-in for the GIS host's group layer and the map and feature layer coclasses: new Map() makes a MapClass, new FeatureLayer() a FeatureLayerClass.
+// Stand-in for the GIS host's group layer, the page layout as a view of its document, and the map and feature layer coclasses: new Map() makes a MapClass, new FeatureLayer() a FeatureLayerClass.
 using System.Collections.Generic;
+using ESRI.ArcGIS.esriSystem;
 using System.Runtime.InteropServices;
 using ESRI.ArcGIS.Geometry;
 
@@ -54,5 +55,23 @@ namespace ESRI.ArcGIS.Geoprocessing
     {
         private readonly List<string> m_names = new List<string>();
         public string get_DisplayName(int index) { return index < m_names.Count ? m_names[index] : ""; }
+    }
+}
+
+namespace ESRI.ArcGIS.Carto
+{
+    /// <summary>The page layout is a view of its document: its focus map is the document's.</summary>
+    public partial class PageLayoutClass : IActiveView
+    {
+        public ESRI.ArcGIS.ArcMapUI.IMxDocument Document { get; set; }
+        private IActiveView View { get { return (IActiveView)Document.FocusMap; } }
+        public IMap FocusMap { get { return Document.FocusMap; } }
+        public IEnvelope Extent { get { return View.Extent; } set { View.Extent = value; } }
+        public IEnvelope FullExtent { get { return View.FullExtent; } }
+        public ESRI.ArcGIS.Display.IScreenDisplay ScreenDisplay { get { return View.ScreenDisplay; } }
+        public tagRECT ExportFrame { get { return View.ExportFrame; } }
+        public void Output(int hDC, int dpi, ref tagRECT pixelBounds, IEnvelope visibleBounds, ESRI.ArcGIS.esriSystem.ITrackCancel trackCancel) { View.Output(hDC, dpi, ref pixelBounds, visibleBounds, trackCancel); }
+        public void Refresh() { View.Refresh(); }
+        public short get_ScreenCacheID(ESRI.ArcGIS.Display.esriViewDrawPhase phase, object data) { return View.get_ScreenCacheID(phase, data); }
     }
 }

@@ -182,6 +182,7 @@ namespace ESRI.ArcGIS.ArcMapUI
 
     public partial class MxDocumentClass
     {
-        public IPageLayout PageLayout { get; } = new PageLayoutClass();
+        private PageLayoutClass m_pageLayout;
+        public IPageLayout PageLayout { get { return m_pageLayout ?? (m_pageLayout = new PageLayoutClass { Document = this }); } }
     }
 }
