@@ -202,8 +202,6 @@ namespace dalraRa.Common
 
         public partial class ReportVariableInfo : IReportVariableInfo
         {
-            public string Name { get; set; }
-            public string Text { get; set; }
         }
 
         public partial class TextObjectInfo : ITextObjectInfo
