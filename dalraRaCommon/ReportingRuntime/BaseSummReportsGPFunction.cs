@@ -166,7 +166,7 @@ namespace dalraRa.ReportingRuntime
             IGPParameterEdit style = m_paramsSupport.CreateInputStringParam(IN_REPORT_STYLE, RMW.GetStr("IDS_REPORT_STYLE", this), "");
             style.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
             m_paramsSupport.AddParameter(style);
-            IGPParameterEdit list = m_paramsSupport.CreateInputParam(OUT_REPORTS_LIST, RMW.GetStr("IDS_OUTPUT_REPORTS_LIST", this), new DEFileTypeClass(), "");
+            IGPParameterEdit list = m_paramsSupport.CreateOutputParam(OUT_REPORTS_LIST, RMW.GetStr("IDS_OUTPUT_REPORTS_LIST", this), new DEFileTypeClass(), "");
             list.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
             m_paramsSupport.AddParameter(list);
             m_paramsSupport.AddRangeParameters(base.ParameterInfo);
