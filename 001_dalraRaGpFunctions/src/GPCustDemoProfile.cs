@@ -55,9 +55,12 @@ namespace dalraRa.GpFunctions
             m_name = GPNAME;
             m_description = RMW.GetStr("IDS_SEG_GP_CUST_DEMO_PROFILES_DESCR", this);
 
-            IDSTask task = DatasetUtilities.CurrentDataset.Tasks.FindTaskByID("Segmentation");
-            IDSTask main = task.SubTasks.FindTaskByID("Segmentation.SegmentationStudy");
-            IDSArrayProperty report = main.ArrayProperties.GetPropertyByName("CustomerDemographicProfileReport");
+            IDSDataset dataset = DatasetUtilities.CurrentDataset;
+            IDSTask task = dataset == null ? null : dataset.Tasks.FindTaskByID("Segmentation");
+            IDSTask main = task == null ? null : task.SubTasks.FindTaskByID("Segmentation.SegmentationStudy");
+            IDSArrayProperty report = main == null ? null : main.ArrayProperties.GetPropertyByName("CustomerDemographicProfileReport");
+            if (report == null)
+                return;
             IDSComplexProperty fields = report.GetPropertyByName("FieldNames");
             TOTAL_HHs = fields.SimpleProperties.GetValueByName("TOTALHH");
         }
@@ -244,7 +247,7 @@ namespace dalraRa.GpFunctions
                     custDemoSummary.AddValue(s, custDemoCalcSummaryValues[i], 1.0);
                 }
             }
-            ArrayList tables = m_templateMeta.DataTableInfos;
+            IList tables = m_templateMeta.DataTableInfos;
             for (int i = 0; i < tables.Count; i++)
             {
                 ReportTemplateMetadata.ReportTableInfo tableInfo =
@@ -261,7 +264,7 @@ namespace dalraRa.GpFunctions
                     // unset in the row.
                     if (!string.IsNullOrEmpty(field.MapTo) && field.FieldIndex != -1)
                     {
-                        double d = custDemoSummary.get_Value(field.MapTo);
+                        double d = Convert.ToDouble(custDemoSummary.get_Value(field.MapTo));
 
                         SSUtilities.SetValue(row, field.FieldIndex, d);
                     }

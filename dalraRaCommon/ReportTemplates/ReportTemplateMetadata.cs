@@ -70,6 +70,7 @@ namespace dalraRa.Common
                         Name = (string)f.Attribute("Name") ?? (string)f.Attribute("ProgName"),
                         Type = FieldType((string)f.Attribute("Type")),
                         Alias = (string)f.Attribute("Alias"),
+                        MapTo = (string)f.Attribute("MapTo"),
                         Length = (int?)f.Attribute("Length") ?? 254,
                         Table = table,
                     });
