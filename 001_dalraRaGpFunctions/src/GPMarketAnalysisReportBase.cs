@@ -21,6 +21,7 @@ using dalraRa.ReportingRuntime;
 //
 using BDSLib;
 using BACommonInterfacesLib;
+using ProgressHelper = dalraRa.BACommon.Utilities.ProgressHelper;
 
 
 
@@ -71,9 +72,14 @@ namespace dalraRa.GpFunctions
 		/// </summary>
 		static GPMarketAnalysisReportBase()	
 		{
-			IDSTask sTask = DatasetUtilities.CurrentDataset.Tasks.FindTaskByID("Segmentation");
-			IDSTask sDsTask = sTask.SubTasks.FindTaskByID("Segmentation.SegmentationStudy");
-			IDSArrayProperty sArrayFimplementation_Segmentation = sDsTask.ArrayProperties.GetPropertyByName("MarketAreaGapAnalisysReport");
+			IDSDataset dataset = DatasetUtilities.CurrentDataset;
+			IDSTask sTask = dataset == null ? null : dataset.Tasks.FindTaskByID("Segmentation");
+			IDSTask sDsTask = sTask == null ? null : sTask.SubTasks.FindTaskByID("Segmentation.SegmentationStudy");
+			IDSArrayProperty sArrayFimplementation_Segmentation = sDsTask == null ? null : sDsTask.ArrayProperties.GetPropertyByName("MarketAreaGapAnalisysReport");
+			if(sArrayFimplementation_Segmentation == null)
+			{
+				return;
+			}
 			IDSComplexProperty sCplxField = sArrayFimplementation_Segmentation.GetPropertyByName("FieldNames");
 			ID_FIELD    = sCplxField.SimpleProperties.GetValueByName("ID");
 			NAME_FIELD  = sCplxField.SimpleProperties.GetValueByName("NAME");

@@ -35,6 +35,7 @@ namespace dalraRa.Common
             PersonalDatabase = PersonalGDB,
             GeoDatabase = FileGDB,
             File = Shapefile,
+            FileSystemWorkspace = Shapefile,
         }
 
         /// <summary>Adds the "Shape" field of the given geometry type and spatial reference.</summary>

@@ -45,7 +45,7 @@ namespace dalraRa.Common
     /// <summary>
     /// The "Segmentation" task of a data set that has no such key in the settings comes from the data engine's
     /// segment data: the segments (array "Clusters", an item a code with the segment name as its caption), the one
-    /// base "Households" (its segment-code field and the prefix of its count fields), the levels whose layers carry
+    /// base "Households" (its segment-code field, the prefix of its count fields and its total field), the levels whose layers carry
     /// segments (array "Levels") and, for profiles by geocoding, the sub-task "Segmentation.ProfileByTableGeocoding"
     /// with those levels (ID field "ID").
     /// </summary>
@@ -67,6 +67,7 @@ namespace dalraRa.Common
                 var segBase = new MemNode(SegmentationBase);
                 segBase.Simple.Add("DomCodeField", BDSData.SegmentCodeField);
                 segBase.Simple.Add("FieldPrefix", BDSData.SegmentFieldPrefix);
+                segBase.Simple.Add("TotalField", BDSData.SegmentTotalField);
                 task.Arrays.Add("Bases", new[] { segBase });
                 task.Arrays.Add("Levels", levels.Select(l => { var n = new MemNode(l); n.Simple.Add("LayerName", l); return n; }));
 

@@ -8,7 +8,7 @@ namespace BDSLib
     public partial interface IBDSSummarization : BDSSummarization
     {
         /// <summary>The variable the summarization is based on; empty when it needs none.</summary>
-        string BaseType { get; }
+        string BaseType { get; set; }
     }
 
     public partial interface IBDSSummarizationDefaults
@@ -18,7 +18,7 @@ namespace BDSLib
 
     public partial class BDSSummarizationClass : IBDSSummarizationDefaults
     {
-        public string BaseType { get { return ""; } }
+        public string BaseType { get; set; } = "";
 
         /// <summary>Sums are counts (no decimals), averages keep two.</summary>
         public int DefaultDecimalPlaces { get { return SummaryType == "AVG" ? 2 : 0; } }

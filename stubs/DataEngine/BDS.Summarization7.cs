@@ -20,8 +20,8 @@ namespace BDSLib
 
     public partial class BDSSummarizationClass : IBDSSummarization7
     {
-        public string WeightField { get { return ""; } }
-        public string SummarizationScript { get { return null; } }
+        public string WeightField { get; set; } = "";
+        public string SummarizationScript { get; set; }
         public BACommonInterfacesLib.esriBAScriptLanguage ScriptLanguage { get { return BACommonInterfacesLib.esriBAScriptLanguage.escriptPython; } }
     }
 }

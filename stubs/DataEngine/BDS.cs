@@ -22,10 +22,10 @@ namespace BDSLib
 
     public partial interface IBDSSummarization
     {
-        string Name { get; }
-        string Alias { get; }
-        string FieldName { get; }
-        string SummaryType { get; }
+        string Name { get; set; }
+        string Alias { get; set; }
+        string FieldName { get; set; }
+        string SummaryType { get; set; }
     }
 
     public partial interface IBDSSummarization4 : IBDSSummarization

@@ -1,7 +1,7 @@
 // Stand-in for the data engine's segmentation data: the data folder's segment list (segments.csv:
 // CODE,NAME after a header line) and its geography levels that carry segments, the polygon layers
 // with the segment-code field SEGCODE (the dominant segment of the unit) and a count field SEG<code>
-// for each segment (households of that segment in the unit).
+// for each segment (households of that segment in the unit) and SEGTOTAL (all households of the unit).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -15,6 +15,7 @@ namespace BDSLib
         public const string SegmentsFile = "segments.csv";
         public const string SegmentCodeField = "SEGCODE";
         public const string SegmentFieldPrefix = "SEG";
+        public const string SegmentTotalField = "SEGTOTAL";
 
         /// <summary>The segments of the data folder (code, name), none without a segment list.</summary>
         public static IList<KeyValuePair<string, string>> Segments
