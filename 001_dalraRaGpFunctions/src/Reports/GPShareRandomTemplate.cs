@@ -91,7 +91,7 @@ namespace dalraRa.GpFunctions.Reports
             messages.AddMessage($"Country: {country.name}");
             // Uses the hierarchy matching the configured one. When it is missing, the country's
             // first hierarchy is used, and null when the country has none.
-            var hierarchy = country.Hierarchies.FirstOrDefault(x => x.id == Geoenrichment.GetCountryHierarchy(country.id)?.id) ??
+            var hierarchy = country.Hierarchies.FirstOrDefault(x => x.id == Geoenrichment.GetCountryHierarchy) ??
                             country.Hierarchies.FirstOrDefault();
             messages.AddMessage($"Hierarchy: {(hierarchy != null ? hierarchy.id : "no hierarchy")}");
 
