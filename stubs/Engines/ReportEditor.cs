@@ -268,13 +268,19 @@ namespace dalraRa.Reports.ReportTemplates.PortalReports
     {
         private readonly dalraRa.ReportTemplates.ReportEditorConnection m_connection;
 
-        internal RepositoryService(dalraRa.ReportTemplates.ReportEditorConnection connection) { m_connection = connection; }
+        private readonly string m_dataFolder;
+
+        internal RepositoryService(dalraRa.ReportTemplates.ReportEditorConnection connection)
+        {
+            m_connection = connection;
+            m_dataFolder = BDSLib.BDSData.Folder;
+        }
 
         public Task<FileContainerHandle> OpenTemplate(string id)
         {
             return Task.Run(() =>
             {
-                var folder = Path.Combine(dalraRa.ReportTemplates.PortalReports.PortalTemplatesConnection.StandardTemplatesFolder, id);
+                var folder = Path.Combine(dalraRa.ReportTemplates.PortalReports.PortalTemplatesConnection.StandardTemplatesFolder(m_dataFolder), id);
                 if (!File.Exists(Path.Combine(folder, dalraRa.ReportTemplates.ReportTemplateEx.FileName))) throw new FileNotFoundException("No report template " + id);
                 return new FileContainerHandle { Source = folder, Connection = m_connection };
             });
@@ -304,22 +310,23 @@ namespace dalraRa.ReportTemplates.PortalReports
     /// <summary>The portal's standard report templates.</summary>
     public partial class PortalTemplatesConnection
     {
-        /// <summary>The folder of the standard templates: "ReportTemplates" in the data engine's folder.</summary>
-        internal static string StandardTemplatesFolder
+        /// <summary>
+        /// The folder of the standard templates: "ReportTemplates" in the data engine's folder (read by the caller's
+        /// thread: the settings are not read from several threads at once).
+        /// </summary>
+        internal static string StandardTemplatesFolder(string dataFolder)
         {
-            get
-            {
-                if (BDSLib.BDSData.Folder == null) throw new InvalidOperationException("The online data has no report templates");
-                return Path.Combine(BDSLib.BDSData.Folder, "ReportTemplates");
-            }
+            if (dataFolder == null) throw new InvalidOperationException("The online data has no report templates");
+            return Path.Combine(dataFolder, "ReportTemplates");
         }
 
         /// <summary>The standard templates of the country: those of the hierarchy, and those made for no hierarchy.</summary>
         public Task<IEnumerable<TemplateHeader>> GetStandardReportTemplatesAsync(CountryInfo country, GEHierarchy hierarchy)
         {
+            var dataFolder = BDSLib.BDSData.Folder;
             return Task.Run(() =>
             {
-                var folder = StandardTemplatesFolder;
+                var folder = StandardTemplatesFolder(dataFolder);
                 var templates = Directory.Exists(folder) ? Directory.GetDirectories(folder) : new string[0];
                 return (IEnumerable<TemplateHeader>)templates.Where(d => File.Exists(Path.Combine(d, dalraRa.ReportTemplates.ReportTemplateEx.FileName)))
                     .Select(d => new { d, root = XDocument.Load(Path.Combine(d, dalraRa.ReportTemplates.ReportTemplateEx.FileName)).Root })
