@@ -23,7 +23,7 @@ namespace dalraRa.Tests
 
         private static string Template(string title, string calculator, string sections)
         {
-            return "<ReportTemplate Title='" + title + "'><Metadata Keywords='demo'/>" + calculator + "<Section Type='PageHeader' Name='Title'/>" + sections + "</ReportTemplate>";
+            return "<ReportTemplate Title='" + title + "'><Metadata Keywords='demo'/>" + calculator + "<Section Type='PageHeader'><Table Name='Title'><Cell Id='t' Text='Title'/></Table></Section>" + sections + "</ReportTemplate>";
         }
 
         private const string Demographics = "<Calculator Type='DataCollections' Name='demographics'><Field Name='TOTPOP' MapTo='TOTPOP'/>"
@@ -47,7 +47,7 @@ namespace dalraRa.Tests
         public void TheSectionOfTheStandardTemplateIsSharedWithTheFieldsItShows()
         {
             using (var data = new TestData())
-            using (DataSet(data, ("Pop", Template("Population", Demographics, "<Section Type='DetailsArea' Name='People'><Field Name='TOTPOP'/></Section>"))))
+            using (DataSet(data, ("Pop", Template("Population", Demographics, "<Section Type='DetailsArea'><Table Name='People'><Cell Id='c' Field='TOTPOP'/></Table></Section>"))))
             {
                 var (messages, id, name) = Share();
                 Assert.StartsWith("Random Global ", name);
@@ -57,7 +57,7 @@ namespace dalraRa.Tests
                 var root = XDocument.Load(data.PathOf(Path.Combine("portal", id, "template.xml"))).Root;
                 Assert.Equal("RandomTestTemplate", (string)root.Element("Metadata").Attribute("Keywords"));
                 Assert.Equal("LangCSharp", (string)root.Attribute("ScriptLanguage"));
-                Assert.Equal(new[] { "People" }, root.Elements("Section").Select(s => (string)s.Attribute("Name")));
+                Assert.Equal(new[] { "People" }, root.Elements("Section").Select(s => (string)s.Element("Table").Attribute("Name")));
                 Assert.Equal(new[] { "TOTPOP" }, root.Element("Calculator").Elements().Select(f => (string)f.Attribute("Name")));
                 // The calculator's field AVGINC maps to no variable of the data and its script uses a name it has not.
                 Assert.Contains("The following non-existing fields are maped to in Population: AVGINC", Text(messages));
@@ -70,8 +70,8 @@ namespace dalraRa.Tests
         {
             using (var data = new TestData())
             using (DataSet(data,
-                ("A", Template("No fields shown", Demographics, "<Section Type='GroupSection' Name='Empty'/>")),
-                ("B", Template("No calculator", "", "<Section Type='DetailsArea' Name='People'><Field Name='TOTPOP'/></Section>")),
+                ("A", Template("No fields shown", Demographics, "<Section Type='GroupSection'><Table Name='Empty'><Cell Id='t' Text='No fields'/></Table></Section>")),
+                ("B", Template("No calculator", "", "<Section Type='DetailsArea'><Table Name='People'><Cell Id='c' Field='TOTPOP'/></Table></Section>")),
                 ("C", Template("No sections to take", Demographics, ""))))
             {
                 var (messages, id, name) = Share();

@@ -17,6 +17,7 @@ namespace dalraRa.Common
         AllShapes,
         ShapeValueCopy,
         DoNotNeedShapeValue,
+        Need = AllShapes,
         NoShape = DoNotNeedShapeValue
     }
 
