@@ -104,3 +104,13 @@ namespace dalraRa.GUI.AFL
 {
     internal static class NamespaceOfTheProduct { }
 }
+
+namespace dalraRa.BackgroundProcessor
+{
+    internal static class NamespaceOfTheProduct { }
+}
+
+namespace dalraRa.MsgReportData
+{
+    internal static class NamespaceOfTheProduct { }
+}

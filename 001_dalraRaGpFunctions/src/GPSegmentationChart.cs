@@ -262,7 +262,7 @@ namespace dalraRa.GpFunctions
                                 continue;
                             }
                             int errorId;string badReference;
-                            if (!this.ProfileSegmSystemTagChecker.ValidateGPValue(gpValue, inSegmentationProfilesParameterName, m_paramsSupport, updateValues, out errorId, out badReference, false))
+                            if (!ProfileSegmSystemTagChecker.ValidateGPValue(gpValue, inSegmentationProfilesParameterName, m_paramsSupport, updateValues, out errorId, out badReference, false))
                             {
                                 // Adding the same key twice throws; the catch below then shows the
                                 // error in a dialog instead of returning parameter messages.
@@ -369,7 +369,7 @@ namespace dalraRa.GpFunctions
                     ReportTemplateMetadata rtm = ReportTemplateMetadata.Deserialize(directory);
                     if (rtm == null)
                         continue;
-                    if (rtm.TemplateInfo.Title == requiredReportTempalteName)
+                    if (Equals(rtm.TemplateInfo.Title, requiredReportTempalteName))
                     {
                         m_ReportTemplateMetadata = rtm;
                         break;

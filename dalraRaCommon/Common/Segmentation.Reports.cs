@@ -144,10 +144,11 @@ namespace dalraRa.Common
 {
     public static partial class Utilities
     {
-        /// <summary>The segmentation report templates that come with the data set: the "Segmentation Report Templates" folder of its data folder.</summary>
+        /// <summary>The segmentation report templates that come with the data set: the "Segmentation Report Templates" folder of its data folder, else those shipped with the program.</summary>
         public static string GetSegRepTemplatesFolderName()
         {
-            return System.IO.Path.Combine(BDSLib.BDSData.Folder ?? "", "Segmentation Report Templates");
+            string folder = System.IO.Path.Combine(BDSLib.BDSData.Folder ?? "", "Segmentation Report Templates");
+            return System.IO.Directory.Exists(folder) ? folder : ReportTemplateMetadata.ShippedTemplatesFolder;
         }
     }
 

@@ -58,6 +58,7 @@ namespace dalraRa.Common
                 Title = (string)root.Attribute("Title") ?? "",
             };
             meta.TemplateInfo.FileName = (string)root.Attribute("FileName") ?? "report.rpt";
+            meta.TemplateInfo.Title = meta.TemplateName;
             foreach (XElement t in root.Elements("Table"))
             {
                 var table = new ReportTableInfo { ProgName = (string)t.Attribute("ProgName"), Name = (string)t.Attribute("Name") ?? (string)t.Attribute("ProgName") };

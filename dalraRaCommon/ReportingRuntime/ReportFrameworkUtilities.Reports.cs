@@ -114,6 +114,7 @@ namespace dalraRa.ReportingRuntime
                 root.Add(TableElement(table));
             foreach (var image in (IEnumerable<IImageInfo>)reportMeta.Images)
                 root.Add(new XElement("Image", new XAttribute("FileName", image.FileName ?? ""), new XAttribute("SuppressCondition", image.SuppressCondition ?? "")));
+            root.Add(template.StaticImageElements());
             root.Save(reportFile);
 
             outputItems = new List<object> { reportFile };

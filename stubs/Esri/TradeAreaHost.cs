@@ -100,15 +100,6 @@ namespace ESRI.ArcGIS.Geodatabase
     /// <summary>A network of streets (no network dataset is held by this host).</summary>
     public partial interface INetworkDataset { }
 
-    public partial interface IStream { }
-    public partial interface IPersistStream
-    {
-        void GetClassID(out Guid classID);
-        void Save(IStream stream, int clearDirty);
-        void Load(IStream stream);
-    }
-    public partial interface IXMLStream { void Reset(); }
-    public partial class XMLStreamClass : IXMLStream, IStream { public void Reset() { } }
 }
 
 namespace ESRI.ArcGIS.Geometry
