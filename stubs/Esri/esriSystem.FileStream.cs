@@ -8,6 +8,7 @@ namespace ESRI.ArcGIS.esriSystem
     public enum esriFilePermission
     {
         esriFilePermRead = 0,
+        esriReadOnly = 0,
         esriFilePermWrite = 1,
         esriFilePermReadWrite = 2,
     }
