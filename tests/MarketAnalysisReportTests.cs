@@ -15,7 +15,7 @@ namespace dalraRa.Tests
     /// </summary>
     public class MarketAnalysisReportTests
     {
-        private static RegistryScope Setup(TestData d)
+        private static RegistryScope Setup(TestData d, string totalField = "SEGTOTAL")
         {
             var demog = Directory.CreateDirectory(d.PathOf("demog")).FullName;
             File.WriteAllText(Path.Combine(demog, "variables.csv"), "NAME,ALIAS,TYPE\nTOTPOP,Total Population,SUM\n");
@@ -32,7 +32,7 @@ namespace dalraRa.Tests
             var areas = d.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, sr,
                 ("ID", esriFieldType.esriFieldTypeString), ("NAME", esriFieldType.esriFieldTypeString), ("State_std", esriFieldType.esriFieldTypeString),
                 ("SEG1", esriFieldType.esriFieldTypeInteger), ("SEG2", esriFieldType.esriFieldTypeInteger), ("SEG3", esriFieldType.esriFieldTypeInteger),
-                ("SEG4", esriFieldType.esriFieldTypeInteger), ("SEGTOTAL", esriFieldType.esriFieldTypeInteger));
+                ("SEG4", esriFieldType.esriFieldTypeInteger), (totalField, esriFieldType.esriFieldTypeInteger));
             TestData.Add(areas, TestData.Polygon(sr, 0, 0, 1, 0, 1, 1, 0, 1), "A", "Area A", "CA", 100, 100, 0, 0, 200);
             TestData.Add(areas, TestData.Polygon(sr, 1, 0, 2, 0, 2, 1, 1, 1), "B", "Area B", "NV", 0, 0, 300, 400, 700);
             var customers = d.CreateFeatureClass("Custs", esriGeometryType.esriGeometryPoint, sr, ("State_std", esriFieldType.esriFieldTypeString));
@@ -112,6 +112,14 @@ namespace dalraRa.Tests
                 Assert.Equal(92, rows[0][3]);
                 Assert.Equal(new object[] { "B", 150.0, 15.0, 150 }, rows[1]);
             }
+        }
+
+        [Fact]
+        public void MarketPotentialReport_NeedsTheBasesFieldsInTheGeographyLevel()
+        {
+            using (var d = new TestData())
+            using (Setup(d, "TOTAL"))
+                Assert.Contains("SEGTOTAL", Run(d, "MarketPotentialReport"));
         }
     }
 }
