@@ -15,6 +15,10 @@ namespace dalraRa.ReportingCoreBase
         Body = 0,
         ReportHeader,
         ReportFooter,
+        PageHeader,
+        PageFooter,
+        GroupSection,
+        DetailsArea,
     }
 
     /// <summary>What a table cell shows.</summary>
@@ -80,7 +84,7 @@ namespace dalraRa.ReportTemplates
     {
         public string Title { get; set; }
         public string TemplateType { get; set; }
-        public Dictionary<string, object> Calculators { get; } = new Dictionary<string, object>();
+        public CalculatorCollection Calculators { get; } = new CalculatorCollection();
     }
 
     /// <summary>
