@@ -90,6 +90,15 @@ namespace dalraRa.Common
                     return n;
                 }));
                 task.Tasks.Add(geocoding);
+
+                // The customer profile report: its base profile by default (the project's "Base" profile), the base
+                // of the target profiles it makes and its tables (no rows of pictures against the country average).
+                var custProfile = new MemNode("Segmentation.CustomerProfileReport");
+                custProfile.Simple.Add("DefaultBaseProfile", "Base");
+                custProfile.Simple.Add("DefaultSegmentationBase", SegmentationBase);
+                custProfile.Arrays.Add("TablesInformation", new[] { new MemNode("CustomerDemographicProfile"), new MemNode("CustomersRelativeToNationalAverageTable") });
+                custProfile.Arrays["TablesInformation"][1].Arrays.Add("RowsInformation", new MemNode[0]);
+                task.Tasks.Add(custProfile);
                 return task;
             }
         }

@@ -43,7 +43,8 @@ namespace dalraRa.Common
                     string file = Path.Combine(FolderPath ?? "", MetadataFileName);
                     if (File.Exists(file))
                         foreach (var e in System.Xml.Linq.XDocument.Load(file).Root.Elements("StaticImage"))
-                            m_staticImages.Add(new StaticImageInfo { Name = (string)e.Attribute("Name") });
+                            m_staticImages.Add(new StaticImageInfo { Name = (string)e.Attribute("Name"), Width = (double?)e.Attribute("Width") ?? 0,
+                                Height = (double?)e.Attribute("Height") ?? 0, FileName = (string)e.Attribute("FileName") });
                 }
                 return m_staticImages;
             }

@@ -138,7 +138,7 @@ namespace dalraRa.Common
             return Path.Combine(BDSLib.BDSData.Folder ?? "", "Target groups");
         }
 
-        private class RepositoryFolder : global::BAInterfaces.IBAFolder
+        private class RepositoryFolder : global::BAInterfaces.IBASegmentationProfilesFolder
         {
             public RepositoryFolder(string path) { Path = path; }
 
@@ -168,7 +168,7 @@ namespace dalraRa.Common
         }
 
         /// <summary>An item of a folder: a profile (or other segmentation item) kept in a folder of its own.</summary>
-        private class FolderItem : dalraRa.BAInterfaces.IBAFolderItem, dalraRa.BAInterfaces.IBAPersistentItem, dalraRa.BAInterfaces.IBASegmentationProfileItem
+        private class FolderItem : dalraRa.BAInterfaces.IBAFolderItem, dalraRa.BAInterfaces.IBAPersistentItem, global::BAInterfaces.IBASegmentationProfileItem, global::BAInterfaces.IBAPersistentItem
         {
             private readonly string m_parent;
             private string m_name;
@@ -201,6 +201,8 @@ namespace dalraRa.Common
                 get { return m_metadata; }
                 set { m_metadata = (SessionParameters)value; }
             }
+
+            public void Load() { m_metadata = SegProfileMetadataClass.Deserialize(ItemPath); }
 
             public void Save()
             {

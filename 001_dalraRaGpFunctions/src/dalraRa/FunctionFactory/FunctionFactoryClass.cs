@@ -106,6 +106,7 @@ namespace dalraRa.FunctionFactory
              new GPFuncInfo("dalraRa.BA9Segmentation.GPTapestryProfileVolume"),
              new GPFuncInfo("dalraRa.BA9Segmentation.GPCustDemoProfile"),
              new GPFuncInfo("dalraRa.BA9Segmentation.GPCoreDevelopmentalSegments"),
+             new GPFuncInfo("dalraRa.BA9Segmentation.GPCustomerProfileReport"),
              new GPFuncInfo("dalraRa.BA9Segmentation.GPMRIquestions"),
              new GPFuncInfo("dalraRa.BA9Segmentation.GPUnderstandingMarket"),
              new GPFuncInfo("dalraRa.BA9Segmentation.GPMarketAreaAnalysis"),
