@@ -85,15 +85,7 @@ namespace BABusinessObjectsLib
                 }
             }
 
-            HashSet<int> selected = null;
-            var selection = TALayer as IFeatureSelection;
-            if (UseSelectedFeaturesOnly && selection != null && selection.SelectionSet.Count > 0)
-            {
-                selected = new HashSet<int>();
-                var ids = selection.SelectionSet.IDs;
-                ids.Reset();
-                for (int i = ids.Next(); i >= 0; i = ids.Next()) selected.Add(i);
-            }
+            HashSet<int> selected = TALayer.SelectedIDs(UseSelectedFeaturesOnly);
 
             var taSR = ((IGeoDataset)fc).SpatialReference;
             var rows = OutTable.Insert(true);

@@ -93,15 +93,7 @@ namespace BABusinessObjectsLib
             int link = fc.FindField(CustomerLinkField);
             if (link < 0) throw new BAException(string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(ConvexHullBuilderClass)), CustomerLinkField));
             int weight = string.IsNullOrEmpty(CustomerWeightField) ? -1 : fc.FindField(CustomerWeightField);
-            HashSet<int> selected = null;
-            var selection = CustomerLayer as IFeatureSelection;
-            if (UseSelectedCustomers && selection != null && selection.SelectionSet.Count > 0)
-            {
-                selected = new HashSet<int>();
-                var ids = selection.SelectionSet.IDs;
-                ids.Reset();
-                for (int id = ids.Next(); id >= 0; id = ids.Next()) selected.Add(id);
-            }
+            HashSet<int> selected = CustomerLayer.SelectedIDs(UseSelectedCustomers);
             var result = new Dictionary<string, List<KeyValuePair<IPoint, double>>>();
             var cursor = CustomerLayer.Search(null, false);
             for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())

@@ -168,15 +168,7 @@ namespace BABusinessObjectsLib
         /// <summary>The customers: the selected ones when asked (all when none is selected), with a shape.</summary>
         private List<IFeature> Customers()
         {
-            HashSet<int> selected = null;
-            var selection = CustomerLayer as IFeatureSelection;
-            if (UseSelectedCustomers && selection != null && selection.SelectionSet.Count > 0)
-            {
-                selected = new HashSet<int>();
-                var ids = selection.SelectionSet.IDs;
-                ids.Reset();
-                for (int id = ids.Next(); id >= 0; id = ids.Next()) selected.Add(id);
-            }
+            HashSet<int> selected = CustomerLayer.SelectedIDs(UseSelectedCustomers);
             var result = new List<IFeature>();
             var cursor = CustomerLayer.Search(null, false);
             for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())

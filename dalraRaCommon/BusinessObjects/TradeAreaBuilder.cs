@@ -145,15 +145,7 @@ namespace BABusinessObjectsLib
         /// </summary>
         protected List<IFeature> SelectStores(IFeatureLayer layer, string idField)
         {
-            HashSet<int> selected = null;
-            var selection = layer as IFeatureSelection;
-            if (UseSelectedFeaturesOnly && selection != null && selection.SelectionSet.Count > 0)
-            {
-                selected = new HashSet<int>();
-                var ids = selection.SelectionSet.IDs;
-                ids.Reset();
-                for (int id = ids.Next(); id >= 0; id = ids.Next()) selected.Add(id);
-            }
+            HashSet<int> selected = layer.SelectedIDs(UseSelectedFeaturesOnly);
             int idIndex = layer.FeatureClass.FindField(idField);
             if (idIndex < 0) throw new BAException(string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(TradeAreaBuilder)), idField));
             var stores = new List<IFeature>();

@@ -184,4 +184,15 @@ namespace dalraRa.Common
                 yield return id;
         }
     }
+
+    public static partial class FeatureSelectionExtensions
+    {
+        /// <summary>The IDs of the layer's selected features when they are asked for and some are selected; else null (all features).</summary>
+        public static HashSet<int> SelectedIDs(this IFeatureLayer layer, bool useSelected)
+        {
+            var selection = layer as IFeatureSelection;
+            if (!useSelected || selection == null || selection.SelectionSet.Count == 0) return null;
+            return new HashSet<int>(selection.SelectionSet.IDs.AsEnumerable());
+        }
+    }
 }

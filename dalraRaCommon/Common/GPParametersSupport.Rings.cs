@@ -281,15 +281,7 @@ namespace dalraRa.Common
                 var layer = m_gpUtilities.DecodeFeatureLayer(layerValue);
                 var mode = GetStringValue(ALL_OR_SINGLE_OR_SELECTED) ?? "ALL";
                 var features = new List<IFeature>();
-                HashSet<int> selected = null;
-                var selection = layer as IFeatureSelection;
-                if ((mode == "SELECTED" || mode == "Selected_Sites") && selection != null && selection.SelectionSet.Count > 0)
-                {
-                    selected = new HashSet<int>();
-                    var ids = selection.SelectionSet.IDs;
-                    ids.Reset();
-                    for (int id = ids.Next(); id >= 0; id = ids.Next()) selected.Add(id);
-                }
+                HashSet<int> selected = layer.SelectedIDs(mode == "SELECTED" || mode == "Selected_Sites");
                 int field = -1;
                 string single = null;
                 if (mode == "SINGLE")

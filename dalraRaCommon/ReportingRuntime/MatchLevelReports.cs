@@ -37,15 +37,7 @@ namespace dalraRa.ReportingRuntime
             if (level < 0) level = fc.FindField(GEOLEVEL_FIELD);
             if (level < 0) throw new BAException(string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(BAMatchLevelSummaryReportsBuilder)), MATCH_CODE_FIELD));
 
-            HashSet<int> selected = null;
-            var selection = FeatureLayer as IFeatureSelection;
-            if (UseSelectedFeatures && selection != null && selection.SelectionSet.Count > 0)
-            {
-                selected = new HashSet<int>();
-                var ids = selection.SelectionSet.IDs;
-                ids.Reset();
-                for (int i = ids.Next(); i >= 0; i = ids.Next()) selected.Add(i);
-            }
+            HashSet<int> selected = FeatureLayer.SelectedIDs(UseSelectedFeatures);
 
             var counts = new Dictionary<string, int>();
             var order = new List<string>();
