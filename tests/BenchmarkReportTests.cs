@@ -113,6 +113,19 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void AMasterAreaNotInTheListIsRefused()
+        {
+            using (var data = new TestData())
+            using (Demographics(data))
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("BenchmarkReport");
+                var values = TestData.Values(tool, data.PathOf("demog/Tracts.shp"), "TOTPOP", data.PathOf("Areas.shp") + " AREA_ID # # ALL #", "false", "false", "false", "true", "#", "USE_TRADE_AREA", "Other : C", "VARIABLES_IN_COLUMNS", "#", "#", data.PathOf("out"));
+                tool.Validate(values, true, new GPEnvironmentManagerClass());
+                Assert.Contains("Value is not a member of Areas : A", TestData.Errors(TestData.Execute(tool, values)));
+            }
+        }
+
+        [Fact]
         public void BenchmarkReportRefusesNoOutputAndPointAreas()
         {
             using (var data = new TestData())

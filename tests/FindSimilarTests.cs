@@ -111,6 +111,18 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void AMasterSiteOfTheListValidatesWithUpdatedValues()
+        {
+            using (var data = new TestData())
+            {
+                string sites = Sites(data, ("Master", 1000, 5000), ("Other", 900, 4000));
+                var tool = Tool();
+                var validation = tool.Validate(TestData.Values(tool, sites, "1: Other", data.PathOf("A.shp"), "#", "#", "#", "false", "#", sites + " SALES #"), true, new GPEnvironmentManagerClass());
+                Assert.False(validation.GetMessage(1).IsError(), validation.GetMessage(1).Description);
+            }
+        }
+
+        [Fact]
         public void WrongInputsGiveTheToolsMessages()
         {
             using (var data = new TestData())

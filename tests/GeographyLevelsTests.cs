@@ -142,5 +142,25 @@ namespace dalraRa.Tests
                 Assert.Equal(new[] { "Z1 A 1000", "Z2 B 2000" }, units);
             }
         }
+
+        [Fact]
+        public void GpHostRefusesAVariableTheToolDoesNotOffer()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                var error = new StringWriter();
+                var oldError = Console.Error;
+                Console.SetError(error);
+                int exit;
+                try { exit = GpHost.Program.Main(new[] { "GeographyLevelsByExtent", "Zips", "POPX", data.PathOf("GL.shp") }); }
+                finally { Console.SetError(oldError); }
+                Assert.Equal(1, exit);
+                Assert.Contains("ERROR SelectedSummarizations: Field POPX", error.ToString());
+                // the factory keeps the tool, and with it the variables given last: give it one it offers
+                var tool = FunctionFactoryClass.Instance.GetFunction("GeographyLevelsByExtent");
+                ((ESRI.ArcGIS.Geoprocessing.IGPFunction2)tool).UpdateParameters(TestData.Values(tool, "Zips", "TOTPOP"), null);
+            }
+        }
     }
 }

@@ -770,6 +770,7 @@ namespace dalraRa.GpFunctions
                             m_paramsSupport.SetGoodParameter(ParametersValues.IN_BENCHMARK_TA);
                             break;
                         }
+                        m_paramsSupport.EnableParameter(ParametersValues.IN_BENCHMARK_TA, true);
                         string taMasterName = "";
                         for (int i = 0; i < ((IGPValueTable)boundaries).RecordCount; i++)
                         {

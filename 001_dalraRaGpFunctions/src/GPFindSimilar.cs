@@ -385,7 +385,7 @@ namespace dalraRa.GpFunctions
 				m_masterSitePrev = layerPath;
 				if ( !InvokedFromWizard )
 				{					
-					SetMasterSiteDomain( masterLayer, ids, oids );
+					SetMasterSiteDomain( masterLayer, oids, ids );
 				}
 			}
 			m_paramsSupport.ValidateValue( "MasterSite", true, ref badParameters );

@@ -92,7 +92,23 @@ namespace GpHost
             }
 
             IGPEnvironmentManager envMgr = new GPEnvironmentManagerClass();
-            var validation = tool.Validate(parameters, false, envMgr);
+            // As the host does while values are set: the tool updates its lists and checks from them (UpdateParameters,
+            // validation with updated values); a value given that the tool then changed is set back, and all validated again.
+            IGPMessages validation = null;
+            for (int pass = 0; pass < 2; pass++)
+            {
+                try { if (tool is IGPFunction2 tool2) tool2.UpdateParameters(parameters, envMgr); }
+                catch (Exception e) { Console.Error.WriteLine("ERROR " + e.Message); return 1; }
+                validation = tool.Validate(parameters, true, envMgr);
+                for (int i = 0; i < parameters.Count; i++)
+                {
+                    var param = (IGPParameterEdit)parameters.get_Element(i);
+                    param.HasBeenValidated = true;
+                    if (pass > 0 || i + 1 >= args.Length || args[i + 1] == "#") continue;
+                    var given = param.DataType.CreateValue(args[i + 1]);
+                    if (param.Value == null || param.Value.GetAsText() != given.GetAsText()) param.Value = given;
+                }
+            }
             bool bad = false;
             for (int i = 0; i < validation.Count; i++)
             {

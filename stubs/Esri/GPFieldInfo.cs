@@ -99,6 +99,9 @@ namespace ESRI.ArcGIS.Geoprocessing
         private readonly List<string> m_keyFields = new List<string>();
         /// <summary>A name accepted whatever the table's fields ("&lt;none&gt;").</summary>
         public void AddKeyField(string name) { m_keyFields.Add(name); }
+        public int KeyFieldCount { get { return m_keyFields.Count; } }
+        /// <summary>A name among the key fields or the table's fields.</summary>
+        public bool Offers(string name, ITable table) { return m_keyFields.Contains(name) || table != null && table.FindField(name) >= 0; }
     }
 
     public partial class DEAddressLocatorClass : DataElementBase

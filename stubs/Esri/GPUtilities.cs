@@ -199,7 +199,9 @@ namespace ESRI.ArcGIS.Geoprocessing
         /// <summary>A field parameter names a field of the table it depends on, of a type its domain accepts.</summary>
         private IGPMessage CheckField(IGPParameter p, IArray paramValues)
         {
-            if (!(p.Value is IField) || p.Dependencies == null || p.Dependencies.Count == 0) return null;
+            var fields = p.Value as IGPMultiValue;
+            var keys = fields == null ? null : p.Domain as GPFieldDomainClass;
+            if (!(p.Value is IField) && (keys == null || keys.KeyFieldCount == 0) || p.Dependencies == null || p.Dependencies.Count == 0) return null;
             var name = p.Value.GetAsText();
             if (name.Length == 0 || name.StartsWith("<")) return null;
             ITable table = null;
@@ -210,7 +212,11 @@ namespace ESRI.ArcGIS.Geoprocessing
                 try { table = DecodeTable(dep.Value); }
                 catch (System.Runtime.InteropServices.COMException) { }
             }
-            if (table == null) return null;
+            // Fields chosen from a list: each is a field of the table or one of the domain's key fields.
+            for (int i = 0; keys != null && i < fields.Count; i++)
+                if (!keys.Offers(fields.get_Value(i).GetAsText(), table))
+                    return new GPMessageClass { Type = esriGPMessageType.esriGPMessageTypeError, ErrorCode = 728, Description = "Field " + fields.get_Value(i).GetAsText() + " does not exist within table" };
+            if (table == null || fields != null) return null;
             int index = table.FindField(name);
             if (index < 0) return new GPMessageClass { Type = esriGPMessageType.esriGPMessageTypeError, ErrorCode = 728, Description = "Field " + name + " does not exist within table" };
             var domain = p.Domain as IGPFieldDomain;
