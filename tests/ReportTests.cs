@@ -133,6 +133,29 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void MarketRankingOfALayerOfTheDataFolderAddsTheFieldsTheDataSetNames()
+        {
+            using (var data = new TestData())
+            {
+                var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("NAME", esriFieldType.esriFieldTypeString), ("POP", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A", 10.0);
+                DataStore.SaveAll();
+                File.WriteAllLines(data.PathOf("variables.csv"), new[] { "NAME,ALIAS,TYPE", "POP,Population,SUM" });
+                string item = @"Datasets\RANKTEST\Tasks\Reports\SubTasks\Reports.MarketRankingReport\AdditionalFields\Arrays\RankingFeatureClasses\RANKTEST";
+                using (new RegistryScope().Set("Properties", "Default Dataset ID", "RANKTEST").Set(@"Datasets\RANKTEST", "DemographyDataDir1", data.Folder)
+                    .Set(@"Datasets\RANKTEST\Tasks\Reports", "@Type", "Reports").Set(item, "ExistFCField1", "NAME").Set(item, "ExistFCField2", "NAME")
+                    .Set(item, "AddDbField1Name", "AREA").Set(item, "AddDbField2Name", "ST_ABBREV").Set(item, "ReportField1Value", "Area"))
+                {
+                    var tool = FunctionFactoryClass.Instance.GetFunction("MarketRankingReport");
+                    Assert.Equal("", TestData.Errors(TestData.Execute(tool, TestData.Values(tool, data.PathOf("Areas.shp"), "false", "NAME", "POP", "false", "#", "#", "#", "#", "1", "#",
+                        "true", "Ranking", data.PathOf("report"), "true", data.PathOf("Rank.shp"), "TXT"))));
+                    Assert.Equal(new[] { "A A" }, Rows(DataStore.OpenPath(data.PathOf("Rank.shp")), "AREA", "ST_ABBREV"));
+                    Assert.Contains("Name2: Area", File.ReadAllText(Path.Combine(data.PathOf("report"), "report.txt")));
+                }
+            }
+        }
+
+        [Fact]
         public void LocatorReportListsTheNearestBusinessesOfEachStoreWithDistanceAndDirection()
         {
             using (var data = new TestData())

@@ -105,7 +105,8 @@ namespace dalraRa.Common
 
         private partial class Task
         {
-            public IDSComplexProperties ComplexProperties { get { return new MemList(); } }
+            /// <summary>The groups of the task: its subkeys, as an item's.</summary>
+            public IDSComplexProperties ComplexProperties { get { return new ComplexProperty(ID, m_key).ComplexProperties; } }
         }
 
         private partial class ArrayProperty : IDSComplexProperties
@@ -128,7 +129,8 @@ namespace dalraRa.Common
                         return new ArrayProperty(m_key, k == null ? new string[0] : k.GetSubKeyNames());
                 }
             }
-            public IDSArrayProperties ArrayProperties { get { return new MemNode(Name).Arrays; } }
+            /// <summary>The lists of the item: its "Arrays\&lt;name&gt;" keys, as a task's.</summary>
+            public IDSArrayProperties ArrayProperties { get { return new Task(Name, m_key).ArrayProperties; } }
         }
 
         private partial class DataQuery
