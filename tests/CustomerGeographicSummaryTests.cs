@@ -15,7 +15,7 @@ namespace dalraRa.Tests
     /// <summary>
     /// The customer geographic summary over four geography levels of the data set (each two squares, A and B)
     /// for five customers: three in A, one in B, one in neither. The report shows the top one of each level
-    /// (the levels in the order the registry lists the data set's items).
+    /// (the levels in the order the data set's items give, their "@Order").
     /// </summary>
     public class CustomerGeographicSummaryTests
     {
@@ -51,7 +51,7 @@ namespace dalraRa.Tests
             foreach (var level in Levels.Take(layers))
             {
                 string item = TaskKey + @"\Arrays\Layers\" + level;
-                scope.Set(item, "@Caption", level).Set(item, "Template", "NAME (ID)").Set(item, "Other", "Other").Set(item, "None", "None").Set(item, "NotesCount", "1")
+                scope.Set(item, "@Caption", level).Set(item, "@Order", (Array.IndexOf(Levels, level) + 1).ToString()).Set(item, "Template", "NAME (ID)").Set(item, "Other", "Other").Set(item, "None", "None").Set(item, "NotesCount", "1")
                     .Set(item + @"\Fields", "ID", "ID").Set(item + @"\Fields", "NAME", "NAME").Set(item + @"\Fields", "ABBR", "");
             }
             return scope;
@@ -80,6 +80,22 @@ namespace dalraRa.Tests
                 Assert.Contains("OtherStatesCount: 1", report);
                 Assert.Contains("NonStatesPercent: 20.00", report);
                 Assert.Contains("3 customers (60.00 %) in ", report);
+            }
+        }
+
+        [Fact]
+        public void EachSectionShowsTheLevelTheDataSetPutsThere()
+        {
+            using (var data = new TestData())
+            using (Data(data, 4))
+            {
+                Assert.Equal("", TestData.Errors(Run(data)));
+                var ws = (IFeatureWorkspace)new ShapefileWorkspaceFactoryClass().OpenFromFile(data.PathOf("report"), 0);
+                for (int i = 0; i < Levels.Length; i++)
+                {
+                    var table = ws.OpenTable("layers" + i);
+                    Assert.Equal(Levels[i] + " A (A)", Convert.ToString(table.Search(null, false).NextRow().get_Value(table.FindField("NAME"))).Trim());
+                }
             }
         }
 

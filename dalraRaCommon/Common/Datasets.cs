@@ -14,7 +14,7 @@ namespace dalraRa.Common
     /// The installed data sets: each is a key under HKCU\Software\dalraRa\BusinessAnalyst\Datasets. What a data set
     /// offers is under its "Tasks" key: a task's values are its simple properties, its "SubTasks" key holds its
     /// sub-tasks and its "Arrays\&lt;name&gt;" keys its lists, each item a subkey whose values are the item's properties
-    /// ("@Caption" its caption).
+    /// ("@Caption" its caption, "@Order" its place in the list).
     /// </summary>
     public static partial class DatasetUtilities
     {
@@ -85,8 +85,10 @@ namespace dalraRa.Common
 
             public IDSArrayProperty GetPropertyByName(string name)
             {
+                // the items in the order of their "@Order" values (the registry lists its keys in no set order), then by name
                 using (var k = Registry.CurrentUser.OpenSubKey(m_key + @"\Arrays\" + name))
-                    return k == null ? null : new ArrayProperty(m_key + @"\Arrays\" + name, k.GetSubKeyNames());
+                    return k == null ? null : new ArrayProperty(m_key + @"\Arrays\" + name, k.GetSubKeyNames().OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
+                        .OrderBy(n => { int order; return int.TryParse(BARegistryUtilities.GetValue(RegistryRoots.CurrentUser, m_key + @"\Arrays\" + name + "\\" + n, "@Order") as string, out order) ? order : int.MaxValue; }).ToArray());
             }
         }
 
