@@ -202,6 +202,21 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void MarketPenetrationOverSelectedAreasWritesThoseOnly()
+        {
+            using (var data = new TestData())
+            {
+                Market(data);
+                File.WriteAllText(data.PathOf("Areas.lyr"), "name=Areas\nsource=" + data.PathOf("Areas.shp") + "\nselection=1\n");
+                var values = Penetration(data, "MP.shp", "In the layer attribute table", "#", "#", "#", "BASE", "#", "#");
+                values[0] = data.PathOf("Areas.lyr");
+                values[1] = "true";
+                Assert.Equal("", TestData.Errors(Run("MarketPenetration", values)));
+                Assert.Equal(new[] { "B" }, Rows((ITable)DataStore.OpenPath(data.PathOf("MP.shp"))).Select(r => (string)r["AREA_ID"]));
+            }
+        }
+
+        [Fact]
         public void MarketPenetrationWantsTheStoreIDOfTheAreasWhenCustomersAreLinked()
         {
             using (var data = new TestData())

@@ -582,21 +582,7 @@ namespace dalraRa.GpFunctions
 				selectionParams.AnalysisExtent = extent;
 			}
 			selectionParams.SingleStoreID = m_paramsSupport.GetStringValue("Single_Site");
-			string allOrSingle = m_paramsSupport.GetStringValue("All_Or_Single_Or_Selected");
-			// Selection mode comes from the base parameters. SINGLE only re-reads the store ID,
-			// which was already set above.
-			if (allOrSingle == "ALL")
-			{
-				selectionParams.UseSelectedFeaturesOnly = false;
-			}
-			else if (allOrSingle == "SELECTED")
-			{
-				selectionParams.UseSelectedFeaturesOnly = true;
-			}
-			else if (allOrSingle == "SINGLE")
-			{
-				selectionParams.SingleStoreID = m_paramsSupport.GetStringValue("Single_Site");
-			}
+			selectionParams.UseSelectedFeaturesOnly = m_paramsSupport.GetBoolValue(IN_USE_SELECTED_MP_AREAS);
 
 			IGPValue gpValue = m_paramsSupport.UnpackGPValue("OutputFeatureClass");
 			GPFunctionUtilities.ParseOutputDEFeatureClass(gpValue, m_paramsSupport.EnvManager,
