@@ -55,5 +55,23 @@ namespace dalraRa.Tests
                 }
             }
         }
+
+        [Fact]
+        public void MapSeriesReportWithTwoHeaderRowsFindsItsTemplate()
+        {
+            using (var data = new TestData())
+            {
+                var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("AREA_ID", esriFieldType.esriFieldTypeString), ("REGION", esriFieldType.esriFieldTypeString));
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A", "East");
+                DataStore.SaveAll();
+
+                var tool = FunctionFactoryClass.Instance.GetFunction("MapSeriesReport");
+                var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("Areas.shp"), "ALL", "#", "#", "AREA_ID", "AREA_ID '#';REGION '#'",
+                    "true", "true", "Two rows", data.PathOf("series"), "false", "#", "#", "#", "false", "HTML"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                Assert.Contains("<td>East</td>", File.ReadAllText(data.PathOf("series/Report.html")));
+            }
+        }
     }
 }
