@@ -115,6 +115,20 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void MarketPotentialReport_WritesTheThematicMapsLayer()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                // the map's output (named after the report and the map field in the output folder) and its layer file
+                Assert.Equal("", Run(d, "MarketPotentialReport", ("CreateThematicMap", "true")));
+                Assert.Contains("source=" + d.PathOf("out/MarketPotentialReport_EXPECTED"), File.ReadAllText(d.PathOf("out/MarketPotentialReport_EXPECTED.lyr")));
+                var map = TestData.Features(d.PathOf("out/MarketPotentialReport_EXPECTED.shp"));
+                Assert.Equal(new object[] { "A", 35, "B", 10 }, new[] { TestData.Value(map[0], "GEOID"), TestData.Value(map[0], "EXPECTED"), TestData.Value(map[1], "GEOID"), TestData.Value(map[1], "EXPECTED") });
+            }
+        }
+
+        [Fact]
         public void MarketPotentialReport_NeedsTheBasesFieldsInTheGeographyLevel()
         {
             using (var d = new TestData())

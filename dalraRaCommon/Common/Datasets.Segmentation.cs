@@ -68,6 +68,7 @@ namespace dalraRa.Common
                 segBase.Simple.Add("DomCodeField", BDSData.SegmentCodeField);
                 segBase.Simple.Add("FieldPrefix", BDSData.SegmentFieldPrefix);
                 segBase.Simple.Add("TotalField", BDSData.SegmentTotalField);
+                segBase.Simple.Add("BaseType", BDSData.SegmentTotalField);
                 task.Arrays.Add("Bases", new[] { segBase });
                 task.Arrays.Add("Levels", levels.Select(l => { var n = new MemNode(l); n.Simple.Add("LayerName", l); return n; }));
 
