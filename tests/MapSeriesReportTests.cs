@@ -73,5 +73,34 @@ namespace dalraRa.Tests
                 Assert.Contains("<td>East</td>", File.ReadAllText(data.PathOf("series/Report.html")));
             }
         }
+
+        [Fact]
+        public void MapSeriesReportPicturesWithAMapDocumentShowTheArea()
+        {
+            using (var data = new TestData())
+            {
+                try
+                {
+                    var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("AREA_ID", esriFieldType.esriFieldTypeString));
+                    TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A");
+                    DataStore.SaveAll();
+                    var app = new AppRefClass();
+                    ((IMxDocument)app.Document).FocusMap.AddLayer(new FeatureLayerClass { FeatureClass = areas, Name = "Areas" });
+                    BAExtension.Instance.Application = app;
+
+                    var tool = FunctionFactoryClass.Instance.GetFunction("MapSeriesReport");
+                    var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("Areas.shp"), "ALL", "#", "#", "AREA_ID", "AREA_ID '#'",
+                        "true", "false", "#", "#", "true", "PNG", "#", data.PathOf("pictures"), "false", "HTML"));
+
+                    Assert.Equal("", TestData.Errors(messages));
+                    using (var a = new Bitmap(data.PathOf("pictures/A.PNG")))
+                        Assert.NotEqual(Color.White.ToArgb(), a.GetPixel(a.Width / 2, a.Height / 2).ToArgb());
+                }
+                finally
+                {
+                    BAExtension.Instance.Application = null;
+                }
+            }
+        }
     }
 }

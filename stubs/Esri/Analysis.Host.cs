@@ -1,4 +1,4 @@
-// Stand-in for the GIS host: the frame a map view exports (the GP host draws no map, so it is empty) and unit names.
+// Stand-in for the GIS host: the frame a map view exports (its window, a letter page at the screen's resolution) and unit names.
 using ESRI.ArcGIS.esriSystem;
 
 namespace ESRI.ArcGIS.Carto
@@ -10,7 +10,11 @@ namespace ESRI.ArcGIS.Carto
 
     public partial class MapClass
     {
-        public tagRECT ExportFrame { get { return new tagRECT(); } }
+        /// <summary>The view's frame in pixels: the stand-in's map window is a portrait letter page (8.5 x 11 inches) on the screen.</summary>
+        public tagRECT ExportFrame
+        {
+            get { using (var b = new System.Drawing.Bitmap(1, 1)) using (var g = System.Drawing.Graphics.FromImage(b)) return new tagRECT { right = (int)(8.5 * g.DpiX), bottom = (int)(11 * g.DpiY) }; }
+        }
     }
 }
 
