@@ -62,7 +62,7 @@ namespace dalraRa.Tests
                 if (validation.GetMessage(i).IsError()) return (validation.GetMessage(i).Description, null);
             var messages = TestData.Execute(tool, parameters);
             var names = new List<string>();
-            var output = (IFeatureClass)DataStore.OpenPath(data.PathOf("found.shp"));
+            var output = (IFeatureClass)DataStore.OpenPath(values[5]);
             var cursor = output == null ? null : output.Search(null, false);
             for (var f = cursor == null ? null : cursor.NextFeature(); f != null; f = cursor.NextFeature())
                 names.Add((string)f.get_Value(f.Fields.FindField("CONAME")));
@@ -102,6 +102,21 @@ namespace dalraRa.Tests
 
                 (errors, names) = Search(data, data.Folder, "true", "true", "10", Places, "false", data.PathOf("found.shp"), "Coffee", "#", "CA # #;AZ # #", data.Folder);
                 Assert.Equal(new[] { "Coffee" }, names);
+            }
+        }
+
+        [Fact]
+        public void AMissingOutputFolderOrGeodatabaseIsCreated()
+        {
+            using (var data = new TestData())
+            {
+                MakeBusinessData(data);
+                foreach (var output in new[] { data.PathOf("new/found.shp"), data.PathOf("new.gdb/found") })
+                {
+                    var (errors, names) = Search(data, data.Folder, "false", "true", "10", Polygons, "false", output, "Coffee", data.PathOf("area.shp"), "#", data.Folder);
+                    Assert.Equal("", errors);
+                    Assert.Equal(new[] { "Citrus Coffee", "Coffee" }, names);
+                }
             }
         }
 

@@ -18,7 +18,9 @@ namespace dalraRa.Common
         /// <summary>Opens an existing workspace of the given type.</summary>
         public static IWorkspace OpenWorkspace(string workspacePath, WorkspaceType wsType)
         {
-            return DataStore.OpenWorkspace(workspacePath.Replace('\\', '/'));
+            var ws = DataStore.OpenWorkspace(workspacePath.Replace('\\', '/'));
+            if (!ws.InMemory && !Directory.Exists(ws.PathName)) throw new System.Runtime.InteropServices.COMException("Workspace does not exist: " + ws.PathName);
+            return ws;
         }
 
         /// <summary>Deletes a workspace with all its data.</summary>
