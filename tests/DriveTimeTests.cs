@@ -143,6 +143,54 @@ namespace dalraRa.Tests
             }
         }
 
+        /// <summary>The answers of the wizard's pages: every store, drive times of 2 and 4 minutes, the item's name.</summary>
+        private static IPropertySet Answers(TestData data, string name)
+        {
+            IPropertySet result = new PropertySetClass();
+            result.SetProperty("StoresLayer", new ESRI.ArcGIS.Carto.FeatureLayerClass { FeatureClass = DataStore.OpenPath(data.PathOf("Stores.shp")) });
+            result.SetProperties(new[] { "StoresIDField", "StoresWay", "StoresIDValue", "ItemName", "Solver_ID", "TravelMode" },
+                new[] { "STORE_ID", "ALL", "", name, BAServiceAreaSolversFactory.DefaultAlgorithm, "" });
+            result.SetProperties(new[] { "DONUT", "REMOVE_OVERLAP", "DriveTimeBorderShape", "CreateTraversed", "JoinAttribute" }, new object[] { false, false, false, false, false });
+            result.SetProperty("RingsDefinition", new dalraRa.Controls.GPControls.DriveTimeInfo { RingSize = "2;4", SelectedUnit = "Minutes" });
+            return result;
+        }
+
+        /// <summary>The component, initialized on a new application, with the data set's network and a repository in the test's folder.</summary>
+        private static dalraRa.TradeArea.DriveTimeComponent Component(TestData data, out ESRI.ArcGIS.Framework.AppRefClass application)
+        {
+            Stores(data);
+            application = new ESRI.ArcGIS.Framework.AppRefClass();
+            var component = new dalraRa.TradeArea.DriveTimeComponent();
+            component.Init(application, new PropertySetClass());
+            return component;
+        }
+
+        private static string ItemFile(TestData data, string name) { return File.ReadAllText(Path.Combine(data.PathOf("projects"), "Default", "Trade Areas", name + ".item")); }
+
+        [Fact]
+        public void WizardItemOfAForegroundRunHasItsCategoryAndType()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                Component(data, out var application).ExecuteInForeground(Answers(data, "Fore"), new PropertySetClass());
+                Assert.Contains("category=Popular Trade Areas" + Environment.NewLine + "type=Drivetime / Drive-distance", ItemFile(data, "Fore"));
+            }
+        }
+
+        [Fact]
+        public void WizardItemKeepsTheWizardsParameters()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                IPropertySet steps = new PropertySetClass();
+                steps.SetProperty("RingsDefinition", "DriveTimeRadiusPage");
+                Component(data, out var application).ExecuteInForeground(Answers(data, "Steps"), steps);
+                Assert.Contains("parameter RingsDefinition=DriveTimeRadiusPage", ItemFile(data, "Steps"));
+            }
+        }
+
         [Fact]
         public void WizardComponentRunsTheDriveTimeToolIntoTheProject()
         {

@@ -247,8 +247,8 @@ namespace dalraRa.TradeArea
     }
 
     /// <summary>
-    /// A trade area item of the active project, kept in its "Trade Areas" folder: saving writes its category, type
-    /// and comments there ("name.item"); its main layer's data is in the project's geodatabase.
+    /// A trade area item of the active project, kept in its "Trade Areas" folder: saving writes its category, type,
+    /// comments and the wizard's parameters there ("name.item"); its main layer's data is in the project's geodatabase.
     /// </summary>
     public partial class TradeAreaItem : IBAItem, IBAMultiLayerItem, IBAPersistentItem, IBACategorizedItem
     {
@@ -270,10 +270,12 @@ namespace dalraRa.TradeArea
         public virtual void Save()
         {
             Directory.CreateDirectory(Folder.Path);
+            object names = new string[0], values = new object[0];
+            if (Parameters != null) Parameters.GetAllProperties(out names, out values);
             File.WriteAllLines(Path.Combine(Folder.Path, Name + ".item"), new[]
             {
                 "category=" + ItemTypeCategory, "type=" + ItemTypeName, "comments=" + Comments,
-            });
+            }.Concat(((string[])names).Select((n, i) => "parameter " + n + "=" + ((object[])values)[i])));
         }
     }
 
@@ -393,7 +395,7 @@ namespace dalraRa.TradeArea
             item = defer ? new DeferredTaskItem(folder, name) : new TradeAreaItem(folder, name);
         }
 
-        /// <summary>After a run that succeeded: the item's layer goes into the focus map, and the item keeps the wizard's parameters.</summary>
+        /// <summary>After a run that succeeded: the item's layer goes into the focus map, and the item keeps its category, type and the wizard's parameters.</summary>
         protected virtual void PostExecutionActions(IPropertySet resultProperties, IPropertySet wizardParams, IArray parameters, esriJobStatus status)
         {
             if (status != esriJobStatus.esriJobSucceeded) return;
@@ -402,6 +404,8 @@ namespace dalraRa.TradeArea
             if (doc != null && File.Exists(layerPath)) doc.FocusMap.AddLayer(DBUtilitiesDesktop.OpenLayerFile(layerPath));
             item.Parameters = wizardParams;
             item.Comments = comments;
+            ((IBACategorizedItem)item).ItemTypeCategory = Subcategory;
+            ((IBACategorizedItem)item).ItemTypeName = Name;
             ((IBAPersistentItem)item).Save();
         }
 
