@@ -79,6 +79,31 @@ namespace dalraRa.Tests
             }
         }
 
+        /// <summary>The points' report copied into each folder, the copies listed in a file and exported as text into "export".</summary>
+        private static string ExportList(TestData data, params string[] folders)
+        {
+            AreasAndPoints(data);
+            Assert.Equal("", TestData.Errors(SummarizePoints(data, "#", "HTML")));
+            foreach (string folder in folders)
+            {
+                Directory.CreateDirectory(data.PathOf(folder));
+                File.Copy(Path.Combine(data.PathOf("reports"), "report.rpt"), Path.Combine(data.PathOf(folder), "report.rpt"));
+            }
+            File.WriteAllLines(data.PathOf("list.txt"), folders.Select(f => Path.Combine(data.PathOf(f), "report.rpt")));
+            var tool = FunctionFactoryClass.Instance.GetFunction("ExportReports");
+            return TestData.Errors(TestData.Execute(tool, TestData.Values(tool, data.PathOf("list.txt"), "TXT", data.PathOf("export"))));
+        }
+
+        [Fact]
+        public void ExportReportsFindsListedReportsWithCapitalsInTheirPaths()
+        {
+            using (var data = new TestData())
+            {
+                Assert.Equal("", ExportList(data, "Sales"));
+                Assert.True(File.Exists(data.PathOf("export/Sales.txt")));
+            }
+        }
+
         /// <summary>A store S1 at the origin and its customers: north (weight 2), north-east (3), east (4), and one of another store.</summary>
         private static void StoreAndCustomers(TestData data)
         {

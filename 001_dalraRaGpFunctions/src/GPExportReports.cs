@@ -225,9 +225,7 @@ namespace dalraRa.GpFunctions
             {
                 while (!reader.EndOfStream)
                 {
-                    // Paths are lower-cased before export, matching the keys used when the list
-                    // was checked in Validate.
-                    string thisReport = reader.ReadLine().ToLower();
+                    string thisReport = reader.ReadLine();
                     if (thisReport != "")
                     {
                         toexport.Add(thisReport);
