@@ -117,6 +117,20 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void ProfileByLayerOfNoCustomersGivesItsOwnMessage()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                d.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("SPEND", esriFieldType.esriFieldTypeDouble));
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateSegProfileByLayer");
+                var messages = TestData.Execute(tool, TestData.Values(tool, d.PathOf("Customers.shp"), "Households", "Tracts", d.PathOf("P"), "SPEND"));
+                Assert.Equal(80196, messages.GetMessage(messages.Count - 1).ErrorCode);   // not a number of the chart's messages
+                Assert.DoesNotContain("chart", TestData.Errors(messages));
+            }
+        }
+
+        [Fact]
         public void ProfileByGeocodingCountsEachMatchedAddressInItsUnit()
         {
             using (var d = new TestData())

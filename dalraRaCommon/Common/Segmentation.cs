@@ -313,9 +313,9 @@ namespace dalraRa.Common
         public const int ERROR_TASKS_IS_NULL = 80185;
         public const int IDc_String_ERROR_SEGMENTATION_TASK_NOT_FOUND = 80187;
         public const int IDc_String_ERROR_SEG_LAYER_NOT_SET = 80188;
-        public const int IDc_String_ERROR_NO_DOM_CODE_FIELD = 80189;
-        public const int IDc_ERROR_NO_CUSTOMERS = 80190;
-        public const int IDc_ERROR_NO_SEGMENTATION_FEATURES = 80191;
+        public const int IDc_String_ERROR_NO_DOM_CODE_FIELD = 80195;
+        public const int IDc_ERROR_NO_CUSTOMERS = 80196;
+        public const int IDc_ERROR_NO_SEGMENTATION_FEATURES = 80197;
         public const int IDc_ERROR_COMPUTING_SEG_PROFILE_NO_SEG_FEATURES = 80194;
     }
 
