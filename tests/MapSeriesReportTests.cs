@@ -102,5 +102,31 @@ namespace dalraRa.Tests
                 }
             }
         }
+
+        [Fact]
+        public void MapSeriesReportFromGpHostHidesTheInactiveAreasOfTheDocumentsLayer()
+        {
+            using (var data = new TestData())
+            {
+                try
+                {
+                    // A and B side by side: A's page, zoomed to A, reaches into B
+                    var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("AREA_ID", esriFieldType.esriFieldTypeString));
+                    TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A");
+                    TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "B");
+                    DataStore.SaveAll();
+
+                    Assert.Equal(0, GpHost.Program.Main(new[] { "MapSeriesReport", data.PathOf("Areas.shp"), "ALL", "#", "#", "AREA_ID", "AREA_ID '#'",
+                        "true", "false", "#", "#", "true", "PNG", "#", data.PathOf("pictures"), "false", "HTML", data.PathOf("Areas.shp") }));
+
+                    using (var a = new Bitmap(data.PathOf("pictures/A.PNG")))
+                        Assert.Equal(Color.White.ToArgb(), a.GetPixel(a.Width - 5, a.Height / 2).ToArgb());
+                }
+                finally
+                {
+                    BAExtension.Instance.Application = null;
+                }
+            }
+        }
     }
 }

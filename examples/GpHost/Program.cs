@@ -86,7 +86,11 @@ namespace GpHost
                 {
                     var workspace = (IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(args[i])), 0);
                     var name = System.IO.Path.GetFileNameWithoutExtension(args[i]);
-                    ((ESRI.ArcGIS.ArcMapUI.IMxDocument)app.Document).FocusMap.AddLayer(new FeatureLayerClass { FeatureClass = workspace.OpenFeatureClass(name), Name = name });
+                    var layer = new FeatureLayerClass { FeatureClass = workspace.OpenFeatureClass(name), Name = name };
+                    ((ESRI.ArcGIS.ArcMapUI.IMxDocument)app.Document).FocusMap.AddLayer(layer);
+                    // A layer parameter naming this layer's data is the document's layer, as in the host.
+                    for (int j = 0; j < parameters.Count; j++)
+                        if (((IGPParameter)parameters.get_Element(j)).Value is GPFeatureLayerClass value && value.Layer is IFeatureLayer given && given.FeatureClass == layer.FeatureClass) value.Layer = layer;
                 }
                 dalraRa.Common.BAExtension.Instance.Application = app;
             }
