@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using dalraRa.Common;
 using dalraRa.FunctionFactory;
 using ESRI.ArcGIS.DataSourcesFile;
 using ESRI.ArcGIS.Geodatabase;
@@ -107,6 +108,19 @@ namespace dalraRa.Tests
                 var rows = Rows(data.PathOf("report"), "trade");
                 Assert.Equal(new[] { 3.0, 60.0 }, rows["S1_1"].Take(2));
                 Assert.Equal(new[] { 1.0, 20.0 }, rows["S1_2"].Take(2));
+            }
+        }
+
+        [Fact]
+        public void DistanceDecayByDriveTimeStopsWithTheDriveTimeToolsError()
+        {
+            using (var data = new TestData())
+            using (Data(data).Set(@"Datasets\DECAYTEST", "StreetsNetwork", data.PathOf("none.nd")))
+            {
+                var messages = Run("DistanceDecayByDriveTime", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "1.2;2.4", "Minutes", data.PathOf("DT.shp"), "true", "false", "false", "false",
+                    data.PathOf("Customers.shp"), "false", "Calculate using Geography Level", data.PathOf("Decay.shp"), "ID", "#", "#", "#", "#", "STORE_ID", "SPEND", "STORE_ID", "#",
+                    data.PathOf("demog/Tracts.shp"), "TOTPOP", "Decay", data.PathOf("report"), "TXT", "true");
+                Assert.Contains(MessageManager.GetMessage(80259), TestData.Errors(messages));
             }
         }
 

@@ -84,7 +84,7 @@ namespace dalraRa.Common
                 if (!InitFunction(messages))
                     return;
                 ExecuteFunction(messages);
-                if (!GPFunctionUtilities.CheckMessages(messages))
+                if (messages == null || messages.MaxSeverity != esriGPMessageSeverity.esriGPMessageSeverityError)
                     CompleteExecution();
             }
             catch (Exception ex)

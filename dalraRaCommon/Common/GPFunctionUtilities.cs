@@ -53,10 +53,13 @@ namespace dalraRa.Common
             messages.AddError(code, text);
         }
 
-        /// <summary>True when the messages hold an error.</summary>
-        public static bool CheckMessages(IGPMessages messages)
+        /// <summary>Stops the caller with the first error the messages hold (a child tool's error).</summary>
+        public static void CheckMessages(IGPMessages messages)
         {
-            return messages != null && messages.MaxSeverity == esriGPMessageSeverity.esriGPMessageSeverityError;
+            if (messages == null || messages.MaxSeverity != esriGPMessageSeverity.esriGPMessageSeverityError) return;
+            for (int i = 0; ; i++)
+                if (messages.GetMessage(i).IsError() || messages.GetMessage(i).IsAbort())
+                    throw new BAGPException(messages.GetMessage(i).Description, messages.GetMessage(i).ErrorCode);
         }
     }
 }
