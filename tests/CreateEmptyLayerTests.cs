@@ -44,6 +44,22 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void EmptyLayerHeaderGivesTheFileLength()
+        {
+            using (var data = new TestData())
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateEmptyStoreLayer");
+                TestData.Execute(tool, TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID,String,12", "STORE_ID", "STORE_ID"));
+
+                foreach (var ext in new[] { ".shp", ".shx" })
+                {
+                    var bytes = System.IO.File.ReadAllBytes(data.PathOf("Stores" + ext));
+                    Assert.Equal(bytes.Length / 2, bytes[24] << 24 | bytes[25] << 16 | bytes[26] << 8 | bytes[27]);
+                }
+            }
+        }
+
+        [Fact]
         public void CustomerLayerInAGeodatabaseHasALinkFieldAndNoDescription()
         {
             using (var data = new TestData())

@@ -255,6 +255,10 @@ namespace ESRI.ArcGIS.Geodatabase
                         writer.Write();
                     }
                 }
+                // with no records the writer leaves the file length 0; the header alone is 100 bytes (50 words)
+                if (t.Rows.Count == 0)
+                    foreach (var file in new[] { basePath + ".shp", basePath + ".shx" })
+                        using (var s = File.OpenWrite(file)) { s.Position = 24; s.Write(new byte[] { 0, 0, 0, 50 }, 0, 4); }
             }
             else
             {
