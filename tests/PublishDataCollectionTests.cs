@@ -40,5 +40,23 @@ namespace dalraRa.Tests
                 Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(((string)XDocument.Load(collection).Root.Element("Calculator").Attribute("Url")).Replace("/FeatureServer/0", "/x")), "My_Areas.shp")));
             }
         }
+
+        [Fact]
+        public void ALayerOfTheDataFolderIsPublished()
+        {
+            using (var data = new TestData())
+            using (new RegistryScope().Set("Properties", "PortalContentDir", data.PathOf("portal")).Set("Properties", "Default Dataset ID", "PUBTEST")
+                .Set(@"Datasets\PUBTEST", "DemographyDataDir1", data.Folder))
+            {
+                File.WriteAllLines(data.PathOf("variables.csv"), new[] { "NAME,ALIAS,TYPE", "POP,Population,SUM" });
+                var fc = data.CreateFeatureClass("Blocks", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("POP", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(fc, TestData.Polygon(TestData.SR(4326), -118.3, 34.0, -118.2, 34.0, -118.2, 34.1, -118.3, 34.1), 100.0);
+                DataStore.SaveAll();
+                var tool = FunctionFactoryClass.Instance.GetFunction("PublishDataCollection");
+                var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("Blocks.shp"), "#", "POP # # # # NUMERIC COUNT", "true", "#", "Blocks", "#"));
+                Assert.Equal("", TestData.Errors(messages));
+                Assert.Equal(2, Directory.GetFiles(data.PathOf("portal"), "*.item").Length);
+            }
+        }
     }
 }

@@ -133,7 +133,7 @@ namespace dalraRa.Common
         /// <summary>The hierarchy of a business data layer's data source.</summary>
         public static BDSLib.IBDSHierarchy GetDefaultBDSHierarchy(IDataset dataset)
         {
-            return ((BDSLib.IBDSReader2)GetBDSReader((IFeatureClass)dataset)).Hierarchy;
+            return ((BDSLib.IBDSReader2)GetBDSReader((dataset as ESRI.ArcGIS.Carto.IFeatureLayer)?.FeatureClass ?? (IFeatureClass)dataset)).Hierarchy;
         }
     }
 
