@@ -104,6 +104,16 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void ExportReportsWritesListedReportsOfSameNamedFoldersToTwoFiles()
+        {
+            using (var data = new TestData())
+            {
+                Assert.Equal("", ExportList(data, "one/sales", "two/sales"));
+                Assert.Equal(new[] { "sales.txt", "sales_1.txt" }, Directory.GetFiles(data.PathOf("export")).Select(Path.GetFileName).OrderBy(f => f));
+            }
+        }
+
         /// <summary>A store S1 at the origin and its customers: north (weight 2), north-east (3), east (4), and one of another store.</summary>
         private static void StoreAndCustomers(TestData data)
         {

@@ -109,11 +109,11 @@ namespace dalraRa.Common
 
     public static partial class IOUtilities
     {
-        /// <summary>A path in the folder, after the name, that no file or folder takes yet: name, name_1, name_2, ...</summary>
+        /// <summary>A path in the folder, after the name, that no file (of any extension) or folder takes yet: name, name_1, name_2, ...</summary>
         public static string GetFreeFilename(string folder, string name)
         {
             string path = Path.Combine(folder, name);
-            for (int i = 1; File.Exists(path) || Directory.Exists(path); i++)
+            for (int i = 1; File.Exists(path) || Directory.Exists(path) || (Directory.Exists(folder) && Directory.GetFiles(folder, Path.GetFileName(path) + ".*").Length > 0); i++)
                 path = Path.Combine(folder, name + "_" + i);
             return path;
         }
