@@ -214,6 +214,21 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void DesireLinesOfASingleStoreLeaveTheOtherStoresCustomersOut()
+        {
+            using (var data = new TestData())
+            {
+                StoresAndCustomers(data);
+                var values = DesireLineValues(data, "Lines.shp");
+                values[2] = "SINGLE";
+                values[12] = "ID";
+                values[13] = "S2";
+                Assert.Equal("", TestData.Errors(Run("DesireLines", values)));
+                Assert.Equal(new[] { "3" }, ByField(data.PathOf("Lines.shp"), "CUST_ID").Keys);
+            }
+        }
+
+        [Fact]
         public void DemoCustomerProspectingWritesTheUnitsInTheBoundaryThatMeetTheQuery()
         {
             using (var data = new TestData())

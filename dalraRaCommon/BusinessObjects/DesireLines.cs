@@ -46,9 +46,9 @@ namespace BABusinessObjectsLib
     /// <summary>
     /// Desire lines: a line from each customer's store (the store whose ID the customer's link field holds) to the
     /// customer (the centre of a customer area), with the distance between them. The output holds the customer's
-    /// fields, the store's name and the distance. A customer whose store is not among the stores gets no line:
-    /// when none has one the run fails with "Customers are not found", when some have none the lines are written
-    /// and the run ends with "Some customers were not found".
+    /// fields, the store's name and the distance. A customer whose store is not among the chosen stores gets no line:
+    /// when none has one the run fails with "Customers are not found", when some are linked to no store of the layer
+    /// the lines are written and the run ends with "Some customers were not found".
     /// </summary>
     public partial class DesireLinesBuilderClass : TradeAreaBuilder, IDesireLinesParameters2, ISnapToleranceParameters, INetworkBarriersManager, IDriveTimeRoadsSettings
     {
@@ -81,6 +81,9 @@ namespace BABusinessObjectsLib
             var storeByID = new Dictionary<string, IFeature>();
             foreach (var s in stores)
                 if (!storeByID.ContainsKey(StoreID(s, idIndex))) storeByID.Add(StoreID(s, idIndex), s);
+            var layerIDs = new HashSet<string>();
+            var all = StoreLayer.Search(null, false);
+            for (var s = all.NextFeature(); s != null; s = all.NextFeature()) layerIDs.Add(StoreID(s, idIndex));
 
             var customerFC = CustomerLayer.FeatureClass;
             int link = customerFC.FindField(CustomerLinkField);
@@ -94,7 +97,7 @@ namespace BABusinessObjectsLib
             foreach (var customer in Customers())
             {
                 var key = Convert.ToString(customer.get_Value(link), CultureInfo.InvariantCulture);
-                if (!storeByID.ContainsKey(key)) { missing++; continue; }
+                if (!storeByID.ContainsKey(key)) { if (!layerIDs.Contains(key)) missing++; continue; }
                 List<IFeature> list;
                 if (!byStore.TryGetValue(key, out list)) byStore[key] = list = new List<IFeature>();
                 list.Add(customer);
