@@ -72,6 +72,26 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void DissolvedNumericUnitIDsKeepTheFirstUnit()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                var level = data.CreateFeatureClass("Nums", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("ID", esriFieldType.esriFieldTypeString));
+                TestData.Add(level, TestData.Polygon(TestData.SR(4326), -118.3, 34.0, -118.3, 34.1, -118.2, 34.1, -118.2, 34.0), "101");
+                TestData.Add(level, TestData.Polygon(TestData.SR(4326), -118.2, 34.0, -118.2, 34.1, -118.1, 34.1, -118.1, 34.0), "103");
+                DataStore.SaveAll();
+                File.WriteAllLines(data.PathOf("nums.csv"), new[] { "STORE,UNIT,SALES", "S1,101,10", "S1,103,20" });
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateTAFromGeographyLevels");
+                var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("Nums.shp"), "ID", data.PathOf("nums.csv"), "UNIT",
+                    "SUMMARIZE_FIELDS", data.PathOf("NTA.shp"), "true", "STORE", "true"));
+                Assert.Equal("", TestData.Errors(messages));
+                var area = TestData.Features(data.PathOf("NTA.shp")).Single();
+                Assert.Equal(new[] { 101.0, 30.0 }, new[] { "UNIT", "SALES" }.Select(n => Convert.ToDouble(TestData.Value(area, n))));
+            }
+        }
+
+        [Fact]
         public void AnEmptyUnitsTableOrLevelStopsTheRunWithTheToolsError()
         {
             using (var data = new TestData())

@@ -376,7 +376,7 @@ namespace dalraRa.GpFunctions
                     dissolveFC = GPFunctionUtilities.RunGPDissolve(analysisFL.FeatureClass,
                         dissolveFieldsFields, //inputFields,
                         outputDissolveFields, //transferFields,
-                        !SummarizeFields);
+                        htGeographyUnitIdsToFieldValuesCollection.Values.SelectMany(v => v).Where(v => v.UsedFromSummarization).Select(v => v.GluTableFieldName).ToList());
 
                     // This must run before the source class is deleted, because it queries that
                     // class for each store's units.

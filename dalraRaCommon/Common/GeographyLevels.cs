@@ -104,10 +104,10 @@ namespace dalraRa.Common
     {
         /// <summary>
         /// Dissolves the features into one for each value of the dissolve fields (a new feature class beside the input):
-        /// the shapes are joined; of the transfer fields a number is summed, unless the first value is asked for, and
-        /// any other value is the first one.
+        /// the shapes are joined; of the transfer fields those the caller names to sum are summed, and any other keeps
+        /// its first value (the dissolve's SUM and FIRST statistics).
         /// </summary>
-        public static IFeatureClass RunGPDissolve(IFeatureClass input, IFields dissolveFields, IFields transferFields, bool useFirstValue)
+        public static IFeatureClass RunGPDissolve(IFeatureClass input, IFields dissolveFields, IFields transferFields, ICollection<string> sumFields)
         {
             var ws = (IFeatureWorkspace)((IDataset)input).Workspace;
             var name = ((IDataset)input).Name + "_Dissolve";
@@ -151,7 +151,7 @@ namespace dalraRa.Common
                 {
                     if (transferIdx[i] < 0) continue;
                     object value = first.get_Value(transferIdx[i]);
-                    if (!useFirstValue && DBUtilities.IsFieldNumeric(transfers[i]))
+                    if (sumFields.Contains(transfers[i].Name))
                         value = group.Value.Sum(f => f.get_Value(transferIdx[i]) is DBNull ? 0 : Convert.ToDouble(f.get_Value(transferIdx[i])));
                     feature.set_Value(output.FindField(transfers[i].Name), value);
                 }
