@@ -24,14 +24,15 @@ namespace dalraRa.Tests
             IFieldsEdit fields = new FieldsClass();
             fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = TestData.SR(4326) } });
             fields.AddField(new FieldClass { Name = "ID", Type = esriFieldType.esriFieldTypeString, Length = 8 });
+            fields.AddField(new FieldClass { Name = "NAME", Type = esriFieldType.esriFieldTypeString, Length = 20 });
             foreach (var name in new[] { "SEGCODE", "SEG1", "SEG2", "SEG3", "SEG4" })
                 fields.AddField(new FieldClass { Name = name, Type = esriFieldType.esriFieldTypeInteger });
             var tracts = ws.CreateFeatureClass("Tracts", fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
             var sr = TestData.SR(4326);
-            TestData.Add(tracts, TestData.Polygon(sr, 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "T1", 1, 100, 50, 10, 5);
-            TestData.Add(tracts, TestData.Polygon(sr, 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "T2", 2, 20, 200, 30, 10);
-            TestData.Add(tracts, TestData.Polygon(sr, 0, 1, 0, 2, 1, 2, 1, 1, 0, 1), "T3", 3, 10, 20, 300, 0);
-            TestData.Add(tracts, TestData.Polygon(sr, 1, 1, 1, 2, 2, 2, 2, 1, 1, 1), "T4", 1, 150, 40, 10, 100);
+            TestData.Add(tracts, TestData.Polygon(sr, 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "T1", "North", 1, 100, 50, 10, 5);
+            TestData.Add(tracts, TestData.Polygon(sr, 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "T2", "Citrus", 2, 20, 200, 30, 10);
+            TestData.Add(tracts, TestData.Polygon(sr, 0, 1, 0, 2, 1, 2, 1, 1, 0, 1), "T3", "Orange", 3, 10, 20, 300, 0);
+            TestData.Add(tracts, TestData.Polygon(sr, 1, 1, 1, 2, 2, 2, 2, 1, 1, 1), "T4", "Canyon", 1, 150, 40, 10, 100);
             return new RegistryScope()
                 .Set("Properties", "Default Dataset ID", "SEGTEST")
                 .Set("Properties", "RepositoryDir", d.PathOf("repo"))
@@ -230,6 +231,7 @@ namespace dalraRa.Tests
                 Assert.Equal("", errors);
                 var penetration = Column(d.PathOf("PM"), "Penetration").Select(v => System.Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture), 2));
                 Assert.Equal(new[] { 63.64, 11.54, 3.03, 83.33 }, penetration);
+                Assert.Equal(new[] { "North", "Citrus", "Orange", "Canyon" }, TapestryProfileTests.Rows(d.PathOf("PM"), "table1", "NAME").Select(r => r[0]));   // the report names each unit
             }
         }
 
