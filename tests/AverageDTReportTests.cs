@@ -11,13 +11,13 @@ namespace dalraRa.Tests
     /// <summary>The average drive time report on a square trade area around its store.</summary>
     public class AverageDTReportTests
     {
-        /// <summary>Area A, a square 0.02 degrees wide on the equator around store A; area B links to no store.</summary>
+        /// <summary>Area A_1, a square 0.02 degrees wide on the equator around store A; area X_1 links to no store.</summary>
         private static IGPMessages Run(TestData data, string units)
         {
             var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
-                ("STORE_ID", esriFieldType.esriFieldTypeString), ("AREA_DESC", esriFieldType.esriFieldTypeString));
-            TestData.Add(areas, TestData.Polygon(TestData.SR(4326), -0.01, -0.01, -0.01, 0.01, 0.01, 0.01, 0.01, -0.01, -0.01, -0.01), "A", "Square A");
-            TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "X", "No store");
+                ("STORE_ID", esriFieldType.esriFieldTypeString), ("AREA_DESC", esriFieldType.esriFieldTypeString), ("AREA_ID", esriFieldType.esriFieldTypeString));
+            TestData.Add(areas, TestData.Polygon(TestData.SR(4326), -0.01, -0.01, -0.01, 0.01, 0.01, 0.01, 0.01, -0.01, -0.01, -0.01), "A", "Square A", "A_1");
+            TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "X", "No store", "X_1");
             var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
             TestData.Add(stores, TestData.Point(0, 0), "A");
             DataStore.SaveAll();
@@ -32,12 +32,22 @@ namespace dalraRa.Tests
             using (var data = new TestData())
             {
                 Assert.Equal("", TestData.Errors(Run(data, "Kilometers")));
-                var rows = File.ReadAllLines(Path.Combine(data.PathOf("report"), "report.txt")).Where(l => l.StartsWith("A\t") || l.StartsWith("X\t")).ToArray();
+                var rows = File.ReadAllLines(Path.Combine(data.PathOf("report"), "report.txt")).Where(l => l.Contains("\tSquare A\t") || l.Contains("\tNo store\t")).ToArray();
                 // the mean distance from the centre of a square of side s to its points is 0.3826 s (s = 2.224 km here)
                 var values = rows.Single().Split('\t');
                 Assert.Equal("Square A", values[1]);
                 Assert.InRange(double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), 0.84, 0.86);
                 Assert.InRange(double.Parse(values[3], System.Globalization.CultureInfo.InvariantCulture), 1.5, 1.58);
+            }
+        }
+
+        [Fact]
+        public void AverageDTReportNamesEachAreaByItsAreaID()
+        {
+            using (var data = new TestData())
+            {
+                Assert.Equal("", TestData.Errors(Run(data, "Miles")));
+                Assert.Contains(File.ReadAllLines(Path.Combine(data.PathOf("report"), "report.txt")), l => l.StartsWith("A_1\tSquare A\t"));
             }
         }
 

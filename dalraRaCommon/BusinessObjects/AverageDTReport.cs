@@ -37,7 +37,7 @@ namespace BABusinessObjectsLib
     /// the places of the area to its store (the store whose ID the area's link field holds; the area's centroid
     /// when no store layer is given). The places are the centres of a regular grid of 400 cells laid over the area,
     /// those inside it. A drive time is the distance at the network's speed; with no network, minutes can't be had.
-    /// Rows: AREA_ID, AREA_DESC, STORE_ID, AVG_VALUE, MAX_VALUE.
+    /// Rows: AREA_ID (the area's AREA_ID field, else its object ID), AREA_DESC, STORE_ID, AVG_VALUE, MAX_VALUE.
     /// </summary>
     public partial class AverageDTReportBuilderClass : BAInterfaces.IAverageDTReportBuilder, IBABusinessObject, IBASelectionParameters, ISnapToleranceParameters, IDriveTimeRoadsSettings
     {
@@ -66,6 +66,7 @@ namespace BABusinessObjectsLib
             int link = fc.FindField(AreaLinkFieldName);
             if (link < 0) throw new BAException(string.Format(RMW.GetStr("IDS_GP_FIELD_NOT_FOUND", typeof(AverageDTReportBuilderClass)), AreaLinkFieldName));
             int desc = string.IsNullOrEmpty(AreaDescFieldName) ? -1 : fc.FindField(AreaDescFieldName);
+            int areaID = fc.FindField("AREA_ID");
             bool minutes = DriveTimeUnits == Utilities.DriveTimeMinutes;
             if (minutes && (Network == null || Network.Speed <= 0)) throw new BAGPUserInfoException(80029);
             double perMetre = minutes ? 60.0 / (Network.Speed * 1000) : new UnitConverterClass().ConvertUnits(1, esriUnits.esriMeters, (esriUnits)DriveTimeUnits);
@@ -118,7 +119,7 @@ namespace BABusinessObjectsLib
 
                 var values = new Dictionary<string, object>
                 {
-                    { "AREA_ID", storeID }, { "STORE_ID", storeID },
+                    { "AREA_ID", Convert.ToString(areaID < 0 ? area.OID : area.get_Value(areaID), CultureInfo.InvariantCulture) }, { "STORE_ID", storeID },
                     { "AREA_DESC", desc < 0 ? storeID : Convert.ToString(area.get_Value(desc), CultureInfo.InvariantCulture) },
                     { "AVG_VALUE", Math.Round(costs.Average(), 2) }, { "MAX_VALUE", Math.Round(costs.Max(), 2) },
                 };
