@@ -192,6 +192,48 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void WizardComponentRunsInTheBackgroundAndAddsItsLayerWhenDone()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                Component(data, out var application).ExecuteInBackground(Answers(data, "Back"), new PropertySetClass());
+                Assert.Equal(6, TestData.Features(Path.Combine(data.PathOf("projects"), "Default", "Default.gdb", "Back")).Count);
+                Assert.Equal("Back", ((ESRI.ArcGIS.ArcMapUI.IMxDocument)application.Document).FocusMap.get_Layer(0).Name);
+            }
+        }
+
+        [Fact]
+        public void WizardComponentInTheBackgroundKeepsToTheAnalysisExtent()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                BAExtension.Instance.AnalysisExtent = TestData.Polygon(TestData.SR(4326), -118.3, 34.0, -118.1, 34.0, -118.1, 34.1, -118.3, 34.1);
+                try { Component(data, out var application).ExecuteInBackground(Answers(data, "Extent"), new PropertySetClass()); }
+                finally { BAExtension.Instance.AnalysisExtent = null; }
+                var areas = TestData.Features(Path.Combine(data.PathOf("projects"), "Default", "Default.gdb", "Extent"));
+                Assert.Equal(new[] { "S1_1", "S1_2", "S2_1", "S2_2" }, areas.Select(f => (string)TestData.Value(f, "AREA_ID")).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
+        public void WizardComponentDeferredKeepsTheDriveTimeToolInATask()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                var result = Answers(data, "Later");
+                result.SetProperty("Defer", true);
+                Component(data, out var application).ExecuteInForeground(result, new PropertySetClass());
+                var task = File.ReadAllText(Path.Combine(data.PathOf("projects"), "Default", "Trade Areas", "Later.task"));
+                Assert.StartsWith("tool CommonFunctionTool DriveTime ", task);
+                Assert.Contains("|STORE_ID|ALL|2;4|Minutes|", task);
+                Assert.Contains("display CommonFunctionTool OutputFeatureClass", task);
+            }
+        }
+
+        [Fact]
         public void WizardComponentRunsTheDriveTimeToolIntoTheProject()
         {
             using (var data = new TestData())

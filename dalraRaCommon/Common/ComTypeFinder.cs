@@ -5,8 +5,8 @@ using System.Runtime.InteropServices;
 namespace dalraRa.Common
 {
     /// <summary>
-    /// Finds the program's own classes by their [ProgId] or [Guid] among the loaded assemblies,
-    /// where COM registration (Type.GetTypeFromProgID/GetTypeFromCLSID) is not available.
+    /// Finds the program's own classes by their [ProgId] (else their full name, COM's default ProgID) or [Guid]
+    /// among the loaded assemblies, where COM registration (Type.GetTypeFromProgID/GetTypeFromCLSID) is not available.
     /// Gives null when no loaded class fits, as an unregistered ProgID does.
     /// </summary>
     public static partial class ComTypeFinder
@@ -14,7 +14,7 @@ namespace dalraRa.Common
         public static Type FromProgID(string progID)
         {
             return Find(t => t.GetCustomAttributes(typeof(ProgIdAttribute), false)
-                .Cast<ProgIdAttribute>().Any(a => string.Equals(a.Value, progID, StringComparison.OrdinalIgnoreCase)));
+                .Cast<ProgIdAttribute>().Select(a => a.Value).DefaultIfEmpty(t.FullName).Any(v => string.Equals(v, progID, StringComparison.OrdinalIgnoreCase)));
         }
 
         public static Type FromCLSID(Guid clsid)

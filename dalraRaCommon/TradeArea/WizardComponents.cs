@@ -101,10 +101,12 @@ namespace dalraRa.Common
 
     public static partial class UtilitiesDesktop
     {
-        /// <summary>A tool of the product's toolbox (its script tools), by name.</summary>
+        /// <summary>A tool of the product's toolbox (its script tools, in dalraRa.Toolbox), by name.</summary>
         public static IGPFunction FindGPTool(string name)
         {
-            throw new BAException("The product's toolbox is not installed: no tool " + name);
+            var type = typeof(UtilitiesDesktop).Assembly.GetType("dalraRa.Toolbox." + name);
+            if (type == null) throw new BAException("The product's toolbox has no tool " + name);
+            return (IGPFunction)Activator.CreateInstance(type);
         }
 
         /// <summary>The feature class of the map's "Network Barriers" layer; null when there is none.</summary>
@@ -113,6 +115,12 @@ namespace dalraRa.Common
             var layer = GetBarrierLayer(GetApplication()) as IFeatureLayer;
             return layer == null || layer.FeatureClass == null ? null : new[] { layer.FeatureClass };
         }
+    }
+
+    /// <summary>The product's extension hands out the processor of the wizard components' processes.</summary>
+    public partial class BAExtension : IBAComponentManager
+    {
+        public IBAComponentProcessor ComponentProcessor { get { return new dalraRa.TradeArea.BAComponentProcessor(); } }
     }
 
     public static partial class DBUtilitiesDesktop
@@ -232,6 +240,28 @@ namespace dalraRa.TradeArea
         public void OnExecuted(IGPMessages messages, esriJobStatus status)
         {
             ComponentExecuted?.Invoke(this, new BAComponentExecutedEventArgs { GPResult = new BAGPResult { Messages = messages, Status = status } });
+        }
+    }
+
+    /// <summary>
+    /// Runs a component's process in the background process (this one, see BABackgroundGP): the toolbox tool with the
+    /// process's values ("#" keeps the default); then the process says it is executed, with the job's status.
+    /// </summary>
+    public partial class BAComponentProcessor : IBAComponentProcessor
+    {
+        public void Execute(BAComponentProcess process)
+        {
+            var tool = UtilitiesDesktop.FindGPTool(process.ToolName);
+            var parameters = tool.ParameterInfo;
+            for (int i = 0; i < parameters.Count; i++)
+            {
+                var param = (IGPParameterEdit)parameters.get_Element(i);
+                if ((string)process.Parameters.get_Element(i) != "#") param.Value = param.DataType.CreateValue((string)process.Parameters.get_Element(i));
+            }
+            var messages = new GPMessagesClass();
+            tool.Execute(parameters, new TrackCancelClass(), new GPEnvironmentManagerClass(), messages);
+            bool failed = Enumerable.Range(0, messages.Count).Any(i => messages.GetMessage(i).IsError());
+            process.OnExecuted(messages, failed ? esriJobStatus.esriJobFailed : esriJobStatus.esriJobSucceeded);
         }
     }
 
@@ -434,7 +464,17 @@ namespace dalraRa.TradeArea
         /// <summary>The analysis extent (the item's extent) as a feature class; the whole data when none is set.</summary>
         public static IFeatureClass CreateAnalysisExtentFeatureClass(IBAMultiLayerItem item)
         {
-            return null;
+            var extent = Utilities.GetAnalysisExtentFromBAExtension(true);
+            var fields = new FieldsClass();
+            fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass
+                { GeometryType = ESRI.ArcGIS.Geometry.esriGeometryType.esriGeometryPolygon, SpatialReference = extent == null ? SRUtilities.CreateDefaultSR() : extent.SpatialReference } });
+            var ws = (IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(Utilities.GetTemporaryFolder(), 0);
+            var fc = ws.CreateFeatureClass("Extent_" + Guid.NewGuid().ToString("N"), fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
+            if (extent == null) return fc;
+            var feature = fc.CreateFeature();
+            feature.Shape = extent;
+            feature.Store();
+            return fc;
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using dalraRa.Controls.GPControls;
 using dalraRa.TradeArea;
 using ESRI.ArcGIS.Carto;
@@ -12,8 +13,9 @@ namespace TradeAreaHost
 {
     /// <summary>
     /// Does the trade-area wizard's part for its drive-time component: "TradeAreaHost stores.shp IDField sizes unit
-    /// [name] [donut] [removeOverlap]" inits the component, fills the result properties its pages give (all stores,
-    /// the data set's drive time algorithm) and runs it in the foreground; the areas go into the active project.
+    /// [name] [donut] [removeOverlap] [way]" inits the component, fills the result properties its pages give (all stores,
+    /// the data set's drive time algorithm, the page of each) and runs it the way asked: foreground (the default),
+    /// background, deferred, or reports (deferred with reports); the areas or the task go into the active project.
     /// </summary>
     internal static class Program
     {
@@ -21,7 +23,7 @@ namespace TradeAreaHost
         {
             if (args.Length < 4)
             {
-                Console.Error.WriteLine("TradeAreaHost <stores.shp> <ID field> <sizes, ';'-separated> <unit> [name] [donut] [removeOverlap]");
+                Console.Error.WriteLine("TradeAreaHost <stores.shp> <ID field> <sizes, ';'-separated> <unit> [name] [donut] [removeOverlap] [foreground|background|deferred|reports]");
                 return 2;
             }
             var application = new AppRefClass();
@@ -52,9 +54,17 @@ namespace TradeAreaHost
             var algorithm = dalraRa.GpFunctions.GPDriveTime.GetEnabledAlgorithmID();
             result.SetProperty("Solver_ID", string.IsNullOrEmpty(algorithm) ? dalraRa.Common.BAServiceAreaSolversFactory.DefaultAlgorithm : algorithm);
             result.SetProperty("TravelMode", "");
+            var way = args.Length > 7 ? args[7] : "foreground";
+            result.SetProperty("Defer", way == "deferred" || way == "reports");
+            result.SetProperty("CreateReports", way == "reports");
+            IPropertySet steps = new PropertySetClass();
+            foreach (var name in new[] { "StoresLayer", "StoresIDField", "StoresWay" }) steps.SetProperty(name, component.Pages[0].PageType.Name);
+            foreach (var name in new[] { "RingsDefinition", "DONUT", "REMOVE_OVERLAP" }) steps.SetProperty(name, component.Pages[1].PageType.Name);
+            steps.SetProperty("ItemName", component.Pages[2].PageType.Name);
             try
             {
-                component.ExecuteInForeground(result, new PropertySetClass());
+                if (way == "background") component.ExecuteInBackground(result, steps);
+                else component.ExecuteInForeground(result, steps);
             }
             catch (Exception e)
             {
@@ -67,6 +77,9 @@ namespace TradeAreaHost
                 var layer = (IFeatureLayer)map.get_Layer(i);
                 Console.WriteLine(layer.Name + ": " + ((IDataset)layer.FeatureClass).Workspace.PathName + " " + ((IDataset)layer.FeatureClass).Name + ", " + layer.FeatureClass.FeatureCount(null) + " areas");
             }
+            var folder = dalraRa.Common.Utilities.GetActiveProject(application).Folders["Trade Areas"].Path;
+            foreach (var file in Directory.GetFiles(folder).OrderBy(File.GetLastWriteTimeUtc).Reverse().Take(way == "deferred" || way == "reports" ? 2 : 1))
+                Console.WriteLine(file + ":" + Environment.NewLine + File.ReadAllText(file));
             return 0;
         }
     }
