@@ -73,5 +73,60 @@ namespace dalraRa.Tests
                 Assert.Contains("<td>East</td>", File.ReadAllText(data.PathOf("series/Report.html")));
             }
         }
+
+        [Fact]
+        public void MapSeriesReportPicturesWithAMapDocumentShowTheArea()
+        {
+            using (var data = new TestData())
+            {
+                try
+                {
+                    var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("AREA_ID", esriFieldType.esriFieldTypeString));
+                    TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A");
+                    DataStore.SaveAll();
+                    var app = new AppRefClass();
+                    ((IMxDocument)app.Document).FocusMap.AddLayer(new FeatureLayerClass { FeatureClass = areas, Name = "Areas" });
+                    BAExtension.Instance.Application = app;
+
+                    var tool = FunctionFactoryClass.Instance.GetFunction("MapSeriesReport");
+                    var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("Areas.shp"), "ALL", "#", "#", "AREA_ID", "AREA_ID '#'",
+                        "true", "false", "#", "#", "true", "PNG", "#", data.PathOf("pictures"), "false", "HTML"));
+
+                    Assert.Equal("", TestData.Errors(messages));
+                    using (var a = new Bitmap(data.PathOf("pictures/A.PNG")))
+                        Assert.NotEqual(Color.White.ToArgb(), a.GetPixel(a.Width / 2, a.Height / 2).ToArgb());
+                }
+                finally
+                {
+                    BAExtension.Instance.Application = null;
+                }
+            }
+        }
+
+        [Fact]
+        public void MapSeriesReportFromGpHostHidesTheInactiveAreasOfTheDocumentsLayer()
+        {
+            using (var data = new TestData())
+            {
+                try
+                {
+                    // A and B side by side: A's page, zoomed to A, reaches into B
+                    var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("AREA_ID", esriFieldType.esriFieldTypeString));
+                    TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A");
+                    TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "B");
+                    DataStore.SaveAll();
+
+                    Assert.Equal(0, GpHost.Program.Main(new[] { "MapSeriesReport", data.PathOf("Areas.shp"), "ALL", "#", "#", "AREA_ID", "AREA_ID '#'",
+                        "true", "false", "#", "#", "true", "PNG", "#", data.PathOf("pictures"), "false", "HTML", data.PathOf("Areas.shp") }));
+
+                    using (var a = new Bitmap(data.PathOf("pictures/A.PNG")))
+                        Assert.Equal(Color.White.ToArgb(), a.GetPixel(a.Width - 5, a.Height / 2).ToArgb());
+                }
+                finally
+                {
+                    BAExtension.Instance.Application = null;
+                }
+            }
+        }
     }
 }
