@@ -223,12 +223,12 @@ namespace dalraRa.Tests
             using (var data = new TestData())
             using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
             {
+                var component = Component(data, out var application);
                 var result = Answers(data, "Later");
                 result.SetProperty("Defer", true);
-                Component(data, out var application).ExecuteInForeground(result, new PropertySetClass());
+                component.ExecuteInForeground(result, new PropertySetClass());
                 var task = File.ReadAllText(Path.Combine(data.PathOf("projects"), "Default", "Trade Areas", "Later.task"));
-                Assert.StartsWith("tool CommonFunctionTool DriveTime ", task);
-                Assert.Contains("|STORE_ID|ALL|2;4|Minutes|", task);
+                Assert.StartsWith("tool CommonFunctionTool DriveTime " + data.PathOf("Stores") + "|STORE_ID|ALL|2;4|Minutes|", task);
                 Assert.Contains("display CommonFunctionTool OutputFeatureClass", task);
             }
         }
