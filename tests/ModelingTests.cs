@@ -150,6 +150,27 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void HuffModelAdvancedWithACalibratedResultTakesItsExponents()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                Stores(data);
+                Directory.CreateDirectory(data.PathOf("Model"));
+                File.WriteAllText(data.PathOf("Model/HuffModelParameters.xml"), "<HuffModelParameters><HuffModelVariablesFileName>HuffModelVariables.hmd</HuffModelVariablesFileName></HuffModelParameters>");
+                File.WriteAllText(data.PathOf("Model/HuffModelVariables.hmd"), "<HuffModelVariables><Distance Exponent=\"-2\" /><Attraction Name=\"SQFT\" Exponent=\"1\" /><Attraction Name=\"PARKING\" Exponent=\"0.5\" /></HuffModelVariables>");
+                var messages = Run("HuffModelAdvanced", data.PathOf("Areas.shp"), "AREA_ID", "SALES", data.PathOf("Stores.shp"), "STORE_ID",
+                    "BY_COORDINATES", "USE_CALIBRATED_RESULT", "STRAIGHT_LINE_DISTANCE", "-1.5", "SQFT 12000 1.7;PARKING 60 0.2", data.PathOf("Adv.shp"),
+                    "#", "#", "#", "-118.26", "34.01", "#", data.PathOf("Model"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                double site = 12000 * Math.Sqrt(60) * Math.Pow(Dist(Center(0), -118.26, 34.01), -2);
+                double expected = site / (site + s_stores.Sum(s => s.Sqft * Math.Sqrt(s.Parking) * Math.Pow(Dist(Center(0), s.X, s.Y), -2)));
+                Assert.Equal(expected, Value(ByArea(data.PathOf("Adv.shp"), "AREA_ID")["A1"], "HM_PROB"), 6);
+            }
+        }
+
+        [Fact]
         public void HuffModelAdvancedByDriveTimeNeedsTheNetworkAndTakesItsTimes()
         {
             using (var data = new TestData())

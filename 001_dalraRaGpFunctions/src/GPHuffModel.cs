@@ -295,6 +295,15 @@ namespace dalraRa.GpFunctions
 					};
 					m_HMVariables.Attractions.Add(attractiveness);
 				}
+				// A calibrated model gives the exponents: the distance's and that of each variable it calibrated.
+				if (m_paramsSupport.GetStringValue("WayToDefineParams") == "USE_CALIBRATED_RESULT")
+				{
+					var calibration = HuffModelParametersMetadata.Deserialize(m_paramsSupport.GetGPValueAsText("PathToCalibratedResult"));
+					var calibrated = HuffModelVariables.Deserialize(Path.Combine(calibration.FolderPath, calibration.HuffModelVariablesFileName));
+					m_HMVariables.Distance.Exponent = calibrated.Distance.Exponent;
+					foreach (var attraction in m_HMVariables.Attractions)
+						attraction.Exponent = calibrated.Attractions.Find(a => string.Equals(a.Name, attraction.Name, StringComparison.OrdinalIgnoreCase))?.Exponent ?? attraction.Exponent;
+				}
 				m_HMVariables.UpdateIndices(m_competitiveStoreFC, compStoreIDFldInfo);
 
 				ProgressorUtilities.TrackCancel(m_trackCancel);
