@@ -128,5 +128,31 @@ namespace dalraRa.Tests
                 }
             }
         }
+
+        [Fact]
+        public void MapSeriesReportWithoutADisplayExportsAtTheDefaultResolution()
+        {
+            using (var data = new TestData())
+            {
+                var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("AREA_ID", esriFieldType.esriFieldTypeString));
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A");
+                DataStore.SaveAll();
+
+                // GpHost in a process of its own, with no display to read the screen from
+                var start = new System.Diagnostics.ProcessStartInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName,
+                    "\"" + Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "GpHost.exe") + "\" MapSeriesReport " + data.PathOf("Areas.shp") + " ALL # # AREA_ID \"AREA_ID '#'\" true false # # true PNG # " + data.PathOf("pictures") + " false HTML")
+                    { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                start.EnvironmentVariables.Remove("DISPLAY");
+                using (var host = System.Diagnostics.Process.Start(start))
+                {
+                    host.StandardOutput.ReadToEnd();
+                    var err = host.StandardError.ReadToEnd();
+                    host.WaitForExit();
+                    Assert.True(host.ExitCode == 0, err);
+                }
+                using (var a = new Bitmap(data.PathOf("pictures/A.PNG")))
+                    Assert.Equal(new Size(1024, 768), a.Size);
+            }
+        }
     }
 }

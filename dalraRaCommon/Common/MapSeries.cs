@@ -135,7 +135,9 @@ namespace BACommon
         /// <summary>The current settings (mode -1) of the primary screen: its size in pixels; 0 when there is no screen.</summary>
         public static int EnumDisplaySettings(string deviceName, int modeNum, ref DEVMODE devMode)
         {
-            var screen = System.Windows.Forms.Screen.PrimaryScreen;
+            System.Windows.Forms.Screen screen;
+            try { screen = System.Windows.Forms.Screen.PrimaryScreen; }
+            catch (System.Exception) { screen = null; } // no display: the screens cannot be read
             if (modeNum != -1 || screen == null) return 0;
             devMode.dmPelsWidth = screen.Bounds.Width;
             devMode.dmPelsHeight = screen.Bounds.Height;
