@@ -234,6 +234,23 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void WizardComponentDeferredWithReportsKeepsTheReportsToolLinkedToTheAreas()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                var component = Component(data, out var application);
+                var result = Answers(data, "Rep");
+                result.SetProperties(new[] { "Defer", "CreateReports", "ReportTemplates" }, new object[] { true, true, "Demographic Summary" });
+                component.ExecuteInForeground(result, new PropertySetClass());
+                var task = File.ReadAllText(Path.Combine(data.PathOf("projects"), "Default", "Trade Areas", "Rep.task"));
+                var areas = Path.Combine(data.PathOf("projects"), "Default", "Default.gdb", "Rep");
+                Assert.Contains("tool ReportsTool QuickReports " + areas + "|#|'Demographic Summary'|", task);
+                Assert.Contains("display ReportsTool OutputReportsList" + Environment.NewLine + "link CommonFunctionTool.OutputFeatureClass ReportsTool.InputFeatureLayer", task);
+            }
+        }
+
+        [Fact]
         public void WizardComponentRunsTheDriveTimeToolIntoTheProject()
         {
             using (var data = new TestData())

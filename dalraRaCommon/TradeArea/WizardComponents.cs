@@ -486,8 +486,10 @@ namespace dalraRa.TradeArea
             reportsComponent.Summarize = GetProperty("SummarizeReports", resultProperties) as bool? ?? false;
         }
 
+        /// <summary>The deferred task (the item) shows the reports its reports tool makes when it runs.</summary>
         protected void SetReportValuesForDeferExecution(string taskName, IPropertySet resultProperties, bool tradeArea)
         {
+            ((IBADeferredTaskItem)item).AddOutputToDisplay("ReportsTool", dalraRa.ReportingRuntime.BaseSummReportsGPFunction.OUT_REPORTS_LIST);
         }
     }
 }
@@ -508,10 +510,22 @@ namespace dalraRa.TradeArea.Reports
         public IGPFunction OutFunction { get; private set; }
         public IArray OutParameters { get; private set; }
 
-        /// <summary>No report tool is installed here to make the reports with.</summary>
+        /// <summary>
+        /// The reports tool (the summary reports, QuickReports) on the trade areas (InPath) with the values the wizard
+        /// chose: the result properties named as its parameters; a value its parameter cannot take is thrown.
+        /// </summary>
         public void ValidateParameters(IPropertySet resultProperties)
         {
-            throw new BAException("No report tool is installed to make the trade area reports.");
+            OutFunction = (IGPFunction)Activator.CreateInstance(Type.GetType("dalraRa.GpFunctions.GPQuickReports, dalraRaGpFunctions", true));
+            OutParameters = OutFunction.ParameterInfo;
+            for (int i = 0; i < OutParameters.Count; i++)
+            {
+                var param = (IGPParameterEdit)OutParameters.get_Element(i);
+                object value = null;
+                try { value = param.Name == "InputFeatureLayer" ? InPath : resultProperties.GetProperty(param.Name); }
+                catch (System.Runtime.InteropServices.COMException) { }
+                if (value != null) param.Value = param.DataType.CreateValue(Convert.ToString(value, CultureInfo.InvariantCulture));
+            }
         }
     }
 }

@@ -13,7 +13,7 @@ namespace TradeAreaHost
 {
     /// <summary>
     /// Does the trade-area wizard's part for its drive-time component: "TradeAreaHost stores.shp IDField sizes unit
-    /// [name] [donut] [removeOverlap] [way]" inits the component, fills the result properties its pages give (all stores,
+    /// [name] [donut] [removeOverlap] [way] [report templates]" inits the component, fills the result properties its pages give (all stores,
     /// the data set's drive time algorithm, the page of each) and runs it the way asked: foreground (the default),
     /// background, deferred, or reports (deferred with reports); the areas or the task go into the active project.
     /// </summary>
@@ -23,7 +23,7 @@ namespace TradeAreaHost
         {
             if (args.Length < 4)
             {
-                Console.Error.WriteLine("TradeAreaHost <stores.shp> <ID field> <sizes, ';'-separated> <unit> [name] [donut] [removeOverlap] [foreground|background|deferred|reports]");
+                Console.Error.WriteLine("TradeAreaHost <stores.shp> <ID field> <sizes, ';'-separated> <unit> [name] [donut] [removeOverlap] [foreground|background|deferred|reports] [report templates, ';'-separated]");
                 return 2;
             }
             var application = new AppRefClass();
@@ -57,6 +57,7 @@ namespace TradeAreaHost
             var way = args.Length > 7 ? args[7] : "foreground";
             result.SetProperty("Defer", way == "deferred" || way == "reports");
             result.SetProperty("CreateReports", way == "reports");
+            result.SetProperty("ReportTemplates", args.Length > 8 ? args[8] : "");
             IPropertySet steps = new PropertySetClass();
             foreach (var name in new[] { "StoresLayer", "StoresIDField", "StoresWay" }) steps.SetProperty(name, component.Pages[0].PageType.Name);
             foreach (var name in new[] { "RingsDefinition", "DONUT", "REMOVE_OVERLAP" }) steps.SetProperty(name, component.Pages[1].PageType.Name);
