@@ -143,6 +143,113 @@ namespace dalraRa.Tests
             }
         }
 
+        /// <summary>The answers of the wizard's pages: every store, drive times of 2 and 4 minutes, the item's name.</summary>
+        private static IPropertySet Answers(TestData data, string name)
+        {
+            IPropertySet result = new PropertySetClass();
+            result.SetProperty("StoresLayer", new ESRI.ArcGIS.Carto.FeatureLayerClass { FeatureClass = DataStore.OpenPath(data.PathOf("Stores.shp")) });
+            result.SetProperties(new[] { "StoresIDField", "StoresWay", "StoresIDValue", "ItemName", "Solver_ID", "TravelMode" },
+                new[] { "STORE_ID", "ALL", "", name, BAServiceAreaSolversFactory.DefaultAlgorithm, "" });
+            result.SetProperties(new[] { "DONUT", "REMOVE_OVERLAP", "DriveTimeBorderShape", "CreateTraversed", "JoinAttribute" }, new object[] { false, false, false, false, false });
+            result.SetProperty("RingsDefinition", new dalraRa.Controls.GPControls.DriveTimeInfo { RingSize = "2;4", SelectedUnit = "Minutes" });
+            return result;
+        }
+
+        /// <summary>The component, initialized on a new application, with the data set's network and a repository in the test's folder.</summary>
+        private static dalraRa.TradeArea.DriveTimeComponent Component(TestData data, out ESRI.ArcGIS.Framework.AppRefClass application)
+        {
+            Stores(data);
+            application = new ESRI.ArcGIS.Framework.AppRefClass();
+            var component = new dalraRa.TradeArea.DriveTimeComponent();
+            component.Init(application, new PropertySetClass());
+            return component;
+        }
+
+        private static string ItemFile(TestData data, string name) { return File.ReadAllText(Path.Combine(data.PathOf("projects"), "Default", "Trade Areas", name + ".item")); }
+
+        [Fact]
+        public void WizardItemOfAForegroundRunHasItsCategoryAndType()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                Component(data, out var application).ExecuteInForeground(Answers(data, "Fore"), new PropertySetClass());
+                Assert.Contains("category=Popular Trade Areas" + Environment.NewLine + "type=Drivetime / Drive-distance", ItemFile(data, "Fore"));
+            }
+        }
+
+        [Fact]
+        public void WizardItemKeepsTheWizardsParameters()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                IPropertySet steps = new PropertySetClass();
+                steps.SetProperty("RingsDefinition", "DriveTimeRadiusPage");
+                Component(data, out var application).ExecuteInForeground(Answers(data, "Steps"), steps);
+                Assert.Contains("parameter RingsDefinition=DriveTimeRadiusPage", ItemFile(data, "Steps"));
+            }
+        }
+
+        [Fact]
+        public void WizardComponentRunsInTheBackgroundAndAddsItsLayerWhenDone()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                Component(data, out var application).ExecuteInBackground(Answers(data, "Back"), new PropertySetClass());
+                Assert.Equal(6, TestData.Features(Path.Combine(data.PathOf("projects"), "Default", "Default.gdb", "Back")).Count);
+                Assert.Equal("Back", ((ESRI.ArcGIS.ArcMapUI.IMxDocument)application.Document).FocusMap.get_Layer(0).Name);
+            }
+        }
+
+        [Fact]
+        public void WizardComponentInTheBackgroundKeepsToTheAnalysisExtent()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                BAExtension.Instance.AnalysisExtent = TestData.Polygon(TestData.SR(4326), -118.3, 34.0, -118.1, 34.0, -118.1, 34.1, -118.3, 34.1);
+                try { Component(data, out var application).ExecuteInBackground(Answers(data, "Extent"), new PropertySetClass()); }
+                finally { BAExtension.Instance.AnalysisExtent = null; }
+                var areas = TestData.Features(Path.Combine(data.PathOf("projects"), "Default", "Default.gdb", "Extent"));
+                Assert.Equal(new[] { "S1_1", "S1_2", "S2_1", "S2_2" }, areas.Select(f => (string)TestData.Value(f, "AREA_ID")).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
+        public void WizardComponentDeferredKeepsTheDriveTimeToolInATask()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                var component = Component(data, out var application);
+                var result = Answers(data, "Later");
+                result.SetProperty("Defer", true);
+                component.ExecuteInForeground(result, new PropertySetClass());
+                var task = File.ReadAllText(Path.Combine(data.PathOf("projects"), "Default", "Trade Areas", "Later.task"));
+                Assert.StartsWith("tool CommonFunctionTool DriveTime " + data.PathOf("Stores") + "|STORE_ID|ALL|2;4|Minutes|", task);
+                Assert.Contains("display CommonFunctionTool OutputFeatureClass", task);
+            }
+        }
+
+        [Fact]
+        public void WizardComponentDeferredWithReportsKeepsTheReportsToolLinkedToTheAreas()
+        {
+            using (var data = new TestData())
+            using (Network(data, "60").Set("Properties", "RepositoryDir", data.PathOf("projects")))
+            {
+                var component = Component(data, out var application);
+                var result = Answers(data, "Rep");
+                result.SetProperties(new[] { "Defer", "CreateReports", "ReportTemplates" }, new object[] { true, true, "Demographic Summary" });
+                component.ExecuteInForeground(result, new PropertySetClass());
+                var task = File.ReadAllText(Path.Combine(data.PathOf("projects"), "Default", "Trade Areas", "Rep.task"));
+                var areas = Path.Combine(data.PathOf("projects"), "Default", "Default.gdb", "Rep");
+                Assert.Contains("tool ReportsTool QuickReports " + areas + "|#|'Demographic Summary'|", task);
+                Assert.Contains("display ReportsTool OutputReportsList" + Environment.NewLine + "link CommonFunctionTool.OutputFeatureClass ReportsTool.InputFeatureLayer", task);
+            }
+        }
+
         [Fact]
         public void WizardComponentRunsTheDriveTimeToolIntoTheProject()
         {

@@ -101,10 +101,12 @@ namespace dalraRa.Common
 
     public static partial class UtilitiesDesktop
     {
-        /// <summary>A tool of the product's toolbox (its script tools), by name.</summary>
+        /// <summary>A tool of the product's toolbox (its script tools, in dalraRa.Toolbox), by name.</summary>
         public static IGPFunction FindGPTool(string name)
         {
-            throw new BAException("The product's toolbox is not installed: no tool " + name);
+            var type = typeof(UtilitiesDesktop).Assembly.GetType("dalraRa.Toolbox." + name);
+            if (type == null) throw new BAException("The product's toolbox has no tool " + name);
+            return (IGPFunction)Activator.CreateInstance(type);
         }
 
         /// <summary>The feature class of the map's "Network Barriers" layer; null when there is none.</summary>
@@ -113,6 +115,12 @@ namespace dalraRa.Common
             var layer = GetBarrierLayer(GetApplication()) as IFeatureLayer;
             return layer == null || layer.FeatureClass == null ? null : new[] { layer.FeatureClass };
         }
+    }
+
+    /// <summary>The product's extension hands out the processor of the wizard components' processes.</summary>
+    public partial class BAExtension : IBAComponentManager
+    {
+        public IBAComponentProcessor ComponentProcessor { get { return new dalraRa.TradeArea.BAComponentProcessor(); } }
     }
 
     public static partial class DBUtilitiesDesktop
@@ -235,6 +243,28 @@ namespace dalraRa.TradeArea
         }
     }
 
+    /// <summary>
+    /// Runs a component's process in the background process (this one, see BABackgroundGP): the toolbox tool with the
+    /// process's values ("#" keeps the default); then the process says it is executed, with the job's status.
+    /// </summary>
+    public partial class BAComponentProcessor : IBAComponentProcessor
+    {
+        public void Execute(BAComponentProcess process)
+        {
+            var tool = UtilitiesDesktop.FindGPTool(process.ToolName);
+            var parameters = tool.ParameterInfo;
+            for (int i = 0; i < parameters.Count; i++)
+            {
+                var param = (IGPParameterEdit)parameters.get_Element(i);
+                if ((string)process.Parameters.get_Element(i) != "#") param.Value = param.DataType.CreateValue((string)process.Parameters.get_Element(i));
+            }
+            var messages = new GPMessagesClass();
+            tool.Execute(parameters, new TrackCancelClass(), new GPEnvironmentManagerClass(), messages);
+            bool failed = Enumerable.Range(0, messages.Count).Any(i => messages.GetMessage(i).IsError());
+            process.OnExecuted(messages, failed ? esriJobStatus.esriJobFailed : esriJobStatus.esriJobSucceeded);
+        }
+    }
+
     public partial class BAGPResult
     {
         public IGPMessages Messages { get; set; }
@@ -247,8 +277,8 @@ namespace dalraRa.TradeArea
     }
 
     /// <summary>
-    /// A trade area item of the active project, kept in its "Trade Areas" folder: saving writes its category, type
-    /// and comments there ("name.item"); its main layer's data is in the project's geodatabase.
+    /// A trade area item of the active project, kept in its "Trade Areas" folder: saving writes its category, type,
+    /// comments and the wizard's parameters there ("name.item"); its main layer's data is in the project's geodatabase.
     /// </summary>
     public partial class TradeAreaItem : IBAItem, IBAMultiLayerItem, IBAPersistentItem, IBACategorizedItem
     {
@@ -270,10 +300,12 @@ namespace dalraRa.TradeArea
         public virtual void Save()
         {
             Directory.CreateDirectory(Folder.Path);
+            object names = new string[0], values = new object[0];
+            if (Parameters != null) Parameters.GetAllProperties(out names, out values);
             File.WriteAllLines(Path.Combine(Folder.Path, Name + ".item"), new[]
             {
                 "category=" + ItemTypeCategory, "type=" + ItemTypeName, "comments=" + Comments,
-            });
+            }.Concat(((string[])names).Select((n, i) => "parameter " + n + "=" + ((object[])values)[i])));
         }
     }
 
@@ -393,7 +425,7 @@ namespace dalraRa.TradeArea
             item = defer ? new DeferredTaskItem(folder, name) : new TradeAreaItem(folder, name);
         }
 
-        /// <summary>After a run that succeeded: the item's layer goes into the focus map, and the item keeps the wizard's parameters.</summary>
+        /// <summary>After a run that succeeded: the item's layer goes into the focus map, and the item keeps its category, type and the wizard's parameters.</summary>
         protected virtual void PostExecutionActions(IPropertySet resultProperties, IPropertySet wizardParams, IArray parameters, esriJobStatus status)
         {
             if (status != esriJobStatus.esriJobSucceeded) return;
@@ -402,6 +434,8 @@ namespace dalraRa.TradeArea
             if (doc != null && File.Exists(layerPath)) doc.FocusMap.AddLayer(DBUtilitiesDesktop.OpenLayerFile(layerPath));
             item.Parameters = wizardParams;
             item.Comments = comments;
+            ((IBACategorizedItem)item).ItemTypeCategory = Subcategory;
+            ((IBACategorizedItem)item).ItemTypeName = Name;
             ((IBAPersistentItem)item).Save();
         }
 
@@ -430,7 +464,17 @@ namespace dalraRa.TradeArea
         /// <summary>The analysis extent (the item's extent) as a feature class; the whole data when none is set.</summary>
         public static IFeatureClass CreateAnalysisExtentFeatureClass(IBAMultiLayerItem item)
         {
-            return null;
+            var extent = Utilities.GetAnalysisExtentFromBAExtension(true);
+            var fields = new FieldsClass();
+            fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass
+                { GeometryType = ESRI.ArcGIS.Geometry.esriGeometryType.esriGeometryPolygon, SpatialReference = extent == null ? SRUtilities.CreateDefaultSR() : extent.SpatialReference } });
+            var ws = (IFeatureWorkspace)new ESRI.ArcGIS.DataSourcesFile.ShapefileWorkspaceFactoryClass().OpenFromFile(Utilities.GetTemporaryFolder(), 0);
+            var fc = ws.CreateFeatureClass("Extent_" + Guid.NewGuid().ToString("N"), fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
+            if (extent == null) return fc;
+            var feature = fc.CreateFeature();
+            feature.Shape = extent;
+            feature.Store();
+            return fc;
         }
     }
 
@@ -442,8 +486,10 @@ namespace dalraRa.TradeArea
             reportsComponent.Summarize = GetProperty("SummarizeReports", resultProperties) as bool? ?? false;
         }
 
+        /// <summary>The deferred task (the item) shows the reports its reports tool makes when it runs.</summary>
         protected void SetReportValuesForDeferExecution(string taskName, IPropertySet resultProperties, bool tradeArea)
         {
+            ((IBADeferredTaskItem)item).AddOutputToDisplay("ReportsTool", dalraRa.ReportingRuntime.BaseSummReportsGPFunction.OUT_REPORTS_LIST);
         }
     }
 }
@@ -464,10 +510,22 @@ namespace dalraRa.TradeArea.Reports
         public IGPFunction OutFunction { get; private set; }
         public IArray OutParameters { get; private set; }
 
-        /// <summary>No report tool is installed here to make the reports with.</summary>
+        /// <summary>
+        /// The reports tool (the summary reports, QuickReports) on the trade areas (InPath) with the values the wizard
+        /// chose: the result properties named as its parameters; a value its parameter cannot take is thrown.
+        /// </summary>
         public void ValidateParameters(IPropertySet resultProperties)
         {
-            throw new BAException("No report tool is installed to make the trade area reports.");
+            OutFunction = (IGPFunction)Activator.CreateInstance(Type.GetType("dalraRa.GpFunctions.GPQuickReports, dalraRaGpFunctions", true));
+            OutParameters = OutFunction.ParameterInfo;
+            for (int i = 0; i < OutParameters.Count; i++)
+            {
+                var param = (IGPParameterEdit)OutParameters.get_Element(i);
+                object value = null;
+                try { value = param.Name == "InputFeatureLayer" ? InPath : resultProperties.GetProperty(param.Name); }
+                catch (System.Runtime.InteropServices.COMException) { }
+                if (value != null) param.Value = param.DataType.CreateValue(Convert.ToString(value, CultureInfo.InvariantCulture));
+            }
         }
     }
 }
