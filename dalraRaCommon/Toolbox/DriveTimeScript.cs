@@ -13,15 +13,12 @@ namespace dalraRa.Toolbox
     /// </summary>
     public class DriveTimeScript : BaseGPFunction
     {
-        private readonly IGPFunction m_driveTime = Tool("GPDriveTime");
+        private readonly IGPFunction m_driveTime = UtilitiesDesktop.CreateGPFunction("GPDriveTime");
 
         public DriveTimeScript()
         {
             m_name = m_displayName = "DriveTimeScript";
         }
-
-        /// <summary>A tool of the product's GP functions.</summary>
-        private static IGPFunction Tool(string name) { return (IGPFunction)Activator.CreateInstance(Type.GetType("dalraRa.GpFunctions." + name + ", dalraRaGpFunctions", true)); }
 
         public override IArray ParameterInfo
         {
@@ -43,7 +40,7 @@ namespace dalraRa.Toolbox
             var extent = ((IGPParameter)paramvalues.get_Element(paramvalues.Count - 1)).Value;
             if (extent != null && !extent.IsEmpty() && m_ipGPUtilities.DecodeFeatureClass(extent).FeatureCount(null) > 0)
             {
-                var setExtent = Tool("GPSetAnalysisExtent");
+                var setExtent = UtilitiesDesktop.CreateGPFunction("GPSetAnalysisExtent");
                 var values = setExtent.ParameterInfo;
                 ((IGPParameterEdit)values.get_Element(0)).Value = extent;
                 setExtent.Execute(values, trackcancel, envMgr, messages);

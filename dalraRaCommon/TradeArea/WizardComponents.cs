@@ -109,6 +109,12 @@ namespace dalraRa.Common
             return (IGPFunction)Activator.CreateInstance(type);
         }
 
+        /// <summary>A tool of the product's GP functions (dalraRa.GpFunctions), by its class name; its assembly is loaded when not yet.</summary>
+        public static IGPFunction CreateGPFunction(string className)
+        {
+            return (IGPFunction)Activator.CreateInstance(Type.GetType("dalraRa.GpFunctions." + className + ", dalraRaGpFunctions", true));
+        }
+
         /// <summary>The feature class of the map's "Network Barriers" layer; null when there is none.</summary>
         public static IFeatureClass[] GetAllBarrierFeatureClasses()
         {
@@ -516,7 +522,7 @@ namespace dalraRa.TradeArea.Reports
         /// </summary>
         public void ValidateParameters(IPropertySet resultProperties)
         {
-            OutFunction = (IGPFunction)Activator.CreateInstance(Type.GetType("dalraRa.GpFunctions.GPQuickReports, dalraRaGpFunctions", true));
+            OutFunction = UtilitiesDesktop.CreateGPFunction("GPQuickReports");
             OutParameters = OutFunction.ParameterInfo;
             for (int i = 0; i < OutParameters.Count; i++)
             {
