@@ -270,9 +270,9 @@ namespace dalraRa.GpFunctions
                 ILayer layer = Utilities.FindLayerInMapByName(layerName, map);
                 IFeatureLayer featureLayer = layer as IFeatureLayer;
 
-                if (featureLayer != null)	// [#35927]
+                if (featureLayer != null)
                 {
-										if (featureLayer.FeatureClass != null) //[#38389]
+										if (featureLayer.FeatureClass != null)
 										{
 											// Only polygon or envelope layers qualify; otherwise
 											// the layer stays null and the location is built

@@ -146,7 +146,7 @@ namespace dalraRa.GpFunctions
             fldBDS.Length = 255;
             fieldsClass.AddField(fldBDS);
 
-            if (Dissolve) //#036
+            if (Dissolve)
             {
                 IFieldEdit fldGeoLevelID = new FieldClass();
                 fldGeoLevelID.Type = esriFieldType.esriFieldTypeInteger;
@@ -285,7 +285,6 @@ namespace dalraRa.GpFunctions
                     }
                     var currStoreIdFieldValue = idxCurrStoreIdFieldName == -1 ? null : geoUnitRow.Value[idxCurrStoreIdFieldName];
                                    
-                    // #053
                     var storeIdIdStr = currStoreIdFieldValue + "_&_"+ currIdFldValue;
                     if (htGeographyUnitIdsToFieldValuesCollection.ContainsKey(storeIdIdStr))
                     {
@@ -431,7 +430,7 @@ namespace dalraRa.GpFunctions
             metaValues.FeatureLayer = AnalysisFL;
             // Unit metadata is published only without Dissolve and when a DS layer ID is set.
             // Otherwise the consumer gets null.
-            if (StdGeoLevelsMetadata.DSLayerID != "" && !Dissolve)  //#036
+            if (StdGeoLevelsMetadata.DSLayerID != "" && !Dissolve)
             {
                 metaValues.StdGeoLevelMetadata = StdGeoLevelsMetadata;
             }
@@ -456,13 +455,13 @@ namespace dalraRa.GpFunctions
             StdGeoLevelsMd stdGeoLevelsMetadata,
             IFeatureClass outFeatureClass)
         {
-            //#048 No dissolved FC or no ingeo layer?  nothing to do
+            // No dissolved FC or no ingeo layer?  nothing to do
             if (dissolvedFC == null || sourceFC == null)
             {
                 return;
             }
 
-            //#048 Ingeo store ID not found?  nothing to do (everything will be in dissolved FC anyway)
+            // Ingeo store ID not found?  nothing to do (everything will be in dissolved FC anyway)
             var sourceStoreIDIndex = InGeographyUnitsStoreIdField == null ?
                 -1 : dissolvedFC.FindField(InGeographyUnitsStoreIdField.Name);
             if (sourceStoreIDIndex == -1)
@@ -470,14 +469,14 @@ namespace dalraRa.GpFunctions
                 return;
             }
 
-            //#048 Ingeo ID not fount?  nothing to do - should mean that dissolve failed.
+            // Ingeo ID not fount?  nothing to do - should mean that dissolve failed.
             var sourceIDIndex = sourceFC.FindField(InGeographyUnitsIdFieldName);
             if (sourceIDIndex == -1)
             {
                 return;
             }
 
-            //#036 find geo level ID field
+            // find geo level ID field
             var geoLevelIDFieldName = m_fieldMap.OrigName2FixedName(GEO_LEVEL_ID_FIELD_NAME);
             // GL_ID is looked up in outFeatureClass but read from sourceFC rows. The caller passes
             // the same class for both, so the index is valid.
@@ -487,7 +486,7 @@ namespace dalraRa.GpFunctions
                 return;
             }
 
-            //#048 We need to filter our sourceFC
+            // We need to filter our sourceFC
             //we get dissolved fature, and build a string from all values 
             IFeatureCursor dissolvedFeatureCursor = dissolvedFC.Search(new QueryFilterClass(), true);
             IFeature dissolvedFeature = null;
@@ -500,7 +499,7 @@ namespace dalraRa.GpFunctions
                 //we build a filter string to get source features only based on stringID
                 IQueryFilter sourceFilter = new QueryFilterClass();
                 var fieldType = dissolvedFC.Fields.Field[sourceStoreIDIndex].Type;
-                if (fieldType == esriFieldType.esriFieldTypeString)  //#053
+                if (fieldType == esriFieldType.esriFieldTypeString)
                 {
                     // String store IDs are quoted and have their quotes doubled, while numeric
                     // ones go in bare. A text store ID "O'Neil" becomes NAME='O''Neil'.
@@ -511,7 +510,7 @@ namespace dalraRa.GpFunctions
                     sourceFilter.WhereClause = InGeographyUnitsStoreIdField.Name + "=" + dissolveStoreIDValue;
                 }
 
-                //#036 find geo level ID field
+                // find geo level ID field
                 sourceFilter.SubFields = InGeographyUnitsIdFieldName + "," + geoLevelIDFieldName;
 
                 IFeatureCursor sourceFeatureCursor = sourceFC.Search(sourceFilter, true);
@@ -592,8 +591,8 @@ namespace dalraRa.GpFunctions
                     var longDescrfldIdx = m_outFeatureCursor.FindField(m_fieldMap.OrigName2FixedName(LONG_DESCR));
                     var areaDescrFldIdx = m_outFeatureCursor.FindField(m_fieldMap.OrigName2FixedName(AREA_DESC_FIELD_NAME));
                     var bdsFldIdx = m_outFeatureCursor.FindField(m_fieldMap.OrigName2FixedName(BDS_FIELD_NAME));
-                    int geoLevelIndex = -1; //#036
-                    if (Dissolve) //#036
+                    int geoLevelIndex = -1;
+                    if (Dissolve)
                     {
                         geoLevelIndex = m_outFeatureCursor.FindField(m_fieldMap.OrigName2FixedName(GEO_LEVEL_ID_FIELD_NAME));
                     }
@@ -604,9 +603,9 @@ namespace dalraRa.GpFunctions
                     foreach (var keysBatch in htOutRecords.Keys.Partition(GEOGRAPHY_UNITS_BATCH_COUNT))
                     {
                         var polysStoresIdsCollection =
-                            new Dictionary<string, List<string>>();  //#053
+                            new Dictionary<string, List<string>>();
                         var geoUnitsIdsList = new List<string>(GEOGRAPHY_UNITS_BATCH_COUNT);
-                        foreach (var top in keysBatch)  //#053
+                        foreach (var top in keysBatch)
                         {
                             var val = htOutRecords[top];
                             var curFVID = val[nCurrIdFieldValIdx];
@@ -708,7 +707,7 @@ namespace dalraRa.GpFunctions
                                             m_outFeatureBuffer.Value[bdsFldIdx] = poly.Name;
                                         }
 
-                                        if (geoLevelIndex != -1)  //#036
+                                        if (geoLevelIndex != -1)
                                         {
                                             // The geography feature's OID is stored in GL_ID.
                                             // After dissolving, WriteDissolvedGeoLevels2Metadata
@@ -722,7 +721,7 @@ namespace dalraRa.GpFunctions
                                 // With Dissolve, pairs are recorded later against dissolved OIDs.
                                 // These per-feature OIDs would be gone once the source class is
                                 // deleted.
-                                if (!Dissolve)  //#036
+                                if (!Dissolve)
                                 {
                                     if (string.IsNullOrEmpty(ListOfDataFCOIDs))
                                     {

@@ -243,7 +243,7 @@ namespace dalraRa.GpFunctions
                             }
                             else
                             {
-                                //else is a shapefile (or the user hasn't selected a boundary layer in the GP form - Bug 61055 result)
+                                //else is a shapefile (or the user hasn't selected a boundary layer in the GP form)
                                 FeatureLayerClass boundaryFLayerClass = new FeatureLayerClass();
                                 boundaryFLayerClass.FeatureClass = m_boundary.FeatureClass;
 

@@ -391,7 +391,7 @@ namespace dalraRa.GpFunctions
 						m_nIdxBdsNameFieldName = m_inGeographyLevelFeatureClass.Fields.FindField(dsInfo.NameFieldName);
 						}
 					}
-				else if (DatasetUtilities.IsDatasetAvailable)		// bug 4814
+				else if (DatasetUtilities.IsDatasetAvailable)
                     {
                     // The lookup of standard geography level layers is built once and kept in
                     // static fields shared by every instance; it is rebuilt only on first use or

@@ -897,14 +897,13 @@ namespace dalraRa.GpFunctions
 
                 ((IDriveTimeParameters3)m_DTBuilder).TravelMode = m_paramsSupport.GetStringValue(TRAVEL_MODE);
 
-                // BAFP-486 Get StreetMap Network Snap Tolerance parameters.
+                // Get StreetMap Network Snap Tolerance parameters.
                 BAPropertiesUtilities.GetSnapToleranceProperties(
                     out double snapTolerance, out double maxSnapTolerance, out esriUnits tolUnits);
 
                 ((IDriveTimeParameters)m_DTBuilder).SnapTolerance = snapTolerance;
                 ((IDriveTimeParameters)m_DTBuilder).MaxSnapTolerance = maxSnapTolerance;
                 ((IDriveTimeParameters)m_DTBuilder).SnapToleranceUnits = (int)tolUnits;
-                // BAFP-486
 
 				DBUtilities.WorkspaceType wsType = DBUtilities.WorkspaceType.NONE;
 				IGPValue outParam = m_paramsSupport.UnpackGPValue("OutputFeatureClass");

@@ -42,7 +42,7 @@ namespace dalraRa.GpFunctions
 		/// <summary>
 		/// Not referenced in this class.
 		/// </summary>
-		public const int LimitSales = 2000; // see BA-897 for details
+		public const int LimitSales = 2000;
 		public const int LimitCompetitors = 20;
 		/// <summary>
 		/// Shrink factor for the search radius; each pass would keep 95% of the previous radius.
@@ -85,7 +85,7 @@ namespace dalraRa.GpFunctions
 		private IFeatureClass m_pAFeatureClass;
 		private IFeatureBuffer m_pFB;
 
-		private ISpatialReference m_auxiliaryDistanceSR; // BA-1140 for usage when m_outputDistanceUnits are set
+		private ISpatialReference m_auxiliaryDistanceSR; // for usage when m_outputDistanceUnits are set
 		private esriUnits m_outputDistanceUnits;
 
 		private GPFieldParamHelper m_gpPotentialSalesFieldsDomainUpdater;
@@ -282,10 +282,6 @@ namespace dalraRa.GpFunctions
 						}
 					}
 
-					//--------------------
-					// see GISCOFAC-316
-					//--------------------
-
 					GPFunctionUtilities.ParseOutputDEFeatureClass(m_paramsSupport.UnpackGPValue("OutputFeatureClass"), 
 						m_paramsSupport.EnvManager,
 						ref m_wsType, ref m_workspacePath, ref m_FCName, ref m_layerPath);
@@ -407,14 +403,13 @@ namespace dalraRa.GpFunctions
 			//----------------------------------
 			// now lets create renderer
 			//----------------------------------
-			RendererUtilities.CreateSymbolsGravityModel(pGeoLayer, pGeoLayer.FeatureClass.Fields.FindField("GM_TOTAL")); // BA-345
+			RendererUtilities.CreateSymbolsGravityModel(pGeoLayer, pGeoLayer.FeatureClass.Fields.FindField("GM_TOTAL"));
 
 			//prepare the renderer to be exported to AO
 			m_renderer = pGeoLayer.Renderer; // done above
 			var layerName = Path.GetFileName ( Path.GetDirectoryName ( m_layerPath ) );
 			pFLayerForRendering.Name = layerName;
-			if ( !DBUtilities.SaveLayerFile ( pFLayerForRendering, m_layerPath ) ) // BA-865
-				// BA-1252
+			if ( !DBUtilities.SaveLayerFile ( pFLayerForRendering, m_layerPath ) )
 				throw new BAGPException ( 80007 );
 		}
 
@@ -774,11 +769,10 @@ namespace dalraRa.GpFunctions
 			// The radius is converted to meters before building the circle. For example, 5 miles
 			// becomes about 8047 meters.
 			double dMeters = unitConverter.ConvertUnits(radiusDistance, radiusUnit, esriUnits.esriMeters);
-			// BA-501, BA-505 points here are either in sales potential SR or already in their own SR
+			// points here are either in sales potential SR or already in their own SR
 
-			var circle = Utilities.CreateCircle(center, dMeters); // BA-501
+			var circle = Utilities.CreateCircle(center, dMeters);
 
-			// BA-456
 			// intersect circle (click map) with AoI (analysis extent) 
 			// note that AoI can have different SR
 			BAInterfaces.IBAExtension baExtension = (BAInterfaces.IBAExtension)Utilities.GetBAExtension();
@@ -788,7 +782,7 @@ namespace dalraRa.GpFunctions
 				// The analysis extent and the circle are both projected to sr so the intersection,
 				// and the filter built from it, match the layer being searched.
 				aoi.Project ( sr );
-				circle.Project ( sr ); // BA-501
+				circle.Project ( sr );
 				circle = (IPolygon)IntersectGeometries ( aoi, circle );
 			}
 

@@ -319,7 +319,6 @@ namespace dalraRa.GpFunctions
 			SegmentationTask subTask = new SegmentationTask(SegmentationTask.CurrentDSTask);
 			SegmentationTask.ClustersSortTypeEnum clustersSortType = subTask.ClustersSortType;
 
-			// [#37899].
 			for (int i = 0; i < tapestryTable.Count; i++)
 				for (int j = i + 1; j < tapestryTable.Count; j++)
 				{
