@@ -421,22 +421,22 @@ namespace dalraRa.GpFunctions
                 FieldValueRef primaryvr = RankFL.CreateEmptyFieldValueRef(PrimaryField.Name);
                 FieldValueRef denominatorvr = usePrc ? RankFL.CreateEmptyFieldValueRef(PrcField) : null;
 
-                List<String> fieldssss = new List<string>();
-                fieldssss.Add(primaryvr.FieldName);
-                fieldssss.Add(namevr.FieldName);
-                fieldssss.Add(name2vr.FieldName);
-                fieldssss.Add(name3vr.FieldName);
+                List<String> fieldNames = new List<string>();
+                fieldNames.Add(primaryvr.FieldName);
+                fieldNames.Add(namevr.FieldName);
+                fieldNames.Add(name2vr.FieldName);
+                fieldNames.Add(name3vr.FieldName);
                 if (usePrc)
-                    fieldssss.Add(denominatorvr.FieldName);
+                    fieldNames.Add(denominatorvr.FieldName);
 
                 int addCount = AdditionalFields.List.Count;
                 FieldValueRef[] addvr = new FieldValueRef[addCount];
                 for (int k = 0; k < addCount; k++)
                     addvr[k] = RankFL.CreateEmptyFieldValueRef(((FieldInfoBase)AdditionalFields.List[k]).Name);
-                fieldssss.AddRange(addvr.Select(vr => vr.FieldName));
+                fieldNames.AddRange(addvr.Select(vr => vr.FieldName));
 
                 // Empty field names, such as an unset Name2Field, are dropped before joining.
-                string flds = string.Join(",", fieldssss.Where(n => !string.IsNullOrWhiteSpace(n)).ToArray());
+                string flds = string.Join(",", fieldNames.Where(n => !string.IsNullOrWhiteSpace(n)).ToArray());
                 filter.SubFields = string.IsNullOrEmpty(filter.SubFields) ? flds : filter.SubFields + "," + flds;
 
                 int featureCount = RankFL.FeatureCount(filter);

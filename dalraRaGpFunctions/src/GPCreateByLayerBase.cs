@@ -173,8 +173,8 @@ namespace dalraRa.GpFunctions
                         !updateValues)
                     {
                         // Check the store ID field parameter
-                        IGPValue odlel = m_paramsSupport.UnpackGPValue(IN_LAYER);
-                        IDETable detbl = m_ipGPUtilities.DecodeDETable(odlel);
+                        IGPValue inLayerValue = m_paramsSupport.UnpackGPValue(IN_LAYER);
+                        IDETable detbl = m_ipGPUtilities.DecodeDETable(inLayerValue);
 
                         m_paramsSupport.SetGoodParameter(IN_ID_FIELD_NAME);
                         switch (storeIDFieldChoice)

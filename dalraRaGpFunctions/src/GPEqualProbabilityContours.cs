@@ -446,7 +446,7 @@ namespace dalraRa.GpFunctions
                 extent.Expand(dMax, dMax, false); // to avoid edge case of error in IsoProbabilityContoursBuilder
                 // The constructor sorts sitesArr in place by weight, but the next Array.Sort
                 // re-sorts the same array by location. This builder instance is not enumerated.
-                IsoProbabilityContoursBuilder sbcb = new IsoProbabilityContoursBuilder(sitesArr, extent);
+                IsoProbabilityContoursBuilder contoursBuilder = new IsoProbabilityContoursBuilder(sitesArr, extent);
                 
                 ArrayList identicalSites = new ArrayList(sitesArr.Length);
                 string errorStr = "";
