@@ -193,7 +193,7 @@ namespace dalraRa.GpFunctions
                     {
                         for (int k = 0; k < valuesCount; k++)
                         {
-                            htResults.Add(values[k].OID, (int)0);
+                            htResults.Add(values[k].OID, 0);
                         }
                     }
                     FeatureValuesInfoComparer comparer = new FeatureValuesInfoComparer(i);

@@ -287,7 +287,7 @@ namespace dalraRa.GpFunctions
                 // matches, DriveTimeUnits stays at the builder's default.
                 for (int i = 0; i < Utilities.DRIVE_TIME_UNITS.Length; i++)
                 {
-                    if ((string)m_distUnits == Utilities.DRIVE_TIME_UNITS[i].ID)
+                    if (m_distUnits == Utilities.DRIVE_TIME_UNITS[i].ID)
                     {
                         averageDTReport.DriveTimeUnits = Utilities.GetDriveTimeUnits(Utilities.DRIVE_TIME_UNITS[i].Value);
                         break;

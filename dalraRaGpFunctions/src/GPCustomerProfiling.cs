@@ -374,7 +374,7 @@ namespace dalraRa.GpFunctions
         {
             ProgressHelper.ProgressHandler executionProgressor = new ProgressHelper.ProgressHandler(m_trackCancel);
 
-            executionProgressor.AddIteration(RMW.GetStr("IDS_EXECUTING_CUSTOMER", this), (int)m_glFeatureCount, 10);
+            executionProgressor.AddIteration(RMW.GetStr("IDS_EXECUTING_CUSTOMER", this), m_glFeatureCount, 10);
             executionProgressor.AddSingleAction(RMW.GetStr("IDS_EXECUTING_CUSTOMER", this), 0.03);
 
             executionProgressor.FinishInitialize();

@@ -902,7 +902,7 @@ namespace dalraRa.GpFunctions
                 function.NearestDistance = m_radiusToSelect;
                 function.NearestDistanceUnits = (int)m_measureUnits;
                 function.ClosestBusinessesCount = m_numberOfBusinesses;
-                function.CalculationMethod = (esriDistanceCalcType)m_travelTimeType;
+                function.CalculationMethod = m_travelTimeType;
                 function.DistanceUnit = (int)m_distanceUnits;
                 function.AddDistanceBack = m_AddDistanceField;
 

@@ -1008,7 +1008,7 @@ namespace dalraRa.GpFunctions
                 string existingDefQuery = m_flDef.DefinitionExpression;
 
                 IFeature featureResult;
-                object defValue = (object)0;
+                object defValue = 0;
                 object nothing = System.Type.Missing;
 
 
