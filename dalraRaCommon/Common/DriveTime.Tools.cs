@@ -81,8 +81,7 @@ namespace dalraRa.Common
             /// <summary>The units of drive times: "Minutes" and the distance units, or the distance units only.</summary>
             public IGPCodedValueDomain CreateDriveTimeMeasureUnitDomain(bool distanceOnly)
             {
-                var domain = (IGPCodedValueDomain)UnitParam("units", "units", !distanceOnly).Domain;
-                return domain;
+                return (IGPCodedValueDomain)UnitParam("units", "units", !distanceOnly).Domain;
             }
         }
     }

@@ -510,8 +510,7 @@ namespace dalraRa.GpFunctions
 		protected IGPMessages ValidateMarketPenetrationParameters(IArray paramvalues, bool updateValues, IGPEnvironmentManager envMgr)
 		{
 			IArray marketPenetrationParams = CreatePenetrationParameters(paramvalues);
-			IGPMessages marketPenetrationMessages = m_marketPenetrationFunction.Validate(marketPenetrationParams, updateValues, envMgr);
-			return marketPenetrationMessages;
+			return m_marketPenetrationFunction.Validate(marketPenetrationParams, updateValues, envMgr);
 		}
 
       

@@ -1150,8 +1150,7 @@ namespace dalraRa.GpFunctions
 		{
 			try
 			{
-				INetworkDataset network = NWDataset.Instance().NetworkDataset;
-				return network;
+				return NWDataset.Instance().NetworkDataset;
 			}
 			catch (Exception e)
 			{

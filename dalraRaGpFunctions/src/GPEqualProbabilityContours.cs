@@ -960,8 +960,7 @@ namespace dalraRa.GpFunctions
                 IField shapeFld = m_inFeatureClass.Fields.get_Field(shapeFldIdx);
                 flds.OutSpatialReference = shapeFld.GeometryDef.SpatialReference;
             }
-            IFields outFields = flds.GenerateFields();
-			return outFields;
+			return flds.GenerateFields();
 		}
 
 		protected IFeatureLayer CreateOutputFeatureLayer(IFeatureClass outFeatureClass)

@@ -530,8 +530,7 @@ namespace dalraRa.GpFunctions
         {
             IDataQuery bdsDataQuery = DatasetUtilities.GetBADataQuery();
 
-            var result = bdsDataQuery.get_FeatureClass(layerID, DatasetUtilities.CurrentDatasetID);
-            return result;
+            return bdsDataQuery.get_FeatureClass(layerID, DatasetUtilities.CurrentDatasetID);
         }
 
         private StdGeoDataProvider GetDataProvider(string layerID, IGeometry extentGeom, string[] fields)

@@ -690,8 +690,7 @@ namespace dalraRa.GpFunctions
         private UserItem GetFeatureService(string serviceID)
         {
             var userFSs = PortalUtilities.GetSharedFeatureServicesAsync(new SearchParameters(AGOUtilities.AGOUserName)).Result;
-            var userFS = userFSs.FirstOrDefault(x => x.id == serviceID);
-            return userFS;
+            return userFSs.FirstOrDefault(x => x.id == serviceID);
         }
 
         private void CreateBDSMxd(string mapFile, IFeatureClass bds, string featureLayerName)

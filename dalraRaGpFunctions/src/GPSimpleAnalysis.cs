@@ -568,8 +568,7 @@ namespace dalraRa.GpFunctions
 				fieldsGen.OutSpatialReference = custField.GeometryDef.SpatialReference;
 				break;
 			}
-			IFields outputFields = fieldsGen.GenerateFields();
-			return outputFields;
+			return fieldsGen.GenerateFields();
 		}
 
 	}

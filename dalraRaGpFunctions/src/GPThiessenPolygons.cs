@@ -436,8 +436,7 @@ namespace dalraRa.GpFunctions
                 break;
             }
 
-            IFields outputFields = fieldsGenerator.GenerateFields();
-            return outputFields;
+            return fieldsGenerator.GenerateFields();
 
         }
 

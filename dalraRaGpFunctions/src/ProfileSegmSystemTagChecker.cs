@@ -59,8 +59,7 @@ namespace dalraRa.GpFunctions
 			{
 				path = itemNameOrPath;
 			}
-			var meta = SegProfileMetadataClass.Deserialize(path);
-			return meta;
+			return SegProfileMetadataClass.Deserialize(path);
 		}
 		
 		public void Check()

@@ -59,8 +59,7 @@ namespace dalraRa.GpFunctions
 				throw new BAException("'Bases names' complex property can't be found in 'Segmentation.ProfilesFromSurvey' task.");
 
 			// The base ID is used as the property name inside "Bases names".
-			string str = bases_names.SimpleProperties.GetValueByName(baseID);
-			return str;
+			return bases_names.SimpleProperties.GetValueByName(baseID);
 		}
 
 		public static ArrayList GetSegmentationProfiles()
@@ -99,8 +98,7 @@ namespace dalraRa.GpFunctions
 			IDSDataset dataset = DatasetUtilities.CurrentDataset;
 			if (null == dataset)
 				return null;
-			SegmentationTask retVal = new SegmentationTask(dataset.Tasks.FindTaskByID("Segmentation"));
-			return retVal;
+			return new SegmentationTask(dataset.Tasks.FindTaskByID("Segmentation"));
 		}
 
 		public static SegmentationTask.ClusterInfo[] GetClusterInfos()

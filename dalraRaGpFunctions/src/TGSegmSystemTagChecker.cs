@@ -51,8 +51,7 @@ namespace dalraRa.GpFunctions
 			{
 				path = itemNameOrPath;
 			}
-			var meta = TargetGroupMetadataClass.Deserialize(path);
-			return meta;
+			return TargetGroupMetadataClass.Deserialize(path);
 		}
 		public void Check()
 		{

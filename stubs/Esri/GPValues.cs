@@ -90,8 +90,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public virtual bool IsEqual(IClone other) { return other is IGPValue v && v.GetAsText() == GetAsText(); }
         public virtual IClone Clone()
         {
-            var copy = (GPValueBase)MemberwiseClone();
-            return copy;
+            return (GPValueBase)MemberwiseClone();
         }
         public override string ToString() { return GetAsText(); }
     }
