@@ -86,7 +86,7 @@ namespace BABusinessObjectsLib
             var insert = outFC.Insert(true);
             var buffer = outFC.CreateFeatureBuffer();
             var rows = OutTable == null ? null : OutTable.Insert(true);
-            int tabName = OutTable == null || FixedFields == null ? -1 : OutTable.FindField(FixedFields.get_FieldName("NAME") ?? "NAME");
+            int tableNameField = OutTable == null || FixedFields == null ? -1 : OutTable.FindField(FixedFields.get_FieldName("NAME") ?? "NAME");
             var cursor = src.Search(filter, false);
             for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())
             {
@@ -110,7 +110,7 @@ namespace BABusinessObjectsLib
                 {
                     var row = OutTable.CreateRowBuffer();
                     if (TabIndices[0] >= 0 && idField >= 0) row.set_Value(TabIndices[0], Convert.ToString(f.get_Value(idField)));
-                    if (tabName >= 0 && nameField >= 0) row.set_Value(tabName, Convert.ToString(f.get_Value(nameField)));
+                    if (tableNameField >= 0 && nameField >= 0) row.set_Value(tableNameField, Convert.ToString(f.get_Value(nameField)));
                     for (int k = 0; k < FieldIndices.Length; k++)
                         if (TabIndices[k + 1] >= 0 && FieldIndices[k] >= 0) row.set_Value(TabIndices[k + 1], f.get_Value(FieldIndices[k]));
                     row.set_Value(TabIndices[TabIndices.Length - 1], penetration);

@@ -1454,10 +1454,10 @@ namespace dalraRa.GpFunctions
 			m_nAreaIDFld = outFeatureClass.Fields.FindField("AREA_ID");
 
 			// A null fixed name means the ID field is not in the output, recorded as index -1.
-			string nStoreIDFld = m_fieldMap.OrigName2FixedName(m_inIDFldOfPoint);
-			if (nStoreIDFld != null)
+			string storeIDFldName = m_fieldMap.OrigName2FixedName(m_inIDFldOfPoint);
+			if (storeIDFldName != null)
 			{
-				m_nPointIDFld = outFeatureClass.Fields.FindField(nStoreIDFld);
+				m_nPointIDFld = outFeatureClass.Fields.FindField(storeIDFldName);
 			}
 			else
 				m_nPointIDFld = -1;

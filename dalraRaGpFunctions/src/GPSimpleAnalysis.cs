@@ -561,8 +561,8 @@ namespace dalraRa.GpFunctions
 			{
 				IFeatureClass ffC = m_ustFL.FeatureClass;
 				if (ffC == null) break;
-				int geomFieldName = ffC.FindField(ffC.ShapeFieldName);
-				IField custField = ffC.Fields.get_Field(geomFieldName);
+				int geomFieldIndex = ffC.FindField(ffC.ShapeFieldName);
+				IField custField = ffC.Fields.get_Field(geomFieldIndex);
 				// Output takes the spatial reference of the customer shape field, not of the store
 				// layer.
 				fieldsGen.OutSpatialReference = custField.GeometryDef.SpatialReference;

@@ -403,14 +403,14 @@ namespace dalraRa.GpFunctions
 				ProgressorUtilities.SetMessage(m_trackCancel, Common.RMW.GetStr("IDS_MSG_INITIALIZING", this));
 
 				m_useOnlineData = m_paramsSupport.GetBoolValue("UseOnlineData");
-				string bUseOnlyBaseLayer = m_paramsSupport.GetStringValue(IN_USED_THRESHOLD_ALGHORITM);
+				string thresholdAlgorithm = m_paramsSupport.GetStringValue(IN_USED_THRESHOLD_ALGHORITM);
 
                         // Online data always uses ThresholdRingBuilderClass, even for drive times;
                         // the drive-time work is then done by the external calculator set further
                         // down.
                         if (!m_useOnlineData)
 						{
-							switch (bUseOnlyBaseLayer)
+							switch (thresholdAlgorithm)
 							{
 								case (GPThresholdRing.AlghoritmUsed.ALGHORITM_DRIVETIME):
 									m_baboFunction = InitDriveTimeRingsBuilder();
@@ -470,7 +470,7 @@ namespace dalraRa.GpFunctions
 					if (m_useOnlineData)
 					{
 						IRingCalculator onlineCalculator = null;
-						if (bUseOnlyBaseLayer == (GPThresholdRing.AlghoritmUsed.ALGHORITM_DRIVETIME))
+						if (thresholdAlgorithm == (GPThresholdRing.AlghoritmUsed.ALGHORITM_DRIVETIME))
 						{
 							// Measure unit code 0 means minutes; every other code is treated as a
 							// drive distance in kilometers.
