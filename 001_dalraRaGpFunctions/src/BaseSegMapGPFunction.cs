@@ -740,7 +740,11 @@ namespace dalraRa.GpFunctions
 			}
 			else m_segIDFieldIndex = segFCfields.FindField(segIDFieldName);
 			if (nameFieldName == string.Empty)
+			{
 				m_segNameFieldIndex = segFCfields.FindField("NAME");
+				if (m_segNameFieldIndex >= 0)
+					nameFieldName = segFCfields.get_Field(m_segNameFieldIndex).Name;
+			}
 			else
 				m_segNameFieldIndex = segFCfields.FindField(nameFieldName);
 
