@@ -182,5 +182,38 @@ namespace dalraRa.Tests
                 ((ESRI.ArcGIS.Geoprocessing.IGPFunction2)tool).UpdateParameters(TestData.Values(tool, "Zips", "TOTPOP"), null);
             }
         }
+
+        [Fact]
+        public void SummedDuplicatesLeaveOutAnEmptyValue()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                File.WriteAllLines(data.PathOf("gaps.csv"), new[] { "STORE,UNIT,SALES", "S1,Z1,10", "S1,Z1,", "S1,Z1,5" });
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateTAFromGeographyLevels");
+                var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("demog/Zips.shp"), "ID", data.PathOf("gaps.csv"), "UNIT",
+                    "SUMMARIZE_FIELDS", data.PathOf("GTA.shp"), "true", "STORE", "false"));
+                Assert.Equal("", TestData.Errors(messages));
+                Assert.Equal(15.0, Convert.ToDouble(TestData.Value(TestData.Features(data.PathOf("GTA.shp")).Single(), "SALES")));
+            }
+        }
+
+        [Fact]
+        public void AUnitIDWithAnApostropheMakesItsArea()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                var level = data.CreateFeatureClass("Quoted", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("ID", esriFieldType.esriFieldTypeString), ("NAME", esriFieldType.esriFieldTypeString));
+                TestData.Add(level, TestData.Polygon(TestData.SR(4326), -118.3, 34.0, -118.3, 34.1, -118.2, 34.1, -118.2, 34.0), "O'Hare", "Airport");
+                DataStore.SaveAll();
+                File.WriteAllLines(data.PathOf("quoted.csv"), new[] { "STORE,UNIT,SALES", "S1,O'Hare,10" });
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateTAFromGeographyLevels");
+                var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("Quoted.shp"), "ID", data.PathOf("quoted.csv"), "UNIT",
+                    "USE_FIRST_FEATURE", data.PathOf("QTA.shp"), "true", "STORE", "false"));
+                Assert.Equal("", TestData.Errors(messages));
+                Assert.Equal("O'Hare", TestData.Value(TestData.Features(data.PathOf("QTA.shp")).Single(), "UNIT"));
+            }
+        }
     }
 }

@@ -302,8 +302,13 @@ namespace dalraRa.GpFunctions
                                 // UsedFromSummarization are summed, so the ID and store ID are
                                 // never added up. For example, values 10 and 15 for one key end as
                                 // 25.0.
-                                var valAlreadyInColl = Convert.ToDouble(geoUnitRow.Value[indexOfFieldInTable]);
-                                var valToAppend = Convert.ToDouble(val.Value);
+                                var rowValue = geoUnitRow.Value[indexOfFieldInTable];
+                                if (rowValue == DBNull.Value)
+                                {
+                                    continue;
+                                }
+                                var valAlreadyInColl = Convert.ToDouble(rowValue);
+                                var valToAppend = val.Value == DBNull.Value ? 0 : Convert.ToDouble(val.Value);
                                 val.Value = valAlreadyInColl + valToAppend;
                             }
                         }
@@ -526,7 +531,9 @@ namespace dalraRa.GpFunctions
 
                     stdGeoLevelsMetadata.AddPair(storeIdDissolvedID.ToString(), geoLevelValue, sourceStreingID);
                 }
+                if (Marshal.IsComObject(sourceFeatureCursor)) Marshal.ReleaseComObject(sourceFeatureCursor);
             }
+            if (Marshal.IsComObject(dissolvedFeatureCursor)) Marshal.ReleaseComObject(dissolvedFeatureCursor);
         }
 
         /// <summary>
@@ -610,10 +617,9 @@ namespace dalraRa.GpFunctions
                         {
                             var val = htOutRecords[top];
                             var curFVID = val[nCurrIdFieldValIdx];
-                            // Single quotes are doubled before the ID goes into the request list.
-                            // The provider's returned poly.ID must equal this escaped form, or the
-                            // lookup at the inner loop finds no stores.
-                            string curFVIDStr = Convert.ToString(curFVID.Value).Replace("'", "''");
+                            // The ID goes into the request list as it is; the provider quotes it for
+                            // its own query. The returned poly.ID then finds its stores below.
+                            string curFVIDStr = Convert.ToString(curFVID.Value);
                             geoUnitsIdsList.Add(curFVIDStr);
                             // A unit ID already seen in this batch belongs to another store. The
                             // store is appended so the unit's shape is written once per store.
