@@ -229,8 +229,8 @@ namespace dalraRa.GpFunctions
                 }
                 else
                 {
-                    // MapTo takes precedence over Name for loading, but reading the value later
-                    // uses MapTo only.
+                    // MapTo takes precedence over Name, both for loading and for reading the
+                    // value later.
                     string fieldName = field.MapTo ?? field.Name;
                     fieldsToLoad.Add(fieldName);
                 }
@@ -276,7 +276,7 @@ namespace dalraRa.GpFunctions
                     }
                     else
                     {
-                        value = ReportFrameworkUtilities.GetSummaryValue(methodSummary, field.MapTo);
+                        value = ReportFrameworkUtilities.GetSummaryValue(methodSummary, field.MapTo ?? field.Name);
                     }
 
                     result.Values[name] = value;
