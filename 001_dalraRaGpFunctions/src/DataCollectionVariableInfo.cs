@@ -27,7 +27,7 @@ namespace dalraRa.GpFunctions
         public BACommonInterfacesLib.esriBAScriptLanguage ScriptLanguage { get; set; }
 
         public DataCollectionVariableInfo(IField field, bool include = true)
-            : this(field.Name, field.AliasName, string.Empty, string.Empty, string.Empty, true)
+            : this(field.Name, field.AliasName, string.Empty, string.Empty, string.Empty, include)
         {
             this.Type = DesktopReportDataSource.GetDataTypeFromEsriFieldType(field.Type);
         }
