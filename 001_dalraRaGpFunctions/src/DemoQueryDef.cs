@@ -260,6 +260,8 @@ namespace dalraRa.GpFunctions
 
 				XmlNodeList targetsList = TargetsTag.SelectNodes("Target");
 
+				m_dqdType = esriDemoQueryDefType.esriDQDTypeStandard;
+
 				for(int i=0; i < targetsList.Count; i++)
 				{
 					XmlElement item = targetsList.Item(i) as XmlElement;
