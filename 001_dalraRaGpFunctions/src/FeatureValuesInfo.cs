@@ -101,7 +101,7 @@ namespace dalraRa.GpFunctions
             {
                 Double denominatorFieldValue;
                 if (featureValues.DenominatorFieldValue != null && featureValues.DenominatorFieldValue != System.DBNull.Value && double.TryParse(featureValues.DenominatorFieldValue.ToString(), out denominatorFieldValue))
-                    Values[1] = denominatorFieldValue != 0.0 ? Values[0] / denominatorFieldValue * 100.0 : -1;
+                    Values[1] = denominatorFieldValue != 0.0 && Values[0] != -1 ? Values[0] / denominatorFieldValue * 100.0 : -1;
                 else
                     Values[1] = -1;
             }
