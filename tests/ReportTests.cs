@@ -240,5 +240,27 @@ namespace dalraRa.Tests
                 result.Add(string.Join(" ", fields.Select(n => System.Convert.ToString(f.get_Value(fc.FindField(n)), System.Globalization.CultureInfo.InvariantCulture))));
             return result.OrderBy(r => r).ToArray();
         }
+
+        [Fact]
+        public void MarketRankingBySumOfRanksRanksTheFeaturesOfTheIDFileThatTheLayerHolds()
+        {
+            using (var data = new TestData())
+            {
+                var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                    ("NAME", esriFieldType.esriFieldTypeString), ("POP", esriFieldType.esriFieldTypeDouble), ("SALES", esriFieldType.esriFieldTypeDouble));
+                var a = TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A", 10.0, 5.0);
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "B", 30.0, 1.0);
+                var c = TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 2, 0, 2, 1, 3, 1, 3, 0, 2, 0), "C", 20.0, 2.0);
+                DataStore.SaveAll();
+                // an ID the layer no longer holds comes first
+                File.WriteAllText(data.PathOf("ids.txt"), "99|" + a.OID + "|" + c.OID);
+                var tool = FunctionFactoryClass.Instance.GetFunction("MarketRankingReport");
+                var parameters = TestData.Values(tool, data.PathOf("Areas.shp"), "false", "NAME", "POP", "true", "#", "#", "SALES # true", "#", "#", data.PathOf("ids.txt"),
+                    "true", "Ranking", data.PathOf("report"), "true", data.PathOf("Rank.shp"), "TXT");
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("report"), "report.txt")).Where(l => l.Length > 0 && char.IsDigit(l[0])).Select(l => string.Join(" ", l.Split('\t').Take(7).Where(v => v != ""))).ToArray();
+                Assert.Equal(new[] { "1 A 10 5 1.5", "2 C 20 2 1.5" }, report);
+            }
+        }
     }
 }

@@ -210,11 +210,10 @@ namespace dalraRa.GpFunctions
 
             int addCount = -1;
 
-            // This reads List, not ListSelected, by index, relying on the first valuesCount
-            // entries of List matching the selected features.
+            // This reads ListSelected by index; its entries are the same objects held in List.
             for (int i = 0; i < valuesCount; i++)
             {
-                FeatureValuesInfo f = (FeatureValuesInfo)this.List[i];
+                FeatureValuesInfo f = (FeatureValuesInfo)this.ListSelected[i];
                 if (addCount == -1)
                     addCount = f.Values.Length - 2;
                 f.Values[iSum] = double.Parse(htResults[f.OID].ToString()) / addCount;
@@ -547,8 +546,8 @@ namespace dalraRa.GpFunctions
         }
 
         /// <summary>
-        /// Rebuilds the selection from saved ids, moving each found feature to the position of its
-        /// id at the front of List so m_indexNext stays valid. Unknown ids are skipped, and a
+        /// Rebuilds the selection from saved ids, moving each found feature to the front of List,
+        /// after those already found, so m_indexNext stays valid. Unknown ids are skipped, and a
         /// non-numeric id throws.
         /// </summary>
         public void Deserialize(string str)
@@ -572,7 +571,7 @@ namespace dalraRa.GpFunctions
                         {
                             List.RemoveAt(j);
 
-                            List.Insert(i, fvi);
+                            List.Insert(m_indexNext, fvi);
                             ListSelected.Add(fvi);
                             m_indexNext += 1;
                         }
