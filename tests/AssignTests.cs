@@ -217,5 +217,24 @@ namespace dalraRa.Tests
                 Assert.Contains("polygon", TestData.Errors(areasArePoints));
             }
         }
+
+        [Fact]
+        public void ByLocationInPlaceOverTheSelectionAssignsTheSelectedCustomersOnly()
+        {
+            using (var data = new TestData())
+            {
+                Stores(data);
+                Customers(data);
+                DataStore.SaveAll();
+                System.IO.File.WriteAllText(data.PathOf("Customers.lyr"), "name=Customers\nsource=" + data.PathOf("Customers.shp") + "\nselection=1,3\n");
+                var messages = Run("AssignCustomersByLocation", data.PathOf("Stores.shp"), "STORE_ID", data.PathOf("Customers.lyr"),
+                    "true", "CREATE_NEW", "NEAREST", "false", "#");
+
+                Assert.Equal("", TestData.Errors(messages));
+                var links = Links(data.PathOf("Customers.shp"), "NEAREST");
+                Assert.Equal(new object[] { "S2", "S1" }, new[] { "C2", "C4" }.Select(c => links[c]));
+                Assert.True(new[] { "C1", "C3" }.All(c => links[c] == null || links[c] is DBNull || (string)links[c] == ""));
+            }
+        }
     }
 }

@@ -542,8 +542,22 @@ namespace dalraRa.GpFunctions
           { WhereClause = (outloc as IFeatureLayerDefinition).DefinitionExpression,
             SubFields = "*" };
 
+        // When editing in place with the selected-features option, only selected customers are updated.
+        HashSet<int> selectedIds = null;
+        if (!createNewFC && m_useSelectedCustomers)
+        {
+          selectedIds = new HashSet<int>();
+          IEnumIDs enumIds = (m_custFL as IFeatureSelection).SelectionSet.IDs;
+          enumIds.Reset();
+          int selOid;
+          while ((selOid = enumIds.Next()) != -1)
+            selectedIds.Add(selOid);
+        }
+
         Common.CursorUtilities.UpdateFeatures(storeFC, updQFilter, (IFeature customer) =>
           {
+            if (selectedIds != null && !selectedIds.Contains(customer.OID))
+              return;
             // Every customer is compared with every store, so the cost grows with customers times
             // stores. Distances are in a kilometre unit defined as 1000 metres, and MinBy keeps
             // the store with the smallest distance.
