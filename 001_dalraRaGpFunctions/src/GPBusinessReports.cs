@@ -276,9 +276,9 @@ namespace dalraRa.GpFunctions
                 // written, because each writer reads them.
                 a_HdrStrings.Clear();
 
-                // This dereferences element 0 directly. Element 0 is null when the calculation was
+                // Element 0 is cleared only when it is set. Element 0 is null when the calculation was
                 // skipped.
-                if (boundaryDataRecords != null && boundaryDataRecords.Length > 0)
+                if (boundaryDataRecords != null && boundaryDataRecords.Length > 0 && boundaryDataRecords[0] != null)
                     boundaryDataRecords[0].Clear();
 
                 base.SaveRPTFiles(isSingleReport, templateMetadataArr, reportMetadataArr, outReportsFolder);
