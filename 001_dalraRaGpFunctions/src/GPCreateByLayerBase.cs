@@ -518,15 +518,14 @@ namespace dalraRa.GpFunctions
 
                         try
                         {
-                            // This path only adds ST_DESC to the fields collection held by the
-                            // feature class; no AddField call is made on the class itself.
+                            // This path adds ST_DESC to the feature class itself when it is not
+                            // already there.
                             // descIndex below then decides whether any values are written.
                             if (m_needDescField)
                             {
                                 IFields descIFields = m_inFeatureLayer.FeatureClass.Fields as IFields;
-                                IFieldsEdit descIFieldsEdit = descIFields as IFieldsEdit;
-                                if (descIFieldsEdit != null)
-                                    descIFieldsEdit.AddField(lgDescFld);
+                                if (descIFields.FindField(LONG_DESCR) < 0)
+                                    m_inFeatureLayer.FeatureClass.AddField(lgDescFld);
                             }
                         }
                         catch (Exception e)
