@@ -122,6 +122,20 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void ATableOfStoresWithADescriptionColumnIsGeocoded()
+        {
+            using (var data = new TestData())
+            {
+                var locator = Locator(data);
+                File.WriteAllText(data.PathOf("stores.csv"), "ID,NAME,STREET,TOWN,ST_DESC\n1,Main,100 Main St,Redlands,old\n");
+
+                var stores = Run("SetupStoreByTable", data.PathOf("stores.csv"), locator, "Address STREET;City TOWN", "NAME", "USE_EXISTING", "ID", data.PathOf("Stores.shp"));
+
+                Assert.Equal(new object[] { "M" }, Column(stores, "Status"));
+            }
+        }
+
+        [Fact]
         public void TypedAddressesBecomePointsAndUnmatchedOnesAreLeftOut()
         {
             using (var data = new TestData())

@@ -100,7 +100,8 @@ namespace dalraRa.GpFunctions
                     // GetTypeFromProgID returns null when the ProgID is not registered, and
                     // CreateInstance would then throw.
                     Type typeSegmentationProfileCreator = ComTypeFinder.FromProgID("dalraRa.BA9Segmentation.GPCreateSegProfileByTableGeocoding");
-                    m_segmentationProfileCreator = Activator.CreateInstance(typeSegmentationProfileCreator) as ISegmentationProfileCreator;
+                    if (typeSegmentationProfileCreator != null)
+                        m_segmentationProfileCreator = Activator.CreateInstance(typeSegmentationProfileCreator) as ISegmentationProfileCreator;
                 }
                 return m_segmentationProfileCreator;
             }
@@ -547,7 +548,8 @@ namespace dalraRa.GpFunctions
 
                 m_inTable = paramsSupport.DecodeTable(IN_TABLE);
 
-                UnpackLocator(paramsSupport);
+                if (!m_notUseDELocator)
+                    UnpackLocator(paramsSupport);
                 IAddressGeocoding aAG = null;
                 // Any failure to cast or validate the locator is reported as one user error.
                 try
@@ -966,9 +968,9 @@ namespace dalraRa.GpFunctions
             {
                 // Description field
                 int index = addFields.FindField(LONG_DESCR);
-                string fld = fixedAddFields.get_Field(index).Name;
+                string fld = index >= 0 ? fixedAddFields.get_Field(index).Name : null;
                 // Find description field in geocoding table.
-                index = featureClass.Fields.FindField(fld);
+                index = fld != null ? featureClass.Fields.FindField(fld) : -1;
                 // Prefers the standardized address and falls back to the matched address; if
                 // neither exists the description field is left unfilled.
                 int addrStdIndex = featureClass.Fields.FindField("Addr_std");
@@ -976,7 +978,7 @@ namespace dalraRa.GpFunctions
                 {
                     addrStdIndex = featureClass.Fields.FindField("Match_addr");
                 }
-                if (addrStdIndex != -1)
+                if (addrStdIndex != -1 && index != -1)
                 {
                     updates += (f) =>
                     {
