@@ -1094,6 +1094,7 @@ namespace dalraRa.GpFunctions
 				}
 
 				int idxCust = 0;
+				string lastPairId = null;
 				for (int idxPair = 0; idxPair < pairs.Count; ++idxPair)
 				{
 					// all customers are processed
@@ -1104,6 +1105,11 @@ namespace dalraRa.GpFunctions
 					int index;
 					if (!ClusterCodeToIndex.TryGetValue(pair.nDomCode, out index))
 						continue; // can not map a segment code/index
+
+					// customers with this id were already counted by an earlier pair
+					if (pair.IdFieldValue == lastPairId)
+						continue;
+					lastPairId = pair.IdFieldValue;
 
 					var customer = m_customers[idxCust];
 					while (pair.IdFieldValue != customer.IdFieldValue)
