@@ -269,5 +269,21 @@ namespace dalraRa.Tests
                 Assert.Contains(Enumerable.Range(0, messages.Count).Select(i => messages.GetMessage(i)), m => m.IsError() && m.ErrorCode == 80236);
             }
         }
+
+        [Fact]
+        public void ProfileFromCodedTableCountsARowWithNoVolume()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                File.WriteAllText(d.PathOf("coded.csv"), "ID,SEGCODE,SPEND\n1,1,100\n2,1,\n3,2,50\n");
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateSegProfileFromSegmentationCodedTable");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("coded.csv"), "SEGCODE", d.PathOf("P"), "SPEND")));
+                Assert.Equal("", errors);
+                var c = Clusters(d.PathOf("P"));
+                Assert.Equal(new long[] { 2, 1, 0, 0 }, c.Select(x => x.Count));
+                Assert.Equal(new[] { 100.0, 50, 0, 0 }, c.Select(x => x.VolumeInfo));
+            }
+        }
     }
 }

@@ -331,7 +331,7 @@ namespace dalraRa.GpFunctions
                         if (m_iVolumeInfoFieldIndex >= 0)
                         {
                             object valuesObject = row.get_Value(m_iVolumeInfoFieldIndex);
-                            double value = Convert.ToDouble(valuesObject);
+                            double value = (valuesObject == null || valuesObject is DBNull) ? 0 : Convert.ToDouble(valuesObject);
 
                             volume[index] += value;
                         }
