@@ -315,6 +315,7 @@ namespace dalraRa.GpFunctions
 					}
 				else
 					{
+					m_paramsSupport.EnableParameter(IN_HANDLE_DUPLICATE_BEHAVIOR, true);
 					m_paramsSupport.TestStringParam(IN_HANDLE_DUPLICATE_BEHAVIOR, USE_FIRST_FEATURE);
 					m_strHandleDuplBehaviour = m_paramsSupport.GetStringValue(IN_HANDLE_DUPLICATE_BEHAVIOR);
 
