@@ -1146,10 +1146,10 @@ namespace dalraRa.GpFunctions
 			// areaPerc is meaningful.
 			if (m_inCalcRatiosOption == "CALC_RATIOS_ALL")
 			{
-				withRatios = true;
 				count = this.m_ratiosToCalculate.Length;
+				withRatios = count > 0;
 				ratios = new double[count];
-				if (m_additionalFC == null)
+				if (withRatios && m_additionalFC == null)
 				{
 					throw new BAException("Additional Layer is not initialized");
 				}
@@ -1285,13 +1285,9 @@ namespace dalraRa.GpFunctions
 					// ratio in respect to the total population
 					if (subRatios[i] > 0)
 					{
-						// A summed related value of 1 or less is stored as it is rather than
-						// divided. For example related 40 and total 100 give 0.4, while related
-						// 0.5 and total 100 give 0.5.
-						if (relatedSubRatios[i] > 1)
-							ratios[i] = (double)relatedSubRatios[i] / (double)subRatios[i];
-						else
-							ratios[i] = (double)relatedSubRatios[i];
+						// The summed related value is divided by the total. For example related
+						// 40 and total 100 give 0.4.
+						ratios[i] = (double)relatedSubRatios[i] / (double)subRatios[i];
 					}
 					else
 					{
