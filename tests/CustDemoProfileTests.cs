@@ -9,11 +9,11 @@ namespace dalraRa.Tests
     /// <summary>The customer demographic profile runs behind its licence check (Execute called directly).</summary>
     public class CustDemoProfileTests
     {
-        private static string Run(TestData d, string customers, string geography)
+        private static string Run(TestData d, string customers, string geography, string useSelected = null)
         {
             var tool = FunctionFactoryClass.Instance.GetFunction("CustDemoProfile");
             var parameters = tool.ParameterInfo;
-            var all = new[] { ("CustomerLayer", customers), ("InputGeographyLevel", geography),
+            var all = new[] { ("CustomerLayer", customers), ("UseSelectedFeatures", useSelected), ("InputGeographyLevel", geography),
                 ("TitleParameterName", "Report"), ("OutputDirectoryParameterName", d.PathOf("out")), ("ReportFormats", "TXT") };
             for (int i = 0; i < parameters.Count; i++)
             {
@@ -69,6 +69,19 @@ namespace dalraRa.Tests
                 // TOTPOP (3 * 10 + 1 * 50) / 4 = 20; TOTHH (3 * 4 + 1 * 8) / 4 = 5; C has no customers
                 Assert.Equal("", Run(d, d.PathOf("customers.shp"), d.PathOf("demog/tracts.shp")));
                 Assert.Equal(new object[] { 20.0, 5.0 }, TapestryProfileTests.Rows(d.PathOf("out"), "profile", "TOTPOP", "TOTHH")[0]);
+            }
+        }
+
+        [Fact]
+        public void CustDemoProfile_WeightsOnlyTheSelectedCustomers()
+        {
+            using (var d = new TestData())
+            using (Data(d))
+            {
+                // one customer selected in A and the one in B: TOTPOP (10 + 50) / 2 = 30; TOTHH (4 + 8) / 2 = 6
+                File.WriteAllText(d.PathOf("customers.lyr"), "name=customers\nsource=" + d.PathOf("customers.shp") + "\nselection=0,3\n");
+                Assert.Equal("", Run(d, d.PathOf("customers.lyr"), d.PathOf("demog/tracts.shp"), "true"));
+                Assert.Equal(new object[] { 30.0, 6.0 }, TapestryProfileTests.Rows(d.PathOf("out"), "profile", "TOTPOP", "TOTHH")[0]);
             }
         }
 

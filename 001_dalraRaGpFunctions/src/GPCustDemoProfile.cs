@@ -196,6 +196,11 @@ namespace dalraRa.GpFunctions
                 gfp_sf.SubFields = customerFeatureClass.ShapeFieldName;
             }
 
+            IGPBoolean useSelectedValue = m_paramsSupport.UnpackGPValue(USE_SELECTED) as IGPBoolean;
+            ISelectionSet custSelection = null;
+            if (useSelectedValue != null && useSelectedValue.Value)
+                custSelection = ((IFeatureSelection)m_custLayer).SelectionSet;
+
             int total = 0;
             IFeature gtf = null;
             pActionEnumerator.MoveNext();
@@ -206,7 +211,7 @@ namespace dalraRa.GpFunctions
                 // search IN geography tracts
                 gfp_sf.Geometry = gtf.ShapeCopy;
                 // A customer touching two areas is counted in both, so it adds weight to each.
-                int childCustomers = customerFeatureClass.FeatureCount(gfp_sf);
+                int childCustomers = CountCustomers(gfp_sf, custSelection);
 
                 // Areas without customers are skipped, so they add nothing to the weighted sum or
                 // to the total.
@@ -286,6 +291,27 @@ namespace dalraRa.GpFunctions
             IBAReportsAdds bar = Utilities.GetBAExtension() as IBAReportsAdds;
             if (bar != null)
                 bar.AddGeneratedReports(new string[] { reportMeta.FolderPath });
+        }
+
+        private int CountCustomers(ISpatialFilter filter, ISelectionSet selection)
+        {
+            int count = 0;
+            if (selection != null)
+            {
+                ICursor cursor;
+                selection.Search(filter, true, out cursor);
+                while (cursor.NextRow() != null)
+                    count++;
+                if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
+            }
+            else
+            {
+                IFeatureCursor cursor = m_custLayer.Search(filter, true);
+                while (cursor.NextFeature() != null)
+                    count++;
+                if (Marshal.IsComObject(cursor)) Marshal.ReleaseComObject(cursor);
+            }
+            return count;
         }
 
         public override IArray ParameterInfo
