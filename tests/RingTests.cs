@@ -183,6 +183,20 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void DataDrivenRingsWithoutOverlapTakeTheExponentRootOfTheValue()
+        {
+            using (var data = new TestData())
+            {
+                Stores(data);
+                var messages = Run("DataDrivenRings", data.PathOf("Stores.shp"), "STORE_ID", "ALL", "#", "#", "RADIUS", "1", "Kilometers", data.PathOf("DD.shp"), "true", "2");
+
+                Assert.Equal("", TestData.Errors(messages));
+                // S3 stands alone: RADIUS 3 with exponent 2 gives a ring of sqrt(3) km.
+                Near(Math.PI * 3e6, TestData.Area(Of(TestData.Features(data.PathOf("DD.shp")), "S3").Shape));
+            }
+        }
+
+        [Fact]
         public void ThresholdRingsGrowUntilThePointsHoldTheThreshold()
         {
             using (var data = new TestData())

@@ -557,9 +557,9 @@ namespace dalraRa.GpFunctions
 					radius = Math.Abs(radius);
 
 					// Z carries this store's radius into the builder. Here the distance is
-					// converted with m_dRatio before the exponent root. For example, value 9, 1
-					// per unit, exponent 2 and ratio 1000 give sqrt(9000) ≈ 94.9.
-					geo3Point.Z = Math.Pow(radius * m_dRatio, 1 / m_inExpVal);
+					// converted with m_dRatio after the exponent root. For example, value 9, 1
+					// per unit, exponent 2 and ratio 1000 give sqrt(9) * 1000 = 3000.
+					geo3Point.Z = Math.Pow(radius, 1 / m_inExpVal) * m_dRatio;
 				}
 
 				// All points are projected to WGS84 because the circle builder works on geographic
