@@ -394,7 +394,7 @@ namespace dalraRa.GpFunctions{
 			IFields outFields = m_outputFeatureClass.Fields;
 			// Builds source/target index pairs once, before the loop; a field missing on either
 			// side is skipped and not copied.
-			for (int i=0; i<m_demoFieldNames.Length; ++i){
+			for (int i=0; m_demoFieldNames!=null && i<m_demoFieldNames.Length; ++i){
 				string fieldName = m_demoFieldNames[i];
 				int fromFieldIndex = m_inGeographyLevel.FindField(fieldName);
 				int toFieldIndex = m_fieldMap.OrigName2FixedIndex(fieldName);
