@@ -15,7 +15,7 @@ namespace dalraRa.Tests
     {
         private static string Errors;
 
-        private static Dictionary<string, IGeometry> Run(TestData data, double weightA, double weightB, string variables = "SIZE 1")
+        private static Dictionary<string, IGeometry> Run(TestData data, object weightA, object weightB, string variables = "SIZE 1")
         {
             var fc = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
                 ("STORE_ID", esriFieldType.esriFieldTypeString), ("SIZE", esriFieldType.esriFieldTypeDouble), ("NAME", esriFieldType.esriFieldTypeString));
@@ -80,6 +80,17 @@ namespace dalraRa.Tests
             {
                 Assert.Null(Run(data, 1, 2, "NAME 1"));
                 Assert.Contains("not one of the accepted values", Errors);
+            }
+        }
+
+        [Fact]
+        public void AStoreWithoutAnAttractionValueIsLeftOut()
+        {
+            using (var data = new TestData())
+            {
+                var regions = Run(data, 1, DBNull.Value);
+                Assert.Equal("", Errors);
+                Assert.Equal(new[] { "A" }, regions.Keys);
             }
         }
     }

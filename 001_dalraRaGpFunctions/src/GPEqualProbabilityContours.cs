@@ -381,9 +381,15 @@ namespace dalraRa.GpFunctions
                 {
                     IPoint storeLocation = f.ShapeCopy as IPoint;
                     double weight = 1.0;
+                    bool hasNullValue = false;
                     foreach (HuffModelVariables.AttractionVariable attrVar in m_HMVariables.Attractions)
                     {
                         object val = f.get_Value(attrVar.IndexInFL);
+                        if (val is System.DBNull)
+                        {
+                            hasNullValue = true;
+                            break;
+                        }
                         double valDbl = Convert.ToDouble(val);
                         weight *= Math.Pow(valDbl, attrVar.Exponent);
                     }
@@ -392,7 +398,7 @@ namespace dalraRa.GpFunctions
                     // value 100 with exponent 1 and a distance exponent of -2 gives 100^(0.5) =
                     // 10. A distance exponent of 0 gives an infinite power, which is why Validate
                     // warns when the exponent is zero.
-                    weight = Math.Pow(weight, -1.0/m_HMVariables.Distance.Exponent);
+                    weight = hasNullValue ? 0.0 : Math.Pow(weight, -1.0/m_HMVariables.Distance.Exponent);
                     // A weight of exactly zero drops the store from the contours and lists its OID
                     // in the warning. This happens, for example, when an attraction value is 0 and
                     // its exponent is positive. Stores whose weight comes out as NaN or infinity
