@@ -153,5 +153,17 @@ namespace dalraRa.Tests
             using (var d = new TestData())
                 Assert.Contains("Loc_name", MatchLevel(d, "LEVEL", "Address"));
         }
+
+        [Fact]
+        public void GamePlanChart_RefusesATargetProfileOfAnotherSegmentationSystem()
+        {
+            using (var d = new TestData())
+            using (Segments(d))
+            {
+                new dalraRa.Common.SegProfileMetadataClass("other").Serialize(Directory.CreateDirectory(d.PathOf("Other")).FullName);
+                Assert.Contains("IDS_INCORRECT_SEGM_SYSTEM_TAG_OF_SEGM_PROFILE", Run(d, "GamePlanChart", ("BaseProfileParameterName", d.PathOf("Base")),
+                    ("TargetProfileParameterName", d.PathOf("Other")), ("IndexThreshold", "110"), ("PenetrationThreshold", "15"), ("TargetGroup", "lifemode")));
+            }
+        }
     }
 }

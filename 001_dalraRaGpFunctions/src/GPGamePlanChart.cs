@@ -292,11 +292,8 @@ namespace dalraRa.GpFunctions
 									{
                                         try
                                         {
-                                            // Here messageCode and defaultMessage keep whatever
-                                            // values the base profile case or a loop start left in
-                                            // them.
                                             if (ProfileSegmSystemTagChecker.ValidateGPValue(gpValue, TargetProfileParameterName, m_paramsSupport, updateValues,
-                                                true))
+                                                out messageCode, out defaultMessage, true))
                                             {
                                                 ProfileDataClass.DeserializeProfile(m_TargetProfileDir);
                                                 AddValidParameterMessage(msgs, param);
