@@ -320,6 +320,11 @@ namespace dalraRa.GpFunctions
                         m_paramsSupport.EnableParameter(IN_USE_SELECTED_CUSTOMERS, false);
                         m_paramsSupport.EnableParameter(IN_USE_SELECTED_CUSTOMERS_SECOND_LAYER, false);
                     }
+                    else
+                    {
+                        m_paramsSupport.EnableParameter(IN_USE_SELECTED_CUSTOMERS, true);
+                        m_paramsSupport.EnableParameter(IN_USE_SELECTED_CUSTOMERS_SECOND_LAYER, true);
+                    }
 
 
                     /*
@@ -621,14 +626,16 @@ namespace dalraRa.GpFunctions
                 {
                 }
 
-                // Builds a .NET standard numeric format such as "n2" or "c2", so the text depends
+                // Builds a .NET standard numeric format such as "n2", with a percent sign appended
+                // for percent fields, so the text depends
                 // on the current culture. For example, 1234.5 with "n2" becomes "1,234.50" in an
                 // en-US culture. The percent difference is written as a raw double and is not
                 // formatted.
-                string fmt = (fieldIsPercent ? "c" : "n") + decimalPlaces;
-                string value1 = valueL.ToString(fmt);
-                string value2 = valueSL.ToString(fmt);
-                string diffTxt = diff.ToString(fmt);
+                string fmt = "n" + decimalPlaces;
+                string pctSuffix = fieldIsPercent ? "%" : "";
+                string value1 = valueL.ToString(fmt) + pctSuffix;
+                string value2 = valueSL.ToString(fmt) + pctSuffix;
+                string diffTxt = diff.ToString(fmt) + pctSuffix;
 
                 outputRow.set_Value(outputFieldName, fieldName);
                 outputRow.set_Value(outputFieldAlias, fieldAlias);
