@@ -320,6 +320,60 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void CalibrationByRealDataTakesPolygonCustomersByTheirCentroids()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                Stores(data);
+                var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
+                for (int k = 0; k < 9; k++)
+                {
+                    var shares = Shares(k, 1, -1.5);
+                    double x = Center(k).X - 0.005, y = Center(k).Y + 0.005;
+                    for (int j = 0; j < 3; j++)
+                        for (int c = 0; c < (int)Math.Round(shares[j] * 400); c++)
+                            TestData.Add(customers, TestData.Polygon(TestData.SR(4326), x, y, x, y + 0.001, x + 0.001, y + 0.001, x + 0.001, y, x, y), s_stores[j].Id);
+                }
+                var messages = Run("HuffModelCalibrationByRealData", data.PathOf("Areas.shp"), "AREA_ID", data.PathOf("Customers.shp"), "STORE_ID", "false", "false",
+                    data.PathOf("Stores.shp"), "STORE_ID", "SQFT", "STRAIGHT_LINE_DISTANCE", data.PathOf("Model"), "false");
+
+                Assert.Equal("", TestData.Errors(messages));
+                var (sqft, distance) = Exponents(data.PathOf("Model"));
+                Assert.Equal(1.0, sqft, 1);
+                Assert.Equal(-1.5, distance, 1);
+            }
+        }
+
+        [Fact]
+        public void CalibrationByRealDataCountsAStoreWithoutAttractionValueAsZero()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                    ("STORE_ID", esriFieldType.esriFieldTypeString), ("SQFT", esriFieldType.esriFieldTypeDouble));
+                foreach (var s in s_stores) TestData.Add(stores, TestData.Point(s.X, s.Y), s.Id, s.Id == "S3" ? (object)DBNull.Value : s.Sqft);
+                var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
+                for (int k = 0; k < 9; k++)
+                {
+                    var shares = Shares(k, 1, -1.5);
+                    for (int j = 0; j < 3; j++)
+                        for (int c = 0; c < (int)Math.Round(shares[j] * 400); c++)
+                            TestData.Add(customers, TestData.Point(Center(k).X - 0.005, Center(k).Y + 0.005), s_stores[j].Id);
+                }
+                var messages = Run("HuffModelCalibrationByRealData", data.PathOf("Areas.shp"), "AREA_ID", data.PathOf("Customers.shp"), "STORE_ID", "false", "false",
+                    data.PathOf("Stores.shp"), "STORE_ID", "SQFT", "STRAIGHT_LINE_DISTANCE", data.PathOf("Model"), "false");
+
+                // S3 takes no part; S1 and S2 alone still give the model's exponents
+                Assert.Equal("", TestData.Errors(messages));
+                var (sqft, distance) = Exponents(data.PathOf("Model"));
+                Assert.Equal(1.0, sqft, 1);
+                Assert.Equal(-1.5, distance, 1);
+            }
+        }
+
         /// <summary>Candidates K1 (west of the areas), K2 (east), K4 (far away), each of SIZE 1.</summary>
         private static void Candidates(TestData data)
         {

@@ -539,6 +539,8 @@ namespace dalraRa.GpFunctions
 					while (featureCust != null)
 					{
 						IPoint custPt = featureCust.ShapeCopy as IPoint;
+						if (custPt == null && featureCust.Shape is IArea)
+							custPt = ((IArea)featureCust.ShapeCopy).Centroid;
 						string storeOID = featureCust.get_Value(idxCustAssocStoreID).ToString();
 						if (storeOID == null)
 						{
@@ -735,7 +737,8 @@ namespace dalraRa.GpFunctions
 					{
 						// Attraction values that failed to read are missing from the table and
 						// become 0 here.
-						m_attractions[i][k] = Convert.ToDouble(tmpSTOREOID_ATTRACTIONS1[m_attractionFields[k]]);
+						object attrValue = tmpSTOREOID_ATTRACTIONS1[m_attractionFields[k]];
+						m_attractions[i][k] = Convert.IsDBNull(attrValue) ? 0 : Convert.ToDouble(attrValue);
 					}
 				}
 			} //try for function initialization
