@@ -124,7 +124,7 @@ namespace dalraRa.GpFunctions
         private string m_defaultReportFolder;
         private IWorkspace m_workspace;
         private BackgroundGpExecutorHelper m_backgroundGpExecutor;
-        private string m_defaultLocatorReportFields;
+        private string m_defaultLocatorReportFields = DEFAULT_REPORT_FIELDS;
         #endregion
 
         #region Construction & Destruction
@@ -1056,7 +1056,6 @@ namespace dalraRa.GpFunctions
 
                 IReportMetadata templateFolder = null; List<object> outputItems;
                 ReportTemplateMetadata templateMeta = null;
-                bool portrait = true;
 
                 if (m_needReportOutput)
                 {
@@ -1104,7 +1103,7 @@ namespace dalraRa.GpFunctions
 
                 if (m_needReportOutput)
                 {
-                    ReportFrameworkUtilities.CreateReport(templateFolder, templateMeta, m_portrait ? true : portrait, out outputItems, GlobalProperties.DefaultReportStyle, this.ReportFormats);
+                    ReportFrameworkUtilities.CreateReport(templateFolder, templateMeta, m_portrait, out outputItems, GlobalProperties.DefaultReportStyle, this.ReportFormats);
                     m_outputItems.AddRange(outputItems);
                 }
 
@@ -1231,7 +1230,7 @@ namespace dalraRa.GpFunctions
                 templateMeta.ReportVariables.GetByName("PointLayer").Text = this.PointsTitle;
                 for (int i = 0; i < 6; ++i)
                 {
-                    if ((templateMeta.ReportVariables.Count > (i + 1)) && (m_reportFields.Count > (i + 1)))
+                    if ((templateMeta.ReportVariables.Count > (i + 1)) && (m_reportFields.Count > i))
                     {
                         templateMeta.ReportVariables.GetByName("HEADER" + (i + 1)).Text = m_reportFields.GetColName(i);
                     }
