@@ -523,6 +523,7 @@ namespace dalraRa.GpFunctions
                     // if something wrong then return immediately...
                     if (updateValues && !m_paramsSupport.IsParameterBad(IN_TEMPLATE))
                     {
+                        this.m_sourceTemplate = m_paramsSupport.GetStringValue(IN_TEMPLATE);
                         // The title and output directory are reset only when the template actually
                         // changes, so values the user typed survive other edits.
                         if (this.m_sourceTemplate != this.m_oldTemplate)
