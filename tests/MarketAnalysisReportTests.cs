@@ -135,5 +135,18 @@ namespace dalraRa.Tests
             using (Setup(d, "TOTAL"))
                 Assert.Contains("SEGTOTAL", Run(d, "MarketPotentialReport"));
         }
+
+        [Fact]
+        public void MarketPotentialReport_StopsAtAnAreaExpectingCustomersButHoldingNoHouseholds()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                // area C: 100 households of segment 1 (30 expected) but a total of 0
+                var sr = TestData.SR(4326);
+                TestData.Add(d.Workspace.OpenFeatureClass("Areas"), TestData.Polygon(sr, 2, 0, 3, 0, 3, 1, 2, 1), "C", "Area C", "NV", 100, 0, 0, 0, 0);
+                Assert.Contains("more expected customers", Run(d, "MarketPotentialReport"));
+            }
+        }
     }
 }

@@ -807,13 +807,9 @@ namespace dalraRa.GpFunctions
 							
 				}
 			}
-			catch
-			{
-			}
 			finally
 			{
-				// The search cursor is released even when the loop fails. Errors inside the loop
-				// are swallowed, so the report is built from the rows collected so far.
+				// The search cursor is released even when the loop fails.
 				if(cursor != null) if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
 			}
 
@@ -1297,8 +1293,7 @@ namespace dalraRa.GpFunctions
 					// Example: 40 customers in 800 households gives 5. Zero households gives 0.
 					featureBuffer.set_Value(featureBuffer.Fields.FindFieldByAliasName(CUSTOMER_HH_FIELD), row.TotalHHs == 0 ? 0 : (double)row.Customers / row.TotalHHs * 100);
 					featureBuffer.set_Value(featureBuffer.Fields.FindFieldByAliasName(EXPECTED_FIELD), row.Expected);
-					// Gap is customers minus expected. The BDS summary script for Gap subtracts in
-					// the opposite order, expected minus actual.
+					// Gap is customers minus expected.
 					featureBuffer.set_Value(featureBuffer.Fields.FindFieldByAliasName(GAP_FIELD), row.Customers - row.Expected);
 				}
 				if(ReportType.MarketPotentialReport == m_repType || ReportType.MarketPotentialVolumeReport == m_repType)
@@ -1717,7 +1712,7 @@ namespace dalraRa.GpFunctions
 				strTargetWSPath = Path.GetDirectoryName(m_workspacePath);
 			}
 
-			string fullBdsPath = Path.Combine(strTargetWSPath, "data.bds");
+			string fullBdsPath = Path.Combine(strTargetWSPath, ((IDataset)m_outputFeatureClass).Name + ".bds");
 			m_bdsFilePath = fullBdsPath;
 			
 			BDSLib.IBDSReader bdsReader = new BDSLib.BDSReaderClass();
@@ -1848,11 +1843,11 @@ namespace dalraRa.GpFunctions
 			sum4.Alias = RMW.GetStr("IDS_ALIAS_INDEX", this);
 			sum4.Category = strNaturalDataCategory;
 			sum4.SummaryType = "CALC";
-			strScript = "ReturnValue(Round(100*[{0}]/{1}))";
+			strScript = indexBase != 0 ? "ReturnValue(Round(100*[{0}]/{1}))" : "ReturnValue(-1)";
 			
-			// indexBase is written into the script as a literal. It is formatted with the current
-			// culture, and a profIndex of 0 would make the script divide by zero.
-			sum4.SummarizationScript = string.Format(strScript, PROFILE_PEN_FIELD, indexBase);
+			// indexBase is written into the script as a literal. It is formatted with the invariant
+			// culture, and a profIndex of 0 gives -1, as each row's Index does.
+			sum4.SummarizationScript = string.Format(System.Globalization.CultureInfo.InvariantCulture, strScript, PROFILE_PEN_FIELD, indexBase);
 			sum4.UsedFields = PROFILE_PEN_FIELD;
 			sum4.WeightField = "";
 			
@@ -1982,7 +1977,7 @@ namespace dalraRa.GpFunctions
 			sum7.Category = strNaturalDataCategory;
 			sum7.SummaryType = "CALC";
 			strScript = "ReturnValue([{0}] - [{1}])";
-			sum7.SummarizationScript = string.Format(strScript, EXPECTED_FIELD, ACTUAL_FIELD);
+			sum7.SummarizationScript = string.Format(strScript, ACTUAL_FIELD, EXPECTED_FIELD);
 			sum7.UsedFields = EXPECTED_FIELD + ","+ ACTUAL_FIELD;
 			sum7.WeightField = "";
 
@@ -2038,9 +2033,9 @@ namespace dalraRa.GpFunctions
 			sum4.Alias = RMW.GetStr("IDS_ALIAS_INDEX", typeof(GPMarketAnalysisReportBase));
 			sum4.Category = strNaturalDataCategory;
 			sum4.SummaryType = "CALC";
-			strScript = "ReturnValue(Round(100*[{0}]/{1}))";
+			strScript = indexBase != 0 ? "ReturnValue(Round(100*[{0}]/{1}))" : "ReturnValue(-1)";
 			
-			sum4.SummarizationScript = String.Format(strScript, PROFILE_PEN_FIELD, indexBase);
+			sum4.SummarizationScript = String.Format(System.Globalization.CultureInfo.InvariantCulture, strScript, PROFILE_PEN_FIELD, indexBase);
 			sum4.UsedFields = PROFILE_PEN_FIELD;
 			sum4.WeightField = "";
 
