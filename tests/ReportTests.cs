@@ -262,5 +262,32 @@ namespace dalraRa.Tests
                 Assert.Equal(new[] { "1 A 10 5 1.5", "2 C 20 2 1.5" }, report);
             }
         }
+
+        [Fact]
+        public void MarketRankingOffersTheFieldsOfAnotherShapefileChosenAfterTheFirst()
+        {
+            using (var data = new TestData())
+            {
+                var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                    ("NAME", esriFieldType.esriFieldTypeString), ("POP", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A", 10.0);
+                var zips = data.CreateFeatureClass("Zips", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                    ("ZIP", esriFieldType.esriFieldTypeString), ("HH", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(zips, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "92373", 40.0);
+                DataStore.SaveAll();
+                var tool = FunctionFactoryClass.Instance.GetFunction("MarketRankingReport");
+                var parameters = TestData.Values(tool, data.PathOf("Areas.shp"), "false", "NAME", "POP", "false", "#", "#", "#", "#", "1", "#",
+                    "true", "Ranking", data.PathOf("report"), "true", data.PathOf("Rank.shp"), "TXT");
+                Assert.Equal("", TestData.Errors(tool.Validate(parameters, true, new GPEnvironmentManagerClass())));
+                // the user then chooses another shapefile, and then fields of it
+                foreach (var (index, text) in new[] { (0, data.PathOf("Zips.shp")), (2, "ZIP"), (3, "HH") })
+                {
+                    var parameter = (IGPParameterEdit)parameters.get_Element(index);
+                    parameter.Value = parameter.DataType.CreateValue(text);
+                    tool.Validate(parameters, true, new GPEnvironmentManagerClass());
+                }
+                Assert.Equal("", TestData.Errors(tool.Validate(parameters, true, new GPEnvironmentManagerClass())));
+            }
+        }
     }
 }

@@ -61,6 +61,7 @@ public class GPMarketRanking : BaseReportsGPFunction
   private string m_outName3Fld         = "";
   private string m_nameFld             = "";
   private int    m_currentFeatureClassID = int.MinValue;
+  private string m_currentFeatureClassKey = null;
 
   private bool   m_useOutFC;
   private bool   m_useRankPer;
@@ -313,12 +314,14 @@ public class GPMarketRanking : BaseReportsGPFunction
                   // Resetting to int.MinValue makes the next valid layer always count as a change,
                   // even one with the same ID as before.
                   m_currentFeatureClassID = int.MinValue;
+                  m_currentFeatureClassKey = null;
                 }
 
-                // Domains are rebuilt only when the feature class ID changes, so repeated
+                // Domains are rebuilt only when the feature class ID or its dataset path changes, so repeated
                 // validations of the same layer keep the user's choices and skip refilling.
                 if (featureLayer != null && featureLayer.FeatureClass != null && 
-                    featureLayer.FeatureClass.FeatureClassID != m_currentFeatureClassID)
+                    (featureLayer.FeatureClass.FeatureClassID != m_currentFeatureClassID ||
+                     GetFeatureClassKey(featureLayer.FeatureClass) != m_currentFeatureClassKey))
                 {
                     m_inRankFL = new FeatureLayerWrap(featureLayer);
 
@@ -402,6 +405,7 @@ public class GPMarketRanking : BaseReportsGPFunction
                     }
 
                     m_currentFeatureClassID = featureLayer.FeatureClass.FeatureClassID;
+                    m_currentFeatureClassKey = GetFeatureClassKey(featureLayer.FeatureClass);
                 }
             }
         
@@ -1144,6 +1148,13 @@ public class GPMarketRanking : BaseReportsGPFunction
       {
         textObject.Text = value;
       }
+    }
+
+    // Identifies a feature class by its workspace path and dataset name.
+    private static string GetFeatureClassKey(IFeatureClass featureClass)
+    {
+      IDataset ds = (IDataset)featureClass;
+      return ds.Workspace.PathName + "|" + ds.Name;
     }
 
     #endregion // #region IGPFunction implementation
