@@ -89,6 +89,34 @@ namespace dalraRa.Tests
             }
         }
 
+        /// <summary>A user who cancels the run at its second check.</summary>
+        private class CancelAtSecondCheck : ESRI.ArcGIS.esriSystem.ITrackCancel
+        {
+            private int m_checks;
+            public ESRI.ArcGIS.esriSystem.IProgressor Progressor { get; set; }
+            public bool CancelOnClick { get; set; }
+            public bool CancelOnKeyPress { get; set; }
+            public bool ProcessMessages { get; set; }
+            public bool Continue() { return ++m_checks < 2; }
+            public void Cancel() { }
+            public void Reset() { }
+        }
+
+        [Fact]
+        public void ACancelledCannibalizationKeepsTheFilesOfAnExistingReportFolder()
+        {
+            using (var data = new TestData())
+            {
+                Squares(data, "Areas", ("A", -118.00, 34.00, 0.02), ("B", -117.98, 34.02, 0.04));
+                Directory.CreateDirectory(data.PathOf("mine"));
+                File.WriteAllText(data.PathOf(Path.Combine("mine", "notes.txt")), "kept");
+                var function = FunctionFactoryClass.Instance.GetFunction("MeasureCannibalization");
+                function.Execute(TestData.Values(function, data.PathOf("Areas.shp"), "ID", "NAME", "false", data.PathOf("Overlap.shp"), "Cannib", "#", data.PathOf("mine"), "TXT"),
+                    new CancelAtSecondCheck(), new GPEnvironmentManagerClass(), new GPMessagesClass());
+                Assert.True(File.Exists(data.PathOf(Path.Combine("mine", "notes.txt"))));
+            }
+        }
+
         /// <summary>The data set the report of the change needs (any folder).</summary>
         private static RegistryScope DataSet(TestData data)
         {

@@ -56,6 +56,7 @@ namespace dalraRa.GpFunctions
         private string m_ReportTitle;
         private string m_ReportOutputDirectory;
         private string m_ReportOutputDirectoryDefault;
+        private bool m_ReportOutputDirectoryCreated;
 
         private IFeatureClass m_OutputFeatureClass;
 
@@ -356,6 +357,7 @@ namespace dalraRa.GpFunctions
                 if (!Directory.Exists(m_ReportOutputDirectory))
                 {
                     IOUtilities.CreateFoldersChain(m_ReportOutputDirectory);
+                    m_ReportOutputDirectoryCreated = true;
                 }
 
                 m_ReportMetadata = new ReportMetadata(
@@ -533,8 +535,8 @@ namespace dalraRa.GpFunctions
                     else
                         images.Union(id2Envelope);
                     IGeometry geo = feature.ShapeCopy;
-                    // The painter's Dispose deletes every element in the graphics container, so
-                    // each image shows only the current pair's polygon.
+                    // The painter's Dispose deletes the elements it added to the graphics container,
+                    // so each image shows only the current pair's polygon.
                     using (MapPainter painter = new MapPainter(m_CurrentView))
                     {
                         // Fill his trade area with ESRI's default bright green
@@ -614,6 +616,7 @@ namespace dalraRa.GpFunctions
         protected override bool InitFunction(IGPMessages messages)
         {
             bool ret = base.InitFunction(messages);
+            m_ReportOutputDirectoryCreated = false;
             CheckCancelMessage();
 
             m_TradeAreaLayer = m_paramsSupport.DecodeFeatureLayer(IN_FEATURE_LAYER);
@@ -757,10 +760,10 @@ namespace dalraRa.GpFunctions
             catch (CancelException e)
             {
                 ProgressorUtilities.SetMessage(m_trackCancel, RMW.GetStr("IDS_CANCELLING", this));
-                // A cancel at any check point deletes the whole report folder, including files
-                // created earlier in this run. The CancelException is then rethrown so the caller
-                // still stops.
-                if (System.IO.Directory.Exists(m_ReportOutputDirectory))
+                // A cancel at any check point deletes the whole report folder if this run created
+                // it, including files created earlier in this run. The CancelException is then
+                // rethrown so the caller still stops.
+                if (m_ReportOutputDirectoryCreated && System.IO.Directory.Exists(m_ReportOutputDirectory))
                 {
                     System.IO.Directory.Delete(m_ReportOutputDirectory, true);
                 }
@@ -850,6 +853,7 @@ namespace dalraRa.GpFunctions
             private IGraphicsContainer GraphicsContainer { get; set; }
             private IActiveView CurrentView { get; set; }
             private short CacheIndex { get; set; }
+            private readonly List<IElement> m_PaintedElements = new List<IElement>();
 
             /// <summary>
             /// If there is no valid screen display, no cache is created, and every member becomes a
@@ -897,6 +901,7 @@ namespace dalraRa.GpFunctions
                     Symbol = symbol as IFillSymbol
                 };
                 GraphicsContainer.AddElement(fillShape, 0);
+                m_PaintedElements.Add(fillShape);
 
                 object mxDoc = Utilities.GetMxDocumentObject();
                 // Drawing straight into the screen cache is done only inside a running document;
@@ -923,6 +928,7 @@ namespace dalraRa.GpFunctions
                     return;
                 }
                 GraphicsContainer.DeleteElement(polygonElement);
+                m_PaintedElements.Remove(polygonElement);
                 CurrentView.ScreenDisplay.Invalidate(null, false, CacheIndex);
             }
 
@@ -932,13 +938,11 @@ namespace dalraRa.GpFunctions
                 {
                     return;
                 }
-                // Reset must come before Next, so that iteration starts from the first element.
-                GraphicsContainer.Reset();
-                IElement element;
-                while ((element = GraphicsContainer.Next()) != null)
+                foreach (IElement element in m_PaintedElements)
                 {
                     GraphicsContainer.DeleteElement(element);
                 }
+                m_PaintedElements.Clear();
                 CurrentView.ScreenDisplay.Invalidate(null, false, CacheIndex);
                 // The cache added in the constructor is removed here, after the final invalidate.
                 CurrentView.ScreenDisplay.RemoveCache(CacheIndex);
