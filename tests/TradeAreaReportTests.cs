@@ -254,5 +254,29 @@ namespace dalraRa.Tests
                 Assert.Contains("80090", TestData.Errors(messages));
             }
         }
+
+        [Fact]
+        public void TradeAreaChangeKeepsNumericIDsAndNames()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                foreach (var (name, side) in new[] { ("NBefore", 0.02), ("NAfter", 0.03) })
+                {
+                    var fc = data.CreateFeatureClass(name, esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                        ("ID", esriFieldType.esriFieldTypeInteger), ("NAME", esriFieldType.esriFieldTypeInteger));
+                    double h = side / 2;
+                    TestData.Add(fc, TestData.Polygon(TestData.SR(4326), -118 - h, 34 - h, -118 - h, 34 + h, -118 + h, 34 + h, -118 + h, 34 - h, -118 - h, 34 - h), 7, 70);
+                }
+                DataStore.SaveAll();
+                var messages = Run("MonitorTradeAreaChange", data.PathOf("NBefore.shp"), "ID", "NAME", data.PathOf("NAfter.shp"), "ID", "NAME",
+                    "Change", "Change of areas", data.PathOf("report"), data.PathOf("Change.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var row = Assert.Single(Rows((ITable)DataStore.OpenPath(data.PathOf("Change.shp"))));
+                Assert.Equal(7, Convert.ToInt32(row["ID1"]));
+                Assert.Equal(70, Convert.ToInt32(row["NAME2"]));
+            }
+        }
     }
 }

@@ -561,10 +561,10 @@ namespace dalraRa.GpFunctions
           // GetTradeAreaFeatureCursor turns that text back into a number when the second layer's
           // field is numeric.
           cursorTwo = GetTradeAreaFeatureCursor(Convert.ToString(tradeAreaFeatureOne.get_Value(m_IDFieldIndexPeriodOne)));
-          // A null cursor means the ID could not be parsed for a numeric field. break leaves the
-          // outer loop, so the remaining features of the first layer are not compared.
+          // A null cursor means the ID could not be parsed for a numeric field. continue skips only
+          // this feature, so the remaining features of the first layer are still compared.
           if (cursorTwo == null)
-            break;
+            continue;
 
           IFeature tradeAreaFeatureTwo;
           while ((tradeAreaFeatureTwo = cursorTwo.NextFeature()) != null && CheckCancelMessage())
@@ -589,9 +589,10 @@ namespace dalraRa.GpFunctions
               IPoint distributionPoint = GetDistributionPoint(tradeAreaFeatureOne);
 
               IPoint toPoint = new PointClass();
-              // The ray length is half the diagonal of the union envelope. For a 6 by 8 envelope
-              // that is 5, which reaches every corner from the envelope centre.
-              toPoint.X = distributionPoint.X + HalfDiagonalLength(union.Envelope);
+              // The ray length is the distance from the start point to the farthest corner of the
+              // union envelope, so every ray reaches the polygon edges. From the centre of a 6 by 8
+              // envelope that is 5.
+              toPoint.X = distributionPoint.X + FarthestCornerDistance(distributionPoint, union.Envelope);
               toPoint.Y = distributionPoint.Y;
 
               IPolyline line = new PolylineClass();
@@ -686,9 +687,9 @@ namespace dalraRa.GpFunctions
               if (CreateReport)
               {
                   Common.ReportTemplateMetadata.ReportTableInfo table = m_ReportMetadata.Tables.get_item(0) as Common.ReportTemplateMetadata.ReportTableInfo;
-                  // The image is suppressed on every report row whose ID differs from "id1 vs.
-                  // id2".
-                  string template = string.Format("{{{0}.{1}}} <> '{2}'", table.Name, "ID", string.Format("{0} vs. {1}", id1, id2));
+                  // The image is suppressed on every report row whose ID differs from "id1 (item1)
+                  // vs. id2 (item2)".
+                  string template = string.Format("{{{0}.{1}}} <> '{2}'", table.Name, "ID", string.Format("{0} ({1}) vs. {2} ({3})", id1, m_Item1Name, id2, m_Item2Name));
 
                   BAInterfaces.IImageInfo image = m_ReportMetadata.Images.CreateItem();
                   image.FileName = imPath;
@@ -844,18 +845,22 @@ namespace dalraRa.GpFunctions
                     feature1.get_Value(m_IDFieldIndexPeriodOne), m_Item1Name,
                     feature2.get_Value(m_IDFieldIndexPeriodTwo), m_Item2Name));
 
-                SetStringValue(buffer, fieldMapUtils.OrigName2FixedIndex("ID1"),
+                SetTypedValue(buffer, fieldMapUtils.OrigName2FixedIndex("ID1"),
+                    feature1.get_Value(m_IDFieldIndexPeriodOne),
                     string.Format("{0} ({1})",
                     feature1.get_Value(m_IDFieldIndexPeriodOne), m_Item1Name));
 
-                SetStringValue(buffer, fieldMapUtils.OrigName2FixedIndex("ID2"),
+                SetTypedValue(buffer, fieldMapUtils.OrigName2FixedIndex("ID2"),
+                    feature2.get_Value(m_IDFieldIndexPeriodTwo),
                     string.Format("{0} ({1})",
                     feature2.get_Value(m_IDFieldIndexPeriodTwo), m_Item2Name));
 
-                SetStringValue(buffer, fieldMapUtils.OrigName2FixedIndex("NAME1"),
-                    (string)feature1.get_Value(m_NameFieldIndexPeriodOne));
-                SetStringValue(buffer, fieldMapUtils.OrigName2FixedIndex("NAME2"),
-                    (string)feature2.get_Value(m_NameFieldIndexPeriodTwo));
+                SetTypedValue(buffer, fieldMapUtils.OrigName2FixedIndex("NAME1"),
+                    feature1.get_Value(m_NameFieldIndexPeriodOne),
+                    Convert.ToString(feature1.get_Value(m_NameFieldIndexPeriodOne)));
+                SetTypedValue(buffer, fieldMapUtils.OrigName2FixedIndex("NAME2"),
+                    feature2.get_Value(m_NameFieldIndexPeriodTwo),
+                    Convert.ToString(feature2.get_Value(m_NameFieldIndexPeriodTwo)));
 
                 SetStringValue(buffer, m_idxLongDescr,
                     string.Format("{0} vs. {1}",
@@ -890,9 +895,9 @@ namespace dalraRa.GpFunctions
                     feature2.get_Value(m_IDFieldIndexPeriodTwo), m_Item2Name));
 
                 SetStringValue(buffer, (int)fieldMapHash["NAME1"],
-                    (string)feature1.get_Value(m_NameFieldIndexPeriodOne));
+                    Convert.ToString(feature1.get_Value(m_NameFieldIndexPeriodOne)));
                 SetStringValue(buffer, (int)fieldMapHash["NAME2"],
-                    (string)feature2.get_Value(m_NameFieldIndexPeriodTwo));
+                    Convert.ToString(feature2.get_Value(m_NameFieldIndexPeriodTwo)));
 
                 // The report table may lack the long-description field, so it is written only when
                 // mapped.
@@ -923,6 +928,27 @@ namespace dalraRa.GpFunctions
     {
       int maxLength = Math.Min(buffer.Fields.get_Field(fieldIdx).Length, value.Length);
       buffer.set_Value(fieldIdx, value.Substring(0, maxLength));
+    }
+
+    /// <summary>
+    /// Text fields get the text, cut to the field length. Other fields get the raw value.
+    /// </summary>
+    private void SetTypedValue(IRowBuffer buffer, int fieldIdx, object value, string text)
+    {
+      if (buffer.Fields.get_Field(fieldIdx).Type == esriFieldType.esriFieldTypeString)
+        SetStringValue(buffer, fieldIdx, text);
+      else
+        buffer.set_Value(fieldIdx, value);
+    }
+
+    /// <summary>
+    /// Distance from a point to the envelope corner farthest from it.
+    /// </summary>
+    private double FarthestCornerDistance(IPoint from, IEnvelope env)
+    {
+      double dx = Math.Max(Math.Abs(env.XMin - from.X), Math.Abs(env.XMax - from.X));
+      double dy = Math.Max(Math.Abs(env.YMin - from.Y), Math.Abs(env.YMax - from.Y));
+      return Math.Sqrt(dx * dx + dy * dy);
     }
 
     double IntersectionLength(IGeometry geometry, IPolyline line)
