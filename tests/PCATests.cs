@@ -113,6 +113,20 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void PCAClassesReportsNoGroupsWhenTooFewVariablesMoveTogether()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                string name = "PCA" + Guid.NewGuid().ToString("N");
+                try { Assert.Equal("", Classes(data, "POP;MEDINC;AGE", "10", name)); }
+                finally { DeleteFieldList(name); }
+                Assert.Empty(ClusterMembers(data.PathOf("units.vcd")));
+                Assert.Contains("GroupCount: 0", File.ReadAllText(data.PathOf("Stat/Stat.txt")));
+            }
+        }
+
+        [Fact]
         public void PCAClassesRefusesTheNameOfAFieldListThatExists()
         {
             using (var data = new TestData())

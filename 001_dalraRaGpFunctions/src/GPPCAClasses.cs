@@ -609,7 +609,7 @@ namespace dalraRa.GpFunctions
                 {
                     // eigenValueString keeps the value of the last vector processed, and that
                     // value is later shown as MinEigenValue. With no clusters it stays empty, and
-                    // double.Parse would throw.
+                    // MinEigenValue is then left blank.
                     eigenValueString = xmlClusters[idxs[0]].Attributes.GetNamedItem("eigenValue").Value;
                     for( int idx = 0; idx < idxs.Count; ++idx )
                     {
@@ -653,7 +653,8 @@ namespace dalraRa.GpFunctions
 
             input.DataSource.Variables["GroupCount"] = groupIndex.ToString();
             // The value is shown with at most one decimal. Example: 3.4567 becomes "3.5".
-            input.DataSource.Variables["MinEigenValue"] = string.Format( "{0:0.#}", double.Parse( eigenValueString ) ); 			
+            input.DataSource.Variables["MinEigenValue"] = string.IsNullOrEmpty( eigenValueString ) ? string.Empty :
+                string.Format( "{0:0.#}", double.Parse( eigenValueString ) ); 			
             
             if (!string.IsNullOrEmpty(ExternalLayerName))
             {
