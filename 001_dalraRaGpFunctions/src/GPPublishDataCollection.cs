@@ -536,7 +536,7 @@ namespace dalraRa.GpFunctions
                     return DataType.NUMERIC;
                 case "esriFieldTypeInteger":
                 case "esriFieldTypeSmallInteger":
-                    return DataType.STRING;
+                    return DataType.NUMERIC;
                 default:
                     break;
             }
