@@ -178,7 +178,7 @@ namespace dalraRa.GpFunctions
 				var replacementDictionary = Enumerable
 					.Range(0, layerAndTableIDs.Count)
 					.ToDictionary(x => ":" + x, x => ":" + layerAndTableIDs[x]);
-				addRelationshipsJson = ReplaceMany(addRelationshipsJson, replacementDictionary);
+				addRelationshipsJson = ReplaceMany(addRelationshipsJson, replacementDictionary.OrderByDescending(kv => kv.Key.Length).ToList());
 				var addRelationshipsResult = FeatureServices.AddToDefinitonFeatureServiceAsync(serviceUserItem, addRelationshipsJson).Result;
 				if (!addRelationshipsResult.success)
 					return ShareResultInternal.Fail(addRelationshipsResult.error.ToString(), undoStack);
