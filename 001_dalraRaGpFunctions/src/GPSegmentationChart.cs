@@ -55,6 +55,7 @@ namespace dalraRa.GpFunctions
         private double m_ChartIndexCenter;
         private double m_ChartPrcCenter;
         private string m_OutputDirectory;
+        private bool m_OutputDirectoryIsNew;
 
         // report framework parameters
         private ReportTemplateMetadata m_ReportTemplateMetadata;
@@ -319,6 +320,7 @@ namespace dalraRa.GpFunctions
 
                 // OUTPUT PARAMETERS
                 m_OutputDirectory = m_paramsSupport.GetGPValueAsText(outOutputDirectoryParameterName);
+                m_OutputDirectoryIsNew = !Directory.Exists(m_OutputDirectory);
                 m_ChartPreferencesXml = m_paramsSupport.GetGPValueAsText(inChartPreferencesXmlParameterName);
 
                 // Slot 0 always holds the base profile, and the extra profiles go into slots 1 to
@@ -530,8 +532,8 @@ namespace dalraRa.GpFunctions
             catch (CancelException ce)
             {
                 ProgressorUtilities.SetMessage(m_trackCancel, RMW.GetStr("IDS_CANCELLING"/*"Cancelling ..."*/, this));
-                if (Directory.Exists(m_OutputDirectory))
-                    Directory.Delete(m_OutputDirectory);
+                if (m_OutputDirectoryIsNew && Directory.Exists(m_OutputDirectory))
+                    Directory.Delete(m_OutputDirectory, true);
                 throw ce;
             }
         }
