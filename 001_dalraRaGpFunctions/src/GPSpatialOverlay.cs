@@ -130,6 +130,7 @@ namespace dalraRa.GpFunctions
             // check are skipped.
             if (inputFL.IsEmpty())
             {
+                m_BDSReader = null;
                 return base.InitFunction(messages);
             }
 
