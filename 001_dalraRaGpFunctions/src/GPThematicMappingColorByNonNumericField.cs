@@ -300,7 +300,10 @@ namespace dalraRa.GpFunctions
                 // so the redraw shows the finished state.
                 ThematicMappingUtilities.RefreshDocument(Common.Utilities.GetMxDocumentObject(theApp));
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Common.MsgUtilities.ShowErrorDlg(ex);
+            }
         }
 
         #endregion
