@@ -340,6 +340,10 @@ namespace dalraRa.GpFunctions
 				{
 					pPoly = CreateThresholdRing(centralPoint, radius);
 				}
+				catch(CancelException)
+				{
+					throw;
+				}
 				catch
 				{
 					throw new BAGPUserInfoException(80268);
