@@ -775,9 +775,8 @@ namespace dalraRa.GpFunctions
 					if (limit == null)
 					{
 						// With no "MaximumRingSizeTime" limit, the maximum stays at 300 minutes.
-						// This early return skips the Units assignment below, so Units keeps its
-						// default of 0.
 						m_maxRingRadius = 300;
+						Units = (int)esriBADriveTimeExtendedUnits.esriBADriveTimeExtendedUnitsMinutes;
 						return;
 					}
 					// The service limit is normalised to minutes: a limit of 2 hours becomes 120,
