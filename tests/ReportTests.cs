@@ -147,6 +147,43 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void WindRoseKeepsOutlyingCustomersWhenNotAskedToExcludeThem()
+        {
+            using (var data = new TestData())
+            {
+                StoreAndCustomers(data);
+                System.Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
+                Directory.CreateDirectory(data.PathOf("out"));
+                var tool = FunctionFactoryClass.Instance.GetFunction("WindRoseReport");
+                // a cutoff of 0.5 miles is left typed in, but exclude outlying customers is off
+                var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", "false", "W", "4",
+                    "WR", "Wind", data.PathOf("out"), "#", "#", "0.5", "Miles", "TXT");
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("out"), "WR", "WindRose.txt"));
+                Assert.Equal(new[] { "S1\t1\t2\t5", "S1\t2\t1\t4", "S1\t3\t0\t0", "S1\t4\t0\t0" }, report.Where(l => l.StartsWith("S1")).ToArray());
+            }
+        }
+
+        [Fact]
+        public void WindRoseCountsACustomerWithoutWeightAndAddsNoWeight()
+        {
+            using (var data = new TestData())
+            {
+                StoreAndCustomers(data);
+                TestData.Add(DataStore.OpenPath(data.PathOf("Customers.shp")), TestData.Point(0, 0.02), "S1", System.DBNull.Value);
+                DataStore.SaveAll();
+                System.Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
+                Directory.CreateDirectory(data.PathOf("out"));
+                var tool = FunctionFactoryClass.Instance.GetFunction("WindRoseReport");
+                var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", "false", "W", "4",
+                    "WR", "Wind", data.PathOf("out"), "#", "#", "#", "#", "TXT");
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("out"), "WR", "WindRose.txt"));
+                Assert.Equal("S1\t1\t3\t5", report.First(l => l.StartsWith("S1")));
+            }
+        }
+
+        [Fact]
         public void MarketRankingRanksTheAreasByThePrimaryFieldAndKeepsTheTopOnes()
         {
             using (var data = new TestData())

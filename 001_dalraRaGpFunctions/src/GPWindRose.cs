@@ -344,7 +344,7 @@ namespace dalraRa.GpFunctions
                 m_ReportName = m_paramsSupport.GetStringValue(IN_REPORT_NAME);
                 m_SectorsNumber = m_paramsSupport.GetLongValue(IN_SECTOR_NUMBER);
 
-                m_CutoffDistance = m_paramsSupport.GetDoubleValue(IN_CUTOFF_DISTANCE);
+                m_CutoffDistance = m_paramsSupport.GetBoolValue(IN_EXCLUDE_OUTLYING) ? m_paramsSupport.GetDoubleValue(IN_CUTOFF_DISTANCE) : 0;
                 m_CutoffUnits = m_paramsSupport.GetMeasureUnit(IN_MEASURE_UNITS);
                 // report implementation
                 m_FCName = "Analysis";
@@ -531,11 +531,15 @@ namespace dalraRa.GpFunctions
                             sectors[sector].Count += 1;
 
                             // Without a weight field every customer weighs 1, so Weight then
-                            // equals Count. The weight value is parsed from its text with
-                            // invariant culture.
+                            // equals Count. The weight value is converted directly; a null
+                            // weight adds nothing.
                             if (m_CustomerWeightFieldIndex > 0)
                             {
-                                sectors[sector].Weight += double.Parse(custFeature.get_Value(m_CustomerWeightFieldIndex).ToString(), CultureInfo.InvariantCulture);
+                                object weightValue = custFeature.get_Value(m_CustomerWeightFieldIndex);
+                                if (!Convert.IsDBNull(weightValue))
+                                {
+                                    sectors[sector].Weight += Convert.ToDouble(weightValue, CultureInfo.InvariantCulture);
+                                }
                             }
                             else
                             {
@@ -579,7 +583,7 @@ namespace dalraRa.GpFunctions
                             // Each sector's share of the store's total weight in percent, written
                             // with invariant culture so the chart reads a dot as decimal
                             // separator. Example: weights 3, 1, 0, 0 give 75, 25, 0, 0.
-                            qpAtt.Value = (sectors[i].Weight / sum * 100.0).ToString(CultureInfo.InvariantCulture);
+                            qpAtt.Value = (sum != 0 ? sectors[i].Weight / sum * 100.0 : 0.0).ToString(CultureInfo.InvariantCulture);
                             qpEl.Attributes.Append(qpAtt);
 
                             qEl.AppendChild(qpEl);
