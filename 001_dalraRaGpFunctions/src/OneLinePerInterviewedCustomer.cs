@@ -228,9 +228,9 @@ namespace dalraRa.GpFunctions
 				{
 					try
 					{
-						// A total of 0 gives NaN rather than 0, because a 0/0 division on doubles
+						// A total of 0 is set to 0 directly, because a 0/0 division on doubles
 						// does not throw.
-						storeStat[key] = storeStat[key] / allSumPerCustomer[key];
+						storeStat[key] = allSumPerCustomer[key] == 0 ? 0 : storeStat[key] / allSumPerCustomer[key];
 					}
 					catch
 					{
