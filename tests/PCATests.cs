@@ -112,6 +112,43 @@ namespace dalraRa.Tests
             }
         }
 
+        /// <summary>
+        /// The units of DataSet with POP following their size and F1 .. F5 following POP, each with an error of its own
+        /// (plus or minus 250), so that each matches POP better than any other.
+        /// </summary>
+        private static RegistryScope FollowersDataSet(TestData data)
+        {
+            var sr = TestData.SR(4326);
+            string[] errors = { "+-++-+--+-+-", "++-+--+--++-", "-++-+--++-+-", "+---+++-++--", "--+++-++---+" };
+            var units = data.CreateFeatureClass("Units", esriGeometryType.esriGeometryPolygon, sr,
+                new[] { "POP", "F1", "F2", "F3", "F4", "F5" }.Select(n => (n, esriFieldType.esriFieldTypeDouble)).ToArray());
+            for (int i = 0; i < 12; i++)
+            {
+                double x = -117.24 + 0.01 * (i % 4), y = 34.0 + 0.01 * (i / 4);
+                TestData.Add(units, TestData.Polygon(sr, x, y, x, y + 0.01, x + 0.01, y + 0.01, x + 0.01, y, x, y),
+                    new object[] { Size[i] }.Concat(errors.Select(e => (object)(Size[i] + (e[i] == '+' ? 250 : -250)))).ToArray());
+            }
+            var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, sr, ("AREA_ID", esriFieldType.esriFieldTypeString), ("AREA_DESC", esriFieldType.esriFieldTypeString));
+            TestData.Add(areas, TestData.Polygon(sr, -117.24, 34, -117.24, 34.03, -117.20, 34.03, -117.20, 34, -117.24, 34), "T1", "All");
+            DataStore.SaveAll();
+            File.WriteAllText(data.PathOf("variables.csv"), "NAME,ALIAS,TYPE\nPOP,,SUM\nF1,,SUM\nF2,,SUM\nF3,,SUM\nF4,,SUM\nF5,,SUM\n");
+            return new RegistryScope().Set("Properties", "Default Dataset ID", "PCATEST").Set(@"Datasets\PCATEST", "DemographyDataDir1", data.Folder);
+        }
+
+        [Fact]
+        public void PCAClassesTakesTheVariableLoadingStrongestAsCentreWhenItMatchesTheOthersBest()
+        {
+            using (var data = new TestData())
+            using (FollowersDataSet(data))
+            {
+                string name = "PCA" + Guid.NewGuid().ToString("N");
+                try { Assert.Equal("", Classes(data, "POP;F1;F2;F3;F4;F5", "10", name)); }
+                finally { DeleteFieldList(name); }
+                Assert.Equal("POP", XDocument.Load(data.PathOf("units.vcd")).Root.Element("Cluster")?.Attribute("primaryFieldName").Value);
+                Assert.Equal(new[] { "F1", "F2", "F3", "F4", "F5", "POP" }, ClusterMembers(data.PathOf("units.vcd")).Single());
+            }
+        }
+
         [Fact]
         public void PCAClassesReportsNoGroupsWhenTooFewVariablesMoveTogether()
         {

@@ -63,8 +63,7 @@ namespace dalraRa.GpFunctions
             int r = -1;
             double cumWeight = 0.0;
             int ii;
-            // Starts at the second candidate, so the first listed index is never chosen as centre.
-            for (ii = 1; ii < indices.Length; ii++)
+            for (ii = 0; ii < indices.Length; ii++)
             {
                 var i = indices[ii];
                 if (!covered[i])
