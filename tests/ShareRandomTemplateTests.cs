@@ -83,5 +83,16 @@ namespace dalraRa.Tests
                 Assert.False(Directory.Exists(data.PathOf("portal")) && Directory.GetFiles(data.PathOf("portal"), "*.item").Any());
             }
         }
+
+        [Fact]
+        public void ARunThatSharesNothingReportsAnError()
+        {
+            using (var data = new TestData())
+            using (DataSet(data, ("A", Template("No sections to take", Demographics, ""))))
+            {
+                var (messages, _, _) = Share();
+                Assert.Contains("Failed to create non-empty report", TestData.Errors(messages));
+            }
+        }
     }
 }

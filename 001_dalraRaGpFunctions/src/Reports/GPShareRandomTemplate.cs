@@ -82,6 +82,7 @@ namespace dalraRa.GpFunctions.Reports
             {
                 messages.AddMessage(ex.Message);
                 messages.AddMessage(ex.StackTrace);
+                throw;
             }
         }
 
