@@ -93,7 +93,7 @@ namespace dalraRa.GpFunctions
                 // With an index of -1, get_Value is called with an invalid position. A non-string
                 // value becomes null through the "as" cast.
                 string strLocName = geocodedFeature.get_Value(m_nLocNameFldName) as string;
-                object objSettings = m_hashLocators[strLocName];
+                object objSettings = strLocName != null ? m_hashLocators[strLocName] : null;
                 if (objSettings != null)
                 {
                     LocatorSettings settings = (LocatorSettings)objSettings;
@@ -242,8 +242,9 @@ namespace dalraRa.GpFunctions
 
                 string strValue = geocodedFeature.get_Value(m_nDetermFldIdx) as string;
                 // The value read from the determining field selects which field holds the
-                // identifier. A null value makes the Hashtable indexer throw, and an unmapped
-                // value yields an empty identifier.
+                // identifier. A null or unmapped value yields an empty identifier.
+                if (strValue == null)
+                    return String.Empty;
                 string strDoubleFldName = m_hashSimpleIdFldNames[strValue] as string;
                 if (strDoubleFldName == null || strDoubleFldName == String.Empty)
                     return String.Empty;
