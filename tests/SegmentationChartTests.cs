@@ -86,5 +86,21 @@ namespace dalraRa.Tests
                 Assert.Equal("SegmentationCharts3", (string)XDocument.Load(d.PathOf("out/seg_chart.rpt")).Root.Attribute("Template"));
             }
         }
+
+        [Fact]
+        public void SegmentationCharts_ChecksTheTargetGroupOfTheCurrentRepository()
+        {
+            // each data set has a repository of its own, so the target group's name leads to another folder each time
+            foreach (var system in new[] { "demog", "another" })
+                using (var d = new TestData())
+                using (DataSet(d))
+                {
+                    string folder = Path.Combine(dalraRa.GpFunctions.SegTGsUtilities.GetTargetGroupsFolderPath(), "lifemode");
+                    var tg = dalraRa.Common.TargetGroupMetadataClass.Deserialize(folder);
+                    tg.SegmentationSystem = system;
+                    tg.Serialize(folder);
+                    Assert.Equal(system == "another", Run(d, "GAME_PLAN_CHART", d.PathOf("Base"), d.PathOf("A")).Contains("IDS_INCORRECT_SEGM_SYSTEM_TAG_OF_TG"));
+                }
+        }
     }
 }

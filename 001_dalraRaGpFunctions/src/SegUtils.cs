@@ -360,8 +360,8 @@ namespace dalraRa.GpFunctions
 		{
 			get
 			{
-				// The first path found is cached for the process, so a later change of the active
-				// project does not update it.
+				// The path is looked up again on each access, so it follows the active project.
+				profilesFolderPath_ = "";
 				if (String.IsNullOrEmpty(profilesFolderPath_))
 				{
 					try
@@ -385,7 +385,8 @@ namespace dalraRa.GpFunctions
 		{
 			get
 			{
-				// Cached like ProfilesFolderPath; the first value found is kept.
+				// Looked up on each access like ProfilesFolderPath.
+				tgFolderPath_ = "";
 				if (String.IsNullOrEmpty(tgFolderPath_))
 				{
 					try
