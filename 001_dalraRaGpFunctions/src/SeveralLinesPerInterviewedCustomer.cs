@@ -153,9 +153,9 @@ namespace dalraRa.GpFunctions
 				{
 					try
 					{
-						// A customer whose visits total 0 gives a division of 0 by 0, which is
-						// NaN, not an exception, so the catch does not apply to that case.
-						storeStat[key] = storeStat[key] / allSumPerCustomer[key];
+						// A customer whose visits total 0 gets a share of 0, since dividing 0 by 0
+						// gives NaN rather than an exception that the catch would handle.
+						storeStat[key] = allSumPerCustomer[key] == 0 ? 0 : storeStat[key] / allSumPerCustomer[key];
 					}
 					catch
 					{
