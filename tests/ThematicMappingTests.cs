@@ -143,6 +143,29 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void SymbolizeByNonNumericField_SpreadsTheSchemeOverTheValuesNotTheFeatures()
+        {
+            using (var data = new TestData())
+            {
+                // 5 features, 3 values: the last value takes the scheme's last colour
+                var r = (IUniqueValueRenderer)Run("SymbolizeByNonNumericField", Areas(data, Clusters.Take(5).ToArray()), "REGION", "#", "White to Black");
+                Assert.Equal("#000000", Symbols.Color(((IFillSymbol)r.get_Symbol("East")).Color));
+            }
+        }
+
+        [Fact]
+        public void SymbolizeByNonNumericField_TakesAFeatureWithoutAValue()
+        {
+            using (var data = new TestData())
+            {
+                var fc = Areas(data, new double[] { 1, 2 });
+                TestData.Add(fc, TestData.Polygon(TestData.SR(4326), -117, 34, -117, 34.02, -116.98, 34.02, -116.98, 34, -117, 34), DBNull.Value, 3.0, 1.0);
+                var r = (IUniqueValueRenderer)Run("SymbolizeByNonNumericField", fc, "REGION", "#", "White to Black");
+                Assert.Equal(new[] { "North", "South", "" }, Enumerable.Range(0, r.ValueCount).Select(r.get_Value));
+            }
+        }
+
+        [Fact]
         public void SymbolizeByDotDensity_SetsTheDotValueAndColor()
         {
             using (var data = new TestData())

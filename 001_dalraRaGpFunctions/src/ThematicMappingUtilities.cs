@@ -62,7 +62,7 @@ namespace dalraRa.GpFunctions
 
             //// set color for each symbol
             ArrayList colors = GetColorCollectionByCRName(application, colorScheme, 
-                featureLayer.FeatureClass.FeatureCount(null));
+                renderer.ValueCount);
             // i only advances inside the foreach. The ramp is walked again from its first colour
             // until every value has one, so with 3 colours and 7 values the colours go
             // 1,2,3,1,2,3,1. The Count test keeps an empty ramp from looping forever.
@@ -537,6 +537,7 @@ namespace dalraRa.GpFunctions
                         featureBuffer.set_Value(targetOrdinalIndexes[i], symbolizedFeature.get_Value(ordinalIndexes[i]));
                     }
                 }
+                featureBuffer.Shape = symbolizedFeature.ShapeCopy;
                 // One buffer is reused for every row. Every editable field is overwritten each
                 // time, so no value carries over from the previous feature.
                 featureCursor.InsertFeature(featureBuffer);
@@ -975,8 +976,8 @@ namespace dalraRa.GpFunctions
         private static string GetFeatureStringValue(IFeatureLayer layer, string fieldName, IFeature feature)
         {
             int fieldIndex = layer.FeatureClass.Fields.FindField(fieldName);
-            // The value is cast straight to string, so the field must hold text values.
-            return (string)feature.get_Value(fieldIndex);
+            // The value is converted to string; a null value becomes an empty string.
+            return Convert.ToString(feature.get_Value(fieldIndex));
         }
 
         private static IColorRamp GetColorRampByName(object application, string colorRampName, int breaksNumber)
