@@ -257,5 +257,25 @@ namespace dalraRa.Tests
                 Assert.Equal("", errors.GetError(records));
             }
         }
+
+        [Fact]
+        public void TheExcelChoicesAreWrittenAndReadBack()
+        {
+            using (var data = new PreferencesData())
+            using (var host = new Form())
+            using (var host2 = new Form())
+            {
+                var page = data.OpenPage(host);
+                Field<CheckBox>(page, "useFirstLineAsFieldNamesCheckBox").Checked = true;
+                Field<CheckBox>(page, "showNamedRangesCheckbox").Checked = true;
+                Field<ComboBox>(page, "numOfItemsToAnalyzeCombo").Text = "500";
+                page.WriteStatus(data.App);
+
+                var again = data.OpenPage(host2);
+                Assert.True(Field<CheckBox>(again, "useFirstLineAsFieldNamesCheckBox").Checked);
+                Assert.True(Field<CheckBox>(again, "showNamedRangesCheckbox").Checked);
+                Assert.Equal("500", Field<ComboBox>(again, "numOfItemsToAnalyzeCombo").Text);
+            }
+        }
     }
 }

@@ -2548,7 +2548,7 @@ namespace dalraRa.BAPreferences
 				globalProp.SetProperty("Data Format", df.Name);
 
             string currAlternativeAliasSet = dalraRa.Common.GlobalProperties.AlternativeAliasSet;
-            string newAlternativeAliasSet = useAlternativeAliasesCheckbox.Checked
+            string newAlternativeAliasSet = useAlternativeAliasesCheckbox.Checked && alternativeAliasesCombobox.SelectedItem != null
                                                 ? alternativeAliasesCombobox.SelectedItem.ToString()
                                                 : string.Empty; 
             // The alias set is switched only when it changed, so an unchanged selection does no
@@ -2711,6 +2711,13 @@ namespace dalraRa.BAPreferences
 
 				globalProp.SetProperty("QSTPlaySound", cbQSTPlaySound.Checked);
 				#endregion	// Qualitative Site Testing
+
+				#region Excel
+
+				globalProp.SetProperty("ExcelUseFirstLineAsFieldNames", this.useFirstLineAsFieldNamesCheckBox.Checked ? "true" : "false");
+				globalProp.SetProperty("ExcelShowNamedRanges", this.showNamedRangesCheckbox.Checked ? "true" : "false");
+				globalProp.SetProperty("ExcelNumOfRecordsToAnalyze", this.numOfItemsToAnalyzeCombo.Text);
+				#endregion	// Excel
 
 				// Everything in this block runs in order and stops at the first failure. Speeds
 				// and restrictions, the streets network, time-of-day values and snap tolerances
@@ -4498,7 +4505,7 @@ namespace dalraRa.BAPreferences
             var selCountry = dalraRa.Common.GEClient.Geoenrichment.DefaultCountryInfo;
             // The Global default selects the first item in the list.
             defaultGECountryCombobox.SelectedName = (object)selCountry == dalraRa.Common.GEClient.Geoenrichment.Global
-                                                        ? defaultGECountryCombobox.Items[0].Name
+                                                        ? (defaultGECountryCombobox.Items != null && defaultGECountryCombobox.Items.Any() ? defaultGECountryCombobox.Items[0].Name : string.Empty)
                                                         : selCountry.id;
             defaultGECountryCombobox.Enabled = true;
 
