@@ -391,12 +391,23 @@ namespace dalraRa.GpFunctions
                 SubFields = "*"
             };
             IQueryFilter qfForWrapper = qf;
+            // When editing in place with the selected-features option, only selected customers are updated.
+            HashSet<int> selectedIds = null;
+            if (!bCreateNew && m_paramsSupport.GetBoolValue("UseSelectedFeatures"))
+            {
+                selectedIds = new HashSet<int>();
+                IEnumIDs enumIds = ((IFeatureSelection)customerLayer).SelectionSet.IDs;
+                enumIds.Reset();
+                int selOid;
+                while ((selOid = enumIds.Next()) != -1)
+                    selectedIds.Add(selOid);
+            }
             using (var cursor = new FeatureCursorWrapper(custFClass.Update(qfForWrapper, true)))
             {
                 // Only customers whose shape lies within a trade area are assigned. When several
                 // areas contain the same customer, the one with the geodesic-nearest centroid (in
                 // km) wins. Customers with empty shapes are skipped.
-                foreach (var customer in cursor.Where(x => !x.Shape.IsEmpty))
+                foreach (var customer in cursor.Where(x => !x.Shape.IsEmpty && (selectedIds == null || selectedIds.Contains(x.OID))))
                 {
                     var smallestDist = tradeAreas.Where(x => (customer.Shape as IRelationalOperator).Within(x.shape))
                         .MinBy(x => geomServer.GetDistanceGeodesic(custSR, x.centroid, customer.Shape, unit));
