@@ -15,6 +15,7 @@ namespace dalraRa.GpFunctions
 	public abstract class GPSegStudyReportsBase : BaseReportsGPFunction
 	{
 		protected string m_outputDirectory; 
+		private bool m_outputDirectoryIsNew;
 
 		public const string TITLE_PARAM_NAME = "TitleParameterName";
 		public const string OUTPUT_DIRECTORY_PARAM_NAME = "OutputDirectoryParameterName";
@@ -111,6 +112,7 @@ namespace dalraRa.GpFunctions
 		{
 			bool ok = base.InitFunction(messages);
 			m_outputDirectory = m_paramsSupport.GetGPValueAsText(OUTPUT_DIRECTORY_PARAM_NAME);
+			m_outputDirectoryIsNew = !System.IO.Directory.Exists(m_outputDirectory);
 			m_reportTitle = m_paramsSupport.GetGPValueAsText(TITLE_PARAM_NAME);
 
 			return ok;
@@ -168,12 +170,9 @@ namespace dalraRa.GpFunctions
 				ProgressorUtilities.SetMessage(m_trackCancel, RMW.GetStr("IDS_CANCELLING", this));
 				// On cancel the output folder is removed before the cancel exception is rethrown,
 				// so the caller still sees the cancellation.
-				if (System.IO.Directory.Exists(m_outputDirectory))
+				if (m_outputDirectoryIsNew && System.IO.Directory.Exists(m_outputDirectory))
 				{
-					// Directory.Delete without the recursive flag succeeds only on an empty
-					// folder; one already holding report files makes it throw an IOException in
-					// place of the cancel.
-					System.IO.Directory.Delete(m_outputDirectory);
+					System.IO.Directory.Delete(m_outputDirectory, true);
 				}
 				throw ex;
 			}
