@@ -285,5 +285,19 @@ namespace dalraRa.Tests
                 Assert.Equal(new[] { 100.0, 50, 0, 0 }, c.Select(x => x.VolumeInfo));
             }
         }
+
+        [Fact]
+        public void ProfileImportedFromTableTakesAMissingVolumeAsNone()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                File.WriteAllText(d.PathOf("import.csv"), "CODE,CUSTOMERS,VOLUME\n1,30,1000\n2,10,\n3,0,0\n");
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateProfileByImportFromTable");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("import.csv"), "CODE", "CUSTOMERS", d.PathOf("P"), "VOLUME")));
+                Assert.Equal("", errors);
+                Assert.Equal(new[] { 1.0, 0, 0, 0 }, Clusters(d.PathOf("P")).Select(x => x.Weight));
+            }
+        }
     }
 }

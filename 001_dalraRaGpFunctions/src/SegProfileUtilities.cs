@@ -43,6 +43,8 @@ namespace dalraRa.GpFunctions
         public static double GetDoubleFromEsriNumeric(object numericValue, esriFieldType numericType)
         {
             double retVal = 0;
+            if (Convert.IsDBNull(numericValue))
+                return retVal;
             switch(numericType)
             {
                 case esriFieldType.esriFieldTypeSmallInteger:
