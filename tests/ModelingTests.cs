@@ -150,6 +150,25 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void HuffModelAdvancedLeavesOutAStoreWithoutAttractionValue()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                    ("STORE_ID", esriFieldType.esriFieldTypeString), ("SQFT", esriFieldType.esriFieldTypeDouble));
+                foreach (var s in s_stores) TestData.Add(stores, TestData.Point(s.X, s.Y), s.Id, s.Id == "S3" ? (object)DBNull.Value : s.Sqft);
+                var messages = Run("HuffModelAdvanced", data.PathOf("Areas.shp"), "AREA_ID", "SALES", data.PathOf("Stores.shp"), "STORE_ID",
+                    "BY_COORDINATES", "MANUALLY", "STRAIGHT_LINE_DISTANCE", "-2", "SQFT 12000 1", data.PathOf("Adv.shp"), "#", "#", "#", "-118.26", "34.01");
+
+                Assert.Equal("", TestData.Errors(messages));
+                double site = 12000 * Math.Pow(Dist(Center(0), -118.26, 34.01), -2);
+                double expected = site / (site + s_stores.Where(s => s.Id != "S3").Sum(s => s.Sqft * Math.Pow(Dist(Center(0), s.X, s.Y), -2)));
+                Assert.Equal(expected, Value(ByArea(data.PathOf("Adv.shp"), "AREA_ID")["A1"], "HM_PROB"), 6);
+            }
+        }
+
+        [Fact]
         public void HuffModelAdvancedWithACalibratedResultTakesItsExponents()
         {
             using (var data = new TestData())

@@ -849,7 +849,8 @@ namespace dalraRa.GpFunctions
 				}
 				foreach (HuffModelVariables.AttractionVariable attraction in m_HMVariables.Attractions)
 				{
-					double val = Convert.ToDouble(storeFeature.get_Value(attraction.IndexInFL));
+					object attractionValue = storeFeature.get_Value(attraction.IndexInFL);
+					double val = Convert.IsDBNull(attractionValue) ? 0.0 : Convert.ToDouble(attractionValue);
 					// A zero attraction with a negative exponent would make Pow return infinity.
 					// The variable is left out of the product instead, so the store still counts.
 					if ((val == 0.0) && (attraction.Exponent < 0.0))
