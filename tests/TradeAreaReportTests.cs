@@ -162,6 +162,23 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void ACancelledTradeAreaChangeKeepsTheFilesOfAnExistingReportFolder()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                Squares(data, "Before", ("A", -118.00, 34.00, 0.02), ("B", -117.00, 34.00, 0.02));
+                Squares(data, "After", ("A", -118.00, 34.00, 0.03), ("B", -116.90, 34.00, 0.02));
+                Directory.CreateDirectory(data.PathOf("mine"));
+                File.WriteAllText(data.PathOf(Path.Combine("mine", "notes.txt")), "kept");
+                var function = FunctionFactoryClass.Instance.GetFunction("MonitorTradeAreaChange");
+                function.Execute(TestData.Values(function, data.PathOf("Before.shp"), "ID", "NAME", data.PathOf("After.shp"), "ID", "NAME",
+                    "Change", "Change", data.PathOf("mine"), data.PathOf("Change.shp")), new CancelAtSecondCheck(), new GPEnvironmentManagerClass(), new GPMessagesClass());
+                Assert.True(File.Exists(data.PathOf(Path.Combine("mine", "notes.txt"))));
+            }
+        }
+
         /// <summary>Two square areas (ID, NAME, BASE 200 and 400) and five customers with their store (STORE) and spending (SPEND).</summary>
         private static void Market(TestData data)
         {

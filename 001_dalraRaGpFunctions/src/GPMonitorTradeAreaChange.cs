@@ -304,6 +304,7 @@ namespace dalraRa.GpFunctions
 
     private string m_reportOutputDirectory;
     private string m_ReportOutputDirectoryDefault;
+    private bool m_reportOutputDirectoryCreated;
 
 		private IFeatureClass m_OutputFeatureClass;
 		private IFeatureBuffer m_OutputBuffer;
@@ -409,7 +410,8 @@ namespace dalraRa.GpFunctions
       // and they null the field so it runs once.
       m_OutputCursor = m_OutputFeatureClass.Insert(true);
 
-      if (!Directory.Exists(m_reportOutputDirectory))
+      m_reportOutputDirectoryCreated = !Directory.Exists(m_reportOutputDirectory);
+      if (m_reportOutputDirectoryCreated)
         Directory.CreateDirectory(m_reportOutputDirectory);
 
       m_ReportTemplateMetadata = ReportingRuntime.ReportFrameworkUtilities.FindReportTemplateMetadata(MEASURE_CANNIBALIZATION_TEMPLATE_FOLDER);
@@ -783,8 +785,8 @@ namespace dalraRa.GpFunctions
     }
 
 		/// <summary>
-		/// On cancel the whole report output directory is deleted before the cancel exception is
-		/// rethrown.
+		/// On cancel the whole report output directory, if this run created it, is deleted before
+		/// the cancel exception is rethrown.
 		/// </summary>
 		private bool CheckCancelMessage()
         {
@@ -795,7 +797,7 @@ namespace dalraRa.GpFunctions
 			catch (Common.CancelException e)
 			{
                 Common.ProgressorUtilities.SetMessage(m_trackCancel, Common.RMW.GetStr("IDS_CANCELLING", this));
-				if (Directory.Exists(m_reportOutputDirectory))
+				if (m_reportOutputDirectoryCreated && Directory.Exists(m_reportOutputDirectory))
 					Directory.Delete(m_reportOutputDirectory, true);
 				throw e;
 			}
