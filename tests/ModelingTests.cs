@@ -150,6 +150,25 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void HuffModelAdvancedLeavesOutAStoreWithoutAttractionValue()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                    ("STORE_ID", esriFieldType.esriFieldTypeString), ("SQFT", esriFieldType.esriFieldTypeDouble));
+                foreach (var s in s_stores) TestData.Add(stores, TestData.Point(s.X, s.Y), s.Id, s.Id == "S3" ? (object)DBNull.Value : s.Sqft);
+                var messages = Run("HuffModelAdvanced", data.PathOf("Areas.shp"), "AREA_ID", "SALES", data.PathOf("Stores.shp"), "STORE_ID",
+                    "BY_COORDINATES", "MANUALLY", "STRAIGHT_LINE_DISTANCE", "-2", "SQFT 12000 1", data.PathOf("Adv.shp"), "#", "#", "#", "-118.26", "34.01");
+
+                Assert.Equal("", TestData.Errors(messages));
+                double site = 12000 * Math.Pow(Dist(Center(0), -118.26, 34.01), -2);
+                double expected = site / (site + s_stores.Where(s => s.Id != "S3").Sum(s => s.Sqft * Math.Pow(Dist(Center(0), s.X, s.Y), -2)));
+                Assert.Equal(expected, Value(ByArea(data.PathOf("Adv.shp"), "AREA_ID")["A1"], "HM_PROB"), 6);
+            }
+        }
+
+        [Fact]
         public void HuffModelAdvancedWithACalibratedResultTakesItsExponents()
         {
             using (var data = new TestData())
@@ -313,6 +332,60 @@ namespace dalraRa.Tests
                 var messages = Run("HuffModelCalibrationByRealData", data.PathOf("Areas.shp"), "AREA_ID", data.PathOf("Customers.shp"), "STORE_ID", "false", "false",
                     data.PathOf("Stores.shp"), "STORE_ID", "SQFT", "STRAIGHT_LINE_DISTANCE", data.PathOf("Model"), "false");
 
+                Assert.Equal("", TestData.Errors(messages));
+                var (sqft, distance) = Exponents(data.PathOf("Model"));
+                Assert.Equal(1.0, sqft, 1);
+                Assert.Equal(-1.5, distance, 1);
+            }
+        }
+
+        [Fact]
+        public void CalibrationByRealDataTakesPolygonCustomersByTheirCentroids()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                Stores(data);
+                var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
+                for (int k = 0; k < 9; k++)
+                {
+                    var shares = Shares(k, 1, -1.5);
+                    double x = Center(k).X - 0.005, y = Center(k).Y + 0.005;
+                    for (int j = 0; j < 3; j++)
+                        for (int c = 0; c < (int)Math.Round(shares[j] * 400); c++)
+                            TestData.Add(customers, TestData.Polygon(TestData.SR(4326), x, y, x, y + 0.001, x + 0.001, y + 0.001, x + 0.001, y, x, y), s_stores[j].Id);
+                }
+                var messages = Run("HuffModelCalibrationByRealData", data.PathOf("Areas.shp"), "AREA_ID", data.PathOf("Customers.shp"), "STORE_ID", "false", "false",
+                    data.PathOf("Stores.shp"), "STORE_ID", "SQFT", "STRAIGHT_LINE_DISTANCE", data.PathOf("Model"), "false");
+
+                Assert.Equal("", TestData.Errors(messages));
+                var (sqft, distance) = Exponents(data.PathOf("Model"));
+                Assert.Equal(1.0, sqft, 1);
+                Assert.Equal(-1.5, distance, 1);
+            }
+        }
+
+        [Fact]
+        public void CalibrationByRealDataCountsAStoreWithoutAttractionValueAsZero()
+        {
+            using (var data = new TestData())
+            {
+                Areas(data);
+                var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
+                    ("STORE_ID", esriFieldType.esriFieldTypeString), ("SQFT", esriFieldType.esriFieldTypeDouble));
+                foreach (var s in s_stores) TestData.Add(stores, TestData.Point(s.X, s.Y), s.Id, s.Id == "S3" ? (object)DBNull.Value : s.Sqft);
+                var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
+                for (int k = 0; k < 9; k++)
+                {
+                    var shares = Shares(k, 1, -1.5);
+                    for (int j = 0; j < 3; j++)
+                        for (int c = 0; c < (int)Math.Round(shares[j] * 400); c++)
+                            TestData.Add(customers, TestData.Point(Center(k).X - 0.005, Center(k).Y + 0.005), s_stores[j].Id);
+                }
+                var messages = Run("HuffModelCalibrationByRealData", data.PathOf("Areas.shp"), "AREA_ID", data.PathOf("Customers.shp"), "STORE_ID", "false", "false",
+                    data.PathOf("Stores.shp"), "STORE_ID", "SQFT", "STRAIGHT_LINE_DISTANCE", data.PathOf("Model"), "false");
+
+                // S3 takes no part; S1 and S2 alone still give the model's exponents
                 Assert.Equal("", TestData.Errors(messages));
                 var (sqft, distance) = Exponents(data.PathOf("Model"));
                 Assert.Equal(1.0, sqft, 1);

@@ -147,6 +147,43 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void WindRoseKeepsOutlyingCustomersWhenNotAskedToExcludeThem()
+        {
+            using (var data = new TestData())
+            {
+                StoreAndCustomers(data);
+                System.Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
+                Directory.CreateDirectory(data.PathOf("out"));
+                var tool = FunctionFactoryClass.Instance.GetFunction("WindRoseReport");
+                // a cutoff of 0.5 miles is left typed in, but exclude outlying customers is off
+                var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", "false", "W", "4",
+                    "WR", "Wind", data.PathOf("out"), "#", "#", "0.5", "Miles", "TXT");
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("out"), "WR", "WindRose.txt"));
+                Assert.Equal(new[] { "S1\t1\t2\t5", "S1\t2\t1\t4", "S1\t3\t0\t0", "S1\t4\t0\t0" }, report.Where(l => l.StartsWith("S1")).ToArray());
+            }
+        }
+
+        [Fact]
+        public void WindRoseCountsACustomerWithoutWeightAndAddsNoWeight()
+        {
+            using (var data = new TestData())
+            {
+                StoreAndCustomers(data);
+                TestData.Add(DataStore.OpenPath(data.PathOf("Customers.shp")), TestData.Point(0, 0.02), "S1", System.DBNull.Value);
+                DataStore.SaveAll();
+                System.Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
+                Directory.CreateDirectory(data.PathOf("out"));
+                var tool = FunctionFactoryClass.Instance.GetFunction("WindRoseReport");
+                var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", "false", "W", "4",
+                    "WR", "Wind", data.PathOf("out"), "#", "#", "#", "#", "TXT");
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("out"), "WR", "WindRose.txt"));
+                Assert.Equal("S1\t1\t3\t5", report.First(l => l.StartsWith("S1")));
+            }
+        }
+
+        [Fact]
         public void MarketRankingRanksTheAreasByThePrimaryFieldAndKeepsTheTopOnes()
         {
             using (var data = new TestData())
@@ -239,6 +276,55 @@ namespace dalraRa.Tests
             for (var f = cursor.NextFeature(); f != null; f = cursor.NextFeature())
                 result.Add(string.Join(" ", fields.Select(n => System.Convert.ToString(f.get_Value(fc.FindField(n)), System.Globalization.CultureInfo.InvariantCulture))));
             return result.OrderBy(r => r).ToArray();
+        }
+
+        [Fact]
+        public void MarketRankingBySumOfRanksRanksTheFeaturesOfTheIDFileThatTheLayerHolds()
+        {
+            using (var data = new TestData())
+            {
+                var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                    ("NAME", esriFieldType.esriFieldTypeString), ("POP", esriFieldType.esriFieldTypeDouble), ("SALES", esriFieldType.esriFieldTypeDouble));
+                var a = TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A", 10.0, 5.0);
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 1, 0, 1, 1, 2, 1, 2, 0, 1, 0), "B", 30.0, 1.0);
+                var c = TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 2, 0, 2, 1, 3, 1, 3, 0, 2, 0), "C", 20.0, 2.0);
+                DataStore.SaveAll();
+                // an ID the layer no longer holds comes first
+                File.WriteAllText(data.PathOf("ids.txt"), "99|" + a.OID + "|" + c.OID);
+                var tool = FunctionFactoryClass.Instance.GetFunction("MarketRankingReport");
+                var parameters = TestData.Values(tool, data.PathOf("Areas.shp"), "false", "NAME", "POP", "true", "#", "#", "SALES # true", "#", "#", data.PathOf("ids.txt"),
+                    "true", "Ranking", data.PathOf("report"), "true", data.PathOf("Rank.shp"), "TXT");
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+                var report = File.ReadAllLines(Path.Combine(data.PathOf("report"), "report.txt")).Where(l => l.Length > 0 && char.IsDigit(l[0])).Select(l => string.Join(" ", l.Split('\t').Take(7).Where(v => v != ""))).ToArray();
+                Assert.Equal(new[] { "1 A 10 5 1.5", "2 C 20 2 1.5" }, report);
+            }
+        }
+
+        [Fact]
+        public void MarketRankingOffersTheFieldsOfAnotherShapefileChosenAfterTheFirst()
+        {
+            using (var data = new TestData())
+            {
+                var areas = data.CreateFeatureClass("Areas", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                    ("NAME", esriFieldType.esriFieldTypeString), ("POP", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(areas, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "A", 10.0);
+                var zips = data.CreateFeatureClass("Zips", esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                    ("ZIP", esriFieldType.esriFieldTypeString), ("HH", esriFieldType.esriFieldTypeDouble));
+                TestData.Add(zips, TestData.Polygon(TestData.SR(4326), 0, 0, 0, 1, 1, 1, 1, 0, 0, 0), "92373", 40.0);
+                DataStore.SaveAll();
+                var tool = FunctionFactoryClass.Instance.GetFunction("MarketRankingReport");
+                var parameters = TestData.Values(tool, data.PathOf("Areas.shp"), "false", "NAME", "POP", "false", "#", "#", "#", "#", "1", "#",
+                    "true", "Ranking", data.PathOf("report"), "true", data.PathOf("Rank.shp"), "TXT");
+                Assert.Equal("", TestData.Errors(tool.Validate(parameters, true, new GPEnvironmentManagerClass())));
+                // the user then chooses another shapefile, and then fields of it
+                foreach (var (index, text) in new[] { (0, data.PathOf("Zips.shp")), (2, "ZIP"), (3, "HH") })
+                {
+                    var parameter = (IGPParameterEdit)parameters.get_Element(index);
+                    parameter.Value = parameter.DataType.CreateValue(text);
+                    tool.Validate(parameters, true, new GPEnvironmentManagerClass());
+                }
+                Assert.Equal("", TestData.Errors(tool.Validate(parameters, true, new GPEnvironmentManagerClass())));
+            }
         }
     }
 }

@@ -89,6 +89,34 @@ namespace dalraRa.Tests
             }
         }
 
+        /// <summary>A user who cancels the run at its second check.</summary>
+        private class CancelAtSecondCheck : ESRI.ArcGIS.esriSystem.ITrackCancel
+        {
+            private int m_checks;
+            public ESRI.ArcGIS.esriSystem.IProgressor Progressor { get; set; }
+            public bool CancelOnClick { get; set; }
+            public bool CancelOnKeyPress { get; set; }
+            public bool ProcessMessages { get; set; }
+            public bool Continue() { return ++m_checks < 2; }
+            public void Cancel() { }
+            public void Reset() { }
+        }
+
+        [Fact]
+        public void ACancelledCannibalizationKeepsTheFilesOfAnExistingReportFolder()
+        {
+            using (var data = new TestData())
+            {
+                Squares(data, "Areas", ("A", -118.00, 34.00, 0.02), ("B", -117.98, 34.02, 0.04));
+                Directory.CreateDirectory(data.PathOf("mine"));
+                File.WriteAllText(data.PathOf(Path.Combine("mine", "notes.txt")), "kept");
+                var function = FunctionFactoryClass.Instance.GetFunction("MeasureCannibalization");
+                function.Execute(TestData.Values(function, data.PathOf("Areas.shp"), "ID", "NAME", "false", data.PathOf("Overlap.shp"), "Cannib", "#", data.PathOf("mine"), "TXT"),
+                    new CancelAtSecondCheck(), new GPEnvironmentManagerClass(), new GPMessagesClass());
+                Assert.True(File.Exists(data.PathOf(Path.Combine("mine", "notes.txt"))));
+            }
+        }
+
         /// <summary>The data set the report of the change needs (any folder).</summary>
         private static RegistryScope DataSet(TestData data)
         {
@@ -131,6 +159,23 @@ namespace dalraRa.Tests
                 var messages = Run("MonitorTradeAreaChange", data.PathOf("Before.shp"), "ID", "NAME", data.PathOf("After.shp"), "ID", "NAME",
                     "Change", "Change", data.PathOf("report"), data.PathOf("Change.shp"));
                 Assert.Contains("80152", TestData.Errors(messages));
+            }
+        }
+
+        [Fact]
+        public void ACancelledTradeAreaChangeKeepsTheFilesOfAnExistingReportFolder()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                Squares(data, "Before", ("A", -118.00, 34.00, 0.02), ("B", -117.00, 34.00, 0.02));
+                Squares(data, "After", ("A", -118.00, 34.00, 0.03), ("B", -116.90, 34.00, 0.02));
+                Directory.CreateDirectory(data.PathOf("mine"));
+                File.WriteAllText(data.PathOf(Path.Combine("mine", "notes.txt")), "kept");
+                var function = FunctionFactoryClass.Instance.GetFunction("MonitorTradeAreaChange");
+                function.Execute(TestData.Values(function, data.PathOf("Before.shp"), "ID", "NAME", data.PathOf("After.shp"), "ID", "NAME",
+                    "Change", "Change", data.PathOf("mine"), data.PathOf("Change.shp")), new CancelAtSecondCheck(), new GPEnvironmentManagerClass(), new GPMessagesClass());
+                Assert.True(File.Exists(data.PathOf(Path.Combine("mine", "notes.txt"))));
             }
         }
 
@@ -224,6 +269,30 @@ namespace dalraRa.Tests
                 Market(data);
                 var messages = Run("MarketPenetration", Penetration(data, "MP.shp", "In the layer attribute table", "#", "#", "STORE", "BASE", "#", "#"));
                 Assert.Contains("80090", TestData.Errors(messages));
+            }
+        }
+
+        [Fact]
+        public void TradeAreaChangeKeepsNumericIDsAndNames()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                foreach (var (name, side) in new[] { ("NBefore", 0.02), ("NAfter", 0.03) })
+                {
+                    var fc = data.CreateFeatureClass(name, esriGeometryType.esriGeometryPolygon, TestData.SR(4326),
+                        ("ID", esriFieldType.esriFieldTypeInteger), ("NAME", esriFieldType.esriFieldTypeInteger));
+                    double h = side / 2;
+                    TestData.Add(fc, TestData.Polygon(TestData.SR(4326), -118 - h, 34 - h, -118 - h, 34 + h, -118 + h, 34 + h, -118 + h, 34 - h, -118 - h, 34 - h), 7, 70);
+                }
+                DataStore.SaveAll();
+                var messages = Run("MonitorTradeAreaChange", data.PathOf("NBefore.shp"), "ID", "NAME", data.PathOf("NAfter.shp"), "ID", "NAME",
+                    "Change", "Change of areas", data.PathOf("report"), data.PathOf("Change.shp"));
+
+                Assert.Equal("", TestData.Errors(messages));
+                var row = Assert.Single(Rows((ITable)DataStore.OpenPath(data.PathOf("Change.shp"))));
+                Assert.Equal(7, Convert.ToInt32(row["ID1"]));
+                Assert.Equal(70, Convert.ToInt32(row["NAME2"]));
             }
         }
     }

@@ -304,6 +304,7 @@ namespace dalraRa.GpFunctions
 
     private string m_reportOutputDirectory;
     private string m_ReportOutputDirectoryDefault;
+    private bool m_reportOutputDirectoryCreated;
 
 		private IFeatureClass m_OutputFeatureClass;
 		private IFeatureBuffer m_OutputBuffer;
@@ -409,7 +410,8 @@ namespace dalraRa.GpFunctions
       // and they null the field so it runs once.
       m_OutputCursor = m_OutputFeatureClass.Insert(true);
 
-      if (!Directory.Exists(m_reportOutputDirectory))
+      m_reportOutputDirectoryCreated = !Directory.Exists(m_reportOutputDirectory);
+      if (m_reportOutputDirectoryCreated)
         Directory.CreateDirectory(m_reportOutputDirectory);
 
       m_ReportTemplateMetadata = ReportingRuntime.ReportFrameworkUtilities.FindReportTemplateMetadata(MEASURE_CANNIBALIZATION_TEMPLATE_FOLDER);
@@ -561,10 +563,10 @@ namespace dalraRa.GpFunctions
           // GetTradeAreaFeatureCursor turns that text back into a number when the second layer's
           // field is numeric.
           cursorTwo = GetTradeAreaFeatureCursor(Convert.ToString(tradeAreaFeatureOne.get_Value(m_IDFieldIndexPeriodOne)));
-          // A null cursor means the ID could not be parsed for a numeric field. break leaves the
-          // outer loop, so the remaining features of the first layer are not compared.
+          // A null cursor means the ID could not be parsed for a numeric field. continue skips only
+          // this feature, so the remaining features of the first layer are still compared.
           if (cursorTwo == null)
-            break;
+            continue;
 
           IFeature tradeAreaFeatureTwo;
           while ((tradeAreaFeatureTwo = cursorTwo.NextFeature()) != null && CheckCancelMessage())
@@ -589,9 +591,10 @@ namespace dalraRa.GpFunctions
               IPoint distributionPoint = GetDistributionPoint(tradeAreaFeatureOne);
 
               IPoint toPoint = new PointClass();
-              // The ray length is half the diagonal of the union envelope. For a 6 by 8 envelope
-              // that is 5, which reaches every corner from the envelope centre.
-              toPoint.X = distributionPoint.X + HalfDiagonalLength(union.Envelope);
+              // The ray length is the distance from the start point to the farthest corner of the
+              // union envelope, so every ray reaches the polygon edges. From the centre of a 6 by 8
+              // envelope that is 5.
+              toPoint.X = distributionPoint.X + FarthestCornerDistance(distributionPoint, union.Envelope);
               toPoint.Y = distributionPoint.Y;
 
               IPolyline line = new PolylineClass();
@@ -686,9 +689,9 @@ namespace dalraRa.GpFunctions
               if (CreateReport)
               {
                   Common.ReportTemplateMetadata.ReportTableInfo table = m_ReportMetadata.Tables.get_item(0) as Common.ReportTemplateMetadata.ReportTableInfo;
-                  // The image is suppressed on every report row whose ID differs from "id1 vs.
-                  // id2".
-                  string template = string.Format("{{{0}.{1}}} <> '{2}'", table.Name, "ID", string.Format("{0} vs. {1}", id1, id2));
+                  // The image is suppressed on every report row whose ID differs from "id1 (item1)
+                  // vs. id2 (item2)".
+                  string template = string.Format("{{{0}.{1}}} <> '{2}'", table.Name, "ID", string.Format("{0} ({1}) vs. {2} ({3})", id1, m_Item1Name, id2, m_Item2Name));
 
                   BAInterfaces.IImageInfo image = m_ReportMetadata.Images.CreateItem();
                   image.FileName = imPath;
@@ -782,8 +785,8 @@ namespace dalraRa.GpFunctions
     }
 
 		/// <summary>
-		/// On cancel the whole report output directory is deleted before the cancel exception is
-		/// rethrown.
+		/// On cancel the whole report output directory, if this run created it, is deleted before
+		/// the cancel exception is rethrown.
 		/// </summary>
 		private bool CheckCancelMessage()
         {
@@ -794,7 +797,7 @@ namespace dalraRa.GpFunctions
 			catch (Common.CancelException e)
 			{
                 Common.ProgressorUtilities.SetMessage(m_trackCancel, Common.RMW.GetStr("IDS_CANCELLING", this));
-				if (Directory.Exists(m_reportOutputDirectory))
+				if (m_reportOutputDirectoryCreated && Directory.Exists(m_reportOutputDirectory))
 					Directory.Delete(m_reportOutputDirectory, true);
 				throw e;
 			}
@@ -844,18 +847,22 @@ namespace dalraRa.GpFunctions
                     feature1.get_Value(m_IDFieldIndexPeriodOne), m_Item1Name,
                     feature2.get_Value(m_IDFieldIndexPeriodTwo), m_Item2Name));
 
-                SetStringValue(buffer, fieldMapUtils.OrigName2FixedIndex("ID1"),
+                SetTypedValue(buffer, fieldMapUtils.OrigName2FixedIndex("ID1"),
+                    feature1.get_Value(m_IDFieldIndexPeriodOne),
                     string.Format("{0} ({1})",
                     feature1.get_Value(m_IDFieldIndexPeriodOne), m_Item1Name));
 
-                SetStringValue(buffer, fieldMapUtils.OrigName2FixedIndex("ID2"),
+                SetTypedValue(buffer, fieldMapUtils.OrigName2FixedIndex("ID2"),
+                    feature2.get_Value(m_IDFieldIndexPeriodTwo),
                     string.Format("{0} ({1})",
                     feature2.get_Value(m_IDFieldIndexPeriodTwo), m_Item2Name));
 
-                SetStringValue(buffer, fieldMapUtils.OrigName2FixedIndex("NAME1"),
-                    (string)feature1.get_Value(m_NameFieldIndexPeriodOne));
-                SetStringValue(buffer, fieldMapUtils.OrigName2FixedIndex("NAME2"),
-                    (string)feature2.get_Value(m_NameFieldIndexPeriodTwo));
+                SetTypedValue(buffer, fieldMapUtils.OrigName2FixedIndex("NAME1"),
+                    feature1.get_Value(m_NameFieldIndexPeriodOne),
+                    Convert.ToString(feature1.get_Value(m_NameFieldIndexPeriodOne)));
+                SetTypedValue(buffer, fieldMapUtils.OrigName2FixedIndex("NAME2"),
+                    feature2.get_Value(m_NameFieldIndexPeriodTwo),
+                    Convert.ToString(feature2.get_Value(m_NameFieldIndexPeriodTwo)));
 
                 SetStringValue(buffer, m_idxLongDescr,
                     string.Format("{0} vs. {1}",
@@ -890,9 +897,9 @@ namespace dalraRa.GpFunctions
                     feature2.get_Value(m_IDFieldIndexPeriodTwo), m_Item2Name));
 
                 SetStringValue(buffer, (int)fieldMapHash["NAME1"],
-                    (string)feature1.get_Value(m_NameFieldIndexPeriodOne));
+                    Convert.ToString(feature1.get_Value(m_NameFieldIndexPeriodOne)));
                 SetStringValue(buffer, (int)fieldMapHash["NAME2"],
-                    (string)feature2.get_Value(m_NameFieldIndexPeriodTwo));
+                    Convert.ToString(feature2.get_Value(m_NameFieldIndexPeriodTwo)));
 
                 // The report table may lack the long-description field, so it is written only when
                 // mapped.
@@ -923,6 +930,27 @@ namespace dalraRa.GpFunctions
     {
       int maxLength = Math.Min(buffer.Fields.get_Field(fieldIdx).Length, value.Length);
       buffer.set_Value(fieldIdx, value.Substring(0, maxLength));
+    }
+
+    /// <summary>
+    /// Text fields get the text, cut to the field length. Other fields get the raw value.
+    /// </summary>
+    private void SetTypedValue(IRowBuffer buffer, int fieldIdx, object value, string text)
+    {
+      if (buffer.Fields.get_Field(fieldIdx).Type == esriFieldType.esriFieldTypeString)
+        SetStringValue(buffer, fieldIdx, text);
+      else
+        buffer.set_Value(fieldIdx, value);
+    }
+
+    /// <summary>
+    /// Distance from a point to the envelope corner farthest from it.
+    /// </summary>
+    private double FarthestCornerDistance(IPoint from, IEnvelope env)
+    {
+      double dx = Math.Max(Math.Abs(env.XMin - from.X), Math.Abs(env.XMax - from.X));
+      double dy = Math.Max(Math.Abs(env.YMin - from.Y), Math.Abs(env.YMax - from.Y));
+      return Math.Sqrt(dx * dx + dy * dy);
     }
 
     double IntersectionLength(IGeometry geometry, IPolyline line)
