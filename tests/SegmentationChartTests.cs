@@ -30,6 +30,13 @@ namespace dalraRa.Tests
         private static string Run(TestData d, string chartType, string baseProfile, params string[] profiles)
         {
             var tool = FunctionFactoryClass.Instance.GetFunction("SegmentationCharts");
+            var parameters = Values(tool, d, chartType, baseProfile, profiles);
+            string errors = TestData.Errors(tool.Validate(parameters, true, new ESRI.ArcGIS.Geoprocessing.GPEnvironmentManagerClass()));
+            return errors != "" ? errors : TestData.Errors(TestData.Execute(tool, parameters));
+        }
+
+        private static ESRI.ArcGIS.esriSystem.IArray Values(ESRI.ArcGIS.Geoprocessing.IGPFunction tool, TestData d, string chartType, string baseProfile, string[] profiles)
+        {
             var parameters = tool.ParameterInfo;
             var values = new (string, string)[] { ("ChartType", chartType), ("BaseSegmentationProfile", baseProfile),
                 ("SegmentationProfiles", string.Join(";", profiles)), ("TargetGroup", "lifemode"), ("OutputDirectory", d.PathOf("out")), ("ReportFormats", "TXT") };
@@ -39,8 +46,22 @@ namespace dalraRa.Tests
                 foreach (var (name, text) in values)
                     if (p.Name == name) p.Value = p.DataType.CreateValue(text);
             }
-            string errors = TestData.Errors(tool.Validate(parameters, true, new ESRI.ArcGIS.Geoprocessing.GPEnvironmentManagerClass()));
-            return errors != "" ? errors : TestData.Errors(TestData.Execute(tool, parameters));
+            return parameters;
+        }
+
+        [Fact]
+        public void SegmentationCharts_CancelledKeepsTheFilesOfAnExistingOutputFolder()
+        {
+            using (var d = new TestData())
+            using (DataSet(d))
+            {
+                Directory.CreateDirectory(d.PathOf("out"));
+                File.WriteAllText(d.PathOf("out/notes.txt"), "kept");
+                var tool = FunctionFactoryClass.Instance.GetFunction("SegmentationCharts");
+                tool.Execute(Values(tool, d, "GAME_PLAN_CHART", d.PathOf("Base"), new[] { d.PathOf("A") }), new TradeAreaReportTests.CancelAtSecondCheck(),
+                    new ESRI.ArcGIS.Geoprocessing.GPEnvironmentManagerClass(), new ESRI.ArcGIS.Geodatabase.GPMessagesClass());
+                Assert.True(File.Exists(d.PathOf("out/notes.txt")));
+            }
         }
 
         private static XElement[] Points(TestData d)

@@ -90,7 +90,7 @@ namespace dalraRa.Tests
         }
 
         /// <summary>A user who cancels the run at its second check.</summary>
-        private class CancelAtSecondCheck : ESRI.ArcGIS.esriSystem.ITrackCancel
+        internal class CancelAtSecondCheck : ESRI.ArcGIS.esriSystem.ITrackCancel
         {
             private int m_checks;
             public ESRI.ArcGIS.esriSystem.IProgressor Progressor { get; set; }
