@@ -543,16 +543,8 @@ namespace dalraRa.GpFunctions
             SubFields = "*" };
 
         // When editing in place with the selected-features option, only selected customers are updated.
-        HashSet<int> selectedIds = null;
-        if (!createNewFC && m_useSelectedCustomers)
-        {
-          selectedIds = new HashSet<int>();
-          IEnumIDs enumIds = (m_custFL as IFeatureSelection).SelectionSet.IDs;
-          enumIds.Reset();
-          int selOid;
-          while ((selOid = enumIds.Next()) != -1)
-            selectedIds.Add(selOid);
-        }
+        HashSet<int> selectedIds = !createNewFC && m_useSelectedCustomers
+          ? new HashSet<int>((m_custFL as IFeatureSelection).SelectionSet.IDs.AsEnumerable()) : null;
 
         Common.CursorUtilities.UpdateFeatures(storeFC, updQFilter, (IFeature customer) =>
           {

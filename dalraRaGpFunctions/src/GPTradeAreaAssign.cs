@@ -392,16 +392,8 @@ namespace dalraRa.GpFunctions
             };
             IQueryFilter qfForWrapper = qf;
             // When editing in place with the selected-features option, only selected customers are updated.
-            HashSet<int> selectedIds = null;
-            if (!bCreateNew && m_paramsSupport.GetBoolValue("UseSelectedFeatures"))
-            {
-                selectedIds = new HashSet<int>();
-                IEnumIDs enumIds = ((IFeatureSelection)customerLayer).SelectionSet.IDs;
-                enumIds.Reset();
-                int selOid;
-                while ((selOid = enumIds.Next()) != -1)
-                    selectedIds.Add(selOid);
-            }
+            HashSet<int> selectedIds = !bCreateNew && m_paramsSupport.GetBoolValue("UseSelectedFeatures")
+                ? new HashSet<int>(((IFeatureSelection)customerLayer).SelectionSet.IDs.AsEnumerable()) : null;
             using (var cursor = new FeatureCursorWrapper(custFClass.Update(qfForWrapper, true)))
             {
                 // Only customers whose shape lies within a trade area are assigned. When several
