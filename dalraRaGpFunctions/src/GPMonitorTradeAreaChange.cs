@@ -960,15 +960,6 @@ namespace dalraRa.GpFunctions
 			return polyline.Length;
 		}
 
-		/// <summary>
-		/// Distance from an envelope's centre to its corner. For width 6 and height 8: sqrt(3² +
-		/// 4²) = 5.
-		/// </summary>
-		double HalfDiagonalLength(IEnvelope env)
-		{
-			return Math.Sqrt(Math.Pow(env.Width / 2, 2) + Math.Pow(env.Height / 2, 2));		
-		}
-
     /// <summary>
     /// The store is looked up by the value of the trade-area store-ID field. The centroid is used
     /// when the store ID is not numeric for a numeric field, or when no store matches.
