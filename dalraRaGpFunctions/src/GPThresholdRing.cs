@@ -772,11 +772,11 @@ namespace dalraRa.GpFunctions
 				if (calcType == esriDistanceCalcType.esriDCTDriveTimeMinutes)
 				{
 					ServiceLimit limit = Geoenrichment.ServiceLimits.FindServiceLimit("MaximumRingSizeTime");
+					Units = (int)esriBADriveTimeExtendedUnits.esriBADriveTimeExtendedUnitsMinutes;
 					if (limit == null)
 					{
 						// With no "MaximumRingSizeTime" limit, the maximum stays at 300 minutes.
 						m_maxRingRadius = 300;
-						Units = (int)esriBADriveTimeExtendedUnits.esriBADriveTimeExtendedUnitsMinutes;
 						return;
 					}
 					// The service limit is normalised to minutes: a limit of 2 hours becomes 120,
@@ -793,7 +793,6 @@ namespace dalraRa.GpFunctions
 							m_maxRingRadius = m_maxRingRadius / 60;
 							break;
 					}
-					Units = (int)esriBADriveTimeExtendedUnits.esriBADriveTimeExtendedUnitsMinutes;
                     // This assignment runs after the limit conversion, so the time-based maximum
                     // ring size is always 300 minutes, whatever the service reports.
                     m_maxRingRadius = 300;  // OnDemand.Calculate: QueryString too long.
