@@ -331,7 +331,7 @@ namespace dalraRa.GpFunctions
                         if (m_iVolumeInfoFieldIndex >= 0)
                         {
                             object valuesObject = row.get_Value(m_iVolumeInfoFieldIndex);
-                            double value = (valuesObject == null || valuesObject is DBNull) ? 0 : Convert.ToDouble(valuesObject);
+                            double value = Convert.IsDBNull(valuesObject) ? 0 : Convert.ToDouble(valuesObject);
 
                             volume[index] += value;
                         }

@@ -540,7 +540,7 @@ namespace dalraRa.GpFunctions
 					{
 						IPoint custPt = featureCust.ShapeCopy as IPoint;
 						if (custPt == null && featureCust.Shape is IArea)
-							custPt = ((IArea)featureCust.ShapeCopy).Centroid;
+							custPt = ((IArea)featureCust.Shape).Centroid;
 						string storeOID = featureCust.get_Value(idxCustAssocStoreID).ToString();
 						if (storeOID == null)
 						{
