@@ -314,6 +314,26 @@ namespace dalraRa.Tests
             }
         }
 
+        /// <summary>
+        /// 400 customers in each area, shared among the stores as the model gives them (SQFT exponent 1, distance
+        /// exponent -1.5), as points or as small squares; runs the calibration by real data on them.
+        /// </summary>
+        private static IGPMessages CalibrateByRealData(TestData data, esriGeometryType customerType)
+        {
+            var customers = data.CreateFeatureClass("Customers", customerType, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
+            for (int k = 0; k < 9; k++)
+            {
+                var shares = Shares(k, 1, -1.5);
+                double x = Center(k).X - 0.005, y = Center(k).Y + 0.005;
+                for (int j = 0; j < 3; j++)
+                    for (int c = 0; c < (int)Math.Round(shares[j] * 400); c++)
+                        TestData.Add(customers, customerType == esriGeometryType.esriGeometryPoint ? (IGeometry)TestData.Point(x, y)
+                            : TestData.Polygon(TestData.SR(4326), x, y, x, y + 0.001, x + 0.001, y + 0.001, x + 0.001, y, x, y), s_stores[j].Id);
+            }
+            return Run("HuffModelCalibrationByRealData", data.PathOf("Areas.shp"), "AREA_ID", data.PathOf("Customers.shp"), "STORE_ID", "false", "false",
+                data.PathOf("Stores.shp"), "STORE_ID", "SQFT", "STRAIGHT_LINE_DISTANCE", data.PathOf("Model"), "false");
+        }
+
         [Fact]
         public void CalibrationByRealDataFindsTheExponentsOfTheCustomersStores()
         {
@@ -321,16 +341,7 @@ namespace dalraRa.Tests
             {
                 Areas(data);
                 Stores(data);
-                var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
-                for (int k = 0; k < 9; k++)
-                {
-                    var shares = Shares(k, 1, -1.5);
-                    for (int j = 0; j < 3; j++)
-                        for (int c = 0; c < (int)Math.Round(shares[j] * 400); c++)
-                            TestData.Add(customers, TestData.Point(Center(k).X - 0.005, Center(k).Y + 0.005), s_stores[j].Id);
-                }
-                var messages = Run("HuffModelCalibrationByRealData", data.PathOf("Areas.shp"), "AREA_ID", data.PathOf("Customers.shp"), "STORE_ID", "false", "false",
-                    data.PathOf("Stores.shp"), "STORE_ID", "SQFT", "STRAIGHT_LINE_DISTANCE", data.PathOf("Model"), "false");
+                var messages = CalibrateByRealData(data, esriGeometryType.esriGeometryPoint);
 
                 Assert.Equal("", TestData.Errors(messages));
                 var (sqft, distance) = Exponents(data.PathOf("Model"));
@@ -346,17 +357,7 @@ namespace dalraRa.Tests
             {
                 Areas(data);
                 Stores(data);
-                var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
-                for (int k = 0; k < 9; k++)
-                {
-                    var shares = Shares(k, 1, -1.5);
-                    double x = Center(k).X - 0.005, y = Center(k).Y + 0.005;
-                    for (int j = 0; j < 3; j++)
-                        for (int c = 0; c < (int)Math.Round(shares[j] * 400); c++)
-                            TestData.Add(customers, TestData.Polygon(TestData.SR(4326), x, y, x, y + 0.001, x + 0.001, y + 0.001, x + 0.001, y, x, y), s_stores[j].Id);
-                }
-                var messages = Run("HuffModelCalibrationByRealData", data.PathOf("Areas.shp"), "AREA_ID", data.PathOf("Customers.shp"), "STORE_ID", "false", "false",
-                    data.PathOf("Stores.shp"), "STORE_ID", "SQFT", "STRAIGHT_LINE_DISTANCE", data.PathOf("Model"), "false");
+                var messages = CalibrateByRealData(data, esriGeometryType.esriGeometryPolygon);
 
                 Assert.Equal("", TestData.Errors(messages));
                 var (sqft, distance) = Exponents(data.PathOf("Model"));
@@ -374,16 +375,7 @@ namespace dalraRa.Tests
                 var stores = data.CreateFeatureClass("Stores", esriGeometryType.esriGeometryPoint, TestData.SR(4326),
                     ("STORE_ID", esriFieldType.esriFieldTypeString), ("SQFT", esriFieldType.esriFieldTypeDouble));
                 foreach (var s in s_stores) TestData.Add(stores, TestData.Point(s.X, s.Y), s.Id, s.Id == "S3" ? (object)DBNull.Value : s.Sqft);
-                var customers = data.CreateFeatureClass("Customers", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("STORE_ID", esriFieldType.esriFieldTypeString));
-                for (int k = 0; k < 9; k++)
-                {
-                    var shares = Shares(k, 1, -1.5);
-                    for (int j = 0; j < 3; j++)
-                        for (int c = 0; c < (int)Math.Round(shares[j] * 400); c++)
-                            TestData.Add(customers, TestData.Point(Center(k).X - 0.005, Center(k).Y + 0.005), s_stores[j].Id);
-                }
-                var messages = Run("HuffModelCalibrationByRealData", data.PathOf("Areas.shp"), "AREA_ID", data.PathOf("Customers.shp"), "STORE_ID", "false", "false",
-                    data.PathOf("Stores.shp"), "STORE_ID", "SQFT", "STRAIGHT_LINE_DISTANCE", data.PathOf("Model"), "false");
+                var messages = CalibrateByRealData(data, esriGeometryType.esriGeometryPoint);
 
                 // S3 takes no part; S1 and S2 alone still give the model's exponents
                 Assert.Equal("", TestData.Errors(messages));
