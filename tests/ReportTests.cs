@@ -128,20 +128,25 @@ namespace dalraRa.Tests
             DataStore.SaveAll();
         }
 
+        /// <summary>Runs the wind rose report of S1's customers by weight W in four sectors with the cutoff given; gives the report's S1 rows.</summary>
+        private static string[] WindRose(TestData data, string cutoff, string cutoffUnits)
+        {
+            System.Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
+            Directory.CreateDirectory(data.PathOf("out"));
+            var tool = FunctionFactoryClass.Instance.GetFunction("WindRoseReport");
+            var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", "false", "W", "4",
+                "WR", "Wind", data.PathOf("out"), "#", "#", cutoff, cutoffUnits, "TXT");
+            Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
+            return File.ReadAllLines(Path.Combine(data.PathOf("out"), "WR", "WindRose.txt")).Where(l => l.StartsWith("S1")).ToArray();
+        }
+
         [Fact]
         public void WindRoseCountsAndWeighsCustomersBySectorClockwiseFromNorth()
         {
             using (var data = new TestData())
             {
                 StoreAndCustomers(data);
-                System.Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
-                Directory.CreateDirectory(data.PathOf("out"));
-                var tool = FunctionFactoryClass.Instance.GetFunction("WindRoseReport");
-                var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", "false", "W", "4",
-                    "WR", "Wind", data.PathOf("out"), "#", "#", "#", "#", "TXT");
-                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
-                var report = File.ReadAllLines(Path.Combine(data.PathOf("out"), "WR", "WindRose.txt"));
-                Assert.Equal(new[] { "S1\t1\t2\t5", "S1\t2\t1\t4", "S1\t3\t0\t0", "S1\t4\t0\t0" }, report.Where(l => l.StartsWith("S1")).ToArray());
+                Assert.Equal(new[] { "S1\t1\t2\t5", "S1\t2\t1\t4", "S1\t3\t0\t0", "S1\t4\t0\t0" }, WindRose(data, "#", "#"));
                 Assert.True(File.Exists(Path.Combine(data.PathOf("out"), "WR", "WindRose1.jpg")));
             }
         }
@@ -152,15 +157,8 @@ namespace dalraRa.Tests
             using (var data = new TestData())
             {
                 StoreAndCustomers(data);
-                System.Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
-                Directory.CreateDirectory(data.PathOf("out"));
-                var tool = FunctionFactoryClass.Instance.GetFunction("WindRoseReport");
                 // a cutoff of 0.5 miles is left typed in, but exclude outlying customers is off
-                var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", "false", "W", "4",
-                    "WR", "Wind", data.PathOf("out"), "#", "#", "0.5", "Miles", "TXT");
-                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
-                var report = File.ReadAllLines(Path.Combine(data.PathOf("out"), "WR", "WindRose.txt"));
-                Assert.Equal(new[] { "S1\t1\t2\t5", "S1\t2\t1\t4", "S1\t3\t0\t0", "S1\t4\t0\t0" }, report.Where(l => l.StartsWith("S1")).ToArray());
+                Assert.Equal(new[] { "S1\t1\t2\t5", "S1\t2\t1\t4", "S1\t3\t0\t0", "S1\t4\t0\t0" }, WindRose(data, "0.5", "Miles"));
             }
         }
 
@@ -172,14 +170,7 @@ namespace dalraRa.Tests
                 StoreAndCustomers(data);
                 TestData.Add(DataStore.OpenPath(data.PathOf("Customers.shp")), TestData.Point(0, 0.02), "S1", System.DBNull.Value);
                 DataStore.SaveAll();
-                System.Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
-                Directory.CreateDirectory(data.PathOf("out"));
-                var tool = FunctionFactoryClass.Instance.GetFunction("WindRoseReport");
-                var parameters = TestData.Values(tool, data.PathOf("Stores.shp"), "STORE_ID", "ALL", data.PathOf("Customers.shp"), "STORE_ID", "false", "false", "W", "4",
-                    "WR", "Wind", data.PathOf("out"), "#", "#", "#", "#", "TXT");
-                Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters)));
-                var report = File.ReadAllLines(Path.Combine(data.PathOf("out"), "WR", "WindRose.txt"));
-                Assert.Equal("S1\t1\t3\t5", report.First(l => l.StartsWith("S1")));
+                Assert.Equal("S1\t1\t3\t5", WindRose(data, "#", "#").First());
             }
         }
 
