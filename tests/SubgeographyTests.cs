@@ -109,17 +109,7 @@ namespace dalraRa.Tests
             using (var data = new TestData())
             {
                 Areas(data);
-                var dir = data.Folder;
-                IFieldsEdit fields = new FieldsClass();
-                fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = TestData.SR(4326) } });
-                fields.AddField(new FieldClass { Name = "TOTPOP", Type = esriFieldType.esriFieldTypeDouble });
-                var blocks = data.Workspace.CreateFeatureClass("Blocks", fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
-                for (int i = 0; i < 4; i++)
-                    for (int j = 0; j < 4; j++)
-                        TestData.Add(blocks, Square(0.05 * i, 0.05 * j, 0.05 * (i + 1), 0.05 * (j + 1)), 100.0);
-                DataStore.SaveAll();
-                File.WriteAllLines(Path.Combine(dir, "variables.csv"), new[] { "NAME,ALIAS,TYPE", "TOTPOP,Total Population,SUM" });
-                using (new RegistryScope().Set("Properties", "Default Dataset ID", "SUBGEOTEST").Set(@"Datasets\SUBGEOTEST", "DemographyDataDir1", dir))
+                using (Blocks(data, (i, j) => 100.0))
                 {
                     var messages = Run(data, "CALC_RATIOS_ALL", "SPATIAL_RSHIP_INTERSECT");
 
@@ -166,6 +156,24 @@ namespace dalraRa.Tests
             }
         }
 
+        /// <summary>
+        /// Blocks of the data folder: 4 by 4 squares of 0.05 degrees, TOTPOP of column i and row j given; the data set
+        /// names the folder.
+        /// </summary>
+        private static RegistryScope Blocks(TestData data, Func<int, int, double> totpop)
+        {
+            IFieldsEdit fields = new FieldsClass();
+            fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = TestData.SR(4326) } });
+            fields.AddField(new FieldClass { Name = "TOTPOP", Type = esriFieldType.esriFieldTypeDouble });
+            var blocks = data.Workspace.CreateFeatureClass("Blocks", fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                    TestData.Add(blocks, Square(0.05 * i, 0.05 * j, 0.05 * (i + 1), 0.05 * (j + 1)), totpop(i, j));
+            DataStore.SaveAll();
+            File.WriteAllLines(Path.Combine(data.Folder, "variables.csv"), new[] { "NAME,ALIAS,TYPE", "TOTPOP,Total Population,SUM" });
+            return new RegistryScope().Set("Properties", "Default Dataset ID", "SUBGEOTEST").Set(@"Datasets\SUBGEOTEST", "DemographyDataDir1", data.Folder);
+        }
+
         /// <summary>All ratios over sparse blocks: Z1's one person inside T1 of its three is a third.</summary>
         [Fact]
         public void AllRatiosDivideSmallBlockValuesToo()
@@ -173,16 +181,7 @@ namespace dalraRa.Tests
             using (var data = new TestData())
             {
                 Areas(data);
-                IFieldsEdit fields = new FieldsClass();
-                fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = TestData.SR(4326) } });
-                fields.AddField(new FieldClass { Name = "TOTPOP", Type = esriFieldType.esriFieldTypeDouble });
-                var blocks = data.Workspace.CreateFeatureClass("Blocks", fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
-                for (int i = 0; i < 4; i++)
-                    for (int j = 0; j < 4; j++)
-                        TestData.Add(blocks, Square(0.05 * i, 0.05 * j, 0.05 * (i + 1), 0.05 * (j + 1)), i == 0 && j == 0 ? 1.0 : i == 0 && j == 2 ? 2.0 : 0.0);
-                DataStore.SaveAll();
-                File.WriteAllLines(Path.Combine(data.Folder, "variables.csv"), new[] { "NAME,ALIAS,TYPE", "TOTPOP,Total Population,SUM" });
-                using (new RegistryScope().Set("Properties", "Default Dataset ID", "SUBGEOTEST").Set(@"Datasets\SUBGEOTEST", "DemographyDataDir1", data.Folder))
+                using (Blocks(data, (i, j) => i == 0 && j == 0 ? 1.0 : i == 0 && j == 2 ? 2.0 : 0.0))
                 {
                     Assert.Equal("", TestData.Errors(Run(data, "CALC_RATIOS_ALL", "SPATIAL_RSHIP_INTERSECT")));
                     Assert.Equal(1.0 / 3.0, Ratio(data, "T1", "Z1", "TOTPOP"), 6);
