@@ -123,6 +123,23 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void ASiteWithNoValueOfAFieldVariableEndsWithTheToolsErrorInsteadOfCountingAsZero()
+        {
+            using (var data = new TestData())
+            {
+                string sites = Sites(data, ("Master", 100, 100), ("Near", 102, 101), ("Blank", 0, 100));
+                IFeature blank = TestData.Features(sites)[2];
+                blank.set_Value(blank.Fields.FindField("SALES"), DBNull.Value);
+                blank.Store();
+                DataStore.SaveAll();
+                var tool = Tool();
+                var messages = TestData.Execute(tool, TestData.Values(tool, sites, "0: Master", data.PathOf("Out.shp"), "#", "#", "#", "false", "#",
+                    sites + " SALES #;" + sites + " SQFT #", "1", "3"));
+                Assert.Contains("80034", TestData.Errors(messages));
+            }
+        }
+
+        [Fact]
         public void WrongInputsGiveTheToolsMessages()
         {
             using (var data = new TestData())

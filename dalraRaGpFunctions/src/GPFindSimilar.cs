@@ -1375,7 +1375,7 @@ namespace dalraRa.GpFunctions
 					        }
 					        catch (Exception ex)
 					        {
-					            new BAException(
+					            throw new BAException(
 					                RMW.GetStr("IDS_GPERRORCANTGETVALUES", this), ex);
 					        }
 					    }
