@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using dalraRa.FunctionFactory;
+using dalraRa.GpFunctions;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 using Xunit;
@@ -213,6 +215,36 @@ namespace dalraRa.Tests
                     "USE_FIRST_FEATURE", data.PathOf("QTA.shp"), "true", "STORE", "false"));
                 Assert.Equal("", TestData.Errors(messages));
                 Assert.Equal("O'Hare", TestData.Value(TestData.Features(data.PathOf("QTA.shp")).Single(), "UNIT"));
+            }
+        }
+
+        [Fact]
+        public void EachAreaOfALevelWithADataOIDListKeepsItsUnitsInTheMetadata()
+        {
+            using (var data = new TestData())
+            using (DataSet(data))
+            {
+                var level = data.CreateFeatureClass("Lvl", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("ID", esriFieldType.esriFieldTypeString));
+                for (int i = 0; i < 3; i++)
+                    TestData.Add(level, TestData.Polygon(TestData.SR(4326), -118.3 + 0.1 * i, 34.0, -118.3 + 0.1 * i, 34.1, -118.2 + 0.1 * i, 34.1, -118.2 + 0.1 * i, 34.0), "Z" + (i + 1));
+                DataStore.SaveAll();
+                // a second data folder holds the level as a layer file; the data set's standard geography lists its data OIDs
+                Directory.CreateDirectory(data.PathOf("lvl"));
+                File.WriteAllLines(data.PathOf("lvl/LVL.lyr"), new[] { "name=LVL", "source=" + data.PathOf("Lvl.shp") });
+                const string task = @"Datasets\GEOLIST\Tasks\StandardGeography\Arrays\GeographyLevelLayers\LVL";
+                using (new RegistryScope().Set("Properties", "Default Dataset ID", "GEOLIST").Set(@"Datasets\GEOLIST", "DemographyDataDir1", data.PathOf("demog"))
+                    .Set(@"Datasets\GEOLIST", "DemographyDataDir2", data.PathOf("lvl")).Set(task, "LevelID", "LVL")
+                    .Set(task + @"\DataFeatureLayer", "LayerID", "LVL").Set(task + @"\DataFeatureLayer", "ListOfOIDs", "7-Z1,8-Z2,9-Z3"))
+                {
+                    var tool = FunctionFactoryClass.Instance.GetFunction("CreateTAFromGeographyLevels");
+                    var messages = TestData.Execute(tool, TestData.Values(tool, data.PathOf("lvl/LVL.lyr"), "ID", data.PathOf("units.csv"), "UNIT",
+                        "USE_FIRST_FEATURE", data.PathOf("LTA.shp"), "true", "STORE", "false"));
+                    Assert.Equal("", TestData.Errors(messages));
+                    var builder = (CreateTAFromGeographyLevelsBuilder)tool.GetType().GetField("builder", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tool);
+                    // each of the four areas keeps the list's units
+                    Assert.Equal(4, TestData.Features(data.PathOf("LTA.shp")).Count());
+                    Assert.Equal(4, builder.StdGeoLevelsMetadata.Pairs.Select(p => p.Item1).Distinct().Count());
+                }
             }
         }
     }

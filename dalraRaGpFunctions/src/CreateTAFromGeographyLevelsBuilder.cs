@@ -735,8 +735,11 @@ namespace dalraRa.GpFunctions
                                     }
                                     else
                                     {
-                                        // this is when we have more then one data fc
-                                        stdGeoLevelsMetadata.Clear();
+                                        // this is when we have more then one data fc; cleared
+                                        // once, at the first feature (UseDataFC is turned off
+                                        // below), so the pairs of the features before stay
+                                        if (stdGeoLevelsMetadata.UseDataFC)
+                                            stdGeoLevelsMetadata.Clear();
                                         string[] oids = ListOfDataFCOIDs.Split(",".ToCharArray());
 
                                         foreach (var removable in oids)
