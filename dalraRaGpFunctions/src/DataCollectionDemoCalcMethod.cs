@@ -30,9 +30,8 @@ namespace dalraRa.GpFunctions
         private Dictionary<string, FieldMeta> m_varName2Field;
         private IFeatureClass m_boundaryFC;
         /// <summary>
-        /// Filled by CalculateFeatures and indexed in step with the geometry array, so
-        /// CalculateGeoms only works for standard geography levels when it is called through
-        /// CalculateFeatures.
+        /// Filled by CalculateFeatures for its own call and indexed in step with the geometry
+        /// array; a direct CalculateGeoms call finds it null and calculates by shape.
         /// </summary>
         private int[] m_boundaryOIDs;
 
@@ -134,7 +133,16 @@ namespace dalraRa.GpFunctions
                 m_boundaryOIDs[i] = features[i].OID;
             }
 
-            return CalculateGeoms(features.Select(x => x.Shape).ToArray(), recycling, useCheapRequest);
+            try
+            {
+                return CalculateGeoms(features.Select(x => x.Shape).ToArray(), recycling, useCheapRequest);
+            }
+            finally
+            {
+                // A later direct CalculateGeoms call has no boundary features of its own.
+                m_boundaryFC = null;
+                m_boundaryOIDs = null;
+            }
         }
 
         /// <summary>
@@ -245,8 +253,8 @@ namespace dalraRa.GpFunctions
 
                 IGeometry geom = geoms[i];
                 // Standard geography levels are calculated by boundary OID rather than by shape,
-                // which needs m_boundaryOIDs from CalculateFeatures.
-                if (datasourceInfo.isStdGeoLevelArea)
+                // which needs m_boundaryOIDs from CalculateFeatures; without them, by shape.
+                if (datasourceInfo.isStdGeoLevelArea && m_boundaryOIDs != null)
                 {
                     int boundaryOID = m_boundaryOIDs[i];
 
