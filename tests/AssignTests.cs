@@ -236,5 +236,39 @@ namespace dalraRa.Tests
                 Assert.True(new[] { "C1", "C3" }.All(c => links[c] == null || links[c] is DBNull || (string)links[c] == ""));
             }
         }
+
+        /// <summary>Customers C1 (spend 40, 5) and C2 (10, 25) with Split's SOLAP metadata, in a class whose fields come in the order given ("Shape" the point).</summary>
+        private static string Reordered(TestData data, string name, params string[] order)
+        {
+            IFieldsEdit fields = new FieldsClass();
+            foreach (var n in order)
+                fields.AddField(n == "Shape" ? new FieldClass { Name = n, Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPoint, SpatialReference = TestData.SR(4326) } }
+                    : new FieldClass { Name = n, Type = n == "CUST" ? esriFieldType.esriFieldTypeString : esriFieldType.esriFieldTypeDouble, Length = n == "CUST" ? 50 : 0 });
+            var fc = data.Workspace.CreateFeatureClass(name, fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
+            ((IMetadata)fc).Metadata = ((IMetadata)SplitCustomers(data)).Metadata;
+            var values = new Dictionary<string, object[]> { { "CUST", new object[] { "C1", "C2" } }, { "SPEND_S1", new object[] { 40.0, 10.0 } }, { "SPEND_S2", new object[] { 5.0, 25.0 } } };
+            for (int c = 0; c < 2; c++)
+                TestData.Add(fc, TestData.Point(-118.26 + c * 0.05, 34.05), order.Where(n => n != "Shape").Select(n => values[n][c]).ToArray());
+            DataStore.SaveAll();
+            return data.PathOf(name + ".shp");
+        }
+
+        /// <summary>Runs the SOLAP tool (one store each, score SPEND) into a new class; its rows as CUST:SPEND_S1:SPEND_S2:MAIN.</summary>
+        private static IEnumerable<string> BySOLAP(IGPFunction tool, string input, string output)
+        {
+            Assert.Equal("", TestData.Errors(TestData.Execute(tool, TestData.Values(tool, input, "Stores", "Store", "CREATE_NEW", "MAIN", "Try = SPEND", "true", "true", output))));
+            return TestData.Features(output).Select(f => string.Join(":", new[] { "CUST", "SPEND_S1", "SPEND_S2", "MAIN" }.Select(n => TestData.Value(f, n))));
+        }
+
+        [Fact]
+        public void BySOLAPIntoANewFeatureClassKeepsEachFieldWhenTheCustomersHaveTheirShapeLast()
+        {
+            using (var data = new TestData())
+            {
+                var input = Reordered(data, "Last", "CUST", "SPEND_S1", "SPEND_S2", "Shape");
+                Assert.Equal(new[] { "C1:40:5:Store 1", "C2:10:25:Store 2" }, BySOLAP(new dalraRa.GpFunctions.GPSOLAPBasedAssign(), input, data.PathOf("Out.shp")));
+            }
+        }
+
     }
 }

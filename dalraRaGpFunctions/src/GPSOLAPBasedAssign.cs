@@ -650,7 +650,7 @@ namespace dalraRa.GpFunctions
                 {
                     string nameFld = fld.Name;
                     if(!name2index.ContainsKey(nameFld))
-                        name2index[nameFld] = inFeature.Fields.FindField(nameFld);
+                        name2index[nameFld] = outFeatureBuffer.Fields.FindField(nameFld);
 
                    int index = name2index[nameFld];
                     if (index != -1)
