@@ -270,5 +270,16 @@ namespace dalraRa.Tests
             }
         }
 
+        [Fact]
+        public void BySOLAPRunAgainOnCustomersWithTheirFieldsInAnotherOrderKeepsEachField()
+        {
+            using (var data = new TestData())
+            {
+                var input = Reordered(data, "Other", "Shape", "SPEND_S1", "SPEND_S2", "CUST");
+                var tool = new dalraRa.GpFunctions.GPSOLAPBasedAssign();
+                BySOLAP(tool, data.PathOf("Split.shp"), data.PathOf("Out1.shp"));
+                Assert.Equal(new[] { "C1:40:5:Store 1", "C2:10:25:Store 2" }, BySOLAP(tool, input, data.PathOf("Out2.shp")));
+            }
+        }
     }
 }

@@ -336,6 +336,7 @@ namespace dalraRa.GpFunctions
                 // flushed or released.
                 IFeatureCursor outFeatureCursor = outputFC.Insert(true);
                 IFeatureBuffer outFeatureBuffer = outputFC.CreateFeatureBuffer();
+                name2index.Clear();
                 int custLinkIndex = outputFC.FindField(linkField);
 
                 BDSLib.IBAScriptExecutor scriptExecutor = new BDSLib.BAVBSExecutorClass();
@@ -632,8 +633,8 @@ namespace dalraRa.GpFunctions
         }
 
         /// <summary>
-        /// Field indices are cached by name for the lifetime of this instance and reused across
-        /// every transferred feature.
+        /// Output field indices are cached by name for one run and reused across every
+        /// transferred feature.
         /// </summary>
         Dictionary<string, int> name2index = new Dictionary<string, int>();
         protected void TransferAttributes(IFeature inFeature, IFeatureBuffer outFeatureBuffer)
