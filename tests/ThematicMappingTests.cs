@@ -189,6 +189,17 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void SymbolizeByDotDensity_RefusesATextField()
+        {
+            using (var data = new TestData())
+            {
+                var tool = FunctionFactoryClass.Instance.GetFunction("SymbolizeByDotDensity");
+                var parameters = Parameters(tool, new FeatureLayerClass { FeatureClass = Areas(data, Clusters) }, "REGION", "25", "255");
+                Assert.Contains("REGION is not of an accepted type", ValidationErrors(tool, parameters));
+            }
+        }
+
+        [Fact]
         public void SymbolizeByPointSize_GrowsTheMarkersByClass()
         {
             using (var data = new TestData())

@@ -105,13 +105,11 @@ namespace dalraRa.GpFunctions
 
 					// Input Field
 					IGPFieldDomain ipFldDomain = new GPFieldDomainClass();
-					// Numeric and string field types are both allowed here, so the field list in
-					// the dialog also offers string fields.
+					// Only numeric field types are allowed here.
 					ipFldDomain.AddType(esriFieldType.esriFieldTypeDouble);
 					ipFldDomain.AddType(esriFieldType.esriFieldTypeInteger);
 					ipFldDomain.AddType(esriFieldType.esriFieldTypeSingle);
 					ipFldDomain.AddType(esriFieldType.esriFieldTypeSmallInteger);
-					ipFldDomain.AddType(esriFieldType.esriFieldTypeString);
 
 					IGPParameterEdit ipFieldParam = m_paramsSupport.CreateInputFieldParam(IN_FIELD, RMW.GetStr("IDS_FIELD_TO_SYMBOLIZE", this), IN_LAYER, ipFldDomain);
 					m_paramsSupport.AddParameter(ipFieldParam);
