@@ -214,6 +214,19 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void SymbolizeByPointSize_RefusesATextField()
+        {
+            using (var data = new TestData())
+            {
+                var fc = data.CreateFeatureClass("Sites", esriGeometryType.esriGeometryPoint, TestData.SR(4326), ("KIND", esriFieldType.esriFieldTypeString));
+                TestData.Add(fc, TestData.Point(-117.2, 34.05), "Mall");
+                var tool = FunctionFactoryClass.Instance.GetFunction("SymbolizeByPointSize");
+                var parameters = Parameters(tool, new FeatureLayerClass { FeatureClass = fc }, "KIND", "Quantile", "-16776961");
+                Assert.Contains("KIND is not of an accepted type", ValidationErrors(tool, parameters));
+            }
+        }
+
+        [Fact]
         public void SymbolizeByLineThickness_WidensTheLinesByClass()
         {
             using (var data = new TestData())
