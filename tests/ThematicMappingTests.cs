@@ -248,6 +248,18 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void SymbolizeByLineThickness_RefusesATextField()
+        {
+            using (var data = new TestData())
+            {
+                var fc = data.CreateFeatureClass("Roads", esriGeometryType.esriGeometryPolyline, TestData.SR(4326), ("NAME", esriFieldType.esriFieldTypeString));
+                var tool = FunctionFactoryClass.Instance.GetFunction("SymbolizeByLineThickness");
+                var parameters = Parameters(tool, new FeatureLayerClass { FeatureClass = fc }, "NAME", "Equal Interval", "-65536");
+                Assert.Contains("NAME is not of an accepted type", ValidationErrors(tool, parameters));
+            }
+        }
+
+        [Fact]
         public void SymbolizeByChart_ScalesTheChartsToTheLargestValue()
         {
             using (var data = new TestData())

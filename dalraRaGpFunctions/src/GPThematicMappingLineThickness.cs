@@ -97,9 +97,6 @@ namespace dalraRa.GpFunctions
                     fieldDomain.AddType(esriFieldType.esriFieldTypeSmallInteger);
                     fieldDomain.AddType(esriFieldType.esriFieldTypeInteger);
                     fieldDomain.AddType(esriFieldType.esriFieldTypeSingle);
-                    // String fields are accepted for the symbolized field even though the
-                    // normalization domain below excludes them.
-                    fieldDomain.AddType(esriFieldType.esriFieldTypeString);
                     m_paramsSupport.AddParameter(m_paramsSupport.CreateInputFieldParam(IN_FIELD,
                         RMW.GetStr("IDS_FIELD_TO_SYMBOLIZE", this), IN_LAYER, fieldDomain));
                     IGPFieldDomain fieldDomain1 = new GPFieldDomain() as IGPFieldDomain;
