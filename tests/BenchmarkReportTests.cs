@@ -126,6 +126,23 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void AMasterAreaOfTheFirstOfTwoAreaLayersIsTaken()
+        {
+            using (var data = new TestData())
+            using (Demographics(data))
+            {
+                var more = data.CreateFeatureClass("More", esriGeometryType.esriGeometryPolygon, TestData.SR(4326), ("AREA_ID", esriFieldType.esriFieldTypeString));
+                TestData.Add(more, Box(0, 0, 0.2, 0.1), "D");
+                DataStore.SaveAll();
+                var tool = FunctionFactoryClass.Instance.GetFunction("BenchmarkReport");
+                var values = TestData.Values(tool, data.PathOf("demog/Tracts.shp"), "TOTPOP", data.PathOf("Areas.shp") + " AREA_ID # # ALL #;" + data.PathOf("More.shp") + " AREA_ID # # ALL #", "false", "false", "false", "true", "#", "USE_TRADE_AREA", "Areas : A", "VARIABLES_IN_COLUMNS", "#", "#", data.PathOf("out"));
+                tool.Validate(values, true, new GPEnvironmentManagerClass());
+                Assert.Equal("", TestData.Errors(TestData.Execute(tool, values)));
+                Assert.Equal("Master Benchmark (Areas)", TableRows(data.PathOf("out")).Single(r => r[1] == "A")[0]);
+            }
+        }
+
+        [Fact]
         public void BenchmarkReportRefusesNoOutputAndPointAreas()
         {
             using (var data = new TestData())

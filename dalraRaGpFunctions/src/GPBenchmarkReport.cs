@@ -772,6 +772,8 @@ namespace dalraRa.GpFunctions
                         }
                         m_paramsSupport.EnableParameter(ParametersValues.IN_BENCHMARK_TA, true);
                         string taMasterName = "";
+                        // The domain is rebuilt on each pass and holds the trade areas of every layer.
+                        m_cvBoundaryDomain = new GPCodedValueDomainClass();
                         for (int i = 0; i < ((IGPValueTable)boundaries).RecordCount; i++)
                         {
                             // build tradearea names
@@ -829,10 +831,6 @@ namespace dalraRa.GpFunctions
                                     break;
                             }
                             bool firstStep = true;
-                            // The domain is rebuilt while values are being updated. Otherwise the
-                            // existing one is reused, and codes from every layer pile up in it.
-                            if (updateValues || m_cvBoundaryDomain == null)
-                                m_cvBoundaryDomain = new GPCodedValueDomainClass();
                             while ((feature = fCursor.NextFeature()) != null)
                             {
                                 string layerID = feature.get_Value(nIdField).ToString();
