@@ -148,6 +148,38 @@ namespace dalraRa.Tests
         }
 
         [Fact]
+        public void ValidatingThreeRowsAtOnceResetsACityNotInTheStateOfTheThirdRow()
+        {
+            using (var data = new TestData())
+            {
+                MakeBusinessData(data);
+                // a new tool, so its per-row cache is empty (the factory's one keeps the rows of earlier validations)
+                var tool = new GpFunctions.GPBusinessSearch();
+                var parameters = TestData.Values(tool, "false", "false", "10", Places, "false", data.PathOf("found.shp"), "Coffee", "#", "CA Redlands #;CA Riverside #;AZ Redlands #", data.Folder);
+
+                tool.Validate(parameters, true, new GPEnvironmentManagerClass());
+
+                var vt = (IGPValueTable)((IGPParameter)parameters.get_Element(8)).Value;
+                Assert.Equal("-", vt.GetValue(2, 1).GetAsText());
+            }
+        }
+
+        [Fact]
+        public void FindsTheBusinessesOfAZipCodeWhenTheMetadataHasNoCityLevel()
+        {
+            using (var data = new TestData())
+            {
+                MakeBusinessData(data);
+                var metadata = data.PathOf("busmetadata.xml");
+                File.WriteAllText(metadata, File.ReadAllText(metadata).Replace("location=\"ABL\" ", ""));
+
+                var (errors, names) = Search(data, data.Folder, "false", "true", "10", Places, "false", data.PathOf("found.shp"), "Coffee", "#", "CA # 92374", data.Folder);
+                Assert.Equal("", errors);
+                Assert.Equal(new[] { "Coffee" }, names);
+            }
+        }
+
+        [Fact]
         public void AMissingLocationOrMetadataFileIsAnErrorAndTheSettingGivesTheDefaultFolder()
         {
             using (var data = new TestData())

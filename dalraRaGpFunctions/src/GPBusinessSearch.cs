@@ -225,7 +225,7 @@ namespace dalraRa.GpFunctions
                     // rowNum below never runs past the end; new entries start with null GL1/GL2,
                     // so every new row counts as changed. Example: 2 cached, 3 rows gives 3-2+1 =
                     // 2 added, 4 in all.
-                    for (int i = 0; i < vt.RecordCount - m_gl1AndGL2OfRows.Count + 1; i++)
+                    for (int i = vt.RecordCount - m_gl1AndGL2OfRows.Count + 1; i > 0; i--)
                     {
                         m_gl1AndGL2OfRows.Add(new GL2Info());
                     }
@@ -667,10 +667,8 @@ namespace dalraRa.GpFunctions
             else if (locFilterTypeStr == LocationTypes.GeoLevels)
             {
                 string[] res = GetSelectedGeographicLocationsInABLEngineFormat((IGPValueTable)pars[GeoLevelsParam].Value);
-                // Both trailing flags are GeoLevel2Exists; the GeoLevel3 argument is filled from
-                // the level 2 flag.
                 var locFilter = LocationFilter.SpecificLocations(res,
-                    m_ablInfo.GeoLevel1Exists, m_ablInfo.GeoLevel2Exists, m_ablInfo.GeoLevel2Exists);
+                    m_ablInfo.GeoLevel1Exists, m_ablInfo.GeoLevel2Exists, m_ablInfo.GeoLevel3Exists);
 
                 return locFilter.Filter;
             }
