@@ -204,5 +204,42 @@ namespace dalraRa.Tests
                 }
             }
         }
+
+        /// <summary>A map document shown in page layout view: its active view is the page layout, not its map.</summary>
+        private class LayoutViewDocument : ESRI.ArcGIS.ArcMapUI.IMxDocument
+        {
+            private readonly ESRI.ArcGIS.ArcMapUI.MxDocumentClass m_doc = new ESRI.ArcGIS.ArcMapUI.MxDocumentClass();
+            public ESRI.ArcGIS.Carto.IMap FocusMap { get { return m_doc.FocusMap; } }
+            public ESRI.ArcGIS.Carto.IMaps Maps { get { return m_doc.Maps; } }
+            public ESRI.ArcGIS.Carto.IPageLayout PageLayout { get { return m_doc.PageLayout; } }
+            public ESRI.ArcGIS.Carto.IActiveView ActiveView { get { return (ESRI.ArcGIS.Carto.IActiveView)m_doc.PageLayout; } }
+        }
+
+        [Fact]
+        public void TheCurrentMapExtentIsTheFocusMapsInPageLayoutView()
+        {
+            using (var data = new TestData())
+            {
+                MakeBusinessData(data);
+                var app = new ESRI.ArcGIS.Framework.AppRefClass { Document = new LayoutViewDocument() };
+                ((ESRI.ArcGIS.ArcMapUI.IMxDocument)app.Document).FocusMap.AddLayer(new ESRI.ArcGIS.Carto.FeatureLayerClass { FeatureClass = (IFeatureClass)DataStore.OpenPath(data.PathOf("area.shp")), Name = "area" });
+                dalraRa.Common.BAExtension.Instance.Application = app;
+                try
+                {
+                    // the host's extent environment, left at its default
+                    var envs = new GPEnvironmentManagerClass();
+                    envs.AddEnvironment(new GPEnvironmentClass { Name = "Extent" });
+                    var tool = FunctionFactoryClass.Instance.GetFunction("BusinessSearch");
+                    var parameters = TestData.Values(tool, "false", "true", "10", "IDS_FILTER_MAPEXTENT", "false", data.PathOf("found.shp"), "Coffee", "#", "#", data.Folder);
+                    tool.Validate(parameters, true, envs);
+                    Assert.Equal("", TestData.Errors(TestData.Execute(tool, parameters, envs)));
+                    Assert.Equal(new[] { "Citrus Coffee", "Coffee" }, TestData.Features(data.PathOf("found.shp")).ConvertAll(f => (string)f.get_Value(f.Fields.FindField("CONAME"))));
+                }
+                finally
+                {
+                    dalraRa.Common.BAExtension.Instance.Application = null;
+                }
+            }
+        }
     }
 }

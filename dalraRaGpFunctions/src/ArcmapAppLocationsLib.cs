@@ -37,10 +37,10 @@ namespace dalraRa.GpFunctions
         {
             try
             {
-                IActiveView activeView = Utilities.GetDocumentActiveView();
-                // The active view is cast to IMap, which only works when the view is a map; any
-                // failure yields null.
-                return new MapExtentLocation().GetQueryGeometry(extent, spatialReference, (IMap)activeView, gpEnvMnr);
+                // The focus map is the map shown in data view and the map's frame in page layout
+                // view; any failure yields null.
+                IMap focusMap = Utilities.GetDocumentFocusMap();
+                return new MapExtentLocation().GetQueryGeometry(extent, spatialReference, focusMap, gpEnvMnr);
             }
             catch
             {
@@ -406,11 +406,11 @@ namespace dalraRa.GpFunctions
             else
                 geometry = Utilities.GetAnalysisExtent(gpEnvMnr); // This call is in geoprocessing mode, not on UI thread
 
-			// Without an analysis extent in UI mode, the view's full extent is used and extraction
-			// is turned off.
+			// Without an analysis extent in UI mode, the focus map's full extent is used (in page
+			// layout view too) and extraction is turned off.
 			if (geometry == null && currentView != null)
 			{
-                geometry = Utilities.GetDocumentActiveView().FullExtent;
+                geometry = ((IActiveView)Utilities.GetDocumentFocusMap()).FullExtent;
                 this.m_ExtractData = false;
             }
             else if (MapExtentLocation.IntersectsBorders(geometry))
