@@ -299,5 +299,54 @@ namespace dalraRa.Tests
                 Assert.Equal(new[] { 1.0, 0, 0, 0 }, Clusters(d.PathOf("P")).Select(x => x.Weight));
             }
         }
+
+        /// <summary>
+        /// A profile by geocoding three addresses (one in each of T1, T2, T3; LOC names the sub-locator that found
+        /// each, "places" for the third, TRACT its tract) in a data set SEGLOC whose segmentation task holds the
+        /// locator settings (key below "SegLocatorSettings", name, value); the errors and the count of each segment.
+        /// </summary>
+        private static (string, long[]) ProfileByGeocodingWith(TestData d, params (string, string, string)[] locatorSettings)
+        {
+            File.WriteAllText(d.PathOf("reference.csv"), "Address,X,Y\n1 A St,0.5,0.5\n2 B St,1.5,0.5\n3 C St,0.5,1.5\n");
+            File.WriteAllText(d.PathOf("Streets.loc"), "reference=reference.csv\nfields=Address\nx=X\ny=Y\n");
+            File.WriteAllText(d.PathOf("addresses.csv"), "ID,STREET,SPEND,LOC,TRACT\n1,1 A St,120,streets,T1\n2,2 B St,50,streets,T2\n3,3 C St,80,places,T3\n");
+            const string task = @"Datasets\SEGLOC\Tasks\Segmentation", geocoding = task + @"\SubTasks\Segmentation.ProfileByTableGeocoding", idField = geocoding + @"\Arrays\GeoLayersSettings\Tracts\IdField";
+            var scope = new RegistryScope().Set("Properties", "Default Dataset ID", "SEGLOC").Set("Properties", "DefaultLocator", d.PathOf("Streets.loc"))
+                .Set(@"Datasets\SEGLOC", "DemographyDataDir1", d.PathOf("demog")).Set(@"Datasets\SEGLOC", "SegmentationDataLayer", "Tracts")
+                .Set(task, "SegmentationSystem", "demog").Set(task + @"\Arrays\Levels\Tracts", "LayerName", "Tracts")
+                .Set(task + @"\Arrays\Bases\Households", "DomCodeField", "SEGCODE").Set(task + @"\Arrays\Bases\Households", "FieldPrefix", "SEG")
+                .Set(geocoding + @"\LayersFromBase\Households\Arrays\GeographyLevels\Tracts", "@Order", "1")
+                .Set(geocoding + @"\Arrays\GeoLayersSettings\Tracts", "LayerName", "Tracts").Set(idField, "IdFieldName", "ID")
+                .Set(idField, "IdFieldLength", "0").Set(idField, "NonZeroDigitsOffset", "0").Set(idField, "NonZeroDigitsLength", "0");
+            foreach (var code in new[] { "1", "2", "3", "4" })
+                scope.Set(task + @"\Arrays\Clusters\" + code, "@Order", code);
+            foreach (var (key, name, value) in locatorSettings)
+                scope.Set(geocoding + @"\SegLocatorSettings" + key, name, value);
+            try
+            {
+                // (the registry keeps key names in lower case: the base's name is "households")
+                var tool = FunctionFactoryClass.Instance.GetFunction("CreateSegProfileByTableGeocoding");
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("addresses.csv"), "Address STREET", "households", d.PathOf("P"), "SPEND", "#", "false")));
+                return (errors, errors != "" ? null : Clusters(d.PathOf("P")).Select(x => x.Count).ToArray());
+            }
+            finally
+            {
+                scope.Dispose();
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(BARegistryUtilities.ProductKey + @"\Datasets\SEGLOC", false);
+            }
+        }
+
+        [Fact]
+        public void ProfileByGeocodingWithACompositeLocatorLeavesOutAnAddressOfNoSubLocator()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                var (errors, counts) = ProfileByGeocodingWith(d, ("", "IsCompositeLocator", "true"), ("", "LocNameFldName", "LOC"),
+                    (@"\SubLocators\streets", "UseSpecificLayer", "Tracts"), (@"\SubLocators\streets", "IdFldName", "TRACT"));
+                Assert.Equal("", errors);
+                Assert.Equal(new long[] { 1, 1, 0, 0 }, counts);
+            }
+        }
     }
 }

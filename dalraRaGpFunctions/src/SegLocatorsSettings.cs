@@ -107,8 +107,11 @@ namespace dalraRa.GpFunctions
 
             // Reached when no locator-name field is configured, the name is null, or it names no
             // sub-locator. After a composite setup this key is absent unless a sub-locator carries
-            // that name, so the lookup returns null and the unboxing cast throws.
-            LocatorSettings setting = (LocatorSettings)m_hashLocators[PROPERTY_OTHER_LOCATORS_NAME];
+            // that name; then both outputs stay empty.
+            object objOther = m_hashLocators[PROPERTY_OTHER_LOCATORS_NAME];
+            if (objOther == null)
+                return;
+            LocatorSettings setting = (LocatorSettings)objOther;
             string strId = setting.IdFieldName.GetIdFieldValue(geocodedFeature);
 
             SpecLayerId = setting.SpecificLayer;
