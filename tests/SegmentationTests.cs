@@ -309,7 +309,7 @@ namespace dalraRa.Tests
         {
             File.WriteAllText(d.PathOf("reference.csv"), "Address,X,Y\n1 A St,0.5,0.5\n2 B St,1.5,0.5\n3 C St,0.5,1.5\n");
             File.WriteAllText(d.PathOf("Streets.loc"), "reference=reference.csv\nfields=Address\nx=X\ny=Y\n");
-            File.WriteAllText(d.PathOf("addresses.csv"), "ID,STREET,SPEND,LOC,TRACT\n1,1 A St,120,streets,T1\n2,2 B St,50,streets,T2\n3,3 C St,80,places,T3\n");
+            File.WriteAllText(d.PathOf("addresses.csv"), "ID,Address,SPEND,LOC,TRACT\n1,1 A St,120,streets,T1\n2,2 B St,50,streets,T2\n3,3 C St,80,places,T3\n");
             const string task = @"Datasets\SEGLOC\Tasks\Segmentation", geocoding = task + @"\SubTasks\Segmentation.ProfileByTableGeocoding", idField = geocoding + @"\Arrays\GeoLayersSettings\Tracts\IdField";
             var scope = new RegistryScope().Set("Properties", "Default Dataset ID", "SEGLOC").Set("Properties", "DefaultLocator", d.PathOf("Streets.loc"))
                 .Set(@"Datasets\SEGLOC", "DemographyDataDir1", d.PathOf("demog")).Set(@"Datasets\SEGLOC", "SegmentationDataLayer", "Tracts")
@@ -326,7 +326,7 @@ namespace dalraRa.Tests
             {
                 // (the registry keeps key names in lower case: the base's name is "households")
                 var tool = FunctionFactoryClass.Instance.GetFunction("CreateSegProfileByTableGeocoding");
-                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("addresses.csv"), "Address STREET", "households", d.PathOf("P"), "SPEND", "#", "false")));
+                var errors = TestData.Errors(TestData.Execute(tool, TestData.Values(tool, d.PathOf("addresses.csv"), "Address Address", "households", d.PathOf("P"), "SPEND", "#", "false")));
                 return (errors, errors != "" ? null : Clusters(d.PathOf("P")).Select(x => x.Count).ToArray());
             }
             finally
@@ -346,6 +346,18 @@ namespace dalraRa.Tests
                     (@"\SubLocators\streets", "UseSpecificLayer", "Tracts"), (@"\SubLocators\streets", "IdFldName", "TRACT"));
                 Assert.Equal("", errors);
                 Assert.Equal(new long[] { 1, 1, 0, 0 }, counts);
+            }
+        }
+
+        [Fact]
+        public void ProfileByGeocodingWithALocatorOfNoSpecificLayerFindsTheUnitInTheLevels()
+        {
+            using (var d = new TestData())
+            using (Setup(d))
+            {
+                var (errors, counts) = ProfileByGeocodingWith(d, ("", "IdFldName", "TRACT"));
+                Assert.Equal("", errors);
+                Assert.Equal(new long[] { 1, 1, 1, 0 }, counts);
             }
         }
     }

@@ -59,7 +59,7 @@ namespace dalraRa.GpFunctions
                 // A single locator is stored under the fallback key, so GetIdAndLayer always
                 // resolves it through the fallback path.
                 settings.LocatorName = PROPERTY_OTHER_LOCATORS_NAME;
-                settings.SpecificLayer = cpSegLocSettings.SimpleProperties.GetValueByName("UseSpecificLayer");
+                settings.SpecificLayer = cpSegLocSettings.SimpleProperties.GetValueByName("UseSpecificLayer") ?? String.Empty;
                 settings.IdFieldName = GetIIdFieldName(cpSegLocSettings);
 
                 if (settings.SpecificLayer != null && settings.SpecificLayer != String.Empty)
@@ -123,7 +123,7 @@ namespace dalraRa.GpFunctions
             LocatorSettings settings = new LocatorSettings();
             settings.LocatorName = cpLocSettings.Name;
             string specLayer = cpLocSettings.SimpleProperties.GetValueByName("UseSpecificLayer");
-            settings.SpecificLayer = specLayer;
+            settings.SpecificLayer = specLayer ?? String.Empty;
             settings.IdFieldName = GetIIdFieldName(cpLocSettings);
 
             return settings;
